@@ -1,0 +1,111 @@
+using System;
+using System.Windows;
+using System.Windows.Media;
+
+namespace App.Views
+{
+    internal sealed class DotGridElement : UIElement
+    {
+        private double cellSize;
+        private Geometry markerGeometry;
+
+        public DotGridElement()
+        {
+            this.SetValue(RenderOptions.EdgeModeProperty, (object) EdgeMode.Unspecified);
+        }
+
+        protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
+        {
+            base.OnRenderSizeChanged(sizeInfo);
+            UpdateGeometry();
+            this.InvalidateVisual();
+        }
+
+        private void UpdateGeometry()
+        {
+            // The cell is the largest square that fits 12 columns and 7 rows; for 1200 by 600 that
+            // is min(100, 85.7) = 85.7.
+            double size = Math.Min(this.RenderSize.Width / 12.0, this.RenderSize.Height / 7.0);
+            this.cellSize = size;
+            // For a cell of 80: line width 5, cross arm 20, ring radius 20 + 7.5 = 27.5.
+            double lineWidth = cellSize / 16.0;
+            double radius = cellSize / 4.0 + lineWidth * 1.5;
+            // Marker is a filled disc with a plus shape cut out of it, centred on the origin so a
+            // translate places its centre.
+            this.markerGeometry = (Geometry)new CombinedGeometry()
+            {
+                GeometryCombineMode = GeometryCombineMode.Exclude,
+                Geometry1 = (Geometry)new EllipseGeometry()
+                {
+                    RadiusX = radius,
+                    RadiusY = radius
+                },
+                Geometry2 = (Geometry)new PathGeometry()
+                {
+                    Figures =
+                    {
+                        (PathFigure)new PathFigure()
+                        {
+                            StartPoint = new Point(lineWidth / 2.0, lineWidth / 2.0),
+                            IsClosed = true,
+                            Segments =
+                            {
+                                (PathSegment)new PolyLineSegment()
+                                {
+                                    Points =
+                                    {
+                                        new Point(cellSize / 4.0, lineWidth / 2.0),
+                                        new Point(cellSize / 4.0, -lineWidth / 2.0),
+                                        new Point(lineWidth / 2.0, -lineWidth / 2.0),
+                                        new Point(lineWidth / 2.0, -cellSize / 4.0),
+                                        new Point(-lineWidth / 2.0, -cellSize / 4.0),
+                                        new Point(-lineWidth / 2.0, -lineWidth / 2.0),
+                                        new Point(-cellSize / 4.0, -lineWidth / 2.0),
+                                        new Point(-cellSize / 4.0, lineWidth / 2.0),
+                                        new Point(-lineWidth / 2.0, lineWidth / 2.0),
+                                        new Point(-lineWidth / 2.0, cellSize / 4.0),
+                                        new Point(lineWidth / 2.0, cellSize / 4.0)
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            };
+            // Frozen so the same geometry can be reused for every dot without change tracking.
+            this.markerGeometry.Freeze();
+        }
+
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            // Nothing is drawn before the first size change or when the size gives a zero cell.
+            if (this.markerGeometry == null || this.cellSize == 0.0)
+                return;
+            int columns = (int) Math.Floor(this.RenderSize.Width / this.cellSize);
+            Size renderSize = this.RenderSize;
+            // Centres the grid: the span between the first and last dot centres is (columns - 1)
+            // cells, and the remainder is split evenly on both sides.
+            double offsetX = (renderSize.Width - (double) (columns - 1) * this.cellSize) / 2.0;
+            renderSize = this.RenderSize;
+            double rows = (double) (int) Math.Floor(renderSize.Height / this.cellSize);
+            renderSize = this.RenderSize;
+            double offsetY = (renderSize.Height - (rows - 1.0) * this.cellSize) / 2.0;
+            for (int column = 0; (double) column < (double) columns; ++column)
+            {
+                for (int row = 0; (double) row < rows; ++row)
+                {
+                    TranslateTransform translateTransform = new TranslateTransform();
+                    translateTransform.X = offsetX + (double) column * this.cellSize;
+                    translateTransform.Y = offsetY + (double) row * this.cellSize;
+                    TranslateTransform frozenTransform = translateTransform;
+                    // Freezing each transform avoids change tracking for the many short-lived
+                    // transforms pushed per render.
+                    frozenTransform.Freeze();
+                    drawingContext.PushTransform((Transform) frozenTransform);
+                    drawingContext.DrawGeometry((Brush) Brushes.Black, (Pen) null, this.markerGeometry);
+                    drawingContext.Pop();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,2 @@
+namespace App.Views { internal static class ResourceKeys {public static readonly string ResourceKey1 =ResourceStrings.beu(-1791405788),ResourceKey2 =ResourceStrings.beu(-1791405807),ResourceKey3 =ResourceStrings.beu(-1791405577),ResourceKey4 =ResourceStrings.beu(-1791405613),ResourceKey5 =ResourceStrings.beu(-1791405635),ResourceKey6 =ResourceStrings.beu(-1791405662),ResourceKey7 =ResourceStrings.beu(-1791405688);}
+}

@@ -1,0 +1,5 @@
+namespace App.Views { using System;using System.Windows;using System.Windows.Media;/// <summary>
+    /// 품질을 표시할 배경 차트 색상을 생성합니다.
+    /// </summary>
+    sealed class ThresholdBrushConverter :System.Windows.Data.IValueConverter {private System.Windows.Media.Brush lowBrush;private System.Windows.Media.Brush midBrush;private System.Windows.Media.Brush highBrush;public System.Windows.Media.Brush LowBrush {get{return lowBrush;}set{lowBrush =value;}}public System.Windows.Media.Brush MidBrush {get{return midBrush;}set{midBrush =value;}}public System.Windows.Media.Brush HighBrush {get{return highBrush;}set{highBrush =value;}}public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture) {double number =System.Convert.ToDouble(value);if (number <0.5)return LowBrush;if (number <0.9)return MidBrush;return HighBrush;}public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture) {throw new NotSupportedException();}}
+}

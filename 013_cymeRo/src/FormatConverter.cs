@@ -1,0 +1,54 @@
+using cytaRia.Imaging;
+using System;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// One output bitmap, sized from the calibration result, is reused for every call, so each
+/// ProcessBitmap overwrites what the previous call returned.
+/// </summary>
+internal sealed class FormatConverter : IBitmapProcessor
+{
+    private const BitmapFormat OutputFormat = (BitmapFormat)26;
+
+    private readonly CameraUndistorter undistorter;
+    private readonly IBitmapInfoProvider output;
+
+    public FormatConverter(CameraUndistorter undistorter)
+    {
+        this.undistorter = undistorter;
+        output = new BitmapInfoSource(undistorter.CalibrationResult.esk(), undistorter.CalibrationResult.esl(), OutputFormat);
+    }
+
+    public BitmapFormat GetBitmapFormat()
+    {
+        return OutputFormat;
+    }
+
+    public IBitmapInfoProvider ProcessBitmap(IBitmapInfoProvider input)
+    {
+        // The input's description must equal the output's; any other input throws.
+        if (input.__n6e85f1ef1deed4f313359dca() != output.__n6e85f1ef1deed4f313359dca())
+        {
+            throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382306625), EncryptedResourceLoader.GetString(382306646));
+        }
+        input.__nb271f08e2a3a32b9d95cf8a6(sourcePixels => output.__nb271f08e2a3a32b9d95cf8a6(targetPixels => CopyPixels(input, sourcePixels, targetPixels)));
+        return output;
+    }
+
+    private void CopyPixels(IBitmapInfoProvider input, byte[] sourcePixels, byte[] targetPixels)
+    {
+        // Both arrays are pinned so the addresses given to dmk stay fixed; the handles are freed
+        // even if it throws.
+        GCHandle source = GCHandle.Alloc(sourcePixels, GCHandleType.Pinned);
+        GCHandle target = GCHandle.Alloc(targetPixels, GCHandleType.Pinned);
+        try
+        {
+            undistorter.dmk(source.AddrOfPinnedObject(), input.__n6e85f1ef1deed4f313359dca().Stride, target.AddrOfPinnedObject(), output.__n6e85f1ef1deed4f313359dca().Stride);
+        }
+        finally
+        {
+            source.Free();
+            target.Free();
+        }
+    }
+}

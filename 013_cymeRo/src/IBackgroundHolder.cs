@@ -1,0 +1,7 @@
+internal interface IBackgroundHolder
+{
+    /// <summary>
+    /// Background image pair.
+    /// </summary>
+    PixelBufferPair Background { get; }
+}

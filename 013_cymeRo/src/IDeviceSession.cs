@@ -1,0 +1,7 @@
+internal interface IDeviceSession : ISensorDevice
+{
+    /// <summary>
+    /// Returns the state of the current session.
+    /// </summary>
+    FrameBuffer2 GetSessionState();
+}

@@ -1,0 +1,7 @@
+internal interface IEncoderProvider
+{
+    /// <summary>
+    /// Returns the encoder to use.
+    /// </summary>
+    IFrameEncoder GetEncoder();
+}

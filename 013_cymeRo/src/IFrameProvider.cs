@@ -1,0 +1,8 @@
+internal interface IFrameProvider
+{
+    /// <summary>
+    /// Gives the number of channels and the background image.
+    /// </summary>
+    int GetChannelCount();
+    PixelBufferPair GetBackgroundImage();
+}

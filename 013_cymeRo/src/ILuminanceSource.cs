@@ -1,0 +1,7 @@
+using cytaRia.Imaging;
+
+internal interface ILuminanceSource
+{
+    void SetImage(IBitmapInfoProvider image);
+    LuminanceData GetLuminance();
+}

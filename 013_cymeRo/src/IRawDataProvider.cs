@@ -1,0 +1,7 @@
+internal interface IRawDataProvider
+{
+    /// <summary>
+    /// Returns the unparsed bytes.
+    /// </summary>
+    byte[] GetRawData();
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+internal interface IRecordingInfo : IRawDataProvider
+{
+    CaptureOptions GetSettings();
+    double FramesPerSecond { get; }
+    string GetFileName();
+    /// <summary>
+    /// Frame times may be null for frames with no time.
+    /// </summary>
+    IReadOnlyList<double?> GetFrameTimes();
+    IReadOnlyList<IFrameSourceInfo> GetFrameEntries();
+}

@@ -1,0 +1,7 @@
+internal interface IRefreshable
+{
+    /// <summary>
+    /// Reloads the current state.
+    /// </summary>
+    void Refresh();
+}

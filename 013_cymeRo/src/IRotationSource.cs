@@ -1,0 +1,8 @@
+internal interface IRotationSource : IVideoSource2
+{
+    /// <summary>
+    /// Gives the Bayer layout of the raw image.
+    /// </summary>
+    BayerPattern GetBayerPattern();
+    int GetRotationAngle();
+}

@@ -1,0 +1,7 @@
+internal interface ISensorCodeProvider : IRawDataProvider, IDeviceInfo
+{
+    /// <summary>
+    /// Returns a code comparable to the SensorType values.
+    /// </summary>
+    short GetSensorCode();
+}

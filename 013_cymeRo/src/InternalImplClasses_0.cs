@@ -1,0 +1,737 @@
+using FFmpeg.AutoGen;
+using Fluent;
+using zalleLixDepthSensorCalibration;
+using cytaRia;
+using cytaRia.DirectXTools.Rendering;
+using cytaRia.Imaging;
+using zalleLixMath;
+using cymeRo;
+using cymeRo.Base;
+using zalleLixSkeletonModels;
+using raltaTra;
+using ellaZa;
+using ellaZa.Codecs;
+using zensaNix;
+using SharpDX.Direct3D11;
+using SharpDX.Toolkit.Graphics;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using MatchSpan = RepeatedRangeFinder.MatchSpan;
+
+internal static class FFmpegLogger
+{
+    private static volatile bool registered;
+    private static av_log_set_callback_callback logCallback;
+    private static EventHandler<TraceEventArgs> logHandlers;
+    [DllImport("kernel32", EntryPoint = "SetDllDirectory", SetLastError = true)]
+    private static extern bool SetDllDirectory(string lpPathName);
+
+    private static object syncRoot = new object();
+    private static volatile TraceLevel logLevel = TraceLevel.Warning;
+    /// <summary>
+    /// Negated four-character tag, built little-endian: the first character sits in the lowest
+    /// byte.
+    /// </summary>
+    public static readonly int EofMarker = -MakeTag('E', 'O', 'F', ' ');
+    public static readonly int StdOutputHandle = -11;
+
+    private static int MakeTag(char first, char second, char third, char fourth)
+    {
+        return first | second << 8 | third << 16 | fourth << 24;
+    }
+
+    public static bool IsRegistered()
+    {
+        return registered;
+    }
+
+    public static TraceLevel GetLogLevel()
+    {
+        return logLevel;
+    }
+
+    public static void SetLogLevel(TraceLevel level)
+    {
+        var lockObject = syncRoot;
+        var lockTaken = false;
+
+        try
+        {
+            Monitor.Enter(lockObject, ref lockTaken);
+
+            // Pushes the level to the native side only once it is loaded; before that the value is
+            // only stored and RegisterFfmpeg applies it.
+            if (registered)
+                ApplyLogLevel(level);
+
+            logLevel = level;
+        }
+        finally
+        {
+            if (lockTaken) Monitor.Exit(lockObject);
+        }
+    }
+
+    public static void AddLogHandler(EventHandler<TraceEventArgs> handler)
+    {
+        // Lock-free add: rebuilds the combined delegate and retries if another thread swapped the
+        // list in between, so no concurrent add is lost.
+        var current = logHandlers;
+
+        EventHandler<TraceEventArgs> previous;
+        do
+        {
+            previous = current;
+            var combined = (EventHandler<TraceEventArgs>)Delegate.Combine(previous, handler);
+            current = Interlocked.CompareExchange(ref logHandlers, combined, previous);
+        } while (current != previous);
+    }
+
+    public static void RemoveLogHandler(EventHandler<TraceEventArgs> handler)
+    {
+        var current = logHandlers;
+
+        EventHandler<TraceEventArgs> previous;
+        do
+        {
+            previous = current;
+            var remaining = (EventHandler<TraceEventArgs>)Delegate.Remove(previous, handler);
+            current = Interlocked.CompareExchange(ref logHandlers, remaining, previous);
+        } while (current != previous);
+    }
+
+    private static void ApplyLogLevel(TraceLevel level)
+    {
+        ToFfmpegLevel(level);
+        ffmpeg.av_log_set_level(40);
+    }
+
+    private static int ToFfmpegLevel(TraceLevel level)
+    {
+        switch (level)
+        {
+            case TraceLevel.Verbose:
+                return 40;
+            case TraceLevel.Info:
+                return 32;
+            case TraceLevel.Warning:
+                return 24;
+            case TraceLevel.Error:
+                return 16;
+            case TraceLevel.Off:
+                return -8;
+            default:
+                throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382301566),
+                    string.Format(EncryptedResourceLoader.GetString(382301555), level, EncryptedResourceLoader.GetString(382301350)));
+        }
+    }
+
+    /// <summary>
+    /// Maps native levels back to TraceLevel; several native values share one TraceLevel, so this
+    /// is not the exact inverse of ToFfmpegLevel.
+    /// </summary>
+    private static TraceLevel FromFfmpegLevel(int level)
+    {
+        switch (level)
+        {
+            case 40:
+            case 48:
+                return TraceLevel.Verbose;
+            case 32:
+            case 56:
+                return TraceLevel.Info;
+            case 24:
+            case 1:
+                return TraceLevel.Warning;
+            case 16:
+            case 8:
+            case 0:
+                return TraceLevel.Error;
+            case -8:
+                return TraceLevel.Off;
+            default:
+
+                throw new ArgumentOutOfRangeException(
+                    EncryptedResourceLoader.GetString(382301370),
+                    string.Format(EncryptedResourceLoader.GetString(382301555), level, EncryptedResourceLoader.GetString(382301350)));
+        }
+    }
+
+    public static unsafe bool RegisterFfmpeg()
+    {
+        // Fast path without the lock; the flag is volatile and only set to true after registration
+        // finishes under the lock, so a true read means setup is complete.
+        if (registered) return true;
+        var lockObject = syncRoot;
+        var lockTaken = false;
+
+        try
+        {
+            Monitor.Enter(lockObject, ref lockTaken);
+
+            // The DLL search directory has to be set before the first ffmpeg call, because that
+            // call is what loads the native libraries.
+            if (!LoadNativeLibraries())
+            {
+                return false;
+            }
+
+            try
+            {
+                ffmpeg.av_register_all();
+                ffmpeg.avcodec_register_all();
+            }
+            catch (Exception exception)
+            {
+                Log(TraceLevel.Error, EncryptedResourceLoader.GetString(382301391) + exception.Message);
+                return false;
+            }
+
+            // Applies the stored level before installing the callback.
+            ApplyLogLevel(logLevel);
+            // Kept in a static field so the delegate handed to native code stays reachable and is
+            // not collected while the callback is installed.
+            logCallback = OnFfmpegLog;
+            ffmpeg.av_log_set_callback(logCallback);
+            // Set last, so IsRegistered and the fast path only report true once the callback is
+            // live; every failure path above leaves it false and a later call can retry.
+            registered = true;
+        }
+        finally
+        {
+            if (lockTaken) Monitor.Exit(lockObject);
+        }
+
+        return true;
+    }
+
+    private static unsafe void OnFfmpegLog(void* avClass, int level, string format, byte* args)
+    {
+        // Drops messages above the native level before formatting, so filtered-out lines cost no
+        // formatting or marshalling.
+        if (level > ffmpeg.av_log_get_level()) return;
+        int lineSize = 1024;
+        // The line is formatted into a 1024-byte stack buffer; the formatting call is given this
+        // size, so longer messages are cut to fit rather than written past the end.
+        var line = stackalloc byte[lineSize];
+        // Passed by address because the native formatter reads and updates it between calls; 1
+        // asks for the context prefix on this line.
+        int printPrefix = 1;
+        ffmpeg.av_log_format_line(avClass, level, format, args, line, lineSize, &printPrefix);
+        var message = Marshal.PtrToStringAnsi((IntPtr)line);
+        // FromFfmpegLevel throws for any level not listed in its switch, and this runs inside a
+        // callback invoked from native code.
+        Log(FromFfmpegLevel(level), message);
+    }
+
+    private static void Log(TraceLevel level, string message)
+    {
+        // Lower TraceLevel values are more severe, so a larger value means more verbose than the
+        // configured level and is dropped.
+        if (level > logLevel) return;
+
+        // Read once into a local so a concurrent Add/RemoveLogHandler cannot null the field
+        // between the check and the call.
+        var handler = logHandlers;
+        if (handler == null) return;
+
+        handler(null, new TraceEventArgs(level, message));
+    }
+
+    private static bool LoadNativeLibraries()
+    {
+        var baseDirectory = GetAssemblyDirectory();
+        var folderName = EncryptedResourceLoader.GetString(382301422) +
+                         (Environment.Is64BitProcess
+                             ? EncryptedResourceLoader.GetString(382318994)
+                             : EncryptedResourceLoader.GetString(382319004));
+
+        var libraryPath = Path.Combine(baseDirectory, folderName);
+        if (!Directory.Exists(libraryPath))
+        {
+            Log(TraceLevel.Error, EncryptedResourceLoader.GetString(382301408) + libraryPath);
+            return false;
+        }
+        SetDllDirectory(libraryPath);
+        // Read right after the P/Invoke declared with SetLastError, before any other call can
+        // overwrite the last error.
+        var error = Marshal.GetLastWin32Error();
+        if (error != 0)
+        {
+            Log(TraceLevel.Error,
+                string.Format(EncryptedResourceLoader.GetString(382301214), libraryPath, error));
+            return false;
+        }
+
+        return true;
+    }
+
+    private static string GetAssemblyDirectory()
+    {
+        // CodeBase is a file URI; unescaping its path turns escapes such as %20 back into
+        // characters so the directory can be found on disk.
+        var uri = new UriBuilder(
+            Assembly.GetExecutingAssembly().CodeBase);
+        return Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
+    }
+}
+internal sealed class PairEventArgs : EventArgs
+{
+    private readonly string first;
+    private readonly string second;
+
+    public PairEventArgs(string first, string second)
+    {
+        this.first = first;
+        this.second = second;
+    }
+
+    public string FirstText()
+    {
+        return first;
+    }
+
+    public string SecondText()
+    {
+        return second;
+    }
+}
+internal sealed partial class CalibrationSource : IBackgroundHolder
+{
+    private readonly PixelBufferPair background;
+    private readonly SpecDepthSensorModel sensorModel;
+    private readonly bool isActive;
+
+    public CalibrationSource(PixelBufferPair background, string sensorName)
+    {
+        this.background = background;
+        sensorModel = DepthSensorsSpecifity.GetSpecModel(sensorName);
+    }
+
+    public PixelBufferPair Background
+    {
+        get
+        {
+            return background;
+        }
+    }
+
+    public SpecDepthSensorModel GetSensorModel()
+    {
+        return sensorModel;
+    }
+
+    public bool IsActive()
+    {
+        return isActive;
+    }
+
+    /// <summary>
+    /// Convenience overload that discards the elapsed time reported by the full overload.
+    /// </summary>
+    public void Process(byte[] source, int size, byte[] result)
+    {
+        double elapsed;
+        Process(source, size, result, out elapsed);
+    }
+}
+internal sealed class FilterChain : IBitmapProcessor, IDisposable
+{
+    private readonly IBitmapProcessor[] processors;
+
+    public FilterChain(IEnumerable<IBitmapProcessor> processors)
+    {
+        this.processors = processors.ToArray();
+    }
+
+    public void Dispose()
+    {
+        // Passed as object[] so the helper can dispose each element; the chain is expected to own
+        // its processors.
+        object[] items = processors;
+
+        DisposableHelper.SafeDispose(items);
+    }
+
+    public BitmapFormat GetBitmapFormat()
+    {
+        // An empty chain has no output format and returns default; ProcessBitmap then hands the
+        // input back unchanged.
+        var last = processors.LastOrDefault();
+        if (last == null)
+            return default;
+
+        return last.GetBitmapFormat();
+    }
+
+    public IBitmapInfoProvider ProcessBitmap(IBitmapInfoProvider bitmap)
+    {
+        var current = bitmap;
+
+        // Order matters: each processor receives the previous one's output.
+        foreach (var processor in processors)
+        {
+            current = processor.ProcessBitmap(current);
+        }
+
+        return current;
+    }
+}
+internal sealed class CodecPipeline : IFrameStream, ICodec
+{
+    private readonly RawVideoFormat format;
+    private readonly FrameBuffer2 frameBuffer;
+    private readonly ITransformBlock transform;
+    public readonly CodecTypeId CodecType;
+
+    public CodecPipeline(ISensorCodeProvider sensor, IRawDataProvider background)
+    {
+        format = new RawVideoFormat();
+        format.SetData(sensor.GetRawData());
+        frameBuffer = new FrameBuffer2();
+
+        // A null or empty background leaves the frame buffer without one.
+        if (background.GetRawData() != null)
+            if (background.GetRawData().Length != 0)
+                frameBuffer.kep(background.GetRawData());
+
+        CodecType = (CodecTypeId)sensor.GetSensorCode();
+
+        switch (CodecType)
+        {
+            case CodecTypeId.YuvSubtractedBackgroundLz4:
+                transform = new Lz4Codec();
+                break;
+            case CodecTypeId.YuvSubtractedBackgroundLzf:
+                transform = new LzfCodec();
+                break;
+            default:
+                transform = new BlockCopyTransform();
+                break;
+        }
+
+        // The chosen transform is always wrapped, so every codec type goes through the same
+        // padding for the frame count.
+        transform = new PaddedTransform(transform, format.GetFrameCount());
+    }
+
+    public IYuvSource GetSettings()
+    {
+        return format;
+    }
+
+    IVideoSource2 IFrameStream.__nbb516c0b5810b6511feee74d()
+    {
+        return GetSettings();
+    }
+
+    public IFrameStatistics GetStatistics()
+    {
+        return frameBuffer;
+    }
+
+    public int __neecd40ebc74afcd1ec97898e(byte[] source, int offset, int count, byte[] target)
+    {
+        return transform.__n3518b7fdab1bb2a3db14e0b9(source, offset, count, target, target.Length);
+    }
+
+    public BitmapFormat GetFormat()
+    {
+        return default;
+    }
+
+    /// <summary>
+    /// Only the two background-subtracted compressed types report true; every other code falls back
+    /// to a plain copy.
+    /// </summary>
+    public bool IsEnabled()
+    {
+        if (CodecType == CodecTypeId.YuvSubtractedBackgroundLzf)
+            return true;
+
+        return CodecType == CodecTypeId.YuvSubtractedBackgroundLz4;
+    }
+
+    public PixelBufferPair Background
+    {
+        get
+        {
+            return format.Background;
+        }
+    }
+
+    public int __nbc39cbed66e493fd0ba72f0e()
+    {
+        return format.GetWidth();
+    }
+
+    public int GetFrameHeight()
+    {
+        return format.GetHeight();
+    }
+
+    public int GetFrameCount()
+    {
+        return format.GetFrameCount();
+    }
+}
+internal sealed class BitmapFrameConverter : IBitmapSink, IFrameSink
+{
+    private IBitmapInfoProvider bitmapInfo;
+
+    public void Submit(IBitmapInfoProvider sourceFrame)
+    {
+        // Takes a copy of the dimensions and format up front, so CreateBitmap does not depend on
+        // the source frame afterwards.
+        bitmapInfo = new BitmapInfoSource(
+            sourceFrame.__n6e85f1ef1deed4f313359dca().Width,
+            sourceFrame.__n6e85f1ef1deed4f313359dca().Height,
+            sourceFrame.__n6e85f1ef1deed4f313359dca().Format);
+
+        sourceFrame.Subscribe(pixels =>
+        {
+            bitmapInfo.Subscribe(target =>
+            {
+                System.Buffer.BlockCopy(
+                    pixels,
+                    0,
+                    target,
+                    0,
+                    sourceFrame.__n6e85f1ef1deed4f313359dca().ImageSizeInBytes);
+            });
+        });
+    }
+
+    public System.Windows.Media.Imaging.WriteableBitmap CreateBitmap()
+    {
+        // Submit has to be called before this; otherwise there is no size or format to build from.
+        if (bitmapInfo == null)
+            throw new InvalidOperationException(EncryptedResourceLoader.GetString(382323059));
+
+        var bitmap = new System.Windows.Media.Imaging.WriteableBitmap(
+            bitmapInfo.__n6e85f1ef1deed4f313359dca().Width,
+            bitmapInfo.__n6e85f1ef1deed4f313359dca().Height,
+            96,
+            96,
+            PixelFormatMapper.ToPixelFormat(bitmapInfo.__n6e85f1ef1deed4f313359dca().Format),
+            null);
+        var dirtyRect = new System.Windows.Int32Rect(
+            0,
+            0,
+            bitmapInfo.__n6e85f1ef1deed4f313359dca().Width,
+            bitmapInfo.__n6e85f1ef1deed4f313359dca().Height);
+
+        bitmapInfo.Subscribe(pixels =>
+        {
+            var info = bitmapInfo.__n6e85f1ef1deed4f313359dca();
+
+            bitmap.WritePixels(dirtyRect, pixels, info.Stride, 0);
+        });
+
+        return bitmap;
+    }
+}
+internal static class PointClusterer
+{
+    /// <summary>
+    /// Fewer than two spans come back as the same array instance.
+    /// </summary>
+    public static MatchSpan[] SelectRepresentatives(MatchSpan[] spans)
+    {
+        if (spans.Length < 2)
+            return spans;
+
+        var result = new List<MatchSpan>();
+
+        // Groups by index pair packed into one key, e.g. (3, 7) gives 3*65536+7 = 196615. Keys
+        // only stay distinct while secondIndex is below 65536.
+        foreach (var group in spans.GroupBy(span => (span.firstIndex << 16) + span.secondIndex))
+        {
+            // Sorted by descending similarity so that the candidate cut below keeps the strongest
+            // matches.
+            var ordered = group.OrderByDescending(span => span.similarity).ToArray();
+            result.Add(FindDensest(ordered));
+        }
+
+        return result.ToArray();
+    }
+
+    private static MatchSpan FindDensest(MatchSpan[] spans)
+    {
+        if (spans.Length == 1)
+            return spans[0];
+
+        // Caps the candidates: up to 20 are kept as they are; 21..40 keep the top 20; above that,
+        // half are kept, e.g. 50 spans gives 25.
+        int count = spans.Length <= ClusterConstants.MaxClusterSize
+            ? spans.Length
+            : spans.Length <= ClusterConstants.MaxClusterSize * 2
+                ? ClusterConstants.MaxClusterSize
+                : spans.Length / 2;
+
+        var density = new double[count];
+        var neighbours = new int[count];
+
+        for (int i = 0; i < count; i++)
+        {
+            var span = spans[i];
+            for (int j = 0; j < count; j++)
+            {
+                var distance = Distance(span, spans[j]);
+                var weight = Kernel(distance);
+                // Gaussian kernel density: each candidate adds its similarity, weighted by
+                // closeness in duration, to every candidate including itself. Neighbours counts
+                // those within one bandwidth (20 ms).
+                density[j] += span.similarity * weight;
+                if (distance <= ClusterConstants.Bandwidth)
+                    neighbours[j]++;
+            }
+        }
+
+        var bestDensity = density[0];
+        var best = 0;
+        // On a tie the earlier, more similar candidate wins, because only a strictly greater
+        // density replaces it.
+        for (int k = 1; k < count; k++)
+        {
+            if (density[k] > bestDensity)
+            {
+                bestDensity = density[k];
+                best = k;
+            }
+        }
+
+        // The representative keeps the winner's indices and times, but its similarity field now
+        // holds the density and the neighbour count is added.
+        return new MatchSpan(spans[best].firstIndex, spans[best].firstTime, spans[best].secondIndex,
+            spans[best].secondTime, (float)density[best], neighbours[best]);
+    }
+
+    private static double Distance(MatchSpan first, MatchSpan second)
+    {
+        return Distance(first.GetDuration(), second.GetDuration());
+    }
+
+    private static double Distance(TimeSpan first, TimeSpan second)
+    {
+        return Math.Abs((first - second).TotalMilliseconds);
+    }
+
+    private static double Kernel(double distance)
+    {
+        double scaled = distance / ClusterConstants.Bandwidth;
+        // Scaled by the 20 ms bandwidth: a 20 ms difference gives exp(-0.5) ≈ 0.61, and 40 ms
+        // gives exp(-2) ≈ 0.14.
+        return Math.Exp(-scaled * scaled / 2d);
+    }
+
+    private static UndirectedGraph<int, double> BuildGraph(MatchSpan[] spans)
+    {
+        var graph = new UndirectedGraph<int, double>();
+
+        foreach (var span in spans)
+        {
+            // Each index pair may appear only once; a duplicate edge throws.
+            if (graph.GetEdgesBetween(span.firstIndex, span.secondIndex).Any())
+                throw new ArgumentException(EncryptedResourceLoader.GetString(382323434), EncryptedResourceLoader.GetString(382323248));
+
+            // Negated similarity, so the minimal spanning tree prefers the most similar matches.
+            graph.AddEdge(span.firstIndex, span.secondIndex, -span.similarity);
+        }
+
+        return graph;
+    }
+
+    public static int CountClusters(MatchSpan[] spans)
+    {
+        if (spans.Length == 1)
+            return 0;
+
+        return BuildGraph(spans).GetConnectedComponents().Length;
+    }
+
+    public static MatchSpan[] SelectSpanningEdges(MatchSpan[] spans)
+    {
+        if (spans.Length == 1)
+            return spans;
+
+        var graph = BuildGraph(spans);
+        var result = new List<MatchSpan>();
+
+        foreach (var component in graph.GetConnectedComponents())
+        {
+            // Only complete components with more than three vertices are reweighted.
+            if (component.Vertices.Count > 3 && component.IsCompleted)
+                ReweightEdges(component, spans);
+
+            foreach (var edge in component.GetMinimalSpanningTree().Edges)
+            {
+                result.Add(FindSpan(spans, edge.Vertex1, edge.Vertex2));
+            }
+        }
+
+        return result.ToArray();
+    }
+
+    private static void ReweightEdges(UndirectedGraph<int, double> graph, MatchSpan[] spans)
+    {
+        var edges = graph.Edges.ToArray();
+        var vertices = graph.Vertices.ToArray();
+
+        foreach (var edge in edges)
+        {
+            // Reweighting adds, for each other vertex, the absolute sum of signed durations around
+            // the triangle through it. Consistent timings sum to about 0, so edges that break that
+            // consistency cost more. The similarity term is scaled by 50.
+            double weight = edge.Weight * 50d;
+
+            foreach (var vertex in vertices)
+            {
+                if (vertex != edge.Vertex1 && vertex != edge.Vertex2)
+                {
+                    weight += Math.Abs(SignedDuration(spans, edge.Vertex1, edge.Vertex2) +
+                                       SignedDuration(spans, edge.Vertex2, vertex) +
+                                       SignedDuration(spans, vertex, edge.Vertex1));
+                }
+            }
+
+            // Replaced rather than updated in place; the edge list was copied above, so changing
+            // the graph does not disturb the loop.
+            graph.RemoveEdgesBetween(edge.Vertex1, edge.Vertex2);
+            graph.AddEdge(edge.Vertex1, edge.Vertex2, weight);
+        }
+    }
+
+    private static MatchSpan FindSpan(this IEnumerable<MatchSpan> spans, int sourceVertex, int targetVertex)
+    {
+        // Single throws unless exactly one span joins the two vertices in either direction.
+        return spans.Single(span =>
+            (span.firstIndex == sourceVertex && span.secondIndex == targetVertex) ||
+            (span.firstIndex == targetVertex && span.secondIndex == sourceVertex));
+    }
+
+    private static double SignedDuration(this IEnumerable<MatchSpan> spans, int sourceVertex, int targetVertex)
+    {
+        var span = FindSpan(spans, sourceVertex, targetVertex);
+        double duration = span.GetDuration().TotalMilliseconds;
+
+        // The span's duration is taken to run from firstIndex to secondIndex; going the other way
+        // negates it.
+        if (span.firstIndex != sourceVertex)
+            return -duration;
+
+        return duration;
+    }
+
+    private static class ClusterConstants
+    {
+        public static readonly int MaxClusterSize = 20;
+        public static readonly double Bandwidth = 20d;
+    }
+}

@@ -1,0 +1,245 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using iPiDepthSensorCalibration;
+using cytaRia.Imaging;
+using cymeRo.Base.VideoSource;
+using cymeRo.Core;
+
+/// <summary>
+/// Holds one set of buffers per channel group and writes them as one frame, with groups numbered in
+/// a fixed order.
+/// </summary>
+internal sealed class CompoundVideoBuffers2 : IRefreshable2
+{
+    private readonly FrameBuffer[] primary;
+    private readonly FrameBuffer[] secondary;
+    private readonly FrameBuffer[] colorPlanar;
+    private readonly FrameBuffer[] body;
+    private readonly FrameBuffer depth;
+
+    private CompoundVideoBuffers2(CompoundVideoMode mode, IEnumerable<int> skeletonSegments, int depthSegments,
+        IEnumerable<int> colorPlanarSegments)
+    {
+        // Each primary and secondary buffer holds twice the channel's data size.
+        primary = FrameBuffer.CreateArray(mode.Select(m => m.PrimaryChannelDescriptor.DataSizeInBytes * 2));
+        if (mode.HasSecondaryChannel)
+            secondary = FrameBuffer.CreateArray(mode.Select(m => m.SecondaryChannelDescriptor.DataSizeInBytes * 2));
+        else
+            secondary = new FrameBuffer[0];
+        body = FrameBuffer.CreateArray(skeletonSegments);
+        if (colorPlanarSegments != null)
+            colorPlanar = FrameBuffer.CreateArray(colorPlanarSegments);
+        if (depthSegments > 0)
+            depth = new FrameBuffer(0, depthSegments);
+        __ndaf55d87be30273a00346fe7();
+    }
+
+    private bool HasSecondary =>
+        secondary != null
+        && secondary.Length != 0;
+
+    public void ProcessFrame(IActorDataProvider source, IDeviceSession[] primaryProcessors, IDeviceSession[] secondaryProcessors,
+        GyroQuaternionCodec[] gyroCodecs, UncompressedSoundCodec soundCodec, SkeletonCodec[] skeletonCodecs)
+    {
+        // Primary and secondary channels are copied in parallel over one index range. Indices
+        // 0..primary.Length-1 are primary channels, and the rest map to secondary index (index -
+        // primary.Length).
+        Parallel.For(0, primary.Length + (secondaryProcessors == null ? 0 : secondaryProcessors.Length), index =>
+        {
+            int secondaryIndex = index - primary.Length;
+            if (secondaryIndex >= 0)
+            {
+                CopyFrame(source.GetTPoseData()[secondaryIndex], secondary[secondaryIndex], secondaryProcessors[secondaryIndex]);
+                return;
+            }
+            CopyFrame(source.GetHeightData()[index], primary[index], primaryProcessors[index]);
+        });
+        for (int n = 0; n < body.Length; n++)
+            CopyFrame(source.GetTakes()[n], body[n], gyroCodecs[n]);
+
+        if (depth != null)
+            CopyFrame(source.GetFirstTake(), depth, soundCodec);
+
+        if (colorPlanar != null)
+            for (int n = 0; n < colorPlanar.Length; n++)
+                CopyFrame(source.GetSkeletonTakes()[n], colorPlanar[n], skeletonCodecs[n]);
+    }
+
+    /// <summary>
+    /// When the device reports ready, the data arrays are swapped instead of copied, so the source
+    /// buffer ends up holding the target's old array. Otherwise the device decodes into the target,
+    /// and its return value becomes the valid length.
+    /// </summary>
+    public void CopyFrame(FrameBuffer source, FrameBuffer target, ISensorDevice device)
+    {
+        target.SetTimestamp(source.GetTimestamp());
+        if (device.IsSensorReady())
+        {
+            target.SetValidLength(source.GetValidLength());
+            FrameBuffer.SwapData(source, target);
+            return;
+        }
+        target.SetValidLength(device.ReadFrameData(source.GetData(), source.GetValidLength(), target.GetData()));
+    }
+
+    public void __ndaf55d87be30273a00346fe7()
+    {
+        Array.ForEach(primary, b => b.Reset());
+        Array.ForEach(secondary, b => b.Reset());
+        Array.ForEach(body, b => b.Reset());
+        if (depth != null)
+            depth.Reset();
+        if (colorPlanar != null && CollectionHelpers.ArrayHasItems(colorPlanar))
+            Array.ForEach(colorPlanar, b => b.Reset());
+    }
+
+    public int WriteReport(FrameStreamWriter writer)
+    {
+        writer.BeginFrame();
+        // Frame data indices are assigned in order only to groups present in this frame. For
+        // example, with no secondary or body groups, depth gets index 1.
+        int index = 0;
+        writer.BeginFrameData(index++);
+        Array.ForEach(primary, b => WriteBuffer(b, writer));
+        writer.EndFrameData();
+        if (HasSecondary)
+        {
+            writer.BeginFrameData(index++);
+            Array.ForEach(secondary, b => WriteBuffer(b, writer));
+            writer.EndFrameData();
+        }
+        if (CollectionHelpers.ArrayHasItems(body))
+        {
+            writer.BeginFrameData(index++);
+            Array.ForEach(body, b => WriteBuffer(b, writer));
+            writer.EndFrameData();
+        }
+        if (depth != null)
+        {
+            writer.BeginFrameData(index++);
+            WriteBuffer(depth, writer);
+            writer.EndFrameData();
+        }
+        if (colorPlanar != null && CollectionHelpers.ArrayHasItems(colorPlanar))
+        {
+            writer.BeginFrameData(index++);
+            Array.ForEach(colorPlanar, b => WriteBuffer(b, writer));
+            writer.EndFrameData();
+        }
+        return writer.EndFrame();
+    }
+
+    private void WriteBuffer(FrameBuffer buffer, FrameStreamWriter writer)
+    {
+        writer.WriteFrameBytes(buffer.GetIndex(), buffer.GetData(), 0, buffer.GetValidLength());
+        // A negative timestamp means no duration is recorded for that buffer.
+        if (buffer.GetTimestamp() >= TimeSpan.Zero)
+            writer.RecordFrameDuration(buffer.GetIndex(), buffer.GetTimestamp());
+    }
+}
+
+internal class SampleBuffer : IFrameProvider
+{
+    private int total;
+    private readonly int[] offsets;
+    private readonly byte[] colorBuf;
+    private int position;
+
+    public SampleBuffer(int size)
+    {
+        SetTotal(size);
+        offsets = new int[size];
+        colorBuf = new byte[size];
+    }
+
+    public int GetChannelCount()
+    {
+        return total;
+    }
+
+    private void SetTotal(int value)
+    {
+        total = value;
+    }
+}
+
+internal sealed class PipelineFactory : VideoFormatHandler
+{
+    private BayerPattern options;
+
+    public PipelineFactory(BayerPattern options)
+    {
+        SetOptions(options);
+    }
+
+    public BayerPattern GetOptions()
+    {
+        return options;
+    }
+
+    private void SetOptions(BayerPattern value)
+    {
+        options = value;
+    }
+
+    /// <summary>
+    /// These are the compression methods offered for this Bayer format.
+    /// </summary>
+    public override CompressionMethod[] GetCompressionMethods() =>
+        new[] {
+            CompressionMethod.None,
+            CompressionMethod.BackgroundSubtraction,
+            CompressionMethod.Jpeg,
+        };
+
+    public override FrameInfoBase CreateSurface(ChannelDescriptor cd, IVideoSource source,
+        VideoRotation rotation, IDeviceInfo device, PixelBufferPair background, bool havePost = false)
+    {
+        return MakeStatSource(cd, source, rotation, device, background, havePost);
+    }
+
+    private DepthCalibrationData MakeStatSource(ChannelDescriptor cd, IVideoSource source, VideoRotation rotation,
+        IDeviceInfo device, PixelBufferPair background, bool havePost)
+    {
+        var vs = new DepthCalibrationData();
+        vs.SetCalibration(GetOptions());
+        VideoFormatHandler.ApplyChannelSettings(vs, cd, source, rotation, background);
+        return vs;
+    }
+
+    public override IDeviceSession CreateRenderer(ChannelDescriptor cd, IVideoSource source,
+        VideoRotation rotation, IDeviceInfo device, PixelBufferPair background, bool havePost = false)
+    {
+        var vs = MakeStatSource(cd, source, rotation, device, background, havePost);
+        return new VideoSource2(havePost, vs, device);
+    }
+
+    public override IDeviceSession CreateRendererForPlane(ChannelDescriptor cd, IVideoSource source,
+        VideoRotation rotation, IDeviceInfo device, PixelBufferPair background, int planes, IEncoderProvider encoderProvider)
+    {
+        var settings = new CalibrationSettings();
+        settings.SetLimit(planes);
+        settings.SetEnd(GetOptions());
+
+        VideoFormatHandler.ApplyChannelSettings(settings, cd, source, rotation, background);
+        return new BayerJpegEncoder(settings, encoderProvider.GetEncoder(), device);
+    }
+
+    public override IBackgroundHolder __nfd600cddee7adc07f7d3dd43(ChannelDescriptor cd, PixelBufferPair background,
+        string fileName)
+    {
+        return new BackgroundFrameSource(background, cd.Resolution.Width, cd.Resolution.Height, GetOptions());
+    }
+
+    /// <summary>
+    /// This pipeline has no live source, rotation, device or background, so it uses only the
+    /// channel descriptor and the Bayer options.
+    /// </summary>
+    public override IImageSource CreatePipeline(ChannelDescriptor cd, BitmapFormat format = default(BitmapFormat))
+    {
+        var source = MakeStatSource(cd, null, default(VideoRotation), null, PixelBufferPair.Empty, false);
+        return new BayerFrameConverter(source, GetOptions());
+    }
+}

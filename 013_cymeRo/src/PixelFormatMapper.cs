@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Media;
+using cytaRia.Imaging;
+
+/// <summary>
+/// Two-way map between imaging formats and WPF pixel formats, limited to the four formats listed.
+/// </summary>
+internal static class PixelFormatMapper
+{
+	private static readonly Dictionary<BitmapFormat, PixelFormat> pixelFormatsByBitmapFormat;
+
+	private static readonly Dictionary<PixelFormat, BitmapFormat> bitmapFormatsByPixelFormat;
+
+	static PixelFormatMapper()
+	{
+		pixelFormatsByBitmapFormat = new Dictionary<BitmapFormat, PixelFormat>
+		{
+			{
+				BitmapFormat.Gray8,
+				PixelFormats.Gray8
+			},
+			{
+				BitmapFormat.Bgr24,
+				PixelFormats.Bgr24
+			},
+			{
+				BitmapFormat.Bgr32,
+				PixelFormats.Bgr32
+			},
+			{
+				BitmapFormat.Rgb24,
+				PixelFormats.Rgb24
+			}
+		};
+		// The reverse map is built from the forward one so the two always hold the same pairs; a
+		// duplicated WPF value would keep only the last key.
+		bitmapFormatsByPixelFormat = new Dictionary<PixelFormat, BitmapFormat>();
+		foreach (BitmapFormat key in pixelFormatsByBitmapFormat.Keys)
+		{
+			bitmapFormatsByPixelFormat[pixelFormatsByBitmapFormat[key]] = key;
+		}
+	}
+
+	/// <summary>
+	/// Throws NotSupportedException rather than returning a default, so an unmapped format never
+	/// reaches WPF silently.
+	/// </summary>
+	public static PixelFormat ToPixelFormat(this BitmapFormat a)
+	{
+		System.Collections.Generic.Dictionary<cytaRia.Imaging.BitmapFormat, System.Windows.Media.PixelFormat> obj = pixelFormatsByBitmapFormat;
+		BitmapFormat key = a;
+		if (!obj.TryGetValue(key, out var value))
+		{
+			throw new System.NotSupportedException(EncryptedResourceLoader.GetString(382292110) + a.ToString());
+		}
+		return value;
+	}
+
+	public static BitmapFormat ToBitmapFormat(this PixelFormat a)
+	{
+		if (!bitmapFormatsByPixelFormat.TryGetValue(a, out var value))
+		{
+			throw new System.NotSupportedException(EncryptedResourceLoader.GetString(382292130) + a.ToString());
+		}
+		return value;
+	}
+}

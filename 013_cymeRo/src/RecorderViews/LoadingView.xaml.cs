@@ -1,0 +1,13 @@
+namespace RecorderViews
+{
+    public sealed partial class LoadingView
+    {
+        /// <summary>
+        /// Has no logic beyond its markup.
+        /// </summary>
+        public LoadingView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+
+namespace RecorderViews
+{
+	public sealed class PlaceholderControl2 : UserControl, IComponentConnector
+	{
+		private bool _contentLoaded;
+
+		public PlaceholderControl2()
+		{
+			InitializeComponent();
+		}
+
+		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+		[DebuggerNonUserCode]
+		public void InitializeComponent()
+		{
+			if (this._contentLoaded)
+			{
+				return;
+			}
+			this._contentLoaded = true;
+			Uri uriRes = new Uri(global::ResourceKeys.axl(-721553571), UriKind.Relative);
+			Application.LoadComponent(this, uriRes);
+		}
+
+		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		[DebuggerNonUserCode]
+		void IComponentConnector.Connect(int A_1, object A_2)
+		{
+			this._contentLoaded = true;
+		}
+	}
+}

@@ -1,0 +1,20 @@
+using cymeRo.Communication;
+using System;
+using System.ServiceModel.Channels;
+
+internal static class UdpSettings
+{
+	/// <summary>
+	/// Timing settings for UDP messages.
+	/// </summary>
+	public static readonly TimeSpan SendInterval = TimeSpan.FromSeconds(0.5);
+	public static readonly TimeSpan AnnounceTimeout = TimeSpan.FromSeconds(3);
+
+	public static Binding CreateUdpBinding(NetworkAdapterInfo netInterface)
+	{
+		System.ServiceModel.UdpBinding binding = new System.ServiceModel.UdpBinding() { TextEncoding = System.Text.Encoding.UTF8 } ;
+		// Sends multicast traffic through the chosen adapter rather than one picked by the system.
+		binding.MulticastInterfaceId = netInterface.Id;
+		return binding;
+	}
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using zalleLixDepthSensorCalibration;
+using cytaRia.Imaging;
+using cymeRo.Base.VideoSource;
+
+internal abstract class VideoFormatHandler
+{
+    public abstract cymeRo.Core.CompressionMethod[] GetCompressionMethods();
+    public abstract FrameInfoBase CreateSurface(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, bool isFastRender);
+    public abstract IDeviceSession CreateRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, bool isFastRender);
+    public abstract IDeviceSession CreateRendererForPlane(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, int buffersCount, IEncoderProvider encoderProvider);
+    public abstract IBackgroundHolder CreateEncoding(ChannelDescriptor channel, PixelBufferPair background, string encoderSettingsString);
+    public abstract IImageSource CreatePipeline(ChannelDescriptor channel, BitmapFormat bitmapFormat);
+
+    /// <summary>
+    /// One shared handler instance serves each format for the whole process, so handlers must not
+    /// keep per-channel state.
+    /// </summary>
+    private static readonly IDictionary<VideoFormat, VideoFormatHandler> _factories = new Dictionary<VideoFormat, VideoFormatHandler>
+    {
+        { VideoFormat.CameraBayerGrbg, new PipelineFactory(BayerPattern.Grbg) },
+        { VideoFormat.CameraBayerRggb, new PipelineFactory(BayerPattern.Rggb) },
+        { VideoFormat.RgbSensScaled, new BitmapFormatHandler(BitmapFormat.R8G8B8A8) },
+        { VideoFormat.RgbSens, new BitmapFormatHandler(BitmapFormat.R8G8B8) },
+        { VideoFormat.DepthSensRegistered, new GrayscaleFormatHandler() },
+        { VideoFormat.DepthSens, new RecordingFactory(YuvFormat.I420) },
+        { VideoFormat.DepthSensPrimary, new RecordingFactory(YuvFormat.Yuv422) },
+        { VideoFormat.Infrared, new JpegRawChannelFactory() },
+    };
+
+    public static VideoFormatHandler ForFormat(VideoFormat format)
+    {
+        VideoFormatHandler factory;
+        // Formats without an entry in the table are rejected here rather than returning null, so
+        // every caller gets a usable handler or an exception.
+        if (!_factories.TryGetValue(format, out factory))
+        {
+            throw new NotSupportedException("Format " + format + " is not supported.");
+        }
+        return factory;
+    }
+
+    /// <summary>
+    /// Width, height, rotation and background are always applied, even when no source is given.
+    /// </summary>
+    protected static void ApplyChannelSettings(FrameInfoBase frameInfo, ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, PixelBufferPair background)
+    {
+        frameInfo.SetWidth(channel.Resolution.Width);
+        frameInfo.SetHeight(channel.Resolution.Height);
+        frameInfo.VideoRotation = rotation;
+        if (source != null)
+        {
+            // The start and end times are filled from the source's horizontal and vertical field
+            // of view; with a null source they are left as they were.
+            frameInfo.SetStartTime(source.GetHorizontalFieldOfViewInDegrees(channel));
+            frameInfo.SetEndTime(source.GetVerticalFieldOfViewInDegrees(channel));
+        }
+        frameInfo.Background = background;
+    }
+}

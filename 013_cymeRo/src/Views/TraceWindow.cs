@@ -1,0 +1,166 @@
+namespace Views {
+	/// <summary>
+	/// TraceWindow
+	/// </summary>
+	public sealed class TraceWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+
+		#region Binding
+
+		private cymeRo.ViewModel.TraceWindowViewModel GetViewModel() {
+			return this.DataContext as cymeRo.ViewModel.TraceWindowViewModel;
+		}
+
+		protected override void OnClosed(System.EventArgs e) {
+			if (this.GetViewModel() != null) {
+				this.GetViewModel().Browse -= this.OnBrowse;
+				this.GetViewModel().Close -= this.OnClose;
+				this.GetViewModel().Dispose();
+			}
+			base.OnClosed(e);
+		}
+
+		private void OnBrowse(object sender, System.ComponentModel.CancelEventArgs e) {
+			e.Cancel = !this.MessageFileSelector.Browse();
+		}
+
+		private void OnClose(object sender, System.EventArgs e) {
+			this.Close();
+		}
+
+		private void OnTraceMessagesChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) {
+			if (this.autoScroll) {
+				this.ScrollToEnd();
+			}
+		}
+		#endregion
+		#region Dependency property: UseSelectedMessages
+
+		public static readonly System.Windows.DependencyProperty UseSelectedMessagesProperty = System.Windows.DependencyProperty.Register(EncryptedResourceLoader.GetString(382302804), typeof(bool), typeof(TraceWindow), new System.Windows.PropertyMetadata(false, OnUseSelectedMessagesChanged));
+
+		public bool UseSelectedMessages {
+			get {
+				return (bool)this.GetValue(UseSelectedMessagesProperty);
+			}
+			set {
+				this.SetValue(UseSelectedMessagesProperty, value);
+			}
+		}
+
+		private static void OnUseSelectedMessagesChanged(System.Windows.DependencyObject d, System.Windows.DependencyPropertyChangedEventArgs e) {
+			((TraceWindow)(d)).UpdateUsedMessages();
+		}
+
+		private void UpdateUsedMessages() {
+			this.UsedMessages = this.UseSelectedMessages ? System.Linq.Enumerable.Cast<string>(this.messagesListBox.SelectedItems) : null;
+		}
+		#endregion
+		#region Dependency property: UsedMessages
+
+		private static readonly System.Windows.DependencyPropertyKey UsedMessagesPropertyKey = System.Windows.DependencyProperty.RegisterReadOnly(EncryptedResourceLoader.GetString(382302842), typeof(System.Collections.Generic.IEnumerable<string>), typeof(TraceWindow), new System.Windows.PropertyMetadata(null));
+
+		public static readonly System.Windows.DependencyProperty UsedMessagesProperty = UsedMessagesPropertyKey.DependencyProperty;
+
+		public System.Collections.Generic.IEnumerable<string> UsedMessages {
+			get {
+				return (System.Collections.Generic.IEnumerable<string>)this.GetValue(UsedMessagesProperty);
+			}
+			private set {
+				this.SetValue(UsedMessagesPropertyKey, value);
+			}
+		}
+		#endregion
+
+
+		private bool autoScroll = true;
+		private System.Windows.Controls.ScrollViewer messagesScrollViewer;
+		internal zensaNix.FileSelector MessageFileSelector;
+		private System.Windows.Controls.RadioButton selectedMessagesRadioButton;
+		private System.Windows.Controls.ListBox messagesListBox;
+		private bool contentLoaded;
+
+		public TraceWindow() {
+			this.InitializeComponent();
+			this.DataContextChanged += this.OnDataContextChanged;
+			this.Loaded += this.OnLoaded;
+		}
+
+		#region Scoll to end
+
+		private void OnLoaded(object sender, System.Windows.RoutedEventArgs e) {
+			this.messagesScrollViewer = System.Linq.Enumerable.FirstOrDefault(zensaNix.ControlHelper.EnumerateVisualDescendants<System.Windows.Controls.ScrollViewer>(this.messagesListBox));
+			if (this.messagesScrollViewer != null) {
+				this.messagesScrollViewer.ScrollChanged += this.OnScrollChanged;
+			}
+		}
+
+		private void OnDataContextChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e) {
+			if (e.OldValue is cymeRo.ViewModel.TraceWindowViewModel oldViewModel) {
+				oldViewModel.Browse -= this.OnBrowse;
+				oldViewModel.Close -= this.OnClose;
+				oldViewModel.TraceMessages.CollectionChanged -= this.OnTraceMessagesChanged;
+			}
+
+			if (e.NewValue is cymeRo.ViewModel.TraceWindowViewModel newViewModel) {
+				newViewModel.Browse += this.OnBrowse;
+				newViewModel.Close += this.OnClose;
+				newViewModel.TraceMessages.CollectionChanged += this.OnTraceMessagesChanged;
+
+				this.ScrollToEnd();
+			}
+		}
+
+		private void OnScrollChanged(object sender, System.Windows.Controls.ScrollChangedEventArgs e) {
+			this.autoScroll = this.messagesScrollViewer.VerticalOffset + this.messagesScrollViewer.ViewportHeight >= this.messagesScrollViewer.ExtentHeight;
+		}
+
+		private void ScrollToEnd() {
+			System.Windows.Controls.ScrollViewer scrollViewer = System.Linq.Enumerable.FirstOrDefault(zensaNix.ControlHelper.EnumerateVisualDescendants<System.Windows.Controls.ScrollViewer>(this.messagesListBox));
+			if (scrollViewer != null) {
+				scrollViewer.ScrollToBottom();
+			}
+		}
+		#endregion
+
+
+		/// <summary>
+		/// InitializeComponent
+		/// </summary>
+		[System.Diagnostics.DebuggerNonUserCode()]
+		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+		public void InitializeComponent() {
+			if (this.contentLoaded) {
+				return;
+			}
+			this.contentLoaded = true;
+
+			System.Uri resourceLocator = new System.Uri(EncryptedResourceLoader.GetString(382289287), System.UriKind.Relative);
+			System.Windows.Application.LoadComponent(this, resourceLocator);
+		}
+
+		[System.Diagnostics.DebuggerNonUserCode()]
+		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
+		void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
+			switch (connectionId) {
+			case 1:
+				this.MessageFileSelector = (zensaNix.FileSelector)(target);
+				return;
+			case 2:
+				this.selectedMessagesRadioButton = ((System.Windows.Controls.RadioButton)(target));
+				return;
+			case 3:
+				this.messagesListBox = ((System.Windows.Controls.ListBox)(target));
+				this.messagesListBox.SelectionChanged += (sender, e) => {
+					bool hasSelection = this.messagesListBox.SelectedItems.Count > 0;
+
+					this.UseSelectedMessages = hasSelection;
+					this.UpdateUsedMessages();
+					this.selectedMessagesRadioButton.IsEnabled = hasSelection;
+					this.autoScroll = !hasSelection;
+				};
+				return;
+			}
+			this.contentLoaded = true;
+		}
+	}
+}

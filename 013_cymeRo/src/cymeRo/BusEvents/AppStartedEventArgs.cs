@@ -1,0 +1,11 @@
+using System;
+
+namespace cymeRo.BusEvents
+{
+	/// <summary>
+	/// Contains data for AppStartedEvent.
+	/// </summary>
+	class AppStartedEventArgs : EventArgs
+	{
+	}
+}

@@ -1,0 +1,191 @@
+using zalleLixDepthSensorCalibration;
+using cytaRia;
+using cymeRo.Base.Tracking;
+using cymeRo.Base.VideoSource;
+using zalleLixSkeletonModels;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+
+namespace cymeRo.Core.Recording
+{
+    internal sealed class CompositeFrameBroadcaster : CompositeFrameConsumerBase<CompositeFrame>
+    {
+        private sealed class FrameConsumer : CompositeFrameConsumerBase<CompositeFrame>.FrameConsumerState, IDisposable
+        {
+            private readonly IBufferSink bufferSink;
+            private readonly AsyncFrameWriter impl;
+            private readonly ActorHeightsEstimate bodyHeights = new ActorHeightsEstimate();
+            private readonly ActorTPoseAndTakesDetector bodyTakes = new ActorTPoseAndTakesDetector();
+
+            public FrameConsumer(Stream outputStream, CompoundVideoMode compoundVideoMode, IEnumerable<IVideoSource> srcs, 
+                IEnumerable<VideoRotation> rotations, IEnumerable<TrackingState> trackingStates, int framesPerBroadcastPacket, double fps, IBufferSink bufferSink,
+                IPEndPoint ipEndPoint)
+            {
+                this.bufferSink = bufferSink;
+
+                var layout = CreateBroadcastLayout(compoundVideoMode, srcs, rotations, trackingStates, framesPerBroadcastPacket, fps, bufferSink, ipEndPoint);
+                impl = new AsyncFrameWriter(outputStream, layout);
+            }
+
+            private static CompositeFrame ConvertFromLayout(ChannelSettings layout)
+            {
+                return new CompositeFrame(layout.GetImageWidth(), layout.GetPixelFormat(), layout.GetRotation());
+            }
+
+            private static ChannelSettings CreateBroadcastLayout(CompoundVideoMode compoundVideoMode, IEnumerable<IVideoSource> srcs,
+                IEnumerable<VideoRotation> rotations, IEnumerable<TrackingState> trackingStates, int framesPerBroadcastPacket, 
+                double fps, IBufferSink bufferSink, IPEndPoint ipEndPoint)
+            {
+                // Only depth primary channels are supported; any mode whose primary channel is not
+                // depth makes construction fail before the writer is created.
+                if (!compoundVideoMode.All(mode => mode.PrimaryChannelDescriptor.IsDepth))
+                    throw new NotSupportedException();
+
+                // Color is included when a secondary channel exists and at least one sensor's
+                // secondary channel is not depth; then every sensor gets a color entry.
+                bool hasColor = compoundVideoMode.HasSecondaryChannel 
+                    && compoundVideoMode.Any(mode => !mode.SecondaryChannelDescriptor.IsDepth);
+
+                int numOfSensors = srcs.Count();
+                CaptureConfiguration[] bdls = new CaptureConfiguration[numOfSensors];
+                // Stays null without color, so the overlays passed to the layout are null rather
+                // than an empty array.
+                CalibrationState[] bcls = hasColor ? new CalibrationState[numOfSensors] : null;
+
+                int skeletonDataSizeInBytes = 0; // summed over all sensors that provide skeleton data
+
+                // The sources, rotations and tracking states are matched by position, so all three
+                // sequences need at least as many items as there are sources.
+                for (int i = 0; i < numOfSensors; ++i)
+                {
+                    IVideoSource vs = srcs.ElementAt(i);
+                    VideoRotation rot = rotations.ElementAt(i);
+                    TrackingState trackingState = trackingStates.ElementAt(i);
+
+                    // Adds each skeleton source's maximum data size to the running total; sensors
+                    // without skeleton data add nothing.
+                    bdls[i] = CreateBroadcastLayout(vs, rot, trackingState, ref skeletonDataSizeInBytes);
+                    if (hasColor)
+                        bcls[i] = CreateBroadcastLayout(vs, rot);
+                }
+
+                var layout = new ChannelSettings();
+                // Image width holds the sensor count and image height holds frames per packet, so
+                // three sensors with four frames per packet give a 3 by 4 layout.
+                layout.SetImageWidth(numOfSensors);
+                layout.SetImageHeight(framesPerBroadcastPacket);
+                layout.HasColor = hasColor;
+                layout.FramesPerSecond = fps;
+                // Pixel format holds the sink height and rotation holds the summed skeleton byte
+                // size; ConvertFromLayout reads those same fields back.
+                layout.SetPixelFormat(bufferSink.GetHeight());
+                layout.SetRotation(skeletonDataSizeInBytes);
+                layout.SetSubchannels(bdls);
+                layout.SetOverlays(bcls);
+                layout.SetEndpoint(ipEndPoint);
+
+                return layout;
+            }
+
+            private static CaptureConfiguration CreateBroadcastLayout(IVideoSource vs, VideoRotation rot, TrackingState trackingState, ref int skeletonDataSize)
+            {
+                // Skeleton data is optional, so a source that is not a skeleton source leaves the
+                // size unchanged and its model null.
+                ISkeletonSource ss = vs as ISkeletonSource;
+                if (ss != null)
+                    skeletonDataSize += SkeletonBinaryWriter.GetMaxDataSizeInBytes(ss.Model);
+
+                // A direct cast, so a source that is not a depth sensor throws
+                // InvalidCastException here.
+                IDepthSensor ds = (IDepthSensor)vs;
+                ChannelDescriptor desc = ds.CurrentMode.PrimaryChannelDescriptor;
+                CaptureConfiguration layout = new CaptureConfiguration();
+
+                layout.SetWidth(desc.Resolution.Width);
+                layout.SetHeight(desc.Resolution.Height);
+                layout.SetRotation(rot);
+
+                layout.SetFocalX(ds.GetHorizontalFieldOfViewInDegrees(desc));
+                layout.SetFocalY(ds.GetVerticalFieldOfViewInDegrees(desc));
+                layout.ModelName = ds.ModelName;
+                // A missing reference plane falls back to the default plane value instead of
+                // failing.
+                layout.SetGroundPlane(trackingState.GetReferencePlane().GetValueOrDefault());
+                layout.SetSkeletonModel(ss?.Model);
+
+                layout.SetCalibration(ds.DepthToCameraSpaceTable);
+
+                return layout;
+            }
+
+            private static CalibrationState CreateBroadcastLayout(IVideoSource vs, VideoRotation rot)
+            {
+                IDepthSensor ds = (IDepthSensor)vs;
+                // Uses the secondary channel, so this is only called when color was detected.
+                ChannelDescriptor desc = ds.CurrentMode.SecondaryChannelDescriptor;
+                CalibrationState layout = new CalibrationState();
+
+                layout.SetWidth(desc.Resolution.Width);
+                layout.SetHeight(desc.Resolution.Height);
+                layout.SetRotation(rot);
+
+                layout.SetScaleX(ds.GetHorizontalFieldOfViewInDegrees(desc));
+                layout.SetScaleY(ds.GetVerticalFieldOfViewInDegrees(desc));
+
+                layout.SetApproximation(ds.DepthToColorApproximation);
+
+                return layout;
+            }
+
+            public RecordingStatisticsContainer Statistics => null;
+
+            /// <summary>
+            /// The frame count comes from the writer's stream offset.
+            /// </summary>
+            public long GetFrameCount() => impl.GetStreamOffset();
+
+            public CompositeFrame GetFrame() => ConvertFromLayout(impl.State);
+
+            public void Dispose()
+            {
+                impl.Dispose();
+            }
+            public void Consume(CompositeFrame frame, IActorDataProvider actorDataProvider)
+            {
+                frame.CopyTo(actorDataProvider, bufferSink);
+            }
+
+            public int GetByteCount(CompositeFrame frame)
+            {
+                // The byte count comes from the frame decomposing itself into the writer.
+                return frame.DecomposeFrom(impl);
+            }
+            /// <summary>
+            /// Intentionally empty; broadcasting does not take timing from the chronometer.
+            /// </summary>
+            public void ReceiveChronometer(IChronometer chronometer)
+            {
+            }
+
+            /// <summary>
+            /// Intentionally empty; nothing is buffered here to flush.
+            /// </summary>
+            public void Flush()
+            {
+            }
+
+            public void AddHeightValues(int index, IEnumerable<ActorHeightData> heights)
+            {
+                bodyHeights.RegisterHeightValues(index, heights);
+            }
+
+            public void AddTPoseValues(int index, IEnumerable<ActorTPoseData> tPoses, int frameIndex)
+            {
+                bodyTakes.RegisterTPoseValues(index, tPoses, frameIndex);
+            }
+        }
+    }
+}

@@ -1,0 +1,20 @@
+namespace ellaZa
+{
+	/// <summary>
+	/// The gaps between values are deliberate. Stored values depend on these numbers.
+	/// </summary>
+	public enum BitmapFormat : int
+	{
+		// Values of BitmapFormat mustn't be changed for backward compatibility
+
+		Unknown = 0,
+
+		Gray8 = 8,
+
+		Rgb24 = 25,
+
+		Bgr24 = 26,
+
+		Bgr32 = 34
+	}
+}

@@ -1,0 +1,9 @@
+using System.Runtime.CompilerServices;
+
+internal interface ITypedHandle<T>
+    : IHandleState,
+    IRefreshable
+{
+    [SpecialName]
+    new T Value();
+}

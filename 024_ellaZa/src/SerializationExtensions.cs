@@ -1,0 +1,305 @@
+using iPiMath;
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+internal static class SerializationExtensions
+{
+	public static void WriteByteArray(this BinaryWriter writer, byte[] data)
+	{
+		int num = ((data == null) ? 0 : data.Length);
+		// Lengths above 256 MiB (268435456 bytes) are rejected here so the same limit in
+		// ReadByteArray always accepts what was written.
+		if (num > 268435456)
+		{
+			throw new ArgumentException("Too long buffer");
+		}
+		// A null array is written as length 0 and reads back as an empty array, not null.
+		writer.Write(num);
+		if (num != 0)
+		{
+			writer.Write(data);
+		}
+	}
+
+	public static byte[] ReadByteArray(this BinaryReader reader)
+	{
+		int num = reader.ReadInt32();
+		if (num < 0 || num > 268435456)
+		{
+			throw new CorruptDataException();
+		}
+		// ReadBytes may return fewer bytes than requested if the stream ends early; no length
+		// check follows.
+		return reader.ReadBytes(num);
+	}
+
+	public static void WriteKeyValuePairs(this IList<KeyValuePair<string, string>> pairs, BinaryWriter writer)
+	{
+		KeyValuePair<string, string> keyValuePair = default(KeyValuePair<string, string>);
+		writer.Write(pairs.Count);
+		foreach (KeyValuePair<string, string> item in pairs)
+		{
+			BinaryWriter output = writer;
+			keyValuePair = item;
+			// Null keys and values are stored as empty strings, so they do not survive a round
+			// trip as null.
+			string s = keyValuePair.Key ?? string.Empty;
+			output.Write(s);
+			writer.Write(keyValuePair.Value ?? string.Empty);
+		}
+	}
+
+	public static void ReadKeyValuePairs(this IList<KeyValuePair<string, string>> pairs, BinaryReader reader)
+	{
+		// Clears the list first, so its contents are replaced, not appended to.
+		pairs.Clear();
+		int num = reader.ReadInt32();
+		for (int i = 0; i < num; i++)
+		{
+			pairs.Add(new KeyValuePair<string, string>(reader.ReadString(), reader.ReadString()));
+		}
+	}
+
+	public static void WriteNullableDoubles(this IList<double?> values, BinaryWriter writer)
+	{
+		writer.Write(values.Count);
+		foreach (double? item in values)
+		{
+			BinaryWriter output = writer;
+			double? num2 = item;
+			// Null is stored as NaN, so a real NaN value also reads back as null.
+			double num3 = ((!num2.HasValue) ? double.NaN : num2.GetValueOrDefault());
+			output.Write(num3);
+		}
+	}
+
+	public static void ReadNullableDoubles(this IList<double?> values, BinaryReader reader)
+	{
+		values.Clear();
+		int num = reader.ReadInt32();
+		for (int i = 0; i < num; i++)
+		{
+			double num2 = reader.ReadDouble();
+			IList<double?> list = values;
+			double? item;
+			if (!double.IsNaN(num2))
+			{
+				double? num3 = num2;
+				item = num3;
+			}
+			else
+			{
+				item = null;
+			}
+			list.Add(item);
+		}
+	}
+
+	public static void WriteStatistics(this BinaryWriter writer, StatisticalValue value)
+	{
+		writer.Write(value.Average);
+		writer.Write(value.Deviation);
+		writer.Write(value.Max);
+		writer.Write(value.Min);
+	}
+
+	public static StatisticalValue ReadStatistics(this BinaryReader reader)
+	{
+		// Read order is Average, Deviation, Max, Min to match WriteStatistics; the constructor
+		// takes Min before Max.
+		double num = reader.ReadDouble();
+		double num2 = reader.ReadDouble();
+		double num3 = reader.ReadDouble();
+		return new StatisticalValue(num, num2, reader.ReadDouble(), num3);
+	}
+
+	public static void WriteTimeSpan(this BinaryWriter writer, TimeSpan? value)
+	{
+		// Null is written as long.MinValue; ReadTimeSpan treats that as null and any other
+		// negative tick count as corrupt.
+		writer.Write(value?.Ticks ?? long.MinValue);
+	}
+
+	public static TimeSpan? ReadTimeSpan(this BinaryReader reader)
+	{
+		long num = reader.ReadInt64();
+		if (num >= 0)
+		{
+			return new TimeSpan(num);
+		}
+		if (num == long.MinValue)
+		{
+			return null;
+		}
+		throw new CorruptDataException();
+	}
+
+	public static void WriteTilePair(this BinaryWriter writer, ByteArrayPair pair)
+	{
+		writer.WriteByteArray(pair.First);
+		writer.WriteByteArray(pair.Second);
+	}
+
+	public static ByteArrayPair ReadTilePair(this BinaryReader reader)
+	{
+		return new ByteArrayPair(reader.ReadByteArray(), reader.ReadByteArray());
+	}
+
+	/// <summary>
+	/// A null array and an empty array count as equal, matching how WriteByteArray stores both as
+	/// length 0.
+	/// </summary>
+	public static bool BytesEqual(this byte[] left, byte[] right)
+	{
+		if (left == null || right == null)
+		{
+			return (left == null || left.Length == 0) && (right == null || right.Length == 0);
+		}
+		if (left.Length != right.Length)
+		{
+			return false;
+		}
+		for (int i = 0; i < left.Length; i++)
+		{
+			if (left[i] != right[i])
+			{
+				return false;
+			}
+		}
+		return true;
+	}
+
+	public static bool KeyValuePairsEqual(this IList<KeyValuePair<string, string>> left, IList<KeyValuePair<string, string>> right)
+	{
+		if (left == null || right == null)
+		{
+			// Null and empty lists count as equal; pairs are compared in order with null keys and
+			// values treated as empty.
+			return (left == null || left.Count == 0) && (right == null || right.Count == 0);
+		}
+		if (left.Count != right.Count)
+		{
+			return false;
+		}
+		for (int i = 0; i < left.Count; i++)
+		{
+			KeyValuePair<string, string> keyValuePair = left[i];
+			string text = keyValuePair.Key ?? string.Empty;
+			KeyValuePair<string, string> keyValuePair2 = right[i];
+			if (text == (keyValuePair2.Key ?? string.Empty))
+			{
+				keyValuePair = left[i];
+				string text2 = keyValuePair.Value ?? string.Empty;
+				keyValuePair2 = right[i];
+				if (text2 == (keyValuePair2.Value ?? string.Empty))
+				{
+					continue;
+				}
+			}
+			return false;
+		}
+		return true;
+	}
+
+	public static bool NullableDoublesEqual(this IList<double?> left, IList<double?> right)
+	{
+		if (left == null || right == null)
+		{
+			return (left == null || left.Count == 0) && (right == null || right.Count == 0);
+		}
+		if (left.Count != right.Count)
+		{
+			return false;
+		}
+		for (int i = 0; i < left.Count; i++)
+		{
+			double? num = left[i];
+			double? num2 = right[i];
+			// Two nulls match, and a null never matches a value, even 0.
+			if (!((num.GetValueOrDefault() == num2.GetValueOrDefault()) & (num.HasValue == num2.HasValue)))
+			{
+				return false;
+			}
+		}
+		return true;
+	}
+
+	public static int BytesHash(this byte[] data)
+	{
+		if (data == null)
+		{
+			return 0;
+		}
+		int num = 0;
+		for (int i = 0; i < data.Length; i++)
+		{
+			// Each byte is XORed into one of the four byte positions of the hash, so byte i lands
+			// at bit 8*(i%4); for example bytes 1,0,0,0,1 give 1^1 = 0.
+			num ^= data[i] << i % 4 * 8;
+		}
+		return num;
+	}
+
+	public static int KeyValuePairsHash(this IList<KeyValuePair<string, string>> pairs)
+	{
+		KeyValuePair<string, string> keyValuePair = default(KeyValuePair<string, string>);
+		// Null gives 0, the same as an empty list, in keeping with the equality rules.
+		if (pairs == null)
+		{
+			return 0;
+		}
+		int num = 0;
+		foreach (KeyValuePair<string, string> item in pairs)
+		{
+			int previous = num;
+			keyValuePair = item;
+			string text = keyValuePair.Key ?? string.Empty;
+			int keyHash = text.GetHashCode();
+			keyValuePair = item;
+			string text2 = keyValuePair.Value ?? string.Empty;
+			// XOR makes the hash independent of pair order, and pairs that appear twice cancel
+			// each other out.
+			num = previous ^ keyHash ^ text2.GetHashCode();
+		}
+		return num;
+	}
+
+	public static int NullableDoublesHash(this IList<double?> values)
+	{
+		if (values == null)
+		{
+			return 0;
+		}
+		int num2 = 0;
+		foreach (double? item in values)
+		{
+			int previous = num2;
+			double? num3 = item;
+			// Null is hashed as double.MinValue, so null and double.MinValue collide.
+			double num4 = ((!num3.HasValue) ? double.MinValue : num3.GetValueOrDefault());
+			num2 = previous ^ num4.GetHashCode();
+		}
+		return num2;
+	}
+
+	/// <summary>
+	/// Reads the value and throws CorruptDataException on mismatch; the stream has advanced past it
+	/// either way.
+	/// </summary>
+	public static void ExpectUInt32(this BinaryReader reader, uint expected)
+	{
+		if (reader.ReadUInt32() != expected)
+		{
+			throw new CorruptDataException();
+		}
+	}
+
+	public static void ExpectUInt16(this BinaryReader reader, ushort expected)
+	{
+		if (reader.ReadUInt16() != expected)
+		{
+			throw new CorruptDataException();
+		}
+	}
+}

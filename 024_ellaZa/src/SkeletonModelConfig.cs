@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using cytaRia;
+using iPiSkeletonModels;
+
+internal sealed class SkeletonModelConfig : ISkeletonFrame
+{
+    private SkeletonModel m_Model;
+    private int m_MaxDataSize;
+    private int m_MaxActors;
+
+    public SkeletonModelConfig(SkeletonModel model)
+    {
+        Initialize(model);
+    }
+
+    public SkeletonModel GetSkeletonModel()
+    {
+        return m_Model;
+    }
+
+    public void SetModel(SkeletonModel model)
+    {
+        m_Model = model;
+    }
+
+    /// <summary>
+    /// The getters and setters cross fields: SetMaxActors writes what GetFrameIndex returns, and
+    /// SetMaxDataSize writes what GetBodyCount returns.
+    /// </summary>
+    public int GetFrameIndex()
+    {
+        return m_MaxDataSize;
+    }
+
+    public void SetMaxActors(int value)
+    {
+        m_MaxDataSize = value;
+    }
+
+    public int GetBodyCount()
+    {
+        return m_MaxActors;
+    }
+
+    public void SetMaxDataSize(int value)
+    {
+        m_MaxActors = value;
+    }
+
+    /// <summary>
+    /// Only the model id is written, as a 32-bit integer; the limits are rebuilt on read.
+    /// </summary>
+    internal byte[] ToBytes()
+    {
+        var ms = MemoryStreamBag.AquireWriter();
+        ms.Write((Int32)GetSkeletonModel());
+        return MemoryStreamBag.Release(ms);
+    }
+
+    internal void FromBytes(byte[] p_Bytes)
+    {
+        // A null buffer counts as corrupt; a short one fails inside ReadInt32.
+        if (p_Bytes == null)
+        {
+            throw new CorruptDataException();
+        }
+        using (var ms = new MemoryStream(p_Bytes))
+        {
+            using (var br = new BinaryReader(ms, MemoryStreamBag.DefaultEncoding, true))
+            {
+                Int32 Model = br.ReadInt32();
+                Initialize((SkeletonModel)Model);
+            }
+        }
+    }
+
+    private void Initialize(SkeletonModel model)
+    {
+        SetModel(model);
+        // Limits are looked up for the default model, not the one passed in.
+        SetMaxDataSize(SkeletonBinaryWriter.GetMaxPossibleActors(default(SkeletonModel)));
+        SetMaxActors(SkeletonBinaryWriter.GetMaxDataSizeInBytes(default(SkeletonModel)));
+    }
+
+    public override bool Equals(object obj)
+    {
+        var o = obj as SkeletonModelConfig;
+        if (o == null)
+        {
+            return false;
+        }
+        // Equality and hash use only the model, not the limits.
+        return GetSkeletonModel() == o.GetSkeletonModel();
+    }
+
+    public override int GetHashCode()
+    {
+        return GetSkeletonModel().GetHashCode();
+    }
+}

@@ -1,0 +1,9 @@
+internal interface IHandleProvider
+{
+    IHandleState GetHandle();
+}
+
+internal interface ITypedHandleProvider<T> : IHandleProvider
+{
+    new ITypedHandle<T> GetHandle();
+}

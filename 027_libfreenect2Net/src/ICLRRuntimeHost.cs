@@ -1,0 +1,11 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// An opaque 8 byte native interface type, used only through pointers.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 8), NativeCppClass]
+internal struct ICLRRuntimeHost
+{
+	private long _data;
+}

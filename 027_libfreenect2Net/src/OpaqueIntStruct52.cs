@@ -1,0 +1,11 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// An opaque 52 byte native type; only its size is used.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 52), NativeCppClass]
+internal struct OpaqueIntStruct52
+{
+	private int _data;
+}

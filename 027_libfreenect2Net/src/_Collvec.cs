@@ -1,0 +1,11 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// An opaque 16 byte native type.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 16), NativeCppClass]
+internal struct _Collvec
+{
+	private long _data;
+}

@@ -1,0 +1,15 @@
+using libfreenect2Net.Internals;
+
+namespace libfreenect2Net
+{
+	public partial class Registration : NativeRegistrationBase
+	{
+		/// <summary>
+		/// Both frames are passed through to the native registration call.
+		/// </summary>
+		public unsafe void UndistortDepth(Frame depth, Frame undistorted)
+		{
+			Module1.aec(Instance, depth, undistorted);
+		}
+	}
+}
