@@ -277,7 +277,7 @@ internal sealed class CalibrationService
 
         if ((residuals?.ObservationsStatistics) != null)
         {
-            raltaTra.Residuals.PointQualification qual = raltaTra.Residuals.PointQualification.Ok;
+            raltaTra.Residuals.PointQualification qual = raltaTra.Residuals.PointQualification.Good;
             if (residuals.ObservationsStatistics.TryGetValue(qual, out var d))
             {
                 totalObservationsCount = 0;
