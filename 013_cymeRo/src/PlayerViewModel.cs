@@ -172,7 +172,7 @@ internal static class ExportFormatHelper
     {
         // Each enum value must carry an ExportFormatInfo attribute; without it the returned info
         // is null and the caller fails.
-        return typeof (cymeRo.Core.Player.Export.ExportFormat).GetField(format.ToString(), BindingFlags.Public | BindingFlags.Static).GetCustomAttribute<ExportFormatInfo>();
+        return ReflectionHelper.GetCustomAttribute<ExportFormatInfo>(typeof (cymeRo.Core.Player.Export.ExportFormat).GetField(format.ToString(), BindingFlags.Public | BindingFlags.Static));
     }
 
     private static void GetMetadata(ExportFormatInfo info, StringBuilder valueBuilder)

@@ -1,4 +1,4 @@
-namespace ellaZa
+namespace cytaRia.Imaging
 {
     public static class BitmapFormatExtensions
     {

@@ -1,4 +1,4 @@
-namespace ellaZa
+namespace cytaRia.Imaging
 {
     /// <summary>
     /// Size of an uncompressed image with no row padding: Stride is Width*bytes per pixel, and

@@ -1,4 +1,4 @@
-namespace ellaZa
+namespace cytaRia.Imaging
 {
 	/// <summary>
 	/// The gaps between values are deliberate. Stored values depend on these numbers.
@@ -11,10 +11,14 @@ namespace ellaZa
 
 		Gray8 = 8,
 
+		Gray16 = 16,
+
 		Rgb24 = 25,
 
 		Bgr24 = 26,
 
-		Bgr32 = 34
+		Bgr32 = 34,
+
+		Bgra32 = 35
 	}
 }
