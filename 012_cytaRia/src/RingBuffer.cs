@@ -28,7 +28,6 @@ namespace cytaRia
 
         public T this[int index] {
             get { return items[Position(index)]; }
-            set { items[Position(index)] = value; }
         }
 
         public void Add(T item)
