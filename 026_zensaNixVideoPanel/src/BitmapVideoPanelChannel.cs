@@ -9,7 +9,7 @@ using System.ComponentModel;
 
 namespace zensaNix.VideoPanel
 {
-    public class VideoPanelChannel : INotifyPropertyChanged
+    public class BitmapVideoPanelChannel : INotifyPropertyChanged
     {
         #region Interfaces
 
@@ -114,7 +114,7 @@ namespace zensaNix.VideoPanel
 
         #region Constructor
 
-        public VideoPanelChannel()
+        public BitmapVideoPanelChannel()
         {
             // Set default values.
             PixelFormat = PixelFormats.Bgr32;
