@@ -1,5 +1,6 @@
 using NAudio.Wave;
 using System;
+using zensaNix;
 
 /// <summary>
 /// Lists audio output devices and hands out players bound to the chosen device; all device work
@@ -8,7 +9,7 @@ using System;
 sealed class AudioOutputSource : IStreamFactory, IDisposable
 {
     volatile int deviceNumber;
-    readonly DispatchQueue dispatchQueue = new DispatchQueue();
+    readonly DispatcherThread dispatchQueue = new DispatcherThread();
 
     public void Dispose()
     {

@@ -1,6 +1,7 @@
 using System;
 
 using NAudio.Wave;
+using zensaNix;
 
 /// <summary>
 /// WaveOut based PCM audio device output
@@ -9,7 +10,7 @@ internal sealed class AudioPlayer
     : IAudioSource, IDisposable
 {
     private readonly RingBufferWaveProvider pcmBuffer;
-    private readonly DispatchQueue threadpool;
+    private readonly DispatcherThread threadpool;
     private readonly WaveOutEvent waveOut;
 
     /// <summary>
@@ -21,7 +22,7 @@ internal sealed class AudioPlayer
     /// <param name="threadpool">Dispatch queue, which will invoke all operations with
     /// audio player.</param>
     internal AudioPlayer(
-        int deviceIndex, RingBufferWaveProvider pcmBuffer, DispatchQueue threadpool)
+        int deviceIndex, RingBufferWaveProvider pcmBuffer, DispatcherThread threadpool)
     {
         this.pcmBuffer = pcmBuffer;
         this.threadpool = threadpool;

@@ -3,7 +3,6 @@ using cytaRia;
 using cytaRia.Imaging;
 using cymeRo.Base.VideoSource;
 using zalleLixSkeletonModels;
-using zensaNix.Extensions;
 using zensaNix.VideoPanel;
 
 

@@ -5,10 +5,11 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 using cytaRia.Imaging;
+using zensaNix;
 
 /// <summary>
 /// WriteableBitmap is a WPF DispatcherObject bound to the thread that created it. With a queue, all
-/// bitmap work goes through that one pooled DispatchQueue.
+/// bitmap work goes through that one pooled DispatcherThread.
 /// </summary>
 internal sealed class JpegFrameEncoder : IFrameEncoder
 {
@@ -17,7 +18,7 @@ internal sealed class JpegFrameEncoder : IFrameEncoder
     /// </summary>
     private static readonly RoundRobinPool queuePool = new RoundRobinPool(-1);
 
-    private readonly DispatchQueue queue;
+    private readonly DispatcherThread queue;
     private WriteableBitmap bitmap;
 
     public JpegFrameEncoder(bool useQueue = true)

@@ -2,6 +2,7 @@ using System;
 using cytaRia;
 using cymeRo.Base.VideoSource;
 using zensaNix.VideoPanel;
+using zensaNix;
 
 internal sealed class CameraRenderer : ICameraRenderingPipeline<IVideoPanelChannel>, IDisposable
 {
@@ -170,7 +171,7 @@ internal sealed class CameraRenderer : ICameraRenderingPipeline<IVideoPanelChann
 internal sealed class RoundRobinPool : IDisposable
 {
     private readonly int _maxParallelCallsCount;
-    private readonly DispatchQueue[] _buffers;
+    private readonly DispatcherThread[] _buffers;
     private int _bufferIndex;
 
     private readonly object _syncRoot = new object();
@@ -179,7 +180,7 @@ internal sealed class RoundRobinPool : IDisposable
     {
         // Zero or negative means one queue per processor.
         _maxParallelCallsCount = maxParallelCallsCount <= 0 ? Environment.ProcessorCount : maxParallelCallsCount;
-        _buffers = new DispatchQueue[_maxParallelCallsCount];
+        _buffers = new DispatcherThread[_maxParallelCallsCount];
     }
 
     public void Dispose()
@@ -197,14 +198,14 @@ internal sealed class RoundRobinPool : IDisposable
     /// <summary>
     /// Returns the next queue in turn, creating it if needed
     /// </summary>
-    public DispatchQueue Acquire()
+    public DispatcherThread Acquire()
     {
         lock (_syncRoot)
         {
             // Queues are created lazily, so slots never reached stay null and Dispose skips them.
             if (_buffers[_bufferIndex] == null)
             {
-                _buffers[_bufferIndex] = new DispatchQueue();
+                _buffers[_bufferIndex] = new DispatcherThread();
             }
             var ret = _buffers[_bufferIndex];
             // The index wraps to 0 after the last slot, e.g. with 4 slots Acquire returns queues

@@ -26,7 +26,7 @@ internal sealed class PlaybackViewModel : ViewModelBase, IDisposable
 		recorder.AddSource(source, index, null);
 		player = OpenVideoWorkflow.CreatePlayer(recorder, codecs, false);
 		var computeScreen = OpenVideoWorkflow.CreateVideoScreen(Player.GetTracks(), screenTitle);
-		computeScreen.Layout = VideoPanelScreenLayout.Single;
+		computeScreen.Layout = VideoPanelScreenLayout.Merged;
 		screens = new[] { computeScreen };
 		playback = new PlaybackController { Player = Player };
 	}

@@ -9,23 +9,23 @@ using System.ComponentModel;
 
 namespace zensaNix.VideoPanel
 {
-    public class BitmapVideoPanelChannel : INotifyPropertyChanged
+    #region Interfaces
+
+    /// <summary>
+    /// The array from LockBits is used only until the matching UnlockBits, which this class
+    /// calls in a finally block.
+    /// </summary>
+    public interface IThreadSafeImage
     {
-        #region Interfaces
+        byte[] LockBits();
 
-        /// <summary>
-        /// The array from LockBits is used only until the matching UnlockBits, which this class
-        /// calls in a finally block.
-        /// </summary>
-        public interface IThreadSafeImage
-        {
-            byte[] LockBits();
+        void UnlockBits();
+    }
 
-            void UnlockBits();
-        }
+    #endregion
 
-        #endregion
-
+    public class BitmapVideoPanelChannel : VideoPanelChannelBase, IDisposable
+    {
         #region Fields/Properties
 
         // internal
@@ -36,22 +36,6 @@ namespace zensaNix.VideoPanel
         byte[] imageData;
 
         // public
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        string name;
-        public string Name
-        {
-            get { return name; }
-            set
-            {
-                if (value != name)
-                {
-                    name = value;
-                    RaisePropertyChanged("Name");
-                }
-            }
-        }
 
         int imageWidth;
         public int ImageWidth
@@ -103,12 +87,9 @@ namespace zensaNix.VideoPanel
             }
         }
 
-        void RaisePropertyChanged(string propertyName)
-        {
-            PropertyChangedEventHandler handler = PropertyChanged;
-            if (handler != null)
-                handler(this, new PropertyChangedEventArgs(propertyName));
-        }
+        protected override int Width { get { return ImageWidth; } }
+
+        protected override int Height { get { return ImageHeight; } }
 
         #endregion
 
@@ -127,7 +108,7 @@ namespace zensaNix.VideoPanel
         /// <summary>
         /// Generates a WPF Image element for the channel. When data is rendered to the element, it is scaled uniformly to fit the available space.
         /// </summary>
-        public UIElement CreateImageElement()
+        public override UIElement CreateImageElement()
         {
             // Create the bitmap if it doesn't already exist.
             lock (bitmapSyncObj)
@@ -235,5 +216,42 @@ namespace zensaNix.VideoPanel
         }
 
         #endregion
+
+        #region Screenshots
+
+        public override bool CanMakeScreenshots
+        {
+            get { lock (bitmapSyncObj) return bitmap != null; }
+        }
+
+        /// <summary>
+        /// A frozen copy of the shown frame, or null before an image element exists. Runs on the
+        /// bitmap's thread.
+        /// </summary>
+        public override BitmapSource MakeScreenshot()
+        {
+            lock (bitmapSyncObj)
+            {
+                if (bitmap == null)
+                    return null;
+                WriteableBitmap screenshot = bitmap.Clone();
+                screenshot.Freeze();
+                return screenshot;
+            }
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Drops the bitmap and any buffered frame.
+        /// </summary>
+        public void Dispose()
+        {
+            lock (bitmapSyncObj)
+            {
+                bitmap = null;
+                imageData = null;
+            }
+        }
     }
 }

@@ -13,6 +13,7 @@ using System.Windows.Threading;
 using Fluent;
 using cymeRo.ViewModel;
 using zensaNix;
+using zensaNix.PowerManagement;
 using Binding = System.Windows.Data.Binding;
 
 namespace Views

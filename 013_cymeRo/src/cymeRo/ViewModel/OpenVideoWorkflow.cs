@@ -214,12 +214,12 @@ namespace cymeRo.ViewModel
                secondaryChannel= videoFactory.CreateChannel(olderChannel);
          }
          
-         // The double-video layout is always used, even when the secondary channel is null, and
+         // The side-by-side layout is always used, even when the secondary channel is null, and
          // rotation comes from the chosen primary track.
          return new VideoPanelScreen()
          {
             Name = name,
-            Layout = VideoPanelScreenLayout.DoubleVideo,
+            Layout = VideoPanelScreenLayout.SideBySide,
             PrimaryChannel = primaryChannel,
             SecondaryChannel = secondaryChannel,
             RotationDegrees = (int)rotation

@@ -19,22 +19,22 @@ namespace cymeRo.ViewModel
 		{
 			this.playForwardCommand = new DelegateCommand(
 				delegate { this.PlayForwardOrPause(); },
-				delegate { return this.IsVideoOpen; }
+				() => this.IsVideoOpen
 			);
 
 			this.playBackwardCommand = new DelegateCommand(
 				delegate { this.PlayBackwardOrPause(); },
-				delegate { return this.IsVideoOpen; }
+				() => this.IsVideoOpen
 			);
 
 			this.frameForwardCommand = new DelegateCommand(
 				delegate { this.FrameForward(); },
-				delegate { return this.CanFrameForward(); }
+				this.CanFrameForward
 			);
 
 			this.frameBackwardCommand = new DelegateCommand(
 				delegate { this.FrameBackward(); },
-				delegate { return this.CanFrameBackward(); }
+				this.CanFrameBackward
 			);
 
 			// Captured on the constructing thread so that player events can be marshalled back to

@@ -1,5 +1,3 @@
-using zensaNix.ViewModelling;
-
 namespace cymeRo.CameraCalibration.ViewModel
 {
     /// <summary>

@@ -10,7 +10,6 @@ using cymeRo.Recorder;
 using cymeRo.Recorder.ViewModel;
 using zensaNix;
 using cymeRo.ViewModel;
-using zensaNix.Helpers;
 using TaskDialogInterop;
 
 namespace cymeRo.HomePage.ViewModel

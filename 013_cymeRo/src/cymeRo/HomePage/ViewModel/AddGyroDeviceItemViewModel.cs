@@ -4,7 +4,6 @@ using cymeRo.Base.GyroSource;
 using cymeRo.Recorder;
 using cymeRo.Recorder.ViewModel;
 using cymeRo.ViewModel;
-using zensaNix.Helpers;
 
 namespace cymeRo.HomePage.ViewModel
 {

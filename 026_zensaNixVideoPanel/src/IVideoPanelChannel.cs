@@ -1,0 +1,30 @@
+// Written from the callers in 013 and 008: no file of the first commit declares it.
+using System.Windows;
+using System.Windows.Media.Imaging;
+
+namespace zensaNix.VideoPanel
+{
+    /// <summary>
+    /// One picture source of a video panel screen.
+    /// </summary>
+    public interface IVideoPanelChannel
+    {
+        string Name { get; set; }
+
+        /// <summary>
+        /// Set by the screen that shows the channel; a channel may ignore it.
+        /// </summary>
+        int RotationDegrees { get; set; }
+
+        /// <summary>
+        /// Width to height of the picture as shown, that is after rotation.
+        /// </summary>
+        double PreferredAspectRatio { get; }
+
+        bool CanMakeScreenshots { get; }
+
+        UIElement CreateImageElement();
+
+        BitmapSource MakeScreenshot();
+    }
+}
