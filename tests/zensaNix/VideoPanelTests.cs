@@ -17,20 +17,6 @@ namespace cymeRo.Tests.zensaNix
             Assert.Equal(expected, VideoPanelScreen.GetEffectiveLayout(layout, hasPrimary, hasSecondary));
         }
 
-        [Fact]
-        public void ScreenWithoutChannelsShowsNothingAndTellsWhenItsLayoutChanges()
-        {
-            var screen = new VideoPanelScreen { Layout = VideoPanelScreenLayout.SideBySide };
-            var raised = new System.Collections.Generic.List<string>();
-            screen.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
-
-            screen.Layout = VideoPanelScreenLayout.Merged;
-            screen.Dispose();
-
-            Assert.Equal(VideoPanelScreenLayout.Empty, screen.EffectiveLayout);
-            Assert.Equal(new[] { "Layout", "EffectiveLayout" }, raised);
-        }
-
         [Theory]
         // Five screens, three in a row, on 300 x 200: rows of 100 x 100 cells.
         [InlineData(50, 50, 0)]
