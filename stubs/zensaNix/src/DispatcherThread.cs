@@ -1,8 +1,10 @@
 // Stand-in file of the zensaNix toolkit: moved from 025_ellaZaWpfTools (ellaZa.WpfTools.DispatcherThread);
-// Dispose joined from its twin in 024_ellaZa/src/__Merged_classes.cs, IsDisposed and CreateTimer added for 020.
+// Dispose joined from its twin in 024_ellaZa/src/__Merged_classes.cs, IsDisposed and CreateTimer added for 020;
+// Invoke and BeginInvoke queue by priority so that they run under Mono too (for 001 and 007).
 namespace zensaNix
 {
     using System;
+    using System.Runtime.ExceptionServices;
     using System.Threading;
     using System.Windows.Threading;
 
@@ -52,14 +54,37 @@ namespace zensaNix
             }
         }
 
+        /// <summary>
+        /// Runs the action on the thread and waits for it; its exception is thrown here, as Dispatcher.Invoke does.
+        /// Queued by BeginInvoke(priority, method) because Mono's WindowsBase, under which the tests run, implements
+        /// no other way.
+        /// </summary>
         public void Invoke(Action action)
         {
-            dispatcher.Invoke(action);
+            if (dispatcher.CheckAccess())
+            {
+                action();
+                return;
+            }
+
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
+                {
+                    try { action(); }
+                    catch (Exception ex) { error = ex; }
+                    finally { done.Set(); }
+                }));
+                done.Wait();
+            }
+            if (error != null)
+                ExceptionDispatchInfo.Capture(error).Throw();
         }
 
         public void BeginInvoke(Action action)
         {
-            dispatcher.BeginInvoke(action);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
         }
 
         /// <summary>
