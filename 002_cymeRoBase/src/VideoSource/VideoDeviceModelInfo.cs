@@ -1,7 +1,5 @@
 namespace cymeRo.Base.VideoSource
 {
-    using Serialization;
-
     /// <summary>
     /// Stores information about a certain model of video device.
     /// </summary>

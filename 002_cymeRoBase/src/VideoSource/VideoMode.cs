@@ -28,7 +28,7 @@ namespace cymeRo.Base.VideoSource
         /// The secondary channel descriptor; may be <c>null</c>.
         /// </param>
         /// <param name="name"> The display name of the video mode; may be <c>null</c>. </param>
-        public VideoMode(int framesPerSecond, ChannelDescriptor primaryChannelDescriptor, ChannelDescriptor secondaryChannelDescriptor, string name = null)
+        public VideoMode(int framesPerSecond, ChannelDescriptor primaryChannelDescriptor, ChannelDescriptor secondaryChannelDescriptor = null, string name = null)
         {
             // The name must be set after the descriptors, because FormatName reads them; the
             // primary descriptor must not be null when no name is given.

@@ -43,7 +43,7 @@ namespace cymeRo.Base.VideoSource
 
 				// A remembered creation failure turns an otherwise usable result into Error with
 				// that exception's message, until a later creation succeeds.
-				if (availability == ProviderAvailability.Installed || availability == ProviderAvailability.RequiresConnectedDevice)
+				if (availability == ProviderAvailability.Installed || availability == ProviderAvailability.NoInstallationRequired)
 				{
 					lock (syncObj)
 					{
@@ -84,7 +84,7 @@ namespace cymeRo.Base.VideoSource
 
 				string message;
 				var availability = CheckAvailability(out message);
-				if (availability != ProviderAvailability.Installed && availability != ProviderAvailability.RequiresConnectedDevice)
+				if (availability != ProviderAvailability.Installed && availability != ProviderAvailability.NoInstallationRequired)
 				{
 					// An Error that comes only from the remembered failure still allows a retry.
 					// Any other unusable state returns null without trying.
