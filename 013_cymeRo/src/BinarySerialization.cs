@@ -1,6 +1,6 @@
-using iPiDepthSensorCalibration;
-using iPiMath;
-using iPiSkeletonModels;
+using zalleLixDepthSensorCalibration;
+using zalleLixMath;
+using zalleLixSkeletonModels;
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 using cytaRia;
 using raltaTra;
 using System;
@@ -250,7 +250,7 @@ internal sealed class CalibrationService
                         var c = pointName.Item2;
                         if ((view.TryGetPoint(r, c, out var x, out var y, out var isRejected)) && !isRejected)
                         {
-                            view.GetTransformedPoints()[r, c] = new iPiMath.Vector2d(x + point.Value.Value.X, y - point.Value.Value.Y);
+                            view.GetTransformedPoints()[r, c] = new zalleLixMath.Vector2d(x + point.Value.Value.X, y - point.Value.Value.Y);
                         }
                     }
                 }

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 
 using cytaRia;
 

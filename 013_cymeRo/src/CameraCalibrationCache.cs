@@ -1,4 +1,4 @@
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 using cytaRia;
 using cymeRo.CameraCalibration;
 using System;

@@ -1,4 +1,4 @@
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 using cymeRo.Base.VideoSource;
 using System;
 using System.Collections.Generic;

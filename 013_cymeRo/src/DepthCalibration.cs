@@ -1,6 +1,6 @@
 using cymeRo.Base.VideoSource;
 
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 
 /// <summary>
 /// Records the depth mode's size, field of view, and rotation once, at construction. Later changes

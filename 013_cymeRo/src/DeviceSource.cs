@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 using cytaRia;
 using cytaRia.Imaging;
 

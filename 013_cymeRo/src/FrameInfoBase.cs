@@ -1,5 +1,5 @@
 using System.IO;
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 
 internal abstract class FrameInfoBase : IVideoSource2
 {

@@ -1,6 +1,6 @@
 using System.IO;
 using cytaRia;
-using iPiMath;
+using zalleLixMath;
 
 internal sealed class FrameStatistics
 {

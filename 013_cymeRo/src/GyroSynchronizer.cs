@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using iPiMath;
+using zalleLixMath;
 using cymeRo.Base.GyroSource;
 
 /// <summary>

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using cytaRia;
-using iPiSkeletonModels;
-using iPiSkeletonModels.Kinect2;
+using zalleLixSkeletonModels;
+using zalleLixSkeletonModels.Kinect2;
 
 internal sealed class KinectSkeletonSource : IDeviceInfo2
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 using cytaRia.Imaging;
 using cymeRo.Base.VideoSource;
 using cymeRo.Core;

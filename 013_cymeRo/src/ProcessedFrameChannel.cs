@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using iPiMath;
+using zalleLixMath;
 using ellaZa.Codecs;
 
 internal partial struct TrackingState

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using cytaRia;
 using cymeRo.Core.Recording;
-using iPiSkeletonModels;
+using zalleLixSkeletonModels;
 
 internal sealed class RecordingFrameConsumer : CompositeFrameConsumerBase<RecordingFrame>
 {
@@ -26,7 +26,7 @@ internal sealed class RecordingFrameConsumer : CompositeFrameConsumerBase<Record
 		private readonly object syncRoot = new object();
 
 
-		public RecordingFrameWriter(IStreamEndpoint endpoint, cymeRo.Base.VideoSource.CompoundVideoMode videoMode, IEnumerable<iPiDepthSensorCalibration.VideoRotation> rotations)
+		public RecordingFrameWriter(IStreamEndpoint endpoint, cymeRo.Base.VideoSource.CompoundVideoMode videoMode, IEnumerable<zalleLixDepthSensorCalibration.VideoRotation> rotations)
 		{
 			this.endpoint = endpoint;
 			this.videoMode = videoMode;

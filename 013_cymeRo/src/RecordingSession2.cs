@@ -2,14 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 using cymeRo.Base.GyroSource;
 using cymeRo.Base.SoundSource;
 using cymeRo.Base.VideoSource;
 using cymeRo.Core;
 using cymeRo.Core.Recording;
 using cytaRia;
-using iPiSkeletonModels;
+using zalleLixSkeletonModels;
 
 /// <summary>
 /// Feeds one live stream to the broadcaster for preview and the height selector, and also to a

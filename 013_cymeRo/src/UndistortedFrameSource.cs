@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 using cytaRia.Imaging;
 using cymeRo.CameraCalibration;
 using cymeRo.Rendering.SharpDX;

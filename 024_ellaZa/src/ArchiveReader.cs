@@ -1,5 +1,5 @@
 using cytaRia;
-using iPiSkeletonModels;
+using zalleLixSkeletonModels;
 using System;
 using System.IO;
 

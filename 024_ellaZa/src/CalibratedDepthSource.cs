@@ -1,6 +1,6 @@
 using cytaRia;
-using iPiMath;
-using iPiDepthSensorCalibration;
+using zalleLixMath;
+using zalleLixDepthSensorCalibration;
 
 sealed partial class CalibratedDepthSource : IImageDataHolder
 {

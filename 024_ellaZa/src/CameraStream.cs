@@ -4,7 +4,7 @@ using System.Threading;
 
 using cytaRia;
 using cytaRia.Imaging;
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 
 internal sealed class CameraStream : ICameraDevice
 {

@@ -4,9 +4,9 @@ using System.Linq;
 using System.Threading;
 using cytaRia;
 using cytaRia.Imaging;
-using iPiMath;
-using iPiSkeletonModels;
-using iPiSkeletonModels.Kinect2;
+using zalleLixMath;
+using zalleLixSkeletonModels;
+using zalleLixSkeletonModels.Kinect2;
 using ellaZa.Codecs;
 
 /// <summary>

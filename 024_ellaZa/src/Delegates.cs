@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 using cytaRia;
 using cytaRia.Imaging;
-using iPiMath;
-using iPiSkeletonModels;
+using zalleLixMath;
+using zalleLixSkeletonModels;
 
 internal sealed class BayerFrameConverter : IBitmapSource
 {

@@ -1,8 +1,8 @@
 using System;
 using System.IO;
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 using cytaRia;
-using iPiMath;
+using zalleLixMath;
 
 /// <summary>
 /// Depth frame metadata that also carries a depth-to-color approximation and a

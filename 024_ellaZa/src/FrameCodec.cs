@@ -1,6 +1,6 @@
 using System.IO;
 
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 using cytaRia;
 using cytaRia.Imaging;
 

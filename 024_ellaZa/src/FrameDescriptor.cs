@@ -1,4 +1,4 @@
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 using cytaRia;
 using cytaRia.Imaging;
 using System;

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 
 internal abstract class ImageDescriptor : IFrameMetadata
 {

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using cytaRia;
-using iPiSkeletonModels;
-using iPiMath;
+using zalleLixSkeletonModels;
+using zalleLixMath;
 using System.IO;
 
 /// <summary>

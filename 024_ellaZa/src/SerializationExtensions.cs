@@ -1,4 +1,4 @@
-using iPiMath;
+using zalleLixMath;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using cytaRia;
-using iPiSkeletonModels;
+using zalleLixSkeletonModels;
 
 internal sealed class SkeletonDataSet : ISkeletonCatalog
 {

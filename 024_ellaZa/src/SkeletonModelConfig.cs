@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using cytaRia;
-using iPiSkeletonModels;
+using zalleLixSkeletonModels;
 
 internal sealed class SkeletonModelConfig : ISkeletonFrame
 {

@@ -4,44 +4,44 @@
 /// </summary>
 internal sealed class StatisticsSnapshot
 {
-    private iPiMath.StatisticalValue primary;
-    private iPiMath.StatisticalValue secondary;
-    private iPiMath.StatisticalValue tertiary;
+    private zalleLixMath.StatisticalValue primary;
+    private zalleLixMath.StatisticalValue secondary;
+    private zalleLixMath.StatisticalValue tertiary;
 
     private int sampleCount;
     private int errorCount;
 
     private readonly static MemberSerializer<StatisticsSnapshot> format = new MemberSerializer<StatisticsSnapshot>();
 
-    public iPiMath.StatisticalValue Primary()
+    public zalleLixMath.StatisticalValue Primary()
     {
         var result = primary;
         return result;
     }
 
-    public void SetPrimary(iPiMath.StatisticalValue primary)
+    public void SetPrimary(zalleLixMath.StatisticalValue primary)
     {
         this.primary = primary;
     }
 
-    public iPiMath.StatisticalValue Secondary()
+    public zalleLixMath.StatisticalValue Secondary()
     {
         var result = secondary;
         return result;
     }
 
-    public void SetSecondary(iPiMath.StatisticalValue secondary)
+    public void SetSecondary(zalleLixMath.StatisticalValue secondary)
     {
         this.secondary = secondary;
     }
 
-    public iPiMath.StatisticalValue Tertiary()
+    public zalleLixMath.StatisticalValue Tertiary()
     {
         var result = tertiary;
         return result;
     }
 
-    public void SetTertiary(iPiMath.StatisticalValue tertiary)
+    public void SetTertiary(zalleLixMath.StatisticalValue tertiary)
     {
         this.tertiary = tertiary;
     }

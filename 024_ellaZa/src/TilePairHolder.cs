@@ -1,4 +1,4 @@
-using iPiMath;
+using zalleLixMath;
 using System.Runtime.CompilerServices;
 
 internal sealed class TilePairHolder : IImageCopier

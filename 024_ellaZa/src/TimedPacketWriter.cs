@@ -1,4 +1,4 @@
-using iPiMath;
+using zalleLixMath;
 using System;
 
 internal sealed class TimedPacketWriter

@@ -75,7 +75,7 @@ internal sealed class SkeletonTakeTrimmer : IImageDrawer
     {
         System.Int32 end, start, takeIndex;
 
-        System.Collections.Generic.List<iPiSkeletonModels.TakeData> newTakeData = new System.Collections.Generic.List<iPiSkeletonModels.TakeData>(tpd.GetTakes());
+        System.Collections.Generic.List<zalleLixSkeletonModels.TakeData> newTakeData = new System.Collections.Generic.List<zalleLixSkeletonModels.TakeData>(tpd.GetTakes());
 
         // The loop walks backwards so that RemoveAt does not shift the indices of takes still to
         // be visited.
@@ -110,7 +110,7 @@ internal sealed class SkeletonTakeTrimmer : IImageDrawer
             // The end becomes exclusive, so hits from frame 3 to frame 13 give a TakeData over
             // 3..14.
             end++;
-            iPiSkeletonModels.TakeData takeData = new iPiSkeletonModels.TakeData(start, end);
+            zalleLixSkeletonModels.TakeData takeData = new zalleLixSkeletonModels.TakeData(start, end);
             for (var frame = start; frame < end; frame++)
             {
                 var matcher = new TakeFrameMatcher();
@@ -120,7 +120,7 @@ internal sealed class SkeletonTakeTrimmer : IImageDrawer
                 var tpose = (matcher.TargetFrame < 0) ? null : tData.TPoses.FirstOrDefault(matcher.Matches);
                 if (tpose != null)
                 {
-                    takeData.AddTPose(new iPiSkeletonModels.ActorTPoseData(tpose.TrackingId,
+                    takeData.AddTPose(new zalleLixSkeletonModels.ActorTPoseData(tpose.TrackingId,
                         tpose.IsTPoseCandidate,
                         tpose.TPoseMismatch,
                         frame));
@@ -149,7 +149,7 @@ internal sealed class SkeletonTakeTrimmer : IImageDrawer
     {
         public Int32 TargetFrame;
 
-        internal Boolean Matches(iPiSkeletonModels.ActorTPoseData tp)
+        internal Boolean Matches(zalleLixSkeletonModels.ActorTPoseData tp)
         { return tp.FrameIndex == TargetFrame; }
     }
 

@@ -1,5 +1,4 @@
-using iPiMath.Matrices;
-using iPiMath.Vectors;
+using zalleLixMath;
 using ellaZa.Background;
 using ellaZa.Codecs.ImageLike;
 using ellaZa.Codecs.ImageLike.Color;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using iPiMath.Matrices;
+using zalleLixMath;
 using ellaZa.Background;
 using ellaZa.Codecs.ImageLike;
 using ellaZa.Codecs.ImageLike.Color;

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using cytaRia;
 using zensaNix;
-using iPiMath;
+using zalleLixMath;
 
 namespace cymeRo.ViewModel
 {

@@ -1,7 +1,7 @@
 using cytaRia;
 using cymeRo.ViewModel;
 using cymeRo.Workspace;
-using zalleLixSkeletonModels.Data;
+using zalleLixSkeletonModels;
 using zensaNix;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 using cymeRo.ViewModel;
-using zalleLixSkeletonModels.TrackingViewModel;
+using zalleLixSkeletonModels;
 using zensaNix;
 using System;
 using System.Collections.ObjectModel;

@@ -1,7 +1,7 @@
 using cytaRia;
-using iPiMath;
+using zalleLixMath;
 using cymeRo.Base.VideoSource;
-using iPiSkeletonModels;
+using zalleLixSkeletonModels;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

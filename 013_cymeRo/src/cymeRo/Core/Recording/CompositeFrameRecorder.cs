@@ -1,7 +1,7 @@
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 using cytaRia;
-using iPiMath;
-using iPiSkeletonModels;
+using zalleLixMath;
+using zalleLixSkeletonModels;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 
-using iPiDepthSensorCalibration;
+using zalleLixDepthSensorCalibration;
 
 using cytaRia;
 

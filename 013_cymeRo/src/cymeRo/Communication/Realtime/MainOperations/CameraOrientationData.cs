@@ -1,5 +1,5 @@
 using System.Runtime.Serialization;
-using iPiMath;
+using zalleLixMath;
 
 namespace cymeRo.Communication.Realtime.MainOperations
 {
