@@ -1,6 +1,4 @@
 using cymeRo.Base;
-using cymeRo.Base.Sensors;
-using cymeRo.Base.ViewModels;
 using Intel.RealSense;
 using System.Windows;
 

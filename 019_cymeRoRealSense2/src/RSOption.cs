@@ -32,6 +32,20 @@ namespace cymeRo.RealSense2 {
 		}
 
 		/// <summary>
+		/// Wraps an option of a device sensor; value names come from the sensor.
+		/// </summary>
+		public static RSOption CreateForSensor(Sensor sensor, Option key) {
+			return new RSOption(sensor.Options[key], sensor.Options.OptionValueDescription, key.ToString());
+		}
+
+		/// <summary>
+		/// Wraps an option of a processing block (filter); value names come from the block.
+		/// </summary>
+		public static RSOption CreateForProcessingBlock(ProcessingBlock block, Option key) {
+			return new RSOption(block.Options[key], block.Options.OptionValueDescription, block.GetType().Name + "/" + key);
+		}
+
+		/// <summary>
 		/// Gets option key.
 		/// </summary>
 		public Option Key => impl.Key;

@@ -128,7 +128,7 @@ namespace cymeRo.RealSense2
             this.trace = new TraceWriter(
                 (deviceModel?.Name ?? deviceModelName) + " [Device=" + DevicePath + "]");
 
-            this.statusAndErrorMessagePair = new StatusAndErrorMessagePair<VideoSourceStatus>((object)this, VideoSourceStatus.Unavailable);
+            this.statusAndErrorMessagePair = new StatusAndErrorMessagePair<VideoSourceStatus>((object)this, VideoSourceStatus.Error);
 
             this.sensorHandler = new SensorHandler(context, device, trace);
             SupportedModes = sensorHandler.EnumerateVideoModes().ToList().AsReadOnly();
@@ -206,12 +206,12 @@ namespace cymeRo.RealSense2
         }
 
         /// <summary>
-        /// A source that is already Unavailable is left alone so its existing error message is
+        /// A source that is already in Error is left alone so its existing error message is
         /// kept.
         /// </summary>
         internal void MarkAsDisconnected()
         {
-            if (Status != VideoSourceStatus.Unavailable)
+            if (Status != VideoSourceStatus.Error)
             {
                 Deinit();
                 statusAndErrorMessagePair.SetError(Resources.ConnectionLost);
@@ -250,7 +250,7 @@ namespace cymeRo.RealSense2
         public event EventHandler<FrameReadyArgs> SecondaryFrameReady;
 
         /// <summary>
-        /// A started source is closed before reopening in the new mode; an Unavailable source never
+        /// A started source is closed before reopening in the new mode; a source in Error never
         /// opens.
         /// </summary>
         public bool Init(VideoMode mode)
@@ -262,10 +262,10 @@ namespace cymeRo.RealSense2
 
             switch (Status)
             {
-                case VideoSourceStatus.Started:
+                case VideoSourceStatus.Initialized:
                     sensorHandler.Close();
                     break;
-                case VideoSourceStatus.Unavailable:
+                case VideoSourceStatus.Error:
                     return false;
             }
 
@@ -277,7 +277,7 @@ namespace cymeRo.RealSense2
                 }
                 // Opening succeeded, so any firmware warning is cleared while the source is in
                 // use.
-                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Started);
+                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initialized);
                 statusAndErrorMessagePair.ClearWarning();
                 return true;
             }
@@ -289,7 +289,7 @@ namespace cymeRo.RealSense2
 
         public void Deinit()
         {
-            if (Status == VideoSourceStatus.Started)
+            if (Status == VideoSourceStatus.Initialized)
             {
                 sensorHandler.Close();
                 SetReadyStatus();
@@ -342,7 +342,7 @@ namespace cymeRo.RealSense2
             if (Status == VideoSourceStatus.Streaming)
             {
                 sensorHandler.Stop();
-                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Started);
+                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initialized);
             }
         }
 
@@ -521,12 +521,12 @@ namespace cymeRo.RealSense2
             var approximator = new DepthToColorApproximator(depthInfo, colorInfo, depthToColorMapper);
 
             return approximator.Approximate(
-                depthInMin: 2500,
-                depthInMax: 500,
-                depthStep: 2500,
-                depthTolerance: 20,
-                gridX: 4,
-                gridY: 4);
+                depthInMillimeters: 2500,
+                stepInMillimeters: 500,
+                boundsInMillimeters: 2500,
+                neighborColumns: 20,
+                offsetX: 4,
+                offsetY: 4);
         }
 
         #endregion
@@ -692,11 +692,11 @@ namespace cymeRo.RealSense2
             IEnumerable<int> values = Enumerable.Range(minValue, (int)opt.Max - minValue + 1);
             IEnumerable<string> stringValues = values.Select(v => opt.GetValueDescription(v));
 
-            var propUsage = PropertyUsage.Enabled;
-            // Only the visual preset is flagged available and real-time, in addition to enabled.
+            var propUsage = PropertyUsage.Local;
+            // Only the visual preset is flagged easily accessible, in addition to local.
             if (key == Intel.RealSense.Option.VisualPreset)
             {
-                propUsage |= PropertyUsage.Available | PropertyUsage.RealTime;
+                propUsage |= PropertyUsage.EasilyAccessible;
             }
 
             var prop = new EnumerationProperty(opt.Name, (int)opt.Default, values.Cast<object>().ToArray(), stringValues.ToArray(),

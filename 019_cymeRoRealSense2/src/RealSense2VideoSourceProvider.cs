@@ -37,11 +37,11 @@ namespace cymeRo.RealSense2
                 // should have the same bitness as zalleLixCapture:
                 // cymeRo.dll is 32-bit only, if zalleLixCapture is x86.
 
-                return ProviderAvailability.Available;
+                return ProviderAvailability.NoInstallationRequired;
             }
 
             message = Resources.ProviderStatusUnsupportedOS;
-            return ProviderAvailability.OperatingSystemUnsupported;
+            return ProviderAvailability.NotSupportedForThisOsVersion;
         }
 
         public override string Name => Resources.ProviderName;

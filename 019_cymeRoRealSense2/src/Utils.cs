@@ -212,10 +212,10 @@ namespace cymeRo.RealSense2
         {
             switch (format)
             {
-                case Format.Z16: return VideoFormat.DEPTH;
-                case Format.Yuyv: return VideoFormat.YUYV;
-                case Format.Bgr8: return VideoFormat.BGR24;
-                case Format.Rgb8: return VideoFormat.RGB24;
+                case Format.Z16: return VideoFormat.Depth;
+                case Format.Yuyv: return VideoFormat.Yuyv;
+                case Format.Bgr8: return VideoFormat.BitmapBgr24;
+                case Format.Rgb8: return VideoFormat.BitmapRgb24;
                 // Only these four formats have a VideoFormat mapping; anything else throws.
                 default: throw new ArgumentOutOfRangeException(nameof(format));
             }
