@@ -8,6 +8,12 @@ using System.Runtime.InteropServices;
 
 namespace Intel.RealSense
 {
+    /// <summary>
+    /// The native frame callback 019's NativeApi declares; the stand-in never calls it.
+    /// </summary>
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void frame_callback(IntPtr frame, IntPtr user);
+
     public class Frame : IDisposable
     {
         private GCHandle handle;
