@@ -34,6 +34,11 @@ namespace cytaRia
             Write(TraceEventType.Information, null, format, args);
         }
 
+        public void Information(Exception exception, string format, params object[] args)
+        {
+            Write(TraceEventType.Information, exception, format, args);
+        }
+
         public void Warning(string format, params object[] args)
         {
             Write(TraceEventType.Warning, null, format, args);
