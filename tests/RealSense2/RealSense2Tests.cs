@@ -61,7 +61,7 @@ namespace cymeRo.Tests.RealSense2
                 {
                     lock (depthFrames)
                     {
-                        depthFrames.Add(Tuple.Create(e.FrameNumber, e.DataLength, e.Format, BitConverter.ToUInt16(e.DataOrNull, 0)));
+                        depthFrames.Add(Tuple.Create(e.FrameNumber, e.DataLength, e.Format, (int)BitConverter.ToUInt16(e.DataOrNull, 0)));
                         if (depthFrames.Count >= 3 && colorFrames > 0) enough.Set();
                     }
                 };
