@@ -56,9 +56,9 @@ namespace cymeRo.Rendering.SharpDX
         private static Int4 ConvertBackgroundMarker(BackgroundMarkers.BayerMarker marker, VideoFormat format)
         {
             switch (format) {
-                case VideoFormat.BayerRGGB8:
+                case VideoFormat.BayerRggb:
                     return new Int4(marker.R, marker.G1, marker.G2, marker.B);
-                case VideoFormat.BayerGRBG8:
+                case VideoFormat.BayerGrbg:
                     // A GRBG cell is laid out G, R, B, G, so the R, G1, G2, B marker is rearranged
                     // into sensor order.
                     return new Int4(marker.G1, marker.R, marker.B, marker.G2);

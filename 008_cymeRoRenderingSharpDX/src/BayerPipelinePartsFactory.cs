@@ -5,7 +5,7 @@ using cymeRo.Base.VideoSource;
 namespace cymeRo.Rendering.SharpDX
 {
     /// <summary>
-    /// Supplies the pipeline parts for BayerRGGB8 and BayerGRBG8 frames and rejects any other
+    /// Supplies the pipeline parts for BayerRggb and BayerGrbg frames and rejects any other
     /// format.
     /// </summary>
     internal class BayerPipelinePartsFactory : IPipelinePartsFactory
@@ -34,7 +34,7 @@ namespace cymeRo.Rendering.SharpDX
 
         private static void CheckFormatSupported(RenderChannelDescriptor descriptor)
         {
-            if (descriptor.Channel.Format != VideoFormat.BayerGRBG8 && descriptor.Channel.Format != VideoFormat.BayerRGGB8) {
+            if (descriptor.Channel.Format != VideoFormat.BayerGrbg && descriptor.Channel.Format != VideoFormat.BayerRggb) {
                 var reason = $"Invalid video format {descriptor.Channel.Format}.";
                 throw new ArgumentOutOfRangeException($"{nameof(descriptor)}.{nameof(descriptor.Channel)}.{nameof(descriptor.Channel.Format)}", reason);
             }

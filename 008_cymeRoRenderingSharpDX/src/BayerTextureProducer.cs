@@ -41,9 +41,9 @@ namespace cymeRo.Rendering.SharpDX
         private static string GetShaderName(VideoFormat format)
         {
             switch (format) {
-                case VideoFormat.BayerRGGB8:
+                case VideoFormat.BayerRggb:
                     return "BayerRggbToColor";
-                case VideoFormat.BayerGRBG8:
+                case VideoFormat.BayerGrbg:
                     return "BayerGrbgToColor";
                 default:
                     throw new ArgumentOutOfRangeException(nameof(format), $"Invalid video format {format}.");

@@ -39,7 +39,7 @@ namespace cymeRo.Rendering.SharpDX
 
             effect.Parameters["ImageWidth"].SetValue(descriptor.Resolution.Width);
             effect.Parameters["ImageHeight"].SetValue(descriptor.Resolution.Height);
-            // backgroundMarker must be non-null, and the format must be Bitmap24 or Bitmap32.
+            // backgroundMarker must be non-null, and the format must be BitmapBgr24 or BitmapRgb24.
             effect.Parameters["BackgroundMarker"].SetValue(ConvertBackgroundMarker(backgroundMarker, descriptor.Format));
 
             // The output uses 3 bytes per pixel.
@@ -54,11 +54,11 @@ namespace cymeRo.Rendering.SharpDX
         private static Int3 ConvertBackgroundMarker(BackgroundMarkers.RgbMarker marker, VideoFormat format)
         {
             switch (format) {
-                case VideoFormat.Bitmap24:
-                    // Bitmap24 pixels are stored B, G, R, so the marker is swapped to match.
-                    // Bitmap32 keeps R, G, B.
+                case VideoFormat.BitmapBgr24:
+                    // BitmapBgr24 pixels are stored B, G, R, so the marker is swapped to match.
+                    // BitmapRgb24 keeps R, G, B.
                     return new Int3(marker.B, marker.G, marker.R);
-                case VideoFormat.Bitmap32:
+                case VideoFormat.BitmapRgb24:
                     return new Int3(marker.R, marker.G, marker.B);
                 default:
                     throw new ArgumentOutOfRangeException(nameof(format));

@@ -5,7 +5,7 @@ using cymeRo.Base.VideoSource;
 namespace cymeRo.Rendering.SharpDX
 {
     /// <summary>
-    /// Supplies the pipeline parts for Bitmap24 and Bitmap32 frames and rejects any other format.
+    /// Supplies the pipeline parts for BitmapBgr24 and BitmapRgb24 frames and rejects any other format.
     /// </summary>
     internal class BitmapPipelinePartsFactory : IPipelinePartsFactory
     {
@@ -36,7 +36,7 @@ namespace cymeRo.Rendering.SharpDX
         /// </summary>
         private static void CheckFormatSupported(RenderChannelDescriptor descriptor)
         {
-            if (descriptor.Channel.Format != VideoFormat.Bitmap24 && descriptor.Channel.Format != VideoFormat.Bitmap32) {
+            if (descriptor.Channel.Format != VideoFormat.BitmapBgr24 && descriptor.Channel.Format != VideoFormat.BitmapRgb24) {
                 var message = $"Invalid video format {descriptor.Channel.Format}.";
                 throw new ArgumentOutOfRangeException($"{nameof(descriptor)}.{nameof(descriptor.Channel)}.{nameof(descriptor.Channel.Format)}", message);
             }

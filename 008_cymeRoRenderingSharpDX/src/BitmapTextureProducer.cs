@@ -45,9 +45,9 @@ namespace cymeRo.Rendering.SharpDX
         {
             switch (inputFormat)
             {
-                case VideoFormat.BGR24:
+                case VideoFormat.BitmapBgr24:
                     return "BGR";
-                case VideoFormat.RGB24:
+                case VideoFormat.BitmapRgb24:
                     return "RGB";
                 default:
                     throw new ArgumentOutOfRangeException(nameof(inputFormat));

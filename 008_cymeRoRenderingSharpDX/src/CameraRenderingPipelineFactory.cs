@@ -57,21 +57,21 @@ namespace cymeRo.Rendering.SharpDX
             // One parts factory instance serves both Bayer layouts; the same applies to the two
             // 24-bit orders.
             var bayerPartsFactory = new BayerPipelinePartsFactory();
-            pipelineParts.Add(VideoFormat.BayerRG8, bayerPartsFactory);
-            pipelineParts.Add(VideoFormat.BayerBG8, bayerPartsFactory);
+            pipelineParts.Add(VideoFormat.BayerRggb, bayerPartsFactory);
+            pipelineParts.Add(VideoFormat.BayerGrbg, bayerPartsFactory);
 
             var bitmapPartsFactory = new BitmapPipelinePartsFactory();
-            pipelineParts.Add(VideoFormat.BGR24, bitmapPartsFactory);
-            pipelineParts.Add(VideoFormat.RGB24, bitmapPartsFactory);
+            pipelineParts.Add(VideoFormat.BitmapBgr24, bitmapPartsFactory);
+            pipelineParts.Add(VideoFormat.BitmapRgb24, bitmapPartsFactory);
 
             var jpegPartsFactory = new JpegPipelinePartsFactory();
-            pipelineParts.Add(VideoFormat.MJPEG, jpegPartsFactory);
+            pipelineParts.Add(VideoFormat.Jpeg, jpegPartsFactory);
 
             var yuyvPartsFactory = new YuyvPipelinePartsFactory();
-            pipelineParts.Add(VideoFormat.YUYV, yuyvPartsFactory);
+            pipelineParts.Add(VideoFormat.Yuyv, yuyvPartsFactory);
 
             var depthPartsFactory = new DepthPipelinePartsFactory(colorTable);
-            pipelineParts.Add(VideoFormat.Depth16Bits, depthPartsFactory);
+            pipelineParts.Add(VideoFormat.Depth, depthPartsFactory);
             
             pipelinePartsFactoriesByFormat = pipelineParts;
         }

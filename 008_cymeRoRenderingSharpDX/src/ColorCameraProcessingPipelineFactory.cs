@@ -32,10 +32,10 @@ namespace cymeRo.Rendering.SharpDX
             var bitmapPartsFactory = new BitmapPipelinePartsFactory();
 
             pipelinePartsFactoriesByFormat = new Dictionary<VideoFormat, IPipelinePartsFactory> {
-                { VideoFormat.BayerGRBG8, bayerPartsFactory },
-                { VideoFormat.BayerRGGB8, bayerPartsFactory },
-                { VideoFormat.Bitmap24, bitmapPartsFactory },
-                { VideoFormat.Bitmap32, bitmapPartsFactory },
+                { VideoFormat.BayerGrbg, bayerPartsFactory },
+                { VideoFormat.BayerRggb, bayerPartsFactory },
+                { VideoFormat.BitmapBgr24, bitmapPartsFactory },
+                { VideoFormat.BitmapRgb24, bitmapPartsFactory },
                 { VideoFormat.Jpeg, new JpegPipelinePartsFactory() },
                 { VideoFormat.Yuyv, new YuyvPipelinePartsFactory() }
             };
@@ -68,7 +68,7 @@ namespace cymeRo.Rendering.SharpDX
 
             // Pipelines from this method never subtract a background.
             return new CameraRenderingPipeline<byte[]>(
-                context.Device, destination, frameLoader, frameProducer, textureRenderer, backgroundSubtractor: null);
+                context.Device, destination, frameLoader, frameProducer, textureRenderer, subtractor: null);
         }
 
         public ICameraRenderingPipeline<byte[]> CreateWithBackground(

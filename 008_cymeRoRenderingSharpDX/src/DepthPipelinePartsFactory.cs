@@ -43,7 +43,7 @@ namespace cymeRo.Rendering.SharpDX
 
         private static void CheckFormat(RenderChannelDescriptor descriptor)
         {
-            if (descriptor.Channel.Format != VideoFormat.Depth16Bits)
+            if (descriptor.Channel.Format != VideoFormat.Depth)
             {
                 throw new ArgumentOutOfRangeException(nameof(descriptor) + "." +
                     nameof(RenderChannelDescriptor.Channel) + "." + nameof(ChannelDescriptor.Format),

@@ -11,7 +11,7 @@ namespace cymeRo.Rendering.SharpDX
     /// </summary>
     internal class JpegPipelinePartsFactory : IPipelinePartsFactory
     {
-        private const VideoFormat BITMAP_FORMAT = VideoFormat.BGR24;
+        private const VideoFormat BITMAP_FORMAT = VideoFormat.BitmapBgr24;
 
         /// <summary>
         /// This must match BITMAP_FORMAT's byte order, because the decoded pixels are passed on as
@@ -78,11 +78,11 @@ namespace cymeRo.Rendering.SharpDX
 
         private static void CheckFormatSupported(RenderChannelDescriptor descriptor)
         {
-            if (descriptor.Channel.Format != VideoFormat.MJPEG)
+            if (descriptor.Channel.Format != VideoFormat.Jpeg)
             {
                 throw new ArgumentOutOfRangeException(nameof(descriptor) + "." + 
                     nameof(RenderChannelDescriptor.Channel) + "." + nameof(ChannelDescriptor.Format),
-                    $"This factory only supports { VideoFormat.MJPEG } format.");
+                    $"This factory only supports { VideoFormat.Jpeg } format.");
             }
         }
     }

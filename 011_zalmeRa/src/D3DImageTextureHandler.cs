@@ -8,6 +8,7 @@ using SharpDX.Direct3D9;
 
 using Surface = SharpDX.Direct3D9.Surface;
 using Texture = SharpDX.Direct3D9.Texture;
+using PresentInterval = SharpDX.Direct3D9.PresentInterval;
 using SharpDX.Toolkit.Graphics;
 using Format = SharpDX.DXGI.Format;
 
