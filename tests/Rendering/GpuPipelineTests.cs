@@ -1,11 +1,12 @@
 using System.IO;
 using System.IO.Compression;
+using cymeRo.Rendering.SharpDX;
 using zalmeRa;
 using Xunit;
 
 namespace cymeRo.Tests.Rendering
 {
-    public class EffectDataProviderTests
+    public class GpuPipelineTests
     {
         /// <summary>
         /// The provider the pipeline factories take: compiled effects from the Shaders folder beside the assembly first,
@@ -14,7 +15,7 @@ namespace cymeRo.Tests.Rendering
         [Fact]
         public void DefaultProviderReadsShadersFolderThenDatZipAndReportsMissingEffect()
         {
-            var asm = typeof(EffectDataProviderTests).Assembly;
+            var asm = typeof(GpuPipelineTests).Assembly;
             var dir = Path.GetDirectoryName(asm.Location);
             var shaders = Path.Combine(dir, "Shaders");
             var dat = Path.Combine(dir, asm.GetName().Name + ".dat");
@@ -43,12 +44,13 @@ namespace cymeRo.Tests.Rendering
         }
 
         /// <summary>
-        /// Without a Direct3D 11 GPU no device is made, so the GPU pipeline factories report unavailable.
+        /// Without a Direct3D 11 GPU no device is made, so the GPU pipeline factories report unavailable and the
+        /// recorder takes its CPU path.
         /// </summary>
         [Fact]
-        public void NoSupportedDeviceWithoutDirect3D11Gpu()
+        public void GpuPipelineFactoriesAreUnavailableWithoutDirect3D11Gpu()
         {
-            Assert.Null(SharpDXFactory.TryCreateSupportedDevice());
+            Assert.False(ColorCameraProcessingPipelineFactory.IsAvailable);
         }
     }
 }
