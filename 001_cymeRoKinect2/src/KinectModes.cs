@@ -14,17 +14,17 @@ namespace cymeRo.Kinect2
 
         public static readonly VideoMode DepthAndColor1080 = new VideoMode(
             FramesPerSecond,
-            new ChannelDescriptor(VideoFormat.Infrared, InfraredResolution),
-            new ChannelDescriptor(VideoFormat.Rgb, VideoResolution.HD1080));
+            new ChannelDescriptor(VideoFormat.Depth, InfraredResolution),
+            new ChannelDescriptor(VideoFormat.BitmapRgb24, VideoResolution.HD1080));
 
         public static readonly VideoMode DepthAndColor540 = new VideoMode(
             FramesPerSecond,
-            new ChannelDescriptor(VideoFormat.Infrared, InfraredResolution),
-            new ChannelDescriptor(VideoFormat.Rgb, new VideoResolution(960, 540)));
+            new ChannelDescriptor(VideoFormat.Depth, InfraredResolution),
+            new ChannelDescriptor(VideoFormat.BitmapRgb24, new VideoResolution(960, 540)));
 
         public static readonly VideoMode DepthOnly = new VideoMode(
             FramesPerSecond,
-            new ChannelDescriptor(VideoFormat.Infrared, InfraredResolution));
+            new ChannelDescriptor(VideoFormat.Depth, InfraredResolution));
 
         /// <summary>
         /// DepthAndColor1080 is declared but not listed here, so only the 540-line colour mode and

@@ -108,7 +108,7 @@ namespace cymeRo.Kinect2
                 trace.Information("Object disposing");
 
                 // This is cleared first so an availability change during disposal does not restore
-                // Inited.
+                // Initialized.
                 isInitialized = false;
 
                 // The handler is detached before closing, so Close does not trigger status updates
@@ -120,7 +120,7 @@ namespace cymeRo.Kinect2
                 }
 
                 ThrowlessSensorStop();
-                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Off);
+                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Unknown);
 
                 // The unmanaged buffers are freed under their frame locks, so any pending flip
                 // task finishes before the memory is released.
@@ -262,7 +262,7 @@ namespace cymeRo.Kinect2
                     }
                 }
 
-                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Inited);
+                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initialized);
                 isInitialized = true;
                 trace.Information("Initialized mode {0}", mode);
                 return true;
@@ -353,9 +353,9 @@ namespace cymeRo.Kinect2
                     trace.Warning(e, $"Exception during {nameof(StopStreaming)}");
                 }
 
-                // Only Streaming goes back to Inited, so an error status set meanwhile is kept.
+                // Only Streaming goes back to Initialized, so an error status set meanwhile is kept.
                 if (Status == VideoSourceStatus.Streaming)
-                    statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Inited);
+                    statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initialized);
  
                 trace.Information("Streaming stopped");
             }
@@ -376,7 +376,7 @@ namespace cymeRo.Kinect2
 
                 CurrentMode = null;
 
-                if (Status != VideoSourceStatus.Error && Status != VideoSourceStatus.Off)
+                if (Status != VideoSourceStatus.Error && Status != VideoSourceStatus.Unknown)
                     statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ready);
 
                 trace.Information("Deinited");
@@ -470,7 +470,7 @@ namespace cymeRo.Kinect2
 
             MultiSourceFrame frame = null;
             var resolution = default(VideoResolution);
-            VideoFormat format = VideoFormat.None;
+            VideoFormat format = VideoFormat.Unknown;
             long timeMilliseconds = 0;
             long? frameNumber = null;
             K2SkeletonFrame skeletonFrame = null;
@@ -515,7 +515,7 @@ namespace cymeRo.Kinect2
 
                     resolution.Width = depthFrame.FrameDescription.Width;
                     resolution.Height = depthFrame.FrameDescription.Height;
-                    format = VideoFormat.Grayscale16bpp;
+                    format = VideoFormat.Depth;
                     depthFrame.CopyFrameDataToIntPtr(sensorDepthBuffer, (uint) depthBuffer.Length);
                 }
             }
@@ -597,7 +597,7 @@ namespace cymeRo.Kinect2
                     return;
 
                 var resolution = default(VideoResolution);
-                VideoFormat format = VideoFormat.None;
+                VideoFormat format = VideoFormat.Unknown;
                 long timeMilliseconds = (long)Math.Round(e.FrameReference.RelativeTime.TotalMilliseconds);
                 long? frameNumber = null;
                 
@@ -740,7 +740,7 @@ namespace cymeRo.Kinect2
                     if (isStreaming)
                         statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Streaming);
                     else if (isInitialized)
-                        statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Inited);
+                        statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initialized);
                     else
                         statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ready);
                 }

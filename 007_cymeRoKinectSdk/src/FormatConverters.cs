@@ -6,12 +6,12 @@ namespace cymeRo.KinectSdk
     internal static class FormatConverters
     {
         /// <summary>
-        /// Every depth format maps to Z16, because the preprocessor always emits two bytes per
+        /// Every depth format maps to Depth, because the preprocessor always emits two bytes per
         /// pixel.
         /// </summary>
         public static VideoFormat ToVideoFormat(this DepthImageFormat depthFormat)
         {
-            return VideoFormat.Z16;
+            return VideoFormat.Depth;
         }
 
         /// <summary>
@@ -30,13 +30,13 @@ namespace cymeRo.KinectSdk
         public static VideoFormat ToVideoFormat(this ColorImageFormat colorFormat)
         {
             // Only the three listed 640x480 color formats are recognized; all other formats,
-            // including higher resolutions, map to Undefined.
+            // including higher resolutions, map to Unknown.
             switch (colorFormat)
             {
-                case ColorImageFormat.RgbResolution640x480Fps30:    return VideoFormat.Rgb;
+                case ColorImageFormat.RgbResolution640x480Fps30:    return VideoFormat.BitmapRgb24;
                 case ColorImageFormat.RawBayerResolution640x480Fps30: return VideoFormat.BayerRggb;
                 case ColorImageFormat.YuvResolution640x480Fps15:    return VideoFormat.Yuyv;
-                default: return VideoFormat.Undefined;
+                default: return VideoFormat.Unknown;
             }
         }
     }

@@ -4,8 +4,8 @@ using cymeRo.Base.VideoSource;
 namespace cymeRo.KinectSdk
 {
   /// <summary>
-  /// Every mode captures depth as Depth16 at the given resolution; modes with RGB add a colour
-  /// channel that is always VGA Rgb24, whatever the depth resolution.
+  /// Every mode captures depth as Depth at the given resolution; modes with RGB add a colour
+  /// channel that is always VGA BitmapRgb24, whatever the depth resolution.
   /// </summary>
   internal static class KinectModes
   {
@@ -17,7 +17,7 @@ namespace cymeRo.KinectSdk
     public static readonly IEnumerable<VideoMode> All = new[] {VGAat30withRgb, VGAat30withoutRgb, QVGAat30withRgb, QVGAat30withoutRgb};
 
     private static VideoMode KinectMode(VideoResolution resolution, int framesPerSecond, bool withRgb)
-      => new VideoMode(framesPerSecond, new ChannelDescriptor(VideoFormat.Depth16, resolution),
-                       withRgb ? new ChannelDescriptor(VideoFormat.Rgb24, VideoResolution.VGA) : null);
+      => new VideoMode(framesPerSecond, new ChannelDescriptor(VideoFormat.Depth, resolution),
+                       withRgb ? new ChannelDescriptor(VideoFormat.BitmapRgb24, VideoResolution.VGA) : null);
   }
 }

@@ -12,31 +12,31 @@ namespace cymeRo.KinectSdk
         /// Hardware property: it is not mapped to ColorCameraSettings, so its descriptor below does
         /// nothing.
         /// </summary>
-        public static RangeProperty ElevationAngle = new RangeProperty(Resources.PropertiesElevationAngle, 0, -27, 27, 1, null, PropertyUsage.Hardware);
+        public static RangeProperty ElevationAngle = new RangeProperty(Resources.PropertiesElevationAngle, 0, -27, 27, 1, null, PropertyUsage.Local);
 
         /// <summary>
         /// AutoGain drives the sensor's AutoExposure flag, and it is the dependency passed to Gain
         /// and Exposure.
         /// </summary>
-        public static readonly BooleanProperty AutoGain = new BooleanProperty(Resources.PropertyAutoGain, true, null, PropertyUsage.Software);
-        public static readonly BooleanProperty AutoWhiteBalance = new BooleanProperty(Resources.PropertyAutoWhiteBalance, true, null, PropertyUsage.Software);
+        public static readonly BooleanProperty AutoGain = new BooleanProperty(Resources.PropertyAutoGain, true, null, PropertyUsage.Local);
+        public static readonly BooleanProperty AutoWhiteBalance = new BooleanProperty(Resources.PropertyAutoWhiteBalance, true, null, PropertyUsage.Local);
 
         /// <summary>
         /// UI values are integers, and the descriptors scale them, e.g. Brightness 2150 becomes
         /// 0.215 and Gain 60 becomes 6.0.
         /// </summary>
-        public static readonly RangeProperty Brightness     = new RangeProperty(Resources.PropertyBrightness,       2150,   0,     10000,  10,     null, PropertyUsage.Software);
-        public static readonly RangeProperty Contrast       = new RangeProperty(Resources.PropertyContrast,         100,   50,     200,    5,      null, PropertyUsage.Software);
-        public static readonly RangeProperty Gain           = new RangeProperty(Resources.PropertyGain,             60,    10,     160,    1,      AutoGain, PropertyUsage.Software);
-        public static readonly RangeProperty Exposure       = new RangeProperty(Resources.PropertyExposure,         330,    5,     4000,   5,      AutoGain, PropertyUsage.Software);
-        public static readonly RangeProperty Gamma          = new RangeProperty(Resources.PropertyGamma,            190,    100,   280,    5,      null, PropertyUsage.Software);
+        public static readonly RangeProperty Brightness     = new RangeProperty(Resources.PropertyBrightness,       2150,   0,     10000,  10,     null, PropertyUsage.Local);
+        public static readonly RangeProperty Contrast       = new RangeProperty(Resources.PropertyContrast,         100,   50,     200,    5,      null, PropertyUsage.Local);
+        public static readonly RangeProperty Gain           = new RangeProperty(Resources.PropertyGain,             60,    10,     160,    1,      AutoGain, PropertyUsage.Local);
+        public static readonly RangeProperty Exposure       = new RangeProperty(Resources.PropertyExposure,         330,    5,     4000,   5,      AutoGain, PropertyUsage.Local);
+        public static readonly RangeProperty Gamma          = new RangeProperty(Resources.PropertyGamma,            190,    100,   280,    5,      null, PropertyUsage.Local);
         /// <summary>
         /// WhiteBalance and Hue take AutoWhiteBalance as their dependency.
         /// </summary>
-        public static readonly RangeProperty WhiteBalance   = new RangeProperty(Resources.PropertyWhiteBalance,     4000,   2700,  6500,   50,      AutoWhiteBalance, PropertyUsage.Software);
-        public static readonly RangeProperty Sharpness      = new RangeProperty(Resources.PropertySharpness,        50,     0,     100,    1,      null, PropertyUsage.Software);
-        public static readonly RangeProperty Hue            = new RangeProperty(Resources.PropertyHue,              0,      -22,   22,     1,      AutoWhiteBalance, PropertyUsage.Software);
-        public static readonly RangeProperty Saturation     = new RangeProperty(Resources.PropertySaturation,       100,    0,     200,    5,      null, PropertyUsage.Software);
+        public static readonly RangeProperty WhiteBalance   = new RangeProperty(Resources.PropertyWhiteBalance,     4000,   2700,  6500,   50,      AutoWhiteBalance, PropertyUsage.Local);
+        public static readonly RangeProperty Sharpness      = new RangeProperty(Resources.PropertySharpness,        50,     0,     100,    1,      null, PropertyUsage.Local);
+        public static readonly RangeProperty Hue            = new RangeProperty(Resources.PropertyHue,              0,      -22,   22,     1,      AutoWhiteBalance, PropertyUsage.Local);
+        public static readonly RangeProperty Saturation     = new RangeProperty(Resources.PropertySaturation,       100,    0,     200,    5,      null, PropertyUsage.Local);
 
         /// <summary>
         /// The value list and label list are parallel, so their order and length must match.
@@ -44,12 +44,12 @@ namespace cymeRo.KinectSdk
         public static readonly EnumerationProperty BacklightCompensation = new EnumerationProperty(Resources.PropertyBacklightCompensationMode,
             BacklightCompensationMode.AverageBrightness,
             new object[] { BacklightCompensationMode.AverageBrightness, BacklightCompensationMode.CenterOnly, BacklightCompensationMode.CenterPriority, BacklightCompensationMode.LowlightsPriority },
-            new[] { Resources.AverageBrightness, Resources.CenterOnly, Resources.CenterPriority, Resources.LowlightsPriority }, null, PropertyUsage.Software);
+            new[] { Resources.AverageBrightness, Resources.CenterOnly, Resources.CenterPriority, Resources.LowlightsPriority }, null, PropertyUsage.Local);
 
         public static readonly EnumerationProperty AntiFlicker = new EnumerationProperty(Resources.PropertyAntiFlicker,
             PowerLineFrequency.Disabled,
             new object[] { PowerLineFrequency.Disabled, PowerLineFrequency.FiftyHertz, PowerLineFrequency.SixtyHertz  },
-            new[] { Resources.DisableAntiFlicker, Resources.AntiFlicker50Hz, Resources.AntiFlicker60Hz }, null, PropertyUsage.Software);
+            new[] { Resources.DisableAntiFlicker, Resources.AntiFlicker50Hz, Resources.AntiFlicker60Hz }, null, PropertyUsage.Local);
 
         /// <summary>
         /// Pairs a UI property with functions that copy its value to and from ColorCameraSettings.

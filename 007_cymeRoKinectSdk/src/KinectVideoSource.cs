@@ -56,7 +56,7 @@ namespace cymeRo.KinectSdk
 		{
 			this.trace = new TraceWriter(String.Format("{0} [Device={1}]", typeof(KinectVideoSource).FullName, kinectSensor.DeviceConnectionId));
 			this.trace.Information("Object creating");
-			this.statusAndErrorMessagePair = new StatusAndErrorMessagePair<VideoSourceStatus>(this, VideoSourceStatus.Failed);
+			this.statusAndErrorMessagePair = new StatusAndErrorMessagePair<VideoSourceStatus>(this, VideoSourceStatus.Error);
 
 			this.kinectSensor = kinectSensor;
 			this.dispatcherThread = dispatcherThread;
@@ -65,7 +65,7 @@ namespace cymeRo.KinectSdk
 			this.isForWindows = kinectSensor.DeviceConnectionId.StartsWith(@"USB\VID_045E&PID_02C2", StringComparison.InvariantCultureIgnoreCase);
 			this.elevationAngleBackgroundChanger = new BackgroundChanger<int>(SetElevationAngle, TimeSpan.FromSeconds(1));
 
-			this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Unavailable);
+			this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ready);
 			{
 				this.kinectSensor.DepthFrameReady += OnDepthFrameReady;
 				this.kinectSensor.ColorFrameReady += OnColorFrameReady;
@@ -102,7 +102,7 @@ namespace cymeRo.KinectSdk
 				// locks also wait out any callback still copying a frame.
 				this.kinectSensor.DepthFrameReady -= this.OnDepthFrameReady;
 				this.kinectSensor.ColorFrameReady -= this.OnColorFrameReady;
-				this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.NotConnected);
+				this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Unknown);
 				lock (this.depthSyncObj)
 				{
 					if (this.sensorDepthBuffer != IntPtr.Zero)
@@ -219,7 +219,7 @@ namespace cymeRo.KinectSdk
 						return false;
 					}
 				}
-				this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ok);
+				this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initialized);
 				this.trace.Information("Initialized mode {0}", mode);
 				return true;
 			}
@@ -256,7 +256,7 @@ namespace cymeRo.KinectSdk
 					this.statusAndErrorMessagePair.SetError(ex);
 					return false;
 				}
-				this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Working);
+				this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Streaming);
 				this.isStreaming = true;
 				// Tilt is reapplied here because SetElevationAngle does nothing while the sensor
 				// is not running.
@@ -281,9 +281,9 @@ namespace cymeRo.KinectSdk
 				{
 					this.trace.Warning(ex, "Exception during StopStreaming");
 				}
-				// Only Working falls back to Ok; an error or other status set meanwhile is kept.
-				if (this.Status == VideoSourceStatus.Working)
-					this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ok);
+				// Only Streaming falls back to Initialized; an error or other status set meanwhile is kept.
+				if (this.Status == VideoSourceStatus.Streaming)
+					this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initialized);
 				this.trace.Information("Streaming stopped");
 			}
 		}
@@ -296,10 +296,10 @@ namespace cymeRo.KinectSdk
 				this.trace.Information("Deiniting");
 				this.ThrowlessSensorStop();
 				this.CurrentMode = null;
-				// Failed and NotConnected are kept so Deinit does not hide an error or a
-				// disconnect.
-				if (this.Status != VideoSourceStatus.Failed && this.Status != VideoSourceStatus.NotConnected)
-					this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Unavailable);
+				// Error and Unknown are kept so Deinit does not hide an error or a
+				// disposal.
+				if (this.Status != VideoSourceStatus.Error && this.Status != VideoSourceStatus.Unknown)
+					this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ready);
 				this.trace.Information("Deinited");
 			}
 		}
@@ -629,7 +629,7 @@ namespace cymeRo.KinectSdk
 				var status = this.kinectSensor.Status;
 				this.trace.Information("Sensor status changed: new value = {0}, old value = {1}", status, this.oldStatus);
 				// Any bad sensor status stops the sensor and turns into an error; recovery to
-				// Working, Ok or Unavailable happens only on the transition from a bad status to a
+				// Streaming, Initialized or Ready happens only on the transition from a bad status to a
 				// good one.
 				if (!status.IsOk())
 				{
@@ -639,16 +639,16 @@ namespace cymeRo.KinectSdk
 				}
 				else if (this.oldStatus == null)
 				{
-					this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Unavailable);
+					this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ready);
 				}
 				else if (!this.oldStatus.Value.IsOk())
 				{
 					if (this.isStreaming)
-						this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Working);
+						this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Streaming);
 					else if (this.kinectSensor.IsRunning)
-						this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ok);
+						this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initialized);
 					else
-						this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Unavailable);
+						this.statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ready);
 				}
 				this.oldStatus = status;
 			}

@@ -33,7 +33,7 @@ namespace cymeRo.KinectSdk
       if (requiredVersion.IsCompatibleWith(actualVersion))
       {
         message = string.Empty;
-        return ProviderAvailability.Available;
+        return ProviderAvailability.Installed;
       }
 
       // A failed check on an OS older than Windows 7 reports NotSupported, even if some SDK is
@@ -45,7 +45,7 @@ namespace cymeRo.KinectSdk
         if (actualVersion != null)
         {
           message = string.Format(Resources.WrongVersion, Resources.MinRequiredSdkVersion);
-          return ProviderAvailability.WrongVersionInstalled;
+          return ProviderAvailability.WrongVersion;
         }
         else
         {
@@ -56,7 +56,7 @@ namespace cymeRo.KinectSdk
       else
       {
         message = Resources.NotSupportedForThisOsVersion;
-        return ProviderAvailability.NotSupported;
+        return ProviderAvailability.NotSupportedForThisOsVersion;
       }
     }
 

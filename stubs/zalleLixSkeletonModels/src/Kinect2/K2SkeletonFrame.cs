@@ -36,7 +36,14 @@ namespace zalleLixSkeletonModels.Kinect2
                 var body = Bodies[i];
                 if (body == null)
                     continue;
-                var copy = new K2SkeletonBody { TrackingId = body.TrackingId };
+                var copy = new K2SkeletonBody
+                {
+                    TrackingId = body.TrackingId,
+                    LeftHandState = body.LeftHandState,
+                    LeftHandConfidence = body.LeftHandConfidence,
+                    RightHandState = body.RightHandState,
+                    RightHandConfidence = body.RightHandConfidence,
+                };
                 body.JointTrackingStatuses.CopyTo(copy.JointTrackingStatuses, 0);
                 body.JointGlobalPositions.CopyTo(copy.JointGlobalPositions, 0);
                 body.JointGlobalRotations.CopyTo(copy.JointGlobalRotations, 0);
@@ -56,6 +63,17 @@ namespace zalleLixSkeletonModels.Kinect2
         public const int JointCount = 25;
 
         public ulong TrackingId { get; set; }
+
+        /// <summary>
+        /// The hands as the Kinect v2 SDK reports them (001 passes them on).
+        /// </summary>
+        public Microsoft.Kinect.HandState LeftHandState { get; set; }
+
+        public Microsoft.Kinect.TrackingConfidence LeftHandConfidence { get; set; }
+
+        public Microsoft.Kinect.HandState RightHandState { get; set; }
+
+        public Microsoft.Kinect.TrackingConfidence RightHandConfidence { get; set; }
 
         public TrackingStatus[] JointTrackingStatuses { get; } = new TrackingStatus[JointCount];
 

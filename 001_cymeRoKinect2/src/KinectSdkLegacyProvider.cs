@@ -3,16 +3,20 @@ using System.Collections.Generic;
 using System.Linq;
 using cytaRia;
 using cymeRo.Base.VideoSource;
+using cymeRo.Kinect2;
 using cymeRo.Kinect2.Properties;
 using Microsoft.Win32;
 
-namespace cymeRo.Kinect2
+namespace cymeRo.KinectSdkLegacy
 {
-    public class KinectVideoSourceProvider : VideoSourceProviderBase
+    /// <summary>
+    /// The Kinect v2 provider, which the program loads by this assembly and type name.
+    /// </summary>
+    public class KinectSdkLegacyProvider : VideoSourceProviderBase
     {
-        private static readonly TraceWriter trace = new TraceWriter(typeof(KinectVideoSourceProvider));
+        private static readonly TraceWriter trace = new TraceWriter(typeof(KinectSdkLegacyProvider));
 
-        public static readonly IVideoSourceProvider Instance = new KinectVideoSourceProvider();
+        public static readonly IVideoSourceProvider Instance = new KinectSdkLegacyProvider();
 
         public override IReadOnlyList<VideoDeviceModelInfo> SupportedDevices { get; } =
             new[] { KinectVideoSource.DeviceModel };
@@ -20,16 +24,16 @@ namespace cymeRo.Kinect2
         public override IReadOnlyList<string> InstallationItems { get; } =
                         new[] { string.Format(Resources.InstallationItem, Resources.SuggestedSdkVersion) };
 
-        // Prevents a default instance of the KinectVideoSourceProvider class from being created.
+        // Prevents a default instance of the KinectSdkLegacyProvider class from being created.
         // Use Instance field instead.
-        private KinectVideoSourceProvider()
+        private KinectSdkLegacyProvider()
         {
         }
 
         /// <summary>
         /// The exact required SDK version makes the provider available whatever the OS. Otherwise a
         /// 64-bit Windows 8 or later system gets WrongVersion when other v2 versions are installed,
-        /// or CanBeSupported when none are. Any other system gets NotSupported.
+        /// or NotInstalled when none are. Any other system gets NotSupportedForThisOsVersion.
         /// </summary>
         protected override ProviderAvailability CheckAvailabilityImpl(out string message)
         {
@@ -40,7 +44,7 @@ namespace cymeRo.Kinect2
             if (installedVersions.Where(iv => string.Equals(iv, requiredVersion, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault() != null)
             {
                 message = string.Empty;
-                return ProviderAvailability.Available;
+                return ProviderAvailability.Installed;
             }
             else
             {
@@ -53,11 +57,11 @@ namespace cymeRo.Kinect2
                     }
 
                     message = Resources.HowToSupport;
-                    return ProviderAvailability.CanBeSupported;
+                    return ProviderAvailability.NotInstalled;
                 }
 
                 message = Resources.NotSupportedForThisOsVersion;
-                return ProviderAvailability.NotSupported;
+                return ProviderAvailability.NotSupportedForThisOsVersion;
             }
         }
 
