@@ -152,7 +152,7 @@ namespace Microsoft.Kinect
         }
 
         /// <summary>
-        /// As the SDK does, a change of IsAvailable is told on another thread, in the order the changes happened.
+        /// As the SDK does, a change of IsAvailable is told on another thread, in order, with the value it has then.
         /// </summary>
         private void ChangeAvailability(Action change)
         {
@@ -162,7 +162,7 @@ namespace Microsoft.Kinect
                 change();
                 bool isAvailable = isOpen && connected;
                 if (wasAvailable != isAvailable)
-                    eventChain = eventChain.ContinueWith(_ => IsAvailableChanged?.Invoke(this, new IsAvailableChangedEventArgs(isAvailable)));
+                    eventChain = eventChain.ContinueWith(_ => IsAvailableChanged?.Invoke(this, new IsAvailableChangedEventArgs(IsAvailable)));
             }
         }
 

@@ -1,6 +1,6 @@
 // Stand-in file of the zensaNix toolkit: moved from 025_ellaZaWpfTools (ellaZa.WpfTools.DispatcherThread);
 // Dispose joined from its twin in 024_ellaZa/src/__Merged_classes.cs, IsDisposed and CreateTimer added for 020;
-// Invoke and BeginInvoke queue by priority so that they run under Mono too (for 001 and 007).
+// Invoke, BeginInvoke and the loop are written so that they run under Mono too (for 001 and 007).
 namespace zensaNix
 {
     using System;
@@ -48,7 +48,7 @@ namespace zensaNix
             {
                 if (disposed) return;
                 // Dispose runs once under the lock. Shutdown is queued at Send priority and ends
-                // Dispatcher.Run, after which the background thread exits.
+                // the dispatcher loop, after which the background thread exits.
                 dispatcher.BeginInvokeShutdown(DispatcherPriority.Send);
                 disposed = true;
             }
@@ -103,7 +103,9 @@ namespace zensaNix
                 dispatcherCreatedSignal.Set();
             }
 
-            Dispatcher.Run();
+            // What Dispatcher.Run does; Mono's Run shares one frame among all dispatchers, so a second thread would
+            // fail there.
+            Dispatcher.PushFrame(new DispatcherFrame());
         }
     }
 }
