@@ -51,10 +51,10 @@ namespace cymeRo.Kinect4Azure
             switch (imageFormat)
             {
             case ImageFormat.Depth16:
-                return VideoFormat.Depth16u;
+                return VideoFormat.Depth;
             case ImageFormat.ColorMjpg:
-                // MJPG frames are reported as Bgra32, the recorder format after decoding.
-                return VideoFormat.Bgra32;
+                // MJPG frames are handed on undecoded, as JPEG.
+                return VideoFormat.Jpeg;
             default:
                 throw new System.NotSupportedException();
             }

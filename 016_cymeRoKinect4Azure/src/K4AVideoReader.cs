@@ -40,9 +40,9 @@ namespace cymeRo.Kinect4Azure
                 // Only uncompressed colour tracks are converted to BGRA32. MJPEG tracks are left
                 // compressed and handed on as JPEG bytes, matching the MJPEG format chosen in
                 // GetVideoMode.
-                if (config.ColorTrackEnabled && config.ColorResolution != ColorResolution.Off && config.ColorFormat != ImageFormat.ColorMJPG)
+                if (config.ColorTrackEnabled && config.ColorResolution != ColorResolution.Off && config.ColorFormat != ImageFormat.ColorMjpg)
                 {
-                    playback.SetColorConversion(ImageFormat.ColorBGRA32);
+                    playback.SetColorConversion(ImageFormat.ColorBgra32);
                 }
 
                 playback.GetCalibration(out var calibration);
@@ -63,12 +63,12 @@ namespace cymeRo.Kinect4Azure
 
                 // The depth-to-camera table and both depth fields of view are computed once from
                 // the file's calibration. They do not change while reading.
-                DepthToCameraSpaceTable = Helpers.GetDepthToCameraSpaceTable(calibration);
+                DepthToCameraSpaceTable = Helpers.GetDepthToCameraSpaceTable(ref calibration);
                 Helpers.GetActualFovsFromDepthToCameraSpaceTable(DepthToCameraSpaceTable, out depthFovHorizontal, out depthFovVertical);
 
                 // The approximation exists only when the file has a colour track; otherwise it is
                 // null.
-                DepthToColorApproximation = VideoMode.SecondaryChannelDescriptor != null ? Helpers.GetDepthToColorApproximation(calibration) : null;
+                DepthToColorApproximation = VideoMode.SecondaryChannelDescriptor != null ? Helpers.GetDepthToColorApproximation(ref calibration) : null;
             }
             catch (Exception)
             {
@@ -92,8 +92,8 @@ namespace cymeRo.Kinect4Azure
 
             return new VideoMode(
                 FrameRates.ToNumberHz(config.CameraFps),
-                new ChannelDescriptor(VideoFormat.DEPTH, K4AVideoModes.ToResolution(config.DepthMode)),
-                config.ColorTrackEnabled && config.ColorResolution != ColorResolution.Off ? new ChannelDescriptor(config.ColorFormat == ImageFormat.ColorMJPG ? VideoFormat.MJPEG : VideoFormat.BGRA, K4AVideoModes.ToResolution(config.ColorResolution)) : null);
+                new ChannelDescriptor(VideoFormat.Depth, K4AVideoModes.ToResolution(config.DepthMode)),
+                config.ColorTrackEnabled && config.ColorResolution != ColorResolution.Off ? new ChannelDescriptor(config.ColorFormat == ImageFormat.ColorMjpg ? VideoFormat.Jpeg : VideoFormat.BitmapBgr24, K4AVideoModes.ToResolution(config.ColorResolution)) : null);
         }
 
         #region IDisposable Members
@@ -257,7 +257,7 @@ namespace cymeRo.Kinect4Azure
                         // Images with another format, a different size, or more bytes than
                         // rawBuffer holds are dropped instead of being copied. The copy below
                         // therefore never writes past the end of rawBuffer.
-                        if (image != null && (image.Format == ImageFormat.ColorBGRA32 || image.Format == ImageFormat.ColorMJPG) && image.SizeBytes <= rawBuffer.Length &&
+                        if (image != null && (image.Format == ImageFormat.ColorBgra32 || image.Format == ImageFormat.ColorMjpg) && image.SizeBytes <= rawBuffer.Length &&
                             image.WidthPixels == mode.SecondaryChannelDescriptor.Resolution.Width && image.HeightPixels == mode.SecondaryChannelDescriptor.Resolution.Height)
                         {
                             // The native image memory is copied out before the image is disposed
@@ -265,7 +265,7 @@ namespace cymeRo.Kinect4Azure
                             Marshal.Copy(image.Buffer, rawBuffer, 0, image.SizeBytes);
 
                             int colorLength;
-                            if (image.Format == ImageFormat.ColorBGRA32)
+                            if (image.Format == ImageFormat.ColorBgra32)
                             {
                                 // BGRA is packed into 3-byte BGR, so the frame uses the whole
                                 // colorBuffer.

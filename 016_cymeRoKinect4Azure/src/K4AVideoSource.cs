@@ -63,7 +63,7 @@ namespace cymeRo.Kinect4Azure
 
                 trace.Information("Device opened for deviceIndex = " + deviceIndex.ToString(CultureInfo.InvariantCulture));
                 properties = new K4AProperties(device, trace);
-                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initial);
+                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ready);
             }
             else
             {
@@ -93,7 +93,7 @@ namespace cymeRo.Kinect4Azure
                 currentMode = default;
                 properties = default;
 
-                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Closed);
+                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Unknown);
             }
 
             trace.Information("Disposed");
@@ -125,7 +125,7 @@ namespace cymeRo.Kinect4Azure
                             {
                                 HasColor = currentMode != null && currentMode.HasSecondaryChannel
                             };
-                            statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initial);
+                            statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ready);
                         }
                         else
                         {
@@ -206,7 +206,7 @@ namespace cymeRo.Kinect4Azure
             Refresh();
             lock (syncRoot)
             {
-                if (Status == VideoSourceStatus.Error || Status == VideoSourceStatus.Closed)
+                if (Status == VideoSourceStatus.Error || Status == VideoSourceStatus.Unknown)
                 {
                     trace.Warning(string.Format("Cannot initialize mode {0} because current status is {1}.", mode, Status));
                     return false;
@@ -240,7 +240,7 @@ namespace cymeRo.Kinect4Azure
                 // The coordinate mapping is not rebuilt here. UpdateCoordinateMapping must be
                 // called before the table, approximation or depth field-of-view getters are used,
                 // or they throw.
-                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Configured);
+                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initialized);
                 trace.Information(string.Format("Initialized mode {0}", mode));
                 return true;
             }
@@ -261,10 +261,10 @@ namespace cymeRo.Kinect4Azure
                 if (properties != null)
                     properties.HasColor = false;
 
-                // Error and Closed are kept, so Deinit never hides a failure or reopens a disposed
+                // Error and Unknown (disposed) are kept, so Deinit never hides a failure or reopens a disposed
                 // source.
-                if (Status != VideoSourceStatus.Error && Status != VideoSourceStatus.Closed)
-                    statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initial);
+                if (Status != VideoSourceStatus.Error && Status != VideoSourceStatus.Unknown)
+                    statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ready);
 
                 trace.Information("Deinited");
             }
@@ -327,7 +327,7 @@ namespace cymeRo.Kinect4Azure
                 // The loop takes currentMode and device as they are now. A later Init does not
                 // affect a running loop.
                 backgroundLoop = new BackgroundLoop(this, wiredSyncMode);
-                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Started);
+                statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Streaming);
 
                 trace.Information("Streaming started.");
                 return true;
@@ -350,10 +350,10 @@ namespace cymeRo.Kinect4Azure
                     if (device != null && !device.IsDisposed)
                         device.StopCameras();
 
-                    // Only Started falls back to Configured. An Error status set by the loop
+                    // Only Streaming falls back to Initialized. An Error status set by the loop
                     // stays.
-                    if (Status == VideoSourceStatus.Started)
-                        statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Configured);
+                    if (Status == VideoSourceStatus.Streaming)
+                        statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Initialized);
 
                     trace.Information("Streaming stopped.");
                 }
@@ -483,7 +483,7 @@ namespace cymeRo.Kinect4Azure
                             {
                                 trace.Warning(Resources.ConnecionLost);
                                 // The loop ends only when it actually moved the source from
-                                // Started to Error. Otherwise it keeps polling.
+                                // Streaming to Error. Otherwise it keeps polling.
                                 if (SetErrorStatus(Resources.ConnecionLost))
                                     break;
                             }
@@ -520,9 +520,9 @@ namespace cymeRo.Kinect4Azure
             {
                 lock (owner.syncRoot)
                 {
-                    // The error is recorded only while Started. A status already changed by a stop
+                    // The error is recorded only while Streaming. A status already changed by a stop
                     // or another error is left as it is.
-                    if (owner.Status == VideoSourceStatus.Started)
+                    if (owner.Status == VideoSourceStatus.Streaming)
                     {
                         owner.statusAndErrorMessagePair.SetError(errorMessage);
                         return true;
@@ -657,7 +657,7 @@ namespace cymeRo.Kinect4Azure
                 depthToColorApproximation = null;
                 return;
             }
-            depthToColorApproximation = Helpers.GetDepthToColorApproximation(calibration);
+            depthToColorApproximation = Helpers.GetDepthToColorApproximation(ref calibration);
             trace.Information("Depth-to-color approximation:\n{0}", depthToColorApproximation.FormatAsString());
         }
 
@@ -671,7 +671,7 @@ namespace cymeRo.Kinect4Azure
                 return;
             }
             trace.Information(string.Format("Calculating {0} for mode {1}.", nameof(DepthToCameraSpaceTable), currentMode));
-            depthToCameraSpaceTable = Helpers.GetDepthToCameraSpaceTable(calibration);
+            depthToCameraSpaceTable = Helpers.GetDepthToCameraSpaceTable(ref calibration);
             // The depth fields of view are derived from the table, so they change only together
             // with it.
             Helpers.GetActualFovsFromDepthToCameraSpaceTable(depthToCameraSpaceTable, out actualDepthFovHorizontal, out actualDepthFovVertical);

@@ -33,11 +33,11 @@ namespace cymeRo.Kinect4Azure
                 // Even when available, the message tells the user how to install the sensor SDK,
                 // since only the OS is checked here.
                 message = Properties.Resources.HowToSupport;
-                return ProviderAvailability.Available;
+                return ProviderAvailability.Installed;
             }
 
             message = Properties.Resources.ProviderStatusUnsupportedOS;
-            return ProviderAvailability.Unavailable;
+            return ProviderAvailability.NotSupportedForThisOsVersion;
         }
 
         public static readonly IVideoSourceProvider Instance = new K4AVideoSourceProvider();

@@ -102,7 +102,7 @@ namespace cymeRo.Kinect4Azure.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0}, {1}x{2}, {3} fps.
+        ///   Looks up a localized string similar to {0}, {1} fps.
         /// </summary>
         internal static string ModeNameNoColorFormat {
             get {
@@ -111,7 +111,7 @@ namespace cymeRo.Kinect4Azure.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0}, color {1}x{2} {3}, depth {4}x{5} {6}, {7} fps.
+        ///   Looks up a localized string similar to {0}, color {1}, {2} fps.
         /// </summary>
         internal static string ModeNameWithColorFormat {
             get {
