@@ -6,7 +6,8 @@ namespace cytaRia
 {
     /// <summary>
     /// A node of the Windows device tree (Configuration Manager, cfgmgr32.dll). Where that API is
-    /// missing, as off Windows, its calls throw <see cref="DllNotFoundException"/>.
+    /// missing, as off Windows, <see cref="FromDeviceId"/> finds no node and the other calls throw
+    /// <see cref="DllNotFoundException"/>.
     /// </summary>
     public sealed class CmDeviceNode
     {
@@ -47,12 +48,20 @@ namespace cytaRia
         }
 
         /// <summary>
-        /// The node of a present device with the given instance ID, or null when there is none.
+        /// The node of a present device with the given instance ID, or null when there is none (as
+        /// where there is no device tree at all).
         /// </summary>
         public static CmDeviceNode FromDeviceId(string deviceId)
         {
             uint devInst;
-            return CM_Locate_DevNodeW(out devInst, deviceId, 0) == CR_SUCCESS ? new CmDeviceNode(devInst) : null;
+            try
+            {
+                return CM_Locate_DevNodeW(out devInst, deviceId, 0) == CR_SUCCESS ? new CmDeviceNode(devInst) : null;
+            }
+            catch (DllNotFoundException)
+            {
+                return null;
+            }
         }
 
         /// <summary>

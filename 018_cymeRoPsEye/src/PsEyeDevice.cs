@@ -424,7 +424,7 @@ namespace cymeRo.PsEye
     private bool SetPropertyImpl(IProperty property, object value)
     {
       // Calibration darkening forces manual gain 0 and a fixed exposure, then keeps the user's
-      // previous gain, exposure and auto-gain in the map so switching back to Off restores them.
+      // previous gain, exposure and auto-gain in the map so switching back to None restores them.
       if (PsEyeProperties.CalibrationDarkening.Equals(property))
       {
         if (!(value is DarkeningMode))
@@ -453,9 +453,9 @@ namespace cymeRo.PsEye
         }
 
         bool success = true;
-        if (darkeningMode == DarkeningMode.Off)
+        if (darkeningMode == DarkeningMode.None)
         {
-          // With darkening Off the saved values are written back; exposure and gain come first
+          // With darkening None the saved values are written back; exposure and gain come first
           // while auto gain is still off, auto gain last.
           if (!SetPropertyImpl(PsEyeProperties.Exposure, exposure))
             success = false;
@@ -466,7 +466,7 @@ namespace cymeRo.PsEye
         }
         else
         {
-          // High darkening uses exposure 30 and any other non-Off mode uses 60.
+          // High darkening uses exposure 30 and any other non-None mode uses 60.
           int fixedExposure = darkeningMode == DarkeningMode.High ? 30 : 60;
 
           // Auto gain goes off first so the manual gain and exposure writes are not overridden.
@@ -482,7 +482,7 @@ namespace cymeRo.PsEye
 
         // Restores the map entries that the recursive calls just overwrote with the darkening
         // values, so the map keeps the user's settings while the device runs the darkening ones.
-        if (darkeningMode != DarkeningMode.Off)
+        if (darkeningMode != DarkeningMode.None)
         {
           // Save previous values, when mode had been switched to On
           propertyValuesMap[PsEyeProperties.Exposure] = exposure;
@@ -586,7 +586,7 @@ namespace cymeRo.PsEye
       {
         // While darkening is on, gain, exposure and auto gain are locked because their device
         // values belong to the darkening mode.
-        if (DarkeningMode != DarkeningMode.Off)
+        if (DarkeningMode != DarkeningMode.None)
         {
           if (PsEyeProperties.AutoGain.Equals(property) || PsEyeProperties.Gain.Equals(property) || PsEyeProperties.Exposure.Equals(property))
             return false;
