@@ -111,8 +111,8 @@ namespace cymeRo.PsEye
 
       this.deviceInfo = deviceInfo;
       this.devicePath = deviceInfo.DevicePath;
-      // DeviceFailure is given as the status that errors set.
-      this.statusAndErrorMessagePair = new StatusAndErrorMessagePair<VideoSourceStatus>(this, VideoSourceStatus.DeviceFailure);
+      // Error is given as the status that errors set.
+      this.statusAndErrorMessagePair = new StatusAndErrorMessagePair<VideoSourceStatus>(this, VideoSourceStatus.Error);
 
       CreateUsbDevice();
 
@@ -122,7 +122,7 @@ namespace cymeRo.PsEye
     #region Device lifetime
 
     /// <summary>
-    /// Low-level initialization. Sets <see cref="Status"/> to Ready or DeviceFailure
+    /// Low-level initialization. Sets <see cref="Status"/> to Ready or Error
     /// </summary>
     /// <returns>Boolean status</returns>
     private bool CreateUsbDevice()
@@ -130,7 +130,7 @@ namespace cymeRo.PsEye
       try
       {
         trace.Information("Win USB device creating");
-        // A failure here is caught and leaves the status as DeviceFailure instead of throwing from
+        // A failure here is caught and leaves the status as Error instead of throwing from
         // the constructor.
         usbDevice = new USBDevice(deviceInfo);
         trace.Information("Device instance ID: {0}", deviceInfo.DeviceInstanceId);
@@ -173,7 +173,7 @@ namespace cymeRo.PsEye
         protocol = null;
       }
 
-      statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.NotConnected);
+      statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Unknown);
     }
 
     /// <summary>
@@ -205,7 +205,7 @@ namespace cymeRo.PsEye
       lock (sync)
       {
         // Only a failed device is rebuilt; a working one is kept as is.
-        if (Status == VideoSourceStatus.DeviceFailure)
+        if (Status == VideoSourceStatus.Error)
         {
           DestroyUsbDevice();
           return CreateUsbDevice();
@@ -604,7 +604,7 @@ namespace cymeRo.PsEye
     /// Initializes device
     /// </summary>
     /// <param name="mode">Desired video mode</param>
-    /// <returns>Sets <see cref="Status"/> to Ready or DeviceFailure</returns>
+    /// <returns>Sets <see cref="Status"/> to Ready or Error</returns>
     public bool Init(VideoMode mode)
     {
       lock (sync)
@@ -678,7 +678,7 @@ namespace cymeRo.PsEye
     /// <summary>
     /// Starts streaming
     /// </summary>
-    /// <returns>Sets <see cref="Status"/> to Ready, Initialized, or DeviceFailure</returns>
+    /// <returns>Sets <see cref="Status"/> to Ready, Initialized, or Error</returns>
     public bool StartStreaming()
     {
       lock (sync)
@@ -763,7 +763,7 @@ namespace cymeRo.PsEye
         this.CurrentMode = null;
 
         // Restore status
-        if (Status != VideoSourceStatus.DeviceFailure && Status != VideoSourceStatus.NotConnected)
+        if (Status != VideoSourceStatus.Error && Status != VideoSourceStatus.Unknown)
         {
           statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ready);
         }
@@ -1764,12 +1764,11 @@ namespace cymeRo.PsEye
         int bytesPerPixel;
         switch (channel.Format)
         {
-          // These formats are stored at 1 byte per pixel, e.g. 640x480 gives 307200 bytes.
-          case VideoFormat.YUV422i_BGR:
-          case VideoFormat.VYUY:
+          // Bayer is stored at 1 byte per pixel, e.g. 640x480 gives 307200 bytes.
+          case VideoFormat.BayerGrbg:
             bytesPerPixel = 1;
             break;
-          case VideoFormat.YUYV:
+          case VideoFormat.Yuyv:
             // YUYV takes 2 bytes per pixel, e.g. 320x240 gives 153600 bytes.
             bytesPerPixel = 2;
             break;

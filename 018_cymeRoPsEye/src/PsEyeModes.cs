@@ -18,25 +18,25 @@ namespace cymeRo.PsEye
             return new VideoMode( framesPerSecond, new ChannelDescriptor(format, resolution) );
         }
 
-        public readonly static VideoMode Yuyv320x240at30  = PsEyeMode( VideoFormat.YUYV, VideoResolution.QVGA,  30 );
+        public readonly static VideoMode Yuyv320x240at30  = PsEyeMode( VideoFormat.Yuyv, VideoResolution.QVGA,  30 );
         /// <summary>
         /// The rate is an int, so the 37.5 fps in the name is stored as 37. Code that matches on
         /// 37.5 or works out frame timing from it will see 37.
         /// </summary>
-        public readonly static VideoMode Yuyv320x240at37_5= PsEyeMode( VideoFormat.YUYV, VideoResolution.QVGA,  37 );
-        public readonly static VideoMode Yuyv320x240at50  = PsEyeMode( VideoFormat.YUYV, VideoResolution.QVGA,  50 );
-        public readonly static VideoMode Yuyv320x240at60  = PsEyeMode( VideoFormat.YUYV, VideoResolution.QVGA,  60 );
-        public readonly static VideoMode Yuyv320x240at75  = PsEyeMode( VideoFormat.YUYV, VideoResolution.QVGA,  75 );
-        public readonly static VideoMode Yuyv320x240at100 = PsEyeMode( VideoFormat.YUYV, VideoResolution.QVGA, 100 );
-        public readonly static VideoMode Yuyv320x240at125 = PsEyeMode( VideoFormat.YUYV, VideoResolution.QVGA, 125 );
+        public readonly static VideoMode Yuyv320x240at37_5= PsEyeMode( VideoFormat.Yuyv, VideoResolution.QVGA,  37 );
+        public readonly static VideoMode Yuyv320x240at50  = PsEyeMode( VideoFormat.Yuyv, VideoResolution.QVGA,  50 );
+        public readonly static VideoMode Yuyv320x240at60  = PsEyeMode( VideoFormat.Yuyv, VideoResolution.QVGA,  60 );
+        public readonly static VideoMode Yuyv320x240at75  = PsEyeMode( VideoFormat.Yuyv, VideoResolution.QVGA,  75 );
+        public readonly static VideoMode Yuyv320x240at100 = PsEyeMode( VideoFormat.Yuyv, VideoResolution.QVGA, 100 );
+        public readonly static VideoMode Yuyv320x240at125 = PsEyeMode( VideoFormat.Yuyv, VideoResolution.QVGA, 125 );
 
-        public readonly static VideoMode Bayer640x480at15 = PsEyeMode( VideoFormat.Bayer, VideoResolution.VGA,  15 );
-        public readonly static VideoMode Bayer640x480at25 = PsEyeMode( VideoFormat.Bayer, VideoResolution.VGA,  25 );
-        public readonly static VideoMode Bayer640x480at30 = PsEyeMode( VideoFormat.Bayer, VideoResolution.VGA,  30 );
-        public readonly static VideoMode Bayer640x480at40 = PsEyeMode( VideoFormat.Bayer, VideoResolution.VGA,  40 );
-        public readonly static VideoMode Bayer640x480at50 = PsEyeMode( VideoFormat.Bayer, VideoResolution.VGA,  50 );
-        public readonly static VideoMode Bayer640x480at60 = PsEyeMode( VideoFormat.Bayer, VideoResolution.VGA,  60 );
-        public readonly static VideoMode Bayer640x480at75 = PsEyeMode( VideoFormat.Bayer, VideoResolution.VGA,  75 );
+        public readonly static VideoMode Bayer640x480at15 = PsEyeMode( VideoFormat.BayerGrbg, VideoResolution.VGA,  15 );
+        public readonly static VideoMode Bayer640x480at25 = PsEyeMode( VideoFormat.BayerGrbg, VideoResolution.VGA,  25 );
+        public readonly static VideoMode Bayer640x480at30 = PsEyeMode( VideoFormat.BayerGrbg, VideoResolution.VGA,  30 );
+        public readonly static VideoMode Bayer640x480at40 = PsEyeMode( VideoFormat.BayerGrbg, VideoResolution.VGA,  40 );
+        public readonly static VideoMode Bayer640x480at50 = PsEyeMode( VideoFormat.BayerGrbg, VideoResolution.VGA,  50 );
+        public readonly static VideoMode Bayer640x480at60 = PsEyeMode( VideoFormat.BayerGrbg, VideoResolution.VGA,  60 );
+        public readonly static VideoMode Bayer640x480at75 = PsEyeMode( VideoFormat.BayerGrbg, VideoResolution.VGA,  75 );
 
         /// <summary>
         /// Listed in ascending frame rate within each format, YUYV first. It holds the same

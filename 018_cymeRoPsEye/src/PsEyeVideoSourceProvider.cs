@@ -72,22 +72,22 @@ namespace cymeRo.PsEye
 				if (isInstalled)
 				{
 					message = string.Empty;
-					return ProviderAvailability.Available;
+					return ProviderAvailability.Installed;
 				}
 				else
 				{
 					// Returned without substituting the download-link placeholder in the text.
 					message = Resources.HowToSupport;
-					return ProviderAvailability.NotAvailable;
+					return ProviderAvailability.NotInstalled;
 				}
 			}
 			catch(Exception exc)
 			{
-				// Any failure during the check, such as a file-system error, gives Unknown rather
-				// than NotAvailable, with the exception text as the message.
+				// Any failure during the check, such as a file-system error, gives Error rather
+				// than NotInstalled, with the exception text as the message.
 				trace.Warning( exc, "Can't check availability" );
 				message = exc.Message;
-				return ProviderAvailability.Unknown;
+				return ProviderAvailability.Error;
 			}
 		}
 
