@@ -37,6 +37,16 @@ namespace cymeRo.Base
 		/// <summary>
 		/// The property's value is not to be saved in a recording.
 		/// </summary>
-		NotPersistent = 8
+		NotPersistent = 8,
+
+		/// <summary>
+		/// The property serves camera calibration.
+		/// </summary>
+		Calibration = 16,
+
+		/// <summary>
+		/// The property is for advanced use, apart from the everyday settings.
+		/// </summary>
+		Advanced = 32
 	}
 }
