@@ -111,8 +111,8 @@ namespace cymeRo.PsEye
 
       this.deviceInfo = deviceInfo;
       this.devicePath = deviceInfo.DevicePath;
-      // DeviceFailure is given as the status that errors set.
-      this.statusAndErrorMessagePair = new StatusAndErrorMessagePair<VideoSourceStatus>(this, VideoSourceStatus.DeviceFailure);
+      // Error is given as the status that errors set.
+      this.statusAndErrorMessagePair = new StatusAndErrorMessagePair<VideoSourceStatus>(this, VideoSourceStatus.Error);
 
       CreateUsbDevice();
 
@@ -122,7 +122,7 @@ namespace cymeRo.PsEye
     #region Device lifetime
 
     /// <summary>
-    /// Low-level initialization. Sets <see cref="Status"/> to Ready or DeviceFailure
+    /// Low-level initialization. Sets <see cref="Status"/> to Ready or Error
     /// </summary>
     /// <returns>Boolean status</returns>
     private bool CreateUsbDevice()
@@ -130,7 +130,7 @@ namespace cymeRo.PsEye
       try
       {
         trace.Information("Win USB device creating");
-        // A failure here is caught and leaves the status as DeviceFailure instead of throwing from
+        // A failure here is caught and leaves the status as Error instead of throwing from
         // the constructor.
         usbDevice = new USBDevice(deviceInfo);
         trace.Information("Device instance ID: {0}", deviceInfo.DeviceInstanceId);
@@ -173,7 +173,7 @@ namespace cymeRo.PsEye
         protocol = null;
       }
 
-      statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.NotConnected);
+      statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Unknown);
     }
 
     /// <summary>
@@ -205,7 +205,7 @@ namespace cymeRo.PsEye
       lock (sync)
       {
         // Only a failed device is rebuilt; a working one is kept as is.
-        if (Status == VideoSourceStatus.DeviceFailure)
+        if (Status == VideoSourceStatus.Error)
         {
           DestroyUsbDevice();
           return CreateUsbDevice();
@@ -424,7 +424,7 @@ namespace cymeRo.PsEye
     private bool SetPropertyImpl(IProperty property, object value)
     {
       // Calibration darkening forces manual gain 0 and a fixed exposure, then keeps the user's
-      // previous gain, exposure and auto-gain in the map so switching back to Off restores them.
+      // previous gain, exposure and auto-gain in the map so switching back to None restores them.
       if (PsEyeProperties.CalibrationDarkening.Equals(property))
       {
         if (!(value is DarkeningMode))
@@ -453,9 +453,9 @@ namespace cymeRo.PsEye
         }
 
         bool success = true;
-        if (darkeningMode == DarkeningMode.Off)
+        if (darkeningMode == DarkeningMode.None)
         {
-          // With darkening Off the saved values are written back; exposure and gain come first
+          // With darkening None the saved values are written back; exposure and gain come first
           // while auto gain is still off, auto gain last.
           if (!SetPropertyImpl(PsEyeProperties.Exposure, exposure))
             success = false;
@@ -466,7 +466,7 @@ namespace cymeRo.PsEye
         }
         else
         {
-          // High darkening uses exposure 30 and any other non-Off mode uses 60.
+          // High darkening uses exposure 30 and any other non-None mode uses 60.
           int fixedExposure = darkeningMode == DarkeningMode.High ? 30 : 60;
 
           // Auto gain goes off first so the manual gain and exposure writes are not overridden.
@@ -482,7 +482,7 @@ namespace cymeRo.PsEye
 
         // Restores the map entries that the recursive calls just overwrote with the darkening
         // values, so the map keeps the user's settings while the device runs the darkening ones.
-        if (darkeningMode != DarkeningMode.Off)
+        if (darkeningMode != DarkeningMode.None)
         {
           // Save previous values, when mode had been switched to On
           propertyValuesMap[PsEyeProperties.Exposure] = exposure;
@@ -586,7 +586,7 @@ namespace cymeRo.PsEye
       {
         // While darkening is on, gain, exposure and auto gain are locked because their device
         // values belong to the darkening mode.
-        if (DarkeningMode != DarkeningMode.Off)
+        if (DarkeningMode != DarkeningMode.None)
         {
           if (PsEyeProperties.AutoGain.Equals(property) || PsEyeProperties.Gain.Equals(property) || PsEyeProperties.Exposure.Equals(property))
             return false;
@@ -604,7 +604,7 @@ namespace cymeRo.PsEye
     /// Initializes device
     /// </summary>
     /// <param name="mode">Desired video mode</param>
-    /// <returns>Sets <see cref="Status"/> to Ready or DeviceFailure</returns>
+    /// <returns>Sets <see cref="Status"/> to Ready or Error</returns>
     public bool Init(VideoMode mode)
     {
       lock (sync)
@@ -678,7 +678,7 @@ namespace cymeRo.PsEye
     /// <summary>
     /// Starts streaming
     /// </summary>
-    /// <returns>Sets <see cref="Status"/> to Ready, Initialized, or DeviceFailure</returns>
+    /// <returns>Sets <see cref="Status"/> to Ready, Initialized, or Error</returns>
     public bool StartStreaming()
     {
       lock (sync)
@@ -763,7 +763,7 @@ namespace cymeRo.PsEye
         this.CurrentMode = null;
 
         // Restore status
-        if (Status != VideoSourceStatus.DeviceFailure && Status != VideoSourceStatus.NotConnected)
+        if (Status != VideoSourceStatus.Error && Status != VideoSourceStatus.Unknown)
         {
           statusAndErrorMessagePair.SetNonErrorStatus(VideoSourceStatus.Ready);
         }
@@ -1764,12 +1764,11 @@ namespace cymeRo.PsEye
         int bytesPerPixel;
         switch (channel.Format)
         {
-          // These formats are stored at 1 byte per pixel, e.g. 640x480 gives 307200 bytes.
-          case VideoFormat.YUV422i_BGR:
-          case VideoFormat.VYUY:
+          // Bayer is stored at 1 byte per pixel, e.g. 640x480 gives 307200 bytes.
+          case VideoFormat.BayerGrbg:
             bytesPerPixel = 1;
             break;
-          case VideoFormat.YUYV:
+          case VideoFormat.Yuyv:
             // YUYV takes 2 bytes per pixel, e.g. 320x240 gives 153600 bytes.
             bytesPerPixel = 2;
             break;
