@@ -27,7 +27,7 @@ namespace cymeRo.Microphone
 
         /// <summary>
         /// A machine without a sound card, or without the wave-in API, lists no device. Sources of
-        /// devices that are gone are stopped and dropped.
+        /// devices that are gone are stopped and dropped; a source in Error is replaced by a new one.
         /// </summary>
         public IEnumerable<ISoundSource> Enumerate()
         {
@@ -47,7 +47,7 @@ namespace cymeRo.Microphone
 
             lock (sources)
             {
-                foreach (var gone in sources.Where(s => !present.Any(p => p.IsSameDevice(s))).ToList())
+                foreach (var gone in sources.Where(s => s.Status == SoundSourceStatus.Error || !present.Any(p => p.IsSameDevice(s))).ToList())
                 {
                     gone.StopStreaming();
                     sources.Remove(gone);
