@@ -13,7 +13,7 @@ namespace cymeRo.Xtion
         {
             return new VideoMode(framesPerSecond,
                                  new ChannelDescriptor(VideoFormat.Depth, resolution),
-                                 withRgb ? new ChannelDescriptor(VideoFormat.Rgb24, rgbResolution ?? resolution) : null);
+                                 withRgb ? new ChannelDescriptor(VideoFormat.BitmapRgb24, rgbResolution ?? resolution) : null);
         }
 
         /// <summary>

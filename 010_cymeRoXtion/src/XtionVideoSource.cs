@@ -34,7 +34,7 @@ namespace cymeRo.Xtion
         public XtionVideoSource(string deviceString)
         {
             this.deviceString = deviceString;
-            this.statusAndError = new StatusAndErrorMessagePair<VideoSourceStatus>(this, VideoSourceStatus.Failed);
+            this.statusAndError = new StatusAndErrorMessagePair<VideoSourceStatus>(this, VideoSourceStatus.Error);
             this.trace = new TraceWriter(string.Format("{0} [Device={1}]", typeof(XtionVideoSource).FullName, deviceString));
 
             CreateContextWithErrorHandling();
@@ -67,7 +67,7 @@ namespace cymeRo.Xtion
             lock (this.sync)
             {
                 //Recover from previous error state, if any.
-                if (Status == VideoSourceStatus.Failed)
+                if (Status == VideoSourceStatus.Error)
                 {
                     this.trace.Information("Recovering from previous error.");
 
@@ -83,7 +83,7 @@ namespace cymeRo.Xtion
                     CreateContextWithErrorHandling();
 
                     //If the context could not be recreated, do not proceed with the init.
-                    if (Status == VideoSourceStatus.Failed)
+                    if (Status == VideoSourceStatus.Error)
                         return false;
                 }
 
@@ -154,7 +154,7 @@ namespace cymeRo.Xtion
                         SetPropertyImpl(property, storedPropertyValue);
                 }
 
-                this.statusAndError.SetNonErrorStatus(VideoSourceStatus.Ready);
+                this.statusAndError.SetNonErrorStatus(VideoSourceStatus.Initialized);
 
                 this.trace.Information("Initialization was successful.");
 
@@ -174,7 +174,7 @@ namespace cymeRo.Xtion
 
                 this.stopEvent.Dispose();
 
-                this.statusAndError.SetNonErrorStatus(VideoSourceStatus.Disposed);
+                this.statusAndError.SetNonErrorStatus(VideoSourceStatus.Unknown);
             }
         }
 
@@ -217,10 +217,10 @@ namespace cymeRo.Xtion
             {
                 StopStreamingThread();
 
-                // Only Streaming drops back to Ready, so a Failed status set by the context error
+                // Only Streaming drops back to Initialized, so an Error status set by the context error
                 // handler survives a stop.
                 if (this.statusAndError.Status == VideoSourceStatus.Streaming)
-                    this.statusAndError.SetNonErrorStatus(VideoSourceStatus.Ready);
+                    this.statusAndError.SetNonErrorStatus(VideoSourceStatus.Initialized);
             }
 
             this.trace.Information("Stopped streaming.");
@@ -234,8 +234,8 @@ namespace cymeRo.Xtion
                 // re-entrant on the same thread.
                 StopStreaming();
 
-                if (Status != VideoSourceStatus.Failed && Status != VideoSourceStatus.Disposed)
-                    this.statusAndError.SetNonErrorStatus(VideoSourceStatus.Pending);
+                if (Status != VideoSourceStatus.Error && Status != VideoSourceStatus.Unknown)
+                    this.statusAndError.SetNonErrorStatus(VideoSourceStatus.Ready);
             }
 
             this.trace.Information("Deinitialized.");
@@ -443,7 +443,7 @@ namespace cymeRo.Xtion
             {
                 CreateContext();
 
-                this.statusAndError.SetNonErrorStatus(VideoSourceStatus.Pending);
+                this.statusAndError.SetNonErrorStatus(VideoSourceStatus.Ready);
             }
             catch (Exception ex)
             {
