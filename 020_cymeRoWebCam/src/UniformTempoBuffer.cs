@@ -29,8 +29,8 @@ namespace cymeRo.WebCam
         private readonly FrameData[] frames = new FrameData[30];
         private readonly AutoResetEvent signal = new AutoResetEvent(false);
 
-        public UniformTempoBuffer(int dataSizeInBytes, VideoSource.VideoResolution videoResolution,
-            VideoSource.VideoFormat videoFormat) : base(videoResolution, videoFormat)
+        public UniformTempoBuffer(int dataSizeInBytes, VideoResolution videoResolution,
+            VideoFormat videoFormat) : base(videoResolution, videoFormat)
         {
             for (int i = 0; i < frames.Length; i++)
                 frames[i].Data = new byte[dataSizeInBytes];

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using DirectShowLib;
-using DirectShowLib.VMR9;
 using cytaRia;
 using cymeRo.WebCam.Properties;
 
