@@ -45,39 +45,39 @@ namespace cymeRo.WebCam
         }
 
         public static readonly VideoDeviceModelInfo LogitechQuickCam = new VideoDeviceModelInfo(
-            modelName: "Logitech QuickCam",
-            isISightSupported: true,
-            isRemoteControlSupported: false,
-            modelDescriptionImageResourceName: GetImageResourceName("logitech-quickcampro.jpg"),
-            modelDescriptionText: null,
-            connectionInstructionText: null);
+            name: "Logitech QuickCam",
+            supportsColor: true,
+            supportsDepth: false,
+            imageResourceName: GetImageResourceName("logitech-quickcampro.jpg"),
+            implementationNote: null,
+            connectionInstruction: null);
 
         public static readonly VideoDeviceModelInfo LogitechC922 = new VideoDeviceModelInfo(
-            modelName: "Logitech C922",
-            isISightSupported: true,
-            isRemoteControlSupported: false,
-            modelDescriptionImageResourceName: GetImageResourceName("logitech-c922.jpg"),
-            modelDescriptionText: null,
-            connectionInstructionText: null);
+            name: "Logitech C922",
+            supportsColor: true,
+            supportsDepth: false,
+            imageResourceName: GetImageResourceName("logitech-c922.jpg"),
+            implementationNote: null,
+            connectionInstruction: null);
 
         public static readonly VideoDeviceModelInfo LogitechBrio = new VideoDeviceModelInfo(
-            modelName: "Logitech Brio",
-            isISightSupported: true,
-            isRemoteControlSupported: false,
-            modelDescriptionImageResourceName: GetImageResourceName("logitech-brio.jpg"),
-            modelDescriptionText: null,
-            connectionInstructionText: null);
+            name: "Logitech Brio",
+            supportsColor: true,
+            supportsDepth: false,
+            imageResourceName: GetImageResourceName("logitech-brio.jpg"),
+            implementationNote: null,
+            connectionInstruction: null);
 
         /// <summary>
         /// Only the generic entry carries connection instructions; the named models leave both text
         /// fields null.
         /// </summary>
         public static readonly VideoDeviceModelInfo GenericWebCamera = new VideoDeviceModelInfo(
-            modelName: "Generic web camera",
-            isISightSupported: true,
-            isRemoteControlSupported: false,
-            modelDescriptionImageResourceName: GetImageResourceName("general-webcam.jpg"),
-            modelDescriptionText: null,
-            connectionInstructionText: Properties.Resources.ConnectionInstructionGeneric);
+            name: "Generic web camera",
+            supportsColor: true,
+            supportsDepth: false,
+            imageResourceName: GetImageResourceName("general-webcam.jpg"),
+            implementationNote: null,
+            connectionInstruction: Properties.Resources.ConnectionInstructionGeneric);
     }
 }

@@ -49,7 +49,7 @@ namespace cymeRo.WebCam
                 return 0;
             }
 
-            if (videoFormat == VideoFormat.Uncompressed || videoFormat == VideoFormat.BottomUpUncompressed)
+            if (videoFormat == VideoFormat.BitmapBgr24)
             {
                 // Assumes 3 bytes per pixel. For 640x480 that is a stride of 1920 bytes and 921600
                 // bytes in total.
@@ -63,7 +63,7 @@ namespace cymeRo.WebCam
                 return bufferLen;
             }
 
-            if (videoFormat == VideoFormat.Mjpeg)
+            if (videoFormat == VideoFormat.Jpeg)
             {
                 return ImageConverters.MjpegToJpeg(pBuffer, bufferLen, buffer);
             }

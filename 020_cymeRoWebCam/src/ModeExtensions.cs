@@ -26,7 +26,7 @@ namespace cymeRo.WebCam
                     info = grp.OrderByDescending(i => GetPriority(i.SubType)).First(),
                     key = grp.Key,
                 })
-                .Where(d => d.info.SubType.ToVideoFormat() != VideoFormat.Undefined)
+                .Where(d => d.info.SubType.ToVideoFormat() != VideoFormat.Unknown)
                 .Select(d => new KeyValuePair<VideoMode, ModeInfo>(d.info.ToVideoMode(), d.info))
                 .ToList();
 
@@ -151,30 +151,30 @@ namespace cymeRo.WebCam
         {
             if (mediaSubType == MediaSubType.I420)
             {
-                return VideoFormat.Yuv420;
+                return VideoFormat.I420;
             }
 
             if (mediaSubType == MediaSubType.MJPG)
             {
-                return VideoFormat.Mjpeg;
+                return VideoFormat.Jpeg;
             }
 
             if (mediaSubType == MediaSubType.RGB24)
             {
-                return VideoFormat.Uncompressed;
+                return VideoFormat.BitmapBgr24;
             }
 
             if (mediaSubType == MediaSubType.YUY2)
             {
-                return VideoFormat.Yuv422;
+                return VideoFormat.Yuyv;
             }
 
             if (mediaSubType == MediaSubType.YUYV)
             {
-                return VideoFormat.Yuv422;
+                return VideoFormat.Yuyv;
             }
 
-            return VideoFormat.Undefined;
+            return VideoFormat.Unknown;
         }
 
         /// <summary>
@@ -186,17 +186,13 @@ namespace cymeRo.WebCam
             var videoFormat = mediaSubType.ToVideoFormat();
             switch (videoFormat)
             {
-                case VideoFormat.Mjpeg:
+                case VideoFormat.Jpeg:
                     return 80;
-                case VideoFormat.JpegYuv411:
-                case VideoFormat.JpegYuv422:
-                    return 70;
-                case VideoFormat.Yuv420:
+                case VideoFormat.I420:
                     return 60;
-                case VideoFormat.Yuv422:
+                case VideoFormat.Yuyv:
                     return 50;
-                case VideoFormat.Uncompressed:
-                case VideoFormat.BottomUpUncompressed:
+                case VideoFormat.BitmapBgr24:
                     return 40;
                 default:
                     return 0;

@@ -29,7 +29,7 @@ namespace cymeRo.WebCam
       trace = new TraceWriter($"{typeof(WebCamVideoSource).FullName} [Device={dsDevice.DevicePath}]");
       trace.Information("Object creating");
 
-      statusAndErrorPair = new StatusAndErrorMessagePair<VideoSourceStatus>(this, VideoSourceStatus.Removed);
+      statusAndErrorPair = new StatusAndErrorMessagePair<VideoSourceStatus>(this, VideoSourceStatus.Error);
       ModelName = dsDevice.Name;
       DevicePath = dsDevice.DevicePath;
 
@@ -58,7 +58,7 @@ namespace cymeRo.WebCam
           {
             lock (syncRoot)
             {
-              if (statusAndErrorPair.Status != VideoSourceStatus.Removed && statusAndErrorPair.Status != VideoSourceStatus.Disposed)
+              if (statusAndErrorPair.Status != VideoSourceStatus.Error && statusAndErrorPair.Status != VideoSourceStatus.Unknown)
               {
                 // Deinit is called before dsDevice is released, so StopStreaming still finds
                 // webCamDev. The error status set last is what reports the unplugged camera.
@@ -81,9 +81,9 @@ namespace cymeRo.WebCam
 
         bool res = true;
 
-        // A device is rebuilt only after it was lost (Removed). Any other status keeps the current
+        // A device is rebuilt only after it was lost (Error). Any other status keeps the current
         // WebCamDev, and res stays true.
-        if (Status == VideoSourceStatus.Removed)
+        if (Status == VideoSourceStatus.Error)
         {
           dispatcherThread.Invoke(() =>
           {
@@ -134,7 +134,7 @@ namespace cymeRo.WebCam
           dsDevice = null;
         }
 
-        statusAndErrorPair.SetNonErrorStatus(VideoSourceStatus.Disposed);
+        statusAndErrorPair.SetNonErrorStatus(VideoSourceStatus.Unknown);
 
         trace.Information("Disposed");
       }
@@ -199,7 +199,7 @@ namespace cymeRo.WebCam
         // when the mode changes.
         SetFocusForLogitechC922();
 
-        statusAndErrorPair.SetNonErrorStatus(VideoSourceStatus.Ready);
+        statusAndErrorPair.SetNonErrorStatus(VideoSourceStatus.Initialized);
 
         return true;
       }
@@ -211,8 +211,8 @@ namespace cymeRo.WebCam
       {
         trace.Information("StartStreaming()");
 
-        // Streaming needs a completed Init; Configurable, Active or error states are refused.
-        if (webCamDev == null || Status != VideoSourceStatus.Ready)
+        // Streaming needs a completed Init; Ready, Streaming or error states are refused.
+        if (webCamDev == null || Status != VideoSourceStatus.Initialized)
         {
           trace.Warning("WebCam in wrong status {0}", Status);
           return false;
@@ -226,7 +226,7 @@ namespace cymeRo.WebCam
         {
           dispatcherThread.Invoke(() => webCamDev.StartStreaming(OnNewFrame));
           streaming = true;
-          statusAndErrorPair.SetNonErrorStatus(VideoSourceStatus.Active);
+          statusAndErrorPair.SetNonErrorStatus(VideoSourceStatus.Streaming);
           return true;
         }
         catch (Exception ex)
@@ -262,8 +262,8 @@ namespace cymeRo.WebCam
             dispatcherThread.Invoke(() => webCamDev.StopStreaming());
           }
 
-          if (Status == VideoSourceStatus.Active)
-            statusAndErrorPair.SetNonErrorStatus(VideoSourceStatus.Ready);
+          if (Status == VideoSourceStatus.Streaming)
+            statusAndErrorPair.SetNonErrorStatus(VideoSourceStatus.Initialized);
         }
       }
     }
@@ -278,8 +278,8 @@ namespace cymeRo.WebCam
 
         currentMode = null;
 
-        if (Status != VideoSourceStatus.Removed && Status != VideoSourceStatus.Disposed)
-          statusAndErrorPair.SetNonErrorStatus(VideoSourceStatus.Configurable);
+        if (Status != VideoSourceStatus.Error && Status != VideoSourceStatus.Unknown)
+          statusAndErrorPair.SetNonErrorStatus(VideoSourceStatus.Ready);
       }
     }
 
@@ -670,7 +670,7 @@ namespace cymeRo.WebCam
         if (modesMap.Any())
         {
           trace.Information("CreateWebCamDev, ok!");
-          statusAndErrorPair.SetNonErrorStatus(VideoSourceStatus.Configurable);
+          statusAndErrorPair.SetNonErrorStatus(VideoSourceStatus.Ready);
 
           dispatcherTimer.Tag = webCamDev;
           dispatcherTimer.IsEnabled = true;
