@@ -124,7 +124,7 @@ namespace cymeRo.WebCam
 
             if (hasHighResolution)
             {
-                pairs = pairs.Where(p =>
+                return pairs.Where(p =>
                     p.Key.PrimaryChannelDescriptor.Resolution.Width > VideoResolution.QVGA.Width
                     || p.Key.PrimaryChannelDescriptor.Resolution.Height > VideoResolution.QVGA.Height
                     || !pairs.Any(pp => pp.Key.FramesPerSecond >= p.Key.FramesPerSecond
