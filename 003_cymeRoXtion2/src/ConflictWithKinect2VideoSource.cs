@@ -33,6 +33,7 @@ namespace cymeRo.Xtion2
 		public VideoSourceStatus Status { get { return VideoSourceStatus.Error; } }
 		public string ErrorMessage { get; private set; }
 		public bool HasBuiltInPropertyDialog { get { return false; } }
+		public bool RequiresSoloBackgroundEvaluation { get { return false; } }
 		public string ModelName { get { return Properties.Resources.ProviderName; } }
 		public string ModelImageResourceName { get { return xtion2ImageResourceName; } }
 		public string DevicePath { get { return conflictDevicePath; } }

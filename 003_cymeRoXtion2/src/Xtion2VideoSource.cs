@@ -13,6 +13,7 @@ using cymeRo.Base.Helpers;
 using cymeRo.Base.VideoSource;
 using cymeRo.Xtion2.Properties;
 using OpenNIWrapper;
+using VideoMode = cymeRo.Base.VideoSource.VideoMode;
 
 namespace cymeRo.Xtion2
 {
@@ -49,9 +50,9 @@ namespace cymeRo.Xtion2
 
         private static readonly IEnumerable<VideoMode> allModes = new[]
         {
-            new VideoMode(30, new ChannelDescriptor(VideoFormat.GreyScale16,
-                VideoResolution.QVGA), new ChannelDescriptor(VideoFormat.Rgb24, VideoResolution.VGA)),
-            new VideoMode(30, new ChannelDescriptor(VideoFormat.GreyScale16,
+            new VideoMode(30, new ChannelDescriptor(VideoFormat.Depth,
+                VideoResolution.QVGA), new ChannelDescriptor(VideoFormat.BitmapRgb24, VideoResolution.VGA)),
+            new VideoMode(30, new ChannelDescriptor(VideoFormat.Depth,
                 VideoResolution.QVGA))
         };
 
@@ -139,7 +140,7 @@ namespace cymeRo.Xtion2
                 colorStream = null;
             }
 
-            statusAndError.SetNonErrorStatus(VideoSourceStatus.Deinitialized);
+            statusAndError.SetNonErrorStatus(VideoSourceStatus.Ready);
         }
 
         /// <summary>
@@ -167,7 +168,7 @@ namespace cymeRo.Xtion2
                     trace.Information("Disposed");
                 }
 
-                statusAndError.SetNonErrorStatus(VideoSourceStatus.Unitialized);
+                statusAndError.SetNonErrorStatus(VideoSourceStatus.Unknown);
             }
         }
 
@@ -210,10 +211,10 @@ namespace cymeRo.Xtion2
 
                     // The sensor only knows landscape modes, so portrait requests are matched
                     // against the rotated (landscape) size. Only 1 mm depth pixels are accepted
-                    // because frames are published as GreyScale16 and the buffer holds 2 bytes per
+                    // because frames are published as Depth and the buffer holds 2 bytes per
                     // pixel.
                     var depthMode = device.GetSensorInfo(Device.SensorType.Depth).GetSupportedVideoModes().FirstOrDefault(m => m.IsValid && m.Fps == mode.FramesPerSecond && m.Resolution.Width == resolution.Width && m.Resolution.Height == resolution.Height &&
-                         m.DataPixelFormat == VideoMode.PixelFormat.Depth1Mm);
+                         m.DataPixelFormat == OpenNIWrapper.VideoMode.PixelFormat.Depth1Mm);
                     if (depthMode == null)
                     {
                         trace.Warning("Depth mode is not supported by this depth sensor");
@@ -240,7 +241,7 @@ namespace cymeRo.Xtion2
                             .GetSupportedVideoModes()
                             .FirstOrDefault(m => m.IsValid && m.Fps == mode.FramesPerSecond && m.Resolution.Width == colorResolution.Width &&
                                  m.Resolution.Height == colorResolution.Height &&
-                                 m.DataPixelFormat == VideoMode.PixelFormat.Rgb888);
+                                 m.DataPixelFormat == OpenNIWrapper.VideoMode.PixelFormat.Rgb888);
 
                         if (colorMode == null)
                         {
@@ -295,7 +296,7 @@ namespace cymeRo.Xtion2
                         : null;
                 }
 
-                statusAndError.SetNonErrorStatus(VideoSourceStatus.Inited);
+                statusAndError.SetNonErrorStatus(VideoSourceStatus.Initialized);
                 trace.Information("Initialization was successful.");
                 return true;
             }
@@ -315,11 +316,11 @@ namespace cymeRo.Xtion2
                 horizontalDepthFieldOfViewDegrees = null;
                 verticalDepthFieldOfViewDegrees = null;
 
-                // Error and Unitialized states are kept, so that a later Init can see it must
+                // Error and Unknown states are kept, so that a later Init can see it must
                 // recover or reopen.
-                if (Status != VideoSourceStatus.Error && Status != VideoSourceStatus.Unitialized)
+                if (Status != VideoSourceStatus.Error && Status != VideoSourceStatus.Unknown)
                 {
-                    statusAndError.SetNonErrorStatus(VideoSourceStatus.Deinitialized);
+                    statusAndError.SetNonErrorStatus(VideoSourceStatus.Ready);
                 }
             }
 
@@ -712,7 +713,7 @@ namespace cymeRo.Xtion2
                     colorStream?.Stop();
                     if (Status == VideoSourceStatus.Streaming)
                     {
-                        statusAndError.SetNonErrorStatus(VideoSourceStatus.Inited);
+                        statusAndError.SetNonErrorStatus(VideoSourceStatus.Initialized);
                     }
 
                     trace.Information("Stopped streaming.");
@@ -872,7 +873,7 @@ namespace cymeRo.Xtion2
                     }
 
                     var args = new FrameReadyArgs(buf, new VideoResolution(w, h),
-                        VideoFormat.GreyScale16, t, depthFrame.FrameIndex);
+                        VideoFormat.Depth, t, depthFrame.FrameIndex);
 
                     PrimaryFrameReady?.Invoke(this, args);
                     return true;
@@ -921,7 +922,7 @@ namespace cymeRo.Xtion2
                     }
 
                     var args = new FrameReadyArgs(buf, new VideoResolution(w, h),
-                        VideoFormat.Rgb24, t, colorFrame.FrameIndex);
+                        VideoFormat.BitmapRgb24, t, colorFrame.FrameIndex);
 
                     SecondaryFrameReady?.Invoke(this, args);
                     return true;

@@ -13,6 +13,7 @@ using cymeRo.Base.VideoSource.Helpers;
 using cymeRo.Astra.Properties;
 using OpenNIWrapper;
 using Math = System.Math;
+using VideoMode = cymeRo.Base.VideoSource.VideoMode;
 
 namespace cymeRo.Astra
 {
@@ -24,18 +25,16 @@ namespace cymeRo.Astra
     {
         public static readonly VideoDeviceModelInfo DeviceModel =
             new VideoDeviceModelInfo(Resources.AstraModelName, 
-                                     mayHaveBuiltInWebcam: true, 
-                                     mayHaveDepthSensor: true, 
-                                     imageResourceName: "/" + typeof(AstraVideoSource).Assembly.GetName().Name + ";component/Properties/astra.jpg",
-                                     productUrl: null, 
-                                     deviceManufacturerUrl: null);
+                                     supportsColor: true, 
+                                     supportsDepth: true, 
+                                     imageResourceName: "/" + typeof(AstraVideoSource).Assembly.GetName().Name + ";component/Properties/astra.jpg");
 
         private const int YuyvPixelFormat = 205;
 
-        private static readonly VideoMode vga30fpsMode = new VideoMode(30, new ChannelDescriptor(VideoFormat.Depth16Bit, VideoResolution.VGA));
-        private static readonly VideoMode vgaWithRgb30fpsModeJpeg = new VideoMode(30, new ChannelDescriptor(VideoFormat.Depth16Bit, VideoResolution.VGA),
+        private static readonly VideoMode vga30fpsMode = new VideoMode(30, new ChannelDescriptor(VideoFormat.Depth, VideoResolution.VGA));
+        private static readonly VideoMode vgaWithRgb30fpsModeJpeg = new VideoMode(30, new ChannelDescriptor(VideoFormat.Depth, VideoResolution.VGA),
                                                                                       new ChannelDescriptor(VideoFormat.Jpeg, VideoResolution.VGA));
-        private static readonly VideoMode vgaWithRgb30fpsModeYuyv = new VideoMode(30, new ChannelDescriptor(VideoFormat.Depth16Bit, VideoResolution.VGA),
+        private static readonly VideoMode vgaWithRgb30fpsModeYuyv = new VideoMode(30, new ChannelDescriptor(VideoFormat.Depth, VideoResolution.VGA),
                                                                                       new ChannelDescriptor(VideoFormat.Yuyv, VideoResolution.VGA));
         private static readonly IEnumerable<VideoMode> noRgbModes = new[] { vga30fpsMode };
         private static readonly IEnumerable<VideoMode> webCamModes = new[] { vgaWithRgb30fpsModeJpeg, vga30fpsMode };
@@ -153,7 +152,7 @@ namespace cymeRo.Astra
                 }
             }
 
-            statusAndError.SetNonErrorStatus(VideoSourceStatus.Deinited);
+            statusAndError.SetNonErrorStatus(VideoSourceStatus.Ready);
         }
 
         /// <summary>
@@ -172,13 +171,13 @@ namespace cymeRo.Astra
             device = null;
 
             WebCam?.Deinit();
-            WebCam?.SafeDispose();
+            DisposableHelper.SafeDispose(WebCam);
             WebCam = null;
         }
 
         #region IDisposable Members
         /// <summary>
-        /// Status ends as Offline after disposal.
+        /// Status ends as Unknown after disposal.
         /// </summary>
         public void Dispose()
         {
@@ -186,7 +185,7 @@ namespace cymeRo.Astra
             {
                 StopStreamingThread();
                 ReleaseContext();
-                statusAndError.SetNonErrorStatus(VideoSourceStatus.Offline);
+                statusAndError.SetNonErrorStatus(VideoSourceStatus.Unknown);
             }
         }
         #endregion
@@ -231,7 +230,7 @@ namespace cymeRo.Astra
                                                             && m.Fps == mode.FramesPerSecond
                                                             && m.Resolution.Width == mode.PrimaryChannelDescriptor.Resolution.Width
                                                             && m.Resolution.Height == mode.PrimaryChannelDescriptor.Resolution.Height
-                                                            && m.DataPixelFormat == VideoMode.PixelFormat.Depth1Mm);
+                                                            && m.DataPixelFormat == OpenNIWrapper.VideoMode.PixelFormat.Depth1Mm);
                     if (videoMode == null)
                     {
                         trace.Warning($"Depth mode is not supported by this depth sensor");
@@ -307,9 +306,9 @@ namespace cymeRo.Astra
                                       : null;
                 }
 
-                // The webcam is only initialized from Deinited, so a repeated Init leaves an
+                // The webcam is only initialized from Ready, so a repeated Init leaves an
                 // already initialized webcam alone.
-                if (mode.SecondaryChannelDescriptor != null && webCam?.Status == VideoSourceStatus.Deinited)
+                if (mode.SecondaryChannelDescriptor != null && webCam?.Status == VideoSourceStatus.Ready)
                 {
                     var webCamMode = ChooseWebCamMode(webCam);
                     if (webCamMode != null)
@@ -335,7 +334,7 @@ namespace cymeRo.Astra
             {
                 StopStreaming();
 
-                if (webCam != null && webCam.Status != VideoSourceStatus.Deinited)
+                if (webCam != null && webCam.Status != VideoSourceStatus.Ready)
                 {
                     webCam.Deinit();
                 }
@@ -345,10 +344,10 @@ namespace cymeRo.Astra
                 horizontalDepthFieldOfViewDegrees = null;
                 verticalDepthFieldOfViewDegrees = null;
 
-                // Error and Offline are kept so a Deinit does not mask a failure or a disposal.
-                if (Status != VideoSourceStatus.Error && Status != VideoSourceStatus.Offline)
+                // Error and Unknown are kept so a Deinit does not mask a failure or a disposal.
+                if (Status != VideoSourceStatus.Error && Status != VideoSourceStatus.Unknown)
                 {
-                    statusAndError.SetNonErrorStatus(VideoSourceStatus.Deinited);
+                    statusAndError.SetNonErrorStatus(VideoSourceStatus.Ready);
                 }
             }
             trace.Information($"Deinitialized.");
@@ -806,7 +805,7 @@ namespace cymeRo.Astra
                     var timestamp = (long) (depthFrame.Timestamp / 1000);
                     var time = new FrameReadyArgs(cachedDepthBuffer,
                                                   new VideoResolution(depthFrame.VideoMode.Resolution.Width, depthFrame.VideoMode.Resolution.Height),
-                                                  VideoFormat.Depth16Bit,
+                                                  VideoFormat.Depth,
                                                   timestamp,
                                                   frameNumber: (long) depthFrame.FrameIndex);
                     PrimaryFrameReady?.Invoke(this, time);
@@ -870,7 +869,7 @@ namespace cymeRo.Astra
                     if (webCam != null)
                     {
                         webCam.PrimaryFrameReady -= HandleWebCamFrameReady;
-                        webCam.SafeDispose();
+                        DisposableHelper.SafeDispose(webCam);
                     }
 
                     webCam = value;

@@ -145,7 +145,7 @@ namespace cymeRo.Astra
                         if (!sourcesByConnectionStringMap.TryGetValue(connectionString, out var source))
                         {
                             source = new AstraVideoSource(deviceInfo, webCamVideoSourceEnumerator);
-                            // A newly created source that is already NotOperational or NotRunning
+                            // A newly created source that is already Error or Unknown
                             // is disposed and not returned.
                             DestroyErroneousSource(ref source);
                             if (source == null)
@@ -163,15 +163,15 @@ namespace cymeRo.Astra
         }
 
         /// <summary>
-        /// Disposes the source and nulls the caller's reference when its status is NotOperational
-        /// or NotRunning; a null source is left as is.
+        /// Disposes the source and nulls the caller's reference when its status is Error
+        /// or Unknown; a null source is left as is.
         /// </summary>
         private void DestroyErroneousSource(ref AstraVideoSource source)
         {
             if (source == null)
                 return;
 
-            if ((source.Status == VideoSourceStatus.NotOperational) || (source.Status == VideoSourceStatus.NotRunning))
+            if ((source.Status == VideoSourceStatus.Error) || (source.Status == VideoSourceStatus.Unknown))
             {
                 source.Dispose();
                 source = null;

@@ -51,20 +51,20 @@ namespace cymeRo.Astra
                 // one with text appended.
                 if (System.Version.Parse(versionInfo.FileVersion).CompareTo(System.Version.Parse(astraDriverVersion)) < 0)
                 {
-                    message = string.Format(Resources.WrongVersionOfDriver, astraDriverVersion, versionInfo.FileVersion);
-                    // Older driver: the provider is closed and the message shows both the required
-                    // and the installed version.
-                    return ProviderAvailability.Closed;
+                    message = string.Format(Resources.WrongVersionOfDriver, Name, versionInfo.FileVersion, astraDriverVersion);
+                    // Older driver: a wrong version, and the message names the provider, the
+                    // installed and the required version.
+                    return ProviderAvailability.WrongVersion;
                 }
 
                 message = string.Empty;
-                return ProviderAvailability.Available;
+                return ProviderAvailability.Installed;
             }
 
-            // No driver file: reported as a missing dependency, with instructions naming the
+            // No driver file: reported as not installed, with instructions naming the
             // required version.
             message = string.Format(Resources.HowToSupport, astraDriverVersion);
-            return ProviderAvailability.MissingSeriousDependency;
+            return ProviderAvailability.NotInstalled;
         }
 
         /// <summary>

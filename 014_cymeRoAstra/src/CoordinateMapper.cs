@@ -13,7 +13,7 @@ namespace cymeRo.Astra
         private readonly int colorWidth;
         private readonly int colorHeight;
 
-        public CoordinateMapper(OBCameraParams cameraParams, int depthWidth, int depthHeight, int colorWidth, int colorHeight)
+        public CoordinateMapper(in OBCameraParams cameraParams, int depthWidth, int depthHeight, int colorWidth, int colorHeight)
         {
             this.cameraParams = cameraParams;
 

@@ -9,6 +9,22 @@ namespace cymeRo.Astra
         [DllImport("NiWrapper.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern Int32 Device_getProperty(IntPtr objectHandler, Int32 propertyId, IntPtr data, ref Int32 dataSize);
 
+        /// <summary>
+        /// Without NiWrapper.dll (the native half of OpenNIWrapper) no property can be read: the call fails
+        /// like a property the device doesn't have.
+        /// </summary>
+        private static Int32 GetProperty(IntPtr objectHandler, Int32 propertyId, IntPtr data, ref Int32 dataSize)
+        {
+            try
+            {
+                return Device_getProperty(objectHandler, propertyId, data, ref dataSize);
+            }
+            catch (DllNotFoundException)
+            {
+                return -1;
+            }
+        }
+
         public static bool TryGetModelName(this Device device, out string modelName)
         {
             // Two bytes beyond the reported length are allocated, but their contents are not set.
@@ -18,7 +34,7 @@ namespace cymeRo.Astra
             {
                 // The call succeeds only when it returns zero and reports a positive length; the
                 // string is read as ANSI up to the first NUL.
-                if ((Device_getProperty(device.Handle, 0x11, ptr, ref length) == 0) && (length > 0))
+                if ((GetProperty(device.Handle, 0x11, ptr, ref length) == 0) && (length > 0))
                 {
                     modelName = Marshal.PtrToStringAnsi(ptr);
                     return true;
@@ -39,7 +55,7 @@ namespace cymeRo.Astra
             var ptr = Marshal.AllocHGlobal(length + 2);
             try
             {
-                if ((Device_getProperty(device.Handle, 0x10, ptr, ref length) == 0) && (length > 0))
+                if ((GetProperty(device.Handle, 0x10, ptr, ref length) == 0) && (length > 0))
                 {
                     serialNumber = Marshal.PtrToStringAnsi(ptr);
                     return true;
@@ -63,7 +79,7 @@ namespace cymeRo.Astra
             try
             {
                 const int cameraParamId = 0x0E;
-                if ((Device_getProperty(device.Handle, cameraParamId, ptr, ref length) == 0) &&
+                if ((GetProperty(device.Handle, cameraParamId, ptr, ref length) == 0) &&
                     (length == Marshal.SizeOf<OBCameraParams>()))
                 {
                     cameraParams = Marshal.PtrToStructure<OBCameraParams>(ptr);
