@@ -5,6 +5,8 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Shell;
 using System.Windows.Threading;
+using Microsoft.Win32;
+using TaskDialogInterop;
 using cytaRia;
 
 internal sealed class ProgressNotifier : IDialogService
@@ -48,6 +50,55 @@ internal sealed class ProgressNotifier : IDialogService
 			Window owner = _context.GetWindow();
 			MessageBox.Show(owner, message, title, MessageBoxButton.OK);
 		});
+	}
+
+	public bool FileEquals(string title, string message)
+	{
+		return ErrorMessageOnMainThread(() => MessageBox.Show(_context.GetWindow(), message, title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes);
+	}
+
+	public string ResolvePath(string directory, string fileName, bool mustExist)
+	{
+		string path = System.IO.Path.Combine(directory, fileName);
+		return !mustExist || System.IO.File.Exists(path) ? path : null;
+	}
+
+	/// <summary>
+	/// Asks for a file to open; the result holds the chosen file and the one-based index of the
+	/// chosen filter, or is null when the dialog was cancelled.
+	/// </summary>
+	public RecordedFile CreateDialog(string title, string filter)
+	{
+		return ShowFileDialog(new OpenFileDialog { Title = title, Filter = filter });
+	}
+
+	public RecordedFile CreatePrompt(string title, string fileName, string filter)
+	{
+		return ShowFileDialog(new SaveFileDialog { Title = title, FileName = fileName ?? string.Empty, Filter = filter });
+	}
+
+	private RecordedFile ShowFileDialog(FileDialog dialog)
+	{
+		return ErrorMessageOnMainThread(() => dialog.ShowDialog(_context.GetWindow()) == true ? new RecordedFile(dialog.FileName, dialog.FilterIndex) : null);
+	}
+
+	public TaskDialogResult ShowTaskDialog(TaskDialogOptions options)
+	{
+		return ErrorMessageOnMainThread(delegate
+		{
+			if (options.Owner == null)
+			{
+				options.Owner = _context.GetWindow();
+			}
+			return TaskDialog.Show(options);
+		});
+	}
+
+	public IDisposable BeginBusy()
+	{
+		WaitCursorScope scope = new WaitCursorScope();
+		Mouse.OverrideCursor = Cursors.Wait;
+		return scope;
 	}
 
 	public void AttachProgress(IProgressReporter progress)

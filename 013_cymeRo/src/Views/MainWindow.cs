@@ -24,6 +24,7 @@ namespace Views
         private RibbonTabControl ribbonTabControl;
         private RibbonTabItem lastSelectedTab;
         private PowerManagement powerManagement;
+        private ModuleViewModelBase activeModule;
         public MainWindow()
         {
             InitializeComponent();
@@ -31,7 +32,7 @@ namespace Views
             WindowSettingsManager.Attach(this, EncryptedResourceLoader.GetString(382302349));
         }
 
-        private static readonly DependencyPropertyKey RibbonAwareContentMarginPropertyKey = DependencyProperty.RegisterReadOnly(EncryptedResourceLoader.GetString(382302363), typeof(Thickness), typeof(MainWindow), new PropertyMetadata(new Thickness(0.0)));
+        private static readonly DependencyPropertyKey RibbonAwareContentMarginPropertyKey = DependencyProperty.RegisterReadOnly(nameof(RibbonAwareContentMargin), typeof(Thickness), typeof(MainWindow), new PropertyMetadata(new Thickness(0.0)));
 
         public static readonly DependencyProperty RibbonAwareContentMarginProperty = RibbonAwareContentMarginPropertyKey.DependencyProperty;
 
@@ -56,9 +57,8 @@ namespace Views
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-            ExportExecutor executor = DynamicInvoker.ffm();
-            Stream stream = DynamicInvoker.ffk();
-            executor.boc(stream, "5)+cEK7\\[\"", new object[] { this, sender, e });
+            AttachRibbonTabControl();
+            CreatePowerManagement();
         }
 
         protected override void OnClosing(CancelEventArgs e)
@@ -189,18 +189,36 @@ namespace Views
             }
         }
 
+        /// <summary>
+        /// A change of the active module moves the module's property-changed subscription to the
+        /// new module, rebuilds the ribbon from its tabs once its view exists, and closes an open
+        /// drop-down of the minimized ribbon.
+        /// </summary>
         private void OnViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            ExportExecutor executor = DynamicInvoker.ffm();
-            Stream stream = DynamicInvoker.ffk();
-            executor.boc(stream, "\",;M_K7\\Z:", new object[] { this, sender, e });
+            if (e.PropertyName != nameof(MainWindowViewModel.ActiveModule))
+            {
+                return;
+            }
+            if (activeModule != null)
+            {
+                activeModule.PropertyChanged -= OnActiveModulePropertyChanged;
+            }
+            activeModule = GetViewModel().ActiveModule;
+            if (activeModule != null)
+            {
+                activeModule.PropertyChanged += OnActiveModulePropertyChanged;
+            }
+            Dispatcher.BeginInvoke(new Action(UpdateRibbonTabs), DispatcherPriority.Background);
+            CloseDropDownLater();
         }
 
         private void OnActiveModulePropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            ExportExecutor executor = DynamicInvoker.ffm();
-            Stream stream = DynamicInvoker.ffk();
-            executor.boc(stream, "Knb;7K7\\Z<", new object[] { this, sender, e });
+            if (e.PropertyName == nameof(ModuleViewModelBase.ResourceNamesForRibbonTabs))
+            {
+                Dispatcher.BeginInvoke(new Action(UpdateRibbonTabs), DispatcherPriority.Background);
+            }
         }
 
         public Thickness RibbonAwareContentMargin
@@ -229,10 +247,6 @@ namespace Views
 
         private void UpdateRibbonTabs()
         {
-            if (Debugger.IsAttached)
-            {
-                Process.GetCurrentProcess().Kill();
-            }
             RibbonTabItem[] tabs = new RibbonTabItem[0];
             FrameworkElement view = GetActiveModuleView();
             if (view != null)
@@ -281,7 +295,7 @@ namespace Views
 
         private void AttachRibbonTabControl()
         {
-            ribbonTabControl = (RibbonTabControl)ribbon.Template.FindName(EncryptedResourceLoader.GetString(382302409), ribbon);
+            ribbonTabControl = ribbon.TabControl;
             ribbon.IsMinimizedChanged += OnRibbonIsMinimizedChanged;
             ribbonTabControl.AddPropertyValueChangedHandler(Fluent.RibbonTabControl.IsDropDownOpenProperty, OnDropDownOpenChanged);
         }

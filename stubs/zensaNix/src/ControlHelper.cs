@@ -15,7 +15,7 @@ namespace zensaNix
         /// Calls handler whenever the property changes on element. False when the property does
         /// not apply to the element's type.
         /// </summary>
-        public static bool AddPropertyValueChangedHandler(DependencyObject element, DependencyProperty property, EventHandler handler)
+        public static bool AddPropertyValueChangedHandler(this DependencyObject element, DependencyProperty property, EventHandler handler)
         {
             var descriptor = DependencyPropertyDescriptor.FromProperty(property, element.GetType());
             if (descriptor == null)

@@ -13,7 +13,7 @@ namespace cymeRo.ViewModel
     /// Suspend and resume require a prior activation, and a successful CanSuspend resets all three
     /// flags.
     /// </summary>
-    internal abstract class ModuleViewModelBase: ViewModelBase, IViewLifecycle
+    internal abstract class ModuleViewModelBase: ViewModelBase, IActivationState
     {
         #region Ribbon tabs
 
@@ -72,7 +72,7 @@ namespace cymeRo.ViewModel
 
         #region Activate
 
-        void IViewLifecycle.Activate()
+        void IActivationState.Activate()
         {
             if (this.IsActive)
                 return;
@@ -81,7 +81,7 @@ namespace cymeRo.ViewModel
             // fresh activation and not again after a suspend.
             if (this.IsSuspended)
             {
-                ((IViewLifecycle)this).Resume();
+                ((IActivationState)this).Resume();
                 return;
             }
 
@@ -99,7 +99,7 @@ namespace cymeRo.ViewModel
 
         #region Deactivate
 
-        bool IViewLifecycle.CanSuspend()
+        bool IActivationState.CanSuspend()
         {
             // A module that was never activated has nothing to veto and can always be released.
             if (!this.HasBeenActivated)
@@ -125,7 +125,7 @@ namespace cymeRo.ViewModel
 
         #region Suspend
 
-        void IViewLifecycle.Suspend()
+        void IActivationState.Suspend()
         {
             // Suspending is valid only after activation and until CanSuspend clears it. Repeated
             // calls are ignored.
@@ -148,7 +148,7 @@ namespace cymeRo.ViewModel
 
         #region Resume
 
-        void IViewLifecycle.Resume()
+        void IActivationState.Resume()
         {
             // Resuming a module that isn't suspended does nothing. Resuming one that was never
             // activated is a caller error.

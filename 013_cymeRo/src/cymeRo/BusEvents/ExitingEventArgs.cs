@@ -5,7 +5,7 @@ namespace cymeRo.BusEvents
 	/// <summary>
 	/// Contains data for AppExitingEvent.
 	/// </summary>
-	class AppExitingEventArgs : CancelEventArgs
+	class ExitingEventArgs : CancelEventArgs
 	{
 	}
 }

@@ -5,7 +5,7 @@ namespace cymeRo.BusEvents
 	/// <summary>
 	/// Contains data for AppStartedEvent.
 	/// </summary>
-	class AppStartedEventArgs : EventArgs
+	class AppStartedEvent : EventArgs
 	{
 	}
 }

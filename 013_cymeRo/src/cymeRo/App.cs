@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Windows;
+using System.Windows.Threading;
+using cytaRia;
+using cymeRo.ViewModel;
+
+namespace cymeRo
+{
+    /// <summary>
+    /// The program's application. It registers the services that the program looks up through the
+    /// ServiceLocator, creates the main window's view model and runs the application; it is also
+    /// the host that gives access to the application, its main window and its dispatcher.
+    /// </summary>
+    public sealed partial class App : Application, IAppHost
+    {
+        public static void Main()
+        {
+            var app = new App();
+            app.InitializeComponent();
+
+            ServiceLocator.Register<IAppHost>(app);
+            ServiceLocator.Register<IAppInfo>(new BuildInfo());
+            ServiceLocator.Register(new AssemblyResolver(AppDomain.CurrentDomain));
+            ServiceLocator.Register(new EventBus());
+
+            // The window manager's callback leaves the active module; the view model is created
+            // after the services that its modules look up.
+            MainWindowViewModel viewModel = null;
+            var windowManager = new WindowManager(app, () => viewModel.CloseActiveModule());
+            ServiceLocator.Register<IToggleHandler>(windowManager);
+            ServiceLocator.Register<IWindowHost>(windowManager);
+            ServiceLocator.Register<IDialogService>(new ProgressNotifier(windowManager));
+
+            viewModel = new MainWindowViewModel();
+            app.Run();
+            viewModel.Dispose();
+        }
+
+        /// <summary>
+        /// The licence agreement shipped beside the program, in the format the extension names.
+        /// </summary>
+        public static string GetEulaFileName(string extension)
+        {
+            return GetStaticContentUri("Eula." + extension);
+        }
+
+        /// <summary>
+        /// The full path of a file of static content (help documents, licence agreement), which
+        /// ships in the program's folder.
+        /// </summary>
+        public static string GetStaticContentUri(string fileName)
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName);
+        }
+
+        public Application GetApplication()
+        {
+            return this;
+        }
+
+        public Window GetMainWindow()
+        {
+            return MainWindow;
+        }
+
+        public Dispatcher GetDispatcher()
+        {
+            return Dispatcher;
+        }
+    }
+}
