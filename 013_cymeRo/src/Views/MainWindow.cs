@@ -24,7 +24,7 @@ namespace Views
         private RibbonTabControl ribbonTabControl;
         private RibbonTabItem lastSelectedTab;
         private PowerManagement powerManagement;
-        private ModuleViewModelBase activeModule;
+        private ModuleViewModelBase subscribedModule;
         public MainWindow()
         {
             InitializeComponent();
@@ -59,6 +59,8 @@ namespace Views
         {
             AttachRibbonTabControl();
             CreatePowerManagement();
+            // The module that was active before the window loaded is taken up as a change.
+            OnViewModelPropertyChanged(DataContext, new PropertyChangedEventArgs(nameof(MainWindowViewModel.ActiveModule)));
         }
 
         protected override void OnClosing(CancelEventArgs e)
@@ -200,14 +202,14 @@ namespace Views
             {
                 return;
             }
-            if (activeModule != null)
+            if (subscribedModule != null)
             {
-                activeModule.PropertyChanged -= OnActiveModulePropertyChanged;
+                subscribedModule.PropertyChanged -= OnActiveModulePropertyChanged;
             }
-            activeModule = GetViewModel().ActiveModule;
-            if (activeModule != null)
+            subscribedModule = GetViewModel()?.ActiveModule;
+            if (subscribedModule != null)
             {
-                activeModule.PropertyChanged += OnActiveModulePropertyChanged;
+                subscribedModule.PropertyChanged += OnActiveModulePropertyChanged;
             }
             Dispatcher.BeginInvoke(new Action(UpdateRibbonTabs), DispatcherPriority.Background);
             CloseDropDownLater();
