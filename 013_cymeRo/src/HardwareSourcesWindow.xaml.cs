@@ -482,7 +482,8 @@ internal sealed class VideoSourceHandle : IDisposable
 
 	private static IVideoSourceProvider GetProvider(Type sourceProviderType)
 	{
-		return sourceProviderType.GetField(EncryptedResourceLoader.GetString(382273050), BindingFlags.Static | BindingFlags.Public).GetValue(null) as IVideoSourceProvider;
+		// The field is found by its type, as the provider's public static IVideoSourceProvider.
+		return sourceProviderType.GetFields(BindingFlags.Static | BindingFlags.Public).First(f => typeof(IVideoSourceProvider).IsAssignableFrom(f.FieldType)).GetValue(null) as IVideoSourceProvider;
 	}
 
 	/// <summary>
