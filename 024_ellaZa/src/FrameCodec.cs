@@ -127,13 +127,6 @@ internal sealed class DepthCalibration : ImageDescriptor, IBayerFrameMetadata, I
 
 }
 
-internal sealed partial class WordBuffer : ICodecTransform
-{
-
-  readonly ulong[] _buffer = new ulong[16384];
-
-  public WordBuffer() { }
-}
 internal class PixelBuffer : IIndexedImage
 {
 #pragma warning disable
@@ -159,12 +152,3 @@ internal class PixelBuffer : IIndexedImage
   }
 }
 
-internal sealed class FormattedPixelBuffer : PixelBuffer
-{
-  readonly BitmapFormat _format;
-  public FormattedPixelBuffer(int maxIndex, BitmapFormat format) : base(maxIndex)
-  {
-    _format = format;
-  }
-  public BitmapFormat GetFormat() => _format;
-}

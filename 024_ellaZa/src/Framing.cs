@@ -1,26 +1,6 @@
 using cytaRia.Imaging;
 using System;
 
-/// <summary>
-/// Passes each buffer to the copier as both source and destination; buffers flagged skip are
-/// dropped without a copy.
-/// </summary>
-internal sealed class FrameSender : IBufferSink
-{
-    private readonly IImageCopier copier;
-
-    public FrameSender(IImageCopier copier)
-    {
-        this.copier = copier;
-    }
-
-    public void Submit(byte[] buffer, bool skip)
-    {
-        if (skip) return;
-
-        copier.Copy(buffer, buffer);
-    }
-}
 
 internal sealed class FrameConverter : IBitmapSource
 {

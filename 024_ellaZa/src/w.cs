@@ -213,27 +213,6 @@ internal sealed partial class PaletteImage : IBitmapSource
 	}
 }
 
-[DebuggerNonUserCode]
-[GeneratedCode ( "System.Resources.Tools.StronglyTypedResourceBuilder" , "15.0.0.0" )]
-internal sealed class Resources2
-{
-	private static ResourceManager resourceMan;
-	private static CultureInfo resourceCulture;
-	internal static ResourceManager GetResourceManager () { if ( resourceMan == null ) resourceMan = new ResourceManager ( StringLookup . rd ( -1322484666 ) , typeof ( Resources2 ) . Assembly ) ; return resourceMan ; }
-	internal static CultureInfo GetCulture () { return resourceCulture ; }
-	internal static void SetCulture (CultureInfo culture ) { resourceCulture = culture ; }
-	internal static String GetMessage01 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484643 ) , resourceCulture ) ; }
-	internal static String GetMessage02 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484316 ) , resourceCulture ) ; }
-	internal static String GetMessage03 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484341 ) , resourceCulture ) ; }
-	internal static String GetMessage04 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484333 ) , resourceCulture ) ; }
-	internal static String GetMessage05 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484230 ) , resourceCulture ) ; }
-	internal static String GetMessage06 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484284 ) , resourceCulture ) ; }
-	internal static String GetMessage07 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484439 ) , resourceCulture ) ; }
-	internal static String GetMessage08 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484468 ) , resourceCulture ) ; }
-	internal static String GetMessage09 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484458 ) , resourceCulture ) ; }
-	internal static String GetMessage10 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484356 ) , resourceCulture ) ; }
-	internal static String GetMessage11 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484392 ) , resourceCulture ) ; }
-}
 
 internal sealed class Record : IBinaryPersistable, IVideoFrame, IByteSource
 {

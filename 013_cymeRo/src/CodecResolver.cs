@@ -4,7 +4,7 @@ using System.Linq;
 using cytaRia.Imaging;
 using ellaZa.Codecs;
 
-internal sealed class CodecRegistry2
+internal sealed class CodecResolver
 {
     private readonly IReadOnlyDictionary<CodecTypeId, CodecFactory> m_Codecs;
     private readonly IConverterFactory m_ConverterFactory;
@@ -13,7 +13,7 @@ internal sealed class CodecRegistry2
     /// BmC and BmCRgb are only registered when a converter factory is given; without one they count
     /// as unsupported.
     /// </summary>
-    public CodecRegistry2(IConverterFactory converterFactory = null)
+    public CodecResolver(IConverterFactory converterFactory = null)
     {
         var codecs = new Dictionary<CodecTypeId, CodecFactory>()
         {

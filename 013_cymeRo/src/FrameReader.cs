@@ -7,10 +7,10 @@ using System.IO;
 /// Reads the archive sections once on construction, then loads one frame block at a time into a
 /// single reused buffer.
 /// </summary>
-internal sealed class ArchiveReader : IFrameSession, IDisposable
+internal sealed class FrameReader : IFrameSession, IDisposable
 {
     private readonly Stream stream;
-    private readonly ArchiveReader.BlockBuffer buffer;
+    private readonly FrameReader.BlockBuffer buffer;
     private BinaryReader reader;
     private readonly FileHeader header = new FileHeader();
     private readonly Int64Triple offsets = new Int64Triple();
@@ -18,7 +18,7 @@ internal sealed class ArchiveReader : IFrameSession, IDisposable
     private readonly Record record = new Record();
     private readonly SerializedEntries entries = new SerializedEntries();
 
-    public ArchiveReader(Stream stream, bool verify = true)
+    public FrameReader(Stream stream, bool verify = true)
     {
         this.stream = stream;
         // The reader leaves the stream open. Dispose closes the stream separately.
@@ -33,7 +33,7 @@ internal sealed class ArchiveReader : IFrameSession, IDisposable
         this.ReadEntries(flag, verify);
         // The buffer is sized from the largest sample, so every frame fits the same array. This
         // needs the sample index and record read beforehand.
-        this.buffer = new ArchiveReader.BlockBuffer(this.GetVideoFrame(), this.sampleIndex.GetMaxSampleSize());
+        this.buffer = new FrameReader.BlockBuffer(this.GetVideoFrame(), this.sampleIndex.GetMaxSampleSize());
     }
 
     public IVideoFrame GetVideoFrame()

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-internal static class SerializationExtensions
+internal static class BinaryGuard
 {
 	public static void WriteByteArray(this BinaryWriter writer, byte[] data)
 	{

@@ -1,14 +1,14 @@
 using System;
 using System.Linq;
 
-internal sealed class SampleLocator
+internal sealed class DeviceInfo2
 {
     private readonly IFrameSession streamer;
     private readonly int containerIndex;
     private readonly int itemIndex;
     private readonly IRectangle info;
 
-    private SampleLocator(IFrameSession streamer, int containerIndex, int itemIndex, IRectangle info)
+    private DeviceInfo2(IFrameSession streamer, int containerIndex, int itemIndex, IRectangle info)
     {
         this.streamer = streamer;
         this.containerIndex = containerIndex;
@@ -20,7 +20,7 @@ internal sealed class SampleLocator
     /// Returns null when no container has the preview track kind. SingleOrDefault throws if more
     /// than one container is a preview track.
     /// </summary>
-    public static SampleLocator Create(IFrameSession streamer)
+    public static DeviceInfo2 Create(IFrameSession streamer)
     {
         var availableFormats = streamer.GetVideoFrame().GetContainers().Select((fs, idx) => new { fs, idx });
         var bestFormat = availableFormats.SingleOrDefault(a => a.fs.GetFormat() == TrackKind.Preview);
@@ -37,7 +37,7 @@ internal sealed class SampleLocator
 
         var record = new SegmentRecord(item, source);
 
-        return new SampleLocator(streamer, bestFormat.idx, 0, record.GetBuilder());
+        return new DeviceInfo2(streamer, bestFormat.idx, 0, record.GetBuilder());
     }
 
     public IRectangle Info()

@@ -1,12 +1,12 @@
 using System;
 
-internal sealed class BufferedFrameSource : ICodec
+internal sealed class ImageCodec : ICodec
 {
 	private readonly SkeletonModelConfig _modelConfig;
 	private readonly SkeletonDataSet _dataSet;
 	public readonly short Version;
 
-	public BufferedFrameSource(IKeyedItem item, IByteSource data)
+	public ImageCodec(IKeyedItem item, IByteSource data)
 	{
 		_modelConfig = new SkeletonModelConfig();
 		_modelConfig.FromBytes(item.GetBytes());

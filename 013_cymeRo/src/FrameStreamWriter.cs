@@ -6,7 +6,7 @@ using cytaRia;
 /// Writes cells row by row into batches; each batch ends with its index and time tables and a
 /// running sample index of the batch sizes.
 /// </summary>
-sealed class OutputWriter : IDisposable
+sealed class FrameStreamWriter : IDisposable
 {
   private readonly Stream stream;
   private BinaryWriter writer;
@@ -17,7 +17,7 @@ sealed class OutputWriter : IDisposable
   private int nextBatchIndex;
   private readonly SampleIndex sampleIndex = new SampleIndex();
 
-  public OutputWriter(Stream stream)
+  public FrameStreamWriter(Stream stream)
   {
     this.stream = stream;
     // The writer leaves the stream open, so Dispose has to close the stream itself after the

@@ -3,13 +3,13 @@ using System.IO;
 using cytaRia;
 using zalleLixSkeletonModels;
 
-internal sealed class SkeletonModelConfig : ISkeletonFrame
+internal sealed class SkeletonConfig : ISkeletonFrame
 {
     private SkeletonModel m_Model;
     private int m_MaxDataSize;
     private int m_MaxActors;
 
-    public SkeletonModelConfig(SkeletonModel model)
+    public SkeletonConfig(SkeletonModel model)
     {
         Initialize(model);
     }
@@ -85,7 +85,7 @@ internal sealed class SkeletonModelConfig : ISkeletonFrame
 
     public override bool Equals(object obj)
     {
-        var o = obj as SkeletonModelConfig;
+        var o = obj as SkeletonConfig;
         if (o == null)
         {
             return false;

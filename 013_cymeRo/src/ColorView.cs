@@ -1,0 +1,14 @@
+using System.IO;
+using zalleLixDepthSensorCalibration;
+using cytaRia;
+using cytaRia.Imaging;
+
+internal sealed class ColorView : PixelBuffer
+{
+  readonly BitmapFormat _format;
+  public ColorView(int maxIndex, BitmapFormat format) : base(maxIndex)
+  {
+    _format = format;
+  }
+  public BitmapFormat GetFormat() => _format;
+}
