@@ -1,23 +1,20 @@
-using cytaRia.Imaging;
-using System;
-
 /// <summary>
 /// Passes each buffer to the copier as both source and destination; buffers flagged skip are
 /// dropped without a copy.
 /// </summary>
-internal sealed class BackgroundResult : IBufferSink
+internal sealed class BackgroundResult : IBufferWriter
 {
-    private readonly IImageCopier copier;
+    private readonly IBackgroundProcessor copier;
 
-    public BackgroundResult(IImageCopier copier)
+    public BackgroundResult(IBackgroundProcessor copier)
     {
         this.copier = copier;
     }
 
-    public void Submit(byte[] buffer, bool skip)
+    public void WriteBuffer(byte[] buffer, bool skip)
     {
         if (skip) return;
 
-        copier.Copy(buffer, buffer);
+        copier.ProcessBackground(buffer, buffer);
     }
 }

@@ -25,7 +25,7 @@ internal sealed class BayerJpegDecoder : IFrameStream, ICodec
         // default state.
         if (metaData.GetRawData() != null && metaData.GetRawData().Length != 0)
         {
-            frameBuffer.SetFromArray(metaData.GetRawData());
+            frameBuffer.Deserialize(metaData.GetRawData());
         }
         CodecId = codeProvider.GetSensorCode();
         DecodeBackground();
@@ -36,7 +36,7 @@ internal sealed class BayerJpegDecoder : IFrameStream, ICodec
         return settings;
     }
 
-    IVideoSource2 IFrameStream.GetVideoSource()
+    IVideoSource2 IFrameStream.GetSource()
     {
         return GetImage();
     }
@@ -75,7 +75,7 @@ internal sealed class BayerJpegDecoder : IFrameStream, ICodec
 
     public int Decode(byte[] input, int inputOffset, int inputLength, byte[] output)
     {
-        converter.DecodeImage(input, inputOffset, inputLength, tileBuffer, out BitmapInfo _);
+        converter.Convert(input, inputOffset, inputLength, tileBuffer, out BitmapInfo _);
         ImageConverters.BayerFromTile(tileBuffer, settings.GetWidth(), settings.GetHeight(), output);
         // Returns the tile buffer length regardless of how many bytes the converter actually
         // decoded.

@@ -30,7 +30,7 @@ internal sealed class BayerJpegEncoder : IDeviceSession, ISensorDevice
         {
             Width = settings.GetWidth(),
             Height = settings.GetHeight(),
-            Format = BitmapFormat.Bayered
+            Format = BitmapFormat.Gray8
         };
         tileBuffer = new byte[bitmapInfo.ImageSizeInBytes];
     }
@@ -55,7 +55,7 @@ internal sealed class BayerJpegEncoder : IDeviceSession, ISensorDevice
         return frameBuffer;
     }
 
-    public DeviceInfo4 CreateDeviceInfo()
+    public DeviceInfo4 GetDeviceInfo()
     {
         // The background images are swapped for encoded copies only while the payload is
         // serialized, and the finally block always restores the raw images.
@@ -90,7 +90,7 @@ internal sealed class BayerJpegEncoder : IDeviceSession, ISensorDevice
     public ByteBlock GetSensorFormat()
     {
         ByteBlock block = new ByteBlock();
-        block.SetData(frameBuffer.ToArray());
+        block.SetData(frameBuffer.Serialize());
         return block;
     }
 

@@ -45,17 +45,17 @@ internal sealed class BinaryContainer : IBinaryState, IChildrenProvider, IRawDat
 		// Framing markers bracket the record; LoadState checks the same two values in the same
 		// order, so both methods must change together.
 		stream.Write((ushort)29756);
-		BinaryGuard.WriteBytes(stream, GetRawData());
+		BinaryGuard.WriteByteArray(stream, GetRawData());
 		SerializableListExtensions.WriteAll<ByteBlock>(Items, stream);
 		stream.Write((ushort)15988);
 	}
 
 	void IBinaryState.LoadState(BinaryReader stream)
 	{
-		BinaryGuard.ExpectMarker(stream, (ushort)29756);
-		SetPayloadBytes(BinaryGuard.ReadBytes(stream));
+		BinaryGuard.ExpectUInt16(stream, (ushort)29756);
+		SetPayloadBytes(BinaryGuard.ReadByteArray(stream));
 		SerializableListExtensions.ReadAll<ByteBlock>(Items, stream);
-		BinaryGuard.ExpectMarker(stream, (ushort)15988);
+		BinaryGuard.ExpectUInt16(stream, (ushort)15988);
 	}
 
 	public override bool Equals(object obj)
@@ -74,7 +74,7 @@ internal sealed class BinaryContainer : IBinaryState, IChildrenProvider, IRawDat
 
 	public override int GetHashCode()
 	{
-		int num = BinaryGuard.BytesHashCode(GetRawData());
+		int num = BinaryGuard.BytesHash(GetRawData());
 		return num ^ SerializableListExtensions.XorHashCode<ByteBlock>(Items);
 	}
 

@@ -27,7 +27,7 @@ internal static class BinaryGuard
 		int num = reader.ReadInt32();
 		if (num < 0 || num > 268435456)
 		{
-			throw new CorruptDataException();
+			throw new InvalidFrameException();
 		}
 		// ReadBytes may return fewer bytes than requested if the stream ends early; no length
 		// check follows.
@@ -132,18 +132,18 @@ internal static class BinaryGuard
 		{
 			return null;
 		}
-		throw new CorruptDataException();
+		throw new InvalidFrameException();
 	}
 
-	public static void WriteTilePair(this BinaryWriter writer, ByteArrayPair pair)
+	public static void WriteTilePair(this BinaryWriter writer, PixelBufferPair pair)
 	{
-		writer.WriteByteArray(pair.First);
-		writer.WriteByteArray(pair.Second);
+		writer.WriteByteArray(pair.primary);
+		writer.WriteByteArray(pair.secondary);
 	}
 
-	public static ByteArrayPair ReadTilePair(this BinaryReader reader)
+	public static PixelBufferPair ReadTilePair(this BinaryReader reader)
 	{
-		return new ByteArrayPair(reader.ReadByteArray(), reader.ReadByteArray());
+		return new PixelBufferPair(reader.ReadByteArray(), reader.ReadByteArray());
 	}
 
 	/// <summary>
@@ -284,14 +284,14 @@ internal static class BinaryGuard
 	}
 
 	/// <summary>
-	/// Reads the value and throws CorruptDataException on mismatch; the stream has advanced past it
+	/// Reads the value and throws InvalidFrameException on mismatch; the stream has advanced past it
 	/// either way.
 	/// </summary>
 	public static void ExpectUInt32(this BinaryReader reader, uint expected)
 	{
 		if (reader.ReadUInt32() != expected)
 		{
-			throw new CorruptDataException();
+			throw new InvalidFrameException();
 		}
 	}
 
@@ -299,7 +299,7 @@ internal static class BinaryGuard
 	{
 		if (reader.ReadUInt16() != expected)
 		{
-			throw new CorruptDataException();
+			throw new InvalidFrameException();
 		}
 	}
 }

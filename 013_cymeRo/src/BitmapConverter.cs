@@ -1,13 +1,12 @@
 using System.IO;
 using System.Windows.Media.Imaging;
 using cytaRia.Imaging;
-using ellaZa.Codecs;
 
 
 /// <summary>
 /// Decodes one JPEG frame into a caller-supplied pixel buffer in the configured bitmap format.
 /// </summary>
-internal sealed class BitmapConverter : IBitmapConverter
+internal sealed class BitmapConverter : IFrameConverter
 {
   private readonly BitmapFormat _bitmapFormat;
 
@@ -15,7 +14,7 @@ internal sealed class BitmapConverter : IBitmapConverter
   {
     _bitmapFormat = bitmapFormat;
   }
-  public BitmapFormat GetTargetFormat() => _bitmapFormat;
+  public BitmapFormat GetBitmapFormat() => _bitmapFormat;
   public int Convert(
     byte[] buffer,
     int offset,
@@ -47,9 +46,9 @@ internal sealed class BitmapConverter : IBitmapConverter
 
       // Conversion runs only when the decoded format differs from the target, so matching frames
       // are copied without an extra pass.
-      if (frame.Format != PixelFormatMap.ToPixelFormat(_bitmapFormat))
+      if (frame.Format != PixelFormatMapper.ToPixelFormat(_bitmapFormat))
       {
-        frame = new FormatConvertedBitmap(frame, PixelFormatMap.ToPixelFormat(_bitmapFormat), null, 0);
+        frame = new FormatConvertedBitmap(frame, PixelFormatMapper.ToPixelFormat(_bitmapFormat), null, 0);
       }
       // outputBuffer must hold at least Stride times Height bytes, or CopyPixels throws.
       frame.CopyPixels(outputBuffer, outputBitmapInfo.Stride, 0);

@@ -7,6 +7,11 @@ internal sealed class BitmapInfoSource : SyncByteBuffer, IBitmapInfoProvider, IF
 {
 	private readonly BitmapInfo bitmapInfo;
 
+	public BitmapInfoSource(int width, int height, BitmapFormat format) : base(new byte[CreateBitmapInfo(width, height, format).ImageSizeInBytes])
+	{
+		bitmapInfo = CreateBitmapInfo(width, height, format);
+	}
+
 	private static BitmapInfo CreateBitmapInfo(int a, int c, BitmapFormat d)
 	{
 		// BitmapInfo is a struct, so the fields are set on a local copy and returned by value.

@@ -142,7 +142,7 @@ sealed class BayerCodec : IFrameStream, ICodec
 
         // Statistics are optional; an empty or absent payload leaves the buffer unfilled.
         if (statisticsSource.GetRawData() != null && statisticsSource.GetRawData().Length != 0)
-            statistics.SetData(statisticsSource.GetRawData());
+            statistics.Deserialize(statisticsSource.GetRawData());
 
         CodecType = (ellaZa.Codecs.CodecTypeId)backgroundSource.GetSensorCode();
 
@@ -170,7 +170,7 @@ sealed class BayerCodec : IFrameStream, ICodec
         return backgroundData;
     }
 
-    IVideoSource2 IFrameStream.GetVideoSource()
+    IVideoSource2 IFrameStream.GetSource()
     {
         return GetBackgroundModel();
     }
@@ -182,7 +182,7 @@ sealed class BayerCodec : IFrameStream, ICodec
 
     public int Decode(byte[] data, int allocated, int disposition, byte[] dest)
     {
-        return transform.Apply(data, allocated, disposition, dest, dest.Length);
+        return transform.TransformFinalBlock(data, allocated, disposition, dest, dest.Length);
     }
 
     public cytaRia.Imaging.BitmapFormat GetFormat()

@@ -45,11 +45,11 @@ static class CaptureBuilder
 
     static private DoubleBufferedPump CreateAudioPump( IFrameSource frameSource, IAudioStreamFactory audioFactory )
     {
-        DeviceInfo2 info = DeviceInfo2.dhq( frameSource );
+        DeviceInfo2 info = DeviceInfo2.Create( frameSource );
         if (info == null)
             return null;
-        WaveFormat format = WaveStreamFactory.CreateWaveFormat( info.dhr() );
-        return new DoubleBufferedPump( info.dhs, audioFactory.CreateSampleWriter( format ) );
+        WaveFormat format = WaveStreamFactory.CreateWaveFormat( info.Info() );
+        return new DoubleBufferedPump( info.Read, audioFactory.CreateSampleWriter( format ) );
     }
 
     public static IStreamSession2 CreateSource( IEnumerable<DeviceSource> sources, OptionalGrid positions, IBitmapLoader placement )

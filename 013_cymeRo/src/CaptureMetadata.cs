@@ -27,10 +27,19 @@ internal sealed class CaptureMetadata
         var current = WindowsIdentity.GetCurrent();
         if (current != null)
         {
-            var userSid = current.User;
-            if (userSid != null)
+            string userId;
+            try
             {
-                this.SetUserId(userSid.Value);
+                userId = current.User?.Value;
+            }
+            catch (NotImplementedException)
+            {
+                // Mono has no SIDs; the account name identifies the user there.
+                userId = current.Name;
+            }
+            if (userId != null)
+            {
+                this.SetUserId(userId);
             }
         }
     }
@@ -135,8 +144,8 @@ internal sealed class CaptureMetadata
         // not round-trip.
         writer.Write((short)this.GetSettings());
         writer.Write(this.FramesPerSecond);
-        BinaryGuard.kev(writer, this.GetRawData());
-        BinaryGuard.kex((IList<double?>)this.Samples, writer);
+        BinaryGuard.WriteByteArray(writer, this.GetRawData());
+        BinaryGuard.WriteNullableDoubles((IList<double?>)this.Samples, writer);
         SerializableListExtensions.WriteAll<ConfigBlock>(this.Segments, writer);
         // The identifier is written after the lists; reading must follow exactly the same field
         // order.
@@ -153,16 +162,16 @@ internal sealed class CaptureMetadata
     {
         // Fields are read in the same order SaveState writes them, bracketed by the same two
         // marker values.
-        BinaryGuard.kfe(reader, (ushort)18492);
+        BinaryGuard.ExpectUInt16(reader, (ushort)18492);
         this.SetFormat((CaptureOptions)reader.ReadInt16());
         this.FramesPerSecond = reader.ReadDouble();
-        this.SetPayload(BinaryGuard.kew(reader));
+        this.SetPayload(BinaryGuard.ReadByteArray(reader));
         // Frame times and segments are read into the existing lists, so any entries already
         // present are not cleared here.
-        BinaryGuard.key((IList<double?>)this.Samples, reader);
+        BinaryGuard.ReadNullableDoubles((IList<double?>)this.Samples, reader);
         SerializableListExtensions.ReadAll<ConfigBlock>(this.Segments, reader);
         this.SetUserId(reader.ReadString());
-        BinaryGuard.kfe(reader, (ushort)15944);
+        BinaryGuard.ExpectUInt16(reader, (ushort)15944);
     }
 
     /// <summary>
@@ -183,8 +192,8 @@ internal sealed class CaptureMetadata
         return (
             this.GetSettings() == other.GetSettings() &&
             this.FramesPerSecond == other.FramesPerSecond &&
-            BinaryGuard.kfc(this.GetRawData(), other.GetRawData()) &&
-            BinaryGuard.kfc((IList<double?>)this.Samples, (IList<double?>)other.Samples) &&
+            BinaryGuard.BytesEqual(this.GetRawData(), other.GetRawData()) &&
+            BinaryGuard.NullableDoublesEqual((IList<double?>)this.Samples, (IList<double?>)other.Samples) &&
             SerializableListExtensions.ContentEquals<ConfigBlock>(this.Segments, other.Segments));
     }
 
@@ -200,8 +209,8 @@ internal sealed class CaptureMetadata
         // still hash alike.
         return ((short)rotator) ^
             framesPerSecond.GetHashCode() ^
-            BinaryGuard.kfd(this.GetRawData()) ^
-            BinaryGuard.kfd((IList<double?>)this.Samples) ^
+            BinaryGuard.BytesHash(this.GetRawData()) ^
+            BinaryGuard.NullableDoublesHash((IList<double?>)this.Samples) ^
             SerializableListExtensions.XorHashCode<ConfigBlock>(this.Segments);
     }
 

@@ -39,20 +39,20 @@ internal sealed class CodecEncoder : IDeviceSession, ISensorDevice
 		return this.frameBuffer;
 	}
 
-	public DeviceInfo4 __n00aa11831cbea6844ae6948f()
+	public DeviceInfo4 GetDeviceInfo()
 	{
 		DeviceInfo4 info = new DeviceInfo4(this.deviceInfo);
 		// The codec type id is stored in the version field, so the enum values must fit in a
 		// short.
 		info.SetVersion((short)this.codecType);
-		info.SetPayload(this.source.__nd553d799eddb56f29e434efc());
+		info.SetPayload(this.source.GetData());
 		return info;
 	}
 
 	public ByteBlock GetSensorFormat()
 	{
 		ByteBlock block = new ByteBlock();
-		block.SetData(this.frameBuffer.keo());
+		block.SetData(this.frameBuffer.Serialize());
 		return block;
 	}
 

@@ -57,7 +57,7 @@ internal class CodecFactory
     /// </summary>
     public Boolean IsSupported(Int16 codecTypeId)
     {
-        return resolver.dso(codecTypeId) && this.creators.Keys.Contains((CodecTypeId) codecTypeId);
+        return resolver.IsSupported(codecTypeId) && this.creators.Keys.Contains((CodecTypeId) codecTypeId);
     }
 
     /// <summary>
@@ -114,8 +114,8 @@ internal class CodecFactory
     {
         // The cast assumes the resolver returns an IFrameStream for depth codes; any other type
         // throws InvalidCastException here.
-        var codec          = (IFrameStream) resolver.dsp(model, codecConfig);
-        var imageSource    = new ColormapSource(codec.__nbb516c0b5810b6511feee74d());
+        var codec          = (IFrameStream) resolver.Create(model, codecConfig);
+        var imageSource    = new ColormapSource(codec.GetSource());
         String deviceStream = String.Format(ResourceStrings3.hgp(), model.DeviceModel);
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
@@ -126,78 +126,78 @@ internal class CodecFactory
 
     private IDeviceInfo2 CreateImageCodec(Int32 size, Int32 offset, ISensorCodeProvider model, IRawDataProvider codecConfig, Boolean readPlayers)
     {
-        var codec          = (IFrameStream) resolver.dsp(model, codecConfig);
+        var codec          = (IFrameStream) resolver.Create(model, codecConfig);
         // Image and bitmap streams are converted from the codec's own format to BitmapFormat 34
         // for display.
-        var imageSource    = new ConvertingBitmapSource(codec.__nbb516c0b5810b6511feee74d(), codec.GetFormat(), (BitmapFormat) 34);
+        var imageSource    = new ConvertingBitmapSource(codec.GetSource(), codec.GetFormat(), (BitmapFormat) 34);
         String deviceStream = String.Format(ResourceStrings3.hgo(), codec.GetFormat());
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
                                background => new BackgroundSource(background, codec.GetFormat()),
-                               background => new FrameConverter(background, codec.GetFormat(), codec.__nbc39cbed66e493fd0ba72f0e(), codec.GetFrameHeight()),
+                               background => new FrameConverter(background, codec.GetFormat(), codec.GetFrameWidth(), codec.GetFrameHeight()),
                                imageSource, readPlayers);
     }
 
     private IDeviceInfo2 CreateBitmapCodec(Int32 size, Int32 offset, ISensorCodeProvider model, IRawDataProvider codecConfig, Boolean readPlayers)
     {
-        var codec          = (IFrameStream) resolver.dsp(model, codecConfig);
-        var imageSource    = new ConvertingBitmapSource(codec.__nbb516c0b5810b6511feee74d(), codec.GetFormat(), (BitmapFormat) 34);
+        var codec          = (IFrameStream) resolver.Create(model, codecConfig);
+        var imageSource    = new ConvertingBitmapSource(codec.GetSource(), codec.GetFormat(), (BitmapFormat) 34);
         // The bitmap stream label needs the frame info to also implement IOptionalCountSource; if
         // it does not, the cast throws.
-        String deviceStream = String.Format(ResourceStrings3.hgt(), ((IOptionalCountSource) codec.__nbb516c0b5810b6511feee74d()).GetOptionalCount());
+        String deviceStream = String.Format(ResourceStrings3.hgt(), ((IOptionalCountSource) codec.GetSource()).GetOptionalCount());
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
                                background => new BackgroundSource(background, codec.GetFormat()),
-                               background => new FrameConverter(background, codec.GetFormat(), codec.__nbc39cbed66e493fd0ba72f0e(), codec.GetFrameHeight()),
+                               background => new FrameConverter(background, codec.GetFormat(), codec.GetFrameWidth(), codec.GetFrameHeight()),
                                imageSource, readPlayers);
     }
 
     private IDeviceInfo2 CreateRotatedBayerCodec(Int32 size, Int32 offset, ISensorCodeProvider model, IRawDataProvider codecConfig, Boolean readPlayers)
     {
-        var codec            = (IFrameStream) resolver.dsp(model, codecConfig);
+        var codec            = (IFrameStream) resolver.Create(model, codecConfig);
         // Only code 171 goes through this path, and its frame info must implement IRotationSource.
         // The pattern read here is shared by the image converter and both background factories, so
         // they all agree.
-        var rotationSource   = (IRotationSource) codec.__nbb516c0b5810b6511feee74d();
+        var rotationSource   = (IRotationSource) codec.GetSource();
         BayerPattern pattern = rotationSource.GetBayerPattern();
-        var imageSource      = new BayerFrameConverter(codec.__nbb516c0b5810b6511feee74d(), pattern);
+        var imageSource      = new BayerFrameConverter(codec.GetSource(), pattern);
         String deviceStream   = String.Format(ResourceStrings3.hgn(), rotationSource.GetRotationAngle(), pattern);
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
-                               background => new BackgroundFrame(background, codec.__nbc39cbed66e493fd0ba72f0e(), codec.GetFrameHeight(), pattern),
-                               background => new BackgroundFrameSource(background, codec.__nbc39cbed66e493fd0ba72f0e(), codec.GetFrameHeight(), pattern),
+                               background => new BackgroundFrame(background, codec.GetFrameWidth(), codec.GetFrameHeight(), pattern),
+                               background => new BackgroundFrameSource(background, codec.GetFrameWidth(), codec.GetFrameHeight(), pattern),
                                imageSource, readPlayers);
     }
 
     private IDeviceInfo2 CreateBayerCodec(Int32 size, Int32 offset, ISensorCodeProvider model, IRawDataProvider codecConfig, Boolean readPlayers)
     {
-        var codec            = (IFrameStream) resolver.dsp(model, codecConfig);
+        var codec            = (IFrameStream) resolver.Create(model, codecConfig);
         // The unrotated Bayer codes need frame info implementing IRotatedVideoSource, which the
         // converter then takes whole.
-        var rotatedSource    = (IRotatedVideoSource) codec.__nbb516c0b5810b6511feee74d();
+        var rotatedSource    = (IRotatedVideoSource) codec.GetSource();
         BayerPattern pattern = rotatedSource.GetBayerPattern();
         var imageSource      = new BayerFrameConverter(rotatedSource);
         String deviceStream   = String.Format(ResourceStrings3.hgm(), pattern);
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
-                               background => new BackgroundFrame(background, codec.__nbc39cbed66e493fd0ba72f0e(), codec.GetFrameHeight(), pattern),
-                               background => new BackgroundFrameSource(background, codec.__nbc39cbed66e493fd0ba72f0e(), codec.GetFrameHeight(), pattern),
+                               background => new BackgroundFrame(background, codec.GetFrameWidth(), codec.GetFrameHeight(), pattern),
+                               background => new BackgroundFrameSource(background, codec.GetFrameWidth(), codec.GetFrameHeight(), pattern),
                                imageSource, readPlayers);
     }
 
     private IDeviceInfo2 CreateYuvCodec(Int32 size, Int32 offset, ISensorCodeProvider model, IRawDataProvider codecConfig, Boolean readPlayers)
     {
-        var codec           = (IFrameStream) resolver.dsp(model, codecConfig);
+        var codec           = (IFrameStream) resolver.Create(model, codecConfig);
         // The YUV format is read once and captured by both background lambdas, so subtraction and
         // forwarding use the same layout.
-        var yuvSource       = (IYuvSource) codec.__nbb516c0b5810b6511feee74d();
+        var yuvSource       = (IYuvSource) codec.GetSource();
         YuvFormat yuvFormat = yuvSource.GetYuvFormat();
         var imageSource     = new YuvToBgrConverter(yuvSource);
         String deviceStream  = String.Format(ResourceStrings3.hgw(), yuvFormat);
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
-                               background => new PixelBackgroundFilter(background, codec.__nbc39cbed66e493fd0ba72f0e(), codec.GetFrameHeight(), yuvFormat),
-                               background => new BlockComparer(background, codec.__nbc39cbed66e493fd0ba72f0e(), codec.GetFrameHeight(), yuvFormat),
+                               background => new PixelBackgroundFilter(background, codec.GetFrameWidth(), codec.GetFrameHeight(), yuvFormat),
+                               background => new BlockComparer(background, codec.GetFrameWidth(), codec.GetFrameHeight(), yuvFormat),
                                imageSource, readPlayers);
     }
 
@@ -206,7 +206,7 @@ internal class CodecFactory
     /// </summary>
     private IDeviceInfo2 CreateDeviceCodec(Int32 size, Int32 offset, ISensorCodeProvider model, IRawDataProvider codecConfig, Boolean readPlayers)
     {
-        var codecSource = (CodecSource) resolver.dsp(model, codecConfig);
+        var codecSource = (CodecSource) resolver.Create(model, codecConfig);
 
         return new DeviceInfo3(size, offset, model.DeviceModel, model.GetDeviceName(), model.DeviceProperties, ResourceStrings3.hgq(), codecSource);
     }
@@ -217,7 +217,7 @@ internal class CodecFactory
     /// </summary>
     private IDeviceInfo2 CreateSkeletonCodec(Int32 size, Int32 offset, ISensorCodeProvider model, IRawDataProvider codecConfig, Boolean readPlayers)
     {
-        var imageCodec     = (ImageCodec) resolver.dsp(model, codecConfig);
+        var imageCodec     = (ImageCodec) resolver.Create(model, codecConfig);
         String deviceStream = String.Format(ResourceStrings3.hgu(), model.DeviceModel);
 
         return new KinectSkeletonSource(size, offset, model.DeviceModel, model.GetDeviceName(), model.DeviceProperties, deviceStream, imageCodec);

@@ -10,38 +10,38 @@ internal sealed class CodecResolver
     private readonly IConverterFactory m_ConverterFactory;
 
     /// <summary>
-    /// BmC and BmCRgb are only registered when a converter factory is given; without one they count
+    /// BayerJpeg and Jpeg are only registered when a converter factory is given; without one they count
     /// as unsupported.
     /// </summary>
     public CodecResolver(IConverterFactory converterFactory = null)
     {
         var codecs = new Dictionary<CodecTypeId, CodecFactory>()
         {
-            {CodecTypeId.IR4X, CreatePipeline},
-            {CodecTypeId.IR4W, CreatePipeline},
-            {CodecTypeId.IR4, CreatePipeline},
-            {CodecTypeId.IR3, CreatePipeline},
-            {CodecTypeId.IR3X, CreateLayered},
-            {CodecTypeId.IR3W, CreateLayered},
-            {CodecTypeId.IR3L, CreateLayered},
-            {CodecTypeId.RGB1, CreateEncodedFrameSource},
-            {CodecTypeId.RGB1G, CreateEncodedFrameSource},
-            {CodecTypeId.RGB16, CreateEncodedFrameSource},
-            {CodecTypeId.Mostl, CreateEncodedFrameCodec},
-            {CodecTypeId.Mostr, CreateEncodedFrameCodec},
-            {CodecTypeId.Most, CreateEncodedFrameCodec},
-            {CodecTypeId.Pers, CreateBufferedSource},
-            {CodecTypeId.DA0, CreateChunkSource},
-            {CodecTypeId.DA8, CreateChunkSource},
-            {CodecTypeId.Segment, (item, source) => new SegmentRecord(item, source)}
+            {CodecTypeId.DepthLzf, CreatePipeline},
+            {CodecTypeId.DepthSubtractedBackgroundLzf, CreatePipeline},
+            {CodecTypeId.DepthLz4, CreatePipeline},
+            {CodecTypeId.DepthSubtractedBackgroundLz4, CreatePipeline},
+            {CodecTypeId.BitmapUncompressed, CreateLayered},
+            {CodecTypeId.BitmapSubtractedBackgroundLzf, CreateLayered},
+            {CodecTypeId.BitmapSubtractedBackgroundLz4, CreateLayered},
+            {CodecTypeId.BayerUncompressed, CreateEncodedFrameSource},
+            {CodecTypeId.BayerSubtractedBackgroundLzf, CreateEncodedFrameSource},
+            {CodecTypeId.BayerSubtractedBackgroundLz4, CreateEncodedFrameSource},
+            {CodecTypeId.YuvUncompressed, CreateEncodedFrameCodec},
+            {CodecTypeId.YuvSubtractedBackgroundLzf, CreateEncodedFrameCodec},
+            {CodecTypeId.YuvSubtractedBackgroundLz4, CreateEncodedFrameCodec},
+            {CodecTypeId.Skeleton, CreateBufferedSource},
+            {CodecTypeId.GyroQuaternionUpsideDown, CreateChunkSource},
+            {CodecTypeId.GyroQuaternion, CreateChunkSource},
+            {CodecTypeId.SoundUncompressed, (item, source) => new ChunkBuffer(item, source)}
         };
 
         if (converterFactory != null)
         {
             m_ConverterFactory = converterFactory;
-            // BmC always converts to GRAY8, BmCRgb to BGR24.
-            codecs.Add(CodecTypeId.BmC, (item, source) => new TileBayerDecoder(item, source, m_ConverterFactory.CreateConverter(BitmapFormat.GRAY8)));
-            codecs.Add(CodecTypeId.BmCRgb, CreatePixelDecoder);
+            // BayerJpeg always converts to Gray8, Jpeg to Bgr24.
+            codecs.Add(CodecTypeId.BayerJpeg, (item, source) => new BayerJpegDecoder(item, source, m_ConverterFactory.CreateConverter(BitmapFormat.Gray8)));
+            codecs.Add(CodecTypeId.Jpeg, CreatePixelDecoder);
         }
         m_Codecs = codecs;
     }
@@ -54,55 +54,55 @@ internal sealed class CodecResolver
         return m_Codecs.Keys.Contains((CodecTypeId)codec);
     }
 
-    public ICodec Create(IKeyedItem item, IByteSource source)
+    public ICodec Create(ISensorCodeProvider item, IRawDataProvider source)
     {
         CodecFactory func;
         // Unknown codec ids throw NotSupportedException with the key in the message rather than
         // returning null.
-        if (!m_Codecs.TryGetValue((CodecTypeId)item.GetKey(), out func))
+        if (!m_Codecs.TryGetValue((CodecTypeId)item.GetSensorCode(), out func))
         {
-            throw new NotSupportedException(string.Format(Resources2.GetMessage07(), item.GetKey()));
+            throw new NotSupportedException(string.Format(ResourceStrings3.hgs(), item.GetSensorCode()));
         }
         return func(item, source);
     }
 
-    private ICodec CreatePipeline(IKeyedItem item, IByteSource source)
+    private ICodec CreatePipeline(ISensorCodeProvider item, IRawDataProvider source)
+    {
+        return new DepthSubtractedBackgroundCodec(item, source);
+    }
+
+    private ICodec CreateLayered(ISensorCodeProvider item, IRawDataProvider source)
+    {
+        return new VideoCodec(item, source);
+    }
+
+    private ICodec CreateEncodedFrameSource(ISensorCodeProvider item, IRawDataProvider source)
+    {
+        return new BayerCodec(item, source);
+    }
+
+    private ICodec CreatePixelDecoder(ISensorCodeProvider item, IRawDataProvider source)
+    {
+        return new VideoBitmapFrame(item, source, m_ConverterFactory.CreateConverter(BitmapFormat.Bgr24));
+    }
+
+    private ICodec CreateEncodedFrameCodec(ISensorCodeProvider item, IRawDataProvider source)
     {
         return new CodecPipeline(item, source);
     }
 
-    private ICodec CreateLayered(IKeyedItem item, IByteSource source)
+    private ICodec CreateBufferedSource(ISensorCodeProvider item, IRawDataProvider source)
     {
-        return new LayeredCodec(item, source);
+        return new ImageCodec(item, source);
     }
 
-    private ICodec CreateEncodedFrameSource(IKeyedItem item, IByteSource source)
+    private ICodec CreateChunkSource(ISensorCodeProvider item, IRawDataProvider source)
     {
-        return new EncodedFrameSource(item, source);
-    }
-
-    private ICodec CreatePixelDecoder(IKeyedItem item, IByteSource source)
-    {
-        return new PixelDecoder(item, source, m_ConverterFactory.CreateConverter(BitmapFormat.BGR24));
-    }
-
-    private ICodec CreateEncodedFrameCodec(IKeyedItem item, IByteSource source)
-    {
-        return new EncodedFrameCodec(item, source);
-    }
-
-    private ICodec CreateBufferedSource(IKeyedItem item, IByteSource source)
-    {
-        return new BufferedFrameSource(item, source);
-    }
-
-    private ICodec CreateChunkSource(IKeyedItem item, IByteSource source)
-    {
-        return new ChunkSource(item, source);
+        return new CodecSource(item, source);
     }
 
     /// <summary>
     /// Every factory takes the item and its byte source and returns a new codec each call.
     /// </summary>
-    private delegate ICodec CodecFactory(IKeyedItem item, IByteSource source);
+    private delegate ICodec CodecFactory(ISensorCodeProvider item, IRawDataProvider source);
 }

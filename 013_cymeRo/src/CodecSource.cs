@@ -1,29 +1,26 @@
-using System.Collections.Generic;
-using System.IO;
 using System;
-using System.Linq;
 
 sealed class CodecSource : ICodec
 {
-    private readonly StreamSettings _src;
+    private readonly CalibrationProfile _src;
     public readonly short Kind;
-    public CodecSource(IKeyedItem a, IByteSource b)
+    public CodecSource(ISensorCodeProvider a, IRawDataProvider b)
     {
-        _src = new StreamSettings();
-        _src.FromBytes(a.GetBytes());
-        Kind = a.GetKey();
+        _src = new CalibrationProfile();
+        _src.Deserialize(a.GetRawData());
+        Kind = a.GetSensorCode();
     }
 
-    public IFrameInfo GetSource()
+    public ICalibratable GetSource()
     {
         return _src;
     }
 
-    public int CopyBlock(byte[] _buf, int _offset, int _len, byte[] _dst)
+    public int Decode(byte[] _buf, int _offset, int _len, byte[] _dst)
     {
-        // A block longer than the value from GetSequenceNumber is treated as corrupt.
-        if (_len > _src.GetSequenceNumber())
-            throw new CorruptDataException();
+        // A block longer than the value from GetCalibrationVersion is treated as corrupt.
+        if (_len > _src.GetCalibrationVersion())
+            throw new InvalidFrameException();
         Buffer.BlockCopy(_buf, _offset, _dst, 0, _len);
         return _len;
     }

@@ -4,6 +4,10 @@ using System.IO;
 
 internal sealed class ByteBlock : IBinaryState, IRawDataProvider
 {
+    public ByteBlock()
+    {
+    }
+
     public ByteBlock(IRawDataProvider initializeFrom)
     {
         // A source with null data leaves this block's data null.
@@ -31,18 +35,18 @@ internal sealed class ByteBlock : IBinaryState, IRawDataProvider
         // that is misaligned or cut short.
         bw.Write((UInt16)0x693C); // HEADER - UInt16
 
-        BinaryGuard.Write(bw, this.GetRawData());
+        BinaryGuard.WriteByteArray(bw, this.GetRawData());
 
         bw.Write((UInt16)0x3E69); // FOOTER - UInt16
     }
 
     void IBinaryState.LoadState(BinaryReader br)
     {
-        BinaryGuard.Check(br, (UInt16)0x693C);
+        BinaryGuard.ExpectUInt16(br, (UInt16)0x693C);
 
         this.SetData(BinaryGuard.ReadByteArray(br));
 
-        BinaryGuard.Check(br, (UInt16)0x3E69);
+        BinaryGuard.ExpectUInt16(br, (UInt16)0x3E69);
     }
 
     public override bool Equals(Object obj)
@@ -52,12 +56,12 @@ internal sealed class ByteBlock : IBinaryState, IRawDataProvider
             return false;
         }
 
-        return BinaryGuard.AreEqual(this.GetRawData(), f.GetRawData());
+        return BinaryGuard.BytesEqual(this.GetRawData(), f.GetRawData());
     }
 
     public override Int32 GetHashCode()
     {
-        return BinaryGuard.ComputeHash(this.GetRawData());
+        return BinaryGuard.BytesHash(this.GetRawData());
     }
 
     private byte[] rawData;

@@ -80,7 +80,7 @@ internal sealed class ConfigBlock : IBinaryState, IFrameSourceInfo, IRawDataProv
 		// The type is stored as 16 bits; values outside the short range are truncated by the
 		// unchecked cast.
 		w.Write(unchecked((short)GetFrameInfo()));
-		BinaryGuard.WriteBytes(w, GetRawData());
+		BinaryGuard.WriteByteArray(w, GetRawData());
 		SerializableListExtensions.WriteAll<DeviceInfo4>(Entries, w);
 		w.Write(unchecked((ushort)0x3E54));
 	}
@@ -88,15 +88,15 @@ internal sealed class ConfigBlock : IBinaryState, IFrameSourceInfo, IRawDataProv
 	{
 		// The closing marker uses the same two bytes as the opening one in reverse order, so a
 		// misaligned stream fails one of the two checks.
-		BinaryGuard.ExpectMarker(r, unchecked((ushort)0x543C));
+		BinaryGuard.ExpectUInt16(r, unchecked((ushort)0x543C));
 
 		SetKind(unchecked((SensorType)r.ReadInt16()));
-		SetPayload(BinaryGuard.ReadBytes(r));
+		SetPayload(BinaryGuard.ReadByteArray(r));
 		// Entries are read into the existing list; whether earlier contents are kept depends on
 		// ReadAll.
 		SerializableListExtensions.ReadAll<DeviceInfo4>(Entries, r);
 
-		BinaryGuard.ExpectMarker(r, unchecked((ushort)0x3E54));
+		BinaryGuard.ExpectUInt16(r, unchecked((ushort)0x3E54));
 
 		// The check runs after the whole block is read, so a failed block has already changed this
 		// instance's fields.
@@ -115,7 +115,7 @@ internal sealed class ConfigBlock : IBinaryState, IFrameSourceInfo, IRawDataProv
 	{
 		// Hash uses the same three parts as Equals, so equal blocks give equal hashes.
 		return (short)GetFrameInfo()
-			^ BinaryGuard.GetBytesHashCode(GetRawData())
+			^ BinaryGuard.BytesHash(GetRawData())
 			^ SerializableListExtensions.XorHashCode<DeviceInfo4>(Entries);
 	}
 }

@@ -279,7 +279,7 @@ internal sealed class DepthFrameExporter : RecordingProcessingTask
         {
             int nSize, nOffset;
             a_pReader.GetRange(m_nStreamIndex, m_nCameraIndex, out nSize, out nOffset);
-            nSize = m_pCodec.DecodeToBytes(a_pReader.GetRawData(), nOffset, nSize, m_aDecoded);
+            nSize = m_pCodec.Decode(a_pReader.GetRawData(), nOffset, nSize, m_aDecoded);
             // A decode of any other length than a full frame is treated as corrupt data.
             if (nSize != m_aDecoded.Length)
                 throw new InvalidDataException();

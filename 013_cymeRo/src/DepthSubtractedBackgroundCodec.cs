@@ -24,7 +24,7 @@ internal sealed class DepthSubtractedBackgroundCodec : IFrameStream, ICodec
         // state.
         if (codecConfig.GetRawData() != null && codecConfig.GetRawData().Length != 0)
         {
-            frameBuffer.kep(codecConfig.GetRawData());
+            frameBuffer.Deserialize(codecConfig.GetRawData());
         }
 
         // The scratch buffer's size is the exact byte length every decoded frame must have. Both
@@ -57,7 +57,7 @@ internal sealed class DepthSubtractedBackgroundCodec : IFrameStream, ICodec
         return calibration;
     }
 
-    IVideoSource2 IFrameStream.__nbb516c0b5810b6511feee74d()
+    IVideoSource2 IFrameStream.GetSource()
     {
         return GetFrameInfo();
     }
@@ -72,7 +72,7 @@ internal sealed class DepthSubtractedBackgroundCodec : IFrameStream, ICodec
     {
         // Decodes into the shared scratch buffer, so concurrent calls on one instance would
         // overwrite each other's data.
-        Int32 read = transform.__n3518b7fdab1bb2a3db14e0b9(buffer, offset, size, _decompressLength, _decompressLength.Length);
+        Int32 read = transform.TransformFinalBlock(buffer, offset, size, _decompressLength, _decompressLength.Length);
 
         if (read != _decompressLength.Length)
         {
@@ -96,7 +96,7 @@ internal sealed class DepthSubtractedBackgroundCodec : IFrameStream, ICodec
         if (compressed != null && compressed.Length != 0)
         {
             Byte[] bytes = new Byte[_decompressLength.Length];
-            if (DecodeToBytes(compressed, 0, compressed.Length, bytes) != bytes.Length)
+            if (Decode(compressed, 0, compressed.Length, bytes) != bytes.Length)
             {
                 throw new InvalidFrameException();
             }
@@ -107,9 +107,9 @@ internal sealed class DepthSubtractedBackgroundCodec : IFrameStream, ICodec
         return null;
     }
 
-    public Int32 DecodeToBytes(Byte[] buffer, Int32 offset, Int32 size, Byte[] data)
+    public Int32 Decode(Byte[] buffer, Int32 offset, Int32 size, Byte[] data)
     {
-        Int32 read = transform.__n3518b7fdab1bb2a3db14e0b9(buffer, offset, size, data, data.Length);
+        Int32 read = transform.TransformFinalBlock(buffer, offset, size, data, data.Length);
         // Checked against the frame byte length, not data.Length, so a larger target buffer still
         // fails on a short frame.
         if (read != _decompressLength.Length)
@@ -138,7 +138,7 @@ internal sealed class DepthSubtractedBackgroundCodec : IFrameStream, ICodec
     }
 
     [System.Runtime.CompilerServices.SpecialName]
-    public Int32 __nbc39cbed66e493fd0ba72f0e()
+    public Int32 GetFrameWidth()
     {
         return calibration.GetWidth();
     }

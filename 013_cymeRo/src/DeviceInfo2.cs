@@ -3,12 +3,12 @@ using System.Linq;
 
 internal sealed class DeviceInfo2
 {
-    private readonly IFrameSession streamer;
+    private readonly IFrameSource streamer;
     private readonly int containerIndex;
     private readonly int itemIndex;
-    private readonly IRectangle info;
+    private readonly IResolutionInfo info;
 
-    private DeviceInfo2(IFrameSession streamer, int containerIndex, int itemIndex, IRectangle info)
+    private DeviceInfo2(IFrameSource streamer, int containerIndex, int itemIndex, IResolutionInfo info)
     {
         this.streamer = streamer;
         this.containerIndex = containerIndex;
@@ -17,30 +17,30 @@ internal sealed class DeviceInfo2
     }
 
     /// <summary>
-    /// Returns null when no container has the preview track kind. SingleOrDefault throws if more
-    /// than one container is a preview track.
+    /// Returns null when no container is a sound track. SingleOrDefault throws if more
+    /// than one container is a sound track.
     /// </summary>
-    public static DeviceInfo2 Create(IFrameSession streamer)
+    public static DeviceInfo2 Create(IFrameSource streamer)
     {
-        var availableFormats = streamer.GetVideoFrame().GetContainers().Select((fs, idx) => new { fs, idx });
-        var bestFormat = availableFormats.SingleOrDefault(a => a.fs.GetFormat() == TrackKind.Preview);
+        var availableFormats = streamer.GetRecordingInfo().GetFrameEntries().Select((fs, idx) => new { fs, idx });
+        var bestFormat = availableFormats.SingleOrDefault(a => a.fs.GetFrameInfo() == SensorType.Sound);
 
         if(bestFormat == null) return null;
 
-        // Always uses the first item of the preview container; ElementAt throws if that container
+        // Always uses the first item of the sound container; ElementAt throws if that container
         // has no items.
-        var item = bestFormat.fs.GetItems().ElementAt(0);
-        // The skeleton group is matched to the container by position; a missing group or member
+        var item = bestFormat.fs.GetFrameList().ElementAt(0);
+        // The statistics group is matched to the container by position; a missing group or member
         // yields a null source rather than an error.
-        var skeletonGroup = streamer.GetSkeletonFrames().GetGroups().ElementAtOrDefault(bestFormat.idx);
-        var source = skeletonGroup == null ? null : skeletonGroup.GetMembers().ElementAtOrDefault(0);
+        var skeletonGroup = streamer.GetFrameReader().GetFrameList().ElementAtOrDefault(bestFormat.idx);
+        var source = skeletonGroup == null ? null : skeletonGroup.GetChildren().ElementAtOrDefault(0);
 
-        var record = new SegmentRecord(item, source);
+        var record = new ChunkBuffer(item, source);
 
-        return new DeviceInfo2(streamer, bestFormat.idx, 0, record.GetBuilder());
+        return new DeviceInfo2(streamer, bestFormat.idx, 0, record.GetBuffer());
     }
 
-    public IRectangle Info()
+    public IResolutionInfo Info()
     {
         return info;
     }
@@ -53,9 +53,9 @@ internal sealed class DeviceInfo2
     {
         int size;
         int offset;
-        streamer.GetReader().Locate(containerIndex, itemIndex, out size, out offset);
+        streamer.GetFrameData().GetRange(containerIndex, itemIndex, out size, out offset);
 
-        frameCopier(streamer.GetReader().GetBytes(), offset, size);
+        frameCopier(streamer.GetFrameData().GetRawData(), offset, size);
 
         return size;
     }

@@ -81,7 +81,7 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
         // Null strings are saved as empty, so a null model or name loads back as an empty string.
         writer.Write(DeviceModel ?? string.Empty);
         writer.Write(GetDeviceName() ?? string.Empty);
-        BinaryGuard.WriteKeyValuesCollection(this.Properties, writer);
+        BinaryGuard.WriteKeyValuePairs(this.Properties, writer);
         BinaryGuard.WriteByteArray(writer, GetRawData());
         writer.Write((ushort)15945);
     }
@@ -90,15 +90,15 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
     {
         // Throws-on-mismatch checks for the markers guard against reading a stream from another
         // layout.
-        BinaryGuard.ExceptionalReadShort(reader, (ushort)18748);
+        BinaryGuard.ExpectUInt16(reader, (ushort)18748);
         SetVersion(reader.ReadInt16());
         DeviceModel = reader.ReadString();
         SetLabel(reader.ReadString());
         // Properties are read into the existing list, so any entries already present stay
         // alongside the loaded ones.
-        BinaryGuard.ReadKeyValuesCollection(this.Properties, reader);
+        BinaryGuard.ReadKeyValuePairs(this.Properties, reader);
         SetPayload(BinaryGuard.ReadByteArray(reader));
-        BinaryGuard.ExceptionalReadShort(reader, (ushort)15945);
+        BinaryGuard.ExpectUInt16(reader, (ushort)15945);
     }
 
     public override bool Equals(object obj)
@@ -106,18 +106,18 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
         if (!(obj is DeviceInfo4 other))
             return false;
         // Null and empty strings compare equal, matching how SaveState turns null into empty.
-        return BinaryGuard.SafeEquals(GetRawData(), other.GetRawData()) &&
+        return BinaryGuard.BytesEqual(GetRawData(), other.GetRawData()) &&
             (DeviceModel ?? String.Empty) == (other.DeviceModel ?? String.Empty) &&
             (GetDeviceName() ?? String.Empty) == (other.GetDeviceName() ?? String.Empty) &&
-            BinaryGuard.SafeEquals(this.Properties, other.Properties) &&
+            BinaryGuard.KeyValuePairsEqual(this.Properties, other.Properties) &&
             GetSensorCode() == other.GetSensorCode();
     }
 
     public override int GetHashCode()
     {
         // Hashes null strings as empty so that objects equal under Equals get the same hash.
-        return BinaryGuard.GetSafeHashCode(GetRawData()) ^ (DeviceModel ?? String.Empty).GetHashCode() ^
-            BinaryGuard.GetSafeHashCode(this.Properties) ^
+        return BinaryGuard.BytesHash(GetRawData()) ^ (DeviceModel ?? String.Empty).GetHashCode() ^
+            BinaryGuard.KeyValuePairsHash(this.Properties) ^
             (GetDeviceName() ?? String.Empty).GetHashCode() ^ GetSensorCode();
     }
 }

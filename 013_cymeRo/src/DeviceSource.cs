@@ -43,17 +43,17 @@ internal class DeviceSource : IDeviceInfo2
         // With rotation applied, the settings come from the parent of the stream's video source,
         // and the image source is wrapped so that it rotates. Without rotation, both use the
         // stream's own source.
-        settings = applyRotation ? stream.GetVideoSource().GetParentSource() : stream.GetVideoSource();
+        settings = applyRotation ? stream.GetSource().GetParentSource() : stream.GetSource();
         deviceState = stream.GetStatistics();
         // This must run after settings is assigned, because GetSettings reads that field.
         hasCalibrationSettings = GetSettings() is ICalibrationSource;
         this.stream = stream;
         this.writer = writer;
         this.imageSource = applyRotation
-            ? RotatingFrameSource.Wrap(imageSource, stream.GetVideoSource().VideoRotation, stream.GetVideoSource().GetWidth(), stream.GetVideoSource().GetHeight())
+            ? RotatingFrameSource.Wrap(imageSource, stream.GetSource().VideoRotation, stream.GetSource().GetWidth(), stream.GetSource().GetHeight())
             : imageSource;
         // When rotation is not applied, depth sinks receive the default rotation.
-        rotation = applyRotation ? stream.GetVideoSource().VideoRotation : default(VideoRotation);
+        rotation = applyRotation ? stream.GetSource().VideoRotation : default(VideoRotation);
         // The buffer comes from the unwrapped imageSource parameter, not from the possibly
         // rotating wrapper.
         frameBuffer = imageSource.GetBuffer();
@@ -177,7 +177,7 @@ internal class DeviceSource : IDeviceInfo2
         set { hideBackground = value; }
     }
 
-    public void ProcessFrame(ITimedDataReader reader)
+    public void SetDataReader(ITimedDataReader reader)
     {
         // This unlocked check is only a cheap early exit. The sink is read again under the lock
         // because it can change in between.
@@ -205,7 +205,7 @@ internal class DeviceSource : IDeviceInfo2
             // buffer's own access path.
             frameBuffer.Subscribe(data =>
             {
-                stream.CopyFrameData(reader.GetRawData(), startIndex, length, data);
+                stream.Decode(reader.GetRawData(), startIndex, length, data);
                 writer.WriteBuffer(data, hideBackground);
             });
             // A sink may implement both interfaces. Each one reads the same buffer contents filled

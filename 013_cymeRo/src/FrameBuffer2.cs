@@ -1,22 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using zalleLixDepthSensorCalibration;
 using cytaRia;
-using cytaRia.Imaging;
 using zalleLixMath;
-using zalleLixSkeletonModels;
 
-internal sealed class FrameBuffer2 : IStatisticsSource
+internal sealed class FrameBuffer2 : IFrameStatistics
 {
 	#region Equals, GetHashCode
 
-	private static readonly MemberSerializer<FrameBuffer2> serializer;
+	private static readonly PayloadSerializer<FrameBuffer2> serializer;
 
 	static FrameBuffer2()
 	{
-		serializer = new MemberSerializer<FrameBuffer2>();
+		serializer = new PayloadSerializer<FrameBuffer2>();
 		serializer.Register(1, HistogramSerializer.Instance.WriteHistogram, HistogramSerializer.Instance.ReadHistogram);
 	}
 
@@ -37,7 +33,7 @@ internal sealed class FrameBuffer2 : IStatisticsSource
 		       && averageSubtractive == to.averageSubtractive
 		       && diffuseByWeightsGaussianRadius == to.diffuseByWeightsGaussianRadius
 		       && withinGroupsDiffusionRadius == to.withinGroupsDiffusionRadius
-		       && serializer.AreEqual(this, to);
+		       && serializer.ContentEquals(this, to);
 	}
 
 	public override int GetHashCode()
@@ -49,7 +45,7 @@ internal sealed class FrameBuffer2 : IStatisticsSource
 			^ totalWeight ^ averageSubtractive
 			^ diffuseByWeightsGaussianRadius
 			^ withinGroupsDiffusionRadius
-			^ serializer.ComputeChecksum(this);
+			^ serializer.ComputeHash(this);
 	}
 
 	#endregion
@@ -65,83 +61,58 @@ internal sealed class FrameBuffer2 : IStatisticsSource
 
 	#region Accessors
 
-	public StatisticalValue GetMean()
+	public StatisticalValue FramesPerSecond
 	{
-		return slopeOfDistances;
+		get { return slopeOfDistances; }
+		set { slopeOfDistances = value; }
 	}
 
-	public void SetMean(StatisticalValue value)
+	public StatisticalValue BadFramesPerSecond
 	{
-		slopeOfDistances = value;
+		get { return slopeOfWeightsByDepth; }
+		set { slopeOfWeightsByDepth = value; }
 	}
 
-	public StatisticalValue GetMaxValue()
+	public StatisticalValue FrameGapsPerSecond
 	{
-		return slopeOfWeightsByDepth;
+		get { return slopeOfWeighsByDistanceChange; }
+		set { slopeOfWeighsByDistanceChange = value; }
 	}
 
-	public void SetDeviation(StatisticalValue value)
+	public int LongestBadFramesSegment
 	{
-		slopeOfWeightsByDepth = value;
+		get { return totalWeight; }
+		set { totalWeight = value; }
 	}
 
-	public StatisticalValue GetMeanValue()
-	{
-		return slopeOfWeighsByDistanceChange;
-	}
-
-	public void SetMedian(StatisticalValue value)
-	{
-		slopeOfWeighsByDistanceChange = value;
-	}
-
-	public int GetWidth()
-	{
-		return totalWeight;
-	}
-
-	public void SetLow(int value)
-	{
-		totalWeight = value;
-	}
-
-	public int GetHeight()
+	public int GetBadFrameSegmentCount()
 	{
 		return averageSubtractive;
 	}
 
-	public void SetHigh(int value)
+	public void SetLongestFrameGap(int value)
 	{
 		averageSubtractive = value;
 	}
 
-	public int GetStride()
+	public int TotalBadFrames
 	{
-		return diffuseByWeightsGaussianRadius;
+		get { return diffuseByWeightsGaussianRadius; }
+		set { diffuseByWeightsGaussianRadius = value; }
 	}
 
-	public void SetStart(int value)
+	public int TotalFrameGaps
 	{
-		diffuseByWeightsGaussianRadius = value;
+		get { return withinGroupsDiffusionRadius; }
+		set { withinGroupsDiffusionRadius = value; }
 	}
 
-
-	public int GetChannelCount()
-	{
-		return withinGroupsDiffusionRadius;
-	}
-
-	public void SetEnd(int value)
-	{
-		withinGroupsDiffusionRadius = value;
-	}
-
-	public int[] GetHistogram()
+	public int[] GetFrameGapHistogram()
 	{
 		return distances;
 	}
 
-	public void SetHistogram(int[] value)
+	public void SetFrameIndices(int[] value)
 	{
 		distances = value;
 	}
@@ -155,14 +126,14 @@ internal sealed class FrameBuffer2 : IStatisticsSource
 	internal byte[] Serialize()
 	{
 		BinaryWriter writer = MemoryStreamBag.AquireWriter();
-		SerializationExtensions.WriteStatistics(writer, slopeOfDistances);
-		SerializationExtensions.WriteStatistics(writer, slopeOfWeightsByDepth);
-		SerializationExtensions.WriteStatistics(writer, slopeOfWeighsByDistanceChange);
+		BinaryGuard.WriteStatistics(writer, slopeOfDistances);
+		BinaryGuard.WriteStatistics(writer, slopeOfWeightsByDepth);
+		BinaryGuard.WriteStatistics(writer, slopeOfWeighsByDistanceChange);
 		writer.Write(totalWeight);
 		writer.Write(averageSubtractive);
 		writer.Write(diffuseByWeightsGaussianRadius);
 		writer.Write(withinGroupsDiffusionRadius);
-		serializer.Serialize(this, writer);
+		serializer.Write(this, writer);
 		return MemoryStreamBag.Release(writer);
 	}
 
@@ -171,14 +142,14 @@ internal sealed class FrameBuffer2 : IStatisticsSource
 		using (MemoryStream stream = new MemoryStream(bytes))
 		using (BinaryReader reader = new BinaryReader(stream, MemoryStreamBag.DefaultEncoding, true))
 		{
-			slopeOfDistances = SerializationExtensions.ReadStatistics(reader);
-			slopeOfWeightsByDepth = SerializationExtensions.ReadStatistics(reader);
-			slopeOfWeighsByDistanceChange = SerializationExtensions.ReadStatistics(reader);
+			slopeOfDistances = BinaryGuard.ReadStatistics(reader);
+			slopeOfWeightsByDepth = BinaryGuard.ReadStatistics(reader);
+			slopeOfWeighsByDistanceChange = BinaryGuard.ReadStatistics(reader);
 			totalWeight = reader.ReadInt32();
 			averageSubtractive = reader.ReadInt32();
 			diffuseByWeightsGaussianRadius = reader.ReadInt32();
 			withinGroupsDiffusionRadius = reader.ReadInt32();
-			serializer.Deserialize(this, reader);
+			serializer.Read(this, reader);
 		}
 	}
 
@@ -225,12 +196,12 @@ internal sealed class FrameBuffer2 : IStatisticsSource
 
 		internal byte[] WriteHistogram(FrameBuffer2 statistics)
 		{
-			return getBytes(statistics.GetHistogram());
+			return getBytes(statistics.GetFrameGapHistogram());
 		}
 
 		internal void ReadHistogram(FrameBuffer2 statistics, byte[] bytes)
 		{
-			statistics.SetHistogram(getIntsFromBytes(bytes));
+			statistics.SetFrameIndices(getIntsFromBytes(bytes));
 		}
 	}
 }

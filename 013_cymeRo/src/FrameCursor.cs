@@ -6,7 +6,7 @@ using System;
 /// </summary>
 sealed class FrameCursor : IDisposable
 {
- public int ReadFrame(Action<byte[], int, int> callback) => deviceInfo.dhs(callback);
+ public int ReadFrame(Action<byte[], int, int> callback) => deviceInfo.Read(callback);
  readonly IFrameSource frameSource;
 
  readonly DeviceInfo2 deviceInfo;
@@ -35,7 +35,7 @@ sealed class FrameCursor : IDisposable
  /// </summary>
  public static FrameCursor Open(IFrameSource depthStream, int startFrame, int? maxFrame)
  {
-  var frames = DeviceInfo2.dhq(depthStream);
+  var frames = DeviceInfo2.Create(depthStream);
 
   if(frames != null)
    return new FrameCursor(depthStream, frames, startFrame, maxFrame ?? depthStream.FrameCount - 1);
@@ -43,7 +43,7 @@ sealed class FrameCursor : IDisposable
   return null;
  }
 
- public IResolutionInfo GetFrameBuffer() => deviceInfo.dhr();
+ public IResolutionInfo GetFrameBuffer() => deviceInfo.Info();
 
  public int FrameCount => frameCount;
 

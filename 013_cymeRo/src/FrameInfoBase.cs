@@ -11,7 +11,7 @@ internal abstract class FrameInfoBase : IVideoSource2
     double? duration;
 
     public abstract int GetFrameCount();
-    public abstract byte[] CreateLastFrame();
+    public abstract byte[] GetData();
     public abstract void SetData(byte[] data);
     public abstract IVideoSource2 GetParentSource();
 
@@ -98,7 +98,7 @@ internal abstract class FrameInfoBase : IVideoSource2
     {
         switch (VideoRotation)
         {
-            case VideoRotation.Angle0:
+            case VideoRotation.None:
                 writer.Write(GetWidth());
                 writer.Write(GetHeight());
                 break;
@@ -121,7 +121,7 @@ internal abstract class FrameInfoBase : IVideoSource2
         // A null value is written as -1.
         writer.Write(GetFrameRate() ?? -1);
         writer.Write(GetDuration() ?? -1);
-        BinaryGuard.WriteBackground(writer, Background);
+        BinaryGuard.WriteTilePair(writer, Background);
     }
 
     protected void Deserialize(BinaryReader reader)
@@ -147,7 +147,7 @@ internal abstract class FrameInfoBase : IVideoSource2
             SetHeight(-GetHeight());
         }
         else
-            VideoRotation = VideoRotation.Angle0;
+            VideoRotation = VideoRotation.None;
         SetStartTime(reader.ReadDouble());
         // Any stored value of 0 or below, not only -1, is read back as null.
         if (GetFrameRate() <= 0)
@@ -156,7 +156,7 @@ internal abstract class FrameInfoBase : IVideoSource2
         if (GetDuration() <= 0)
             SetEndTime(null);
         // The background is read last, matching the write order in Serialize.
-        Background = BinaryGuard.ReadBackground(reader);
+        Background = BinaryGuard.ReadTilePair(reader);
     }
 
     public override bool Equals(object obj)

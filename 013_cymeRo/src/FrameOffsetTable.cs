@@ -89,7 +89,7 @@ internal sealed class FrameOffsetTable : IBinaryState
 
     void IBinaryState.LoadState(BinaryReader reader)
     {
-        BinaryGuard.ReadMarker(reader, StartMarker);
+        BinaryGuard.ExpectUInt16(reader, StartMarker);
         SetStartTicks(reader.ReadInt64());
         FrameCount = reader.ReadInt32();
         // The count is checked before the loop so a corrupt value cannot run past the fixed
@@ -100,7 +100,7 @@ internal sealed class FrameOffsetTable : IBinaryState
         {
             frameDelays[ii] = reader.ReadInt32();
         }
-        BinaryGuard.ReadMarker(reader, EndMarker);
+        BinaryGuard.ExpectUInt16(reader, EndMarker);
     }
 
     public override bool Equals(object obj)

@@ -648,7 +648,7 @@ internal sealed class FramePlayer : IDisposable
         // is held.
         Parallel.ForEach(GetTracks(), delegate(IDeviceInfo2 track)
         {
-            track.ProcessFrame(reader);
+            track.SetDataReader(reader);
         });
     }
 
@@ -658,7 +658,7 @@ internal sealed class FramePlayer : IDisposable
     private void OnDeviceConnectionChanged(object sender, EventArgs e)
     {
         IDeviceInfo2 track = (IDeviceInfo2)sender;
-        frameCache.Get(FrameIndex, track.ProcessFrame);
+        frameCache.Get(FrameIndex, track.SetDataReader);
     }
 
     private void OnSeekRequest(int index)

@@ -1,5 +1,4 @@
 using cytaRia;
-using zalleLixSkeletonModels;
 using System;
 using System.IO;
 
@@ -7,16 +6,16 @@ using System.IO;
 /// Reads the archive sections once on construction, then loads one frame block at a time into a
 /// single reused buffer.
 /// </summary>
-internal sealed class FrameReader : IFrameSession, IDisposable
+internal sealed class FrameReader : IFrameSource, IDisposable
 {
     private readonly Stream stream;
     private readonly FrameReader.BlockBuffer buffer;
     private BinaryReader reader;
-    private readonly FileHeader header = new FileHeader();
-    private readonly Int64Triple offsets = new Int64Triple();
-    private readonly SampleIndex sampleIndex = new SampleIndex();
-    private readonly Record record = new Record();
-    private readonly SerializedEntries entries = new SerializedEntries();
+    private readonly RecordingHeader header = new RecordingHeader();
+    private readonly TimingHeader offsets = new TimingHeader();
+    private readonly FrameIndex sampleIndex = new FrameIndex();
+    private readonly CaptureMetadata record = new CaptureMetadata();
+    private readonly ItemSet entries = new ItemSet();
 
     public FrameReader(Stream stream, bool verify = true)
     {
@@ -26,98 +25,119 @@ internal sealed class FrameReader : IFrameSession, IDisposable
         // The header is read first because its version decides how the offsets, record and entries
         // are read.
         this.ReadHeader();
-        bool flag = this.header.Version() == 2;
+        bool flag = this.header.GetChannel() == 2;
         this.ReadOffsets(flag, verify);
         this.ReadSampleIndex();
         this.ReadRecord(flag, verify);
         this.ReadEntries(flag, verify);
         // The buffer is sized from the largest sample, so every frame fits the same array. This
         // needs the sample index and record read beforehand.
-        this.buffer = new FrameReader.BlockBuffer(this.GetVideoFrame(), this.sampleIndex.GetMaxSampleSize());
+        this.buffer = new FrameReader.BlockBuffer(this.GetRecordingInfo(), this.sampleIndex.GetMaxFrameSize());
     }
 
-    public IVideoFrame GetVideoFrame()
+    public IRecordingInfo GetRecordingInfo()
     {
         return this.record;
     }
 
-    public ISkeletonBatch GetSkeletonFrames()
+    public IFrameListProvider GetFrameReader()
     {
         return this.entries;
     }
 
-    public int GetFrameCount()
+    public int FrameCount
     {
-        return this.sampleIndex.GetSampleCount();
+        get { return this.sampleIndex.FrameCount; }
     }
 
     public int GetIndexCount()
     {
-        return this.sampleIndex.GetMaxSampleSize();
+        return this.sampleIndex.GetMaxFrameSize();
     }
 
     public int GetIndexSize()
     {
-        return this.sampleIndex.GetAverageSampleLength();
+        return this.sampleIndex.GetFrameDuration();
     }
 
     public Guid GetFileId()
     {
-        return this.header.FileId();
+        return this.header.GetSessionId();
     }
 
-    public DateTime GetTimestamp()
+    public DateTime GetCaptureTime()
     {
-        return this.header.Timestamp();
+        return this.header.GetStartTime();
     }
 
+    /// <summary>
+    /// File layout (FrameStreamWriter): header, recording description, the frame blocks, the frame index, the
+    /// statistics, and last the fixed-size table of where the description, index and statistics start.
+    /// Version 1 files have no statistics section.
+    /// </summary>
     private void ReadHeader()
     {
-        ResourceProvider.GetStore().vy(ResourceProvider.GetResourceStream(), ";QIC@]Y2%o", new object[]
+        this.header.LoadState(this.reader);
+        if (this.header.GetChannel() != 1 && this.header.GetChannel() != 2)
         {
-            this
-        });
+            throw new InvalidFrameException();
+        }
     }
 
+    /// <summary>
+    /// The offsets table closes the file, so a truncated file fails here. Verifying also checks that
+    /// the sections lie in order inside the file.
+    /// </summary>
     private void ReadOffsets(bool isVersion2, bool verify)
     {
-        ResourceProvider.GetStore().vy(ResourceProvider.GetResourceStream(), "8Z')2]Y2%o", new object[]
+        this.stream.Seek(-TimingHeader.GetByteSize(), SeekOrigin.End);
+        this.offsets.LoadState(this.reader);
+        if (verify && !(0 <= this.offsets.GetDuration()
+                        && this.offsets.GetDuration() <= this.offsets.GetStartTime()
+                        && this.offsets.GetStartTime() <= this.offsets.GetEndTime()
+                        && this.offsets.GetEndTime() <= this.stream.Length - TimingHeader.GetByteSize()))
         {
-            this,
-            isVersion2,
-            verify
-        });
+            throw new InvalidFrameException();
+        }
     }
 
     private void ReadSampleIndex()
     {
-        ResourceProvider.GetStore().vy(ResourceProvider.GetResourceStream(), ":SbS6]Y2%o", new object[]
-        {
-            this
-        });
+        this.stream.Position = this.offsets.GetStartTime();
+        this.sampleIndex.LoadState(this.reader);
     }
 
+    /// <summary>
+    /// Verifying checks that the frames start right after the description.
+    /// </summary>
     private void ReadRecord(bool isVersion2, bool verify)
     {
-        ResourceProvider.GetStore().vy(ResourceProvider.GetResourceStream(), "qN8A$]Y2%o", new object[]
+        this.stream.Position = this.offsets.GetDuration();
+        this.record.LoadState(this.reader);
+        if (verify && this.stream.Position != this.sampleIndex.GetStartTime())
         {
-            this,
-            isVersion2,
-            verify
-        });
+            throw new InvalidFrameException();
+        }
     }
 
+    /// <summary>
+    /// Verifying checks that the statistics end where the offsets table starts.
+    /// </summary>
     private void ReadEntries(bool isVersion2, bool verify)
     {
-        ResourceProvider.GetStore().vy(ResourceProvider.GetResourceStream(), "pmAY)]Y2%o", new object[]
+        if (!isVersion2)
         {
-            this,
-            isVersion2,
-            verify
-        });
+            return;
+        }
+        this.stream.Position = this.offsets.GetEndTime();
+        this.entries.LoadState(this.reader);
+        if (verify && this.stream.Position != this.stream.Length - TimingHeader.GetByteSize())
+        {
+            throw new InvalidFrameException();
+        }
     }
 
-    public IFrameReader GetCurrentFrame()
+    public ITimedDataReader GetFrameData()
     {
         return this.buffer;
     }
@@ -127,7 +147,7 @@ internal sealed class FrameReader : IFrameSession, IDisposable
     /// position. Stepping forward or backward from there then lands back at the first or last
     /// frame.
     /// </summary>
-    public bool IsFrameReady(int index)
+    public bool IsFrameAvailable(int index)
     {
         bool result;
         bool flag = index < 0;
@@ -136,32 +156,33 @@ internal sealed class FrameReader : IFrameSession, IDisposable
             this.buffer.Invalidate(-1);
             result = false;
         }
-        else if (index >= this.GetFrameCount())
+        else if (index >= this.FrameCount)
         {
-            this.buffer.Invalidate(this.GetFrameCount());
+            this.buffer.Invalidate(this.FrameCount);
             result = false;
         }
         else
         {
             // The size and stream offset of the frame's block come from the sample index.
-            this.sampleIndex.Locate(index, out int size, out long offset);
+            this.sampleIndex.GetFrame(index, out int size, out long offset);
             this.buffer.LoadBlock(this.stream, this.reader, index, size, offset);
-            result = this.buffer.IsValid();
+            result = this.buffer.IsReady();
         }
         return result;
     }
 
     /// <summary>
-    /// Seeking is relative to the buffer's current frame index, which GetLength returns.
+    /// Stepping is relative to the buffer's current frame index, which GetSampleCount returns: IsOpen steps
+    /// forward, IsRecording backward.
     /// </summary>
-    public bool SeekFrameForward()
+    public bool IsOpen()
     {
-        return this.IsFrameReady(this.buffer.GetLength() + 1);
+        return this.IsFrameAvailable(this.buffer.GetSampleCount() + 1);
     }
 
-    public bool SeekFrameBackward()
+    public bool IsRecording()
     {
-        return this.IsFrameReady(this.buffer.GetLength() - 1);
+        return this.IsFrameAvailable(this.buffer.GetSampleCount() - 1);
     }
 
     public void Dispose()
@@ -176,18 +197,18 @@ internal sealed class FrameReader : IFrameSession, IDisposable
         this.stream.Dispose();
     }
 
-    private sealed class BlockBuffer : IFrameReader
+    private sealed class BlockBuffer : ITimedDataReader
     {
-        private readonly SkeletonIndexTable indexTable;
+        private readonly StreamIndex indexTable;
         private readonly TimeSpanTable timeSpanTable;
         private bool valid;
         private int frameIndex;
         private byte[] bytes;
         private IOException error;
 
-        public BlockBuffer(IVideoFrame videoFrame, int maxSize)
+        public BlockBuffer(IRecordingInfo videoFrame, int maxSize)
         {
-            this.indexTable = new SkeletonIndexTable(videoFrame);
+            this.indexTable = new StreamIndex(videoFrame);
             this.timeSpanTable = new TimeSpanTable(videoFrame);
             // The payload array excludes the sizes of the index and time-span tables and is
             // clamped at zero.
@@ -196,7 +217,7 @@ internal sealed class FrameReader : IFrameSession, IDisposable
             this.SetValid(false);
         }
 
-        public bool IsValid()
+        public bool IsReady()
         {
             return this.valid;
         }
@@ -206,7 +227,7 @@ internal sealed class FrameReader : IFrameSession, IDisposable
             this.valid = value;
         }
 
-        public int GetLength()
+        public int GetSampleCount()
         {
             return this.frameIndex;
         }
@@ -216,7 +237,7 @@ internal sealed class FrameReader : IFrameSession, IDisposable
             this.frameIndex = value;
         }
 
-        public byte[] GetBytes()
+        public byte[] GetRawData()
         {
             return this.bytes;
         }
@@ -236,12 +257,12 @@ internal sealed class FrameReader : IFrameSession, IDisposable
             this.error = value;
         }
 
-        public void Locate(int first, int second, out int offset, out int length)
+        public void GetRange(int first, int second, out int length, out int offset)
         {
-            this.indexTable.LocateEntry(first, second, out offset, out length);
+            this.indexTable.ComputeOffset(first, second, out length, out offset);
         }
 
-        public TimeSpan? GetTimeSpan(int first, int second)
+        public TimeSpan? GetTimestamp(int first, int second)
         {
             return this.timeSpanTable.GetValue(first, second);
         }
@@ -260,26 +281,26 @@ internal sealed class FrameReader : IFrameSession, IDisposable
                 // Payload length is the block size minus both table sizes. For example, size 1000
                 // with tables of 40 and 16 leaves 944 bytes.
                 int num3 = size - num - num2;
-                bool flag = num3 > this.GetBytes().Length || num3 < 0;
+                bool flag = num3 > this.GetRawData().Length || num3 < 0;
                 if (flag)
                 {
-                    throw new CorruptDataException();
+                    throw new InvalidFrameException();
                 }
                 // A single Read call must return the full length. A short read counts as corrupt.
-                bool flag2 = stream.Read(this.GetBytes(), 0, num3) != num3;
+                bool flag2 = stream.Read(this.GetRawData(), 0, num3) != num3;
                 if (flag2)
                 {
-                    throw new CorruptDataException();
+                    throw new InvalidFrameException();
                 }
                 // The tables follow the payload and are read through the reader sharing the stream
                 // position. The index table's last index must equal the payload length.
-                this.indexTable.Deserialize(reader);
-                bool flag3 = this.indexTable.GetLastIndex() != num3;
+                this.indexTable.LoadState(reader);
+                bool flag3 = this.indexTable.ComputeTotalSize() != num3;
                 if (flag3)
                 {
-                    throw new CorruptDataException();
+                    throw new InvalidFrameException();
                 }
-                this.timeSpanTable.Deserialize(reader);
+                this.timeSpanTable.LoadState(reader);
                 this.SetError(null);
                 this.SetValid(true);
             }

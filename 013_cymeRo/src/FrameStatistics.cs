@@ -82,9 +82,9 @@ internal sealed class FrameStatistics
 	public byte[] ToBytes()
 	{
 		BinaryWriter binaryWriter = MemoryStreamBag.AquireWriter();
-		BinaryGuard.kex(binaryWriter, frameIntervals);
-		BinaryGuard.kex(binaryWriter, framesPerSecond);
-		BinaryGuard.kex(binaryWriter, frameGapsPerSecond);
+		BinaryGuard.WriteStatistics(binaryWriter, frameIntervals);
+		BinaryGuard.WriteStatistics(binaryWriter, framesPerSecond);
+		BinaryGuard.WriteStatistics(binaryWriter, frameGapsPerSecond);
 		binaryWriter.Write(longestFrameGap);
 		binaryWriter.Write(totalFrameGaps);
 		Serializer.Write(this, binaryWriter);
@@ -97,9 +97,9 @@ internal sealed class FrameStatistics
 		{
 			using (BinaryReader binaryReader = new BinaryReader(input, MemoryStreamBag.DefaultEncoding, true))
 			{
-				frameIntervals = BinaryGuard.kez(binaryReader);
-				framesPerSecond = BinaryGuard.kez(binaryReader);
-				frameGapsPerSecond = BinaryGuard.kez(binaryReader);
+				frameIntervals = BinaryGuard.ReadStatistics(binaryReader);
+				framesPerSecond = BinaryGuard.ReadStatistics(binaryReader);
+				frameGapsPerSecond = BinaryGuard.ReadStatistics(binaryReader);
 				longestFrameGap = binaryReader.ReadInt32();
 				totalFrameGaps = binaryReader.ReadInt32();
 				Serializer.Read(this, binaryReader);

@@ -10,12 +10,13 @@ sealed class FrameStreamWriter : IDisposable
 {
   private readonly Stream stream;
   private BinaryWriter writer;
-  private SkeletonIndexTable indexTable;
+  private StreamIndex indexTable;
   private TimeSpanTable timeTable;
   private int currentRow;
   private int currentColumn;
   private int nextBatchIndex;
-  private readonly SampleIndex sampleIndex = new SampleIndex();
+  private readonly FrameIndex sampleIndex = new FrameIndex();
+  private readonly TimingHeader offsets = new TimingHeader();
 
   public FrameStreamWriter(Stream stream)
   {
@@ -41,154 +42,183 @@ sealed class FrameStreamWriter : IDisposable
     return this.stream;
   }
 
-  public void WriteRecord(Record record)
+  /// <summary>
+  /// Writes the file header (version 2, a new file id, the start time) and the recording's description; the frames
+  /// follow. The description fixes the shape of every frame's index and time tables.
+  /// </summary>
+  public void WriteHeader(CaptureMetadata record)
   {
-    object[] arguments = new object[] { this, record };
-    ResourceProvider.GetStore().vy(ResourceProvider.GetResourceStream(), "pn,.0]Y2%o", arguments);
+    RecordingHeader header = new RecordingHeader();
+    header.SetChannel(2);
+    header.SetSessionId(Guid.NewGuid());
+    header.SetStartTime(DateTime.Now);
+    header.SaveState(this.writer);
+    this.offsets.SetDuration(this.stream.Position);
+    record.SaveState(this.writer);
+
+    this.indexTable = new StreamIndex(record);
+    this.indexTable.FrameIndex = -1;
+    this.timeTable = new TimeSpanTable(record);
+    this.currentRow = -1;
+    this.currentColumn = -1;
+    this.sampleIndex.SetStartTime(this.stream.Position);
   }
 
-  public void WriteEntries(SerializedEntries entries)
+  /// <summary>
+  /// Closes the file: the frame index, the statistics, then the fixed-size table of where the description
+  /// (Duration), the index (StartTime) and the statistics (EndTime) start, which the reader finds at the end.
+  /// </summary>
+  public void WriteIndex(ItemSet entries)
   {
-    object[] arguments = new object[] { this, entries };
-    ResourceProvider.GetStore().vy(ResourceProvider.GetResourceStream(), "T;&p/]Y2%o", arguments);
+    if (this.currentRow >= 0)
+    {
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322491552));
+    }
+
+    this.offsets.SetStartTime(this.stream.Position);
+    this.sampleIndex.SaveState(this.writer);
+    this.offsets.SetEndTime(this.stream.Position);
+    entries.SaveState(this.writer);
+    this.offsets.SaveState(this.writer);
+    this.writer.Flush();
   }
 
-  public int BeginBatch()
+  public int BeginFrame()
   {
     if (this.indexTable == null)
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322491618));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322491618));
     }
 
     // currentRow is -1 between batches; a value of zero or more means a batch is still open.
     if (this.currentRow >= 0)
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322491552));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322491552));
     }
 
     // The tag doubles as the batch number, so each batch gets the previous number plus one.
-    this.indexTable.SetTag(this.indexTable.GetTag() + 1);
+    this.indexTable.FrameIndex = this.indexTable.FrameIndex + 1;
     this.currentRow = 0;
-    return this.indexTable.GetTag();
+    return this.indexTable.FrameIndex;
   }
 
-  public int EndBatch()
+  public int EndFrame()
   {
     if (this.currentRow < 0)
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322491584));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322491584));
     }
 
     if (this.currentColumn >= 0)
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322490199));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322490199));
     }
 
     // Every row of the table must have been written before the tables are serialised.
-    if (this.currentRow != this.indexTable.GetRowCount())
+    if (this.currentRow != this.indexTable.GetEntryCount())
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322490238));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322490238));
     }
 
-    this.indexTable.Serialize(this.writer);
-    this.timeTable.Serialize(this.writer);
-    // Batch size recorded as the data end plus both table sizes, which keeps GetPosition in step
+    this.indexTable.SaveState(this.writer);
+    this.timeTable.SaveState(this.writer);
+    // Batch size recorded as the data end plus both table sizes, which keeps GetByteCount in step
     // with what was written.
-    this.sampleIndex.Append(this.indexTable.GetLastIndex() + this.indexTable.GetByteOffset() + this.timeTable.GetTotalSize());
+    this.sampleIndex.AddFrame(this.indexTable.ComputeTotalSize() + this.indexTable.GetByteOffset() + this.timeTable.GetTotalSize());
     this.currentRow = -1;
-    this.nextBatchIndex = this.indexTable.GetTag() + 1;
-    return this.indexTable.GetTag();
+    this.nextBatchIndex = this.indexTable.FrameIndex + 1;
+    return this.indexTable.FrameIndex;
   }
 
-  public void BeginRow(int row)
+  public void BeginFrameData(int row)
   {
     if (this.currentRow < 0)
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322491584));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322491584));
     }
 
     if (this.currentColumn >= 0)
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322490124));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322490124));
     }
 
     // Rows must be written strictly in order, starting at 0.
     if (row != this.currentRow)
     {
-      throw new ArgumentException(string.Format(StringLookup.rd(-1322490324), this.currentRow, row), StringLookup.rd(-1322490368));
+      throw new ArgumentException(string.Format(EncryptedResourceLoader.GetString(-1322490324), this.currentRow, row), EncryptedResourceLoader.GetString(-1322490368));
     }
 
-    if (row >= this.indexTable.GetRowCount())
+    if (row >= this.indexTable.GetEntryCount())
     {
-      throw new ArgumentException(string.Format(StringLookup.rd(-1322490345), this.indexTable.GetRowCount(), row), StringLookup.rd(-1322490288));
+      throw new ArgumentException(string.Format(EncryptedResourceLoader.GetString(-1322490345), this.indexTable.GetEntryCount(), row), EncryptedResourceLoader.GetString(-1322490288));
     }
 
     this.currentColumn = 0;
   }
 
-  public void EndRow()
+  public void EndFrameData()
   {
     if (this.currentRow < 0)
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322491584));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322491584));
     }
 
     if (this.currentColumn < 0)
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322489945));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322489945));
     }
 
     // A row closes only after every one of its cells has been written.
-    if (this.currentColumn != this.indexTable.GetRowLength(this.currentRow))
+    if (this.currentColumn != this.indexTable.GetCellCount(this.currentRow))
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322489975));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322489975));
     }
 
     this.currentColumn = -1;
     this.currentRow++;
   }
 
-  public void SetTime(int column, TimeSpan time)
+  public void RecordFrameDuration(int column, TimeSpan time)
   {
     if (this.currentRow < 0)
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322491584));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322491584));
     }
 
     if (this.currentColumn < 0)
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322489945));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322489945));
     }
 
     if (column < 0 || column >= this.timeTable.GetColumnCount(this.currentRow))
     {
-      throw new ArgumentException(string.Format(StringLookup.rd(-1322489864), this.currentRow, this.timeTable.GetColumnCount(this.currentRow), column), StringLookup.rd(-1322490064));
+      throw new ArgumentException(string.Format(EncryptedResourceLoader.GetString(-1322489864), this.currentRow, this.timeTable.GetColumnCount(this.currentRow), column), EncryptedResourceLoader.GetString(-1322490064));
     }
 
     this.timeTable.SetValue(this.currentRow, column, new TimeSpan?(time));
   }
 
-  public void WriteCell(int column, byte[] buffer, int offset, int count)
+  public void WriteFrameBytes(int column, byte[] buffer, int offset, int count)
   {
     if (this.currentRow < 0)
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322491584));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322491584));
     }
 
     if (this.currentColumn < 0)
     {
-      throw new InvalidOperationException(StringLookup.rd(-1322489945));
+      throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322489945));
     }
 
     // Cells go in column order too, with no gaps; the column counter advances with each write.
     if (this.currentColumn != column)
     {
-      throw new ArgumentException(string.Format(StringLookup.rd(-1322490105), this.currentColumn, column), StringLookup.rd(-1322489990));
+      throw new ArgumentException(string.Format(EncryptedResourceLoader.GetString(-1322490105), this.currentColumn, column), EncryptedResourceLoader.GetString(-1322489990));
     }
 
-    if (column >= this.indexTable.GetRowLength(this.currentRow))
+    if (column >= this.indexTable.GetCellCount(this.currentRow))
     {
-      throw new ArgumentException(string.Format(StringLookup.rd(-1322489864), this.currentRow, this.indexTable.GetRowLength(this.currentRow), column), StringLookup.rd(-1322489999));
+      throw new ArgumentException(string.Format(EncryptedResourceLoader.GetString(-1322489864), this.currentRow, this.indexTable.GetCellCount(this.currentRow), column), EncryptedResourceLoader.GetString(-1322489999));
     }
 
     // A negative count means the rest of the buffer from offset; e.g. a 100-byte buffer at offset
@@ -199,10 +229,10 @@ sealed class FrameStreamWriter : IDisposable
     }
 
     this.stream.Write(buffer, offset, count);
-    this.indexTable.SetValue(this.currentRow, this.currentColumn++, count);
+    this.indexTable.SetCell(this.currentRow, this.currentColumn++, count);
   }
 
-  public long GetPosition()
+  public long GetByteCount()
   {
     if (this.indexTable == null)
     {
@@ -211,15 +241,15 @@ sealed class FrameStreamWriter : IDisposable
       return this.stream.Position;
     }
 
-    return this.sampleIndex.GetTotalLength();
+    return this.sampleIndex.GetEndTime();
   }
 
-  public int GetAverageSampleLength()
+  public int GetEntryCount()
   {
-    return this.sampleIndex.GetAverageSampleLength();
+    return this.sampleIndex.GetFrameDuration();
   }
 
-  public int GetNextBatchIndex()
+  public int GetNextFrameIndex()
   {
     return this.nextBatchIndex;
   }

@@ -118,30 +118,6 @@ internal interface IDeviceInfo
     IEnumerable<KeyValuePair<string, string>> DeviceProperties { get; }
 }
 
-internal interface IBackgroundTask
-{
-    string GetName();
-    string GetDescription();
-    cymeRo.Core.Tasks.TaskStatus Status { get; }
-    string ErrorMessage { get; }
-    double Progress { get; }
-    TimeSpan Elapsed { get; }
-    /// <summary>
-    /// Null when the remaining time cannot be estimated.
-    /// </summary>
-    TimeSpan? GetRemainingTime();
-    /// <summary>
-    /// Handlers are added and removed through methods, so callers must remove the same delegate
-    /// instance they added.
-    /// </summary>
-    void AddStatusChangedHandler(EventHandler handler);
-    void RemoveStatusChangedHandler(EventHandler handler);
-    void Start();
-    void Pause();
-    void Resume();
-    void Cancel();
-}
-
 internal interface IFrameSource : IDisposable
 {
     IRecordingInfo GetRecordingInfo();
@@ -156,11 +132,6 @@ internal interface IFrameSource : IDisposable
     bool IsFrameAvailable(int frameIndex);
     bool IsOpen();
     bool IsRecording();
-}
-
-internal interface IProcessorFactory
-{
-    ApiResponse CreateProcessor(CallbackArgs args);
 }
 
 internal interface IStreamSession2 : IReleasable, IDisposable
@@ -196,26 +167,6 @@ internal interface ITransformBlock
 {
     int TransformBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset);
     int TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset);
-}
-
-internal interface ILiveSource
-{
-    cymeRo.Communication.Realtime.MainOperations.LiveSourceStatus Status { get; }
-    float GetLatency();
-    IPEndPoint GetEndPoint(string host, Guid id);
-    void Connect();
-    void Disconnect();
-    /// <summary>
-    /// Reports failure through the return value and the error out parameter rather than by
-    /// throwing. Timeout can be null.
-    /// </summary>
-    bool TryGetDelay(bool force, TimeSpan? timeout, out TimeSpan delay, out string error);
-    void UploadTriangles(Triangle[] triangles, float scale);
-    void Restart2();
-    void SetCredentials(string user, string password);
-    void Close();
-    void Open();
-    void SendCommand(string command);
 }
 
 internal interface IReleasable : IDisposable

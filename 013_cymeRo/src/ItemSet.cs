@@ -40,20 +40,20 @@ internal sealed class ItemSet : IBinaryState, IFrameListProvider, IRawDataProvid
 		rawData = data;
 	}
 
-	public void __n3762269b2711efec6589b43e(BinaryWriter writer)
+	public void SaveState(BinaryWriter writer)
 	{
 		writer.Write((ushort)26684);
-		BinaryGuard.kev(writer, GetRawData());
+		BinaryGuard.WriteByteArray(writer, GetRawData());
 		SerializableListExtensions.WriteAll<BinaryContainer>(Items, writer);
 		writer.Write((ushort)15976);
 	}
 
 	public void LoadState(BinaryReader reader)
 	{
-		BinaryGuard.kfe(reader, (ushort)26684);
-		SetData(BinaryGuard.kew(reader));
+		BinaryGuard.ExpectUInt16(reader, (ushort)26684);
+		SetData(BinaryGuard.ReadByteArray(reader));
 		SerializableListExtensions.ReadAll<BinaryContainer>(Items, reader);
-		BinaryGuard.kfe(reader, (ushort)15976);
+		BinaryGuard.ExpectUInt16(reader, (ushort)15976);
 	}
 
 	public override bool Equals(object obj)
@@ -63,12 +63,12 @@ internal sealed class ItemSet : IBinaryState, IFrameListProvider, IRawDataProvid
 		{
 			return false;
 		}
-		return BinaryGuard.kfc(GetRawData(), other.GetRawData()) && SerializableListExtensions.ContentEquals<BinaryContainer>(Items, other.Items);
+		return BinaryGuard.BytesEqual(GetRawData(), other.GetRawData()) && SerializableListExtensions.ContentEquals<BinaryContainer>(Items, other.Items);
 	}
 
 	public override int GetHashCode()
 	{
-		int num = BinaryGuard.kfd(GetRawData());
+		int num = BinaryGuard.BytesHash(GetRawData());
 		return num ^ SerializableListExtensions.XorHashCode<BinaryContainer>(Items);
 	}
 }

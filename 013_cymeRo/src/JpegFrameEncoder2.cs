@@ -76,7 +76,7 @@ internal sealed class JpegFrameEncoder2 : IDeviceSession, ISensorDevice
 		return _progress;
 	}
 
-	public DeviceInfo4 __n00aa11831cbea6844ae6948f()
+	public DeviceInfo4 GetDeviceInfo()
 	{
 		return CreateDeviceInfo(_cutoffRectangleProvider);
 	}
@@ -84,7 +84,7 @@ internal sealed class JpegFrameEncoder2 : IDeviceSession, ISensorDevice
 	public ByteBlock GetSensorFormat()
 	{
 		ByteBlock byteBlock = new ByteBlock();
-		byteBlock.SetData(_progress.keo());
+		byteBlock.SetData(_progress.Serialize());
 		return byteBlock;
 	}
 
@@ -104,7 +104,7 @@ internal sealed class JpegFrameEncoder2 : IDeviceSession, ISensorDevice
 			_source.Background = new PixelBufferPair(CutoffArray(_source.Background.primary), CutoffArray(_source.Background.secondary));
 			DeviceInfo4 deviceInfo = new DeviceInfo4(currentCutoffRectangleProvider);
 			deviceInfo.SetVersion((short)_codecId);
-			deviceInfo.SetPayload(_source.__nd553d799eddb56f29e434efc());
+			deviceInfo.SetPayload(_source.GetData());
 			result = deviceInfo;
 		}
 		finally

@@ -27,13 +27,13 @@ internal sealed class KinectSkeletonSource : IDeviceInfo2
 		m_deviceProperties = deviceProperties;
 		m_name = name;
 		m_reader = reader;
-		m_skeletonBinaryReader = new SkeletonBinaryReader(reader.gqv().GetSkeletonModel());
-		m_array = new byte[reader.gqv().GetJointCount()];
+		m_skeletonBinaryReader = new SkeletonBinaryReader(reader.GetConfig().GetSkeletonModel());
+		m_array = new byte[reader.GetConfig().GetJointCount()];
 	}
 
 	/// <summary>
 	/// Width and height are exposed through the vendor and product id members, and the name through
-	/// the firmware version. UpdateSkeleton and ToString rely on this mapping.
+	/// the firmware version. SetDataReader and ToString rely on this mapping.
 	/// </summary>
 	public int GetVendorId() => m_width;
 
@@ -97,19 +97,19 @@ internal sealed class KinectSkeletonSource : IDeviceInfo2
 
 	public ISkeletonSource GetConfig()
 	{
-		return this.m_reader.gqv();
+		return this.m_reader.GetConfig();
 	}
 
 	/// <summary>
 	/// Does nothing until a sink is set. The frame is decoded into the shared joint buffer, so
 	/// calls must not overlap.
 	/// </summary>
-	public void UpdateSkeleton(ITimedDataReader aligner)
+	public void SetDataReader(ITimedDataReader aligner)
 	{
 		if (this.m_skeleton == null)
 			return;
 		aligner.GetRange(this.GetVendorId(), this.GetProductId(), out int w, out int h);
-		int count = this.m_reader.__neecd40ebc74afcd1ec97898e(aligner.GetRawData(), h, w, this.m_array);
+		int count = this.m_reader.Decode(aligner.GetRawData(), h, w, this.m_array);
 		var result = this.m_skeletonBinaryReader.ReadK2SkeletonFrame(this.m_array, 0, count);
 		this.GetCurrentFrame().PushSkeletonFrame(result);
 	}

@@ -42,7 +42,7 @@ internal sealed class Lz4Codec : ITransformBlock
 	/// <param name="count">Распаковываемое количество байтов.</param>
 	/// <param name="destination">Буфер назначения.</param>
 	/// <param name="destinationOffset">Смещение в буфере назначения.</param>
-	public int Decompress(byte[] source, int sourceOffset, int count, byte[] destination, int destinationOffset)
+	public int TransformFinalBlock(byte[] source, int sourceOffset, int count, byte[] destination, int destinationOffset)
 	{
 		// Here count is passed as the output length, and output starts at index 0 of the
 		// destination.

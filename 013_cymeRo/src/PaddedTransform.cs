@@ -13,11 +13,11 @@ internal sealed class PaddedTransform : ITransformBlock
         return _stream.TransformBlock(frameData, frameSize, frameIndex, buffer, offset);
     }
 
-    public int Read(byte[] frameData, int frameSize, int frameIndex, byte[] buffer, int offset)
+    public int TransformFinalBlock(byte[] frameData, int frameSize, int frameIndex, byte[] buffer, int offset)
     {
-        // Read always reports _minSize bytes. A shorter or negative result is zero-filled from
+        // TransformFinalBlock always reports _minSize bytes. A shorter or negative result is zero-filled from
         // index result up to _minSize, so buffer must hold at least _minSize bytes.
-        var result = _stream.Read(frameData, frameSize, frameIndex, buffer, offset);
+        var result = _stream.TransformFinalBlock(frameData, frameSize, frameIndex, buffer, offset);
         if (result < _minSize)
         {
             result = System.Math.Max(0, result);

@@ -134,7 +134,7 @@ internal sealed class PayloadSerializer<T> where T : class
 		foreach (var container in this.input)
 		{
 			var bytes = container.serialize(value);
-			result ^= BinaryGuard.GetHash(bytes);
+			result ^= BinaryGuard.BytesHash(bytes);
 		}
 
 		return result;

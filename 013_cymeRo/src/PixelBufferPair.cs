@@ -40,13 +40,13 @@ struct PixelBufferPair : IEquatable<PixelBufferPair>
 
     public bool Equals(PixelBufferPair other)
     {
-        return BinaryGuard.AreEqual(primary, other.primary) && BinaryGuard.AreEqual(secondary, other.secondary);
+        return BinaryGuard.BytesEqual(primary, other.primary) && BinaryGuard.BytesEqual(secondary, other.secondary);
     }
 
     public override int GetHashCode()
     {
         // When both arrays are the same, XOR cancels the hashes; equal pairs still hash equally.
-        return BinaryGuard.GetHash(primary) ^ BinaryGuard.GetHash(secondary);
+        return BinaryGuard.BytesHash(primary) ^ BinaryGuard.BytesHash(secondary);
     }
 
     public static bool operator ==(PixelBufferPair left, PixelBufferPair right)

@@ -20,7 +20,7 @@ internal partial struct TrackingState
 		this.referencePlane = referencePlane;
 	}
 
-	public static readonly TrackingState Initial = new TrackingState(PixelBufferPair.Empty, FloorPointResult.Ok);
+	public static readonly TrackingState Initial = new TrackingState(PixelBufferPair.Empty, FloorPointResult.Ok, PixelBufferPair.Empty, FloorPointResult.Ok);
 
 	public PixelBufferPair GetPrimaryValue() { return this.primary; }
 
@@ -92,7 +92,7 @@ internal sealed class BackgroundFrameEncoder : IDeviceSession, ISensorDevice
 	public ByteBlock GetSensorFormat()
 	{
 		var result = new ByteBlock();
-		result.SetData(this.m_frames.keo());
+		result.SetData(this.m_frames.Serialize());
 		return result;
 	}
 
@@ -113,7 +113,7 @@ internal sealed class BackgroundFrameEncoder : IDeviceSession, ISensorDevice
 			this.m_calibration.Background = new PixelBufferPair(DecompressKeepLive(background.primary), DecompressKeepLive(background.secondary));
 			var result = new DeviceInfo4(device);
 			result.SetVersion((short)this.m_cid);
-			result.SetPayload(this.m_calibration.__nd553d799eddb56f29e434efc());
+			result.SetPayload(this.m_calibration.GetData());
 			return result;
 		}
 		finally

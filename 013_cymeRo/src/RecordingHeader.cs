@@ -42,17 +42,17 @@ internal sealed class RecordingHeader : IBinaryState
         w.Write(HeaderTag);
 
         w.Write(GetChannel());
-        BinaryGuard.WriteBytes(w, GetSessionId().ToByteArray());
+        BinaryGuard.WriteByteArray(w, GetSessionId().ToByteArray());
         // ToBinary keeps the DateTimeKind, so a round trip restores local or UTC as it was.
         w.Write(GetStartTime().ToBinary());
     }
 
     public void LoadState(BinaryReader r)
     {
-        BinaryGuard.ReadMarker(r, HeaderTag);
+        BinaryGuard.ExpectUInt32(r, HeaderTag);
 
         SetChannel(r.ReadInt16());
-        byte[] sessionBytes = BinaryGuard.ReadBytes(r);
+        byte[] sessionBytes = BinaryGuard.ReadByteArray(r);
         SetSessionId(new System.Guid(sessionBytes));
         SetStartTime(System.DateTime.FromBinary(r.ReadInt64()));
     }

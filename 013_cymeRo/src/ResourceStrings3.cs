@@ -1,38 +1,29 @@
 using System;
 using System.CodeDom.Compiler;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Globalization;
-using System.IO;
-using System.Linq;
-using System.Reflection;
 using System.Resources;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.Windows.Forms;
 
 [DebuggerNonUserCode]
 [GeneratedCode ( "System.Resources.Tools.StronglyTypedResourceBuilder" , "15.0.0.0" )]
+// The messages live in no resource file here (their text stays hidden), so each one is its hidden key as text, as
+// EncryptedResourceLoader gives it.
 internal sealed class ResourceStrings3
 {
 	private static ResourceManager resourceMan;
 	private static CultureInfo resourceCulture;
-	internal static ResourceManager GetResourceManager () { if ( resourceMan == null ) resourceMan = new ResourceManager ( StringLookup . rd ( -1322484666 ) , typeof ( ResourceStrings3 ) . Assembly ) ; return resourceMan ; }
+	internal static ResourceManager GetResourceManager () { if ( resourceMan == null ) resourceMan = new ResourceManager ( EncryptedResourceLoader.GetString( -1322484666 ) , typeof ( ResourceStrings3 ) . Assembly ) ; return resourceMan ; }
 	internal static CultureInfo GetCulture () { return resourceCulture ; }
 	internal static void SetCulture (CultureInfo culture ) { resourceCulture = culture ; }
-	internal static String GetMessage01 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484643 ) , resourceCulture ) ; }
-	internal static String GetMessage02 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484316 ) , resourceCulture ) ; }
-	internal static String GetMessage03 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484341 ) , resourceCulture ) ; }
-	internal static String GetMessage04 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484333 ) , resourceCulture ) ; }
-	internal static String GetMessage05 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484230 ) , resourceCulture ) ; }
-	internal static String GetMessage06 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484284 ) , resourceCulture ) ; }
-	internal static String GetMessage07 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484439 ) , resourceCulture ) ; }
-	internal static String GetMessage08 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484468 ) , resourceCulture ) ; }
-	internal static String GetMessage09 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484458 ) , resourceCulture ) ; }
-	internal static String GetMessage10 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484356 ) , resourceCulture ) ; }
-	internal static String GetMessage11 () { return GetResourceManager ( ) . GetString ( StringLookup . rd ( -1322484392 ) , resourceCulture ) ; }
+	internal static String hgm () { return EncryptedResourceLoader.GetString( -1322484643 ) ; }
+	internal static String hgn () { return EncryptedResourceLoader.GetString( -1322484316 ) ; }
+	internal static String hgo () { return EncryptedResourceLoader.GetString( -1322484341 ) ; }
+	internal static String hgp () { return EncryptedResourceLoader.GetString( -1322484333 ) ; }
+	internal static String hgq () { return EncryptedResourceLoader.GetString( -1322484230 ) ; }
+	internal static String hgr () { return EncryptedResourceLoader.GetString( -1322484284 ) ; }
+	internal static String hgs () { return EncryptedResourceLoader.GetString( -1322484439 ) ; }
+	internal static String hgt () { return EncryptedResourceLoader.GetString( -1322484468 ) ; }
+	internal static String hgu () { return EncryptedResourceLoader.GetString( -1322484458 ) ; }
+	internal static String hgv () { return EncryptedResourceLoader.GetString( -1322484356 ) ; }
+	internal static String hgw () { return EncryptedResourceLoader.GetString( -1322484392 ) ; }
 }

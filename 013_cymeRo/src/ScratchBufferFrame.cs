@@ -33,9 +33,9 @@ sealed class ScratchBufferFrame : IDeviceSession, ISensorDevice
   return session.GetSessionState();
  }
 
- public DeviceInfo4 __n00aa11831cbea6844ae6948f()
+ public DeviceInfo4 GetDeviceInfo()
  {
-  return session.__n00aa11831cbea6844ae6948f();
+  return session.GetDeviceInfo();
  }
 
  public ByteBlock GetSensorFormat()

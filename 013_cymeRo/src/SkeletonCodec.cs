@@ -44,7 +44,7 @@ internal sealed class SkeletonCodec : ISensorDevice
         // the payload.
         var info = new DeviceInfo4(_deviceInfo);
         info.SetVersion((short) _codecType);
-        info.SetPayload(_source.Serialize());
+        info.SetPayload(_source.ToBytes());
         return info;
     }
 

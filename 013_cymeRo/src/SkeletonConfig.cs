@@ -3,7 +3,7 @@ using System.IO;
 using cytaRia;
 using zalleLixSkeletonModels;
 
-internal sealed class SkeletonConfig : ISkeletonFrame
+internal sealed class SkeletonConfig : ISkeletonSource
 {
     private SkeletonModel m_Model;
     private int m_MaxDataSize;
@@ -25,10 +25,10 @@ internal sealed class SkeletonConfig : ISkeletonFrame
     }
 
     /// <summary>
-    /// The getters and setters cross fields: SetMaxActors writes what GetFrameIndex returns, and
-    /// SetMaxDataSize writes what GetBodyCount returns.
+    /// The getters and setters cross fields: SetMaxActors writes what GetJointCount returns, and
+    /// SetMaxDataSize writes what GetBoneCount returns.
     /// </summary>
-    public int GetFrameIndex()
+    public int GetJointCount()
     {
         return m_MaxDataSize;
     }
@@ -38,7 +38,7 @@ internal sealed class SkeletonConfig : ISkeletonFrame
         m_MaxDataSize = value;
     }
 
-    public int GetBodyCount()
+    public int GetBoneCount()
     {
         return m_MaxActors;
     }
@@ -63,7 +63,7 @@ internal sealed class SkeletonConfig : ISkeletonFrame
         // A null buffer counts as corrupt; a short one fails inside ReadInt32.
         if (p_Bytes == null)
         {
-            throw new CorruptDataException();
+            throw new InvalidFrameException();
         }
         using (var ms = new MemoryStream(p_Bytes))
         {

@@ -54,7 +54,7 @@ internal sealed class TimeSpanTable : IBinaryState
         {
             for (int jointIndex = 0; jointIndex < limb.Length; jointIndex++)
             {
-                limb[jointIndex] = BinaryGuard.ReadNullableTimeSpan(binaryReader);
+                limb[jointIndex] = BinaryGuard.ReadTimeSpan(binaryReader);
             }
         }
     }
@@ -65,7 +65,7 @@ internal sealed class TimeSpanTable : IBinaryState
         {
             foreach (var value in limb)
             {
-                BinaryGuard.WriteNullableTimeSpan(binaryWriter, value);
+                BinaryGuard.WriteTimeSpan(binaryWriter, value);
             }
         }
     }

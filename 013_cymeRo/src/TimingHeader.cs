@@ -61,7 +61,7 @@ internal sealed class TimingHeader : IBinaryState
 		SetStartTime(a.ReadInt64());
 		SetEndTime(a.ReadInt64());
 		SetDuration(a.ReadInt64());
-		BinaryGuard.kfe(a, 1868915817u);
+		BinaryGuard.ExpectUInt32(a, 1868915817u);
 	}
 
 	/// <summary>

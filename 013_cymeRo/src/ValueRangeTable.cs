@@ -24,11 +24,11 @@ internal static class ValueRangeTable
     /// </summary>
     private static readonly IDictionary<SensorType, ValueRange> Ranges = new Dictionary<SensorType, ValueRange>
     {
-        { SensorType.Tracker_Low, new ValueRange(Group1Min, Group1Max) },
-        { SensorType.Tracker_Medium, new ValueRange(Group2Min, Group2Max) },
-        { SensorType.Viewer_High, new ValueRange(Group5Min, Group5Max) },
-        { SensorType.Viewer_Low, new ValueRange(Group4Min, Group4Max) },
-        { SensorType.Tracker_High, new ValueRange(Group3Min, Group3Max) }
+        { SensorType.Color, new ValueRange(Group1Min, Group1Max) },
+        { SensorType.Depth, new ValueRange(Group2Min, Group2Max) },
+        { SensorType.Gyro, new ValueRange(Group5Min, Group5Max) },
+        { SensorType.Skeleton, new ValueRange(Group4Min, Group4Max) },
+        { SensorType.Sound, new ValueRange(Group3Min, Group3Max) }
     };
 
     /// <summary>

@@ -29,7 +29,7 @@ sealed class VideoBitmapFrame : IFrameStream, ICodec
   if(decoder.GetRawData() != null)
   {
    if(decoder.GetRawData().Length != 0)
-    columnIndexCodec.kep(decoder.GetRawData());
+    columnIndexCodec.Deserialize(decoder.GetRawData());
   }
 
   CodecType = (CodecTypeId)colorAndDepthData.GetSensorCode();
@@ -39,7 +39,7 @@ sealed class VideoBitmapFrame : IFrameStream, ICodec
 
  public IOptionalCountSource GetFrameImage() => codedMode;
 
- IVideoSource2 IFrameStream.__nbb516c0b5810b6511feee74d() => GetFrameImage();
+ IVideoSource2 IFrameStream.GetSource() => GetFrameImage();
 
  public IFrameStatistics GetStatistics() => columnIndexCodec;
 
@@ -68,7 +68,7 @@ sealed class VideoBitmapFrame : IFrameStream, ICodec
    var result = new byte[format.ImageSizeInBytes];
 
    // A short conversion or a size mismatch fails the frame.
-   if(__neecd40ebc74afcd1ec97898e(colorData, 0, colorData.Length, result) != result.Length)
+   if(Decode(colorData, 0, colorData.Length, result) != result.Length)
     throw new InvalidFrameException();
 
    return result;
@@ -80,13 +80,13 @@ sealed class VideoBitmapFrame : IFrameStream, ICodec
  /// Returns 0 on any exception or on a width/height mismatch, so callers see failure as a byte
  /// count.
  /// </summary>
- public int __neecd40ebc74afcd1ec97898e(byte[] src, int offset, int srcLen, byte[] dst)
+ public int Decode(byte[] src, int offset, int srcLen, byte[] dst)
  {
   try
   {
    var info = new BitmapInfo();
 
-   var result = outputMode.__n3518b7fdab1bb2a3db14e0b9(src, offset, srcLen, dst, out info);
+   var result = outputMode.Convert(src, offset, srcLen, dst, out info);
 
    if(info.Width != codedMode.GetWidth() ||
     info.Height != codedMode.GetHeight())
@@ -106,12 +106,12 @@ sealed class VideoBitmapFrame : IFrameStream, ICodec
 
  public PixelBufferPair Background => codedMode.Background;
 
- public int __nbc39cbed66e493fd0ba72f0e() => codedMode.GetWidth();
+ public int GetFrameWidth() => codedMode.GetWidth();
 
  public int GetFrameHeight() => codedMode.GetHeight();
 
  /// <summary>
  /// Bytes per frame: e.g. 3 bytes per pixel at 640x480 gives 921600.
  /// </summary>
- public int GetFrameCount() => GetFormat().BytesPerPixel() * __nbc39cbed66e493fd0ba72f0e() * GetFrameHeight();
+ public int GetFrameCount() => GetFormat().BytesPerPixel() * GetFrameWidth() * GetFrameHeight();
 }

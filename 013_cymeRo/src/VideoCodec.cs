@@ -25,7 +25,7 @@ internal sealed class VideoCodec : IFrameStream, ICodec
 		statistics = new FrameBuffer2();
 		if (statisticsData.GetRawData() != null && statisticsData.GetRawData().Length != 0)
 		{
-			statistics.kep(statisticsData.GetRawData());
+			statistics.Deserialize(statisticsData.GetRawData());
 		}
 		CodecType = (CodecTypeId)sensor.GetSensorCode();
 		switch (CodecType)
@@ -43,7 +43,7 @@ internal sealed class VideoCodec : IFrameStream, ICodec
 		transform = new PaddedTransform(transform, frameInfo.GetFrameCount());
 	}
 
-	IVideoSource2 IFrameStream.__nbb516c0b5810b6511feee74d()
+	IVideoSource2 IFrameStream.GetSource()
 	{
 		return GetSource();
 	}
@@ -53,9 +53,9 @@ internal sealed class VideoCodec : IFrameStream, ICodec
 		return frameInfo;
 	}
 
-	public int __neecd40ebc74afcd1ec97898e(byte[] source, int offset, int count, byte[] destination)
+	public int Decode(byte[] source, int offset, int count, byte[] destination)
 	{
-		return transform.__n3518b7fdab1bb2a3db14e0b9(source, offset, count, destination, destination.Length);
+		return transform.TransformFinalBlock(source, offset, count, destination, destination.Length);
 	}
 
 	public IFrameStatistics GetStatistics()
@@ -63,7 +63,7 @@ internal sealed class VideoCodec : IFrameStream, ICodec
 		return statistics;
 	}
 
-	public int __nbc39cbed66e493fd0ba72f0e()
+	public int GetFrameWidth()
 	{
 		return frameInfo.GetWidth();
 	}

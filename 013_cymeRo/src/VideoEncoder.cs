@@ -53,14 +53,14 @@ internal sealed class VideoEncoder : IDeviceSession, ISensorDevice
     DeviceInfo4 info = new DeviceInfo4( this.deviceInfo );
     // The codec id is stored as the version so a reader can choose the decoder.
     info.SetVersion( (short) this.codecType );
-    info.SetPayload( this.frameInfo.__nd553d799eddb56f29e434efc() );
+    info.SetPayload( this.frameInfo.GetData() );
     return info;
   }
 
   public ByteBlock GetSensorFormat()
   {
     ByteBlock block = new ByteBlock();
-    block.SetData( this.frameBuffer.keo() );
+    block.SetData( this.frameBuffer.Serialize() );
     return block;
   }
 

@@ -49,14 +49,14 @@ internal sealed class VideoSource2 : IDeviceSession, ISensorDevice
 	{
 		var info = new DeviceInfo4(_deviceInfo);
 		info.SetVersion((short)_codec);
-		info.SetPayload(_calibration.GetCalibrationData());
+		info.SetPayload(_calibration.GetData());
 		return info;
 	}
 
 	public ByteBlock GetSensorFormat()
 	{
 		var format = new ByteBlock();
-		format.SetData(_frameBuffer.GetFormatData());
+		format.SetData(_frameBuffer.Serialize());
 		return format;
 	}
 

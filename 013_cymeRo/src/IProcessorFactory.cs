@@ -1,0 +1,4 @@
+internal interface IProcessorFactory
+{
+    ApiResponse CreateProcessor(CallbackArgs args);
+}
