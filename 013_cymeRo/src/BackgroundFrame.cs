@@ -23,4 +23,9 @@ sealed class BackgroundFrame : IBackgroundProcessor
             return background;
         }
     }
+
+    public void ProcessBackground(byte[] source, byte[] destination)
+    {
+        BackgroundMarks.Restore(source, destination, background.primary, width * height, 1);
+    }
 }

@@ -19,9 +19,18 @@ internal sealed partial class BackgroundFrameSource : IBackgroundHolder
     /// Convenience overload for callers that do not need the value returned through the out
     /// parameter.
     /// </summary>
-    public void ApplyBackground(byte[] frame, int stride, byte[] output)
+    public void RemoveBackground(byte[] frame, int stride, byte[] output)
     {
         double unused;
-        ApplyBackground(frame, stride, output, out unused);
+        RemoveBackground(frame, stride, output, out unused);
+    }
+
+    /// <summary>
+    /// A raw Bayer sample within 15 of the stored background is background and becomes 0. The out value is the
+    /// share of samples marked.
+    /// </summary>
+    public void RemoveBackground(byte[] frame, int stride, byte[] output, out double matchRatio)
+    {
+        matchRatio = BackgroundMarks.Mark(frame, output, background.primary, width * height, 1);
     }
 }

@@ -17,4 +17,9 @@ sealed class BackgroundSource : IBackgroundProcessor
  public PixelBufferPair Background => background;
 
  public BitmapFormat GetFormat() => format;
+
+ public void ProcessBackground(byte[] source, byte[] destination)
+ {
+  BackgroundMarks.Restore(source, destination, background.primary, background.primary.Length / format.BytesPerPixel(), format.BytesPerPixel());
+ }
 }

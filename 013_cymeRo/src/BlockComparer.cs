@@ -27,6 +27,19 @@ sealed partial class BlockComparer : IBackgroundHolder
 		double matchRatio;
 		RemoveBackground(source, offset, destination, out matchRatio);
 	}
+	/// <summary>
+	/// Packed 4:2:2 frames are compared pixel pair by pixel pair, planar 4:2:0 frames 2 by 2 block by block.
+	/// </summary>
+	public unsafe void RemoveBackground(byte[] source, int offset, byte[] destination, out double matchRatio)
+	{
+		fixed (byte* src = source, dst = destination, reference = background.primary)
+		{
+			if (format == YuvFormat.I420)
+				DetectPlanar(src, dst, reference, out matchRatio);
+			else
+				DetectPacked(src, dst, reference, out matchRatio);
+		}
+	}
 	unsafe void DetectPacked(byte* source, byte* destination, byte* reference, out double matchRatio)
 	{
 		byte* output;

@@ -176,7 +176,7 @@ internal class CodecFactory
         // converter then takes whole.
         var rotatedSource    = (IRotatedVideoSource) codec.GetSource();
         BayerPattern pattern = rotatedSource.GetBayerPattern();
-        var imageSource      = new BayerFrameConverter(rotatedSource);
+        var imageSource      = new BayerFrameConverter(rotatedSource, pattern);
         String deviceStream   = String.Format(ResourceStrings3.hgm(), pattern);
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
@@ -192,7 +192,7 @@ internal class CodecFactory
         // forwarding use the same layout.
         var yuvSource       = (IYuvSource) codec.GetSource();
         YuvFormat yuvFormat = yuvSource.GetYuvFormat();
-        var imageSource     = new YuvToBgrConverter(yuvSource);
+        var imageSource     = new YuvToBgrConverter(yuvSource, yuvFormat);
         String deviceStream  = String.Format(ResourceStrings3.hgw(), yuvFormat);
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,

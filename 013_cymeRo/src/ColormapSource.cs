@@ -100,14 +100,14 @@ internal sealed partial class ColormapSource : IImageSource
 
 	private readonly int bufferLength;
 
-	private readonly afc imageInfo;
+	private readonly BitmapInfoSource imageInfo;
 
 	private static readonly uint[] ColorTable;
 
 	public ColormapSource(IVideoSource2 source)
 	{
 		bufferLength = source.GetFrameCount();
-		imageInfo = new BitmapInfoSource(source.GetWidth(), source.GetHeight(), BitmapFormat.Format32BitBGRX_8One);
+		imageInfo = new BitmapInfoSource(source.GetWidth(), source.GetHeight(), BitmapFormat.Bgr32);
 	}
 
 	static ColormapSource()
@@ -149,7 +149,7 @@ internal sealed partial class ColormapSource : IImageSource
 
 	public BitmapFormat GetFormat()
 	{
-		return imageInfo.__n6e85f1ef1deed4f313359dca().Format;
+		return imageInfo.GetBitmapInfo().Format;
 	}
 
 	public IBitmapInfoProvider GetImage()
@@ -162,19 +162,35 @@ internal sealed partial class ColormapSource : IImageSource
 		byte[] depthMap = buffer.GetBytes();
 		try
 		{
-			byte[] pixels = imageInfo.__n25d4b98b567ea162b9b4c657();
+			byte[] pixels = imageInfo.GetBytes();
 			try
 			{
-				esz(depthMap, pixels);
+				ConvertDepth(depthMap, pixels);
 			}
 			finally
 			{
-				imageInfo.__n00327872a71d12dd38778e60();
+				imageInfo.Reset();
 			}
 		}
 		finally
 		{
 			buffer.Reset();
+		}
+	}
+
+	/// <summary>
+	/// Colours each 16-bit depth sample (millimetres) from the table, one entry per 8 mm, as a BGRX pixel.
+	/// </summary>
+	private void ConvertDepth(byte[] depthMap, byte[] pixels)
+	{
+		int samples = Math.Min(depthMap.Length / 2, pixels.Length / 4);
+		for (int i = 0; i < samples; i++)
+		{
+			uint color = ColorTable[BitConverter.ToUInt16(depthMap, i * 2) >> 3];
+			pixels[i * 4] = (byte)color;
+			pixels[i * 4 + 1] = (byte)(color >> 8);
+			pixels[i * 4 + 2] = (byte)(color >> 16);
+			pixels[i * 4 + 3] = 0;
 		}
 	}
 

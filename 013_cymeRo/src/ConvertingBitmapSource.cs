@@ -35,7 +35,7 @@ internal sealed class ConvertingBitmapSource : IImageSource
     public cytaRia.Imaging.BitmapFormat GetFormat()
     {
         return this.path.GetInfoHolder()
-                   .__n6e85f1ef1deed4f313359dca()
+                   .GetBitmapInfo()
                    .Format;
     }
 
@@ -104,7 +104,7 @@ internal sealed class ConvertingBitmapSource : IImageSource
             }
 
             [SpecialName]
-            public cytaRia.Imaging.BitmapInfo __n6e85f1ef1deed4f313359dca()
+            public cytaRia.Imaging.BitmapInfo GetBitmapInfo()
             {
                 return this.info;
             }
@@ -171,13 +171,13 @@ internal sealed class ConvertingBitmapSource : IImageSource
                     // The pixel count is read from the output info on each call.
                     this.converter = (src, dst) =>
                               {
-                                  int num = this.output.__n6e85f1ef1deed4f313359dca()
+                                  int num = this.output.GetBitmapInfo()
                                                 .Width *
-                                            this.output.__n6e85f1ef1deed4f313359dca()
+                                            this.output.GetBitmapInfo()
                                                 .Height;
 
                                   cytaRia.Imaging.ImageConverters.RgbToBgr(src, cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(cytaRia.Imaging.BitmapFormat.Rgb24), num, dst,
-                                                                              cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(this.output.__n6e85f1ef1deed4f313359dca()
+                                                                              cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(this.output.GetBitmapInfo()
                                                                                                                                           .Format));
                               };
                     break;
@@ -211,7 +211,7 @@ internal sealed class ConvertingBitmapSource : IImageSource
             // GetBytes/Reset pairing.
             try
             {
-                bytesOut = this.output.__n25d4b98b567ea162b9b4c657();
+                bytesOut = this.output.GetBytes();
                 try
                 {
                     this.converter(bytesIn, bytesOut);
@@ -219,7 +219,7 @@ internal sealed class ConvertingBitmapSource : IImageSource
                 finally
                 {
                     // Called after every conversion whether or not it succeeded.
-                    this.output.__n00327872a71d12dd38778e60();
+                    this.output.Reset();
                 }
             }
             finally
@@ -230,13 +230,13 @@ internal sealed class ConvertingBitmapSource : IImageSource
 
         private void CopyBgr(byte[] src, byte[] dst)
         {
-            int num = this.output.__n6e85f1ef1deed4f313359dca()
+            int num = this.output.GetBitmapInfo()
                          .Width *
-                      this.output.__n6e85f1ef1deed4f313359dca()
+                      this.output.GetBitmapInfo()
                           .Height;
 
             cytaRia.Imaging.ImageConverters.BgrToBgr(src, cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(cytaRia.Imaging.BitmapFormat.Bgr24), num, dst,
-                                                        cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(this.output.__n6e85f1ef1deed4f313359dca()
+                                                        cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(this.output.GetBitmapInfo()
                                                                                                                     .Format));
         }
     }

@@ -16,7 +16,7 @@ sealed class DataChunkForwarder : IBufferWriter
         // goes as both first and third argument.
         if (completed)
         {
-            device.__ncee83ad90c26b977493695c6(data, data.Length, data);
+            device.RemoveBackground(data, data.Length, data);
         }
     }
 }

@@ -1,6 +1,4 @@
 using cytaRia.Imaging;
-using cymeRo;
-using cymeRo.Astra;
 using System;
 
 internal sealed class ForwardingFrameChannel : IBufferedFrameSource, IFrameBuffer
@@ -45,7 +43,7 @@ internal sealed class ForwardingFrameChannel : IBufferedFrameSource, IFrameBuffe
 	}
 
 	[System.Runtime.CompilerServices.SpecialName]
-	public IVideoSource2 __n6c754c732596fb04941efce9()
+	public IVideoSource2 GetSource()
 	{
 		return this.videoSource;
 	}

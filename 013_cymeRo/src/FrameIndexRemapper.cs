@@ -53,7 +53,7 @@ internal sealed class FrameIndexRemapper : IFrameMapper
     /// </summary>
     private FrameBuffer2 Remap(FrameBuffer2 buffer, Func<int, int> map, int count)
     {
-        int[] sourceIndices = buffer.GetFrameIndices();
+        int[] sourceIndices = buffer.GetFrameGapHistogram();
         FrameBuffer2 result;
         if (sourceIndices == null)
         {

@@ -31,7 +31,7 @@ internal sealed class FramePlayer : IDisposable
 
         // Built before tracks, because track handlers and the first render read frames through it.
         frameCache = new FrameCache(source, GetCacheSize(source));
-        framesPerSecond = source.GetSourceInfo().FramesPerSecond;
+        framesPerSecond = source.GetRecordingInfo().FramesPerSecond;
         tracks = CreateTracks(source, codecFactory, includeAll);
 
         if (soundStreamFactory != null)
@@ -44,7 +44,7 @@ internal sealed class FramePlayer : IDisposable
                     // Opens and immediately disposes a playback stream to check that the sound
                     // format can be played. If it throws, sound is disabled rather than failing
                     // the player.
-                    soundStreamFactory.CreatePlaybackStream(soundSelector.GetSoundFormat().GetMinHeight(), soundSelector.GetSoundFormat().GetMaxWidth(), soundSelector.GetSoundFormat().GetMinWidth()).Dispose();
+                    soundStreamFactory.OpenStream(soundSelector.GetSoundFormat().GetMinHeight(), soundSelector.GetSoundFormat().GetMaxWidth(), soundSelector.GetSoundFormat().GetMinWidth()).Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -68,7 +68,7 @@ internal sealed class FramePlayer : IDisposable
     /// </summary>
     private static int GetCacheSize(IFrameSource source)
     {
-        return Math.Min(source.FrameCount, (int)Math.Ceiling(3.0 * source.GetSourceInfo().FramesPerSecond));
+        return Math.Min(source.FrameCount, (int)Math.Ceiling(3.0 * source.GetRecordingInfo().FramesPerSecond));
     }
 
     /// <summary>
@@ -77,8 +77,8 @@ internal sealed class FramePlayer : IDisposable
     /// </summary>
     private ReadOnlyCollection<IDeviceInfo2> CreateTracks(IFrameSource source, CodecFactory codecFactory, bool includeAll)
     {
-        var list = source.GetSourceInfo().GetSources().SelectMany((IFrameSourceInfo info, int index) =>
-            CreateTrackGroup(codecFactory, index, info, source.GetFrameReader().GetGroups().ElementAt(index), includeAll)).ToList();
+        var list = source.GetRecordingInfo().GetFrameEntries().SelectMany((IFrameSourceInfo info, int index) =>
+            CreateTrackGroup(codecFactory, index, info, source.GetFrameReader().GetFrameList().ElementAt(index), includeAll)).ToList();
         list.ForEach(delegate(IDeviceInfo2 track)
         {
             track.AddConnectionHandler(OnDeviceConnectionChanged);
@@ -693,7 +693,7 @@ internal sealed class FramePlayer : IDisposable
         /// </summary>
         public static SoundSelector Find(IFrameSource source)
         {
-            Pair12<IFrameSourceInfo, int> pair = source.GetSourceInfo().GetSources()
+            Pair12<IFrameSourceInfo, int> pair = source.GetRecordingInfo().GetFrameEntries()
                 .Select((IFrameSourceInfo info, int index) => new Pair12<IFrameSourceInfo, int>(info, index))
                 .FirstOrDefault(delegate(Pair12<IFrameSourceInfo, int> candidate)
             {
@@ -705,7 +705,7 @@ internal sealed class FramePlayer : IDisposable
                 ISensorCodeProvider sensor = pair.GetFirst().GetFrameList().FirstOrDefault();
                 if (sensor != null)
                 {
-                    IRawDataProvider data = source.GetFrameReader().GetGroups().ElementAt(pair.GetSecond()).GetChildren().FirstOrDefault();
+                    IRawDataProvider data = source.GetFrameReader().GetFrameList().ElementAt(pair.GetSecond()).GetChildren().FirstOrDefault();
                     return new SoundSelector(pair.GetSecond(), 0, sensor, data);
                 }
             }
@@ -1119,7 +1119,7 @@ internal sealed class FramePlayer : IDisposable
         public FrameCache(IFrameSource frameSource, int size)
         {
             source = frameSource;
-            layerCounts = frameSource.GetSourceInfo().GetSources().Select(delegate(IFrameSourceInfo info)
+            layerCounts = frameSource.GetRecordingInfo().GetFrameEntries().Select(delegate(IFrameSourceInfo info)
             {
                 var result = info.GetFrameList().Count();
                 return result;
@@ -1186,7 +1186,7 @@ internal sealed class FramePlayer : IDisposable
             // releases it.
             try
             {
-                source.Seek(frame);
+                source.IsFrameAvailable(frame);
                 action(source.GetFrameData());
             }
             finally
@@ -1334,7 +1334,7 @@ internal sealed class FramePlayer : IDisposable
                 // under the same lock.
                 lock (source)
                 {
-                    source.Seek(frame);
+                    source.IsFrameAvailable(frame);
                     buffer.CopyFrom(source.GetFrameData());
                 }
                 cacheLock.EnterWriteLock();
@@ -1653,7 +1653,7 @@ internal sealed class FramePlayer : IDisposable
                     switch(player.GetState())
                     {
                         case PlayState.Playing:
-                            audioSource = player.streamFactory.CreatePlaybackStream(format.GetMinHeight(), format.GetMaxWidth(), format.GetMinWidth());
+                            audioSource = player.streamFactory.OpenStream(format.GetMinHeight(), format.GetMaxWidth(), format.GetMinWidth());
                             break;
                         case PlayState.Recording:
                             audioSource = player.streamFactory.CreateStream(format.GetMinHeight(), format.GetMaxWidth(), format.GetMinWidth());

@@ -4,4 +4,9 @@ internal interface IBackgroundHolder
     /// Background image pair.
     /// </summary>
     PixelBufferPair Background { get; }
+    /// <summary>
+    /// Writes the first length bytes of source to destination with the pixels that match Background marked as
+    /// background (the mark its IBackgroundProcessor twin restores).
+    /// </summary>
+    void RemoveBackground(byte[] source, int length, byte[] destination);
 }

@@ -58,8 +58,8 @@ internal sealed class MultiStreamWriter : IDisposable
     private static int GetBaseSourceIndex(IReadOnlyList<IFrameSource> sources)
     {
         var videoSource = sources
-            .Select((a, i) => new Pair7<int, IRecordingInfo>(i, a.GetRecordingInfo()))
-            .FirstOrDefault(a => a.GetSecond().GetSettings() == CaptureOptions.Video);
+            .Select((a, i) => new Pair3<int, IRecordingInfo>(i, a.GetRecordingInfo()))
+            .FirstOrDefault(a => a.GetSecond().GetSettings() == CaptureOptions.DistributedMasterReference);
         if (videoSource != null)
         {
             if (videoSource.GetSecond().GetFrameEntries().Any(a => a.GetFrameInfo() == SensorType.Sound) ||
@@ -67,15 +67,15 @@ internal sealed class MultiStreamWriter : IDisposable
                 return videoSource.GetFirst();
         }
         var soundSource = sources
-            .Select((a, i) => new TrackGroup<int, IReadOnlyList<IFrameSourceInfo>>(i, a.GetRecordingInfo().GetFrameEntries()))
-            .FirstOrDefault(a => a.Tracks.Any(t => t.GetFrameInfo() == SensorType.Sound));
+            .Select((a, i) => new Pair10<int, IReadOnlyList<IFrameSourceInfo>>(i, a.GetRecordingInfo().GetFrameEntries()))
+            .FirstOrDefault(a => a.GetSecond().Any(t => t.GetFrameInfo() == SensorType.Sound));
         if (soundSource == null)
         {
             if (videoSource == null)
                 return 0;
             return videoSource.GetFirst();
         }
-        return soundSource.GetKey();
+        return soundSource.GetFirst();
     }
 
     /// <summary>
@@ -139,8 +139,8 @@ internal sealed class MultiStreamWriter : IDisposable
     public bool IsHomogeneous()
     {
         if (m_sources.Length > 1 &&
-            m_sources.Count(a => a.GetRecordingInfo().GetSettings() == CaptureOptions.Video) == 1 &&
-            m_sources.Count(a => a.GetRecordingInfo().GetSettings() == CaptureOptions.Depth) == m_sources.Length - 1)
+            m_sources.Count(a => a.GetRecordingInfo().GetSettings() == CaptureOptions.DistributedMasterReference) == 1 &&
+            m_sources.Count(a => a.GetRecordingInfo().GetSettings() == CaptureOptions.DistributedRelativeOnChild) == m_sources.Length - 1)
         {
             return m_sources.Select(a => a.GetRecordingInfo().GetFileName()).Distinct().Count() == 1;
         }
@@ -163,7 +163,7 @@ internal sealed class MultiStreamWriter : IDisposable
             if (m_framesWritten == 0)
                 m_writer.WriteHeader(m_metadata);
 
-            bool isAligned = m_sources[m_baseSourceIndex].TryReadFrame(GetFramesWritten());
+            bool isAligned = m_sources[m_baseSourceIndex].IsFrameAvailable(GetFramesWritten());
             if (isAligned)
             {
                 TimeSpan? baseTimestamp = GetLatestTimestamp(m_baseSourceIndex);
@@ -189,7 +189,7 @@ internal sealed class MultiStreamWriter : IDisposable
                 // A failed alignment with no reader error just skips this frame, while the frame
                 // counter still advances.
                 IOException error = m_sources
-                    .Select(a => a.GetFrameData().GetLastError())
+                    .Select(a => a.GetFrameData().GetError())
                     .FirstOrDefault(a => a != null);
                 if (error != null)
                     throw error;
@@ -216,7 +216,7 @@ internal sealed class MultiStreamWriter : IDisposable
         foreach (FrameRef frameRef in m_frameRefs)
         {
             ConfigBlock segment = m_metadata.Segments[frameRef.GroupIndex];
-            factory.Create(segment.GetFrameInfo()).SetFrameIndices(
+            factory.Create(segment.GetFrameInfo()).Apply(
                 m_itemSet.Items[frameRef.GroupIndex].Items[frameRef.ItemIndex],
                 m_sampleCounts[frameRef.SourceIndex]);
         }

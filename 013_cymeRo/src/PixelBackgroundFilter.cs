@@ -16,6 +16,17 @@ internal sealed class PixelBackgroundFilter : IBackgroundProcessor
 		}
 	}
 
+	public unsafe void ProcessBackground(byte[] source, byte[] destination)
+	{
+		fixed (byte* src = source, dst = destination, bg = this.background.primary)
+		{
+			if (this.format == YuvFormat.I420)
+				this.FilterPlanar(src, dst, bg);
+			else
+				this.FilterPacked(src, dst, bg);
+		}
+	}
+
 	public PixelBackgroundFilter(PixelBufferPair background, int width, int height, YuvFormat format)
 	{
 		this.background = background;

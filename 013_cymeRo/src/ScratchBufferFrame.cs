@@ -46,7 +46,7 @@ sealed class ScratchBufferFrame : IDeviceSession, ISensorDevice
  public int ReadFrameData(byte[] src, int offset, byte[] dst)
  {
   // One shared scratch buffer means concurrent ReadFrameData calls would overwrite each other.
-  colorDepthMask.__ncee83ad90c26b977493695c6(src, offset, scratchBuffer);
+  colorDepthMask.RemoveBackground(src, offset, scratchBuffer);
 
   return this.session.ReadFrameData(scratchBuffer, offset, dst);
  }

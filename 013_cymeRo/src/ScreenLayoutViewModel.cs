@@ -135,7 +135,7 @@ sealed class ScreenLayoutViewModel : zensaNix.ViewModelBase
 		get
 		{
 			// Gives -1 when no screen is full screen.
-			return Screens.Select((screen, index) => new Pair11<VideoPanelScreen, int>(screen, index)).FirstOrDefault(pair => GetContext(pair.Screen)?.IsFullScreen ?? false)?.GetSecond() ?? -1;
+			return Screens.Select((screen, index) => new Pair8<VideoPanelScreen, int>(screen, index)).FirstOrDefault(pair => GetContext(pair.Screen)?.IsFullScreen ?? false)?.GetSecond() ?? -1;
 		}
 	}
 	public void ClearFullScreen()

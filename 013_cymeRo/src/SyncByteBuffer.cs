@@ -14,6 +14,10 @@ internal class SyncByteBuffer : IFrameBuffer
         this.data = data;
     }
 
+    public SyncByteBuffer(int size) : this(new byte[size])
+    {
+    }
+
     public int Size
     {
         get { return data.Length; }

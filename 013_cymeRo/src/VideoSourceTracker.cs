@@ -29,7 +29,7 @@ internal sealed class VideoSourceTracker
 
         public static Func<cymeRo.Base.VideoSource.IVideoSource, TrackingState> DefaultStateCache;
 
-        public static Func<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation, Pair5<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>> PairFactoryCache;
+        public static Func<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation, Pair2<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>> PairFactoryCache;
 
         internal cymeRo.Base.VideoSource.IVideoSource Identity(cymeRo.Base.VideoSource.IVideoSource source)
         {
@@ -46,9 +46,9 @@ internal sealed class VideoSourceTracker
             return TrackingState.Initial;
         }
 
-        internal Pair5<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation> CreatePair(cymeRo.Base.VideoSource.IVideoSource source, zalleLixDepthSensorCalibration.VideoRotation rotation)
+        internal Pair2<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation> CreatePair(cymeRo.Base.VideoSource.IVideoSource source, zalleLixDepthSensorCalibration.VideoRotation rotation)
         {
-            return new Pair5<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>(source, rotation);
+            return new Pair2<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>(source, rotation);
         }
     }
 
@@ -151,14 +151,14 @@ internal sealed class VideoSourceTracker
     {
         IEnumerable<cymeRo.Base.VideoSource.IVideoSource> sourceItems = sources;
         IEnumerable<zalleLixDepthSensorCalibration.VideoRotation> rotationItems = rotations;
-        Func<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation, Pair5<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>> pairFactory;
+        Func<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation, Pair2<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>> pairFactory;
         if ((pairFactory = VideoSourceTracker.DelegateCache.PairFactoryCache) == null)
         {
-            pairFactory = (VideoSourceTracker.DelegateCache.PairFactoryCache = new Func<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation, Pair5<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>>(VideoSourceTracker.DelegateCache.Instance.CreatePair));
+            pairFactory = (VideoSourceTracker.DelegateCache.PairFactoryCache = new Func<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation, Pair2<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>>(VideoSourceTracker.DelegateCache.Instance.CreatePair));
         }
         // Zip stops at the shorter sequence, so sources without a matching rotation get no state
         // in the result.
-        return Enumerable.ToList<TrackingState>(Enumerable.Select<Pair5<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>, TrackingState>(Enumerable.Zip<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation, Pair5<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>>(sourceItems, rotationItems, pairFactory), new Func<Pair5<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>, TrackingState>(this.GetChannelStateForPair)));
+        return Enumerable.ToList<TrackingState>(Enumerable.Select<Pair2<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>, TrackingState>(Enumerable.Zip<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation, Pair2<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>>(sourceItems, rotationItems, pairFactory), new Func<Pair2<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation>, TrackingState>(this.GetChannelStateForPair)));
     }
 
     private void OnPrimaryFrameReady(object sender, cymeRo.Base.VideoSource.FrameReadyArgs e)
@@ -270,7 +270,7 @@ internal sealed class VideoSourceTracker
         return this.hasBodyData;
     }
 
-    private TrackingState GetChannelStateForPair(Pair5<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation> pair)
+    private TrackingState GetChannelStateForPair(Pair2<cymeRo.Base.VideoSource.IVideoSource, zalleLixDepthSensorCalibration.VideoRotation> pair)
     {
         return this.GetChannelState(pair.GetFirst(), pair.GetSecond());
     }

@@ -9,6 +9,12 @@ namespace cytaRia.Imaging
 
 		Unknown = 0,
 
+		Indexed2Bits = 2,
+
+		Indexed4Bits = 4,
+
+		Gray4Bits = 5,
+
 		Gray8 = 8,
 
 		Gray16 = 16,

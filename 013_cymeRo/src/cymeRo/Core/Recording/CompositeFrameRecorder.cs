@@ -71,7 +71,7 @@ namespace cymeRo.Core.Recording
                 // calibration entry, so when calibration is given it must have at least one entry
                 // per zipped source.
                 _primaryChannel = videoSources
-                    .Zip(rotations, (v, r) => new Pair5<IVideoSource, VideoRotation>(v, r)).Select((s, i) =>
+                    .Zip(rotations, (v, r) => new Pair2<IVideoSource, VideoRotation>(v, r)).Select((s, i) =>
                         sourceFactory.CreateVideoSource(
                            mode[i].PrimaryChannelDescriptor, s.GetFirst(), s.GetSecond(),
                            calibration == null ? PixelBufferPair.Empty : calibration.ElementAt(i).GetPrimaryValue(),
@@ -83,7 +83,7 @@ namespace cymeRo.Core.Recording
                 // header and out of the statistics.
                 if (mode.HasSecondaryChannel)
                     _secondaryChannel = videoSources
-                        .Zip(rotations, (v, r) => new Pair5<IVideoSource, VideoRotation>(v, r)).Select((s, i) =>
+                        .Zip(rotations, (v, r) => new Pair2<IVideoSource, VideoRotation>(v, r)).Select((s, i) =>
                         sourceFactory.CreateVideoSource(
                            mode[i].SecondaryChannelDescriptor, s.GetFirst(), s.GetSecond(),
                            calibration == null ? PixelBufferPair.Empty : calibration.ElementAt(i).GetSecondaryValue(),
