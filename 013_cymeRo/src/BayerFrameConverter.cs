@@ -19,7 +19,7 @@ internal sealed class BayerFrameConverter : IImageSource
 		this.bufferLength = source.GetFrameCount();
 		this.width = source.GetWidth();
 		this.height = source.GetHeight();
-		this.image = new BitmapInfoSource(this.width, this.height, BitmapFormat.Bgra32);
+		this.image = new BitmapInfoSource(this.width, this.height, BitmapFormat.Bgr32);
 		switch (format)
 		{
 			case BayerPattern.Rggb:

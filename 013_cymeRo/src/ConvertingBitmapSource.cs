@@ -11,7 +11,7 @@ internal sealed class ConvertingBitmapSource : IImageSource
     private readonly int bufferSize;
     private readonly IBitmapPath path;
 
-    public ConvertingBitmapSource(IVideoSource2 source, cytaRia.Imaging.BitmapFormat inputFormat, cytaRia.Imaging.BitmapFormat outputFormat = cytaRia.Imaging.BitmapFormat.Bgra32)
+    public ConvertingBitmapSource(IVideoSource2 source, cytaRia.Imaging.BitmapFormat inputFormat, cytaRia.Imaging.BitmapFormat outputFormat = cytaRia.Imaging.BitmapFormat.Bgr32)
     {
         // For 640×480 at 3 bytes per pixel this is 921600 bytes.
         this.bufferSize = source.GetWidth() * source.GetHeight() * cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(inputFormat);
@@ -158,8 +158,8 @@ internal sealed class ConvertingBitmapSource : IImageSource
         {
             this.output = new BitmapInfoSource(width, height, formatOut);
 
-            // Only Bgra32 output is converted to; this check runs after output is already built.
-            if (formatOut != cytaRia.Imaging.BitmapFormat.Bgra32)
+            // Only Bgr32 output is converted to; this check runs after output is already built.
+            if (formatOut != cytaRia.Imaging.BitmapFormat.Bgr32)
             {
                 throw new NotSupportedException(string.Format(EncryptedResourceLoader.GetString(382290202), formatOut));
             }
