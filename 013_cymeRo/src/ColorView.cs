@@ -1,9 +1,6 @@
-using System.IO;
-using zalleLixDepthSensorCalibration;
-using cytaRia;
 using cytaRia.Imaging;
 
-internal sealed class ColorView : PixelBuffer
+internal sealed class ColorView : SampleBuffer
 {
   readonly BitmapFormat _format;
   public ColorView(int maxIndex, BitmapFormat format) : base(maxIndex)

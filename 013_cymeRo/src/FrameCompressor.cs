@@ -33,7 +33,7 @@ internal sealed class FrameCompressor : IFrameProvider
 		return this.bufferSize;
 	}
 
-	public void PushFrame(byte[] data)
+	public void ProcessFrame(byte[] data)
 	{
 		try
 		{
@@ -46,7 +46,7 @@ internal sealed class FrameCompressor : IFrameProvider
 				}
 				if (AreEqual(this.frameInfo, info))
 				{
-					this.view.PushFrame(this.buffer);
+					this.view.ProcessFrame(this.buffer);
 				}
 				else
 				{

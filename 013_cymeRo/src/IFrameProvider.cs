@@ -5,4 +5,8 @@ internal interface IFrameProvider
     /// </summary>
     int GetChannelCount();
     PixelBufferPair GetBackgroundImage();
+    /// <summary>
+    /// Takes one more frame into the background.
+    /// </summary>
+    void ProcessFrame(byte[] frame);
 }

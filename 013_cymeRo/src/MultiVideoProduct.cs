@@ -140,31 +140,6 @@ internal sealed class CompoundVideoBuffers2 : IRefreshable2
     }
 }
 
-internal class SampleBuffer : IFrameProvider
-{
-    private int total;
-    private readonly int[] offsets;
-    private readonly byte[] colorBuf;
-    private int position;
-
-    public SampleBuffer(int size)
-    {
-        SetTotal(size);
-        offsets = new int[size];
-        colorBuf = new byte[size];
-    }
-
-    public int GetChannelCount()
-    {
-        return total;
-    }
-
-    private void SetTotal(int value)
-    {
-        total = value;
-    }
-}
-
 internal sealed class PipelineFactory : VideoFormatHandler
 {
     private BayerPattern options;

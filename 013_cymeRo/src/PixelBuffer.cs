@@ -1,3 +1,5 @@
+using System.Linq;
+
 /// <summary>
 /// Per-channel arrays hold half as many entries as there are channels.
 /// </summary>
@@ -23,5 +25,35 @@ sealed class PixelBuffer : IFrameProvider
     public int GetChannelCount()
     {
         return channelCount;
+    }
+
+    /// <summary>
+    /// Adds each pixel's 16-bit depth to its sum; 0 (no depth) is left out.
+    /// </summary>
+    public void ProcessFrame(byte[] frame)
+    {
+        for (int i = 0; i < sums.Length; i++)
+        {
+            int depth = System.BitConverter.ToUInt16(frame, i * 2);
+            if (depth == 0)
+                continue;
+            sums[i] += depth;
+            counts[i]++;
+        }
+    }
+
+    /// <summary>
+    /// The background is each pixel's mean depth over the frames that had one, 0 where none had; without a frame
+    /// there is none.
+    /// </summary>
+    public PixelBufferPair GetBackgroundImage()
+    {
+        if (counts.All(c => c == 0))
+            return PixelBufferPair.Empty;
+        for (int i = 0; i < values.Length; i++)
+            values[i] = (ushort)(counts[i] == 0 ? 0 : sums[i] / counts[i]);
+        var image = new byte[values.Length * 2];
+        System.Buffer.BlockCopy(values, 0, image, 0, image.Length);
+        return new PixelBufferPair(image, null);
     }
 }

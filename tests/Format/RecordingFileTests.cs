@@ -233,6 +233,24 @@ namespace cymeRo.Tests.Format
             }
         }
 
+        /// <summary>
+        /// Background evaluation: frames reach the views through FrameForwarder; depth leaves out missing samples.
+        /// </summary>
+        [Fact]
+        public void BackgroundIsTheMeanOfTheFramesSeen()
+        {
+            var depth = new PixelBuffer(4);
+            var bayer = new MonoView(2);
+            foreach (var frame in new[] { new byte[] { 10, 0, 0, 0 }, new byte[] { 20, 0, 7, 0 } })
+            {
+                new FrameForwarder(depth).PushFrame(new ForwardingFrameChannel(null, new SyncByteBuffer(frame)), VideoRotation.None);
+                bayer.ProcessFrame(new byte[] { frame[0], frame[2] });
+            }
+            Assert.Equal(new byte[] { 15, 0, 7, 0 }, depth.GetBackgroundImage().primary);
+            Assert.Equal(new byte[] { 15, 3 }, bayer.GetBackgroundImage().primary);
+            Assert.True(new DepthView(1).GetBackgroundImage().IsEmpty());
+        }
+
         [Fact]
         public void LzfRoundTrips()
         {
