@@ -19,17 +19,17 @@ internal sealed partial class BackgroundFrameSource : IBackgroundHolder
     /// Convenience overload for callers that do not need the value returned through the out
     /// parameter.
     /// </summary>
-    public void RemoveBackground(byte[] frame, int stride, byte[] output)
+    public void SubtractBackground(byte[] frame, int stride, byte[] output)
     {
         double unused;
-        RemoveBackground(frame, stride, output, out unused);
+        SubtractBackground(frame, stride, output, out unused);
     }
 
     /// <summary>
     /// A raw Bayer sample within 15 of the stored background is background and becomes 0. The out value is the
     /// share of samples marked.
     /// </summary>
-    public void RemoveBackground(byte[] frame, int stride, byte[] output, out double matchRatio)
+    public void SubtractBackground(byte[] frame, int stride, byte[] output, out double matchRatio)
     {
         matchRatio = BackgroundMarks.Mark(frame, output, background.primary, width * height, 1);
     }

@@ -22,15 +22,15 @@ sealed partial class BlockComparer : IBackgroundHolder
 			return background;
 		}
 	}
-	public void RemoveBackground(byte[] source, int offset, byte[] destination)
+	public void SubtractBackground(byte[] source, int offset, byte[] destination)
 	{
 		double matchRatio;
-		RemoveBackground(source, offset, destination, out matchRatio);
+		SubtractBackground(source, offset, destination, out matchRatio);
 	}
 	/// <summary>
 	/// Packed 4:2:2 frames are compared pixel pair by pixel pair, planar 4:2:0 frames 2 by 2 block by block.
 	/// </summary>
-	public unsafe void RemoveBackground(byte[] source, int offset, byte[] destination, out double matchRatio)
+	public unsafe void SubtractBackground(byte[] source, int offset, byte[] destination, out double matchRatio)
 	{
 		fixed (byte* src = source, dst = destination, reference = background.primary)
 		{

@@ -34,17 +34,17 @@ internal sealed partial class CalibrationSource : IBackgroundHolder
     /// <summary>
     /// Convenience overload that discards the elapsed time reported by the full overload.
     /// </summary>
-    public void RemoveBackground(byte[] source, int size, byte[] result)
+    public void SubtractBackground(byte[] source, int size, byte[] result)
     {
         double elapsed;
-        RemoveBackground(source, size, result, out elapsed);
+        SubtractBackground(source, size, result, out elapsed);
     }
 
     /// <summary>
     /// A depth sample is background unless it is nearer than the stored background by more than the sensor's
     /// threshold; background samples become 0 (no depth). The out value is the share of samples marked.
     /// </summary>
-    public void RemoveBackground(byte[] source, int size, byte[] result, out double matchRatio)
+    public void SubtractBackground(byte[] source, int size, byte[] result, out double matchRatio)
     {
         float threshold = DepthSensorsSpecifity.GetThresholdShiftForBackgroundSubtraction(sensorModel);
         byte[] reference = background.primary;

@@ -16,7 +16,7 @@ sealed class DataChunkForwarder : IBufferWriter
         // goes as both first and third argument.
         if (completed)
         {
-            device.RemoveBackground(data, data.Length, data);
+            device.SubtractBackground(data, data.Length, data);
         }
     }
 }

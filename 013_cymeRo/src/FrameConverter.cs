@@ -35,17 +35,17 @@ internal sealed partial class FrameConverter
         return this.dictionary;
     }
 
-    public void RemoveBackground(byte[] buffer, int offset, byte[] colorDictionary1To4)
+    public void SubtractBackground(byte[] buffer, int offset, byte[] colorDictionary1To4)
     {
         // Convenience overload that discards the extra output value.
-        this.RemoveBackground(buffer, offset, colorDictionary1To4, out double dummy);
+        this.SubtractBackground(buffer, offset, colorDictionary1To4, out double dummy);
     }
 
     /// <summary>
     /// A pixel whose every byte is within 15 of the stored background is background and becomes all zero. Here
     /// numPlayers and paletteOffset hold the frame's width and height.
     /// </summary>
-    public void RemoveBackground(byte[] buffer, int offset, byte[] colorDictionary1To4, out double matchRatio)
+    public void SubtractBackground(byte[] buffer, int offset, byte[] colorDictionary1To4, out double matchRatio)
     {
         matchRatio = BackgroundMarks.Mark(buffer, colorDictionary1To4, this.background.primary, this.numPlayers * this.paletteOffset, this.dictionary.BytesPerPixel());
     }

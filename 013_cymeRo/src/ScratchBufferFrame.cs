@@ -46,7 +46,7 @@ sealed class ScratchBufferFrame : IDeviceSession, ISensorDevice
  public int ReadFrameData(byte[] src, int offset, byte[] dst)
  {
   // One shared scratch buffer means concurrent ReadFrameData calls would overwrite each other.
-  colorDepthMask.RemoveBackground(src, offset, scratchBuffer);
+  colorDepthMask.SubtractBackground(src, offset, scratchBuffer);
 
   return this.session.ReadFrameData(scratchBuffer, offset, dst);
  }
