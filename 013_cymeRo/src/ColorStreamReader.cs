@@ -38,12 +38,12 @@ internal sealed class ColorStreamReader
         /// </summary>
         public void Submit(IBitmapInfoProvider provider)
         {
-            if (this.GetBuffer() == null || this.GetBuffer().Length < provider.__n6e85f1ef1deed4f313359dca().ImageSizeInBytes)
+            if (this.GetBuffer() == null || this.GetBuffer().Length < provider.GetBitmapInfo().ImageSizeInBytes)
             {
-                this.SetBuffer(new byte[provider.__n6e85f1ef1deed4f313359dca().ImageSizeInBytes]);
+                this.SetBuffer(new byte[provider.GetBitmapInfo().ImageSizeInBytes]);
             }
             provider.Subscribe(new Action<byte[]>(this.CopyFrame));
-            this.SetBufferInfo(provider.__n6e85f1ef1deed4f313359dca());
+            this.SetBufferInfo(provider.GetBitmapInfo());
         }
 
         private void CopyFrame(byte[] data)
@@ -73,7 +73,7 @@ internal sealed class ColorStreamReader
     public ColorStreamReader(IFrameSource frameSource, IConverterFactory converterFactory)
     {
         this.frameSource = frameSource;
-        this.colorIndex = FrameExtensions.FindStreamIndex(frameSource.__nbb516c0b5810b6511feee74d(), SensorType.Color);
+        this.colorIndex = FrameExtensions.FindStreamIndex(frameSource.GetRecordingInfo(), SensorType.Color);
         // A recording without a colour sensor yields zero streams and an empty decoder array, so
         // any indexed read then throws.
         if (this.GetColorIndex() < 0)
@@ -82,8 +82,8 @@ internal sealed class ColorStreamReader
             this.decoders = new DeviceSource[0];
             return;
         }
-        IFrameSourceInfo sourceInfo = frameSource.__nbb516c0b5810b6511feee74d().__naabf0d7212f21c53170512f2()[this.GetColorIndex()];
-        IChildrenProvider childrenProvider = frameSource.GetFrameReader().__n5e2b3f6c2f4a86536836b9fe()[this.GetColorIndex()];
+        IFrameSourceInfo sourceInfo = frameSource.GetRecordingInfo().GetFrameEntries()[this.GetColorIndex()];
+        IChildrenProvider childrenProvider = frameSource.GetFrameReader().GetFrameList()[this.GetColorIndex()];
         this.streamCount = sourceInfo.GetFrameList().Count;
         CodecFactory codecFactory = new CodecFactory(converterFactory);
         this.decoders = new DeviceSource[this.GetStreamCount()];
@@ -128,7 +128,7 @@ internal sealed class ColorStreamReader
         DeviceSource decoder = this.decoders[index];
         ColorStreamReader.FrameBufferSink sink = decoder.GetActiveSink() as ColorStreamReader.FrameBufferSink;
         sink.SetBuffer(buffer);
-        decoder.__nedf39af88eb2afbb713c8a23(this.frameSource.GetFrameData());
+        decoder.SetDataReader(this.frameSource.GetFrameData());
         buffer = sink.GetBuffer();
         return sink.GetBufferInfo();
     }

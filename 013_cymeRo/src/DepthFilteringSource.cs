@@ -400,7 +400,7 @@ internal sealed class BitmapPanelChannelAdapter : IBitmapSink, IFrameSink
     {
         // Any mismatch in width, height or format throws rather than scaling or converting the
         // image.
-        if (__imageRef.__n6e85f1ef1deed4f313359dca() != this.bitmapInfo)
+        if (__imageRef.GetBitmapInfo() != this.bitmapInfo)
             throw new System.InvalidOperationException(EncryptedResourceLoader.GetString(382323479));
 
         this.channel.SetImage(new ThreadSafeImageAdapter(__imageRef));

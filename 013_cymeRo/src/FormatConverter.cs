@@ -27,7 +27,7 @@ internal sealed class FormatConverter : IBitmapProcessor
     public IBitmapInfoProvider ProcessBitmap(IBitmapInfoProvider input)
     {
         // The input's description must equal the output's; any other input throws.
-        if (input.__n6e85f1ef1deed4f313359dca() != output.__n6e85f1ef1deed4f313359dca())
+        if (input.GetBitmapInfo() != output.GetBitmapInfo())
         {
             throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382306625), EncryptedResourceLoader.GetString(382306646));
         }
@@ -43,7 +43,7 @@ internal sealed class FormatConverter : IBitmapProcessor
         GCHandle target = GCHandle.Alloc(targetPixels, GCHandleType.Pinned);
         try
         {
-            undistorter.dmk(source.AddrOfPinnedObject(), input.__n6e85f1ef1deed4f313359dca().Stride, target.AddrOfPinnedObject(), output.__n6e85f1ef1deed4f313359dca().Stride);
+            undistorter.dmk(source.AddrOfPinnedObject(), input.GetBitmapInfo().Stride, target.AddrOfPinnedObject(), output.GetBitmapInfo().Stride);
         }
         finally
         {

@@ -67,7 +67,7 @@ sealed class FrameCursor : IDisposable
    return false;
 
   // A frame inside the range that cannot be positioned to throws instead of returning false.
-  if(!frameSource.__nadb10acb783fde964273c570(GetCurrentIndex()))
+  if(!frameSource.IsFrameAvailable(GetCurrentIndex()))
    throw new InvalidFrameException(string.Format(EncryptedResourceLoader.GetString(382290458), GetCurrentIndex()));
 
   return true;

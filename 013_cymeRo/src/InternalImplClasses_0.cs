@@ -351,9 +351,9 @@ internal sealed class BitmapFrameConverter : IBitmapSink, IFrameSink
         // Takes a copy of the dimensions and format up front, so CreateBitmap does not depend on
         // the source frame afterwards.
         bitmapInfo = new BitmapInfoSource(
-            sourceFrame.__n6e85f1ef1deed4f313359dca().Width,
-            sourceFrame.__n6e85f1ef1deed4f313359dca().Height,
-            sourceFrame.__n6e85f1ef1deed4f313359dca().Format);
+            sourceFrame.GetBitmapInfo().Width,
+            sourceFrame.GetBitmapInfo().Height,
+            sourceFrame.GetBitmapInfo().Format);
 
         sourceFrame.Subscribe(pixels =>
         {
@@ -364,7 +364,7 @@ internal sealed class BitmapFrameConverter : IBitmapSink, IFrameSink
                     0,
                     target,
                     0,
-                    sourceFrame.__n6e85f1ef1deed4f313359dca().ImageSizeInBytes);
+                    sourceFrame.GetBitmapInfo().ImageSizeInBytes);
             });
         });
     }
@@ -376,21 +376,21 @@ internal sealed class BitmapFrameConverter : IBitmapSink, IFrameSink
             throw new InvalidOperationException(EncryptedResourceLoader.GetString(382323059));
 
         var bitmap = new System.Windows.Media.Imaging.WriteableBitmap(
-            bitmapInfo.__n6e85f1ef1deed4f313359dca().Width,
-            bitmapInfo.__n6e85f1ef1deed4f313359dca().Height,
+            bitmapInfo.GetBitmapInfo().Width,
+            bitmapInfo.GetBitmapInfo().Height,
             96,
             96,
-            PixelFormatMapper.ToPixelFormat(bitmapInfo.__n6e85f1ef1deed4f313359dca().Format),
+            PixelFormatMapper.ToPixelFormat(bitmapInfo.GetBitmapInfo().Format),
             null);
         var dirtyRect = new System.Windows.Int32Rect(
             0,
             0,
-            bitmapInfo.__n6e85f1ef1deed4f313359dca().Width,
-            bitmapInfo.__n6e85f1ef1deed4f313359dca().Height);
+            bitmapInfo.GetBitmapInfo().Width,
+            bitmapInfo.GetBitmapInfo().Height);
 
         bitmapInfo.Subscribe(pixels =>
         {
-            var info = bitmapInfo.__n6e85f1ef1deed4f313359dca();
+            var info = bitmapInfo.GetBitmapInfo();
 
             bitmap.WritePixels(dirtyRect, pixels, info.Stride, 0);
         });

@@ -35,7 +35,7 @@ static class LuminanceHelper
      if(index == null || index.Value == j)
      {
       // Entry i and frame j must line up with the same positions in actorMap.
-      var codec        = codecResolver.dsp(mode.GetFrameList()[j], actorMap.GetFrameList()[i].__na6ae9e7b6e29178558fd21f2()[j]);
+      var codec        = codecResolver.Create(mode.GetFrameList()[j], actorMap.GetFrameList()[i].GetChildren()[j]);
 
       result.Add(((IFrameStream)codec).GetStatistics());
      }

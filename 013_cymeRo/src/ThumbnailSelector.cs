@@ -334,7 +334,7 @@ internal sealed class ThumbnailSelector
             {
                 reader = new FrameReader(stream, true);
                 length = reader.FrameCount;
-                framesPerSec = reader.__nbb516c0b5810b6511feee74d().FramesPerSecond;
+                framesPerSec = reader.GetRecordingInfo().FramesPerSecond;
                 clock = new AudioWaveProvider(reader);
             }
             catch (Exception)

@@ -481,6 +481,6 @@ internal sealed class VideoExportViewModel : ViewModelBase
 	{
 		// Per-source settings are looked up by vendor id, then product id, in both the reader and
 		// the frame reader. A missing key throws from the indexer.
-		return ChannelFactory.Create(source.GetVendorId(), source.GetProductId(), VideoReader.__nbb516c0b5810b6511feee74d().__naabf0d7212f21c53170512f2()[source.GetVendorId()].__nd65b982a27066b3f841209b9()[source.GetProductId()], VideoReader.GetFrameReader().__n5e2b3f6c2f4a86536836b9fe()[source.GetVendorId()].__na6ae9e7b6e29178558fd21f2()[source.GetProductId()], false);
+		return ChannelFactory.Create(source.GetVendorId(), source.GetProductId(), VideoReader.GetRecordingInfo().GetFrameEntries()[source.GetVendorId()].GetFrameList()[source.GetProductId()], VideoReader.GetFrameReader().GetFrameList()[source.GetVendorId()].GetChildren()[source.GetProductId()], false);
 	}
 }

@@ -214,12 +214,12 @@ internal sealed partial class VideoExporter : ViewModelHostBase
 			using (kinectStudioClip)
 			{
 				// A negative index means the clip has no color stream, and the export needs one.
-				int num = FrameExtensions.FindStreamIndex(kinectStudioClip.__nbb516c0b5810b6511feee74d(), SensorType.Color);
+				int num = FrameExtensions.FindStreamIndex(kinectStudioClip.GetRecordingInfo(), SensorType.Color);
 				if (num < 0)
 				{
 					throw new ApplicationException(EncryptedResourceLoader.GetString(382305139));
 				}
-				int num2 = kinectStudioClip.__nbb516c0b5810b6511feee74d().__naabf0d7212f21c53170512f2()[num].__nd65b982a27066b3f841209b9().Count;
+				int num2 = kinectStudioClip.GetRecordingInfo().GetFrameEntries()[num].GetFrameList().Count;
 				VideoInfo info = default(VideoInfo);
 				info.ColorCameraIndex = num;
 				info.FrameCount = num2;
