@@ -33,9 +33,9 @@ sealed class ScratchBufferFrame : IDeviceSession, ISensorDevice
   return session.GetSessionState();
  }
 
- public DeviceInfo4 __n00aa11831cbea6844ae6948f()
+ public DeviceInfo4 GetDeviceInfo()
  {
-  return session.__n00aa11831cbea6844ae6948f();
+  return session.GetDeviceInfo();
  }
 
  public ByteBlock GetSensorFormat()
@@ -46,7 +46,7 @@ sealed class ScratchBufferFrame : IDeviceSession, ISensorDevice
  public int ReadFrameData(byte[] src, int offset, byte[] dst)
  {
   // One shared scratch buffer means concurrent ReadFrameData calls would overwrite each other.
-  colorDepthMask.__ncee83ad90c26b977493695c6(src, offset, scratchBuffer);
+  colorDepthMask.SubtractBackground(src, offset, scratchBuffer);
 
   return this.session.ReadFrameData(scratchBuffer, offset, dst);
  }
