@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using cymeRo.Base.Tracking;
 using cymeRo.Base.VideoSource;
 using cymeRo.Kinect2;
 using cymeRo.KinectSdkLegacy;
@@ -133,7 +132,7 @@ namespace cymeRo.Tests.Kinect
                 Assert.Equal(-2.5, body.JointGlobalPositions[0].Z, 3);
                 Assert.Equal(1, frame.Floor.B, 3);
 
-                ISkeletonSource skeletons = source;
+                cymeRo.Base.Tracking.ISkeletonSource skeletons = source;
                 Assert.Equal(SkeletonModel.Kinect2, skeletons.Model);
                 Assert.InRange(skeletons.GetActorHeights(frame).Single().ActorHeight.Value, 1.7, 1.9);
                 Assert.True(skeletons.GetActorTPoseData(frame).Single().IsTPoseCandidate);
