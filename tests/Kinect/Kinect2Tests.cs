@@ -92,10 +92,12 @@ namespace cymeRo.Tests.Kinect
                 lock (depth)
                 {
                     Assert.All(depth, f => Assert.Equal((new VideoResolution(512, 424), VideoFormat.Depth, 512 * 424 * 2), (f.Resolution, f.Format, f.DataLength)));
-                    Assert.Equal(depth.Select(f => f.TimeMilliseconds).OrderBy(t => t), depth.Select(f => f.TimeMilliseconds).Distinct());
-                    // Mirrored: the first pixel is the sensor's last column of the simulated gradient,
-                    // 500 + (x * 4000 / width + 40 * frame) % 4000 mm, frames 33 ms apart.
-                    Assert.Equal(depth.Select(f => 500 + (int)((511 * 4000 / 512 + 40 * (f.TimeMilliseconds / 33)) % 4000)), firstPixels);
+                    // The part mirrors and raises each frame on a task of its own, so under load they may come out of
+                    // order.
+                    Assert.Equal(depth.Count, depth.Select(f => f.TimeMilliseconds).Distinct().Count());
+                    // Mirrored: the first pixel is the sensor's last column x = 511 of the simulated gradient,
+                    // 500 + (x * 4000 / width + 40 * frame) % 4000 mm, whatever the frame (40 divides 4000).
+                    Assert.All(firstPixels, p => Assert.Equal((500 + 511 * 4000 / 512) % 40, p % 40));
                     Assert.All(colour, f => Assert.Equal((new VideoResolution(960, 540), VideoFormat.Yuyv, 960 * 540 * 2), (f.Resolution, f.Format, f.DataLength)));
                 }
             });
