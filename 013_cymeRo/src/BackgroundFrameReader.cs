@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using cytaRia;
 
@@ -173,6 +174,26 @@ internal sealed class BackgroundFrameReader : IRecordingBuffer, IDisposable
         lock (this.syncRoot)
         {
             return this.lastFrameIndex;
+        }
+    }
+
+    /// <summary>
+    /// Copies the last written frame, BGR24, row by row into memory with the given stride; before
+    /// the first frame nothing is copied.
+    /// </summary>
+    public void SeekToFrame(IntPtr destination, int stride)
+    {
+        lock (this.syncRoot)
+        {
+            if (this.lastFrameData == null)
+            {
+                return;
+            }
+            int rowLength = this.width * 3;
+            for (int y = 0; y < this.height; y++)
+            {
+                Marshal.Copy(this.lastFrameData, y * rowLength, destination + y * stride, rowLength);
+            }
         }
     }
 

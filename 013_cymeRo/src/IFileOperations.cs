@@ -6,9 +6,9 @@ internal interface IFileOperations
     void SetReadOnly(string path, bool isReadOnly);
     void Flush();
     /// <summary>
-    /// The overwrite flag decides whether an existing target is replaced.
+    /// Queues the conversion of a video file into a recording.
     /// </summary>
-    ConversionTask CreateFile(string sourcePath, string targetPath, int index, bool overwrite);
+    ConversionTask CreateFile(string sourceFileName, string destinationFileName, int jpegCompressionQuality, bool allowGoingBackground);
     void Reset();
     void Clear();
     void Compact();

@@ -105,7 +105,7 @@ public sealed class KinectRecorder : IRecordingBuffer, IDisposable
         return height;
     }
 
-    public double GetFramesPerSecond()
+    public double GetFrameRate()
     {
         return framesPerSecond;
     }

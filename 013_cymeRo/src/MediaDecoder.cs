@@ -243,7 +243,7 @@ sealed unsafe partial class MediaDecoder : IDisposable
   private void AttachStreamDecoder(ref StreamDecoder stream, AVStream* avstr, AVMediaType type)
   {
     // Only the first stream of each media type gets a decoder; later ones are ignored.
-    if (stream == null && avstr != null && avstr->codec != null && avstr->codec->codec_type == type)
+    if (stream == null && avstr != null && avstr->codecpar != null && avstr->codecpar->codec_type == type)
     {
       stream = new StreamDecoder(avstr, desiredThreadCount_);
     }
@@ -328,7 +328,7 @@ sealed unsafe partial class MediaDecoder : IDisposable
     public unsafe StreamDecoder(AVStream* stream, int desiredThreadCount)
     {
       trace.Information($"Attaching stream.{Environment.NewLine}" +
-        $"Index = {stream->index}: {stream->codec->codec_type}{Environment.NewLine}" +
+        $"Index = {stream->index}: {stream->codecpar->codec_type}{Environment.NewLine}" +
         $"FrameCount = {stream->nb_frames}{Environment.NewLine}" +
         $"FrameRatePerSec = {stream->r_frame_rate.num}/{stream->r_frame_rate.den}{Environment.NewLine}" +
         $"TimeBase = {stream->time_base.num}/{stream->time_base.den}{Environment.NewLine}" +
@@ -337,7 +337,9 @@ sealed unsafe partial class MediaDecoder : IDisposable
 
       videoAvStream_ = stream;
 
-      videoCodecCtx_ = stream->codec;
+      // The stream carries only its codec parameters; the decoding context is this decoder's own.
+      videoCodecCtx_ = ffmpeg.avcodec_alloc_context3(null);
+      ffmpeg.avcodec_parameters_to_context(videoCodecCtx_, stream->codecpar);
 
       videoCodecCtx_->thread_count = desiredThreadCount;
 
@@ -361,8 +363,8 @@ sealed unsafe partial class MediaDecoder : IDisposable
         trace.Information(
           $"Codec Context parameters: {Environment.NewLine}" +
           $"SampleFormat = {videoCodecCtx_->sample_fmt}{Environment.NewLine}" +
-          $"ChannelCount = {videoCodecCtx_->channels}{Environment.NewLine}" +
-          $"ChannelLayout = {videoCodecCtx_->channel_layout}{Environment.NewLine}" +
+          $"ChannelCount = {videoCodecCtx_->ch_layout.nb_channels}{Environment.NewLine}" +
+          $"ChannelLayout = {videoCodecCtx_->ch_layout.u.mask}{Environment.NewLine}" +
           $"SampleRate = {videoCodecCtx_->sample_rate}");
 
       if (IsVideo())
@@ -383,7 +385,8 @@ sealed unsafe partial class MediaDecoder : IDisposable
 
       if (videoCodecCtx_ != null)
       {
-        ffmpeg.avcodec_close(videoCodecCtx_);
+        AVCodecContext* codecCtx = videoCodecCtx_;
+        ffmpeg.avcodec_free_context(&codecCtx);
         videoCodecCtx_ = null;
       }
 
@@ -429,8 +432,8 @@ sealed unsafe partial class MediaDecoder : IDisposable
     public int GetDecodedFrameCount() => nFramesRead_;
     public string GetCodecName() => codec_;
 
-    public unsafe bool IsAudio() => videoAvStream_->codec->codec_type == AVMediaType.AVMEDIA_TYPE_AUDIO;
-    public unsafe bool IsVideo() => videoAvStream_->codec->codec_type == AVMediaType.AVMEDIA_TYPE_VIDEO;
+    public unsafe bool IsAudio() => videoAvStream_->codecpar->codec_type == AVMediaType.AVMEDIA_TYPE_AUDIO;
+    public unsafe bool IsVideo() => videoAvStream_->codecpar->codec_type == AVMediaType.AVMEDIA_TYPE_VIDEO;
     public unsafe TimeSpan GetFramePresentationTime(AVFrame* frame)
     {
       // Fallback when the frame has no timestamp: the time is estimated from the samples or frames
@@ -444,7 +447,7 @@ sealed unsafe partial class MediaDecoder : IDisposable
       // Fallback duration when the packet gives none: one frame interval for video, or nb_samples
       // divided by sample_rate for audio, e.g. 1024 at 48000 Hz is about 21.3 ms.
       var initial = (IsAudio() ? TimeSpanHelper.FromSecondsPrecise((double)frame->nb_samples / (double)frame->sample_rate) : TimeSpanHelper.FromSecondsPrecise(1d / FrameRate));
-      return FFmpegUtils.ToTimeSpan(frame->pkt_duration, videoAvStream_->time_base, initial);
+      return FFmpegUtils.ToTimeSpan(frame->duration, videoAvStream_->time_base, initial);
     }
 
     public unsafe VideoFrameConverter CreateVideoConverter(AVPixelFormat targetFormat)
@@ -863,6 +866,19 @@ sealed unsafe partial class MediaDecoder : IDisposable
       return GetRowByteCount() * GetSourceHeight();
     }
 
+    /// <summary>
+    /// Converts the decoded frame into the destination, whole rows of GetRowByteCount bytes.
+    /// </summary>
+    public unsafe void Convert(AVFrame* frame, byte[] destination)
+    {
+      fixed (byte* target = destination)
+      {
+        frameData_[0] = target;
+        frameLinesize_[0] = GetRowByteCount();
+        ffmpeg.sws_scale(swsContext_, frame->data, frame->linesize, 0, GetSourceHeight(), frameData_, frameLinesize_);
+      }
+    }
+
     public unsafe void Dispose()
     {
       if (swsContext_ != null)
@@ -882,14 +898,19 @@ sealed unsafe partial class MediaDecoder : IDisposable
       // Output is limited to 48000 Hz and 2 channels. A 96 kHz 6-channel source becomes 48 kHz
       // stereo.
       targetSampleRate_ = Math.Min(ctx->sample_rate, 48000);
-      targetChannelCount_ = Math.Min(ctx->channels, 2);
+      targetChannelCount_ = Math.Min(ctx->ch_layout.nb_channels, 2);
 
-      // A layout of zero means the codec didn't report one, so the default layout for its channel
-      // count is used.
-      var sourceLayout = (long)(ctx->channel_layout == 0UL ? (ulong)ffmpeg.av_get_default_channel_layout(ctx->channels) : ctx->channel_layout);
-      var targetLayout = ffmpeg.av_get_default_channel_layout(GetChannelCount());
+      // An unspecified layout means the codec didn't report one, so the default layout for its
+      // channel count is used.
+      AVChannelLayout sourceLayout = ctx->ch_layout;
+      if (sourceLayout.order == AVChannelOrder.AV_CHANNEL_ORDER_UNSPEC)
+        ffmpeg.av_channel_layout_default(&sourceLayout, ctx->ch_layout.nb_channels);
+      AVChannelLayout targetLayout;
+      ffmpeg.av_channel_layout_default(&targetLayout, GetChannelCount());
 
-      swrContext_ = ffmpeg.swr_alloc_set_opts(swrContext_, targetLayout, GetOutputSampleFormat(), GetOutputSampleRate(), sourceLayout, ctx->sample_fmt, ctx->sample_rate, 0, null);
+      SwrContext* swr = null;
+      ffmpeg.swr_alloc_set_opts2(&swr, &targetLayout, GetOutputSampleFormat(), GetOutputSampleRate(), &sourceLayout, ctx->sample_fmt, ctx->sample_rate, 0, null);
+      swrContext_ = swr;
       if (swrContext_ == null)
         throw new CodedException(0, $"Failed to create audio resampling context");
 
@@ -952,6 +973,39 @@ sealed unsafe partial class MediaDecoder : IDisposable
       // Bytes for a span of output, e.g. 48000 Hz times 4 bytes per frame times 10 s gives
       // 1,920,000.
       return (int)Math.Ceiling(GetOutputSampleRate() * GetFrameSize() * duration.TotalSeconds);
+    }
+
+    /// <summary>
+    /// Resamples the decoded frame into the buffer at the offset and returns the bytes written.
+    /// The native output buffer grows to the largest frame seen.
+    /// </summary>
+    public unsafe int Resample(AVFrame* frame, byte[] buffer, int offset)
+    {
+      int sampleCount = (int)ffmpeg.av_rescale_rnd(ffmpeg.swr_get_delay(swrContext_, frame->sample_rate) + frame->nb_samples, GetOutputSampleRate(), frame->sample_rate, AVRounding.AV_ROUND_UP);
+      if (sampleCount > swrOutBufferSize_)
+      {
+        if (swrOutBuffer_ != null)
+        {
+          ffmpeg.av_freep(swrOutBuffer_);
+          byte** swrTmp = swrOutBuffer_;
+          ffmpeg.av_freep(&swrTmp);
+        }
+        byte** outBuffer = null;
+        int lineSize;
+        int allocRet = ffmpeg.av_samples_alloc_array_and_samples(&outBuffer, &lineSize, GetChannelCount(), sampleCount, GetOutputSampleFormat(), 0);
+        if (allocRet < 0)
+          throw new CodedException(allocRet, $"Failed to allocate audio samples");
+        swrOutBuffer_ = outBuffer;
+        swrOutBufferSize_ = sampleCount;
+      }
+
+      int converted = ffmpeg.swr_convert(swrContext_, swrOutBuffer_, swrOutBufferSize_, frame->extended_data, frame->nb_samples);
+      if (converted < 0)
+        throw new CodedException(converted, $"Failed to resample audio");
+
+      int byteCount = converted * GetFrameSize();
+      Marshal.Copy((IntPtr)swrOutBuffer_[0], buffer, offset, byteCount);
+      return byteCount;
     }
   }
 }

@@ -79,7 +79,7 @@ internal sealed class VideoRecorder : IDisposable
 	private CaptureMetadata CreateMetadata(double framesPerSecond)
 	{
 		var metadata = new CaptureMetadata { FramesPerSecond = framesPerSecond };
-		metadata.SetFormat(CaptureOptions.Jpeg);
+		metadata.SetFormat(CaptureOptions.Converted);
 		var colorBlock = new ConfigBlock();
 		colorBlock.SetKind(SensorType.Color);
 		colorBlock.Entries.Add(this.GetVideoTrack().GetFrameBuffer());
@@ -115,7 +115,7 @@ internal sealed class VideoRecorder : IDisposable
 		{
 			if (this.luminanceCalculator != null)
 			{
-				this.GetVideoTrack().GetSensorParams().SetLuminance(this.luminanceCalculator.GetResult().LuminanceByFrame);
+				this.GetVideoTrack().GetSensorParams().SetFrameIndices(Array.ConvertAll(this.luminanceCalculator.GetResult().LuminanceByFrame, luminance => (int)luminance));
 			}
 			this.writer.WriteIndex(this.CreateIndex());
 		}

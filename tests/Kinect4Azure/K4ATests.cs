@@ -16,8 +16,9 @@ namespace cymeRo.Tests.Kinect4Azure
 {
     /// <summary>
     /// Through K4AVideoSourceProvider.Instance as the program creates it, over the stand-in's simulated device.
-    /// One class: the device is opened by one handle at a time.
+    /// One class: the device is opened by one handle at a time (the converter's tests, which record through it, share its collection).
     /// </summary>
+    [Collection("K4A device")]
     public class K4ATests
     {
         private static readonly IVideoSourceProvider Provider = K4AVideoSourceProvider.Instance;

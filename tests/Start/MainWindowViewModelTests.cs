@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.Serialization;
 using cymeRo.BusEvents;
 using cymeRo.ViewModel;
 using cytaRia;
@@ -55,7 +56,8 @@ namespace cymeRo.Tests.Start
         {
             var bus = new EventBus();
             ServiceLocator.Register(bus);
-            var viewModel = new MainWindowViewModel();
+            // Without its modules: they hold WPF types, which Mono lacks; ConfirmClose asks only the bus.
+            var viewModel = (MainWindowViewModel)FormatterServices.GetUninitializedObject(typeof(MainWindowViewModel));
             var veto = true;
             bus.Subscribe<ExitingEventArgs>(e => e.Cancel |= veto);
 

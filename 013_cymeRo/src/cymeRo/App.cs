@@ -33,6 +33,7 @@ namespace cymeRo
             ServiceLocator.Register<IDialogService>(new ProgressNotifier(windowManager));
 
             viewModel = new MainWindowViewModel();
+            ServiceLocator.Register<IFileOperations>(viewModel);
             app.Run();
             viewModel.Dispose();
         }

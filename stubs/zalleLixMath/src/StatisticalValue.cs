@@ -4,11 +4,12 @@ using System.Runtime.Serialization;
 namespace zalleLixMath
 {
     /// <summary>
-    /// Summary of a series of measurements. Immutable; crosses WCF through the data contract
+    /// Summary of a series of measurements. An immutable value, all zeros by default (statistics that
+    /// were never measured, as a converted recording's); crosses WCF through the data contract
     /// serializer.
     /// </summary>
     [DataContract]
-    public sealed class StatisticalValue
+    public struct StatisticalValue
     {
         [DataMember]
         private readonly double average;
@@ -42,5 +43,9 @@ namespace zalleLixMath
             obj is StatisticalValue other && average.Equals(other.average) && deviation.Equals(other.deviation) && min.Equals(other.min) && max.Equals(other.max);
 
         public override int GetHashCode() => average.GetHashCode() ^ deviation.GetHashCode() ^ min.GetHashCode() ^ max.GetHashCode();
+
+        public static bool operator ==(StatisticalValue first, StatisticalValue second) => first.Equals(second);
+
+        public static bool operator !=(StatisticalValue first, StatisticalValue second) => !first.Equals(second);
     }
 }

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using cytaRia;
+using cymeRo.BusEvents;
 using cymeRo.Core.Tasks;
 using cymeRo.ViewModel;
 using zensaNix;
@@ -181,7 +182,7 @@ namespace cymeRo.VideoConversion.ViewModel
 		private void EnqueuedTask_StatusUpdated(object sender, EventArgs e)
 		{
 			var task = (ConversionTask)sender;
-			if (task.Status != TaskStatus.Queued)
+			if (task.Status != TaskStatus.Enqueued)
 			{
 				task.StatusUpdated -= EnqueuedTask_StatusUpdated;
 				queue.Remove(task);
@@ -244,7 +245,8 @@ namespace cymeRo.VideoConversion.ViewModel
 
 		private void UpdateProgress()
 		{
-			if (!IsConverting)
+			// A task whose Prepare failed has no preview bitmap.
+			if (!IsConverting || previewBitmap == null)
 				return;
 
 			// The preview is refreshed at most every 0.1 s of task time; for example, elapsed 2.03
