@@ -19,6 +19,11 @@ namespace libfreenect2Net
 		public static readonly int DepthFrameWidth = 512;
 		public static readonly int DepthFrameHeight = 424;
 
+		public unsafe Context()
+			: base(Module1.NewFreenect2())
+		{
+		}
+
 		public unsafe int EnumerateDevices()
 		{
 			return Module1.adk(Instance);

@@ -56,6 +56,11 @@ namespace libfreenect2Net
 			}
 		}
 
+		private unsafe Frame(libfreenect2.Frame* instance)
+			: base(instance)
+		{
+		}
+
 		public TimeSpan TimeStamp => _timeStamp;
 
 

@@ -4,6 +4,11 @@ namespace libfreenect2Net
 {
 	public partial class Registration : NativeRegistrationBase
 	{
+		private unsafe Registration(libfreenect2.Registration* instance)
+			: base(instance)
+		{
+		}
+
 		/// <summary>
 		/// Both frames are passed through to the native registration call.
 		/// </summary>

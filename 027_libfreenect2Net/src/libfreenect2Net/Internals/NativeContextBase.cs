@@ -64,6 +64,24 @@ namespace libfreenect2Net.Internals
 		}
 
 		/// <summary>
+		/// As in NativeRegistrationBase: the native object is released once, and only by a wrapper
+		/// that owns it, which is detached after.
+		/// </summary>
+		private unsafe void DisposeUnmanaged()
+		{
+			if (!_disposed)
+			{
+				if (!_detached && _instance != null)
+				{
+					Module1.DeleteFreenect2(_instance);
+				}
+
+				_detached = true;
+				_disposed = true;
+			}
+		}
+
+		/// <summary>
 		/// Tiny flag if resources have allready been released
 		/// </summary>
 		public bool IsDisposed => _disposed;
