@@ -298,9 +298,9 @@ internal sealed class VideoSourceHandle : IDisposable
 	}
 
 	/// <summary>
-	/// Returns an empty list when inactive or when the provider reports it is already running or
-	/// missing a dependency or installation; otherwise it swaps in a fresh enumerator and returns
-	/// wrapped sources.
+	/// Returns an empty list when inactive or when the provider reports it is not installed, in a
+	/// wrong version or unsupported on this OS (Error may still be retried); otherwise it swaps in a
+	/// fresh enumerator and returns wrapped sources.
 	/// </summary>
 	public IEnumerable<IVideoSource> EnumerateSources()
 	{
@@ -320,7 +320,7 @@ internal sealed class VideoSourceHandle : IDisposable
 			ProviderAvailability availability = _provider.CheckAvailability(out message);
 			// In these cases the stored availability is refreshed so listeners see why no sources
 			// were returned.
-			if (availability == ProviderAvailability.AlreadyRunning || availability == ProviderAvailability.DependencyMissing || availability == ProviderAvailability.InstallationMissing)
+			if (availability == ProviderAvailability.NotSupportedForThisOsVersion || availability == ProviderAvailability.WrongVersion || availability == ProviderAvailability.NotInstalled)
 			{
 				CheckProviderAvailability();
 				return Enumerable.Empty<IVideoSource>();

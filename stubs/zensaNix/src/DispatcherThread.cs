@@ -1,6 +1,6 @@
 // Stand-in file of the zensaNix toolkit: moved from 025_ellaZaWpfTools (ellaZa.WpfTools.DispatcherThread);
 // Dispose joined from its twin in 024_ellaZa/src/__Merged_classes.cs, IsDisposed and CreateTimer added for 020;
-// Invoke, BeginInvoke and the loop are written so that they run under Mono too (for 001 and 007).
+// Invoke, BeginInvoke, Dispose and the loop are written so that they run under Mono too (for 001, 007 and 013's bundle).
 namespace zensaNix
 {
     using System;
@@ -21,6 +21,7 @@ namespace zensaNix
         private readonly ManualResetEvent dispatcherCreatedSignal = new ManualResetEvent(false);
 
         private Dispatcher dispatcher;
+        private DispatcherFrame frame;
         private bool disposed;
 
         public DispatcherThread()
@@ -47,9 +48,9 @@ namespace zensaNix
             lock (syncRoot)
             {
                 if (disposed) return;
-                // Dispose runs once under the lock. Shutdown is queued at Send priority and ends
-                // the dispatcher loop, after which the background thread exits.
-                dispatcher.BeginInvokeShutdown(DispatcherPriority.Send);
+                // Dispose runs once under the lock. Ending the loop is queued at Send priority (Mono's
+                // WindowsBase has no BeginInvokeShutdown), after which the background thread exits.
+                dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() => frame.Continue = false));
                 disposed = true;
             }
         }
@@ -100,12 +101,13 @@ namespace zensaNix
             lock (syncRoot)
             {
                 dispatcher = Dispatcher.CurrentDispatcher;
+                frame = new DispatcherFrame();
                 dispatcherCreatedSignal.Set();
             }
 
             // What Dispatcher.Run does; Mono's Run shares one frame among all dispatchers, so a second thread would
             // fail there.
-            Dispatcher.PushFrame(new DispatcherFrame());
+            Dispatcher.PushFrame(frame);
         }
     }
 }

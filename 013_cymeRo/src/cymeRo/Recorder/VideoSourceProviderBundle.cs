@@ -142,13 +142,19 @@ namespace cymeRo.Recorder
             {
                 var host = ServiceLocator.GetService<IAppHost>();
                 if (host != null)
-                    host.GetDispatcher().Invoke(() => { host.GetApplication().Exit += (_, _) => GetInstance().DisposeAll(); });
+                    host.GetDispatcher().Invoke(() => { host.GetApplication().Exit += DisposeAllOnExit; });
             }
 
             #endregion Ожидание освобождения обнаружителей при закрытии приложения
 
             return instance.Value;
         }
+
+        /// <summary>
+        /// A method rather than a lambda: a static lambda's cached WPF-typed delegate would sit in the
+        /// class that also holds the Lazy's factory, which then can't load where WPF is absent (Mono).
+        /// </summary>
+        private static void DisposeAllOnExit(object sender, ExitEventArgs e) => GetInstance().DisposeAll();
         #endregion
 
         #region Fields
