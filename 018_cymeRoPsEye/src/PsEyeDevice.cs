@@ -906,6 +906,9 @@ namespace cymeRo.PsEye
             trace.Warning("Read thread ({0}) could not end in a timely manner and has been aborted.", readThread.ManagedThreadId);
           }
           readThread = null;
+          // Deliveries still queued on the thread pool would reach the handlers after streaming
+          // has stopped, even after an Init to another mode, so they are waited for as well.
+          accumulator.WaitForDeliveries(1000);
 
           trace.Information("Disposed");
         }
@@ -928,6 +931,7 @@ namespace cymeRo.PsEye
           buffers[i] = new byte[accumulator.PortionSize];
         }
         waitHandles[asyncReadings.Length] = stopRequest;
+        int oldest = 0;
 
         while (true)
         {
@@ -949,6 +953,10 @@ namespace cymeRo.PsEye
             // follow afterwards.
             if (index == asyncReadings.Length)
               break; // stopRequest is set
+            // Reads complete in the order they were begun, so the oldest one is taken: WaitAny
+            // returns the lowest completed slot, which may hold the later of two completed reads.
+            index = oldest;
+            oldest = (oldest + 1) % asyncReadings.Length;
 
             int count = pipe.EndRead(asyncReadings[index]);
             asyncReadings[index] = null;
@@ -1675,6 +1683,10 @@ namespace cymeRo.PsEye
       private readonly System.Collections.Concurrent.ConcurrentQueue<byte[]> bagOfDataBuffers
         = new System.Collections.Concurrent.ConcurrentQueue<byte[]>();
       private readonly ManualResetEvent oneMoreBagAvailableSignal = new ManualResetEvent(false);
+      /// <summary>
+      /// Frames handed to the thread pool whose delivery has not finished yet.
+      /// </summary>
+      private int deliveriesInFlight;
       private byte[] currentDataBuffer;
       private int currentDataOffset;
       /// <summary>
@@ -1951,6 +1963,7 @@ namespace cymeRo.PsEye
 
         // Delivery runs on a thread-pool thread so the read thread is not blocked; the buffer is
         // passed as async state so it can go back to the pool once the callback returns.
+        Interlocked.Increment(ref deliveriesInFlight);
         frameReadyCallback.BeginInvoke(dataOrNull, channel, frameNumber, onFrameReadyCallbackDone, dataOrNull);
 
         // A delivered buffer belongs to the consumer until its callback completes, so a fresh one
@@ -1961,6 +1974,7 @@ namespace cymeRo.PsEye
 
       private void OnFrameReadyCallbackDone(IAsyncResult asyncResult)
       {
+        Interlocked.Decrement(ref deliveriesInFlight);
         // EndInvoke rethrows any exception from the consumer's handler, so a throwing handler
         // keeps its buffer out of the pool.
         frameReadyCallback.EndInvoke(asyncResult);
@@ -1971,6 +1985,14 @@ namespace cymeRo.PsEye
           bagOfDataBuffers.Enqueue(dataForReuse);
           oneMoreBagAvailableSignal.Set();
         }
+      }
+
+      /// <summary>
+      /// Waits until the frames already handed to the thread pool have been delivered.
+      /// </summary>
+      public void WaitForDeliveries(int millisecondsTimeout)
+      {
+        SpinWait.SpinUntil(() => Volatile.Read(ref deliveriesInFlight) == 0, millisecondsTimeout);
       }
 
       private void SetFreeDataBufferAsNewCurrent()
