@@ -36,7 +36,7 @@ internal sealed class SourceFactory
 		case cymeRo.Core.CompressionMethod.BackgroundSubtraction:
 			// Background subtraction renders a gray projection and pairs it with a second
 			// component built from the background and the model name.
-			return new ScratchBufferFrame(actualFormat.CreateRenderer(channel, source, rotation, deviceModelProvider, background, projectToGray: true), actualFormat.__nfd600cddee7adc07f7d3dd43(channel, background, source.ModelName));
+			return new ScratchBufferFrame(actualFormat.CreateRenderer(channel, source, rotation, deviceModelProvider, background, projectToGray: true), actualFormat.CreateEncoding(channel, background, source.ModelName));
 		}
 		throw new NotSupportedException($"Compression method '{compressionMethod}' not supported!");
 	}

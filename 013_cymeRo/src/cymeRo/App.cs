@@ -32,6 +32,13 @@ namespace cymeRo
             ServiceLocator.Register<IWindowHost>(windowManager);
             ServiceLocator.Register<IDialogService>(new ProgressNotifier(windowManager));
 
+            // The codecs, the recorder's encoders and the channels that show frames.
+            var converterFactory = new ImagingFactory();
+            ServiceLocator.Register<IConverterFactory>(converterFactory);
+            ServiceLocator.Register(new CodecFactory(converterFactory));
+            ServiceLocator.Register<IEncoderProvider>(new DefaultPolicyFactory());
+            ServiceLocator.Register<IVideoPanelChannelFactory>(new VideoPanelChannelProvider());
+
             viewModel = new MainWindowViewModel();
             app.Run();
             viewModel.Dispose();
