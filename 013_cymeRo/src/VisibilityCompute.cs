@@ -150,7 +150,7 @@ public sealed class VisibilityCompute
     {
         // The buffer contents and its append counter are both reset so counts from a previous pass
         // do not accumulate.
-        this.device.Clear((SharpDX.Direct3D11.UnorderedAccessView)(Buffer)this.GetOutputBuffer(), Int4.Zero);
+        this.device.Clear((SharpDX.Direct3D11.UnorderedAccessView)(SharpDX.Toolkit.Graphics.Buffer)this.GetOutputBuffer(), Int4.Zero);
         this.GetOutputBuffer().ResetCounter(this.device);
 
         this.lastViewCount[0] = 0;

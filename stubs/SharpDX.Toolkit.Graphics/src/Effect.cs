@@ -50,6 +50,8 @@ namespace SharpDX.Toolkit.Graphics
     {
         public T GetValue<T>() where T : struct => throw GraphicsDevice.NoDevice();
         public void SetValue<T>(T value) where T : struct => throw GraphicsDevice.NoDevice();
+        public void SetValue<T>(T[] values) where T : struct => throw GraphicsDevice.NoDevice();
+        public T GetResource<T>() where T : class => throw GraphicsDevice.NoDevice();
         public void SetResource<T>(T resourceValue) where T : class => throw GraphicsDevice.NoDevice();
     }
 
@@ -60,12 +62,12 @@ namespace SharpDX.Toolkit.Graphics
 
     public class EffectTechnique
     {
-        public IEnumerable<EffectPass> Passes => throw GraphicsDevice.NoDevice();
+        public IReadOnlyList<EffectPass> Passes => throw GraphicsDevice.NoDevice();
     }
 
     public class EffectPass
     {
         public void Apply() => throw GraphicsDevice.NoDevice();
-        public void UnApply(bool fullUnApply) => throw GraphicsDevice.NoDevice();
+        public void UnApply(bool fullUnApply = false) => throw GraphicsDevice.NoDevice();
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the SharpDX 2.x Toolkit's GPU resources (GraphicsResource, Buffer, Texture, Texture1D, Texture2DBase,
-// Texture2D, RenderTarget2D; not served): each is made on a device, which the stand-in never creates.
+// Texture2D, RenderTarget2D, vertex layouts; not served): each resource is made on a device, which the stand-in never
+// creates.
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 
@@ -17,6 +18,7 @@ namespace SharpDX.Toolkit.Graphics
     public class Buffer : GraphicsResource
     {
         public BufferDescription Description => throw GraphicsDevice.NoDevice();
+        public int ElementCount => throw GraphicsDevice.NoDevice();
 
         public static Buffer New(GraphicsDevice device, int sizeInBytes, int elementSize, BufferFlags bufferFlags, ResourceUsage usage) => throw GraphicsDevice.NoDevice();
         public static Buffer New(GraphicsDevice device, byte[] initialValue, int elementSize, BufferFlags bufferFlags, Format viewFormat, ResourceUsage usage) => throw GraphicsDevice.NoDevice();
@@ -70,6 +72,7 @@ namespace SharpDX.Toolkit.Graphics
     {
         public Texture ToStaging() => throw GraphicsDevice.NoDevice();
         public void GetData<T>(Texture stagingTexture, T[] toData) where T : struct => throw GraphicsDevice.NoDevice();
+        public void SetData<T>(T[] fromData) where T : struct => throw GraphicsDevice.NoDevice();
 
         public static explicit operator Surface(Texture2DBase from) => throw GraphicsDevice.NoDevice();
     }
@@ -85,10 +88,17 @@ namespace SharpDX.Toolkit.Graphics
         public static RenderTarget2D New(GraphicsDevice device, int width, int height, PixelFormat format, TextureFlags flags, int arraySize) => throw GraphicsDevice.NoDevice();
         public static Texture2DDescription CreateDescription(GraphicsDevice device, int width, int height, PixelFormat format, TextureFlags flags, int arraySize) => throw GraphicsDevice.NoDevice();
         public static Texture2DDescription CreateDescription(GraphicsDevice device, int width, int height, MSAALevel multiSampleCount, PixelFormat format, int arraySize) => throw GraphicsDevice.NoDevice();
+
+        public static implicit operator RenderTargetView(RenderTarget2D from) => throw GraphicsDevice.NoDevice();
     }
 
+    /// <summary>
+    /// Describes one element of a vertex layout; a description needs no device.
+    /// </summary>
     public struct VertexElement
     {
+        public static VertexElement Position<T>(int semanticIndex, int alignedByteOffset) where T : struct => new VertexElement();
+        public static VertexElement TextureCoordinate<T>(int semanticIndex, int alignedByteOffset) where T : struct => new VertexElement();
     }
 
     public class VertexInputLayout

@@ -32,11 +32,17 @@ namespace SharpDX.Toolkit.Graphics
         {
             public static readonly PixelFormat UNorm = new PixelFormat(Format.R8G8B8A8_UNorm);
         }
+
+        public static class R32G32B32A32
+        {
+            public static readonly PixelFormat Float = new PixelFormat(Format.R32G32B32A32_Float);
+        }
     }
 
     [Flags]
     public enum BufferFlags
     {
+        None = 0,
         ShaderResource = 8,
         UnorderedAccess = 128,
         StructuredBuffer = 4096
@@ -68,6 +74,11 @@ namespace SharpDX.Toolkit.Graphics
     public enum SetDataOptions
     {
         Discard = 1
+    }
+
+    public enum PrimitiveType
+    {
+        TriangleList = 4
     }
 
     public enum SpriteSortMode
