@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 
 using cytaRia;
+using cymeRo.Base.GyroSource;
 using zalleLixMath;
 using cymeRo.Base.GyroSource.Helpers;
 using cymeRo.BluetoothAndHid;
