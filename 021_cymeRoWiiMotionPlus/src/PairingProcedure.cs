@@ -199,8 +199,8 @@ namespace cymeRo.WiiMotionPlus
 					if(deviceAdded)
 					{
 						// A connected HID device is not enough on its own; success requires a gyro
-						// source that is new since the snapshot and has Found status.
-						if(WiiGyroSourceProvider.Instance.Enumerate().ToList().Except(wiiSourcesBefore).Any(w=>w.Status==GyroSourceStatus.Found))
+						// source that is new since the snapshot and has Ready status.
+						if(WiiGyroSourceProvider.Instance.Enumerate().ToList().Except(wiiSourcesBefore).Any(w=>w.Status==GyroSourceStatus.Ready))
 						{
 							trace.Information("DONE");
 							return true;
