@@ -23,11 +23,6 @@ namespace cymeRo.BluetoothAndHid
             this.value = BitConverter.ToUInt64(data, offset);
         }
 
-        public ulong ToUInt64()
-        {
-            return this.value;
-        }
-
         public byte[] ToEightBytes()
         {
             return BitConverter.GetBytes(this.value);

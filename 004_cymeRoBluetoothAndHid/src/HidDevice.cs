@@ -21,11 +21,6 @@ namespace cymeRo.BluetoothAndHid
             this.path = path;
         }
 
-        public string Path
-        {
-            get { return this.path; }
-        }
-
         /// <summary>
         /// Paths of the connected HID devices with this vendor and product id.
         /// </summary>
