@@ -300,45 +300,6 @@ internal sealed class PairEventArgs : EventArgs
         return second;
     }
 }
-internal sealed partial class CalibrationSource : IBackgroundHolder
-{
-    private readonly PixelBufferPair background;
-    private readonly SpecDepthSensorModel sensorModel;
-    private readonly bool isActive;
-
-    public CalibrationSource(PixelBufferPair background, string sensorName)
-    {
-        this.background = background;
-        sensorModel = DepthSensorsSpecifity.GetSpecModel(sensorName);
-    }
-
-    public PixelBufferPair Background
-    {
-        get
-        {
-            return background;
-        }
-    }
-
-    public SpecDepthSensorModel GetSensorModel()
-    {
-        return sensorModel;
-    }
-
-    public bool IsActive()
-    {
-        return isActive;
-    }
-
-    /// <summary>
-    /// Convenience overload that discards the elapsed time reported by the full overload.
-    /// </summary>
-    public void Process(byte[] source, int size, byte[] result)
-    {
-        double elapsed;
-        Process(source, size, result, out elapsed);
-    }
-}
 internal sealed class FilterChain : IBitmapProcessor, IDisposable
 {
     private readonly IBitmapProcessor[] processors;
@@ -381,104 +342,6 @@ internal sealed class FilterChain : IBitmapProcessor, IDisposable
         return current;
     }
 }
-internal sealed class CodecPipeline : IFrameStream, ICodec
-{
-    private readonly RawVideoFormat format;
-    private readonly FrameBuffer2 frameBuffer;
-    private readonly ITransformBlock transform;
-    public readonly CodecTypeId CodecType;
-
-    public CodecPipeline(ISensorCodeProvider sensor, IRawDataProvider background)
-    {
-        format = new RawVideoFormat();
-        format.SetData(sensor.GetRawData());
-        frameBuffer = new FrameBuffer2();
-
-        // A null or empty background leaves the frame buffer without one.
-        if (background.GetRawData() != null)
-            if (background.GetRawData().Length != 0)
-                frameBuffer.kep(background.GetRawData());
-
-        CodecType = (CodecTypeId)sensor.GetSensorCode();
-
-        switch (CodecType)
-        {
-            case CodecTypeId.YuvSubtractedBackgroundLz4:
-                transform = new Lz4Codec();
-                break;
-            case CodecTypeId.YuvSubtractedBackgroundLzf:
-                transform = new LzfCodec();
-                break;
-            default:
-                transform = new BlockCopyTransform();
-                break;
-        }
-
-        // The chosen transform is always wrapped, so every codec type goes through the same
-        // padding for the frame count.
-        transform = new PaddedTransform(transform, format.GetFrameCount());
-    }
-
-    public IYuvSource GetSettings()
-    {
-        return format;
-    }
-
-    IVideoSource2 IFrameStream.__nbb516c0b5810b6511feee74d()
-    {
-        return GetSettings();
-    }
-
-    public IFrameStatistics GetStatistics()
-    {
-        return frameBuffer;
-    }
-
-    public int __neecd40ebc74afcd1ec97898e(byte[] source, int offset, int count, byte[] target)
-    {
-        return transform.__n3518b7fdab1bb2a3db14e0b9(source, offset, count, target, target.Length);
-    }
-
-    public BitmapFormat GetFormat()
-    {
-        return default;
-    }
-
-    /// <summary>
-    /// Only the two background-subtracted compressed types report true; every other code falls back
-    /// to a plain copy.
-    /// </summary>
-    public bool IsEnabled()
-    {
-        if (CodecType == CodecTypeId.YuvSubtractedBackgroundLzf)
-            return true;
-
-        return CodecType == CodecTypeId.YuvSubtractedBackgroundLz4;
-    }
-
-    public PixelBufferPair Background
-    {
-        get
-        {
-            return format.Background;
-        }
-    }
-
-    public int __nbc39cbed66e493fd0ba72f0e()
-    {
-        return format.GetWidth();
-    }
-
-    public int GetFrameHeight()
-    {
-        return format.GetHeight();
-    }
-
-    public int GetFrameCount()
-    {
-        return format.GetFrameCount();
-    }
-}
 internal sealed class BitmapFrameConverter : IBitmapSink, IFrameSink
 {
     private IBitmapInfoProvider bitmapInfo;
@@ -488,9 +351,9 @@ internal sealed class BitmapFrameConverter : IBitmapSink, IFrameSink
         // Takes a copy of the dimensions and format up front, so CreateBitmap does not depend on
         // the source frame afterwards.
         bitmapInfo = new BitmapInfoSource(
-            sourceFrame.__n6e85f1ef1deed4f313359dca().Width,
-            sourceFrame.__n6e85f1ef1deed4f313359dca().Height,
-            sourceFrame.__n6e85f1ef1deed4f313359dca().Format);
+            sourceFrame.GetBitmapInfo().Width,
+            sourceFrame.GetBitmapInfo().Height,
+            sourceFrame.GetBitmapInfo().Format);
 
         sourceFrame.Subscribe(pixels =>
         {
@@ -501,7 +364,7 @@ internal sealed class BitmapFrameConverter : IBitmapSink, IFrameSink
                     0,
                     target,
                     0,
-                    sourceFrame.__n6e85f1ef1deed4f313359dca().ImageSizeInBytes);
+                    sourceFrame.GetBitmapInfo().ImageSizeInBytes);
             });
         });
     }
@@ -513,21 +376,21 @@ internal sealed class BitmapFrameConverter : IBitmapSink, IFrameSink
             throw new InvalidOperationException(EncryptedResourceLoader.GetString(382323059));
 
         var bitmap = new System.Windows.Media.Imaging.WriteableBitmap(
-            bitmapInfo.__n6e85f1ef1deed4f313359dca().Width,
-            bitmapInfo.__n6e85f1ef1deed4f313359dca().Height,
+            bitmapInfo.GetBitmapInfo().Width,
+            bitmapInfo.GetBitmapInfo().Height,
             96,
             96,
-            PixelFormatMapper.ToPixelFormat(bitmapInfo.__n6e85f1ef1deed4f313359dca().Format),
+            PixelFormatMapper.ToPixelFormat(bitmapInfo.GetBitmapInfo().Format),
             null);
         var dirtyRect = new System.Windows.Int32Rect(
             0,
             0,
-            bitmapInfo.__n6e85f1ef1deed4f313359dca().Width,
-            bitmapInfo.__n6e85f1ef1deed4f313359dca().Height);
+            bitmapInfo.GetBitmapInfo().Width,
+            bitmapInfo.GetBitmapInfo().Height);
 
         bitmapInfo.Subscribe(pixels =>
         {
-            var info = bitmapInfo.__n6e85f1ef1deed4f313359dca();
+            var info = bitmapInfo.GetBitmapInfo();
 
             bitmap.WritePixels(dirtyRect, pixels, info.Stride, 0);
         });

@@ -1,0 +1,11 @@
+using System.ComponentModel;
+
+namespace cymeRo.BusEvents
+{
+	/// <summary>
+	/// Contains data for AppExitingEvent.
+	/// </summary>
+	class ExitingEventArgs : CancelEventArgs
+	{
+	}
+}
