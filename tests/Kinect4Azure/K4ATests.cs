@@ -176,7 +176,7 @@ namespace cymeRo.Tests.Kinect4Azure
                 {
                     var config = new DeviceConfiguration { DepthMode = DepthMode.NarrowView2x2Binned, ColorResolution = ColorResolution.R720p, ColorFormat = colorFormat, CameraFps = FrameRate.Thirty };
                     device.StartCameras(config);
-                    using (var recorder = new Recorder(path, device, config))
+                    using (var recorder = new K4AdotNet.Record.Recorder(path, device, config))
                     {
                         recorder.WriteHeader();
                         var written = 0;
