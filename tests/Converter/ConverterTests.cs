@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using K4AdotNet.Record;
 using K4AdotNet.Sensor;
 using Xunit;
 using TaskStatus = cymeRo.Core.Tasks.TaskStatus;
@@ -38,7 +37,7 @@ namespace cymeRo.Tests.Converter
             {
                 var config = new DeviceConfiguration { DepthMode = DepthMode.NarrowView2x2Binned, ColorResolution = ColorResolution.Off, CameraFps = FrameRate.Thirty };
                 device.StartCameras(config);
-                using (var recorder = new Recorder(path, device, config))
+                using (var recorder = new K4AdotNet.Record.Recorder(path, device, config))
                 {
                     recorder.WriteHeader();
                     for (int written = 0; written < frames;)
