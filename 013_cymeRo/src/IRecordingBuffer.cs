@@ -7,9 +7,12 @@ internal interface IRecordingBuffer : IDisposable
     double GetFrameRate();
     long TotalFrameCount { get; }
     long GetBufferedFrames();
+    /// <summary>
+    /// Converts the next frame; false once every frame is written.
+    /// </summary>
     bool IsEndOfStream();
     /// <summary>
-    /// Moves to the given frame index.
+    /// Copies the last converted frame, BGR24, into memory with the given stride.
     /// </summary>
-    void SeekToFrame(IntPtr position, int frameIndex);
+    void SeekToFrame(IntPtr destination, int stride);
 }
