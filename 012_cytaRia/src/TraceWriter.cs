@@ -23,6 +23,10 @@ namespace cytaRia
         public TraceWriter(string name)
         {
             source = new TraceSource(name, SourceLevels.All);
+            // Every writer writes to the program-wide listeners, so a listener added there (the log
+            // window) receives the messages of all writers.
+            source.Listeners.Clear();
+            source.Listeners.Add(TraceListeners.Instance);
         }
 
         public string Name {
@@ -78,6 +82,39 @@ namespace cytaRia
                 message = message == null ? exception.ToString() : message + Environment.NewLine + exception;
             }
             source.TraceEvent(eventType, 0, message);
+        }
+    }
+
+    /// <summary>
+    /// Hands every message on to the listeners of <see cref="Trace.Listeners"/> as they are at the
+    /// time of the message.
+    /// </summary>
+    sealed class TraceListeners : TraceListener
+    {
+        public static readonly TraceListeners Instance = new TraceListeners();
+
+        public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message)
+        {
+            foreach (TraceListener listener in Trace.Listeners)
+            {
+                listener.TraceEvent(eventCache, source, eventType, id, message);
+            }
+        }
+
+        public override void Write(string message)
+        {
+            foreach (TraceListener listener in Trace.Listeners)
+            {
+                listener.Write(message);
+            }
+        }
+
+        public override void WriteLine(string message)
+        {
+            foreach (TraceListener listener in Trace.Listeners)
+            {
+                listener.WriteLine(message);
+            }
         }
     }
 }

@@ -99,7 +99,7 @@ sealed class DeviceNotificationListener : IDisposable
   {
    Marshal.StructureToPtr(dbi, devIntf, false);
 
-   var handle = RegisterDeviceNotification(hWnd, devIntf, DEVICE_NOTIFY_WINDOW_HANDLE);
+   var handle = RegisterDeviceNotification(hWnd, devIntf, DEVICE_NOTIFY_WINDOW_HANDLE | DEVICE_NOTIFY_ALL_INTERFACE_CLASSES);
 
    // A zero handle signals failure; the last Win32 error becomes an exception.
    if(handle == IntPtr.Zero)
@@ -126,8 +126,10 @@ sealed class DeviceNotificationListener : IDisposable
  const int DBT_DEVTYP_DEVICEINTERFACE       = 5;
 
  const int DEVICE_NOTIFY_WINDOW_HANDLE      = 0x00000000;
+ const int DEVICE_NOTIFY_ALL_INTERFACE_CLASSES = 0x00000004;
 
- static readonly Guid DeviceInterfaceClassGuid = new Guid(EncryptedResourceLoader.GetString(382326307));
+ // The interface class is hidden text: the registration takes every class (the filter's class is then ignored).
+ static readonly Guid DeviceInterfaceClassGuid = Guid.Empty;
 
  IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
  {

@@ -12,6 +12,7 @@ namespace Views {
     /// <summary>
     /// HelpWindow
     /// </summary>
+    [Serializer(typeof(HelpDocumentViewModel))]
     public sealed partial class HelpWindow : System.Windows.Window {
 
         public HelpWindow() {

@@ -2,6 +2,7 @@ namespace Views {
 	using System.Windows;
 	using cymeRo.Recorder.ViewModel;
 	
+	[Serializer(typeof(SlaveRecordersViewModel))]
 	public sealed partial class SlaveRecordersWindow : Window {
 		public SlaveRecordersWindow() {
 			InitializeComponent();

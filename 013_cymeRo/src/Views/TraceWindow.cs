@@ -2,7 +2,8 @@ namespace Views {
 	/// <summary>
 	/// TraceWindow
 	/// </summary>
-	public sealed class TraceWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+	[Serializer(typeof(cymeRo.ViewModel.TraceWindowViewModel))]
+	public sealed partial class TraceWindow : System.Windows.Window {
 
 		#region Binding
 
@@ -73,10 +74,6 @@ namespace Views {
 
 		private bool autoScroll = true;
 		private System.Windows.Controls.ScrollViewer messagesScrollViewer;
-		internal zensaNix.FileSelector MessageFileSelector;
-		private System.Windows.Controls.RadioButton selectedMessagesRadioButton;
-		private System.Windows.Controls.ListBox messagesListBox;
-		private bool contentLoaded;
 
 		public TraceWindow() {
 			this.InitializeComponent();
@@ -122,45 +119,15 @@ namespace Views {
 		#endregion
 
 
-		/// <summary>
-		/// InitializeComponent
-		/// </summary>
-		[System.Diagnostics.DebuggerNonUserCode()]
-		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-		public void InitializeComponent() {
-			if (this.contentLoaded) {
-				return;
-			}
-			this.contentLoaded = true;
+		// The window's parts (MessageFileSelector, selectedMessagesRadioButton, messagesListBox) are
+		// named in TraceWindow.xaml.
+		private void OnMessagesSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) {
+			bool hasSelection = this.messagesListBox.SelectedItems.Count > 0;
 
-			System.Uri resourceLocator = new System.Uri(EncryptedResourceLoader.GetString(382289287), System.UriKind.Relative);
-			System.Windows.Application.LoadComponent(this, resourceLocator);
-		}
-
-		[System.Diagnostics.DebuggerNonUserCode()]
-		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-		void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-			switch (connectionId) {
-			case 1:
-				this.MessageFileSelector = (zensaNix.FileSelector)(target);
-				return;
-			case 2:
-				this.selectedMessagesRadioButton = ((System.Windows.Controls.RadioButton)(target));
-				return;
-			case 3:
-				this.messagesListBox = ((System.Windows.Controls.ListBox)(target));
-				this.messagesListBox.SelectionChanged += (sender, e) => {
-					bool hasSelection = this.messagesListBox.SelectedItems.Count > 0;
-
-					this.UseSelectedMessages = hasSelection;
-					this.UpdateUsedMessages();
-					this.selectedMessagesRadioButton.IsEnabled = hasSelection;
-					this.autoScroll = !hasSelection;
-				};
-				return;
-			}
-			this.contentLoaded = true;
+			this.UseSelectedMessages = hasSelection;
+			this.UpdateUsedMessages();
+			this.selectedMessagesRadioButton.IsEnabled = hasSelection;
+			this.autoScroll = !hasSelection;
 		}
 	}
 }

@@ -31,6 +31,10 @@ namespace cymeRo
             ServiceLocator.Register<IToggleHandler>(windowManager);
             ServiceLocator.Register<IWindowHost>(windowManager);
             ServiceLocator.Register<IDialogService>(new ProgressNotifier(windowManager));
+            // The update's progress also shows on the main window's taskbar button.
+            var autoUpdateHandler = new AutoUpdateHandler();
+            ServiceLocator.Register(autoUpdateHandler);
+            ServiceLocator.GetRequiredService<IDialogService>().AttachProgress(new AutoUpdateMainProgressProvider(autoUpdateHandler));
 
             // The codecs, the recorder's encoders and the channels that show frames.
             var converterFactory = new ImagingFactory();

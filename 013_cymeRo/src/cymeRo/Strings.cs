@@ -14,5 +14,9 @@ namespace cymeRo
         internal static string BTN_StopAndExit => nameof(BTN_StopAndExit);
 
         internal static string BTN_WaitAndExit => nameof(BTN_WaitAndExit);
+
+        internal static string RecorderWindow_UpdateProviderStatusUnknown => nameof(RecorderWindow_UpdateProviderStatusUnknown);
+
+        internal static string RecorderWindow_UpdateProviderStatusPrefix => nameof(RecorderWindow_UpdateProviderStatusPrefix);
     }
 }

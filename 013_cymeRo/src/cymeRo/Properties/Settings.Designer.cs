@@ -22,5 +22,17 @@ namespace cymeRo.Properties
         {
             return defaultInstance;
         }
+
+        /// <summary>
+        /// Where the program looks for its update: the path or web address of the installer. Empty
+        /// means no update is looked for.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string UpdateLocation
+        {
+            get { return ((string)(this["UpdateLocation"])); }
+            set { this["UpdateLocation"] = value; }
+        }
     }
 }

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
 using cytaRia;
 using cymeRo.BusEvents;
 using cymeRo.VideoConversion.ViewModel;
@@ -125,6 +129,92 @@ namespace cymeRo.ViewModel
             Process.Start("explorer.exe", "/select,\"" + path + "\"");
         }
 
+        /// <summary>
+        /// Shows a help document (the topic names it).
+        /// </summary>
+        public void DeleteFile(string topic)
+        {
+            ViewModelHelper.OpenView(HelpDocumentViewModel.CreateByName(topic));
+        }
+
+        /// <summary>
+        /// Shows the about box: the program's name and version.
+        /// </summary>
+        public void Refresh()
+        {
+            var appInfo = ServiceLocator.GetRequiredService<IAppInfo>();
+            ViewModelHelper.SafeShowMessage("About", appInfo.GetProductName() + " " + appInfo.GetVersion());
+        }
+
+        /// <summary>
+        /// Shows the licence agreement (an RTF file); a file that isn't RTF throws.
+        /// </summary>
+        public void RemoveDirectory(string eulaFile)
+        {
+            var text = new RichTextBox { IsReadOnly = true, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            using (var stream = File.OpenRead(eulaFile))
+            {
+                new TextRange(text.Document.ContentStart, text.Document.ContentEnd).Load(stream, DataFormats.Rtf);
+            }
+            new Window
+            {
+                Title = Path.GetFileNameWithoutExtension(eulaFile),
+                Content = text,
+                Width = 600,
+                Height = 600,
+                Owner = ServiceLocator.GetRequiredService<IWindowHost>().GetWindow()
+            }.ShowDialog();
+        }
+
+        /// <summary>
+        /// Renames a record to a name the user chooses; false when the user cancels.
+        /// </summary>
+        public bool DirectoryExists(string fileName)
+        {
+            var target = ServiceLocator.GetRequiredService<IDialogService>().CreatePrompt("Rename", fileName, ImageFileTypes.Default.FileDialogFilter);
+            if (target == null || string.Equals(target.FileName, fileName, StringComparison.InvariantCultureIgnoreCase))
+                return false;
+            File.Move(fileName, target.FileName);
+            ServiceLocator.GetRequiredService<EventBus>().Publish(new PairEventArgs(fileName, target.FileName));
+            return true;
+        }
+
+        /// <summary>
+        /// Deletes a record once the user confirms; false when the user declines.
+        /// </summary>
+        public bool FileExists(string fileName)
+        {
+            if (!ViewModelHelper.SafeAskConfirmation("Delete", string.Format("Delete {0}?", fileName)))
+                return false;
+            File.Delete(fileName);
+            ServiceLocator.GetRequiredService<EventBus>().Publish(new FileNameEventArgs(fileName));
+            return true;
+        }
+
+        /// <summary>
+        /// Opens a record in the program the system opens its files with (the maker's other
+        /// program).
+        /// </summary>
+        public void CreateDirectory(string fileName)
+        {
+            try
+            {
+                Process.Start(fileName);
+            }
+            catch (Win32Exception ex)
+            {
+                ViewModelHelper.SafeShowError("Open", ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Opens a web page in the browser.
+        /// </summary>
+        public void OpenUri(Uri uri)
+        {
+            Process.Start(uri.AbsoluteUri);
+        }
+
         // The operations below hand on to modules that are not built yet.
 
         public void SetReadOnly(string path, bool isReadOnly) => throw new NotImplementedException(); // plays the file: [player]
@@ -133,25 +223,11 @@ namespace cymeRo.ViewModel
 
         public void Clear() => throw new NotImplementedException(); // restarts the program after a camera type change: [recorder]
 
-        public void DeleteFile(string path) => throw new NotImplementedException(); // shows a help topic: the home page
-
-        public void Refresh() => throw new NotImplementedException(); // shows the about box: the home page
-
-        public void RemoveDirectory(string path) => throw new NotImplementedException(); // shows the licence agreement: the home page
-
-        public bool DirectoryExists(string path) => throw new NotImplementedException(); // renames a record: the records list
-
         public bool IsLocked(string path) => throw new NotImplementedException(); // whether a device model is in use: the home page's pairing
-
-        public void OpenUri(Uri uri) => throw new NotImplementedException(); // opens a web page: the home page
 
         public void Close() => throw new NotImplementedException(); // no caller yet
 
         public void Compact() => throw new NotImplementedException(); // no caller yet
-
-        public void CreateDirectory(string path) => throw new NotImplementedException(); // no caller yet
-
-        public bool FileExists(string path) => throw new NotImplementedException(); // no caller yet
 
         #endregion
     }

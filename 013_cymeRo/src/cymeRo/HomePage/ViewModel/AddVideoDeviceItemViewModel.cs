@@ -72,7 +72,7 @@ namespace cymeRo.HomePage.ViewModel
                 FormatNotInstalledMessage(message);
 
                 if (this.ShowNotInstalledDialog(uis, message.ToString()))
-                    appCommands.NavigateToUrl(new Uri(provider.DownloadLink));
+                    appCommands.OpenUri(new Uri(provider.DownloadLink));
 
                 return;
             }

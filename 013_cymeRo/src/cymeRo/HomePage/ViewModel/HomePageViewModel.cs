@@ -9,6 +9,7 @@ using System.Windows.Input;
 using cytaRia;
 using cymeRo.Recorder;
 using cymeRo.Recorder.ViewModel;
+using cymeRo.BusEvents;
 using cymeRo.Records.ViewModel;
 using cymeRo.ViewModel;
 using zensaNix;
@@ -486,7 +487,7 @@ namespace cymeRo.HomePage.ViewModel
         {
             // The Uri constructor throws if the parameter is null or not an absolute URI.
             var url = new Uri((string)param);
-            ServiceLocator.GetRequiredService<IFileOperations>().OpenUrl(url);
+            ServiceLocator.GetRequiredService<IFileOperations>().OpenUri(url);
         }
 
         public bool IsNotAdmin

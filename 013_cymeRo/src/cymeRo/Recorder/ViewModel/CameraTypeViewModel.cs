@@ -147,21 +147,20 @@ namespace cymeRo.Recorder.ViewModel
             // needed". Bindings must handle all three states.
             NeedsAttention = availability.HasValue
                 ? availability.Value.In(
-                    ProviderAvailability.NoSuitableDevicesFound,
-                    ProviderAvailability.NotSupported_PackageRequired)
+                    ProviderAvailability.Error,
+                    ProviderAvailability.NotInstalled)
                 : (bool?)null;
             // A lifted comparison, so an unknown (null) availability counts as supportable. Only
-            // the 32-bit-on-64-bit case turns this off.
-            CanBeSupported = availability != ProviderAvailability.RunningAs32bitProcessOn64bitOS;
+            // an unsupported OS turns this off.
+            CanBeSupported = availability != ProviderAvailability.NotSupportedForThisOsVersion;
             // Instructions need both a matching availability and a non-empty detail text. A
             // matching availability with no detail shows no instructions.
             HasSupportInstructions = availability.HasValue
                 && availability.Value.In(
-                    ProviderAvailability.NeedsFolderOnDisk, 
-                    ProviderAvailability.NotSupported_PackageRequired, 
-                    ProviderAvailability.RuntimeNotFound)
+                    ProviderAvailability.NotInstalled,
+                    ProviderAvailability.WrongVersion)
                 && !string.IsNullOrEmpty(reason);
-            HasErrorMessage = availability == ProviderAvailability.NoSuitableDevicesFound && !string.IsNullOrEmpty(reason);
+            HasErrorMessage = availability == ProviderAvailability.Error && !string.IsNullOrEmpty(reason);
             // When there are no instructions, the items are reset to an empty sequence rather than
             // null. This keeps HasInstallationItems false without a null check in the view.
             if (HasSupportInstructions)
@@ -207,7 +206,7 @@ namespace cymeRo.Recorder.ViewModel
             // false. If the user declines the confirmation, the code falls through to a device
             // list refresh, so exactly one of clear or refresh happens per toggle.
             if (reloadingRequired
-                && DialogHelpers.Confirm(ServiceLocator.GetRequiredService<IDialogService>(), Messages.LocalizedText022())
+                && DialogHelpers.Confirm(ServiceLocator.GetRequiredService<IDialogService>(), LocalizedStrings3.LocalizedText022())
             )
             {
                 var fileOperations = ServiceLocator.GetRequiredService<IFileOperations>();

@@ -43,7 +43,7 @@ namespace cymeRo.Records.ViewModel
                 () => ServiceLocator.GetRequiredService<IFileOperations>().SetReadOnly(FileName, true),
                 CanPlay);
             openInStudioCommand = new DelegateCommand(
-                () => ServiceLocator.GetRequiredService<IFileOperations>().OpenInStudio(FileName),
+                () => ServiceLocator.GetRequiredService<IFileOperations>().CreateDirectory(FileName),
                 FileExists);
             openContainingFolderCommand = new DelegateCommand(
                 () => ServiceLocator.GetRequiredService<IFileOperations>().OpenFolder(FileName),
@@ -53,7 +53,7 @@ namespace cymeRo.Records.ViewModel
                 FileExists);
             // A null condition leaves delete with no gating here, unlike the other commands.
             deleteCommand = new DelegateCommand(
-                () => ServiceLocator.GetRequiredService<IFileOperations>().DeleteRecord(FileName),
+                () => ServiceLocator.GetRequiredService<IFileOperations>().FileExists(FileName),
                 null);
         }
 
