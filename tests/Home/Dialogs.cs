@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using TaskDialogInterop;
+
+namespace cymeRo.Tests.Home
+{
+    /// <summary>
+    /// The dialog service of the tests: keeps the messages shown, answers questions with Answer and
+    /// the file prompt with PromptAnswer.
+    /// </summary>
+    sealed class Dialogs : IDialogService
+    {
+        public readonly List<string> Messages = new List<string>();
+        public bool Answer = true;
+        public string PromptAnswer;
+
+        public bool FileEquals(string title, string message) { Messages.Add(message); return Answer; }
+        public void CopyFile(string title, string message) => Messages.Add(message);
+        public void MoveFile(string title, string message) => Messages.Add(message);
+        public string ResolvePath(string directory, string fileName, bool mustExist) => null;
+        public RecordedFile CreateDialog(string title, string path) => null;
+        public RecordedFile CreatePrompt(string title, string path, string message) => PromptAnswer == null ? null : new RecordedFile(PromptAnswer, 1);
+        public TaskDialogResult ShowTaskDialog(TaskDialogOptions options) => null;
+        public IDisposable BeginBusy() => null;
+        public void AttachProgress(IProgressReporter progress) { }
+        public void DetachProgress(IProgressReporter progress) { }
+    }
+}
