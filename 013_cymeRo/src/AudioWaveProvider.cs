@@ -28,11 +28,11 @@ internal sealed class AudioWaveProvider : IWaveProvider
 	public AudioWaveProvider(IFrameSource source)
 	{
 		_source = source;
-		_audioTrack = FrameExtensions.FindStreamIndex(source.GetContainer(), SensorType.Sound);
+		_audioTrack = FrameExtensions.FindStreamIndex(source.GetRecordingInfo(), SensorType.Sound);
 		if (_audioTrack < 0)
 			throw new InvalidOperationException("This file doesn't have an audio track.");
-		ISensorCodeProvider trackDescription = source.GetContainer().GetTracks()[_audioTrack].GetTrackDescriptions()[0];
-		IRawDataProvider trackData = source.GetFrameReader().GetStreams()[_audioTrack].GetDataProviders()[0];
+		ISensorCodeProvider trackDescription = source.GetRecordingInfo().GetFrameEntries()[_audioTrack].GetFrameList()[0];
+		IRawDataProvider trackData = source.GetFrameReader().GetFrameList()[_audioTrack].GetChildren()[0];
 		_seeker = new ChunkBuffer(trackDescription, trackData);
 		IResolutionInfo info = _seeker.GetBuffer();
 		// The wave format comes from the chunk buffer's resolution info: GetMinHeight is passed as
@@ -40,7 +40,7 @@ internal sealed class AudioWaveProvider : IWaveProvider
 		_waveFormat = new WaveFormat(info.GetMinHeight(), info.GetMaxWidth() * 8, info.GetMinWidth());
 		// GetMaxHeight sizes the buffer that holds one decoded chunk.
 		_outputBuffer = new byte[info.GetMaxHeight()];
-		_totalTime = TimeSpanHelper.FromSecondsPrecise(source.FrameCount / source.GetContainer().FramesPerSecond);
+		_totalTime = TimeSpanHelper.FromSecondsPrecise(source.FrameCount / source.GetRecordingInfo().FramesPerSecond);
 		_framePositions = new TimeSpan[source.FrameCount];
 	}
 
@@ -158,7 +158,7 @@ internal sealed class AudioWaveProvider : IWaveProvider
 				reader.GetRange(_audioTrack, 0, out startIndex, out endIndex);
 				// The decoded size becomes both the readable amount and part of the running total
 				// used for frame times.
-				_totalBytesDecoded += _outputReady = _seeker.DecodeChunk(reader.GetRawData(), endIndex, startIndex, _outputBuffer);
+				_totalBytesDecoded += _outputReady = _seeker.Decode(reader.GetRawData(), endIndex, startIndex, _outputBuffer);
 				_outputRead = 0;
 				remaining += CopyToOutput(buffer, offset + remaining, count - remaining);
 			}

@@ -35,7 +35,7 @@ internal sealed class FrameComputation : ViewModelBase, IDisposable, IProgressRe
         channelSamples = new List<IReadOnlyList<IFrameStatistics>>();
         sampleFrameCounts = new List<int>();
         for (int sourceIndex = 0; sourceIndex < sources.Count; sourceIndex++) {
-            IReadOnlyList<IFrameStatistics> samples = LuminanceHelper.GetChannelSamples(sources[sourceIndex].GetSampleDescriptor(), sources[sourceIndex].GetFrameReader());
+            IReadOnlyList<IFrameStatistics> samples = LuminanceHelper.GetChannelSamples(sources[sourceIndex].GetRecordingInfo(), sources[sourceIndex].GetFrameReader());
             channelSamples.Add(samples);
             // One frame count is stored per channel sample, not per source, so sampleFrameCounts
             // stays parallel to the flattened detector list.

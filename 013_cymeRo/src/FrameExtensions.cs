@@ -36,7 +36,7 @@ internal static class FrameExtensions
             int last = lastIndex;
             if (current <= last)
             {
-                if (recording.GetFrameEntries()[i].GetSettings() == sensorType)
+                if (recording.GetFrameEntries()[i].GetFrameInfo() == sensorType)
                 {
                     break;
                 }
@@ -59,7 +59,7 @@ internal static class FrameExtensions
         {
             return 0;
         }
-        return recording.GetFrameEntries()[streamIndex].GetChannels().Count;
+        return recording.GetFrameEntries()[streamIndex].GetFrameList().Count;
     }
 
     /// <summary>
@@ -96,13 +96,13 @@ internal static class FrameExtensions
             {
                 // The current frame is kept so the finally block can seek back to it after
                 // cancellation or an exception.
-                int savedFrame = source.GetFrameData().GetCurrentFrameIndex();
+                int savedFrame = source.GetFrameData().GetSampleCount();
                 try
                 {
                     TimeSpan?[,] times = new TimeSpan?[source.FrameCount, channelCount];
                     for (int i = 0; i < source.FrameCount; i++)
                     {
-                        if (source.SeekToFrame(i))
+                        if (source.IsFrameAvailable(i))
                         {
                             for (int j = 0; j < channelCount; j++)
                             {
@@ -152,7 +152,7 @@ internal static class FrameExtensions
                 }
                 finally
                 {
-                    source.SeekToFrame(savedFrame);
+                    source.IsFrameAvailable(savedFrame);
                 }
                 return result;
             }

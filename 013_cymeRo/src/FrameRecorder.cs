@@ -203,14 +203,14 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 	{
 		// Seeks one past the current position. The buffer clamps to FrameCount, and the result is
 		// true only when every source loads.
-		return this.SeekFrame(this.buffer.GetSampleCount() + 1);
+		return this.IsFrameAvailable(this.buffer.GetSampleCount() + 1);
 	}
 	public bool IsRecording()
 	{
 		// Steps back one frame; at -1 the position stays before the start.
-		return this.SeekFrame(this.buffer.GetSampleCount() - 1);
+		return this.IsFrameAvailable(this.buffer.GetSampleCount() - 1);
 	}
-	public bool SeekFrame(int frameIndex)
+	public bool IsFrameAvailable(int frameIndex)
 	{
 		return this.buffer.Load(frameIndex);
 	}
@@ -241,7 +241,7 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 					num = this.FrameCount - 1;
 				}
 			}
-			this.SeekFrame(num);
+			this.IsFrameAvailable(num);
 		}
 		this.changed?.Invoke(this, EventArgs.Empty);
 	}
@@ -978,7 +978,7 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 			{
 				FrameRecorder.SourceEntry entry = this.owner.sources[j];
 				int num = this.owner.GetFrameIndex(this.GetSampleCount(), j);
-				if (!entry.GetSource().SeekFrame(num))
+				if (!entry.GetSource().IsFrameAvailable(num))
 				{
 					loaded = false;
 				}

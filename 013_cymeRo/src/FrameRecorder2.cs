@@ -188,9 +188,9 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
         return index;
     }
 
-    protected override void ConfigureProgress()
+    protected override void DoCreateResources()
     {
-        ConfigureProgress(100, 20);
+        InitializeDepartureCalculator(100, 20);
     }
 
     protected override void OnResume()
@@ -239,7 +239,7 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
             // finished before the task stops.
             m_cts.Token.ThrowIfCancellationRequested();
 
-            m_capture.SeekFrame(i);
+            m_capture.IsFrameAvailable(i);
 
             WriteMultiSensorCaptureMetadata();
 
@@ -265,7 +265,7 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
         for (int si = 0; si < this.m_rowFrames.Length; si++)
         {
             var rfs = this.m_rowFrames[si];
-            // Every slot reads the frame that SeekFrame loaded. Prepare must finish before the
+            // Every slot reads the frame that IsFrameAvailable loaded. Prepare must finish before the
             // next seek replaces that frame.
             var frameData = m_capture.GetFrameData();
 

@@ -63,7 +63,7 @@ internal sealed class FrameSequenceLoader
     {
         // One analyzer per stream, each covering frames 0 to FrameCount - 1.
         var analyzers = Enumerable.ToList(Enumerable.Select(Enumerable.Range(0, streamReader.GetStreamCount()), q => CreateAnalyzer(q)));
-        reader.Seek(0);
+        reader.IsFrameAvailable(0);
         byte[] frameData = null;
         for (var ii = 0; ii < reader.FrameCount; ii++)
         {
@@ -89,7 +89,7 @@ internal sealed class FrameSequenceLoader
         var detectors = new List<FlashDetector>();
         for (var ii = 0; ii < streamReader.GetStreamCount(); ii++)
         {
-            var detector = PeriodicPulseDetector.DetectPulses(analyzers[ii].GetLuminance(), reader.GetStreamInfo().FramesPerSecond);
+            var detector = PeriodicPulseDetector.DetectPulses(analyzers[ii].GetLuminance(), reader.GetRecordingInfo().FramesPerSecond);
             detectors.Add(detector);
         }
         return detectors;

@@ -1,6 +1,5 @@
 using cytaRia.Imaging;
 using cymeRo;
-using cymeRo.Astra;
 
 internal sealed class LuminanceAnalyzer : ILuminanceSource
 {

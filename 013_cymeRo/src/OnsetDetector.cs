@@ -15,14 +15,14 @@ internal sealed class OnsetDetector
         var pcm16BitToSampleProvider = new Pcm16BitToSampleProvider(waveProvider);
         var wdlResamplingSampleProvider = GetResampler(pcm16BitToSampleProvider);
         var spectrumAnalyzer = new SpectrumAnalyzer(new LinearPredictionProvider(wdlResamplingSampleProvider, DetectorConstants.BandSettings.ChunkSize, DetectorConstants.BandSettings.GainFactor, DetectorConstants.BandSettings.FrequencyLimit));
-        var processors = new BandProcessor[SpectrumAnalyzer.Bands];
-        for (var i = 0; i < SpectrumAnalyzer.Bands; i++)
+        var processors = new BandProcessor[SpectrumAnalyzer.SampleSize];
+        for (var i = 0; i < SpectrumAnalyzer.SampleSize; i++)
         {
             processors[i] = new BandProcessor(i);
         }
 
         var index = new KeyedValueIndex();
-        var buffer = new float[SpectrumAnalyzer.Bands];
+        var buffer = new float[SpectrumAnalyzer.SampleSize];
         // Each spectrum frame gives one value per band, and each value goes to that band's own
         // processor.
         while (spectrumAnalyzer.ComputeSpectrum(buffer))
@@ -87,7 +87,7 @@ internal sealed class OnsetDetector
             // B2 shares alpha and beta with B1, so at every step it is exactly one third of B1.
             B2.SetGamma(B1.GetGamma() / 3);
 
-            var stepToMs = SpectrumAnalyzer.Bands * DetectorConstants.OnsetSettings.HopSize * DetectorConstants.BandDivisor;
+            var stepToMs = SpectrumAnalyzer.SampleSize * DetectorConstants.OnsetSettings.HopSize * DetectorConstants.BandDivisor;
 
             // This converts one band step into seconds, the same scale used by GetTimestamp.
             stepToTimeValue = 1.0 / DetectorConstants.SampleRate * stepToMs;

@@ -20,6 +20,20 @@ internal sealed class SpectrumAnalyzer
     private readonly float[,] mCosTable;
     private readonly float[,] mSinTable;
 
+    /// <summary>
+    /// The static constructor was lost to the protector; written in the plainest form from the class's own use:
+    /// SampleSize bands and hop, a Hann window eight hops long.
+    /// </summary>
+    static SpectrumAnalyzer()
+    {
+        SampleSize = 8;
+        Window = new float[SampleSize * 8];
+        for (int i = 0; i < Window.Length; i++)
+        {
+            Window[i] = (float)(0.5 - 0.5 * Math.Cos(2 * Math.PI * i / Window.Length));
+        }
+    }
+
     public SpectrumAnalyzer(ISampleProvider sampleProvider)
     {
         mSampleProvider = sampleProvider;

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using cytaRia;
+using cymeRo.BusEvents;
 using cymeRo.ViewModel;
 using zensaNix;
 using zensaNix.VideoPanel;
