@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
 
 /// <summary>
 /// Miscellaneous shared UI utility functions
@@ -11,7 +9,16 @@ internal static class ApplicationHelpers
 {
     private static readonly cytaRia.TraceWriter s_pTraceWriter;
     private static readonly int[] s_aLevelSizes;
-    private static Lazy<ImageSource> s_pIcon = new Lazy<ImageSource>(() => Icon2ImageSource(System.Drawing.SystemIcons.Shield));
+
+    /// <summary>
+    /// The static constructor was lost to the protector; written in the plainest form: a trace writer named by the
+    /// class, and screens in a row for 0 to 10 screens, as near a square as the count allows.
+    /// </summary>
+    static ApplicationHelpers()
+    {
+        s_pTraceWriter = new cytaRia.TraceWriter(typeof(ApplicationHelpers));
+        s_aLevelSizes = new[] { 1, 1, 2, 2, 2, 3, 3, 3, 3, 3, 4 };
+    }
 
     public static string FormatStatistics(zalleLixMath.StatisticalValue a_pValue,
         int a_nPrecision)
@@ -72,53 +79,4 @@ internal static class ApplicationHelpers
         if (pThrowableException != null)
             throw pThrowableException;
     }
-
-    #region Resources
-
-    /// <summary>
-    /// Gets the cached shield icon.
-    /// </summary>
-    /// <returns>Shield icon.</returns>
-    public static ImageSource GetCachedIcon()
-    {
-        return s_pIcon.Value;
-    }
-
-    /// <summary>
-    /// Converts an icon to a 16x16 image source.
-    /// </summary>
-    /// <returns>Image source of the icon.</returns>
-    private static ImageSource Icon2ImageSource(System.Drawing.Icon icon)
-    {
-        if (icon == null)
-        return null;
-        
-        using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
-        {
-            icon.Save(stream);
-            stream.Seek(0, System.IO.SeekOrigin.Begin);
-            // OnLoad reads all pixels now, so the frames stay usable after the stream is closed.
-            var decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            var frames = decoder.Frames;
-            var frame = frames
-                .Where(f => f.PixelWidth == 16 && f.PixelHeight == 16)
-                .OrderByDescending(f => f.Format.BitsPerPixel).FirstOrDefault();
-            ImageSource result;
-            if (frame == null)
-            {
-                // Without a 16x16 frame the first frame is scaled to 16x16, e.g. 32x32 with factor
-                // 0.5.
-                frame = decoder.Frames.FirstOrDefault();
-                var transform = new System.Windows.Media.ScaleTransform(16.0 / frame.PixelWidth, 16.0 / frame.PixelHeight);
-                result = new TransformedBitmap(frame, transform);     
-            }
-            else
-            {
-                result = frame;
-            }
-            stream.Close();
-            return result;
-        }
-    }
-    #endregion
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using zalleLixMath;
 
 namespace cymeRo.Tests.VideoSync
 {
@@ -39,9 +40,11 @@ namespace cymeRo.Tests.VideoSync
 
         /// <summary>
         /// A raw Bayer colour track whose luminance is <paramref name="lights"/>[frame], and a sound track when
-        /// <paramref name="sound"/> is given (<see cref="SoundPerFrame"/> samples a frame).
+        /// <paramref name="sound"/> is given (<see cref="SoundPerFrame"/> samples a frame); a distributed recording's
+        /// machines share the <paramref name="take"/>.
         /// </summary>
-        public string Write(string name, int frames, Func<int, byte> lights, short[] sound)
+        public string Write(string name, int frames, Func<int, byte> lights, short[] sound,
+                            CaptureOptions kind = CaptureOptions.LocalFullMaster, string take = null)
         {
             var tracks = new List<ISensorDevice>();
             if (lights != null)
@@ -63,6 +66,9 @@ namespace cymeRo.Tests.VideoSync
 
             var header = new CaptureMetadata();
             header.FramesPerSecond = Fps;
+            header.SetFormat(kind);
+            if (take != null)
+                header.SetUserId(take);
             foreach (var track in tracks)
             {
                 var block = new ConfigBlock();
@@ -95,6 +101,12 @@ namespace cymeRo.Tests.VideoSync
                 var statistics = new ItemSet();
                 foreach (var track in tracks)
                 {
+                    if (track is IDeviceSession session)
+                    {
+                        var state = session.GetSessionState();
+                        state.FramesPerSecond = new StatisticalValue(Fps, 0, Fps, Fps);
+                        state.BadFramesPerSecond = state.FrameGapsPerSecond = new StatisticalValue(0, 0, 0, 0);
+                    }
                     var item = new BinaryContainer();
                     item.Items.Add(track.GetSensorFormat());
                     statistics.Items.Add(item);

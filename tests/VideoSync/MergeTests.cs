@@ -1,0 +1,35 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using cymeRo.ViewModel;
+using Xunit;
+
+namespace cymeRo.Tests.VideoSync
+{
+    public class MergeTests
+    {
+        [Fact]
+        public async Task TheMachinesRecordingsOfADistributedTakeMergeIntoOneFileWithAllTheirStreams()
+        {
+            using (var recordings = new Recordings())
+            {
+                string master = recordings.Write("master.rec", 6, f => (byte)(10 * f), Recordings.Sound(1), CaptureOptions.DistributedMasterReference, "take");
+                string slave = recordings.Write("slave.rec", 6, f => (byte)(100 + f), null, CaptureOptions.DistributedRelativeOnChild, "take");
+                string merged = Path.Combine(Path.GetDirectoryName(master), "merged.rec");
+
+                var merger = new VideoMergerViewModel();
+                await merger.RunAsync(new[] { master, slave }, merged, CancellationToken.None);
+
+                Assert.Equal(1, merger.Progress);
+                using (var reader = new FrameReader(File.OpenRead(merged), true))
+                {
+                    Assert.Equal(6, reader.FrameCount);
+                    var entries = reader.GetRecordingInfo().GetFrameEntries();
+                    Assert.Equal(new[] { SensorType.Color, SensorType.Sound }, entries.Select(e => e.GetFrameInfo()).Distinct().OrderBy(t => t).ToArray());
+                    Assert.Equal(2, entries.Where(e => e.GetFrameInfo() == SensorType.Color).Sum(e => e.GetFrameList().Count));
+                }
+            }
+        }
+    }
+}
