@@ -25,5 +25,18 @@ namespace cymeRo.Tests.VideoSync
                 }
             }
         }
+
+        [Fact]
+        public async Task ARecordingWithoutSoundGivesNoSynchronisation()
+        {
+            using (var recordings = new Recordings())
+            using (var sync = new ProgressViewModel())
+            {
+                string withSound = recordings.Write("sound.rec", 50, null, Recordings.Sound(2));
+                string silent = recordings.Write("silent.rec", 50, f => 40, null);
+                Assert.Null(await sync.LoadItemsAsync(new[] { withSound, silent }));
+                Assert.False(sync.IsSynchronizing);
+            }
+        }
     }
 }
