@@ -18,6 +18,11 @@ namespace cymeRo.Tests.VideoSync
                 string slave = recordings.Write("slave.rec", 6, f => (byte)(100 + f), null, CaptureOptions.DistributedRelativeOnChild, "take");
                 string merged = Path.Combine(Path.GetDirectoryName(master), "merged.rec");
 
+                // Compiled once beforehand: the view model posts its progress through the main window's dispatcher, which
+                // tests lack, once a merge runs longer than 200 ms.
+                using (var warmUp = new MultiStreamWriter(new[] { master, slave }.Select(File.OpenRead), new MemoryStream()))
+                    while (warmUp.TryWriteNextFrame()) { }
+
                 var merger = new VideoMergerViewModel();
                 await merger.RunAsync(new[] { master, slave }, merged, CancellationToken.None);
 
