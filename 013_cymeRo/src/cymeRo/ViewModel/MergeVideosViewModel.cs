@@ -292,7 +292,7 @@ namespace cymeRo.ViewModel
 
 		void merger_PropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
-			if (e.PropertyName == nameof(Merger.IsPaused))
+			if (e.PropertyName == nameof(Merger.IsRunning))
 			{
 				this.mergeCommand.InvalidateCanExecute();
 			}
