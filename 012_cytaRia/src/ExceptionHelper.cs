@@ -12,5 +12,13 @@ namespace cytaRia
         {
             ExceptionDispatchInfo.Capture(exception.InnerException).Throw();
         }
+
+        /// <summary>
+        /// An aggregate of one exception gives that exception; any other exception is returned as it is.
+        /// </summary>
+        public static Exception UnwrapOne(this Exception exception)
+        {
+            return exception is AggregateException aggregate && aggregate.InnerExceptions.Count == 1 ? aggregate.InnerException : exception;
+        }
     }
 }

@@ -1,3 +1,6 @@
+using System;
+using System.Threading.Tasks;
+using NAudio.Wave;
 using SharpAvi.Output;
 
 /// <summary>
@@ -15,5 +18,13 @@ internal sealed class AviRecordingSink
     public AviRecordingSink(AviWriter aviWriter)
     {
         this.aviWriter = aviWriter;
+    }
+
+    /// <summary>
+    /// Adds a PCM audio stream of the given format to the file; the samples are written as blocks.
+    /// </summary>
+    public Func<byte[], int, int, Task> CreateSampleWriter(WaveFormat waveFormat)
+    {
+        return aviWriter.AddAudioStream(waveFormat.Channels, waveFormat.SampleRate, waveFormat.BitsPerSample).WriteBlockAsync;
     }
 }

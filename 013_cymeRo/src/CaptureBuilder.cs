@@ -72,7 +72,7 @@ static class CaptureBuilder
             for (int y = 0; y < positions.GetColumnCount(); y++)
                 array[ x, y ] = FindSource( sources, positions, x, y );
 
-        return PixelGridConverter.hil( array, placement );
+        return PixelGridConverter.Create( array, placement );
     }
 
     static private DeviceSource FindSource( IEnumerable<DeviceSource> sourcesFlattened, FrameSize position )

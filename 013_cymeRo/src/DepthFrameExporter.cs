@@ -50,7 +50,7 @@ internal sealed class DepthFrameExporter : RecordingProcessingTask
         m_sEventsDir = Path.GetDirectoryName(GetDescription());
         m_sEventName = Path.GetFileNameWithoutExtension(GetDescription());
         m_aReader = new FrameReader(new FileStream(GetName(), FileMode.Open, FileAccess.Read, FileShare.Read), true);
-        m_aReader.Initialize(GetFrameSource().GetPlaybackSettings());
+        m_aReader.IsFrameAvailable(GetFrameSource().GetStart());
 
         // Frame numbers in file names are zero-padded to the digit count of FrameCount, e.g. 1500
         // frames gives four digits, so names sort in frame order.
@@ -62,8 +62,8 @@ internal sealed class DepthFrameExporter : RecordingProcessingTask
 
     FrameSlice[] GetRawImagesCache()
     {
-        List<IFrameSourceInfo> aStreams = m_aReader.GetHeader().GetStreams().ToList();
-        List<IChildrenProvider> aStreamsData = m_aReader.GetFrameReader().GetStreamData().ToList();
+        List<IFrameSourceInfo> aStreams = m_aReader.GetRecordingInfo().GetFrameEntries().ToList();
+        List<IChildrenProvider> aStreamsData = m_aReader.GetFrameReader().GetFrameList().ToList();
         // Single throws unless exactly one depth stream exists in the recording.
         IFrameSourceInfo pDepthStream = aStreams.Single(a_pNode => a_pNode.GetFrameInfo() == SensorType.Depth);
         // Stream headers and stream data are matched by position, so the depth stream's index in
@@ -96,7 +96,7 @@ internal sealed class DepthFrameExporter : RecordingProcessingTask
     {
         // Stops once the current sample is past the last frame the source allows, so no files are
         // written beyond that range.
-        if (m_aReader == null || m_aReader.GetFrameData() == null || !m_aReader.GetFrameData().IsReady() || m_aReader.GetFrameData().GetSampleCount() > GetFrameSource().GetLastFrameIndex())
+        if (m_aReader == null || m_aReader.GetFrameData() == null || !m_aReader.GetFrameData().IsReady() || m_aReader.GetFrameData().GetSampleCount() > GetFrameSource().GetEnd())
             return false;
         ITimedDataReader pFrame = m_aReader.GetFrameData();
         for (int i = 0; i < GetFrameIndices().Length; i++)
@@ -109,7 +109,7 @@ internal sealed class DepthFrameExporter : RecordingProcessingTask
         }
         // Frames for the current sample are already written here; this check only decides whether
         // another call should follow.
-        if (!m_aReader.IsOpen() || GetCurrentFrameIndex() > GetFrameSource().GetLastFrameIndex())
+        if (!m_aReader.IsOpen() || GetCurrentFrameIndex() > GetFrameSource().GetEnd())
             return false;
 
         return true;
@@ -264,7 +264,7 @@ internal sealed class DepthFrameExporter : RecordingProcessingTask
 
         public byte[] Background
         {
-            get { return m_pCodec.Background.Data; }
+            get { return m_pCodec.Background.primary; }
         }
 
         public Vector2d[] GetCalibrationTable()

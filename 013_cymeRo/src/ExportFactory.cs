@@ -44,7 +44,7 @@ internal sealed class ExportFactory
         converter.SetStreamLayout(settings.Layout);
         converter.SetCodec(settings.Codec);
         converter.SetQuality(settings.CompressionQuality);
-        converter.SetFrameInterval(settings.VideoInterval);
+        converter.SetFrameSource(settings.VideoInterval);
         return converter;
     }
 
@@ -58,7 +58,7 @@ internal sealed class ExportFactory
         converter.SetDisplayName(settings.InputFileName);
         converter.SetDescription(settings.OutputFileName);
 
-        converter.SetFrameInterval(settings.VideoInterval);
+        converter.SetFrameSource(settings.VideoInterval);
         return converter;
     }
 
@@ -68,7 +68,7 @@ internal sealed class ExportFactory
         converter.SetDisplayName(settings.InputFileName);
         converter.SetDescription(settings.OutputFileName);
 
-        converter.SetFrameInterval(settings.VideoInterval);
+        converter.SetFrameSource(settings.VideoInterval);
         // Depth export writes only the cameras the user selected, so the indices must be set
         // before the task starts.
         converter.SetFrameIndices(settings.SelectedDepthCameraIndices);

@@ -285,17 +285,17 @@ internal abstract class ProgressTaskBase : IBackgroundTask
 
 	/// <summary>
 	/// Call internal task <see cref="OnStart"/> method, encapsulated with the synchronization mechanism. If the
-	/// task has already left the <see cref="TaskStatus.New"/> state, nothing else happens
+	/// task has already left the <see cref="TaskStatus.Enqueued"/> state, nothing else happens
 	/// </summary>
 	public void Start()
 	{
 		lock (_syncRoot)
 		{
-			EnsureStatus(TaskStatus.New);
+			EnsureStatus(TaskStatus.Enqueued);
 			OnStart();
 			// OnStart may move the task out of New itself, for example to Enqueued. Resources are
 			// then not created and the task is not resumed here.
-			if (Status == TaskStatus.New)
+			if (Status == TaskStatus.Enqueued)
 			{
 				DoCreateResources();
 				OnResume();

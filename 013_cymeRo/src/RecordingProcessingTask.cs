@@ -34,17 +34,17 @@ abstract class RecordingProcessingTask : ProgressTaskBase, IDisposable
         
         if (vd == null) return;
         
-        meanFPS = vd.GetInfo().FramesPerSecond;
+        meanFPS = vd.GetRecordingInfo().FramesPerSecond;
 
         ProcessFrame(vd);
     }
     /// <summary>
-    /// Cancel limits are scaled by the source frame rate, e.g. at 30 fps they are 150 and 90;
-    /// before OnStart has set the rate, both are 0.
+    /// The remaining-time estimate takes five and three seconds of frames at the source frame rate,
+    /// e.g. 150 and 90 at 30 fps; before OnStart has set the rate, both are 0.
     /// </summary>
-    protected sealed override void CodeCancel()
+    protected sealed override void DoCreateResources()
     {
-        Cancel(
+        InitializeDepartureCalculator(
             (int)(5 * meanFPS),
             (int)(3 * meanFPS)
             );

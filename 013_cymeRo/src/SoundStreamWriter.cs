@@ -17,7 +17,7 @@ internal sealed class SoundStreamWriter : RecordingProcessingTask
 
    protected override void ProcessFrame(IFrameSource source)
    {
-      m_Cursor = FrameCursor.Open(source, GetFrameSource().GetStartFrame(), new int?(GetFrameSource().GetEndFrame()));
+      m_Cursor = FrameCursor.Open(source, GetFrameSource().GetStart(), new int?(GetFrameSource().GetEnd()));
       if (m_Cursor == null)
       {
          ErrorMessage = string.Format(EncryptedResourceLoader.GetString(382324611), GetName());

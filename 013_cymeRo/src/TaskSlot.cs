@@ -4,7 +4,7 @@ using cytaRia;
 using cymeRo.Core.Tasks;
 
 /// <summary>
-/// Holds at most one background task; another cannot start until the current one reaches Canceled
+/// Holds at most one background task; another cannot start until the current one reaches Error
 /// or Completed.
 /// </summary>
 internal sealed class TaskSlot
@@ -89,7 +89,7 @@ internal sealed class TaskSlot
         var current = (IBackgroundTask)sender;
         var status = current.Status;
         // Only these final states free the slot; paused or running tasks keep it.
-        if (status == TaskStatus.Canceled || status == TaskStatus.Completed)
+        if (status == TaskStatus.Error || status == TaskStatus.Completed)
         {
             lock (locker)
             {

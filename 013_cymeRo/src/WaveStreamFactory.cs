@@ -13,7 +13,7 @@ internal static class WaveStreamFactory
 	{
 		switch (d)
 		{
-			case SoundFormat.Wav:
+			case SoundFormat.Wave:
 				return CreateWaveFileWriter(a, c);
 			default:
 				throw new System.NotSupportedException(string.Format(EncryptedResourceLoader.GetString(382324678), d));

@@ -143,7 +143,8 @@ namespace cymeRo.Player.ViewModel {
 		}
 
 		public void RunTask(string inputFileName, OptionalGrid videoLayout, int[] selectedDepthCameraIndices, FrameRange videoInterval, string outputFileName, ExportFormat exportFormat, bool silentUI = false) {
-			var task = CurrentModeServices.CreateExportTask(Assembly.GetEntryAssembly().GetInfoVersion().Comments, inputFileName, videoLayout, selectedDepthCameraIndices, videoInterval, outputFileName, exportFormat);
+			// The codec and quality chosen here go with the task (the export refuses a quality of 0).
+			var task = CurrentModeServices.CreateExportTask(inputFileName, videoLayout, selectedDepthCameraIndices, videoInterval, outputFileName, exportFormat, SelectedCodec, CompressionQuality);
 			taskRunner.StartTask(task);
 			Task = new TaskViewModel(task, silentUI);
 		}

@@ -34,6 +34,20 @@ internal sealed partial class PixelGridConverter : IStreamSession2, IReleasable,
    }
 
    /// <summary>
+   /// Tiles the grid's sensors into one image handed to the loader's sink. Every sensor has the size
+   /// of a tile; the image keeps the sensors' format when they share one, else it is 32-bit BGR.
+   /// </summary>
+   public static PixelGridConverter Create( DeviceSource[,] grabbers, IBitmapLoader placement )
+   {
+      int tileWidth = GetNonNullItems( grabbers, s => s.GetSettingsWidth() ).Single();
+      int tileHeight = GetNonNullItems( grabbers, s => s.GetSettingsHeight() ).Single();
+      BitmapFormat[] formats = GetNonNullItems( grabbers, s => s.GetBitmapFormat() );
+      BitmapFormat outputFormat = formats.Length == 1 ? formats[0] : BitmapFormat.Bgr32;
+      BitmapInfo info = new BitmapInfo { Width = tileWidth * grabbers.GetLength( 1 ), Height = tileHeight * grabbers.GetLength( 0 ), Format = outputFormat };
+      return new PixelGridConverter( grabbers, info.Stride, outputFormat, tileHeight, tileWidth, new DoubleBuffer( info ), placement.LoadBitmap( info, null ) );
+   }
+
+   /// <summary>
    /// Sensors are matched by the selector's value, so Distinct drops sensors that map to an equal
    /// value, and OfType skips the null entries of the grid.
    /// </summary>
@@ -317,6 +331,11 @@ internal sealed partial class PixelGridConverter : IStreamSession2, IReleasable,
 
    private sealed partial class CopyConverter : PixelConverter
    {
+      public CopyConverter( int bytesPerRow )
+         : base( bytesPerRow )
+      {
+      }
+
       public override void Convert( byte[] input, int inputOffset, byte[] output, int outputOffset )
       {
          Buffer.BlockCopy( input, inputOffset, output, outputOffset, GetBytesPerPixel() );
@@ -325,7 +344,12 @@ internal sealed partial class PixelGridConverter : IStreamSession2, IReleasable,
 
    private sealed partial class BgrConverter : BufferedConverter
    {
-      private static readonly int inputBytesPerPixel = cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel( cytaRia.Imaging.BitmapFormat.Bgr );
+      private static readonly int inputBytesPerPixel = cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel( cytaRia.Imaging.BitmapFormat.Bgr24 );
+
+      public BgrConverter( int width )
+         : base( width * inputBytesPerPixel, width )
+      {
+      }
 
       protected override int GetInputBytesPerPixel()
       {
@@ -362,11 +386,11 @@ internal sealed partial class PixelGridConverter : IStreamSession2, IReleasable,
             // copies one row unchanged.
             return new CopyConverter( GetBytesPerRow( width, inputFormat ) );
          }
-         if( inputFormat == BitmapFormat.Rgb )
+         if( inputFormat == BitmapFormat.Rgb24 )
          {
             return new RgbConverter( width );
          }
-         if( inputFormat == BitmapFormat.Bgr )
+         if( inputFormat == BitmapFormat.Bgr24 )
          {
             return new BgrConverter( width );
          }
@@ -406,11 +430,32 @@ internal sealed partial class PixelGridConverter : IStreamSession2, IReleasable,
       {
          Monitor.Exit( monitor );
       }
+
+      public void Subscribe( Action<byte[]> handler )
+      {
+         lock( monitor )
+         {
+            handler( output );
+         }
+      }
+
+      public void Clear()
+      {
+         lock( monitor )
+         {
+            Array.Clear( output, 0, output.Length );
+         }
+      }
    }
 
    private sealed partial class RgbConverter : BufferedConverter
    {
-      private static readonly int inputBytesPerPixel = cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel( cytaRia.Imaging.BitmapFormat.Rgb );
+      private static readonly int inputBytesPerPixel = cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel( cytaRia.Imaging.BitmapFormat.Rgb24 );
+
+      public RgbConverter( int width )
+         : base( width * inputBytesPerPixel, width )
+      {
+      }
 
       protected override int GetInputBytesPerPixel()
       {

@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using cytaRia;
+using cymeRo.Core.Player.Export;
+using cymeRo.Core.Tasks;
+using cymeRo.ViewModel;
+using NAudio.Wave;
+using SharpAvi;
+using Xunit;
+
+namespace cymeRo.Tests.Player
+{
+    public class ExportTests : IDisposable
+    {
+        readonly string folder = Path.Combine(Path.GetTempPath(), "player-export-" + Guid.NewGuid().ToString("N"));
+
+        public ExportTests()
+        {
+            Directory.CreateDirectory(folder);
+            ServiceLocator.Register(new CodecFactory(null));
+        }
+
+        public void Dispose() => Directory.Delete(folder, true);
+
+        IBackgroundTask Export(string input, ExportFormat format, string output, int frames)
+        {
+            // The colour track is the second segment's only sensor.
+            var layout = OptionalGrid.FromSequence(new[] { new FrameSize(1, 0) });
+            return CurrentModeServices.CreateExportTask(input, layout, new[] { 0 }, new FrameRange(0, frames - 1), output, format, CodecIds.Uncompressed, 70);
+        }
+
+        [Fact]
+        public void ColourTrackExportsToAvi()
+        {
+            string input = TestRecording.Write(Path.Combine(folder, "in.rec"), 4, true);
+            string output = Path.Combine(folder, "out.avi");
+            var task = TestRecording.Run(Export(input, ExportFormat.Avi, output, 4));
+            Assert.Equal(TaskStatus.Completed, task.Status);
+
+            using (var reader = new BinaryReader(File.OpenRead(output)))
+            {
+                Assert.Equal("RIFF", Encoding.ASCII.GetString(reader.ReadBytes(4)));
+                Assert.Equal(reader.BaseStream.Length - 8, reader.ReadUInt32());
+                Assert.Equal("AVI LIST", Encoding.ASCII.GetString(reader.ReadBytes(8)));
+                reader.ReadBytes(4);
+                Assert.Equal("hdrlavih", Encoding.ASCII.GetString(reader.ReadBytes(8)));
+                reader.ReadBytes(4 + 16);
+                Assert.Equal(4u, reader.ReadUInt32());   // frames
+                reader.ReadUInt32();
+                Assert.Equal(2u, reader.ReadUInt32());   // streams: the colour track and the sound
+                reader.ReadUInt32();
+                Assert.Equal(TestRecording.Width, reader.ReadInt32());
+                Assert.Equal(TestRecording.Height, reader.ReadInt32());
+            }
+        }
+
+        [Fact]
+        public void SoundTrackExportsToWave()
+        {
+            string input = TestRecording.Write(Path.Combine(folder, "in.rec"), 3, true);
+            string output = Path.Combine(folder, "out.wav");
+            var task = TestRecording.Run(Export(input, ExportFormat.Wave, output, 3));
+            Assert.Equal(TaskStatus.Completed, task.Status);
+
+            using (var wave = new WaveFileReader(output))
+            {
+                Assert.Equal(new WaveFormat(48000, 16, 2), wave.WaveFormat);
+                Assert.Equal(3 * TestRecording.SoundBytesPerFrame / 4, wave.SampleCount);
+            }
+        }
+
+        [Fact]
+        public void CancelledExportStopsAndRemovesItsFile()
+        {
+            string input = TestRecording.Write(Path.Combine(folder, "in.rec"), 400, true);
+            string output = Path.Combine(folder, "out.avi");
+            var task = TestRecording.Run(Export(input, ExportFormat.Avi, output, 400), running => running.Cancel());
+            Assert.Equal(TaskStatus.Error, task.Status);
+            Assert.True(task.Progress < 1);
+            Assert.False(File.Exists(output));
+        }
+    }
+}
