@@ -23,7 +23,7 @@ sealed class AudioOutputSource : IStreamFactory, IDisposable
             // Stays empty if the queued action never runs, so callers get no devices rather than
             // null.
             var devices = new string[0];
-            dispatchQueue.Do(() =>
+            dispatchQueue.Invoke(() =>
             {
                 var n = WaveOut.DeviceCount;
                 devices = new string[n];
@@ -44,7 +44,7 @@ sealed class AudioOutputSource : IStreamFactory, IDisposable
         deviceNumber = value;
     }
 
-    public IAudioSource CreateQueuedStream(int width, int height, int frequency)
+    public IAudioSource OpenStream(int width, int height, int frequency)
     {
         var provider = new RingBufferWaveProvider(width, height, frequency, false);
         // The device number is read once here, so later changes to the position do not move

@@ -37,9 +37,9 @@ internal sealed class AudioPlayer
     private WaveOutEvent InitWaveOut(int outputDeviceIndex)
     {
         WaveOutEvent output = null;
-        // The local is captured by the lambda; the returned value is only set if dup has run the
+        // The local is captured by the lambda; the returned value is only set if Invoke has run the
         // delegate before returning.
-        this.threadpool.dup(() =>
+        this.threadpool.Invoke(() =>
         {
             output = new WaveOutEvent()
             {
@@ -91,7 +91,7 @@ internal sealed class AudioPlayer
     public void Finish()
     {
         // Playback starts on the queue's thread, the same thread that created the device.
-        this.threadpool.dup(() => this.waveOut.Play());
+        this.threadpool.Invoke(() => this.waveOut.Play());
     }
 
     /// <summary>
@@ -102,7 +102,7 @@ internal sealed class AudioPlayer
     {
         // Disposal goes through the same queue, so it is ordered after any Play or position query
         // posted earlier.
-        this.threadpool.dup(() => this.waveOut.Dispose());
+        this.threadpool.Invoke(() => this.waveOut.Dispose());
     }
 
     public int GetBitsPerSample()
@@ -117,7 +117,7 @@ internal sealed class AudioPlayer
         return (double)this.pcmBuffer.GetBufferLength() / this.pcmBuffer.GetCapacity();
     }
 
-    public int GetBufferedBytes()
+    public int GetSampleRate()
     {
         return this.pcmBuffer.GetBufferedBytes();
     }
@@ -151,7 +151,7 @@ internal sealed class AudioPlayer
         long position = 0;
         // The device position is read on the queue's thread; zero is returned if the delegate does
         // not run.
-        this.threadpool.dup(() => position = this.waveOut.GetPosition());
+        this.threadpool.Invoke(() => position = this.waveOut.GetPosition());
         return (position);
     }
 

@@ -160,4 +160,94 @@ internal sealed partial class RingBufferWaveProvider : IWaveProvider
     {
         System.Buffer.BlockCopy(soundBuffer, inOff, this.buffer, index, count);
     }
+
+    // The two members below are taken from the older twin, 025's ellaZa.WpfTools.WaveProvider
+    // (CopyToReadBuffer, FillCyclicBufferBackward).
+
+    /// <summary>
+    /// Copies buffered bytes out, scaled by the volume read once per call. Volumes 0 and 1 work for
+    /// any sample width; other volumes support only 8- and 16-bit samples.
+    /// </summary>
+    private unsafe void CheckedCopy(Int32 index, Byte[] targetBuffer, Int32 targetOffset, Int32 count)
+    {
+        var vol = this.volume;
+        if (vol == 0)
+        {
+            Array.Clear(targetBuffer, targetOffset, count);
+            return;
+        }
+        if (vol == 1)
+        {
+            System.Buffer.BlockCopy(this.buffer, index, targetBuffer, targetOffset, count);
+            return;
+        }
+        fixed (byte* pCyclicBuffer = this.buffer)
+        fixed (byte* pBuffer = targetBuffer)
+        {
+            var pSrc = pCyclicBuffer + index;
+            var pSrcEnd = pSrc + count;
+            var pDst = pBuffer + targetOffset;
+            switch (this.waveFormat.BitsPerSample / 8)
+            {
+                case 1:
+                    var pSrc8 = (sbyte*)pSrc;
+                    var pDst8 = (sbyte*)pDst;
+                    while (pSrc8 < pSrcEnd)
+                        *pDst8++ = (sbyte)((*pSrc8++) * vol);
+                    break;
+                case 2:
+                    var pSrc16 = (short*)pSrc;
+                    var pDst16 = (short*)pDst;
+                    while (pSrc16 < pSrcEnd)
+                        *pDst16++ = (short)((*pSrc16++) * vol);
+                    break;
+                default:
+                    throw new NotSupportedException();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Writes whole sample frames from the chunk's last to its first, so backward playback sounds
+    /// backward; the bytes inside a frame keep their order. Frame sizes other than 1, 2, 4 or 8
+    /// bytes throw.
+    /// </summary>
+    private unsafe void AmplifyWrite(Byte[] soundBuffer, Int32 inOff, Int32 count, Int32 index)
+    {
+        int frameSize = this.waveFormat.Channels * this.waveFormat.BitsPerSample / 8;
+        fixed (byte* pData = soundBuffer)
+        fixed (byte* pCyclicBuffer = this.buffer)
+        {
+            byte* pSrcFirst = pData + inOff;
+            byte* pSrc = pSrcFirst + count - frameSize;
+            byte* pDst = pCyclicBuffer + index;
+            switch (frameSize)
+            {
+                case 1:
+                    while (pSrc >= pSrcFirst)
+                        *pDst++ = *pSrc--;
+                    break;
+                case 2:
+                    var pSrc16 = (ushort*)pSrc;
+                    var pDst16 = (ushort*)pDst;
+                    while (pSrc16 >= pSrcFirst)
+                        *pDst16++ = *pSrc16--;
+                    break;
+                case 4:
+                    var pSrc32 = (uint*)pSrc;
+                    var pDst32 = (uint*)pDst;
+                    while (pSrc32 >= pSrcFirst)
+                        *pDst32++ = *pSrc32--;
+                    break;
+                case 8:
+                    var pSrc64 = (ulong*)pSrc;
+                    var pDst64 = (ulong*)pDst;
+                    while (pSrc64 >= pSrcFirst)
+                        *pDst64++ = *pSrc64--;
+                    break;
+                default:
+                    throw new NotSupportedException();
+            }
+        }
+    }
 }

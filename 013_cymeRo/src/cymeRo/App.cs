@@ -23,6 +23,8 @@ namespace cymeRo
             ServiceLocator.Register<IAppInfo>(new BuildInfo());
             ServiceLocator.Register(new AssemblyResolver(AppDomain.CurrentDomain));
             ServiceLocator.Register(new EventBus());
+            // The player's sound output.
+            ServiceLocator.Register<IStreamFactory>(new AudioOutputSource());
 
             // The window manager's callback leaves the active module; the view model is created
             // after the services that its modules look up.

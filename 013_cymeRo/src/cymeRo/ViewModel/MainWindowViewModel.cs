@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using cytaRia;
 using cymeRo.BusEvents;
+using cymeRo.Player.ViewModel;
 using zensaNix;
 using zensaNix.PowerManagement;
 
@@ -22,12 +23,15 @@ namespace cymeRo.ViewModel
         {
             // Each module is created here and listed in the stack; the first one listed is entered
             // first.
-            moduleStack = new ModuleStack();
+            Player = new PlayerViewModel();
+            moduleStack = new ModuleStack(Player);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
 
         public ReadOnlyCollection<IActivationState> Modules => moduleStack.Modules;
+
+        public PlayerViewModel Player { get; }
 
         /// <summary>
         /// Setting a module that is on the stack unwinds back to it; any other module is entered
@@ -37,6 +41,15 @@ namespace cymeRo.ViewModel
         {
             get { return (ModuleViewModelBase)moduleStack.ActiveModule; }
             set { moduleStack.ActiveModule = value; }
+        }
+
+        /// <summary>
+        /// Opens the recording in the player and shows the player.
+        /// </summary>
+        public void OpenInPlayer(string fileName)
+        {
+            Player.OpenFile(fileName);
+            ActiveModule = Player;
         }
 
         /// <summary>

@@ -216,7 +216,7 @@ namespace cymeRo.ViewModel
 			get
 			{
 				if (this.Player == null) { return false; }
-				return this.Player.GetState() == PlayState.Forward;
+				return this.Player.GetState() == PlayState.Playing;
 			}
 		}
 
@@ -225,7 +225,7 @@ namespace cymeRo.ViewModel
 			get
 			{
 				if (this.Player == null) { return false; }
-				return this.Player.GetState() == PlayState.Backward;
+				return this.Player.GetState() == PlayState.Recording;
 			}
 		}
 
@@ -379,7 +379,7 @@ namespace cymeRo.ViewModel
 			{
 				return;
 			}
-			if (this.Player.GetState() == PlayState.Forward)
+			if (this.Player.GetState() == PlayState.Playing)
 			{
 				this.Player.Stop();
 				return;
@@ -399,7 +399,7 @@ namespace cymeRo.ViewModel
 			{
 				return;
 			}
-			if (this.Player.GetState() == PlayState.Backward)
+			if (this.Player.GetState() == PlayState.Recording)
 			{
 				this.Player.Stop();
 				return;
@@ -430,7 +430,7 @@ namespace cymeRo.ViewModel
 		{
 			// Starting playback from code while already playing in either direction is rejected
 			// instead of being toggled, unlike the command handlers.
-			if (this.Player.GetState() == PlayState.Forward || this.Player.GetState() == PlayState.Backward)
+			if (this.Player.GetState() == PlayState.Playing || this.Player.GetState() == PlayState.Recording)
 			{
 				throw new ApplicationException(LocalizedStrings3.LocalizedText093());
 			}
@@ -450,7 +450,7 @@ namespace cymeRo.ViewModel
 		public void Pause()
 		{
 			this.EnsureVideoOpened();
-			if (this.Player.GetState() == PlayState.Forward || this.Player.GetState() == PlayState.Backward)
+			if (this.Player.GetState() == PlayState.Playing || this.Player.GetState() == PlayState.Recording)
 			{
 				this.Player.Stop();
 			}
@@ -540,10 +540,10 @@ namespace cymeRo.ViewModel
 				this.Player.FrameIndex = frameIndex;
 			    switch (prevState)
 			    {
-			        case PlayState.Forward:
+			        case PlayState.Playing:
 			            this.Player.Play();
 			            break;
-			        case PlayState.Backward:
+			        case PlayState.Recording:
 			            this.Player.Pause();
 			            break;
 			    }
