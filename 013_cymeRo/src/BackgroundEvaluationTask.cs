@@ -141,7 +141,7 @@ internal sealed class BackgroundEvaluationTask : ProgressTaskBase, IDisposable
 		{
 			// Reads the frame just before the range; its earliest timestamp among the kept
 			// positions becomes the zero point for written durations, e.g. start 10 reads frame 9.
-			if (!_inputRecording.SeekFrame(_boundaries.GetStart() - 1))
+			if (!_inputRecording.IsFrameAvailable(_boundaries.GetStart() - 1))
 			{
 				ErrorMessage = String.Format(EncryptedResourceLoader.GetString(382320922), _boundaries.GetStart() - 1);
 				return false;
@@ -354,7 +354,7 @@ internal sealed class BackgroundEvaluationTask : ProgressTaskBase, IDisposable
 		{
 			if (instance.CancellationPending)
 				return;
-			_inputRecording.SeekFrame(frame);
+			_inputRecording.IsFrameAvailable(frame);
 
 			ProcessCurrentFrame();
 
@@ -374,7 +374,7 @@ internal sealed class BackgroundEvaluationTask : ProgressTaskBase, IDisposable
 				StageFrame position = _wbPlanes[plane][sensor];
 				int width;
 				int height;
-				_inputRecording.GetFrameData().GetFrameSize(position.GetStage(), position.GetFrame(), out width, out height);
+				_inputRecording.GetFrameData().GetRange(position.GetStage(), position.GetFrame(), out width, out height);
 				// The sensor index within the plane, not the recording's frame index, is the
 				// output slot.
 				_outputStream.WriteFrameBytes(sensor, _inputRecording.GetFrameData().GetRawData(), height, width);
@@ -444,10 +444,10 @@ internal sealed class BackgroundEvaluationTask : ProgressTaskBase, IDisposable
 		}
 	}
 
-	protected override void InitProgress()
+	protected override void DoCreateResources()
 	{
 		// Arguments are five and three seconds' worth of frames at the recording's frame rate.
-		InitProgress(
+		InitializeDepartureCalculator(
 			(int)(5d * _inputRecording.GetRecordingInfo().FramesPerSecond),
 			(int)(3d * _inputRecording.GetRecordingInfo().FramesPerSecond));
 	}

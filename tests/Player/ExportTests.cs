@@ -71,6 +71,31 @@ namespace cymeRo.Tests.Player
             }
         }
 
+        /// <summary>
+        /// The player's edit: a copy keeping the colour track over frames 1 to 3.
+        /// </summary>
+        [Fact]
+        public void EditKeepsTheChosenTrackAndFrames()
+        {
+            string input = TestRecording.Write(Path.Combine(folder, "in.rec"), 5, true);
+            string output = Path.Combine(folder, "edited.rec");
+            var task = new BackgroundEvaluationTask();
+            task.SetDisplayName(input);
+            task.SetDescription(output);
+            task.SetFrames(new[] { new BackgroundEvaluationTask.StageFrame(1, 0) });
+            task.SetFrameRange(new FrameRange(1, 3));
+            Assert.Equal(TaskStatus.Completed, TestRecording.Run(task).Status);
+
+            using (var reader = new FrameReader(File.OpenRead(output), true))
+            {
+                Assert.Equal(3, reader.FrameCount);
+                Assert.Equal(new[] { SensorType.Color }, reader.GetRecordingInfo().GetFrameEntries().Select(e => e.GetFrameInfo()).ToArray());
+                Assert.True(reader.IsFrameAvailable(2));
+                // Its third frame is the recording's fourth (times count from the frame before the range, here 0).
+                Assert.Equal(TimeSpan.FromMilliseconds(120), reader.GetFrameData().GetTimestamp(0, 0));
+            }
+        }
+
         [Fact]
         public void CancelledExportStopsAndRemovesItsFile()
         {

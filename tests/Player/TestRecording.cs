@@ -93,7 +93,8 @@ namespace cymeRo.Tests.Player
         }
 
         /// <summary>
-        /// Starts the task as the export view model does, through a task slot, and waits until it has ended.
+        /// Starts the task as the export view model does, through a task slot, and waits until it has ended;
+        /// onceRunning is called as the task reports that it runs.
         /// </summary>
         public static IBackgroundTask Run(IBackgroundTask task, Action<IBackgroundTask> onceRunning = null)
         {
@@ -104,10 +105,13 @@ namespace cymeRo.Tests.Player
                 if (task.Status == TaskStatus.Completed || task.Status == TaskStatus.Error)
                     ended.Set();
                 else if (task.Status == TaskStatus.InProgress && onceRunning != null && Interlocked.Exchange(ref running, 1) == 0)
-                    ThreadPool.QueueUserWorkItem(state => onceRunning(task));
+                    onceRunning(task);
             });
             new TaskSlot().StartTask(task);
             Assert.True(ended.Wait(TimeSpan.FromSeconds(30)));
+            // An ended task refuses to be cancelled; the refusal waits for the task's lock, held until the
+            // status change has disposed the task and closed its files.
+            Assert.Throws<InvalidOperationException>(() => task.Cancel());
             return task;
         }
     }

@@ -189,7 +189,7 @@ namespace cymeRo.ViewModel
       {
          var videoFactory = ServiceLocator.GetRequiredService<IVideoPanelChannelFactory>();
          
-         VideoRotation rotation = VideoRotation.Rotate0;
+         VideoRotation rotation = VideoRotation.None;
          // Tracks with Agv settings are preferred as the primary channel; the others are used as
          // the secondary channel.
          var firstColorChannel = channels.OfType<DeviceSource>().Where(vc => vc.HasAgvSettings()).FirstOrDefault();

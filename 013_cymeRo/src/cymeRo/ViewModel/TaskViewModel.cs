@@ -41,7 +41,7 @@ namespace cymeRo.ViewModel
 
         public string OutputFileName => Task.GetDescription();
 
-        public bool HasBeenStarted => Task.Status != TaskStatus.Idle;
+        public bool HasBeenStarted => Task.Status != TaskStatus.Enqueued;
 
         public bool IsRunning => Task.Status == TaskStatus.InProgress;
 

@@ -145,8 +145,9 @@ namespace cymeRo.Player.ViewModel {
 		public void RunTask(string inputFileName, OptionalGrid videoLayout, int[] selectedDepthCameraIndices, FrameRange videoInterval, string outputFileName, ExportFormat exportFormat, bool silentUI = false) {
 			// The codec and quality chosen here go with the task (the export refuses a quality of 0).
 			var task = CurrentModeServices.CreateExportTask(inputFileName, videoLayout, selectedDepthCameraIndices, videoInterval, outputFileName, exportFormat, SelectedCodec, CompressionQuality);
+			task.AddStatusChangedHandler(Task_StatusUpdated);
 			taskRunner.StartTask(task);
-			Task = new TaskViewModel(task, silentUI);
+			Task = new TaskViewModel(task) { SilentUI = silentUI };
 		}
 
 		void Task_StatusUpdated(object sender, EventArgs e) {
