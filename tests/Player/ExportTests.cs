@@ -24,19 +24,26 @@ namespace cymeRo.Tests.Player
 
         public void Dispose() => Directory.Delete(folder, true);
 
-        IBackgroundTask Export(string input, ExportFormat format, string output, int frames)
+        /// <summary>
+        /// The colour tracks follow the depth track, one sensor per segment, side by side in the video.
+        /// </summary>
+        IBackgroundTask Export(string input, ExportFormat format, string output, int frames, int colourTracks = 1)
         {
-            // The colour track is the second segment's only sensor.
-            var layout = OptionalGrid.FromSequence(new[] { new FrameSize(1, 0) });
+            var layout = OptionalGrid.FillGrid(Enumerable.Range(1, colourTracks).Select(segment => new FrameSize(segment, 0)).ToArray(), 1, colourTracks);
             return CurrentModeServices.CreateExportTask(input, layout, new[] { 0 }, new FrameRange(0, frames - 1), output, format, CodecIds.Uncompressed, 70);
         }
 
-        [Fact]
-        public void ColourTrackExportsToAvi()
+        /// <summary>
+        /// One track is written as it is, two are tiled into one picture.
+        /// </summary>
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void ColourTracksExportToAvi(int colourTracks)
         {
-            string input = TestRecording.Write(Path.Combine(folder, "in.rec"), 4, true);
+            string input = TestRecording.Write(Path.Combine(folder, "in.rec"), 4, true, colourTracks);
             string output = Path.Combine(folder, "out.avi");
-            var task = TestRecording.Run(Export(input, ExportFormat.Avi, output, 4));
+            var task = TestRecording.Run(Export(input, ExportFormat.Avi, output, 4, colourTracks));
             Assert.Equal(TaskStatus.Completed, task.Status);
 
             using (var reader = new BinaryReader(File.OpenRead(output)))
@@ -47,11 +54,11 @@ namespace cymeRo.Tests.Player
                 reader.ReadBytes(4);
                 Assert.Equal("hdrlavih", Encoding.ASCII.GetString(reader.ReadBytes(8)));
                 reader.ReadBytes(4 + 16);
-                Assert.Equal(4u, reader.ReadUInt32());   // frames
+                Assert.Equal(4, reader.ReadInt32());     // frames
                 reader.ReadUInt32();
-                Assert.Equal(2u, reader.ReadUInt32());   // streams: the colour track and the sound
+                Assert.Equal(2u, reader.ReadUInt32());   // streams: the video and the sound
                 reader.ReadUInt32();
-                Assert.Equal(TestRecording.Width, reader.ReadInt32());
+                Assert.Equal(TestRecording.Width * colourTracks, reader.ReadInt32());
                 Assert.Equal(TestRecording.Height, reader.ReadInt32());
             }
         }

@@ -10,8 +10,8 @@ using Xunit;
 namespace cymeRo.Tests.Player
 {
     /// <summary>
-    /// A recording written as CompositeFrameRecorder has it written: a depth track (LZ4, with a background), a raw
-    /// Bayer colour track and, when asked, a sound track (16-bit stereo at 48 kHz).
+    /// A recording written as CompositeFrameRecorder has it written: a depth track (LZ4, with a background), raw
+    /// Bayer colour tracks and, when asked, a sound track (16-bit stereo at 48 kHz).
     /// </summary>
     static class TestRecording
     {
@@ -32,7 +32,7 @@ namespace cymeRo.Tests.Player
             }
         }
 
-        public static string Write(string path, int frames, bool withSound)
+        public static string Write(string path, int frames, bool withSound, int colourTracks = 1)
         {
             var depth = new DepthCalibrationState { Background = new PixelBufferPair(new byte[Width * Height * 2], null) };
             depth.SetWidth(Width);
@@ -45,7 +45,9 @@ namespace cymeRo.Tests.Player
             sound.SetDepth(2);
             sound.SetWidth(2);
             sound.SetHeight(48000);
-            var tracks = new List<ISensorDevice> { new BackgroundFrameEncoder(true, depth), new VideoSource2(false, bayer) };
+            var tracks = new List<ISensorDevice> { new BackgroundFrameEncoder(true, depth) };
+            for (int c = 0; c < colourTracks; c++)
+                tracks.Add(new VideoSource2(false, bayer));
             if (withSound)
                 tracks.Add(new UncompressedSoundCodec(sound));
 
