@@ -293,7 +293,7 @@ internal abstract class ProgressTaskBase : IBackgroundTask
 		{
 			EnsureStatus(TaskStatus.Enqueued);
 			OnStart();
-			// OnStart may move the task out of New itself, for example to Enqueued. Resources are
+			// OnStart may move the task out of Enqueued itself, for example to Error. Resources are
 			// then not created and the task is not resumed here.
 			if (Status == TaskStatus.Enqueued)
 			{

@@ -16,8 +16,9 @@ namespace cymeRo.Tests.Kinect4Azure
 {
     /// <summary>
     /// Through K4AVideoSourceProvider.Instance as the program creates it, over the stand-in's simulated device.
-    /// One class: the device is opened by one handle at a time.
+    /// One class: the device is opened by one handle at a time (the converter's tests, which record through it, share its collection).
     /// </summary>
+    [Collection("K4A device")]
     public class K4ATests
     {
         private static readonly IVideoSourceProvider Provider = K4AVideoSourceProvider.Instance;
@@ -176,7 +177,7 @@ namespace cymeRo.Tests.Kinect4Azure
                 {
                     var config = new DeviceConfiguration { DepthMode = DepthMode.NarrowView2x2Binned, ColorResolution = ColorResolution.R720p, ColorFormat = colorFormat, CameraFps = FrameRate.Thirty };
                     device.StartCameras(config);
-                    using (var recorder = new Recorder(path, device, config))
+                    using (var recorder = new K4AdotNet.Record.Recorder(path, device, config))
                     {
                         recorder.WriteHeader();
                         var written = 0;
