@@ -15,24 +15,12 @@ namespace cymeRo.Player.ViewModel
     internal sealed partial class PlayerViewModel
     {
         private ScreenManager screenManager;
-        private readonly ExportViewModel export = new ExportViewModel();
-        private readonly EditViewModel edit = new EditViewModel();
         private DelegateCommand exportCommand;
         private DelegateCommand saveSelectedCommand;
 
         public ScreenManager ScreenManager
         {
             get { return screenManager; }
-        }
-
-        public ExportViewModel Export
-        {
-            get { return export; }
-        }
-
-        public EditViewModel Edit
-        {
-            get { return edit; }
         }
 
         /// <summary>

@@ -15,6 +15,8 @@ namespace cymeRo.Player.ViewModel
     internal sealed partial class PlayerViewModel : ModuleViewModelBase, IDisposable
     {
         private readonly PlaybackController playbackController = new PlaybackController();
+        private readonly ExportViewModel export = new ExportViewModel();
+        private readonly EditViewModel edit = new EditViewModel();
         private IFrameSource reader;
         private FramePlayer player;
         private string fileName;
@@ -34,6 +36,16 @@ namespace cymeRo.Player.ViewModel
         public PlaybackController PlaybackController
         {
             get { return playbackController; }
+        }
+
+        public ExportViewModel Export
+        {
+            get { return export; }
+        }
+
+        public EditViewModel Edit
+        {
+            get { return edit; }
         }
 
         public bool IsPlayTabSelected
@@ -127,7 +139,7 @@ namespace cymeRo.Player.ViewModel
         }
 
         /// <summary>
-        /// The screens, export and edit parts (PlayerViewModel.Parts.cs) are created here.
+        /// The screens and the export and edit commands (PlayerViewModel.Parts.cs) are created here.
         /// </summary>
         partial void CreateParts();
 
