@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using cytaRia;
 using cymeRo.BusEvents;
+using cymeRo.Player.ViewModel;
 using cymeRo.VideoConversion.ViewModel;
 using zensaNix;
 using zensaNix.PowerManagement;
@@ -27,7 +28,8 @@ namespace cymeRo.ViewModel
             // Each module is created here and listed in the stack; the first one listed is entered
             // first.
             videoConverter = new VideoConverterViewModel();
-            moduleStack = new ModuleStack(videoConverter);
+            Player = new PlayerViewModel();
+            moduleStack = new ModuleStack(videoConverter, Player);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
@@ -35,6 +37,8 @@ namespace cymeRo.ViewModel
         public ReadOnlyCollection<IActivationState> Modules => moduleStack.Modules;
 
         public VideoConverterViewModel VideoConverter => videoConverter;
+
+        public PlayerViewModel Player { get; }
 
         /// <summary>
         /// Setting a module that is on the stack unwinds back to it; any other module is entered
@@ -118,6 +122,15 @@ namespace cymeRo.ViewModel
         }
 
         /// <summary>
+        /// Opens the recording in the player, which becomes the active module.
+        /// </summary>
+        public void SetReadOnly(string path, bool isReadOnly)
+        {
+            Player.OpenFile(path);
+            ActiveModule = Player;
+        }
+
+        /// <summary>
         /// Shows the file in its folder.
         /// </summary>
         public void OpenFolder(string path)
@@ -127,7 +140,6 @@ namespace cymeRo.ViewModel
 
         // The operations below hand on to modules that are not built yet.
 
-        public void SetReadOnly(string path, bool isReadOnly) => throw new NotImplementedException(); // plays the file: [player]
 
         public void Flush() => throw new NotImplementedException(); // enters the recorder: [recorder]
 
