@@ -221,6 +221,15 @@ namespace cymeRo.ViewModel
         }
 
         /// <summary>
+        /// Would run a device model's pairing again with administrator rights; no gyro provider asks
+        /// for that (none calls the function the pairing wizard hands it), so it is never done.
+        /// </summary>
+        public bool IsLocked(string deviceModelName)
+        {
+            return false;
+        }
+
+        /// <summary>
         /// Opens a web page in the browser.
         /// </summary>
         public void OpenUri(Uri uri)
@@ -235,7 +244,6 @@ namespace cymeRo.ViewModel
 
         public void Clear() => throw new NotImplementedException(); // restarts the program after a camera type change: [recorder]
 
-        public bool IsLocked(string path) => throw new NotImplementedException(); // whether a device model is in use: the home page's pairing
 
         public void Close() => throw new NotImplementedException(); // no caller yet
 
