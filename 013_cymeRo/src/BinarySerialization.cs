@@ -386,7 +386,7 @@ internal static class BinarySerialization
         }
         for (int i = default; i < array.Length; ++i)
         {
-            array[i] = reader.ReadTimeSpan();
+            array[i] = ReadTimeSpan(reader);
         }
     }
 

@@ -10,7 +10,7 @@ using cymeRo.Base.Statistics;
 using cymeRo.Base.VideoSource;
 using cymeRo.Recorder;
 using cymeRo.Recorder.Bundles;
-using cymeRo.Recorder.Data;
+using cymeRo.Recorder.Rendering;
 
 /// <summary>
 /// Provides a type to automate the process of configuring the device and waiting for the background to be recorded.
@@ -104,7 +104,7 @@ internal sealed class BundleSourceController
   private bool HasWorkingSources()
   {
     if (this.GetBundleInfo() is not null)
-      return this.GetBundleInfo()!.GetVideoSources().Any(x => x.Status != VideoSourceStatus.Failed);
+      return this.GetBundleInfo()!.GetVideoSources().Any(x => x.Status != VideoSourceStatus.Error);
     return false;
   }
 
@@ -167,11 +167,11 @@ internal sealed class BundleSourceController
   {
     // Rendering is kept minimal while the depth sensors update their coordinate mappings in
     // parallel, then raised to real time for capture.
-    this.GetBundleInfo()!.ApplyRenderingRate(RenderingRate.Minimal);
+    this.GetBundleInfo()!.ApplyRenderingRate(RenderingRate.Good);
 
     await this.UpdateCoordinateMappingsAsync().ConfigureAwait(false);
 
-    this.GetBundleInfo()!.ApplyRenderingRate(RenderingRate.Realtime);
+    this.GetBundleInfo()!.ApplyRenderingRate(RenderingRate.Best);
 
     ct.ThrowIfCancellationRequested();
 

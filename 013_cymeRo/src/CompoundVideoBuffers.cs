@@ -86,7 +86,7 @@ internal sealed class CompoundVideoBuffers : IActorDataProvider, IRefreshable2
         return optionalFrames;
     }
 
-    public int GetChannelCount()
+    public int GetActorCount()
     {
         return channelFrames.Length;
     }

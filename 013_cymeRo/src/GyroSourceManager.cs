@@ -36,9 +36,9 @@ internal sealed class GyroSourceManager : IDisposable
 		Array.ForEach(indexStorage, SubscribeToToggleStartStop);
 
 		var trackedState = indexStorage
-			.Where(state => state.GetSource().Status == GyroSourceStatus.Tracked);
+			.Where(state => state.GetSource().Status == GyroSourceStatus.Ready);
 
-		// Only sources already reporting Tracked are started; they start in parallel, so their
+		// Only sources already reporting Ready are started; they start in parallel, so their
 		// start order is not fixed.
 		Parallel.ForEach(trackedState, state => { state.GetSource().StartTracking(); });
 

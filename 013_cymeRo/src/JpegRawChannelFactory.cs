@@ -48,7 +48,7 @@ internal sealed class JpegRawChannelFactory : VideoFormatHandler
 	/// <summary>
 	/// Always throws and reports the channel's format in the message.
 	/// </summary>
-	public override IBackgroundHolder __nfd600cddee7adc07f7d3dd43(ChannelDescriptor channel, PixelBufferPair providerType, string path)
+	public override IBackgroundHolder CreateEncoding(ChannelDescriptor channel, PixelBufferPair providerType, string path)
 	{
 		throw new System.NotSupportedException(string.Format(EncryptedResourceLoader.GetString(382325121), channel.Format));
 	}
@@ -57,8 +57,8 @@ internal sealed class JpegRawChannelFactory : VideoFormatHandler
 	/// Built with no source, no rotation and an empty buffer pair; the output is converted from
 	/// RGB32 to targetFormat.
 	/// </summary>
-	public override IImageSource CreatePipeline(ChannelDescriptor channel, cytaRia.Imaging.BitmapFormat targetFormat = cytaRia.Imaging.BitmapFormat.Undefined)
+	public override IImageSource CreatePipeline(ChannelDescriptor channel, cytaRia.Imaging.BitmapFormat targetFormat = cytaRia.Imaging.BitmapFormat.Unknown)
 	{
-		return new ConvertingBitmapSource(this.CreateCameraSettings(channel, null, VideoRotation.None, null, PixelBufferPair.Empty, false), targetFormat, cytaRia.Imaging.BitmapFormat.RGB32);
+		return new ConvertingBitmapSource(this.CreateCameraSettings(channel, null, VideoRotation.None, null, PixelBufferPair.Empty, false), targetFormat, cytaRia.Imaging.BitmapFormat.Bgr32);
 	}
 }

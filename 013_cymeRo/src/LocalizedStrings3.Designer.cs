@@ -9,6 +9,8 @@
 // with the /str option, or rebuild your VS project.
 [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "15.0.0.0")]
 [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+// The messages live in no resource file here (their text stays hidden), so each one is its hidden key as text, as
+// EncryptedResourceLoader gives it.
 internal sealed class LocalizedStrings3 {
     
     private static global::System.Resources.ResourceManager resourceMan;
@@ -42,387 +44,387 @@ internal sealed class LocalizedStrings3 {
     }
     
     internal static string LocalizedText001() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281153), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281153);
     }
     
     internal static string LocalizedText002() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281185), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281185);
     }
     
     internal static string LocalizedText003() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280971), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280971);
     }
     
     internal static string LocalizedText004() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281001), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281001);
     }
     
     internal static string LocalizedText005() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281055), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281055);
     }
     
     internal static string LocalizedText006() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281076), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281076);
     }
     
     internal static string LocalizedText007() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280853), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280853);
     }
     
     internal static string LocalizedText008() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280889), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280889);
     }
     
     internal static string LocalizedText009() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280898), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280898);
     }
     
     internal static string LocalizedText010() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280937), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280937);
     }
     
     internal static string LocalizedText011() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280705), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280705);
     }
     
     internal static string LocalizedText012() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280752), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280752);
     }
     
     internal static string LocalizedText013() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280810), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280810);
     }
     
     internal static string LocalizedText014() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281605), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281605);
     }
     
     internal static string LocalizedText015() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281663), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281663);
     }
     
     internal static string LocalizedText016() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281687), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281687);
     }
     
     internal static string LocalizedText017() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281719), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281719);
     }
     
     internal static string LocalizedText018() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281498), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281498);
     }
     
     internal static string LocalizedText019() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281506), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281506);
     }
     
     internal static string LocalizedText020() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281541), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281541);
     }
     
     internal static string LocalizedText021() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281574), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281574);
     }
     
     internal static string LocalizedText022() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281375), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281375);
     }
     
     internal static string LocalizedText023() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281401), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281401);
     }
     
     internal static string LocalizedText024() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281408), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281408);
     }
     
     internal static string LocalizedText025() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281446), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281446);
     }
     
     internal static string LocalizedText026() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281228), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281228);
     }
     
     internal static string LocalizedText027() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281253), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281253);
     }
     
     internal static string LocalizedText028() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281288), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281288);
     }
     
     internal static string LocalizedText029() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382281324), resourceCulture);
+        return EncryptedResourceLoader.GetString(382281324);
     }
     
     internal static string LocalizedText030() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280069), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280069);
     }
     
     internal static string LocalizedText031() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280104), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280104);
     }
     
     internal static string LocalizedText032() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280112), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280112);
     }
     
     internal static string LocalizedText033() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280152), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280152);
     }
     
     internal static string LocalizedText034() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280160), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280160);
     }
     
     internal static string LocalizedText035() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279964), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279964);
     }
     
     internal static string LocalizedText036() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279979), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279979);
     }
     
     internal static string LocalizedText037() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280012), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280012);
     }
     
     internal static string LocalizedText038() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280043), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280043);
     }
     
     internal static string LocalizedText039() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279817), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279817);
     }
     
     internal static string LocalizedText040() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279847), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279847);
     }
     
     internal static string LocalizedText041() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279865), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279865);
     }
     
     internal static string LocalizedText042() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279873), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279873);
     }
     
     internal static string LocalizedText043() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279935), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279935);
     }
     
     internal static string LocalizedText044() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279689), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279689);
     }
     
     internal static string LocalizedText045() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279698), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279698);
     }
     
     internal static string LocalizedText046() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279738), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279738);
     }
     
     internal static string LocalizedText047() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279744), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279744);
     }
     
     internal static string LocalizedText048() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279790), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279790);
     }
     
     internal static string LocalizedText049() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382279802), resourceCulture);
+        return EncryptedResourceLoader.GetString(382279802);
     }
     
     internal static string LocalizedText050() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280600), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280600);
     }
     
     internal static string LocalizedText051() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280639), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280639);
     }
     
     internal static string LocalizedText052() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280649), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280649);
     }
     
     internal static string LocalizedText053() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280658), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280658);
     }
     
     internal static string LocalizedText054() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280702), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280702);
     }
     
     internal static string LocalizedText055() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280455), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280455);
     }
     
     internal static string LocalizedText056() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280492), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280492);
     }
     
     internal static string LocalizedText057() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280501), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280501);
     }
     
     internal static string LocalizedText058() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280573), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280573);
     }
     
     internal static string LocalizedText059() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280348), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280348);
     }
     
     internal static string LocalizedText060() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280382), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280382);
     }
     
     internal static string LocalizedText061() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280385), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280385);
     }
     
     internal static string LocalizedText062() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280422), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280422);
     }
     
     internal static string LocalizedText063() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280204), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280204);
     }
     
     internal static string LocalizedText064() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280234), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280234);
     }
     
     internal static string LocalizedText065() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280285), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280285);
     }
     
     internal static string LocalizedText066() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280293), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280293);
     }
     
     internal static string LocalizedText067() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382280306), resourceCulture);
+        return EncryptedResourceLoader.GetString(382280306);
     }
     
     internal static string LocalizedText068() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283161), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283161);
     }
     
     internal static string LocalizedText069() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283214), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283214);
     }
     
     internal static string LocalizedText070() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283226), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283226);
     }
     
     internal static string LocalizedText071() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283236), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283236);
     }
     
     internal static string LocalizedText072() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283017), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283017);
     }
     
     internal static string LocalizedText073() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283054), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283054);
     }
     
     internal static string LocalizedText074() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283066), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283066);
     }
     
     internal static string LocalizedText075() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283076), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283076);
     }
     
     internal static string LocalizedText076() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283106), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283106);
     }
     
     internal static string LocalizedText077() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382282888), resourceCulture);
+        return EncryptedResourceLoader.GetString(382282888);
     }
     
     internal static string LocalizedText078() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382282915), resourceCulture);
+        return EncryptedResourceLoader.GetString(382282915);
     }
     
     internal static string LocalizedText079() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382282953), resourceCulture);
+        return EncryptedResourceLoader.GetString(382282953);
     }
     
     internal static string LocalizedText080() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382282983), resourceCulture);
+        return EncryptedResourceLoader.GetString(382282983);
     }
     
     internal static string LocalizedText081() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382282756), resourceCulture);
+        return EncryptedResourceLoader.GetString(382282756);
     }
     
     internal static string LocalizedText082() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382282785), resourceCulture);
+        return EncryptedResourceLoader.GetString(382282785);
     }
     
     internal static string LocalizedText083() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382282803), resourceCulture);
+        return EncryptedResourceLoader.GetString(382282803);
     }
     
     internal static string LocalizedText084() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382282842), resourceCulture);
+        return EncryptedResourceLoader.GetString(382282842);
     }
     
     internal static string LocalizedText085() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382282849), resourceCulture);
+        return EncryptedResourceLoader.GetString(382282849);
     }
     
     internal static string LocalizedText086() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283675), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283675);
     }
     
     internal static string LocalizedText087() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283685), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283685);
     }
     
     internal static string LocalizedText088() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283697), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283697);
     }
     
     internal static string LocalizedText089() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283739), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283739);
     }
     
     internal static string LocalizedText090() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382323525), resourceCulture);
+        return EncryptedResourceLoader.GetString(382323525);
     }
     
     internal static string LocalizedText091() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283774), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283774);
     }
     
     internal static string LocalizedText092() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283529), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283529);
     }
     
     internal static string LocalizedText093() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283563), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283563);
     }
     
     internal static string LocalizedText094() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283599), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283599);
     }
     
     internal static string LocalizedText095() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283630), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283630);
     }
     
     internal static string LocalizedText096() {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382283633), resourceCulture);
+        return EncryptedResourceLoader.GetString(382283633);
     }
 }
 

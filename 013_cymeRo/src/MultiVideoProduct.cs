@@ -33,7 +33,17 @@ internal sealed class CompoundVideoBuffers2 : IRefreshable2
             colorPlanar = FrameBuffer.CreateArray(colorPlanarSegments);
         if (depthSegments > 0)
             depth = new FrameBuffer(0, depthSegments);
-        __ndaf55d87be30273a00346fe7();
+        Refresh();
+    }
+
+    /// <summary>
+    /// Buffers sized for what the codecs write: the gyro codec's buffer size, the sound codec's
+    /// buffer and the skeleton model's largest frame.
+    /// </summary>
+    public CompoundVideoBuffers2(CompoundVideoMode mode, GyroQuaternionCodec[] gyroCodecs, UncompressedSoundCodec soundCodec, SkeletonCodec[] skeletonCodecs)
+        : this(mode, gyroCodecs.Select(c => c.GetSource().GetCalibrationVersion()), soundCodec?.GetAudioStream().GetMaxHeight() ?? 0,
+            skeletonCodecs?.Select(c => zalleLixSkeletonModels.SkeletonBinaryWriter.GetMaxDataSizeInBytes(c.GetSource().GetSkeletonModel())))
+    {
     }
 
     private bool HasSecondary =>
@@ -84,7 +94,7 @@ internal sealed class CompoundVideoBuffers2 : IRefreshable2
         target.SetValidLength(device.ReadFrameData(source.GetData(), source.GetValidLength(), target.GetData()));
     }
 
-    public void __ndaf55d87be30273a00346fe7()
+    public void Refresh()
     {
         Array.ForEach(primary, b => b.Reset());
         Array.ForEach(secondary, b => b.Reset());
@@ -137,84 +147,5 @@ internal sealed class CompoundVideoBuffers2 : IRefreshable2
         // A negative timestamp means no duration is recorded for that buffer.
         if (buffer.GetTimestamp() >= TimeSpan.Zero)
             writer.RecordFrameDuration(buffer.GetIndex(), buffer.GetTimestamp());
-    }
-}
-
-internal sealed class PipelineFactory : VideoFormatHandler
-{
-    private BayerPattern options;
-
-    public PipelineFactory(BayerPattern options)
-    {
-        SetOptions(options);
-    }
-
-    public BayerPattern GetOptions()
-    {
-        return options;
-    }
-
-    private void SetOptions(BayerPattern value)
-    {
-        options = value;
-    }
-
-    /// <summary>
-    /// These are the compression methods offered for this Bayer format.
-    /// </summary>
-    public override CompressionMethod[] GetCompressionMethods() =>
-        new[] {
-            CompressionMethod.None,
-            CompressionMethod.BackgroundSubtraction,
-            CompressionMethod.Jpeg,
-        };
-
-    public override FrameInfoBase CreateSurface(ChannelDescriptor cd, IVideoSource source,
-        VideoRotation rotation, IDeviceInfo device, PixelBufferPair background, bool havePost = false)
-    {
-        return MakeStatSource(cd, source, rotation, device, background, havePost);
-    }
-
-    private DepthCalibrationData MakeStatSource(ChannelDescriptor cd, IVideoSource source, VideoRotation rotation,
-        IDeviceInfo device, PixelBufferPair background, bool havePost)
-    {
-        var vs = new DepthCalibrationData();
-        vs.SetCalibration(GetOptions());
-        VideoFormatHandler.ApplyChannelSettings(vs, cd, source, rotation, background);
-        return vs;
-    }
-
-    public override IDeviceSession CreateRenderer(ChannelDescriptor cd, IVideoSource source,
-        VideoRotation rotation, IDeviceInfo device, PixelBufferPair background, bool havePost = false)
-    {
-        var vs = MakeStatSource(cd, source, rotation, device, background, havePost);
-        return new VideoSource2(havePost, vs, device);
-    }
-
-    public override IDeviceSession CreateRendererForPlane(ChannelDescriptor cd, IVideoSource source,
-        VideoRotation rotation, IDeviceInfo device, PixelBufferPair background, int planes, IEncoderProvider encoderProvider)
-    {
-        var settings = new CalibrationSettings();
-        settings.SetLimit(planes);
-        settings.SetEnd(GetOptions());
-
-        VideoFormatHandler.ApplyChannelSettings(settings, cd, source, rotation, background);
-        return new BayerJpegEncoder(settings, encoderProvider.GetEncoder(), device);
-    }
-
-    public override IBackgroundHolder __nfd600cddee7adc07f7d3dd43(ChannelDescriptor cd, PixelBufferPair background,
-        string fileName)
-    {
-        return new BackgroundFrameSource(background, cd.Resolution.Width, cd.Resolution.Height, GetOptions());
-    }
-
-    /// <summary>
-    /// This pipeline has no live source, rotation, device or background, so it uses only the
-    /// channel descriptor and the Bayer options.
-    /// </summary>
-    public override IImageSource CreatePipeline(ChannelDescriptor cd, BitmapFormat format = default(BitmapFormat))
-    {
-        var source = MakeStatSource(cd, null, default(VideoRotation), null, PixelBufferPair.Empty, false);
-        return new BayerFrameConverter(source, GetOptions());
     }
 }

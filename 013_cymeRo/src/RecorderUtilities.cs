@@ -16,7 +16,7 @@ static class RecorderUtilities
   while(source.TryDequeue(out item))
   {
    // Each item is refreshed before it goes back to the target queue.
-   item.__ndaf55d87be30273a00346fe7();
+   item.Refresh();
 
    target.Enqueue(item);
   }

@@ -67,7 +67,7 @@ internal sealed class RecordingFactory : VideoFormatHandler
         return new CompositeModuleSource(surface, planeIndex, pipeline, encoderProvider.GetEncoder(), deviceInfo);
     }
 
-    public override IBackgroundHolder CreateBackgroundHolder(ChannelDescriptor primaryChannelDescriptor, PixelBufferPair buffers, string name)
+    public override IBackgroundHolder CreateEncoding(ChannelDescriptor primaryChannelDescriptor, PixelBufferPair buffers, string name)
     {
         // The background holder is sized from the channel's unrotated resolution.
         return new BlockComparer(buffers, primaryChannelDescriptor.Resolution.Width, primaryChannelDescriptor.Resolution.Height, this.Host());

@@ -7,11 +7,16 @@ using zalleLixSkeletonModels;
 
 internal sealed class RecordingFrameConsumer : CompositeFrameConsumerBase<RecordingFrame>
 {
+	public RecordingFrameConsumer(IStreamEndpoint endpoint, cymeRo.Base.VideoSource.CompoundVideoMode videoMode, IEnumerable<zalleLixDepthSensorCalibration.VideoRotation> rotations)
+		: base(videoMode, new RecordingFrameWriter(endpoint, videoMode, rotations), 100)
+	{
+	}
+
 	/// <summary>
 	/// Writes recording frames to a network stream, prefixing the first write after a reset with
 	/// the compound video header.
 	/// </summary>
-	private sealed class RecordingFrameWriter : CompositeFrameConsumerBase<RecordingFrame>.asd, IDisposable
+	private sealed class RecordingFrameWriter : CompositeFrameConsumerBase<RecordingFrame>.IFrameConsumerHost
 	{
 		private readonly IStreamEndpoint endpoint;
 
@@ -34,7 +39,7 @@ internal sealed class RecordingFrameConsumer : CompositeFrameConsumerBase<Record
 		}
 
 
-		public override RecordingStatisticsContainer Statistics
+		public RecordingStatisticsContainer Statistics
 		{
 			get
 			{
@@ -43,7 +48,7 @@ internal sealed class RecordingFrameConsumer : CompositeFrameConsumerBase<Record
 		}
 
 
-		public long GetBytesWritten()
+		public long ReadFrameIndex()
 		{
 			lock (syncRoot)
 			{
@@ -52,7 +57,7 @@ internal sealed class RecordingFrameConsumer : CompositeFrameConsumerBase<Record
 		}
 
 
-		public override RecordingFrame CreateFrame()
+		public RecordingFrame CreateFrame()
 		{
 			return new RecordingFrame(videoMode);
 		}
@@ -63,9 +68,9 @@ internal sealed class RecordingFrameConsumer : CompositeFrameConsumerBase<Record
 		}
 
 
-		public override void ApplyActorData(RecordingFrame frame, IActorDataProvider provider)
+		public void CaptureFrame(RecordingFrame frame, IActorDataProvider provider)
 		{
-			frame.dhc(provider);
+			frame.CopyFrom(provider);
 		}
 
 
@@ -73,7 +78,7 @@ internal sealed class RecordingFrameConsumer : CompositeFrameConsumerBase<Record
 		/// Returns the index of the frame just written, or 0 when no stream exists or the write
 		/// failed.
 		/// </summary>
-		public int WriteFrame(RecordingFrame frame)
+		public int ProcessFrame(RecordingFrame frame)
 		{
 			Stream stream = endpoint.Stream;
 			if (stream == null)
@@ -94,7 +99,7 @@ internal sealed class RecordingFrameConsumer : CompositeFrameConsumerBase<Record
 				{
 					num += headerWriter.Write(stream);
 				}
-				num += frame.dhd(stream);
+				num += frame.WriteTo(stream);
 			}
 			catch (IOException)
 			{
@@ -115,17 +120,17 @@ internal sealed class RecordingFrameConsumer : CompositeFrameConsumerBase<Record
 		}
 
 
-		public void WriteActorHeights(int frame, IEnumerable<ActorHeightData> heights)
+		public void SetActorHeights(int frame, IEnumerable<ActorHeightData> heights)
 		{
 		}
 
 
-		public void WriteActorTPoses(int frame, IEnumerable<ActorTPoseData> poses, int count)
+		public void SetActorTPose(int frame, IEnumerable<ActorTPoseData> poses, int count)
 		{
 		}
 
 
-		public override void ResetState(IChronometer chronometer)
+		public void AttachChronometer(IChronometer chronometer)
 		{
 			lock (syncRoot)
 			{

@@ -55,7 +55,7 @@ sealed class RecordingSession2 : IRecordingSession, IErrorReporting
 
         m_broadcaster = new CompositeFrameBroadcaster(mainStream, compoundVideoMode, videoSources, videoRotations,
             trackingStates, offset, videoScale, bufferSink, endpoint.EndPoint);
-        m_broadcaster.AddStatusHandler(OnStateChanged);
+        m_broadcaster.AddProcessedHandler(OnStateChanged);
         m_broadcaster.SetErrorHandler(OnExceptionThrown);
 
         m_heightSelector = new RecordingFrameConsumer(endpoint, compoundVideoMode, videoRotations);
@@ -78,7 +78,7 @@ sealed class RecordingSession2 : IRecordingSession, IErrorReporting
             Monitor.Enter(m_statePartialLock, ref lockTaken);
 
             // Returns 0 when not recording, so m_recorder is never touched before Activate.
-            return isRecording ? m_recorder.GetBytesSent() : 0;
+            return isRecording ? m_recorder.GetFrameIndex() : 0;
         }
         finally
         {
@@ -91,10 +91,10 @@ sealed class RecordingSession2 : IRecordingSession, IErrorReporting
 
     public double GetElapsedSeconds()
     {
-        var result = m_broadcaster.GetElapsedSeconds();
+        var result = m_broadcaster.GetReadyFrameRatio();
         // Reports whichever clock has run longer, so the elapsed time does not drop when recording
         // starts.
-        var recorderResult = isRecording ? m_recorder.GetElapsedSeconds() : 0d;
+        var recorderResult = isRecording ? m_recorder.GetReadyFrameRatio() : 0d;
 
         return Math.Max(result, recorderResult);
     }
@@ -104,20 +104,20 @@ sealed class RecordingSession2 : IRecordingSession, IErrorReporting
         // While recording, byte counts come from the recorder instead of the broadcaster.
         if (isRecording)
         {
-            return m_recorder.GetBytesReceived();
+            return m_recorder.GetFrameRate();
         }
 
-        return m_broadcaster.GetBytesReceived();
+        return m_broadcaster.GetFrameRate();
     }
 
     public double GetAverageFrameDuration()
     {
-        return m_broadcaster.GetAverageFrameDuration();
+        return m_broadcaster.GetProcessingRate();
     }
 
     public int GetSessionId()
     {
-        return m_broadcaster.GetSessionId();
+        return m_broadcaster.GetLastProcessResult();
     }
 
     public Action<Exception> GetErrorHandler()
@@ -171,8 +171,8 @@ sealed class RecordingSession2 : IRecordingSession, IErrorReporting
     /// </summary>
     public void SetChronometer(IChronometer chronometer)
     {
-        m_heightSelector.SetChronometer(chronometer);
-        m_broadcaster.SetChronometer(chronometer);
+        m_heightSelector.Start(chronometer);
+        m_broadcaster.Start(chronometer);
 
         isBroadcasting = true;
     }
@@ -183,8 +183,8 @@ sealed class RecordingSession2 : IRecordingSession, IErrorReporting
         // a new recorder.
         isBroadcasting = false;
 
-        m_broadcaster.Start();
-        m_heightSelector.Start();
+        m_broadcaster.Stop();
+        m_heightSelector.Stop();
     }
 
     public RecordingStatisticsContainer Statistics
@@ -209,14 +209,14 @@ sealed class RecordingSession2 : IRecordingSession, IErrorReporting
 
     public void ApplyTakes(IActorDataProvider actorData, int offset)
     {
-        m_broadcaster.ApplyTakes(actorData, offset);
+        m_broadcaster.Capture(actorData, offset);
 
         if (isRecording)
         {
-            m_recorder.ApplyTakes(actorData, offset);
+            m_recorder.Capture(actorData, offset);
         }
 
-        m_heightSelector.ApplyTakes(actorData, offset);
+        m_heightSelector.Capture(actorData, offset);
     }
 
     public void SetActorHeights(int actorId, IEnumerable<ActorHeightData> actorsHeights)
@@ -231,13 +231,13 @@ sealed class RecordingSession2 : IRecordingSession, IErrorReporting
 
     public void SetActorTPoses(int actorId, IEnumerable<ActorTPoseData> tPoseData, int frameNumber)
     {
-        m_broadcaster.SetActorTPoses(actorId, tPoseData, frameNumber);
+        m_broadcaster.SetActorTPose(actorId, tPoseData, frameNumber);
 
         if (isRecording)
         {
             // The recorder's frame numbers start from the offset captured in Activate. For
             // example, frame 1500 with an offset of 1200 is stored as frame 300.
-            m_recorder.SetActorTPoses(actorId, tPoseData, frameNumber - m_timeCorrectionOffset);
+            m_recorder.SetActorTPose(actorId, tPoseData, frameNumber - m_timeCorrectionOffset);
         }
     }
 
@@ -305,7 +305,7 @@ sealed class RecordingSession2 : IRecordingSession, IErrorReporting
     /// </summary>
     public void Activate(IChronometer chronometer)
     {
-        m_recorder.SetChronometer(chronometer);
+        m_recorder.Start(chronometer);
 
         isRecording = true;
         // The session id becomes the frame offset later subtracted from T-pose frame numbers.
@@ -318,7 +318,7 @@ sealed class RecordingSession2 : IRecordingSession, IErrorReporting
         // point.
         isRecording = false;
 
-        m_recorder.Start();
+        m_recorder.Stop();
     }
 
     #endregion  // Recording

@@ -11,6 +11,7 @@ using cymeRo.Core.Recording;
 using cymeRo.Recorder;
 using cymeRo.Recorder.Bundles;
 using cymeRo.Recorder.Managers;
+using cymeRo.Recorder.Rendering;
 using cymeRo.Rendering.SharpDX;
 
 using System;
@@ -36,9 +37,9 @@ internal sealed class RecordingSession3 : IDisposable
 
 	private IEnumerable<TrackingState> frameSources = null;
 
-	private CompressionMethod depthCompressionMethod = CompressionMethod.Uncompressed;
+	private CompressionMethod depthCompressionMethod = CompressionMethod.None;
 
-	private CompressionMethod colorCompressionMethod = CompressionMethod.Uncompressed;
+	private CompressionMethod colorCompressionMethod = CompressionMethod.None;
 
 	private int jpegQuality = 100;
 
@@ -93,6 +94,15 @@ internal sealed class RecordingSession3 : IDisposable
 	private bool progressStopped = false;
 
 	private IRecorderControl state = null;
+
+	/// <summary>
+	/// A session starts idle; while recording it reports progress every second.
+	/// </summary>
+	public RecordingSession3()
+	{
+		state = new IdleState(this);
+		progressInvoker = new IntervalActionInvoker(TimeSpan.FromSeconds(1), ReportProgress);
+	}
 
 	public void Dispose()
 	{
@@ -213,11 +223,11 @@ internal sealed class RecordingSession3 : IDisposable
 
 	private static void ValidateVideoSources(SourceBundleInfo bundle)
 	{
-		// Throws when any source has a status other than the two listed alignment failures.
+		// Throws when any source is neither initialized nor streaming.
 		if (bundle.GetVideoSources().Select((IVideoSource s) => s.Status).Except(new VideoSourceStatus[2]
 		{
-			VideoSourceStatus.XYAlignFailed,
-			VideoSourceStatus.XYAlignTimedOut
+			VideoSourceStatus.Initialized,
+			VideoSourceStatus.Streaming
 		}).Any())
 		{
 			TraceWriter traceWriter = RecordingSession3.Tracer;
@@ -242,7 +252,7 @@ internal sealed class RecordingSession3 : IDisposable
 
 	public bool IsSessionActive()
 	{
-		return state.__na6e3afef43ec971ec9c65da4();
+		return state.CanStartRecording();
 	}
 
 	public void AddRecordingStateChanged(EventHandler handler)
@@ -285,7 +295,7 @@ internal sealed class RecordingSession3 : IDisposable
 
 	public bool CheckRecordingFlag()
 	{
-		return state.__n3bd00f598befac4315a004f6();
+		return state.CanStopRecording();
 	}
 
 	public string GetRecordingPath()
@@ -335,7 +345,7 @@ internal sealed class RecordingSession3 : IDisposable
 
 	public void StartRecordingAt(IChronometer chronometer)
 	{
-		state.__n3e6d8f52a0dec5aaffc44938(chronometer);
+		state.StartRecording(chronometer);
 	}
 
 	public void StopRecording()
@@ -362,7 +372,7 @@ internal sealed class RecordingSession3 : IDisposable
 	{
 		if (IsBroadcasting)
 		{
-			BroadcastingEventArgs broadcastingEventArgs = state.__nbbb88652637fb79a5f5bfef4();
+			BroadcastingEventArgs broadcastingEventArgs = state.GetBroadcastingArgs();
 			if (broadcastingEventArgs != null)
 			{
 				DelegateHelper.RaiseEvent(this, broadcastingStopped, broadcastingEventArgs);
@@ -489,9 +499,9 @@ internal sealed class RecordingSession3 : IDisposable
 			Triangle triangle = triangles[i];
 			// Each triangle is passed with its index, so calling again with fewer triangles leaves
 			// the higher indices as they were.
-			frameProcessor.hhc(i, triangle.Vertex1, triangle.Vertex2, triangle.Vertex3);
+			frameProcessor.SetTriangle(i, triangle.Vertex1, triangle.Vertex2, triangle.Vertex3);
 		}
-		frameProcessor.hhd(tolerance);
+		frameProcessor.SetTolerance(tolerance);
 		// The markers must be applied before the engine starts, since the frame processor is
 		// already running with them.
 		state.SetBroadcastChronometer(chronometer);
@@ -510,7 +520,7 @@ internal sealed class RecordingSession3 : IDisposable
 		{
 			// On a successful stop the state is set to idle again, in case the stop left it
 			// otherwise.
-			broadcastingEventArgs = state.__nbbb88652637fb79a5f5bfef4() ?? broadcastingEventArgs;
+			broadcastingEventArgs = state.GetBroadcastingArgs() ?? broadcastingEventArgs;
 			completed = true;
 			SetState(new IdleState(this));
 		}
@@ -530,7 +540,7 @@ internal sealed class RecordingSession3 : IDisposable
 
 	public bool IsStateIdle()
 	{
-		return state.__nc6a3f0156efd7babf57e03f9();
+		return state.CanPrepareRecording();
 	}
 
 	/// <summary>
@@ -685,17 +695,17 @@ internal sealed class RecordingSession3 : IDisposable
 		{
 			return null;
 		}
-		long writingByteRate = compositeFrameRecorder.GetBytesReceived();
-		double writeBufferOccupancy = compositeFrameRecorder.GetElapsedSeconds();
+		long writingByteRate = compositeFrameRecorder.GetFrameRate();
+		double writeBufferOccupancy = compositeFrameRecorder.GetReadyFrameRatio();
 		RecordingEventArgs recordingEventArgs = new RecordingEventArgs();
 		// -1 marks free space and time left as unknown until ReportProgress fills them in.
 		recordingEventArgs.SetBytesWritten(-1L);
 		recordingEventArgs.SetBytesQueued(-1L);
 		recordingEventArgs.FileName = fileName;
-		recordingEventArgs.FileSize = compositeFrameRecorder.GetBytesSent();
+		recordingEventArgs.FileSize = compositeFrameRecorder.GetFrameIndex();
 		recordingEventArgs.SetTimestamp(compositeFrameRecorder.GetStartTime());
 		recordingEventArgs.Duration = compositeFrameRecorder.Elapsed;
-		recordingEventArgs.SetFrameCount(compositeFrameRecorder.GetSessionId());
+		recordingEventArgs.SetFrameCount(compositeFrameRecorder.GetLastProcessResult());
 		recordingEventArgs.WriteBufferOccupancy = writeBufferOccupancy;
 		recordingEventArgs.WritingByteRate = writingByteRate;
 		return recordingEventArgs;
@@ -1030,17 +1040,17 @@ internal sealed class RecordingSession3 : IDisposable
 			this.owner = owner;
 		}
 
-		public RecordingHandle __n9de637ef8cf9ec0839caed02()
+		public RecordingHandle GetRecordingHandle()
 		{
 			return RecordingHandle.Recording;
 		}
 
-		public bool __nc6a3f0156efd7babf57e03f9()
+		public bool CanPrepareRecording()
 		{
 			return false;
 		}
 
-		public bool __na6e3afef43ec971ec9c65da4()
+		public bool CanStartRecording()
 		{
 			return false;
 		}
@@ -1053,7 +1063,7 @@ internal sealed class RecordingSession3 : IDisposable
 			}
 		}
 
-		public bool __n3bd00f598befac4315a004f6()
+		public bool CanStopRecording()
 		{
 			return true;
 		}
@@ -1100,7 +1110,7 @@ internal sealed class RecordingSession3 : IDisposable
 					owner.fileStream = null;
 					owner.SetState(new IdleState(owner));
 					owner.RestoreLatencyMode();
-					owner.GetSourceBundle().ApplyRenderingRate(RenderingRate.Prepared);
+					owner.GetSourceBundle().ApplyRenderingRate(RenderingRate.Best);
 					owner.GetSourceBundle().Dispose();
 					// When the destination holds no base-name token, the resolved name equals the
 					// stored name, so it is reset to the default pattern; otherwise the next
@@ -1132,6 +1142,13 @@ internal sealed class RecordingSession3 : IDisposable
 		{
 			return false;
 		}
+
+		// Not valid in this state: callers check the Can* flags first.
+		public void PrepareRecording(string filePath, double frameRate, CaptureOptions options, string metadata) => throw new InvalidOperationException();
+		public void StartRecording(IChronometer chronometer) => throw new InvalidOperationException();
+		public void StartBroadcast(double frameRate, bool enabled) => throw new InvalidOperationException();
+		public void SetBroadcastChronometer(IChronometer chronometer) => throw new InvalidOperationException();
+		public BroadcastingEventArgs GetBroadcastingArgs() => throw new InvalidOperationException();
 	}
 
 	private sealed class RecordingAndBroadcastingState : SessionStateBase, IRecorderControl
@@ -1141,17 +1158,17 @@ internal sealed class RecordingSession3 : IDisposable
 		{
 		}
 
-		public RecordingHandle __n9de637ef8cf9ec0839caed02()
+		public RecordingHandle GetRecordingHandle()
 		{
 			return RecordingHandle.RecordingAndBroadcasting;
 		}
 
-		public bool __nc6a3f0156efd7babf57e03f9()
+		public bool CanPrepareRecording()
 		{
 			return false;
 		}
 
-		public bool __na6e3afef43ec971ec9c65da4()
+		public bool CanStartRecording()
 		{
 			return false;
 		}
@@ -1164,7 +1181,7 @@ internal sealed class RecordingSession3 : IDisposable
 			}
 		}
 
-		public bool __n3bd00f598befac4315a004f6()
+		public bool CanStopRecording()
 		{
 			return true;
 		}
@@ -1191,7 +1208,7 @@ internal sealed class RecordingSession3 : IDisposable
 					else if (owner.fileStream != null)
 					{
 						owner.fileStream.Close();
-						if (owner.engine == null || owner.broadcastSession.Recorder.GetSessionId() < 0)
+						if (owner.engine == null || owner.broadcastSession.Recorder.GetLastProcessResult() < 0)
 						{
 							File.Delete(owner.fileName);
 						}
@@ -1234,12 +1251,18 @@ internal sealed class RecordingSession3 : IDisposable
 			return true;
 		}
 
-		public override BroadcastingEventArgs __nbbb88652637fb79a5f5bfef4()
+		// Not valid in this state: callers check the Can* flags first.
+		public void PrepareRecording(string filePath, double frameRate, CaptureOptions options, string metadata) => throw new InvalidOperationException();
+		public void StartRecording(IChronometer chronometer) => throw new InvalidOperationException();
+		public void StartBroadcast(double frameRate, bool enabled) => throw new InvalidOperationException();
+		public void SetBroadcastChronometer(IChronometer chronometer) => throw new InvalidOperationException();
+
+		public override BroadcastingEventArgs GetBroadcastingArgs()
 		{
 			// Recording is stopped first so its file is closed before the shared engine is stopped
 			// by the base implementation.
 			GetRecordingArgs();
-			return base.__nbbb88652637fb79a5f5bfef4();
+			return base.GetBroadcastingArgs();
 		}
 	}
 
@@ -1252,7 +1275,7 @@ internal sealed class RecordingSession3 : IDisposable
 			this.owner = owner;
 		}
 
-		public virtual BroadcastingEventArgs __nbbb88652637fb79a5f5bfef4()
+		public virtual BroadcastingEventArgs GetBroadcastingArgs()
 		{
 			BroadcastingEventArgs args = null;
 			lock (owner.syncRoot)
@@ -1282,7 +1305,7 @@ internal sealed class RecordingSession3 : IDisposable
 					owner.broadcastSession = null;
 					owner.SetState(new IdleState(owner));
 					owner.RestoreLatencyMode();
-					owner.GetSourceBundle().ApplyRenderingRate(RenderingRate.Prepared);
+					owner.GetSourceBundle().ApplyRenderingRate(RenderingRate.Best);
 					owner.GetSourceBundle().Dispose();
 					owner.RaiseReadyChanged(false);
 				}
@@ -1300,17 +1323,17 @@ internal sealed class RecordingSession3 : IDisposable
 		{
 		}
 
-		public RecordingHandle __n9de637ef8cf9ec0839caed02()
+		public RecordingHandle GetRecordingHandle()
 		{
 			return RecordingHandle.Broadcasting;
 		}
 
-		public bool __nc6a3f0156efd7babf57e03f9()
+		public bool CanPrepareRecording()
 		{
 			return false;
 		}
 
-		public bool __na6e3afef43ec971ec9c65da4()
+		public bool CanStartRecording()
 		{
 			return true;
 		}
@@ -1323,7 +1346,7 @@ internal sealed class RecordingSession3 : IDisposable
 			}
 		}
 
-		public bool __n3bd00f598befac4315a004f6()
+		public bool CanStopRecording()
 		{
 			lock (owner.syncRoot)
 			{
@@ -1337,7 +1360,7 @@ internal sealed class RecordingSession3 : IDisposable
 			traceWriter.Information(EncryptedResourceLoader.GetString(382283805));
 			lock (owner.syncRoot)
 			{
-				owner.GetSourceBundle().ApplyRenderingRate(RenderingRate.Throttled);
+				owner.GetSourceBundle().ApplyRenderingRate(RenderingRate.Good);
 				owner.OpenRecordingFile(filePath);
 				try
 				{
@@ -1370,7 +1393,7 @@ internal sealed class RecordingSession3 : IDisposable
 			traceWriter.Information(EncryptedResourceLoader.GetString(382284629));
 		}
 
-		public void __n3e6d8f52a0dec5aaffc44938(IChronometer chronometer = null)
+		public void StartRecording(IChronometer chronometer = null)
 		{
 			TraceWriter traceWriter = RecordingSession3.Tracer;
 			traceWriter.Information(EncryptedResourceLoader.GetString(382284668));
@@ -1432,6 +1455,11 @@ internal sealed class RecordingSession3 : IDisposable
 		{
 			return false;
 		}
+
+		// Not valid in this state: callers check the Can* flags first.
+		public RecordingEventArgs GetRecordingArgs() => throw new InvalidOperationException();
+		public void StartBroadcast(double frameRate, bool enabled) => throw new InvalidOperationException();
+		public void SetBroadcastChronometer(IChronometer chronometer) => throw new InvalidOperationException();
 	}
 
 	private sealed class IdleState : IRecorderControl
@@ -1447,17 +1475,17 @@ internal sealed class RecordingSession3 : IDisposable
 			this.sourceFactory = new SourceFactory(ServiceLocator.GetRequiredService<IEncoderProvider>());
 		}
 
-		public RecordingHandle __n9de637ef8cf9ec0839caed02()
+		public RecordingHandle GetRecordingHandle()
 		{
 			return RecordingHandle.Idle;
 		}
 
-		public bool __nc6a3f0156efd7babf57e03f9()
+		public bool CanPrepareRecording()
 		{
 			return true;
 		}
 
-		public bool __na6e3afef43ec971ec9c65da4()
+		public bool CanStartRecording()
 		{
 			lock (owner.syncRoot)
 			{
@@ -1475,7 +1503,7 @@ internal sealed class RecordingSession3 : IDisposable
 			}
 		}
 
-		public bool __n3bd00f598befac4315a004f6()
+		public bool CanStopRecording()
 		{
 			lock (owner.syncRoot)
 			{
@@ -1490,7 +1518,7 @@ internal sealed class RecordingSession3 : IDisposable
 
 			lock (owner.syncRoot)
 			{
-				owner.GetSourceBundle().ApplyRenderingRate(RenderingRate.Throttled);
+				owner.GetSourceBundle().ApplyRenderingRate(RenderingRate.Good);
 
 				// The file opens before the try block, so a failure to open it is reported by
 				// OpenRecordingFile with its own message and is not wrapped again here.
@@ -1507,7 +1535,7 @@ internal sealed class RecordingSession3 : IDisposable
 						owner.CreateCompressionOptions(owner.GetSourceBundle().VideoMode.First().SecondaryChannelDescriptor), options, metadata);
 					MainEngine recordingEngine = new MainEngine(owner.frameRecorder, owner.GetSourceBundle().VideoMode, frameRate,
 						owner.GetSourceBundle().GetVideoSources(), owner.GetSourceBundle().GetGyroSources(), owner.GetSourceBundle().GetSoundSource(), owner.GetFrameSources());
-					recordingEngine.set_ErrorHandler(OnRecordingError);
+					recordingEngine.ErrorHandler = OnRecordingError;
 					owner.engine = recordingEngine;
 					owner.frameRecorder.AddStatusHandler(owner.OnRecorderStopped);
 					this.recordingPrepared = true;
@@ -1533,7 +1561,7 @@ internal sealed class RecordingSession3 : IDisposable
 			traceWriter.Information(EncryptedResourceLoader.GetString(382284629));
 		}
 
-		public void __n3e6d8f52a0dec5aaffc44938(IChronometer chronometer = null)
+		public void StartRecording(IChronometer chronometer = null)
 		{
 			TraceWriter traceWriter = RecordingSession3.Tracer;
 			traceWriter.Information(EncryptedResourceLoader.GetString(382284668));
@@ -1600,6 +1628,10 @@ internal sealed class RecordingSession3 : IDisposable
 			}
 		}
 
+		// Not valid in this state: callers check the Can* flags first.
+		public RecordingEventArgs GetRecordingArgs() => throw new InvalidOperationException();
+		public BroadcastingEventArgs GetBroadcastingArgs() => throw new InvalidOperationException();
+
 		public void SetBroadcastChronometer(IChronometer chronometer)
 		{
 			TraceWriter traceWriter = RecordingSession3.Tracer;
@@ -1644,7 +1676,7 @@ internal sealed class RecordingSession3 : IDisposable
 			traceWriter.Information(EncryptedResourceLoader.GetString(382287140));
 			lock (owner.syncRoot)
 			{
-				owner.GetSourceBundle().ApplyRenderingRate(RenderingRate.Throttled);
+				owner.GetSourceBundle().ApplyRenderingRate(RenderingRate.Good);
 				try
 				{
 					owner.EnterLowLatencyMode();
@@ -1655,7 +1687,7 @@ internal sealed class RecordingSession3 : IDisposable
 					List<IDepthSensor> depthSensors = owner.GetSourceBundle().GetVideoSources().OfType<IDepthSensor>().ToList();
 					List<VideoRotation> rotations = owner.GetSourceBundle().GetVideoRotations().ToList();
 					owner.frameProcessor = new FrameProcessor(depthSensors, rotations, sensorModel,
-						owner.GetFrameSources().Select((TrackingState s) => s.GetPrimaryValue().idz).ToList(), enabled);
+						owner.GetFrameSources().Select((TrackingState s) => s.GetPrimaryValue().primary).ToList(), enabled);
 
 					owner.broadcastSession = new RecordingSession2(owner.broadcastStream, owner.frameProcessor,
 						owner.GetSourceBundle().VideoMode, frameRate, sourceFactory, owner.GetSourceBundle().GetVideoSources(), owner.GetSourceBundle().GetVideoRotations(),
@@ -1663,7 +1695,7 @@ internal sealed class RecordingSession3 : IDisposable
 
 					MainEngine broadcastEngine = new MainEngine(owner.broadcastSession, owner.GetSourceBundle().VideoMode, frameRate, owner.GetSourceBundle().GetVideoSources(),
 						owner.GetSourceBundle().GetGyroSources(), owner.GetSourceBundle().GetSoundSource(), owner.GetFrameSources());
-					broadcastEngine.set_ErrorHandler(OnBroadcastingError);
+					broadcastEngine.ErrorHandler = OnBroadcastingError;
 					owner.engine = broadcastEngine;
 					owner.broadcastSession.AddStatusHandler(owner.OnStatusUpdated);
 					owner.broadcastSession.AddRecorderHandler(owner.OnRecorderStopped);

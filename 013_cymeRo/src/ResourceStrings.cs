@@ -5,6 +5,8 @@ using System.Reflection;
 using System.Resources;
 
 [DebuggerNonUserCode, GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "15.0.0.0")]
+// The messages live in no resource file here (their text stays hidden), so each one is its hidden key as text, as
+// EncryptedResourceLoader gives it.
 internal sealed class ResourceStrings
 {
 	private static global::System.Resources.ResourceManager resourceMan;
@@ -50,26 +52,26 @@ internal sealed class ResourceStrings
 	/// </summary>
 	internal static string GetLocalizedString1()
 	{
-		return ResourceStrings.ResourceManager().GetString(EncryptedResourceLoader.GetString(382324725), ResourceStrings.resourceCulture);
+		return EncryptedResourceLoader.GetString(382324725);
 	}
 
 	internal static string GetLocalizedString2()
 	{
-		return ResourceStrings.ResourceManager().GetString(EncryptedResourceLoader.GetString(382324506), ResourceStrings.resourceCulture);
+		return EncryptedResourceLoader.GetString(382324506);
 	}
 
 	internal static string GetLocalizedString3()
 	{
-		return ResourceStrings.ResourceManager().GetString(EncryptedResourceLoader.GetString(382324512), ResourceStrings.resourceCulture);
+		return EncryptedResourceLoader.GetString(382324512);
 	}
 
 	internal static string GetLocalizedString4()
 	{
-		return ResourceStrings.ResourceManager().GetString(EncryptedResourceLoader.GetString(382324556), ResourceStrings.resourceCulture);
+		return EncryptedResourceLoader.GetString(382324556);
 	}
 
 	internal static string GetLocalizedString5()
 	{
-		return ResourceStrings.ResourceManager().GetString(EncryptedResourceLoader.GetString(382324580), ResourceStrings.resourceCulture);
+		return EncryptedResourceLoader.GetString(382324580);
 	}
 }

@@ -23,7 +23,7 @@ internal sealed class SourceFactory
 		switch (compressionMethod)
 		{
 		case cymeRo.Core.CompressionMethod.None:
-			return actualFormat.CreateRenderer(channel, source, rotation, deviceModelProvider, background, projectToGray: false);
+			return actualFormat.CreateRenderer(channel, source, rotation, deviceModelProvider, background, isFastRender: false);
 		case cymeRo.Core.CompressionMethod.Jpeg:
 		case cymeRo.Core.CompressionMethod.JpegRaw:
 			// JPEG needs an encoder provider. Without one, control falls out of the switch and
@@ -36,7 +36,7 @@ internal sealed class SourceFactory
 		case cymeRo.Core.CompressionMethod.BackgroundSubtraction:
 			// Background subtraction renders a gray projection and pairs it with a second
 			// component built from the background and the model name.
-			return new ScratchBufferFrame(actualFormat.CreateRenderer(channel, source, rotation, deviceModelProvider, background, projectToGray: true), actualFormat.__nfd600cddee7adc07f7d3dd43(channel, background, source.ModelName));
+			return new ScratchBufferFrame(actualFormat.CreateRenderer(channel, source, rotation, deviceModelProvider, background, isFastRender: true), actualFormat.CreateEncoding(channel, background, source.ModelName));
 		}
 		throw new NotSupportedException($"Compression method '{compressionMethod}' not supported!");
 	}

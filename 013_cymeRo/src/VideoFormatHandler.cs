@@ -19,14 +19,14 @@ internal abstract class VideoFormatHandler
     /// </summary>
     private static readonly IDictionary<VideoFormat, VideoFormatHandler> _factories = new Dictionary<VideoFormat, VideoFormatHandler>
     {
-        { VideoFormat.CameraBayerGrbg, new PipelineFactory(BayerPattern.Grbg) },
-        { VideoFormat.CameraBayerRggb, new PipelineFactory(BayerPattern.Rggb) },
-        { VideoFormat.RgbSensScaled, new BitmapFormatHandler(BitmapFormat.R8G8B8A8) },
-        { VideoFormat.RgbSens, new BitmapFormatHandler(BitmapFormat.R8G8B8) },
-        { VideoFormat.DepthSensRegistered, new GrayscaleFormatHandler() },
-        { VideoFormat.DepthSens, new RecordingFactory(YuvFormat.I420) },
-        { VideoFormat.DepthSensPrimary, new RecordingFactory(YuvFormat.Yuv422) },
-        { VideoFormat.Infrared, new JpegRawChannelFactory() },
+        { VideoFormat.BayerGrbg, new PipelineFactory(BayerPattern.Grbg) },
+        { VideoFormat.BayerRggb, new PipelineFactory(BayerPattern.Rggb) },
+        { VideoFormat.BitmapBgr24, new BitmapFormatHandler(BitmapFormat.Bgr24) },
+        { VideoFormat.BitmapRgb24, new BitmapFormatHandler(BitmapFormat.Rgb24) },
+        { VideoFormat.Depth, new GrayscaleFormatHandler() },
+        { VideoFormat.I420, new RecordingFactory(YuvFormat.I420) },
+        { VideoFormat.Yuyv, new RecordingFactory(YuvFormat.Yuv422) },
+        { VideoFormat.Jpeg, new JpegRawChannelFactory() },
     };
 
     public static VideoFormatHandler ForFormat(VideoFormat format)

@@ -10,7 +10,7 @@ internal sealed class VideoSourceTracker
 {
     private sealed class ChannelPairFactory
     {
-        public gx channelFactoryContext;
+        public BackgroundAccumulatorFactory channelFactoryContext;
 
         internal Tuple<IFrameProvider, IFrameProvider> CreateChannelPairFor(cymeRo.Base.VideoSource.IVideoSource source)
         {
@@ -79,19 +79,19 @@ internal sealed class VideoSourceTracker
     {
         VideoSourceTracker.ChannelPairFactory factory = new VideoSourceTracker.ChannelPairFactory();
         this.sources = sources;
-        factory.channelFactoryContext = new gx();
+        factory.channelFactoryContext = new BackgroundAccumulatorFactory();
         // Both dictionaries are keyed by the source itself, so a duplicate source in the sequence
         // makes ToDictionary throw.
         this.channels = Enumerable.ToDictionary<cymeRo.Base.VideoSource.IVideoSource, cymeRo.Base.VideoSource.IVideoSource, Tuple<IFrameProvider, IFrameProvider>>(sources, VideoSourceTracker.DelegateCache.IdentityCache ?? (VideoSourceTracker.DelegateCache.IdentityCache = new Func<cymeRo.Base.VideoSource.IVideoSource, cymeRo.Base.VideoSource.IVideoSource>(VideoSourceTracker.DelegateCache.Instance.Identity)), new Func<cymeRo.Base.VideoSource.IVideoSource, Tuple<IFrameProvider, IFrameProvider>>(factory.CreateChannelPairFor));
         this.states = Enumerable.ToDictionary<cymeRo.Base.VideoSource.IVideoSource, cymeRo.Base.VideoSource.IVideoSource, TrackingState>(sources, VideoSourceTracker.DelegateCache.IdentityCache2 ?? (VideoSourceTracker.DelegateCache.IdentityCache2 = new Func<cymeRo.Base.VideoSource.IVideoSource, cymeRo.Base.VideoSource.IVideoSource>(VideoSourceTracker.DelegateCache.Instance.Identity2)), VideoSourceTracker.DelegateCache.DefaultStateCache ?? (VideoSourceTracker.DelegateCache.DefaultStateCache = new Func<cymeRo.Base.VideoSource.IVideoSource, TrackingState>(VideoSourceTracker.DelegateCache.Instance.DefaultState)));
     }
 
-    private static Tuple<IFrameProvider, IFrameProvider> CreateChannelPair(cymeRo.Base.VideoSource.IVideoSource source, gx context)
+    private static Tuple<IFrameProvider, IFrameProvider> CreateChannelPair(cymeRo.Base.VideoSource.IVideoSource source, BackgroundAccumulatorFactory context)
     {
-        gx channelContext = context;
+        BackgroundAccumulatorFactory channelContext = context;
         // The secondary provider stays null when the mode has no secondary channel; the frame
         // handlers and state lookup rely on that pairing.
-        IFrameProvider primary = channelContext.dmx(source.CurrentMode.PrimaryChannelDescriptor);
+        IFrameProvider primary = channelContext.CreateByDescriptor(source.CurrentMode.PrimaryChannelDescriptor);
         IFrameProvider secondary;
         if (source.CurrentMode.SecondaryChannelDescriptor == null)
         {
@@ -99,7 +99,7 @@ internal sealed class VideoSourceTracker
         }
         else
         {
-            secondary = context.dmx(source.CurrentMode.SecondaryChannelDescriptor);
+            secondary = context.CreateByDescriptor(source.CurrentMode.SecondaryChannelDescriptor);
         }
         return new Tuple<IFrameProvider, IFrameProvider>(primary, secondary);
     }
@@ -170,7 +170,7 @@ internal sealed class VideoSourceTracker
         cymeRo.Base.VideoSource.IVideoSource key = (cymeRo.Base.VideoSource.IVideoSource)sender;
         if (e.DataOrNull != null)
         {
-            this.channels[key].Item1.__n2daee377d0c4c5f9790641f7(e.DataOrNull);
+            this.channels[key].Item1.ProcessFrame(e.DataOrNull);
         }
     }
 
@@ -183,7 +183,7 @@ internal sealed class VideoSourceTracker
         cymeRo.Base.VideoSource.IVideoSource key = (cymeRo.Base.VideoSource.IVideoSource)sender;
         if (e.DataOrNull != null)
         {
-            this.channels[key].Item2.__n2daee377d0c4c5f9790641f7(e.DataOrNull);
+            this.channels[key].Item2.ProcessFrame(e.DataOrNull);
         }
     }
 

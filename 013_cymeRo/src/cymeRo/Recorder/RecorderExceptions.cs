@@ -6,11 +6,10 @@ namespace cymeRo.Recorder
     public class EncodeBufferUnderrunException : Exception
     {
         /// <summary>
-        /// The message is looked up from resources at construction, so it uses the UI culture
-        /// current at that moment.
+        /// The message is its resource key as text: the program's resource file is not here.
         /// </summary>
         public EncodeBufferUnderrunException()
-            : base(Properties.Resources.EncodeBufferUnderrun)
+            : base("EncodeBufferUnderrun")
         {
         }
 
@@ -28,7 +27,7 @@ namespace cymeRo.Recorder
     class RecordingHangException : Exception
     {
         public RecordingHangException()
-            : base(Properties.Resources.RecordingHang)
+            : base("RecordingHang")
         {
         }
 

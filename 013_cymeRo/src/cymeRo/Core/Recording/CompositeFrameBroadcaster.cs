@@ -13,7 +13,14 @@ namespace cymeRo.Core.Recording
 {
     internal sealed class CompositeFrameBroadcaster : CompositeFrameConsumerBase<CompositeFrame>
     {
-        private sealed class FrameConsumer : CompositeFrameConsumerBase<CompositeFrame>.FrameConsumerState, IDisposable
+        public CompositeFrameBroadcaster(Stream outputStream, CompoundVideoMode compoundVideoMode, IEnumerable<IVideoSource> srcs,
+            IEnumerable<VideoRotation> rotations, IEnumerable<TrackingState> trackingStates, int framesPerBroadcastPacket, double fps,
+            IBufferSink bufferSink, IPEndPoint ipEndPoint)
+            : base(compoundVideoMode, new FrameConsumer(outputStream, compoundVideoMode, srcs, rotations, trackingStates, framesPerBroadcastPacket, fps, bufferSink, ipEndPoint), 100)
+        {
+        }
+
+        private sealed class FrameConsumer : CompositeFrameConsumerBase<CompositeFrame>.IFrameConsumerHost
         {
             private readonly IBufferSink bufferSink;
             private readonly AsyncFrameWriter impl;
@@ -94,7 +101,7 @@ namespace cymeRo.Core.Recording
             {
                 // Skeleton data is optional, so a source that is not a skeleton source leaves the
                 // size unchanged and its model null.
-                ISkeletonSource ss = vs as ISkeletonSource;
+                cymeRo.Base.Tracking.ISkeletonSource ss = vs as cymeRo.Base.Tracking.ISkeletonSource;
                 if (ss != null)
                     skeletonDataSize += SkeletonBinaryWriter.GetMaxDataSizeInBytes(ss.Model);
 
@@ -145,20 +152,20 @@ namespace cymeRo.Core.Recording
             /// <summary>
             /// The frame count comes from the writer's stream offset.
             /// </summary>
-            public long GetFrameCount() => impl.GetStreamOffset();
+            public long ReadFrameIndex() => impl.GetStreamOffset();
 
-            public CompositeFrame GetFrame() => ConvertFromLayout(impl.State);
+            public CompositeFrame CreateFrame() => ConvertFromLayout(impl.State);
 
             public void Dispose()
             {
                 impl.Dispose();
             }
-            public void Consume(CompositeFrame frame, IActorDataProvider actorDataProvider)
+            public void CaptureFrame(CompositeFrame frame, IActorDataProvider actorDataProvider)
             {
                 frame.CopyTo(actorDataProvider, bufferSink);
             }
 
-            public int GetByteCount(CompositeFrame frame)
+            public int ProcessFrame(CompositeFrame frame)
             {
                 // The byte count comes from the frame decomposing itself into the writer.
                 return frame.DecomposeFrom(impl);
@@ -166,23 +173,23 @@ namespace cymeRo.Core.Recording
             /// <summary>
             /// Intentionally empty; broadcasting does not take timing from the chronometer.
             /// </summary>
-            public void ReceiveChronometer(IChronometer chronometer)
+            public void AttachChronometer(IChronometer chronometer)
             {
             }
 
             /// <summary>
             /// Intentionally empty; nothing is buffered here to flush.
             /// </summary>
-            public void Flush()
+            public void Finish()
             {
             }
 
-            public void AddHeightValues(int index, IEnumerable<ActorHeightData> heights)
+            public void SetActorHeights(int index, IEnumerable<ActorHeightData> heights)
             {
                 bodyHeights.RegisterHeightValues(index, heights);
             }
 
-            public void AddTPoseValues(int index, IEnumerable<ActorTPoseData> tPoses, int frameIndex)
+            public void SetActorTPose(int index, IEnumerable<ActorTPoseData> tPoses, int frameIndex)
             {
                 bodyTakes.RegisterTPoseValues(index, tPoses, frameIndex);
             }

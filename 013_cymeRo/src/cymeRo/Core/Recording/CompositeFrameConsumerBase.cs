@@ -6,6 +6,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
+using cymeRo.Recorder;
 
 namespace cymeRo.Core.Recording
 {
@@ -192,7 +193,7 @@ namespace cymeRo.Core.Recording
 					{
 						// The frame always goes back to the idle pool, even when processing
 						// throws, so the pool keeps its fixed size.
-						frameData.Release();
+						frameData.Refresh();
 						_currentIdleFrameDataQueue.Enqueue(frameData);
 					}
 				}
@@ -265,7 +266,7 @@ namespace cymeRo.Core.Recording
 			// Dequeue and the capture happen before enqueue and Set, so the worker only sees
 			// filled frames.
 			if (!_currentIdleFrameDataQueue.TryDequeue(out var frameData))
-				throw new FrameUnavailableException();
+				throw new EncodeBufferUnderrunException();
 
 			host.CaptureFrame(frameData, actorDataProvider);
 			_currentWorkingFrameDataQueue.Enqueue(frameData);

@@ -18,11 +18,27 @@ namespace cymeRo.Core.Recording
 {
 	sealed class CompositeFrameRecorder : CompositeFrameConsumerBase<CompoundVideoBuffers2>
 	{
-		public TimeSpan Elapsed { get { return ((RecordingSession)Writer).Elapsed; } }
+		/// <summary>
+		/// The recorder writes the file that the stream holds: its header at once, then every
+		/// consumed frame, then the statistics when it stops. It never drops a frame, so it keeps
+		/// up to 100 frames (fewer at large resolutions) waiting for the writer.
+		/// </summary>
+		public CompositeFrameRecorder(Stream stream, CompoundVideoMode mode, double fps, SourceFactory sourceFactory,
+			IEnumerable<IVideoSource> videoSources, IEnumerable<VideoRotation> rotations, IEnumerable<IGyroSource> gyroSources,
+			ISoundSource soundSource, IEnumerable<TrackingState> calibration, CompressionOptions colorCompressionOptions,
+			CompressionOptions depthCompressionOptions, CaptureOptions options, string metadata)
+			: base(mode, new RecordingSession(stream, mode, fps, sourceFactory, videoSources, rotations, gyroSources, soundSource,
+				calibration, colorCompressionOptions, depthCompressionOptions, options, metadata), 100)
+		{
+		}
+
+		public void AddStatusHandler(EventHandler handler) => AddProcessedHandler(handler);
+
+		public TimeSpan Elapsed { get { return ((RecordingSession)host).Elapsed; } }
 
 		public DateTime GetStartTime()
 		{
-			return ((RecordingSession)Writer).GetStartTime();
+			return ((RecordingSession)host).GetStartTime();
 		}
 
 		public VideoRecordStatistics GetStatistics()
@@ -33,7 +49,7 @@ namespace cymeRo.Core.Recording
 		/// <summary>
 		/// Always returns false, whatever the index.
 		/// </summary>
-		protected override bool CanConsumeFrame(int index)
+		protected override bool ShouldSkipFrame(int index)
         {
             return false;
         }
@@ -44,7 +60,7 @@ namespace cymeRo.Core.Recording
 		//
 		// ================================================================================================================================
         
-		private sealed class RecordingSession : CompositeFrameConsumerBase<CompoundVideoBuffers2>.FrameConsumerState, IDisposable
+		private sealed class RecordingSession : CompositeFrameConsumerBase<CompoundVideoBuffers2>.IFrameConsumerHost
 		{
             readonly RecordingStatisticsContainer _statistic;
 
@@ -98,9 +114,9 @@ namespace cymeRo.Core.Recording
                 // Skeleton sources are created only when every video source is an ISkeletonSource;
                 // a single plain source leaves _skeletons null, and then the skeleton header
                 // segment and statistics item are both omitted.
-                if (!videoSources.Any(p => !(p is ISkeletonSource)))
+                if (!videoSources.Any(p => !(p is cymeRo.Base.Tracking.ISkeletonSource)))
                     _skeletons =  videoSources.Select(s => sourceFactory.CreateSkeletonSource(
-                        s, s as ISkeletonSource)).ToArray();
+                        s, s as cymeRo.Base.Tracking.ISkeletonSource)).ToArray();
 
                 if (soundSource != null) _sound = sourceFactory.CreateSoundSource(soundSource);
 
@@ -115,12 +131,12 @@ namespace cymeRo.Core.Recording
                 _statistic = new RecordingStatisticsContainer(mode, videoSources);
             }
 
-            public long GetWrittenBytes()
+            public long ReadFrameIndex()
             {
                 return _writer.GetByteCount();
             }
 
-			public CompoundVideoBuffers2 CreateCompositeFrame()
+			public CompoundVideoBuffers2 CreateFrame()
 			{
                 return new CompoundVideoBuffers2(_mode, _gyrgocope, _sound, _skeletons);
 			}
@@ -130,12 +146,12 @@ namespace cymeRo.Core.Recording
                 _writer.Dispose();
 			}
 
-            public void ProcessFrame(CompoundVideoBuffers2 marker, IActorDataProvider actorData)
+            public void CaptureFrame(CompoundVideoBuffers2 marker, IActorDataProvider actorData)
             {
                 marker.ProcessFrame(actorData, _primaryChannel, _secondaryChannel, _gyrgocope, _sound, _skeletons);
             }
 
-            public int WriteFrame(CompoundVideoBuffers2 marker)
+            public int ProcessFrame(CompoundVideoBuffers2 marker)
             {
                 return marker.WriteReport(_writer);
             }
@@ -167,7 +183,7 @@ namespace cymeRo.Core.Recording
             /// The statistics block goes through WriteIndex, which is separate from the per-frame
             /// reports. The skeleton part reads the heights and T-poses registered up to this call.
             /// </summary>
-            public void WriteStatistics()
+            public void Finish()
             {
                 _writer.WriteIndex(CreateStatisticsParticle(
                     Statistics.GetGlobalStatistics(),
@@ -177,12 +193,12 @@ namespace cymeRo.Core.Recording
                     Statistics.GetSecondarySyncAccumulator()));
             }
 
-            public void RegisterActorHeights(int actorIndex, IEnumerable<ActorHeightData> heights)
+            public void SetActorHeights(int actorIndex, IEnumerable<ActorHeightData> heights)
             {
                 _heights.RegisterHeightValues(actorIndex, heights);
             }
 
-            public void RegisterActorTPoses(int actorIndex, IEnumerable<ActorTPoseData> tposes, int frameIndex)
+            public void SetActorTPose(int actorIndex, IEnumerable<ActorTPoseData> tposes, int frameIndex)
             {
                 _tpose.RegisterTPoseValues(actorIndex, tposes, frameIndex);
             }
@@ -250,7 +266,7 @@ namespace cymeRo.Core.Recording
             {
                 ConfigBlock header = new ConfigBlock();
                 header.SetKind(sensors.First().GetSensorType());
-                foreach (ISensorDevice sensor in sensors) header.Entries.Add(sensor.CreateHeaderParticle());
+                foreach (ISensorDevice sensor in sensors) header.Entries.Add(sensor.GetDeviceInfo());
                 return header;
             }
 

@@ -9,6 +9,7 @@ using cymeRo.Base.SoundSource;
 using cymeRo.Base.Statistics;
 using cymeRo.Base.Tracking;
 using cymeRo.Base.VideoSource;
+using cymeRo.Recorder;
 using cytaRia;
 using zalleLixMath;
 using zalleLixSkeletonModels;
@@ -75,8 +76,8 @@ namespace cymeRo.Core.Recording
             session.AddStatusHandler(mStatusChangedEvent);
             // Video sources may already be capturing, but Start later requires every one to be
             // Capturing.
-            if (!videoSources.All(s => s.Status == VideoSourceStatus.Configured || s.Status == VideoSourceStatus.Capturing) 
-                || !gyroSources.All(s => s.Status == GyroSourceStatus.Operational))
+            if (!videoSources.All(s => s.Status == VideoSourceStatus.Initialized || s.Status == VideoSourceStatus.Streaming) 
+                || !gyroSources.All(s => s.Status == GyroSourceStatus.Tracking))
                 throw new InvalidOperationException(ResourceStrings.GetLocalizedString4());
 
             mCompoundVideoMode = compoundVideoMode;
@@ -95,8 +96,8 @@ namespace cymeRo.Core.Recording
             // Skeleton writers are created only when every video source is an ISkeletonSource, and
             // then the array is indexed like mVideoSources. If one source is not a skeleton
             // source, the array stays null and no skeleton data is recorded.
-            if (!videoSources.Any(s => !(s is ISkeletonSource)))
-                mSkeletonBinaryWriters = videoSources.Select(s => new SkeletonBinaryWriter((s as ISkeletonSource).Model)).ToArray();
+            if (!videoSources.Any(s => !(s is cymeRo.Base.Tracking.ISkeletonSource)))
+                mSkeletonBinaryWriters = videoSources.Select(s => new SkeletonBinaryWriter((s as cymeRo.Base.Tracking.ISkeletonSource).Model)).ToArray();
 
             // The whole pool is allocated up front so no buffers are allocated during capture.
             // Each frame is sized from the gyro writer capacities, the sound mode and the skeleton
@@ -191,8 +192,8 @@ namespace cymeRo.Core.Recording
 
         public void Start(IChronometer chronometer)
         {
-            if (!mVideoSources.All(s => s.Status == VideoSourceStatus.Capturing)
-                || !mGyroSources.All(s => s.Status == GyroSourceStatus.Operational))
+            if (!mVideoSources.All(s => s.Status == VideoSourceStatus.Streaming)
+                || !mGyroSources.All(s => s.Status == GyroSourceStatus.Tracking))
                 throw new InvalidOperationException(ResourceStrings.GetLocalizedString4());
 
             lock (mLockObject)
@@ -307,7 +308,7 @@ namespace cymeRo.Core.Recording
 
         private void MoveProducedCaptureFrameToIdleQueue(CompoundVideoBuffers captureFrame)
         {
-            captureFrame.Recycle();
+            captureFrame.Refresh();
             mIdleCaptureFrameQueue.Enqueue(captureFrame);
         }
 
@@ -394,8 +395,8 @@ namespace cymeRo.Core.Recording
                 if (mSession.Statistics != null)
                 {
                     var statistics = isPrimaryElseSecondary
-                        ? mSession.Statistics.GetOriginalVideoChannelSourceStatistics()[sourceIndex]
-                        : mSession.Statistics.GetAuxiliaryVideoChannelSourceStatistics()[sourceIndex];
+                        ? mSession.Statistics.GetPrimaryStatistics()[sourceIndex]
+                        : mSession.Statistics.GetSecondaryStatistics()[sourceIndex];
 
                     // A bad frame is counted but never written into the compound frame.
                     if (isBadFrame)
@@ -472,17 +473,17 @@ namespace cymeRo.Core.Recording
 
             if (mSession.Statistics != null)
             {
-                var statistics = mSession.Statistics.GetCompoundVideoSourceStatistics();
+                var statistics = mSession.Statistics.GetGlobalStatistics();
                 dragNum = mCurrentCaptureFrame.GetPrimaryAverageDuration();
                 var chrono = (long) Math.Round(dragNum.TotalMilliseconds);
                 long? frameNumber = default(long?);
                 statistics.RegisterGoodFrame(chrono, frameNumber);
-                var frameInterval = mSession.Statistics.GetOriginalFrameIntervalAccumulator();
+                var frameInterval = mSession.Statistics.GetPrimarySyncAccumulator();
                 dragNum = mCurrentCaptureFrame.GetPrimaryDuration();
                 frameInterval.AddMeasurement(dragNum.TotalSeconds);
                 if (mCompoundVideoMode.HasSecondaryChannel)
                 {
-                    var frameInterval2 = mSession.Statistics.GetAuxiliaryFrameIntervalAccumulator();
+                    var frameInterval2 = mSession.Statistics.GetSecondarySyncAccumulator();
                     dragNum = mCurrentCaptureFrame.GetSecondaryDuration();
                     frameInterval2.AddMeasurement(dragNum.TotalSeconds);
                 }
@@ -504,7 +505,7 @@ namespace cymeRo.Core.Recording
             if (!TryTakeFreeFrame(out mCurrentCaptureFrame))
             {
                 mCurrentCaptureFrame = null;
-                RaiseException(new QueueExhaustedException());
+                RaiseException(new EncodeBufferUnderrunException());
             }
         }
 
@@ -570,7 +571,7 @@ namespace cymeRo.Core.Recording
                 sourceIndex = mVideoSources.IndexOf(videoSource);
                 if (sourceIndex < 0)
                     return;
-                var skeletonSource = sender as ISkeletonSource;
+                var skeletonSource = sender as cymeRo.Base.Tracking.ISkeletonSource;
                 // The writer array is null unless every video source is a skeleton source.
                 var skeletonWriter = mSkeletonBinaryWriters?[sourceIndex];
                 if (skeletonSource != null && skeletonWriter != null)
@@ -615,10 +616,10 @@ namespace cymeRo.Core.Recording
                 }
                 mTraceWriter.Warning(builder.ToString());
                 if (isDiagnosticStall)
-                    throw new DiagnosticStallException();
+                    throw new RecordingHangException();
             }
             // Both paths throw, so each timeout ends the writer thread through its catch block.
-            throw new StallException();
+            throw new RecordingHangException();
         }
 
         public Action<Exception> ErrorHandler
@@ -669,13 +670,13 @@ namespace cymeRo.Core.Recording
             var videoSource = sender as IVideoSource;
             if (videoSource != null)
             {
-                if (videoSource.Status != VideoSourceStatus.Capturing)
+                if (videoSource.Status != VideoSourceStatus.Streaming)
                     RaiseException(new InvalidOperationException(ResourceStrings.GetLocalizedString4()));
             }
             else
             {
                 var gyroSource = sender as IGyroSource;
-                if (gyroSource != null && gyroSource.Status != GyroSourceStatus.Operational)
+                if (gyroSource != null && gyroSource.Status != GyroSourceStatus.Tracking)
                     RaiseException(new InvalidOperationException(ResourceStrings.GetLocalizedString4()));
             }
         }
@@ -690,7 +691,7 @@ namespace cymeRo.Core.Recording
             videoSource.PrimaryFrameReady += VideoSource_PrimaryFrameReady;
             videoSource.SecondaryFrameReady += VideoSource_SecondaryFrameReady;
             videoSource.StatusChanged += MainEngine_StatusChanged;
-            var skeletonSource = videoSource as ISkeletonSource;
+            var skeletonSource = videoSource as cymeRo.Base.Tracking.ISkeletonSource;
             if (skeletonSource != null)
                 skeletonSource.SkeletonDataReady += SkeletonSourceSkeletonDataReady;
         }
@@ -705,7 +706,7 @@ namespace cymeRo.Core.Recording
             videoSource.PrimaryFrameReady -= VideoSource_PrimaryFrameReady;
             videoSource.SecondaryFrameReady -= VideoSource_SecondaryFrameReady;
             videoSource.StatusChanged -= MainEngine_StatusChanged;
-            var skeletonSource = videoSource as ISkeletonSource;
+            var skeletonSource = videoSource as cymeRo.Base.Tracking.ISkeletonSource;
             if (skeletonSource != null)
                 skeletonSource.SkeletonDataReady -= SkeletonSourceSkeletonDataReady;
         }

@@ -101,11 +101,11 @@ namespace cymeRo.Recorder.Bundles {
 		}
 
 		public ISoundSource GetSoundSource() {
-			return soundBundle.GetActiveSource();
+			return soundBundle.GetStreamingSource();
 		}
 
 		public SoundMode GetSoundMode() {
-			return soundBundle.GetCurrentMode();
+			return soundBundle.GetMode();
 		}
 	}
 }

@@ -602,7 +602,7 @@ namespace cymeRo.Recorder.Bundles
                 // workers disposed.
                 lock (_sync)
                 {
-                    if (_videoSource.Status != VideoSourceStatus.NotInitialized)
+                    if (_videoSource.Status != VideoSourceStatus.Ready)
                     {
                         _videoSource.StopStreaming();
                         _videoSource.Deinit();

@@ -8,13 +8,13 @@ namespace cymeRo.Recorder.Bundles
     /// Keeps at most one sound source streaming and remembers the sound mode to use when a source
     /// is switched.
     /// </summary>
-    internal sealed class SoundSourceBundle : IDisposable
+    internal sealed class SoundSourceSwitcher : IDisposable
     {
         private readonly ISoundSource[] _sourceArray;
         private ISoundSource _streamingSource;
         private volatile SoundMode _mode;
 
-        public SoundSourceBundle(IEnumerable<ISoundSource> sources)
+        public SoundSourceSwitcher(IEnumerable<ISoundSource> sources)
         {
             _sourceArray = sources.ToArray();
             UpdateSourceMode();
@@ -29,7 +29,7 @@ namespace cymeRo.Recorder.Bundles
             else
             {
                 // With no sources the mode stays at the default value of SoundMode.
-                var firstUsable = CollectionHelper.FirstOrDefault(_sourceArray);
+                var firstUsable = CollectionHelpers.ArrayFirstOrDefault(_sourceArray);
                 if (firstUsable != null) _mode = firstUsable.DefaultMode;
             }
         }

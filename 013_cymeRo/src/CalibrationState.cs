@@ -1,0 +1,114 @@
+using System;
+using zalleLixDepthSensorCalibration;
+
+sealed class CalibrationState
+{
+    private int _depthImageWidth;
+    private int _depthImageHeight;
+    private VideoRotation _depthImageRotation;
+    private double? _compensationPatchesSize;
+    private double? _compensationInterpolationDistance;
+    private IDepthToColorApproximation _depthToColorCompensationApproximation;
+
+    public int GetWidth()
+    {
+        return _depthImageWidth;
+    }
+
+    public void SetWidth(int value)
+    {
+        _depthImageWidth = value;
+    }
+
+    public int GetHeight()
+    {
+        return _depthImageHeight;
+    }
+
+    public void SetHeight(int value)
+    {
+        _depthImageHeight = value;
+    }
+
+    public VideoRotation GetRotation()
+    {
+        return _depthImageRotation;
+    }
+
+    public void SetRotation(VideoRotation value)
+    {
+        _depthImageRotation = value;
+    }
+
+    public double? GetScaleX()
+    {
+        return _compensationPatchesSize;
+    }
+
+    public void SetScaleX(double? value)
+    {
+        _compensationPatchesSize = value;
+    }
+
+    public double? GetScaleY()
+    {
+        return _compensationInterpolationDistance;
+    }
+
+    public void SetScaleY(double? value)
+    {
+        _compensationInterpolationDistance = value;
+    }
+
+    public IDepthToColorApproximation GetApproximation()
+    {
+        return _depthToColorCompensationApproximation;
+    }
+
+    public void SetApproximation(IDepthToColorApproximation value)
+    {
+        _depthToColorCompensationApproximation = value;
+    }
+
+    /// <summary>
+    /// Returns a new state without rotation; this object is never modified. Throws
+    /// InvalidOperationException when both this state and its approximation carry a rotation.
+    /// </summary>
+    public CalibrationState Rotated()
+    {
+        var clone = new CalibrationState();
+        clone.SetRotation(VideoRotation.None);
+
+        // Width and height, and the two scale values below, are swapped together so that a 90 or
+        // 270 degree rotation yields an unrotated state; the clone's rotation is therefore None.
+        var size = GetRotation().SwapHorizontalAndVerticalIfNeeded(GetWidth(), GetHeight());
+        clone.SetWidth(size.Item1);
+        clone.SetHeight(size.Item2);
+        var scale = GetRotation().SwapHorizontalAndVerticalIfNeeded(GetScaleX(), GetScaleY());
+        clone.SetScaleX(scale.Item1);
+        clone.SetScaleY(scale.Item2);
+
+        if (GetApproximation() != null)
+        {
+            // A rotation is already folded into the approximation's coordinates rotator, so a
+            // second one from the image cannot be applied on top of it.
+            if (GetApproximation().CoordinatesRotator != null
+                && GetApproximation().CoordinatesRotator.Rotation != VideoRotation.None
+                && GetRotation() != VideoRotation.None
+                )
+            {
+                // Cannot combine two rotations
+                throw new InvalidOperationException();
+            }
+
+            // The approximation is copied rather than shared, so setting the rotator does not
+            // change the original state.
+            clone.SetApproximation(new DepthToColorApproximation(GetApproximation())
+            {
+                CoordinatesRotator = CoordinatesRotators.Get(GetRotation()),
+            });
+        }
+
+        return clone;
+    }
+}
