@@ -87,7 +87,7 @@ sealed class RecordingSession : IDisposable
                 using (item.EnterOperationScope())
                 {
                     bool readyState = false;
-                    if (item.Status != SlaveStatus.Disconnected)
+                    if (item.Status != SlaveStatus.NotConnected)
                     {
                         if (item.Reset())
                             readyState = true;
@@ -349,7 +349,7 @@ sealed class RecordingSession : IDisposable
         // One id is shared by the master and all slaves so their captures can be matched; it is
         // null when recording alone.
         string options = HasSlaves() ? CaptureMetadata.CreateId(false) : null;
-        tasks.Add(Task.Run(() => m_mainSource.StartRecording(outputPath, fpsOnAccountVariableLag, HasSlaves() ? CaptureOptions.PrefixedOnly : CaptureOptions.Complete, options)));
+        tasks.Add(Task.Run(() => m_mainSource.StartRecording(outputPath, fpsOnAccountVariableLag, HasSlaves() ? CaptureOptions.DistributedMasterReference : CaptureOptions.LocalFullMaster, options)));
 
         var item_base_name = Path.GetFileName(targetFile);
         for (int i = 0; i < m_allWrappers.Length; i++)
@@ -586,7 +586,7 @@ sealed class RecordingSession : IDisposable
     void OnSlaveStatusChanged(object sender, EventArgs e)
     {
         var wrp = (SlaveConnection)sender;
-        if (wrp.Status == SlaveStatus.Disconnected)
+        if (wrp.Status == SlaveStatus.NotConnected)
         {
             var errWarn = string.Format(EncryptedResourceLoader.GetString(382272879), wrp.GetSlaveInfo().HostName);
             DelegateHelper.RaiseEvent(this, EH_OnError, new RecordingErrorEventArgs(errWarn));
