@@ -121,7 +121,7 @@ internal sealed class CameraPipelineFactory : ICameraRenderingPipelineFactory<IV
 		afterDepthFrame = null;
 		// Depth frames are first turned into a Bgr32 bitmap; other formats keep Unknown and the
 		// handler picks its own output format.
-		if (channel.Format == VideoFormat.RawDepthImage)
+		if (channel.Format == VideoFormat.Depth)
 		{
 			var theAfterDepthFrame = new BitmapSourceAdapter();
 			afterDepthFrame = theAfterDepthFrame;
@@ -139,7 +139,7 @@ internal sealed class CameraPipelineFactory : ICameraRenderingPipelineFactory<IV
 		byte[] backgroundImage,
 		string model)
 	{
-		if (channelDescriptor.Format == VideoFormat.RawDepthImage)
+		if (channelDescriptor.Format == VideoFormat.Depth)
 		{
 			// The cast holds because afterDepthFrame is always a BitmapSourceAdapter for
 			// RawDepthImage.
@@ -148,7 +148,7 @@ internal sealed class CameraPipelineFactory : ICameraRenderingPipelineFactory<IV
 		else
 		{
 			return VideoFormatHandler.ForFormat(channelDescriptor.Format)
-				.CreateBackGroundBuffer(
+				.CreateEncoding(
 					channelDescriptor,
 					new PixelBufferPair(backgroundImage, backgroundImage),
 					model);
@@ -164,7 +164,7 @@ internal sealed class CameraPipelineFactory : ICameraRenderingPipelineFactory<IV
 		// Sized for the converted format, not the raw input: 640x480 at 4 bytes per Bgr32 pixel
 		// gives 1,228,800 bytes.
 		byte[] backgroundImageData = new byte[depthImageResolution.TotalPixels * afterDepthFrame.GetBitmapFormat().BytesPerPixel()];
-		afterDepthFrame.Convert(
+		afterDepthFrame.Decode(
 			backgroundImage,
 			0,
 			backgroundImage.Length,
@@ -201,7 +201,7 @@ internal sealed class CameraPipelineFactory : ICameraRenderingPipelineFactory<IV
 			return bitmapConverter.GetBitmapFormat();
 		}
 
-		public int Convert(byte[] depthImageBuffer, int depthImageStart, int depthImageLength, byte[] output)
+		public int Decode(byte[] depthImageBuffer, int depthImageStart, int depthImageLength, byte[] output)
 		{
 			return bitmapConverter.Convert(
 				depthImageBuffer,

@@ -50,5 +50,14 @@ namespace zensaNix
         {
             handler?.Invoke(this, EventArgs.Empty);
         }
+
+        /// <summary>
+        /// Raises the event on a pool thread, so the caller does not wait for the handlers.
+        /// </summary>
+        protected void RaiseEventAsync(EventHandler handler)
+        {
+            if (handler != null)
+                System.Threading.ThreadPool.QueueUserWorkItem(state => handler(this, EventArgs.Empty));
+        }
     }
 }

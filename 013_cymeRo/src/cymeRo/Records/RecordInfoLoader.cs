@@ -176,7 +176,7 @@ namespace cymeRo.Records
                         // If FrameCount and FramesPerSecond are both integers, the division
                         // truncates to whole seconds, e.g. 250 frames at 30 fps gives 8 s, not
                         // 8.33 s; a zero rate would throw and mark the load failed.
-                        this.Duration = TimeSpan.FromSeconds(reader.FrameCount / reader.GetHeader().FramesPerSecond);
+                        this.Duration = TimeSpan.FromSeconds(reader.FrameCount / reader.GetRecordingInfo().FramesPerSecond);
                         // Capture time is converted to local time for display.
                         SetRecordedAt(reader.GetCaptureTime().ToLocalTime());
                         // Stream flags must be set before the thumbnail step, which reads HasDepth
@@ -197,16 +197,16 @@ namespace cymeRo.Records
 
         private void LoadStreamInfo(IFrameSource reader)
         {
-            this.HasColor = reader.GetHeader().GetStreams().Any(bk => bk.GetFrameInfo() == SensorType.Color);
-            this.HasDepth = reader.GetHeader().GetStreams().Any(bk => bk.GetFrameInfo() == SensorType.Depth);
-            SetHasSound(reader.GetHeader().GetStreams().Any(bk => bk.GetFrameInfo() == SensorType.Sound));
+            this.HasColor = reader.GetRecordingInfo().GetFrameEntries().Any(bk => bk.GetFrameInfo() == SensorType.Color);
+            this.HasDepth = reader.GetRecordingInfo().GetFrameEntries().Any(bk => bk.GetFrameInfo() == SensorType.Depth);
+            SetHasSound(reader.GetRecordingInfo().GetFrameEntries().Any(bk => bk.GetFrameInfo() == SensorType.Sound));
             // The cast to int? makes Max return null on an empty sequence instead of throwing, so
             // a recording with no colour or depth streams yields 0.
-            SetMaxProfileCount(reader.GetHeader().GetStreams()
+            SetMaxProfileCount(reader.GetRecordingInfo().GetFrameEntries()
                 .Where(bk => bk.GetFrameInfo() == SensorType.Color || bk.GetFrameInfo() == SensorType.Depth)
                 .Max(bk => (int?)bk.GetFrameList().Count()).GetValueOrDefault());
             // Same empty-safe maximum for gyro streams: no gyro stream gives 0.
-            SetGyroProfileCount(reader.GetHeader().GetStreams()
+            SetGyroProfileCount(reader.GetRecordingInfo().GetFrameEntries()
                 .Where(bk => bk.GetFrameInfo() == SensorType.Gyro)
                 .Max(bk => (int?)bk.GetFrameList().Count()).GetValueOrDefault());
         }
@@ -224,10 +224,10 @@ namespace cymeRo.Records
             SensorType kind = HasDepth ? SensorType.Depth : SensorType.Color;
             // The stream's position in the header is kept because it indexes the matching channel
             // in the frame reader.
-            Pair8<IFrameSourceInfo, int> track = reader.GetHeader().GetStreams()
+            Pair8<IFrameSourceInfo, int> track = reader.GetRecordingInfo().GetFrameEntries()
                 .Select((trk, mid) => new Pair8<IFrameSourceInfo, int>(trk, mid))
                 .First(lhe => lhe.GetFirst().GetFrameInfo() == kind);
-            IChildrenProvider channel = reader.GetFrameReader().GetChannels().ElementAt(track.GetSecond());
+            IChildrenProvider channel = reader.GetFrameReader().GetFrameList().ElementAt(track.GetSecond());
             CodecFactory factory = new CodecFactory(ServiceLocator.GetService<IConverterFactory>());
             DeviceSource device = (DeviceSource)factory.Create(
                 track.GetSecond(),
@@ -236,13 +236,13 @@ namespace cymeRo.Records
                 channel.GetChildren().First(),
                 true);
             // The middle frame is used for the preview, e.g. frame 125 of 250.
-            reader.SeekToFrame(reader.FrameCount / 2);
+            reader.IsFrameAvailable(reader.FrameCount / 2);
             // A frame without data leaves Thumbnail null rather than failing the load.
-            if (reader.GetFrameData().HasData())
+            if (reader.GetFrameData().IsReady())
             {
                 BitmapFrameConverter converter = new BitmapFrameConverter();
                 device.SetActiveSink(converter);
-                device.ProcessFrame(reader.GetFrameData());
+                device.SetDataReader(reader.GetFrameData());
                 // The bitmap is created on the dispatcher thread so the UI that owns it can use
                 // it; Invoke blocks until that is done.
                 this._dispatcher.Invoke(new Action(delegate

@@ -30,8 +30,8 @@ namespace cymeRo.Recorder.Settings
             gyroDevices.CollectionChanged += gyroDevices_CollectionChanged;
             // These setters call OnModified, which marks this object as modified;
             // MarkAsNonModified below undoes that.
-            DepthCompressionMethod = CompressionMethod.Lz4;
-            ColorCompressionMethod = CompressionMethod.Lz4;
+            DepthCompressionMethod = CompressionMethod.None;
+            ColorCompressionMethod = CompressionMethod.None;
             JpegQuality = CompressionOptions.DefaultJpeqQuality;
             VideoRotationDegrees = 0;
             // Must run last: every default above sets IsModified.

@@ -1,6 +1,5 @@
 using cymeRo.Base.SoundSource;
 using System;
-using zalleLixAddIn;
 
 namespace cymeRo.Recorder.Settings
 {

@@ -1,4 +1,4 @@
-using cymeRo.Base.VideoSource;
+using zensaNix.VideoPanel;
 
 namespace cymeRo.Recorder.Settings
 {

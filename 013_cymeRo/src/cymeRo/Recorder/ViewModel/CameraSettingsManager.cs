@@ -132,7 +132,7 @@ namespace cymeRo.Recorder.ViewModel
 
             // A closing or closed source is not read, so values from a device that is shutting
             // down never reach the settings.
-            if (camera.Source.Status == VideoSourceStatus.NeedsClosed || camera.Source.Status == VideoSourceStatus.Closed)
+            if (camera.Source.Status == VideoSourceStatus.Error || camera.Source.Status == VideoSourceStatus.Ready)
             {
                 return;
             }
@@ -153,7 +153,7 @@ namespace cymeRo.Recorder.ViewModel
             var properties = camera.Source.AllProperties;
             // Trial properties are never persisted. This filter must match the one in
             // CreateForCamera and the removal in ApplyToCamera.
-            var activeProperties = properties.Where(p => (p.Usage & PropertyUsage.Trial) != PropertyUsage.Trial);
+            var activeProperties = properties.Where(p => (p.Usage & PropertyUsage.NotPersistent) != PropertyUsage.NotPersistent);
             foreach (var prop in activeProperties)
             {
                 var value = camera.Source.GetProperty(prop);
@@ -252,7 +252,7 @@ namespace cymeRo.Recorder.ViewModel
                         // Trial properties never get saved settings, so their stored entries are
                         // dropped here. The i-- keeps the loop on the entry that shifts into the
                         // removed slot; without it the next entry would be skipped.
-                        if ((prop.Usage & PropertyUsage.Trial) == PropertyUsage.Trial)
+                        if ((prop.Usage & PropertyUsage.NotPersistent) == PropertyUsage.NotPersistent)
                         {
                             // Для пробных функций настроек не существует
                             settings.Properties.RemoveAt(i--);
@@ -328,10 +328,10 @@ namespace cymeRo.Recorder.ViewModel
 
             // Properties are not read on startup, the same as in ApplyToCamera. They are captured
             // later through PropertiesInvalidated once a mode change has applied them.
-            if (application != DeviceSettingsApplication.AfterStartup)
+            if (application != DeviceSettingsApplication.ExceptProperties)
             {
                 var properties = camera.Source.AllProperties;
-                var activeProperties = properties.Where(p => (p.Usage & PropertyUsage.Trial) != PropertyUsage.Trial);
+                var activeProperties = properties.Where(p => (p.Usage & PropertyUsage.NotPersistent) != PropertyUsage.NotPersistent);
                 foreach (var prop in activeProperties)
                 {
                     settings.Properties.Add(new PropertySettings

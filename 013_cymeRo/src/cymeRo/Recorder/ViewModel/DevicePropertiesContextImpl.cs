@@ -161,7 +161,7 @@ namespace cymeRo.Recorder.ViewModel
       // with the handler attached.
       var propVMs = this.source
           .AllProperties
-          .Where(p => (p.Usage & PropertyUsage.Settings) == PropertyUsage.Settings)
+          .Where(p => (p.Usage & PropertyUsage.Local) == PropertyUsage.Local)
           .Select(p => new LocalPropertyViewModel(this.source, p)).ToArray();
 
       foreach (var prop in propVMs)

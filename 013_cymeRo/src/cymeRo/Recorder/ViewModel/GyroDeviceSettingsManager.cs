@@ -118,7 +118,7 @@ namespace cymeRo.Recorder.ViewModel
             }
             // Snapshots are taken only outside the Error and Ready states, so values read in those
             // states are not saved.
-            if (gyroDevice.Source.Status == GyroSource.GyroSourceStatus.Error || gyroDevice.Source.Status == GyroSource.GyroSourceStatus.Ready)
+            if (gyroDevice.Source.Status == Base.GyroSource.GyroSourceStatus.Error || gyroDevice.Source.Status == Base.GyroSource.GyroSourceStatus.Ready)
             {
                 return;
             }
@@ -134,7 +134,7 @@ namespace cymeRo.Recorder.ViewModel
                 return;
             }
             // Inner properties are never persisted.
-            var allowedProperties = ((ISourceBase)gyroDevice.Source).AllProperties.Where(p => (p.Usage & PropertyUsage.InnerProperty) != PropertyUsage.InnerProperty);
+            var allowedProperties = ((ISourceBase)gyroDevice.Source).AllProperties.Where(p => (p.Usage & PropertyUsage.NotPersistent) != PropertyUsage.NotPersistent);
             foreach (var prop in allowedProperties)
             {
                 var value = ((ISourceBase)gyroDevice.Source).GetProperty(prop);
@@ -213,7 +213,7 @@ namespace cymeRo.Recorder.ViewModel
                     {
                         continue;
                     }
-                    if ((prop.Usage & PropertyUsage.InnerProperty) == PropertyUsage.InnerProperty)
+                    if ((prop.Usage & PropertyUsage.NotPersistent) == PropertyUsage.NotPersistent)
                     {
                         // Inner properties found in stored settings are dropped; the index is
                         // stepped back so the next entry is not skipped.
@@ -266,7 +266,7 @@ namespace cymeRo.Recorder.ViewModel
             // Property values are captured except for BeforeChangeMode, where they are left empty.
             if (application != DeviceSettingsApplication.BeforeChangeMode)
             {
-                var allowedProperties = ((ISourceBase)gyroDevice.Source).AllProperties.Where(p => (p.Usage & PropertyUsage.InnerProperty) != PropertyUsage.InnerProperty);
+                var allowedProperties = ((ISourceBase)gyroDevice.Source).AllProperties.Where(p => (p.Usage & PropertyUsage.NotPersistent) != PropertyUsage.NotPersistent);
                 foreach (var prop in allowedProperties)
                 {
                     var ps = new PropertySettings

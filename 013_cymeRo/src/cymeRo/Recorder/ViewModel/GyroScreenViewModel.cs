@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using cymeRo.Core.Rendering;
-using cymeRo.Core.Device;
 using cymeRo.Rendering;
-using cymeRo.Recorder.Model;
 using System;
 using cymeRo.ViewModel;
 
@@ -12,6 +10,10 @@ namespace cymeRo.Recorder.ViewModel
 {
     internal class GyroScreenViewModel : ScreenControlsDataContextBase, IGyroScreenControlsDataContext
     {
+        public GyroScreenViewModel(zensaNix.VideoPanel.VideoPanelScreen screen) : base(screen)
+        {
+        }
+
         /// <summary>
         /// The cast throws if the screen's primary channel is not a GyroVideoChannel.
         /// </summary>

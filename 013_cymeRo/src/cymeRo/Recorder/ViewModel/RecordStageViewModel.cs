@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using cytaRia;
+using cymeRo.Core;
+using cymeRo.Recorder.Settings;
+using cymeRo.ViewModel;
+
+namespace cymeRo.Recorder.ViewModel
+{
+    /// <summary>
+    /// The recorder's last stage: records the session's devices, with the evaluated backgrounds,
+    /// into the destination file, and shows the results when recording stops.
+    /// </summary>
+    internal sealed class RecordStageViewModel : StageViewModelBase
+    {
+        private static readonly TraceWriter trace = new TraceWriter(typeof(RecordStageViewModel));
+
+        private readonly RecorderSettings settings;
+        private readonly RecordingSession3 recorderManager;
+        private RecordingSession session;
+        private bool isRecording;
+
+        public RecordStageViewModel(RecorderSettings settings, RecordingSession3 recorderManager)
+        {
+            this.settings = settings;
+            this.recorderManager = recorderManager;
+            this.recorderManager.ColorCompressionMethod = settings.ColorCompressionMethod;
+            this.recorderManager.DepthCompressionMethod = settings.DepthCompressionMethod;
+            this.recorderManager.JpegQuality = settings.JpegQuality;
+            if (!string.IsNullOrEmpty(settings.OutputFolder))
+                this.recorderManager.SetDestinationDirectory(settings.OutputFolder);
+        }
+
+        public bool IsRecording
+        {
+            get { return this.isRecording; }
+            private set { this.SetPropertyValue(value, ref this.isRecording); }
+        }
+
+        /// <summary>
+        /// Seconds between the start command and the start of recording.
+        /// </summary>
+        public int RecordingDelay
+        {
+            get { return this.settings.RecordDelay; }
+            set
+            {
+                if (value < 0)
+                    throw new ArgumentOutOfRangeException(nameof(this.RecordingDelay));
+                this.settings.RecordDelay = value;
+                this.OnPropertyChanged(nameof(this.RecordingDelay));
+            }
+        }
+
+        /// <summary>
+        /// The file recorded next; its folder is kept as the recorder's output folder.
+        /// </summary>
+        public string DestinationFileName
+        {
+            get { return this.recorderManager.DestinationFileName; }
+            set
+            {
+                this.recorderManager.DestinationFileName = value;
+                this.settings.OutputFolder = this.recorderManager.GetTargetDirectory();
+                this.OnPropertyChanged(nameof(this.DestinationFileName));
+            }
+        }
+
+        public IEnumerable<KeyValuePair<CompressionMethod, string>> ColorCompressionMethodList => CompressionMethods(m => !m.IsDepth);
+
+        public IEnumerable<KeyValuePair<CompressionMethod, string>> DepthCompressionMethodList => CompressionMethods(m => m.IsDepth);
+
+        /// <summary>
+        /// The methods every channel of the kind supports in the session's video mode.
+        /// </summary>
+        private IEnumerable<KeyValuePair<CompressionMethod, string>> CompressionMethods(Func<cymeRo.Base.VideoSource.ChannelDescriptor, bool> kind)
+        {
+            var channels = this.recorderManager.GetSourceBundle()?.VideoMode?
+                .SelectMany(m => new[] { m.PrimaryChannelDescriptor, m.SecondaryChannelDescriptor })
+                .Where(c => c != null && kind(c)).ToArray();
+            if (channels == null || channels.Length == 0)
+                return Enumerable.Empty<KeyValuePair<CompressionMethod, string>>();
+            return channels.Select(c => (IEnumerable<CompressionMethod>)VideoFormatHandler.ForFormat(c.Format).GetCompressionMethods())
+                .Aggregate((a, b) => a.Intersect(b))
+                .Select(m => new KeyValuePair<CompressionMethod, string>(m, m.ToString()));
+        }
+
+        public CompressionMethod ColorCompressionMethod
+        {
+            get { return this.recorderManager.ColorCompressionMethod; }
+            set
+            {
+                this.recorderManager.ColorCompressionMethod = value;
+                this.settings.ColorCompressionMethod = value;
+                this.OnPropertyChanged(nameof(this.ColorCompressionMethod));
+            }
+        }
+
+        public CompressionMethod DepthCompressionMethod
+        {
+            get { return this.recorderManager.DepthCompressionMethod; }
+            set
+            {
+                this.recorderManager.DepthCompressionMethod = value;
+                this.settings.DepthCompressionMethod = value;
+                this.OnPropertyChanged(nameof(this.DepthCompressionMethod));
+            }
+        }
+
+        public int JpegQuality
+        {
+            get { return this.recorderManager.JpegQuality; }
+            set
+            {
+                if (value < CompressionOptions.MinJpegQuality || value > CompressionOptions.MaxJpegQuality)
+                    throw new ArgumentOutOfRangeException(nameof(this.JpegQuality));
+                this.recorderManager.JpegQuality = value;
+                this.settings.JpegQuality = value;
+                this.OnPropertyChanged(nameof(this.JpegQuality));
+            }
+        }
+
+        public event EventHandler<RecordingStartedEventArgs> RecordingStarted;
+
+        public event EventHandler<RecordingStoppedEventArgs> RecordingStopped;
+
+        /// <summary>
+        /// Checks that recording can start (backgrounds evaluated, file, frame rate, disk space),
+        /// prepares the file and starts recording after the delay. silentUI is for callers without
+        /// a user: a refused or failed start throws the recorder's message instead of asking or
+        /// showing it; forceStart records even when the frame rate is too low.
+        /// </summary>
+        public async Task StartRecordingAsync(bool silentUI, bool forceStart)
+        {
+            if (this.session != null)
+                return;
+            var newSession = new RecordingSession(this.recorderManager, new SlaveConnection[0], Chronometers.FromNow(), false);
+            try
+            {
+                if (!newSession.TryValidateRecording(silentUI, forceStart))
+                {
+                    newSession.Dispose();
+                    return;
+                }
+                this.session = newSession;
+                this.IsRecording = true;
+                newSession.AddRecordingErrorHandler(this.OnRecordingError);
+                await Task.Run(() => newSession.DownloadAll());
+                await Task.Delay(TimeSpan.FromSeconds(this.RecordingDelay));
+                await Task.Run(() => newSession.RunRecording());
+                this.RecordingStarted?.Invoke(this, new RecordingStartedEventArgs(newSession.GetOutputPath(), DateTime.Now));
+            }
+            catch (ApplicationException ex)
+            {
+                trace.Warning(ex);
+                newSession.Dispose();
+                this.session = null;
+                this.IsRecording = false;
+                if (silentUI)
+                    throw;
+                ViewModelHelper.SafeShowError(null, ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Stops recording and writes the statistics.
+        /// </summary>
+        public async Task StopRecordingAsync(bool silentUI)
+        {
+            var stopped = this.session;
+            if (stopped == null)
+                return;
+            this.session = null;
+            string errorMessage = null;
+            try
+            {
+                await Task.Run(() => stopped.CollectResults());
+            }
+            catch (ApplicationException ex)
+            {
+                trace.Warning(ex);
+                errorMessage = ex.Message;
+            }
+            finally
+            {
+                stopped.RemoveRecordingErrorHandler(this.OnRecordingError);
+                stopped.Dispose();
+                this.IsRecording = false;
+            }
+            this.RecordingStopped?.Invoke(this, new RecordingStoppedEventArgs(stopped.GetLastRecordingArgs(), errorMessage, stopped.GetResults()));
+        }
+
+        /// <summary>
+        /// A recording that fails stops, and its results tell why.
+        /// </summary>
+        private void OnRecordingError(object sender, RecordingSession.RecordingErrorEventArgs e)
+        {
+            ViewModelHelper.BeginInvokeOnMainThread(() => this.StopRecordingAsync(false));
+        }
+    }
+}

@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using cymeRo.Base;
+using cymeRo.Base.VideoSource;
+using cymeRo.Recorder.Bundles;
+using cymeRo.Recorder.Rendering;
+using cymeRo.Recorder.Settings;
+using zalleLixDepthSensorCalibration;
+using zensaNix.VideoPanel;
+
+namespace cymeRo.Recorder.ViewModel
+{
+    /// <summary>
+    /// The recorder's first stage: the chosen devices stream in the chosen video mode and
+    /// orientation, their screens can be reordered, and their settings are kept in the recorder's
+    /// settings (restored for a known device, saved when changed).
+    /// </summary>
+    internal sealed class SetupStageViewModel : StageViewModelBase, ISettingsManagementHost<CameraViewModel, CameraSettings>
+    {
+        private readonly DeviceListViewModel devices;
+        private readonly RecorderSettings settings;
+        private readonly RecorderSession recorderSession;
+        private readonly CameraSettingsManager cameraSettingsManager;
+        private readonly HashSet<CameraViewModel> knownCameras = new HashSet<CameraViewModel>();
+        private IEnumerable<GlobalPropertyViewModel> globalDeviceProperties = Array.Empty<GlobalPropertyViewModel>();
+
+        public SetupStageViewModel(DeviceListViewModel devices, RecorderSettings settings, RecorderSession recorderSession)
+        {
+            this.devices = devices;
+            this.settings = settings;
+            this.recorderSession = recorderSession;
+            this.cameraSettingsManager = new CameraSettingsManager(this);
+            this.devices.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(DeviceListViewModel.AvailableDevices))
+                    this.ManageNewCameras();
+            };
+        }
+
+        public DeviceListViewModel Devices => this.devices;
+
+        /// <summary>
+        /// Cameras seen for the first time get the settings saved for them (all but their
+        /// properties); a camera not seen before gets its settings created.
+        /// </summary>
+        private void ManageNewCameras()
+        {
+            foreach (var camera in this.devices.AvailableCameras.Where(c => this.knownCameras.Add(c)))
+            {
+                this.cameraSettingsManager.ApplyToCamera(camera, DeviceSettingsApplication.ExceptProperties);
+                this.cameraSettingsManager.StartManagingCamera(camera);
+            }
+        }
+
+        /// <summary>
+        /// The session streams: every chosen camera gets its screen and statistics, the video mode
+        /// is chosen (so the cameras start) and the cameras' saved properties are applied.
+        /// </summary>
+        public void OnSessionStarted()
+        {
+            var videoBundle = this.recorderSession.GetVideoBundle();
+            foreach (var camera in this.devices.EnabledCameras)
+            {
+                var host = videoBundle.Items.SingleOrDefault(i => i.GetVideoSource() == camera.Source);
+                if (host == null)
+                    continue;
+                host.Screen.Tag = camera;
+                camera.Screen = new VideoScreenViewModel(host.Screen, camera.Source);
+                camera.Statistics = new VideoStatisticsViewModel(host.Statistics, camera.Source);
+            }
+            this.VideoScreens = videoBundle.GetScreens().Concat(this.recorderSession.GetGyroBundle().GetScreens()).ToArray();
+            this.SelectedVideoMode = videoBundle.GetModes().FirstOrDefault(m => m.Equals(this.SavedVideoMode())) ?? videoBundle.GetCombinedMode();
+            this.recorderSession.GetBundleInfo().ApplyRenderingRate(RenderingRate.Best);
+            this.globalDeviceProperties = this.devices.EnabledCameras
+                .SelectMany(c => c.Source.AllProperties)
+                .Where(p => (p.Usage & PropertyUsage.Global) == PropertyUsage.Global)
+                .Distinct()
+                .Select(p => new GlobalPropertyViewModel(this.devices.EnabledCameras, p))
+                .ToArray();
+            this.OnPropertiesChanged(nameof(this.SupportedVideoModes), nameof(this.GlobalDeviceProperties), nameof(this.HasAnyGlobalDeviceProperties), nameof(this.CanDragVideoScreens));
+        }
+
+        public void OnSessionStopping()
+        {
+            foreach (var camera in this.devices.EnabledCameras)
+            {
+                camera.Screen = null;
+                camera.Statistics = null;
+            }
+            this.VideoScreens = Array.Empty<VideoPanelScreen>();
+        }
+
+        private CompoundVideoMode SavedVideoMode()
+        {
+            return this.settings.VideoMode == null ? null : new CompoundVideoMode(this.settings.VideoMode.Select(m => m.ToVideoMode()));
+        }
+
+        public IEnumerable<Tuple<CompoundVideoMode, string>> SupportedVideoModes =>
+            this.recorderSession.GetVideoBundle()?.GetModes().Select(m => Tuple.Create(m, m.ToString())) ?? Enumerable.Empty<Tuple<CompoundVideoMode, string>>();
+
+        /// <summary>
+        /// Choosing a mode restarts the cameras in it; their saved properties are applied again,
+        /// since a camera takes its defaults when it starts.
+        /// </summary>
+        public CompoundVideoMode SelectedVideoMode
+        {
+            get { return this.recorderSession.GetVideoBundle()?.GetSelectedMode(); }
+            set
+            {
+                var videoBundle = this.recorderSession.GetVideoBundle();
+                if (value == null || videoBundle == null || value == videoBundle.GetSelectedMode())
+                    return;
+                videoBundle.SelectMode(value);
+                this.settings.VideoMode = value.Select(m => VideoModeSettings.FromVideoMode(m)).ToArray();
+                foreach (var camera in this.devices.EnabledCameras)
+                    this.cameraSettingsManager.ApplyToCamera(camera, DeviceSettingsApplication.AfterChangeMode);
+                this.OnPropertyChanged(nameof(this.SelectedVideoMode));
+            }
+        }
+
+        public IEnumerable<Tuple<VideoRotation, string>> SupportedVideoOrientations =>
+            Enum.GetValues(typeof(VideoRotation)).Cast<VideoRotation>().Select(r => Tuple.Create(r, r.ToString()));
+
+        public VideoRotation VideoOrientation
+        {
+            get { return (VideoRotation)this.settings.VideoRotationDegrees; }
+            set
+            {
+                this.settings.VideoRotationDegrees = VideoRotationExtensions.ToDegrees(value);
+                var videoBundle = this.recorderSession.GetVideoBundle();
+                if (videoBundle != null)
+                    videoBundle.VideoOrientation = value;
+                this.OnPropertyChanged(nameof(this.VideoOrientation));
+            }
+        }
+
+        public IEnumerable<GlobalPropertyViewModel> GlobalDeviceProperties => this.globalDeviceProperties;
+
+        public bool HasAnyGlobalDeviceProperties => this.globalDeviceProperties.Any();
+
+        public bool CanDragVideoScreens => this.VideoScreens.Skip(1).Any();
+
+        /// <summary>
+        /// A screen dropped on another takes its place: the cameras are numbered in the new order.
+        /// </summary>
+        public void DropVideoScreen(VideoPanelScreen source, VideoPanelScreen target)
+        {
+            var order = this.devices.EnabledCameras.OrderBy(c => c.Index).ToList();
+            var moved = order.SingleOrDefault(c => c.Screen?.Screen == source);
+            var place = order.SingleOrDefault(c => c.Screen?.Screen == target);
+            if (moved == null || place == null || moved == place)
+                return;
+            order.Remove(moved);
+            order.Insert(order.IndexOf(place) + (moved.Index < place.Index ? 1 : 0), moved);
+            for (var i = 0; i < order.Count; i++)
+                order[i].Index = i;
+            var videoBundle = this.recorderSession.GetVideoBundle();
+            videoBundle.Reorder(videoBundle.Items.Select(h => order.FindIndex(c => c.Source == h.GetVideoSource())));
+            this.VideoScreens = videoBundle.GetScreens().Concat(this.recorderSession.GetGyroBundle().GetScreens()).ToArray();
+        }
+
+        public bool IsManagingDevice(CameraViewModel device) => this.devices.AvailableCameras.Contains(device);
+
+        public void AccessManagedDevices(Action<IEnumerable<CameraViewModel>> action) => action(this.devices.AvailableCameras);
+
+        public void AccessSettings(Action<ICollection<CameraSettings>> action) => action(this.settings.Cameras);
+    }
+}
