@@ -119,9 +119,9 @@ internal sealed class CameraPipelineFactory : ICameraRenderingPipelineFactory<IV
 
 		// verify that the video source can output things to visualize
 		afterDepthFrame = null;
-		// Depth frames are first turned into a Bgr32 bitmap; other formats keep Unknown and the
+		// JPEG frames are first decoded into a Bgr32 bitmap; other formats keep Unknown and the
 		// handler picks its own output format.
-		if (channel.Format == VideoFormat.Depth)
+		if (channel.Format == VideoFormat.Jpeg)
 		{
 			var theAfterDepthFrame = new BitmapSourceAdapter();
 			afterDepthFrame = theAfterDepthFrame;
@@ -139,10 +139,10 @@ internal sealed class CameraPipelineFactory : ICameraRenderingPipelineFactory<IV
 		byte[] backgroundImage,
 		string model)
 	{
-		if (channelDescriptor.Format == VideoFormat.Depth)
+		if (channelDescriptor.Format == VideoFormat.Jpeg)
 		{
 			// The cast holds because afterDepthFrame is always a BitmapSourceAdapter for
-			// RawDepthImage.
+			// Jpeg.
 			return CreateDepthBackGroundBuffer(channelDescriptor, (BitmapSourceAdapter)afterDepthFrame, backgroundImage);
 		}
 		else

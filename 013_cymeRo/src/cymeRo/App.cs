@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using cytaRia;
+using cymeRo.BusEvents;
 using cymeRo.ViewModel;
 
 namespace cymeRo
@@ -33,6 +34,10 @@ namespace cymeRo
             ServiceLocator.Register<IDialogService>(new ProgressNotifier(windowManager));
 
             viewModel = new MainWindowViewModel();
+            var w = new Views.MainWindow { DataContext = viewModel };
+            app.MainWindow = w;
+            w.Show();
+            ServiceLocator.GetRequiredService<EventBus>().Publish(new AppStartedEvent());
             app.Run();
             viewModel.Dispose();
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using cytaRia;
 using cymeRo.BusEvents;
+using cymeRo.Recorder.ViewModel;
 using zensaNix;
 using zensaNix.PowerManagement;
 
@@ -17,17 +18,22 @@ namespace cymeRo.ViewModel
     internal sealed class MainWindowViewModel : ViewModelBase, IDisposable
     {
         private readonly ModuleStack moduleStack;
+        private readonly DeviceListViewModel devices = new DeviceListViewModel();
+        private readonly RecorderViewModel recorder;
 
         public MainWindowViewModel()
         {
             // Each module is created here and listed in the stack; the first one listed is entered
-            // first.
-            moduleStack = new ModuleStack();
+            // first. The modules share the device list.
+            recorder = new RecorderViewModel(devices);
+            moduleStack = new ModuleStack(recorder);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
 
         public ReadOnlyCollection<IActivationState> Modules => moduleStack.Modules;
+
+        public RecorderViewModel Recorder => recorder;
 
         /// <summary>
         /// Setting a module that is on the stack unwinds back to it; any other module is entered
@@ -88,6 +94,7 @@ namespace cymeRo.ViewModel
         public void Dispose()
         {
             DisposableHelper.SafeDispose(Modules.ToArray());
+            devices.Dispose();
         }
     }
 }
