@@ -148,7 +148,7 @@ namespace cymeRo.Tests.RealSense2
                     "Color.Exposure=500\nProcessing.Spatial.Enabled=True\nProcessing.Spatial.FilterMagnitude=3\n");
                 var context = new Context();
                 using (var sensorHandler = new SensorHandler(context, context.QueryDevices()[0], new TraceWriter("test")))
-                using (var processor = new FrameProcessor())
+                using (var processor = new cymeRo.RealSense2.FrameProcessor())
                 {
                     SettingsProfile profile = SettingsProfile.FromFile(path).Single();
                     Assert.Equal("Bright room", profile.DisplayName);

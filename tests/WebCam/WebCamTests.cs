@@ -163,7 +163,7 @@ namespace cymeRo.Tests.WebCam
             Assert.Empty(default(WebCamDev.PropertyInfo).GetPropertiesByInfo(CameraControlProperty.Zoom));
         }
 
-        static FrameReadyArgs Register(FrameBuffer buffer, byte[] frame, double timeStamp)
+        static FrameReadyArgs Register(cymeRo.WebCam.FrameBuffer buffer, byte[] frame, double timeStamp)
         {
             FrameReadyArgs args = null;
             buffer.FrameReady += (s, e) => args = e;

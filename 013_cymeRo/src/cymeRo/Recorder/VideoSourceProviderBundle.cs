@@ -137,12 +137,13 @@ namespace cymeRo.Recorder
             #region Ожидание освобождения ПО при закрытии приложения
 
             // Only before the first creation is the Exit handler attached, so DisposeAll is
-            // subscribed once; without an IAppHost nothing disposes the bundle on exit.
+            // subscribed once; without an IAppHost nothing disposes the bundle on exit. Invoked at
+            // Send priority, as Invoke(Action) does, through the overload Mono's WindowsBase has too.
             if (!instance.IsValueCreated)
             {
                 var host = ServiceLocator.GetService<IAppHost>();
                 if (host != null)
-                    host.GetDispatcher().Invoke(() => { host.GetApplication().Exit += DisposeAllOnExit; });
+                    host.GetDispatcher().Invoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() => { host.GetApplication().Exit += DisposeAllOnExit; }));
             }
 
             #endregion Ожидание освобождения обнаружителей при закрытии приложения

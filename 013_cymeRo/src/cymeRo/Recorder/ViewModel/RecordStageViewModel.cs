@@ -136,6 +136,15 @@ namespace cymeRo.Recorder.ViewModel
         {
             if (this.session != null)
                 return;
+            // Without chosen devices (no video mode) or evaluated backgrounds no recording session can
+            // be made: the recorder refuses as its validation does when the backgrounds are missing.
+            if (!this.recorderManager.IsSessionActive())
+            {
+                if (silentUI)
+                    throw new ApplicationException(EncryptedResourceLoader.GetString(382286258));
+                ViewModelHelper.SafeShowError(null, EncryptedResourceLoader.GetString(382286258));
+                return;
+            }
             var newSession = new RecordingSession(this.recorderManager, new SlaveConnection[0], Chronometers.FromNow(), false);
             try
             {

@@ -71,7 +71,8 @@ namespace cymeRo.Recorder.ViewModel
             }
             this.VideoScreens = videoBundle.GetScreens().Concat(this.recorderSession.GetGyroBundle().GetScreens()).ToArray();
             this.SelectedVideoMode = videoBundle.GetModes().FirstOrDefault(m => m.Equals(this.SavedVideoMode())) ?? videoBundle.GetCombinedMode();
-            this.recorderSession.GetBundleInfo().ApplyRenderingRate(RenderingRate.Best);
+            if (this.SelectedVideoMode != null)
+                this.recorderSession.GetBundleInfo().ApplyRenderingRate(RenderingRate.Best);
             this.globalDeviceProperties = this.devices.EnabledCameras
                 .SelectMany(c => c.Source.AllProperties)
                 .Where(p => (p.Usage & PropertyUsage.Global) == PropertyUsage.Global)
