@@ -56,6 +56,8 @@ namespace cymeRo.Tests.Start
         {
             var bus = new EventBus();
             ServiceLocator.Register(bus);
+            // The recorder module's recording session takes the encoders when it is made.
+            ServiceLocator.Register<IEncoderProvider>(new DefaultPolicyFactory());
             // Without its modules: they hold WPF types, which Mono lacks; ConfirmClose asks only the bus.
             var viewModel = (MainWindowViewModel)FormatterServices.GetUninitializedObject(typeof(MainWindowViewModel));
             var veto = true;

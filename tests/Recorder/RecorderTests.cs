@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using cymeRo.Base.VideoSource;
+using cymeRo.Core;
+using cymeRo.Core.Recording;
+using cymeRo.Recorder;
+using cymeRo.Recorder.Settings;
+using cymeRo.Recorder.ViewModel;
+using cytaRia;
+using zalleLixDepthSensorCalibration;
+using zensaNix;
+using Xunit;
+
+namespace cymeRo.Tests.Recorder
+{
+    /// <summary>
+    /// The recorder under Mono, on the simulated devices that stream there: the depth-only Xtion (010) and the
+    /// OpenNI2 device the Xtion 2 provider (003) lists, with depth and colour. A camera streaming in a video mode
+    /// needs a preview channel (WPF), which Mono can't load: recording is tested below the preview, through the
+    /// engine the record stage drives.
+    /// </summary>
+    public class RecorderTests
+    {
+        /// <summary>
+        /// Continuations of the view models' awaits run on the dispatcher thread that created them, as in the
+        /// program.
+        /// </summary>
+        sealed class DispatcherContext : SynchronizationContext
+        {
+            readonly DispatcherThread thread;
+            public DispatcherContext(DispatcherThread thread) { this.thread = thread; }
+            public override void Post(SendOrPostCallback d, object state) => thread.BeginInvoke(() => d(state));
+        }
+
+        static void OnDispatcher(Func<Task> body)
+        {
+            ServiceLocator.Register(new EventBus());
+            ServiceLocator.Register(new AssemblyResolver(AppDomain.CurrentDomain));
+            ServiceLocator.Register<IEncoderProvider>(new DefaultPolicyFactory());
+            using (var thread = new DispatcherThread())
+            {
+                Task task = null;
+                thread.Invoke(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new DispatcherContext(thread));
+                    task = body();
+                });
+                task.Wait(TimeSpan.FromMinutes(1));
+                task.GetAwaiter().GetResult();
+            }
+        }
+
+        /// <summary>
+        /// The device list with the Xtion 2 camera type switched on (as the home page's camera types do; it is off
+        /// by default) and off again afterwards.
+        /// </summary>
+        static async Task WithDeviceList(Func<DeviceListViewModel, Task> body)
+        {
+            var xtion2 = VideoSourceProviderBundle.GetInstance().GetProviders().Single(p => p.GetSourceType() == typeof(cymeRo.Xtion2.Xtion2VideoSourceProvider));
+            xtion2.Refresh(out _);
+            var devices = new DeviceListViewModel();
+            try
+            {
+                await devices.RefreshAvailableDevicesAsync();
+                await body(devices);
+            }
+            finally
+            {
+                devices.Dispose();
+                xtion2.ReleaseEnumerator();
+            }
+        }
+
+        static VideoMode DepthAndColour(IVideoSource source) => source.SupportedModes.First(m => m.HasSecondaryChannel);
+
+        [Fact]
+        public void DeviceListFindsTheTwoSimulatedCameras()
+        {
+            OnDispatcher(() => WithDeviceList(devices =>
+            {
+                Assert.Equal(new[] { "ASUS Xtion 2", "ASUS Xtion" }, devices.AvailableCameras.Select(c => c.ModelName));
+                Assert.Empty(devices.EnabledCameras);
+                devices.AvailableCameras.First().IsEnabled = true;
+                Assert.True(devices.AreEnabledCamerasCompatible);
+                return Task.CompletedTask;
+            }));
+        }
+
+        /// <summary>
+        /// The background of the camera is captured (as the background stage's evaluation samples it), then both
+        /// of its channels are recorded for two seconds with it, by the engine and recorder the record stage
+        /// starts; the file reads back with a depth and a colour track, a frame in each for every recorded frame,
+        /// and the statistics.
+        /// </summary>
+        [Fact]
+        public void CameraRecordedWithItsBackgroundReadsBackWithBothTracksAndStatistics()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".rec");
+            OnDispatcher(() => WithDeviceList(async devices =>
+            {
+                var source = devices.AvailableCameras.Single(c => c.ModelName == "ASUS Xtion 2").Source;
+                var mode = DepthAndColour(source);
+                Assert.True(source.Init(mode));
+                Assert.True(source.StartStreaming());
+                try
+                {
+                    var sources = new[] { source };
+                    var rotations = new[] { VideoRotation.None };
+                    var tracker = new VideoSourceTracker(sources);
+                    tracker.Start();
+                    await Task.Delay(1000);
+                    tracker.Stop();
+                    var backgrounds = tracker.GetChannelStates(sources, rotations);
+                    Assert.False(backgrounds.Single().GetPrimaryValue().IsEmpty());
+
+                    var compoundMode = new CompoundVideoMode(new[] { mode });
+                    var depthOptions = new CompressionOptions { CompressionMethod = CompressionMethod.BackgroundSubtraction };
+                    CompositeFrameRecorder recorder;
+                    using (var stream = File.Create(file))
+                    {
+                        recorder = new CompositeFrameRecorder(stream, compoundMode, mode.FramesPerSecond, new SourceFactory(new DefaultPolicyFactory()), sources, rotations,
+                            new cymeRo.Base.GyroSource.IGyroSource[0], null, backgrounds, CompressionOptions.None, depthOptions, CaptureOptions.LocalFullMaster, null);
+                        var engine = new MainEngine(recorder, compoundMode, mode.FramesPerSecond, sources, new cymeRo.Base.GyroSource.IGyroSource[0], null, backgrounds);
+                        engine.Start(null);
+                        await Task.Delay(2000);
+                        engine.Stop();
+                    }
+                    // The statistics the recorder wrote at the end: both channels of the camera, at its rate.
+                    var statistics = recorder.GetStatistics();
+                    Assert.Equal(new[] { "ASUS Xtion 2" }, statistics.ModelNames);
+                    Assert.InRange(statistics.PrimaryStatistics.Single().FramesPerSecond.Average, 20, 35);
+                    Assert.InRange(statistics.SecondaryStatistics.Single().FramesPerSecond.Average, 20, 35);
+                }
+                finally
+                {
+                    source.StopStreaming();
+                    source.Deinit();
+                }
+            }));
+
+            using (var reader = new FrameReader(File.OpenRead(file), true))
+            {
+                Assert.InRange(reader.FrameCount, 40, 70);
+                var entries = reader.GetRecordingInfo().GetFrameEntries();
+                Assert.Equal(new[] { global::SensorType.Depth, global::SensorType.Color }, entries.Select(e => e.GetFrameInfo()).ToArray());
+                var factory = new CodecFactory(new ImagingFactory());
+                var depth = new DepthFrames();
+                var colour = new ColourFrames();
+                var tracks = new IDeviceInfo2[2];
+                for (int t = 0; t < 2; t++)
+                {
+                    tracks[t] = factory.Create(t, 0, entries[t].GetFrameList()[0], reader.GetFrameReader().GetFrameList()[t].GetChildren()[0], false);
+                    Assert.InRange(((DeviceSource)tracks[t]).GetDeviceState().FramesPerSecond.Average, 20, 35);
+                }
+                tracks[0].SetFrameSink(depth);
+                tracks[1].SetFrameSink(colour);
+                for (int f = 0; reader.IsFrameAvailable(f); f++)
+                    foreach (var track in tracks)
+                        track.SetDataReader(reader.GetFrameData());
+                Assert.Equal(reader.FrameCount, depth.Count);
+                Assert.Equal(reader.FrameCount, colour.Count);
+            }
+            File.Delete(file);
+        }
+
+        /// <summary>
+        /// Counts the frames a track decodes: depth as depth frames, colour as bitmaps.
+        /// </summary>
+        sealed class DepthFrames : IDepthFrameSink
+        {
+            public int Count;
+            public void PushFrame(IBufferedFrameSource frame, VideoRotation rotation) => Count++;
+        }
+
+        sealed class ColourFrames : IBitmapSink
+        {
+            public int Count;
+            public void Submit(IBitmapInfoProvider bitmap) => Count++;
+        }
+
+        [Fact]
+        public void PropertySetInSetupIsSavedAndRestoredOnTheNextSession()
+        {
+            OnDispatcher(() => WithDeviceList(async devices =>
+            {
+                var settings = new RecorderSettings();
+                var setup = new SetupStageViewModel(devices, settings, new RecorderSession());
+                await devices.RefreshAvailableDevicesAsync();
+                var camera = devices.AvailableCameras.Single(c => c.ModelName == "ASUS Xtion 2");
+                var saved = settings.Cameras.Single(s => s.DevicePath == camera.Source.DevicePath);
+                var autoExposure = camera.Properties.Single(p => p.Label == "Auto Exposure");
+                var manager = new CameraSettingsManager(setup);
+                manager.StartManagingCamera(camera);
+
+                // First session: the camera starts, its saved properties (none yet) are applied, then one is set.
+                Assert.True(camera.Source.Init(DepthAndColour(camera.Source)));
+                manager.ApplyToCamera(camera, DeviceSettingsApplication.AfterChangeMode);
+                autoExposure.Value = false;
+                for (int i = 0; i < 100 && !saved.Properties.Any(p => p.Name == "Auto Exposure" && Equals(p.Value, false)); i++)
+                    await Task.Delay(50);
+                Assert.Contains(saved.Properties, p => p.Name == "Auto Exposure" && Equals(p.Value, false));
+
+                // Next session: the camera starts again (with its default, as a camera plugged in anew), and gets
+                // the saved value back.
+                // (A closed camera's properties aren't saved: late notices of the first session change nothing.)
+                camera.Source.Deinit();
+                await Task.Delay(200);
+                Assert.True(camera.Source.Init(DepthAndColour(camera.Source)));
+                camera.Source.SetProperty(autoExposure.Property, true);
+                manager.ApplyToCamera(camera, DeviceSettingsApplication.AfterChangeMode);
+                Assert.Equal(false, autoExposure.Value);
+                camera.Source.Deinit();
+            }));
+        }
+
+        [Fact]
+        public void RecordingWithNoDeviceSelectedGivesTheRecordersMessage()
+        {
+            OnDispatcher(() => WithDeviceList(async devices =>
+            {
+                var recorder = new RecorderViewModel(devices);
+                ((IActivationState)recorder).Activate();
+                await recorder.WaitTillDevicesAreStreamingAsync();
+                Assert.Equal(RecorderStage.Setup, recorder.CurrentStage);
+                recorder.CurrentStage = RecorderStage.Record;
+                var error = await Assert.ThrowsAsync<ApplicationException>(() => recorder.Record.StartRecordingAsync(true, false));
+                Assert.Equal(EncryptedResourceLoader.GetString(382286258), error.Message);
+                Assert.False(recorder.Record.IsRecording);
+                Assert.True(((IActivationState)recorder).CanSuspend());
+                await recorder.WaitTillDevicesAreStreamingAsync();
+                recorder.Dispose();
+            }));
+        }
+    }
+}
