@@ -34,8 +34,6 @@ namespace cymeRo.Recorder.ViewModel
             this.setup = new SetupStageViewModel(devices, this.settings, this.recorderSession);
             this.background = new BackgroundStageViewModel(this.settings, this.backgroundManager, this.recorderManager, this.recorderSession);
             this.record = new RecordStageViewModel(this.settings, this.recorderManager);
-            foreach (var gyro in devices.AvailableGyroDevices)
-                gyro.SetupRequested += (sender, e) => this.ShowCalibrationWizard?.Invoke(this, new CalibrationEventArgs((GyroDeviceViewModel)sender));
         }
 
         public void Dispose()
@@ -91,6 +89,14 @@ namespace cymeRo.Recorder.ViewModel
         public event EventHandler<CalibrationEventArgs> ShowCalibrationWizard;
 
         /// <summary>
+        /// Setting up a controller of the session is calibrating it.
+        /// </summary>
+        private void OnGyroSetupRequested(object sender, EventArgs e)
+        {
+            this.ShowCalibrationWizard?.Invoke(this, new CalibrationEventArgs((GyroDeviceViewModel)sender));
+        }
+
+        /// <summary>
         /// The F5 key: starts recording (going to the record stage) or stops it. False when the
         /// recorder isn't the active module.
         /// </summary>
@@ -139,6 +145,8 @@ namespace cymeRo.Recorder.ViewModel
             this.backgroundManager.SetBundleInfo(bundleInfo);
             this.recorderSession.GetSoundBundle().SetStreamingSource(this.recorderSession.GetSoundBundle().EnumerateSources().FirstOrDefault());
             this.setup.OnSessionStarted();
+            foreach (var gyro in this.devices.EnabledGyroDevices)
+                gyro.SetupRequested += this.OnGyroSetupRequested;
             this.CurrentStage = RecorderStage.Setup;
         }
 
@@ -161,6 +169,8 @@ namespace cymeRo.Recorder.ViewModel
         {
             await this.sessionTask.ContinueWith(t => { });
             this.setup.OnSessionStopping();
+            foreach (var gyro in this.devices.AvailableGyroDevices)
+                gyro.SetupRequested -= this.OnGyroSetupRequested;
             this.recorderManager.SetFrameSources(null);
             this.recorderManager.SetSourceBundle(null);
             this.backgroundManager.SetBundleInfo(null);

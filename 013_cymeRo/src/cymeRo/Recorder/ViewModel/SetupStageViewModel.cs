@@ -69,7 +69,16 @@ namespace cymeRo.Recorder.ViewModel
                 camera.Screen = new VideoScreenViewModel(host.Screen, camera.Source);
                 camera.Statistics = new VideoStatisticsViewModel(host.Statistics, camera.Source);
             }
-            this.VideoScreens = videoBundle.GetScreens().Concat(this.recorderSession.GetGyroBundle().GetScreens()).ToArray();
+            var gyroBundle = this.recorderSession.GetGyroBundle();
+            foreach (var gyro in this.devices.EnabledGyroDevices)
+            {
+                var screen = gyroBundle.GetScreens().SingleOrDefault(s => gyroBundle.FindSourceForScreen(s) == gyro.Source);
+                if (screen == null)
+                    continue;
+                screen.Tag = gyro;
+                gyro.Screen = new GyroScreenViewModel(screen);
+            }
+            this.VideoScreens = videoBundle.GetScreens().Concat(gyroBundle.GetScreens()).ToArray();
             this.SelectedVideoMode = videoBundle.GetModes().FirstOrDefault(m => m.Equals(this.SavedVideoMode())) ?? videoBundle.GetCombinedMode();
             if (this.SelectedVideoMode != null)
                 this.recorderSession.GetBundleInfo().ApplyRenderingRate(RenderingRate.Best);
@@ -89,6 +98,8 @@ namespace cymeRo.Recorder.ViewModel
                 camera.Screen = null;
                 camera.Statistics = null;
             }
+            foreach (var gyro in this.devices.EnabledGyroDevices)
+                gyro.Screen = null;
             this.VideoScreens = Array.Empty<VideoPanelScreen>();
         }
 
