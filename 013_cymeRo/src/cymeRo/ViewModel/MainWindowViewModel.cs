@@ -6,6 +6,7 @@ using System.Windows;
 using cytaRia;
 using cymeRo.BusEvents;
 using cymeRo.Recorder.ViewModel;
+using cymeRo.Player.ViewModel;
 using cymeRo.VideoConversion.ViewModel;
 using zensaNix;
 using zensaNix.PowerManagement;
@@ -31,7 +32,8 @@ namespace cymeRo.ViewModel
             // first. The modules share the device list.
             recorder = new RecorderViewModel(devices);
             videoConverter = new VideoConverterViewModel();
-            moduleStack = new ModuleStack(recorder, videoConverter);
+            Player = new PlayerViewModel();
+            moduleStack = new ModuleStack(recorder, Player, videoConverter);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
@@ -41,6 +43,8 @@ namespace cymeRo.ViewModel
         public RecorderViewModel Recorder => recorder;
 
         public VideoConverterViewModel VideoConverter => videoConverter;
+
+        public PlayerViewModel Player { get; }
 
         /// <summary>
         /// Setting a module that is on the stack unwinds back to it; any other module is entered
@@ -125,6 +129,15 @@ namespace cymeRo.ViewModel
         }
 
         /// <summary>
+        /// Opens the recording in the player, which becomes the active module.
+        /// </summary>
+        public void SetReadOnly(string path, bool isReadOnly)
+        {
+            Player.OpenFile(path);
+            ActiveModule = Player;
+        }
+
+        /// <summary>
         /// Shows the file in its folder.
         /// </summary>
         public void OpenFolder(string path)
@@ -134,7 +147,6 @@ namespace cymeRo.ViewModel
 
         // The operations below hand on to modules that are not built yet.
 
-        public void SetReadOnly(string path, bool isReadOnly) => throw new NotImplementedException(); // plays the file: [player]
 
         public void Flush() => throw new NotImplementedException(); // enters the recorder: [recorder]
 
