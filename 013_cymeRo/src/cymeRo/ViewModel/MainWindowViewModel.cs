@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using cytaRia;
 using cymeRo.BusEvents;
+using cymeRo.Recorder.ViewModel;
 using cymeRo.Player.ViewModel;
 using cymeRo.VideoConversion.ViewModel;
 using zensaNix;
@@ -21,20 +22,25 @@ namespace cymeRo.ViewModel
     internal sealed class MainWindowViewModel : ViewModelBase, IDisposable, IFileOperations
     {
         private readonly ModuleStack moduleStack;
+        private readonly DeviceListViewModel devices = new DeviceListViewModel();
+        private readonly RecorderViewModel recorder;
         private readonly VideoConverterViewModel videoConverter;
 
         public MainWindowViewModel()
         {
             // Each module is created here and listed in the stack; the first one listed is entered
-            // first.
+            // first. The modules share the device list.
+            recorder = new RecorderViewModel(devices);
             videoConverter = new VideoConverterViewModel();
             Player = new PlayerViewModel();
-            moduleStack = new ModuleStack(videoConverter, Player);
+            moduleStack = new ModuleStack(recorder, Player, videoConverter);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
 
         public ReadOnlyCollection<IActivationState> Modules => moduleStack.Modules;
+
+        public RecorderViewModel Recorder => recorder;
 
         public VideoConverterViewModel VideoConverter => videoConverter;
 
@@ -99,6 +105,7 @@ namespace cymeRo.ViewModel
         public void Dispose()
         {
             DisposableHelper.SafeDispose(Modules.ToArray());
+            devices.Dispose();
         }
 
         #region IFileOperations
