@@ -33,7 +33,17 @@ internal sealed class CompoundVideoBuffers2 : IRefreshable2
             colorPlanar = FrameBuffer.CreateArray(colorPlanarSegments);
         if (depthSegments > 0)
             depth = new FrameBuffer(0, depthSegments);
-        __ndaf55d87be30273a00346fe7();
+        Refresh();
+    }
+
+    /// <summary>
+    /// Buffers sized for what the codecs write: the gyro codec's buffer size, the sound codec's
+    /// buffer and the skeleton model's largest frame.
+    /// </summary>
+    public CompoundVideoBuffers2(CompoundVideoMode mode, GyroQuaternionCodec[] gyroCodecs, UncompressedSoundCodec soundCodec, SkeletonCodec[] skeletonCodecs)
+        : this(mode, gyroCodecs.Select(c => c.GetSource().GetCalibrationVersion()), soundCodec?.GetAudioStream().GetMaxHeight() ?? 0,
+            skeletonCodecs?.Select(c => zalleLixSkeletonModels.SkeletonBinaryWriter.GetMaxDataSizeInBytes(c.GetSource().GetSkeletonModel())))
+    {
     }
 
     private bool HasSecondary =>
@@ -84,7 +94,7 @@ internal sealed class CompoundVideoBuffers2 : IRefreshable2
         target.SetValidLength(device.ReadFrameData(source.GetData(), source.GetValidLength(), target.GetData()));
     }
 
-    public void __ndaf55d87be30273a00346fe7()
+    public void Refresh()
     {
         Array.ForEach(primary, b => b.Reset());
         Array.ForEach(secondary, b => b.Reset());
