@@ -26,4 +26,41 @@ internal static class FileNameHelper
     {
         return Path.GetFileNameWithoutExtension(fileName) + "_" + (index + 1) + Path.GetExtension(fileName);
     }
+
+    /// <summary>
+    /// Whether the file is a master's file of a distributed recording (its name prefixed), which a
+    /// merge takes first.
+    /// </summary>
+    public static bool IsMergeVideo(string path)
+    {
+        return Path.GetFileName(path).StartsWith("_");
+    }
+
+    /// <summary>
+    /// The slave's number of a slave's file: "take_2.ext" gives 2.
+    /// </summary>
+    public static bool TryGetInputRenderNumber(string path, out int number)
+    {
+        string name = Path.GetFileNameWithoutExtension(path);
+        int separator = name.LastIndexOf('_');
+        number = 0;
+        return separator >= 0 && int.TryParse(name.Substring(separator + 1), out number);
+    }
+
+    /// <summary>
+    /// The file of the whole distributed recording that a master's or slave's file belongs to:
+    /// "_take.ext" and "take_1.ext" give "take.ext". Another file gives null when onlyParts, else
+    /// itself.
+    /// </summary>
+    public static string ChangeFileName(string path, bool onlyParts)
+    {
+        string name = Path.GetFileNameWithoutExtension(path);
+        if (IsMergeVideo(path))
+            name = name.Substring(1);
+        else if (TryGetInputRenderNumber(path, out _))
+            name = name.Substring(0, name.LastIndexOf('_'));
+        else if (onlyParts)
+            return null;
+        return Path.Combine(Path.GetDirectoryName(path), name + Path.GetExtension(path));
+    }
 }

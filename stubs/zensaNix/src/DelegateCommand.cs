@@ -23,6 +23,11 @@ namespace zensaNix
         {
         }
 
+        public DelegateCommand(Action<object> execute)
+            : this(execute, null)
+        {
+        }
+
         public DelegateCommand(Action execute, Func<bool> canExecute)
             : this(p => execute(), canExecute == null ? null : new Func<object, bool>(p => canExecute()))
         {

@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using cytaRia;
 using cymeRo.BusEvents;
+using cymeRo.HomePage.ViewModel;
 using cymeRo.Recorder.ViewModel;
 using cymeRo.Player.ViewModel;
 using cymeRo.VideoConversion.ViewModel;
@@ -27,6 +28,7 @@ namespace cymeRo.ViewModel
     {
         private readonly ModuleStack moduleStack;
         private readonly DeviceListViewModel devices = new DeviceListViewModel();
+        private readonly HomePageViewModel homePage;
         private readonly RecorderViewModel recorder;
         private readonly VideoConverterViewModel videoConverter;
 
@@ -34,15 +36,18 @@ namespace cymeRo.ViewModel
         {
             // Each module is created here and listed in the stack; the first one listed is entered
             // first. The modules share the device list.
+            homePage = new HomePageViewModel { DevicesViewModel = devices };
             recorder = new RecorderViewModel(devices);
             videoConverter = new VideoConverterViewModel();
             Player = new PlayerViewModel();
-            moduleStack = new ModuleStack(recorder, Player, videoConverter);
+            moduleStack = new ModuleStack(homePage, recorder, Player, videoConverter);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
 
         public ReadOnlyCollection<IActivationState> Modules => moduleStack.Modules;
+
+        public HomePageViewModel HomePage => homePage;
 
         public RecorderViewModel Recorder => recorder;
 
@@ -237,6 +242,24 @@ namespace cymeRo.ViewModel
         }
 
         /// <summary>
+        /// Enters the recorder (the home page's Record).
+        /// </summary>
+        public void Flush()
+        {
+            ActiveModule = recorder;
+        }
+
+        /// <summary>
+        /// Restarts the program, after a camera type whose devices were already listed was
+        /// switched on.
+        /// </summary>
+        public void Clear()
+        {
+            Process.Start(System.Reflection.Assembly.GetEntryAssembly().Location);
+            ServiceLocator.GetRequiredService<IAppHost>().GetApplication().Shutdown();
+        }
+
+        /// <summary>
         /// Opens a web page in the browser.
         /// </summary>
         public void OpenUri(Uri uri)
@@ -244,17 +267,11 @@ namespace cymeRo.ViewModel
             Process.Start(uri.AbsoluteUri);
         }
 
-        // The operations below hand on to modules that are not built yet.
+        // The operations below have no caller.
 
+        public void Close() => throw new NotImplementedException();
 
-        public void Flush() => throw new NotImplementedException(); // enters the recorder: [recorder]
-
-        public void Clear() => throw new NotImplementedException(); // restarts the program after a camera type change: [recorder]
-
-
-        public void Close() => throw new NotImplementedException(); // no caller yet
-
-        public void Compact() => throw new NotImplementedException(); // no caller yet
+        public void Compact() => throw new NotImplementedException();
 
         #endregion
     }
