@@ -1,44 +1,98 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using cymeRo.Recorder;
 using cymeRo.Recorder.ViewModel;
 using cytaRia;
+using zensaNix;
 using Xunit;
 
 namespace cymeRo.Tests.Home
 {
     public class CameraTypeTests
     {
-        [Fact]
-        public void SwitchingACameraTypeOffAndOnAsksForTheDeviceListToBeRefreshed()
+        /// <summary>
+        /// Continuations of the view models' awaits run on the dispatcher thread that created them, as in the
+        /// program.
+        /// </summary>
+        sealed class DispatcherContext : SynchronizationContext
         {
-            var bus = new EventBus();
-            ServiceLocator.Register(bus);
-            int refreshRequests = 0;
-            bus.Subscribe<DeviceListRefreshIsNeededEventArgs>(e => refreshRequests++);
-            // The webcams, as the home page lists them (none here); a bundle of the test's own, as
-            // GetInstance calls a Dispatcher member that Mono lacks.
-            var bundle = (VideoSourceProviderBundle)Activator.CreateInstance(typeof(VideoSourceProviderBundle), true);
-            VideoSourceHandle webcams = bundle.GetProviders().First();
-            bool wasActive = webcams.IsActive;
-            var cameraType = new CameraTypeViewModel(webcams);
-            // Its display follows the provider on the UI dispatcher, which needs the WPF application
-            // host: that part is left out.
-            webcams.RemoveAvailabilityHandler((EventHandler)Delegate.CreateDelegate(typeof(EventHandler), cameraType, "Provider_AvailabilityUpdated"));
+            readonly DispatcherThread thread;
+            public DispatcherContext(DispatcherThread thread) { this.thread = thread; }
+            public override void Post(SendOrPostCallback d, object state) => thread.BeginInvoke(() => d(state));
+        }
+
+        /// <summary>
+        /// The next refresh of the device list that ends.
+        /// </summary>
+        static Task NextRefresh(DeviceListViewModel devices)
+        {
+            var refreshed = new TaskCompletionSource<bool>();
+            PropertyChangedEventHandler handler = null;
+            handler = (sender, e) =>
+            {
+                if (e.PropertyName == nameof(DeviceListViewModel.IsUpdatingAvailableDevices) && !devices.IsUpdatingAvailableDevices)
+                {
+                    devices.PropertyChanged -= handler;
+                    refreshed.SetResult(true);
+                }
+            };
+            devices.PropertyChanged += handler;
+            return refreshed.Task;
+        }
+
+        [Fact]
+        public void SwitchingACameraTypeOnAndOffRefreshesTheDeviceList()
+        {
+            ServiceLocator.Register(new EventBus());
+            ServiceLocator.Register(new AssemblyResolver(AppDomain.CurrentDomain));
+            ServiceLocator.Register<IDialogService>(new Dialogs());
+            // The Xtion 2 camera type (off by default) lists the simulated OpenNI2 camera.
+            VideoSourceHandle xtion2 = VideoSourceProviderBundle.GetInstance().GetProviders().Single(p => p.GetSourceType() == typeof(cymeRo.Xtion2.Xtion2VideoSourceProvider));
+            using (var thread = new DispatcherThread())
+            {
+                Task test = null;
+                thread.Invoke(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new DispatcherContext(thread));
+                    var devices = new DeviceListViewModel();
+                    var cameraType = new CameraTypeViewModel(xtion2);
+                    // Its display follows the provider on the UI dispatcher through the WPF application host,
+                    // which Mono lacks: that part is left out.
+                    xtion2.RemoveAvailabilityHandler((EventHandler)Delegate.CreateDelegate(typeof(EventHandler), cameraType, "Provider_AvailabilityUpdated"));
+                    test = Run(devices, cameraType);
+                });
+                try
+                {
+                    Assert.True(test.Wait(TimeSpan.FromMinutes(1)));
+                    test.GetAwaiter().GetResult();
+                }
+                finally
+                {
+                    xtion2.ReleaseEnumerator();
+                }
+            }
+        }
+
+        static async Task Run(DeviceListViewModel devices, CameraTypeViewModel cameraType)
+        {
             try
             {
-                cameraType.DisableCommand.Execute(null);
-                Assert.False(webcams.IsActive);
-                Assert.Equal(1, refreshRequests);
-
+                Task refresh = NextRefresh(devices);
                 cameraType.EnableCommand.Execute(null);
-                Assert.True(webcams.IsActive);
-                Assert.Equal(2, refreshRequests);
+                await refresh;
+                Assert.Contains("ASUS Xtion 2", devices.AvailableCameras.Select(c => c.ModelName));
+
+                refresh = NextRefresh(devices);
+                cameraType.DisableCommand.Execute(null);
+                await refresh;
+                Assert.DoesNotContain("ASUS Xtion 2", devices.AvailableCameras.Select(c => c.ModelName));
             }
             finally
             {
-                if (!wasActive)
-                    webcams.ReleaseEnumerator();
+                devices.Dispose();
             }
         }
     }
