@@ -199,6 +199,11 @@ namespace cymeRo.Recorder.ViewModel
                 this.IsRecording = false;
             }
             this.RecordingStopped?.Invoke(this, new RecordingStoppedEventArgs(stopped.GetLastRecordingArgs(), errorMessage, stopped.GetResults()));
+            // The results window; a recording without errors joins the home page's recent records.
+            var results = new RecordingResultsViewModel(stopped, errorMessage);
+            results.Init();
+            if (!silentUI)
+                results.OpenView();
         }
 
         /// <summary>
