@@ -1,7 +1,11 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using cymeRo.Properties;
 using cymeRo.ViewModel;
 using cytaRia;
+using zensaNix;
 using Xunit;
 
 namespace cymeRo.Tests.Home
@@ -40,6 +44,71 @@ namespace cymeRo.Tests.Home
             Assert.Equal(new[] { "No update is available." }, dialogs.Messages);
             Assert.False(handler.IsInProgress);
             Assert.False(handler.ConfirmUpdateInstallationCommand.CanExecute(null));
+        }
+    
+        /// <summary>
+        /// The window manager of the tests: shows the update window at once, which then tells the handler that it
+        /// is ready.
+        /// </summary>
+        sealed class UpdateWindow : IToggleHandler
+        {
+            public int HideCount;
+            public void SetSelected(object item, bool isSelected)
+            {
+                var handler = (AutoUpdateHandler)item;
+                handler.HideUI += (sender, e) => HideCount++;
+                handler.OnUIReady();
+            }
+            public void SetExpanded(object item, bool isExpanded) { }
+            public void Collapse() { }
+        }
+
+        sealed class DispatcherContext : SynchronizationContext
+        {
+            readonly DispatcherThread thread;
+            public DispatcherContext(DispatcherThread thread) { this.thread = thread; }
+            public override void Post(SendOrPostCallback d, object state) => thread.BeginInvoke(() => d(state));
+        }
+
+        /// <summary>
+        /// The installer at the update location is downloaded while the update window shows, then it is offered
+        /// only when its version is newer than the program's (this program's own file is not, the test
+        /// framework's 2.x is).
+        /// </summary>
+        [Theory]
+        [InlineData("cymeRo.exe", "No update is available.", false)]
+        [InlineData("xunit.core.dll", "Version 2.9.3.0 is ready to be installed.", true)]
+        public void TheUpdateAtTheLocationIsOfferedOnlyWhenItIsNewer(string installer, string message, bool offered)
+        {
+            var dialogs = new Dialogs();
+            ServiceLocator.Register<IDialogService>(dialogs);
+            ServiceLocator.Register<IAppInfo>(new BuildInfo());
+            var window = new UpdateWindow();
+            ServiceLocator.Register<IToggleHandler>(window);
+            Settings.GetInstance().UpdateLocation = Path.Combine(Path.GetDirectoryName(typeof(DialogTests).Assembly.Location), installer);
+            try
+            {
+                using (var thread = new DispatcherThread())
+                {
+                    AutoUpdateHandler handler = null;
+                    thread.Invoke(() =>
+                    {
+                        SynchronizationContext.SetSynchronizationContext(new DispatcherContext(thread));
+                        handler = new AutoUpdateHandler();
+                        handler.CheckForUpdateCommand.Execute(null);
+                    });
+                    Assert.True(SpinWait.SpinUntil(() => dialogs.Messages.Any(), 10000));
+                    Assert.Equal(new[] { message }, dialogs.Messages);
+                    Assert.Equal(1, window.HideCount);
+                    bool canInstall = false;
+                    thread.Invoke(() => canInstall = handler.ConfirmUpdateInstallationCommand.CanExecute(null) && !handler.IsInProgress);
+                    Assert.Equal(offered, canInstall);
+                }
+            }
+            finally
+            {
+                Settings.GetInstance().UpdateLocation = "";
+            }
         }
     }
 }
