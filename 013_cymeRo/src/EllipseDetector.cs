@@ -6,6 +6,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using zalleLixMath;
 
@@ -270,6 +271,36 @@ sealed partial class EllipseDetector
     public void SetMinCurvature(double v) => minCurvature = v;
     public double AngleTolerance() => angleTolerance;
     public void SetAngleTolerance(double v) => angleTolerance = v;
+
+    static void CopyPixels(byte[] target, IntPtr source, int width, int height, int stride) {
+        // Rows are packed without padding: 3 bytes per pixel, blue first.
+        for (int y = 0; y < height; y++)
+            Marshal.Copy(source + y * stride, target, y * width * 3, width * 3);
+    }
+
+    void ConvertToGrayscale() {
+        // Luma of the blue, green and red bytes (ITU-R BT.601 weights), rounded.
+        Parallel.For(0, h, y => {
+            for (int i = y * w, end = i + w; i < end; i++)
+                filt[i] = (byte)((114 * rgb[3 * i] + 587 * rgb[3 * i + 1] + 299 * rgb[3 * i + 2] + 500) / 1000);
+        });
+    }
+
+    void DrawFilteredImage(Bitmap bitmap) {
+        // The filtered grey levels replace the frame's pixels.
+        var data = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+        try {
+            var row = new byte[w * 3];
+            for (int y = 0; y < h; y++) {
+                for (int x = 0; x < w; x++)
+                    row[3 * x] = row[3 * x + 1] = row[3 * x + 2] = filt[y * w + x];
+                Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, row.Length);
+            }
+        }
+        finally {
+            bitmap.UnlockBits(data);
+        }
+    }
 
     void MedianFilter() {
         var radius = MedianRadius();
@@ -1160,9 +1191,8 @@ sealed partial class EllipseDetector
                 for (int x = x1; x <= x2; x++) {
                     double dx = x - c.CenterX;
                     double dy = y - c.CenterY;
-                    // FastInverseSqrt is used here as a distance function, and the cube-root
-                    // weight fades to zero about half a pixel past reach.
-                    float distance = NumericMethods.FastInverseSqrt((float)(dx * dx + dy * dy));
+                    // The cube-root weight fades to zero about half a pixel past reach.
+                    float distance = 1 / NumericMethods.FastInverseSqrt((float)(dx * dx + dy * dy));
                     double weight = NumericMethods.CubicRoot(reach - distance + 0.5);
                     if (weight > Epsilon) {
                         var value = (double)(filt[y * w + x] - c.MinIntensity) / (c.MaxIntensity - c.MinIntensity);
@@ -1329,7 +1359,7 @@ sealed partial class EllipseDetector
     static double DiscWeight(double radius, double dx, double dy) {
         float fx = (float)dx;
         float fy = (float)dy;
-        float distance = NumericMethods.FastInverseSqrt(fx * fx + fy * fy);
+        float distance = 1 / NumericMethods.FastInverseSqrt(fx * fx + fy * fy);
         double edge = radius / 8;
         // Gives about 1 inside the disc, falling to 0 over radius/8 at the rim.
         return NumericMethods.CubicRoot(radius / edge - distance / edge + 0.5);
@@ -1340,7 +1370,7 @@ sealed partial class EllipseDetector
         double along = dirX * dx + dirY * dy;
         float px = (float)(dx - along * dirX);
         float py = (float)(dy - along * dirY);
-        return NumericMethods.FastInverseSqrt(px * px + py * py);
+        return 1 / NumericMethods.FastInverseSqrt(px * px + py * py);
     }
 
     void BuildGrid() {

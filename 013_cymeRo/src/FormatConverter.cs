@@ -16,7 +16,7 @@ internal sealed class FormatConverter : IBitmapProcessor
     public FormatConverter(CameraUndistorter undistorter)
     {
         this.undistorter = undistorter;
-        output = new BitmapInfoSource(undistorter.CalibrationResult.esk(), undistorter.CalibrationResult.esl(), OutputFormat);
+        output = new BitmapInfoSource(undistorter.CalibrationResult.Width(), undistorter.CalibrationResult.Height(), OutputFormat);
     }
 
     public BitmapFormat GetBitmapFormat()
@@ -31,19 +31,19 @@ internal sealed class FormatConverter : IBitmapProcessor
         {
             throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382306625), EncryptedResourceLoader.GetString(382306646));
         }
-        input.__nb271f08e2a3a32b9d95cf8a6(sourcePixels => output.__nb271f08e2a3a32b9d95cf8a6(targetPixels => CopyPixels(input, sourcePixels, targetPixels)));
+        input.Subscribe(sourcePixels => output.Subscribe(targetPixels => CopyPixels(input, sourcePixels, targetPixels)));
         return output;
     }
 
     private void CopyPixels(IBitmapInfoProvider input, byte[] sourcePixels, byte[] targetPixels)
     {
-        // Both arrays are pinned so the addresses given to dmk stay fixed; the handles are freed
+        // Both arrays are pinned so the addresses given to RenderUndistorted stay fixed; the handles are freed
         // even if it throws.
         GCHandle source = GCHandle.Alloc(sourcePixels, GCHandleType.Pinned);
         GCHandle target = GCHandle.Alloc(targetPixels, GCHandleType.Pinned);
         try
         {
-            undistorter.dmk(source.AddrOfPinnedObject(), input.GetBitmapInfo().Stride, target.AddrOfPinnedObject(), output.GetBitmapInfo().Stride);
+            undistorter.RenderUndistorted(source.AddrOfPinnedObject(), input.GetBitmapInfo().Stride, target.AddrOfPinnedObject(), output.GetBitmapInfo().Stride);
         }
         finally
         {

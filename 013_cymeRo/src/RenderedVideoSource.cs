@@ -19,8 +19,8 @@ internal sealed class RenderedVideoSource : IFrameStream, ICodec
         this.background = background;
         // The copy type must match the source interface so that CopyFrom carries the right fields;
         // the order of checks decides which type wins when a source implements several.
-        frameInfo = CreateFrameInfo(source.GetVideoSource());
-        frameInfo.CopyFrom(source.GetVideoSource());
+        frameInfo = CreateFrameInfo(source.GetSource());
+        frameInfo.CopyFrom(source.GetSource());
         frameInfo.Background = background;
         if (source.IsEnabled())
         {
@@ -60,24 +60,24 @@ internal sealed class RenderedVideoSource : IFrameStream, ICodec
         return false;
     }
 
-    public PixelBufferPair Background => GetVideoSource().Background;
+    public PixelBufferPair Background => GetSource().Background;
 
     public int GetFrameWidth()
     {
-        return GetVideoSource().GetWidth();
+        return GetSource().GetWidth();
     }
 
     public int GetFrameHeight()
     {
-        return GetVideoSource().GetHeight();
+        return GetSource().GetHeight();
     }
 
     public int GetFrameCount()
     {
-        return GetVideoSource().GetFrameCount();
+        return GetSource().GetFrameCount();
     }
 
-    public IVideoSource2 GetVideoSource()
+    public IVideoSource2 GetSource()
     {
         return frameInfo;
     }
@@ -87,9 +87,9 @@ internal sealed class RenderedVideoSource : IFrameStream, ICodec
         return source.GetStatistics();
     }
 
-    public int ReadFrame(byte[] buffer, int offset, int length, byte[] output)
+    public int Decode(byte[] buffer, int offset, int length, byte[] output)
     {
-        int result = source.ReadFrame(buffer, offset, length, output);
+        int result = source.Decode(buffer, offset, length, output);
         var processor = backgroundProcessor;
         if (processor != null)
         {

@@ -54,6 +54,7 @@ namespace raltaTra
 
         /// <summary>
         /// Sets up the unknowns from the approximation and takes every observation whose point is a ground point.
+        /// Throws InvalidOperationException when they give fewer image coordinates than there are unknowns.
         /// </summary>
         public void Prepare(out ObservationRejectSummary summary)
         {
@@ -108,6 +109,9 @@ namespace raltaTra
                     Math.Sqrt(Sq(this.data.ObservationRStdev.X) + Sq(scale * this.data.GcpRStdev.X)),
                     Math.Sqrt(Sq(this.data.ObservationRStdev.Y) + Sq(scale * this.data.GcpRStdev.Y))));
             }
+            var unknowns = this.isFixed.Count(f => !f);
+            if (2 * this.observations.Count < unknowns)
+                throw new InvalidOperationException($"Too few observations: {2 * this.observations.Count} image coordinates for {unknowns} unknowns.");
             this.rejected = new bool[this.observations.Count];
             this.totalIterations = 0;
             summary = this.rejectSummary;

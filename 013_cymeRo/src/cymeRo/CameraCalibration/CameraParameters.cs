@@ -23,6 +23,14 @@ namespace cymeRo.CameraCalibration
 			Scale = scale;
 		}
 
+		/// <summary>
+		/// For FromJsonString: the reader sets the properties.
+		/// </summary>
+		[JsonConstructor]
+		private CameraParameters()
+		{
+		}
+
 		#region Camera Parameters
 		/// <summary>
 		/// Gets the camera image width.

@@ -1,0 +1,48 @@
+using cytaRia;
+using cytaRia.Imaging;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+internal sealed class FilterChain : IBitmapProcessor, IDisposable
+{
+    private readonly IBitmapProcessor[] processors;
+
+    public FilterChain(IEnumerable<IBitmapProcessor> processors)
+    {
+        this.processors = processors.ToArray();
+    }
+
+    public void Dispose()
+    {
+        // Passed as object[] so the helper can dispose each element; the chain is expected to own
+        // its processors.
+        object[] items = processors;
+
+        DisposableHelper.SafeDispose(items);
+    }
+
+    public BitmapFormat GetBitmapFormat()
+    {
+        // An empty chain has no output format and returns default; ProcessBitmap then hands the
+        // input back unchanged.
+        var last = processors.LastOrDefault();
+        if (last == null)
+            return default;
+
+        return last.GetBitmapFormat();
+    }
+
+    public IBitmapInfoProvider ProcessBitmap(IBitmapInfoProvider bitmap)
+    {
+        var current = bitmap;
+
+        // Order matters: each processor receives the previous one's output.
+        foreach (var processor in processors)
+        {
+            current = processor.ProcessBitmap(current);
+        }
+
+        return current;
+    }
+}
