@@ -40,6 +40,7 @@ namespace cymeRo
             ServiceLocator.Register<IVideoPanelChannelFactory>(new VideoPanelChannelProvider());
 
             viewModel = new MainWindowViewModel();
+            ServiceLocator.Register<IFileOperations>(viewModel);
             app.Run();
             viewModel.Dispose();
         }
