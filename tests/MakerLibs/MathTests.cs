@@ -128,7 +128,7 @@ namespace cymeRo.Tests.MakerLibs
         [Fact]
         public void ScalarHelpers()
         {
-            Assert.Equal(-3, NumericMethods.CubicRoot(-27), 12);
+            Assert.Equal(new[] { 0, 0.5, 1 }, new[] { -27, 0.5, 2 }.Select(NumericMethods.CubicRoot));
             Assert.Equal(0.5f, NumericMethods.FastInverseSqrt(4f), 2);
             var window = new byte[] { 9, 1, 5, 7, 3 };
             Assert.Equal(5, NumericMethods.Median(window));

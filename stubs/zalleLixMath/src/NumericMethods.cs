@@ -6,9 +6,11 @@ namespace zalleLixMath
     public static class NumericMethods
     {
         /// <summary>
-        /// Real cube root; negative for a negative argument.
+        /// Smooth cubic step, 3v^2 - 2v^3, from 0 (at or below 0) to 1 (at or above 1): the weight ramp its only
+        /// caller, 013's EllipseDetector, takes it for (about 1 inside a disc or outside a band, 0 beyond, the
+        /// argument crossing the edge from 1 to 0).
         /// </summary>
-        public static double CubicRoot(double value) => value < 0 ? -Math.Pow(-value, 1.0 / 3) : Math.Pow(value, 1.0 / 3);
+        public static double CubicRoot(double value) => value <= 0 ? 0 : value >= 1 ? 1 : value * value * (3 - 2 * value);
 
         /// <summary>
         /// Approximate 1 / sqrt(value): the floating-point bit trick and one Newton step (relative
