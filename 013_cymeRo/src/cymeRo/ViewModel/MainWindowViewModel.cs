@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using cytaRia;
 using cymeRo.BusEvents;
+using cymeRo.CameraCalibration.ViewModel;
 using cymeRo.VideoConversion.ViewModel;
 using zensaNix;
 using zensaNix.PowerManagement;
@@ -21,13 +22,15 @@ namespace cymeRo.ViewModel
     {
         private readonly ModuleStack moduleStack;
         private readonly VideoConverterViewModel videoConverter;
+        private readonly CameraCalibrationViewModel cameraCalibration;
 
         public MainWindowViewModel()
         {
             // Each module is created here and listed in the stack; the first one listed is entered
             // first.
             videoConverter = new VideoConverterViewModel();
-            moduleStack = new ModuleStack(videoConverter);
+            cameraCalibration = new CameraCalibrationViewModel();
+            moduleStack = new ModuleStack(videoConverter, cameraCalibration);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
@@ -35,6 +38,8 @@ namespace cymeRo.ViewModel
         public ReadOnlyCollection<IActivationState> Modules => moduleStack.Modules;
 
         public VideoConverterViewModel VideoConverter => videoConverter;
+
+        public CameraCalibrationViewModel CameraCalibration => cameraCalibration;
 
         /// <summary>
         /// Setting a module that is on the stack unwinds back to it; any other module is entered

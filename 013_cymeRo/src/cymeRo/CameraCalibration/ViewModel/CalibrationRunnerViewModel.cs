@@ -125,7 +125,7 @@ namespace cymeRo.CameraCalibration.ViewModel
         {
             // The dialog stays open for the whole solve and is closed before CalibrationCompleted
             // is raised.
-            using (ServiceLocator.GetRequiredService<IDialogService>().Show())
+            using (ServiceLocator.GetRequiredService<IDialogService>().BeginBusy())
             {
                 var options = new RecorderOptions();
                 options.SetIncludeColor(this.NumberOfCoefficients >= 1);
@@ -151,7 +151,7 @@ namespace cymeRo.CameraCalibration.ViewModel
                 if (result != null)
                 {
                     this.Statistics = new CalibrationStatisticsViewModel(
-                        statistics, calibrationFrames.ToDictionary(f => "Frame #" + f.GetName(), f => f.GetObserver()));
+                        statistics, calibrationFrames.ToDictionary(f => f.GetName(), f => f.GetObserver()));
                 }
                 else
                 {

@@ -1,6 +1,5 @@
 using cytaRia;
 using cymeRo.ViewModel;
-using cymeRo.Workspace;
 using zalleLixSkeletonModels;
 using zensaNix;
 using System;
@@ -209,6 +208,6 @@ namespace cymeRo.CameraCalibration.ViewModel
 
         public ICommand ShowPatternCommand => showPatternCommand;
 
-        private static void ShowPattern() => ViewModelHelper.OpenView(new PatternViewModel(), activate: true);
+        private static void ShowPattern() => ViewModelHelper.OpenView(new PatternViewModel(), true);
     }
 }

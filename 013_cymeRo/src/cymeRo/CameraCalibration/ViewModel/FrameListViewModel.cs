@@ -221,7 +221,7 @@ namespace cymeRo.CameraCalibration.ViewModel
                     InvalidateToggleCommands();
                     break;
 
-                case nameof(PlaybackController.CurrentFrameNumber):
+                case nameof(PlaybackController.FrameIndex):
                     OnCurrentFrameChanged();
                     break;
             }

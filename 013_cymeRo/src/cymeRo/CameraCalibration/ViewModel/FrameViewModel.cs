@@ -66,7 +66,7 @@ internal class FrameViewModel : ViewModelBase
     public async Task DetectMarkersAsync()
     {
         var indicatorService = ServiceLocator.GetRequiredService<IDialogService>();
-        using (indicatorService.Start())
+        using (indicatorService.BeginBusy())
         {
             // This works on a copy so the captured frame stays unchanged; the overlay is drawn
             // into the copy.

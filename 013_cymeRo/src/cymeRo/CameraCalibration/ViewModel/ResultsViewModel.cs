@@ -160,7 +160,7 @@ internal class ResultsViewModel : ViewModelBase
 
         var fill = new CameraUndistorter.RenderOptions
         {
-            Blue = 0xFE
+            BorderBlue = 0xFE
         };
 
         transform.PlotDistortedGrid(source, sourceStride, fill, 3.0);
@@ -252,7 +252,7 @@ internal class ResultsViewModel : ViewModelBase
         
         try
         {
-            using (indicator.Start())
+            using (indicator.BeginBusy())
             {
                 // The scale is stored with the intrinsics, because the rendered output depends on
                 // both.
