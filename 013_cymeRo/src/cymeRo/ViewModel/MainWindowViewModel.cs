@@ -6,6 +6,7 @@ using System.Windows;
 using cytaRia;
 using cymeRo.BusEvents;
 using cymeRo.CameraCalibration.ViewModel;
+using cymeRo.Player.ViewModel;
 using cymeRo.VideoConversion.ViewModel;
 using zensaNix;
 using zensaNix.PowerManagement;
@@ -29,8 +30,9 @@ namespace cymeRo.ViewModel
             // Each module is created here and listed in the stack; the first one listed is entered
             // first.
             videoConverter = new VideoConverterViewModel();
+            Player = new PlayerViewModel();
             cameraCalibration = new CameraCalibrationViewModel();
-            moduleStack = new ModuleStack(videoConverter, cameraCalibration);
+            moduleStack = new ModuleStack(videoConverter, Player, cameraCalibration);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
@@ -38,6 +40,8 @@ namespace cymeRo.ViewModel
         public ReadOnlyCollection<IActivationState> Modules => moduleStack.Modules;
 
         public VideoConverterViewModel VideoConverter => videoConverter;
+
+        public PlayerViewModel Player { get; }
 
         public CameraCalibrationViewModel CameraCalibration => cameraCalibration;
 
@@ -123,6 +127,15 @@ namespace cymeRo.ViewModel
         }
 
         /// <summary>
+        /// Opens the recording in the player, which becomes the active module.
+        /// </summary>
+        public void SetReadOnly(string path, bool isReadOnly)
+        {
+            Player.OpenFile(path);
+            ActiveModule = Player;
+        }
+
+        /// <summary>
         /// Shows the file in its folder.
         /// </summary>
         public void OpenFolder(string path)
@@ -132,7 +145,6 @@ namespace cymeRo.ViewModel
 
         // The operations below hand on to modules that are not built yet.
 
-        public void SetReadOnly(string path, bool isReadOnly) => throw new NotImplementedException(); // plays the file: [player]
 
         public void Flush() => throw new NotImplementedException(); // enters the recorder: [recorder]
 
