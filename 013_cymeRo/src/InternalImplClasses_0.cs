@@ -21,80 +21,45 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using MatchSpan = RepeatedRangeFinder.MatchSpan;
 
-internal sealed class PairEventArgs : EventArgs
+internal sealed class FilterChain : IBitmapProcessor, IDisposable
 {
-    private readonly string first;
-    private readonly string second;
+    private readonly IBitmapProcessor[] processors;
 
-    public PairEventArgs(string first, string second)
+    public FilterChain(IEnumerable<IBitmapProcessor> processors)
     {
-        this.first = first;
-        this.second = second;
+        this.processors = processors.ToArray();
     }
 
-    public string FirstText()
+    public void Dispose()
     {
-        return first;
+        // Passed as object[] so the helper can dispose each element; the chain is expected to own
+        // its processors.
+        object[] items = processors;
+
+        DisposableHelper.SafeDispose(items);
     }
 
-    public string SecondText()
+    public BitmapFormat GetBitmapFormat()
     {
-        return second;
+        // An empty chain has no output format and returns default; ProcessBitmap then hands the
+        // input back unchanged.
+        var last = processors.LastOrDefault();
+        if (last == null)
+            return default;
+
+        return last.GetBitmapFormat();
     }
-}
-internal sealed class BitmapFrameConverter : IBitmapSink, IFrameSink
-{
-    private IBitmapInfoProvider bitmapInfo;
 
-    public void Submit(IBitmapInfoProvider sourceFrame)
+    public IBitmapInfoProvider ProcessBitmap(IBitmapInfoProvider bitmap)
     {
-        // Takes a copy of the dimensions and format up front, so CreateBitmap does not depend on
-        // the source frame afterwards.
-        bitmapInfo = new BitmapInfoSource(
-            sourceFrame.GetBitmapInfo().Width,
-            sourceFrame.GetBitmapInfo().Height,
-            sourceFrame.GetBitmapInfo().Format);
+        var current = bitmap;
 
-        sourceFrame.Subscribe(pixels =>
+        // Order matters: each processor receives the previous one's output.
+        foreach (var processor in processors)
         {
-            bitmapInfo.Subscribe(target =>
-            {
-                System.Buffer.BlockCopy(
-                    pixels,
-                    0,
-                    target,
-                    0,
-                    sourceFrame.GetBitmapInfo().ImageSizeInBytes);
-            });
-        });
-    }
+            current = processor.ProcessBitmap(current);
+        }
 
-    public System.Windows.Media.Imaging.WriteableBitmap CreateBitmap()
-    {
-        // Submit has to be called before this; otherwise there is no size or format to build from.
-        if (bitmapInfo == null)
-            throw new InvalidOperationException(EncryptedResourceLoader.GetString(382323059));
-
-        var bitmap = new System.Windows.Media.Imaging.WriteableBitmap(
-            bitmapInfo.GetBitmapInfo().Width,
-            bitmapInfo.GetBitmapInfo().Height,
-            96,
-            96,
-            PixelFormatMapper.ToPixelFormat(bitmapInfo.GetBitmapInfo().Format),
-            null);
-        var dirtyRect = new System.Windows.Int32Rect(
-            0,
-            0,
-            bitmapInfo.GetBitmapInfo().Width,
-            bitmapInfo.GetBitmapInfo().Height);
-
-        bitmapInfo.Subscribe(pixels =>
-        {
-            var info = bitmapInfo.GetBitmapInfo();
-
-            bitmap.WritePixels(dirtyRect, pixels, info.Stride, 0);
-        });
-
-        return bitmap;
+        return current;
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using cytaRia;
 using cymeRo.BusEvents;
-using cymeRo.CameraCalibration.ViewModel;
 using cymeRo.Player.ViewModel;
 using cymeRo.VideoConversion.ViewModel;
 using zensaNix;
@@ -23,7 +22,7 @@ namespace cymeRo.ViewModel
     {
         private readonly ModuleStack moduleStack;
         private readonly VideoConverterViewModel videoConverter;
-        private readonly CameraCalibrationViewModel cameraCalibration;
+        private readonly CameraCalibration.ViewModel.CameraCalibrationViewModel cameraCalibration;
 
         public MainWindowViewModel()
         {
@@ -31,7 +30,9 @@ namespace cymeRo.ViewModel
             // first.
             videoConverter = new VideoConverterViewModel();
             Player = new PlayerViewModel();
-            cameraCalibration = new CameraCalibrationViewModel();
+            // Named by namespace: the global CameraCalibrationViewModel (the video sync's camera parameters) would
+            // take the plain name.
+            cameraCalibration = new CameraCalibration.ViewModel.CameraCalibrationViewModel();
             moduleStack = new ModuleStack(videoConverter, Player, cameraCalibration);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
@@ -43,7 +44,7 @@ namespace cymeRo.ViewModel
 
         public PlayerViewModel Player { get; }
 
-        public CameraCalibrationViewModel CameraCalibration => cameraCalibration;
+        public CameraCalibration.ViewModel.CameraCalibrationViewModel CameraCalibration => cameraCalibration;
 
         /// <summary>
         /// Setting a module that is on the stack unwinds back to it; any other module is entered
