@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using cytaRia;
 using cymeRo.BusEvents;
+using cymeRo.Recorder.ViewModel;
 using cymeRo.Player.ViewModel;
 using cymeRo.VideoConversion.ViewModel;
 using zensaNix;
@@ -21,24 +22,29 @@ namespace cymeRo.ViewModel
     internal sealed class MainWindowViewModel : ViewModelBase, IDisposable, IFileOperations
     {
         private readonly ModuleStack moduleStack;
+        private readonly DeviceListViewModel devices = new DeviceListViewModel();
+        private readonly RecorderViewModel recorder;
         private readonly VideoConverterViewModel videoConverter;
         private readonly CameraCalibration.ViewModel.CameraCalibrationViewModel cameraCalibration;
 
         public MainWindowViewModel()
         {
             // Each module is created here and listed in the stack; the first one listed is entered
-            // first.
+            // first. The modules share the device list.
+            recorder = new RecorderViewModel(devices);
             videoConverter = new VideoConverterViewModel();
             Player = new PlayerViewModel();
             // Named by namespace: the global CameraCalibrationViewModel (the video sync's camera parameters) would
             // take the plain name.
             cameraCalibration = new CameraCalibration.ViewModel.CameraCalibrationViewModel();
-            moduleStack = new ModuleStack(videoConverter, Player, cameraCalibration);
+            moduleStack = new ModuleStack(recorder, Player, videoConverter, cameraCalibration);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
 
         public ReadOnlyCollection<IActivationState> Modules => moduleStack.Modules;
+
+        public RecorderViewModel Recorder => recorder;
 
         public VideoConverterViewModel VideoConverter => videoConverter;
 
@@ -105,6 +111,7 @@ namespace cymeRo.ViewModel
         public void Dispose()
         {
             DisposableHelper.SafeDispose(Modules.ToArray());
+            devices.Dispose();
         }
 
         #region IFileOperations
