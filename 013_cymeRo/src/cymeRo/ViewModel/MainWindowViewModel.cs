@@ -31,6 +31,7 @@ namespace cymeRo.ViewModel
         private readonly HomePageViewModel homePage;
         private readonly RecorderViewModel recorder;
         private readonly VideoConverterViewModel videoConverter;
+        private readonly CameraCalibration.ViewModel.CameraCalibrationViewModel cameraCalibration;
 
         public MainWindowViewModel()
         {
@@ -40,7 +41,10 @@ namespace cymeRo.ViewModel
             recorder = new RecorderViewModel(devices);
             videoConverter = new VideoConverterViewModel();
             Player = new PlayerViewModel();
-            moduleStack = new ModuleStack(homePage, recorder, Player, videoConverter);
+            // Named by namespace: the global CameraCalibrationViewModel (the video sync's camera parameters) would
+            // take the plain name.
+            cameraCalibration = new CameraCalibration.ViewModel.CameraCalibrationViewModel();
+            moduleStack = new ModuleStack(homePage, recorder, Player, videoConverter, cameraCalibration);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
@@ -54,6 +58,8 @@ namespace cymeRo.ViewModel
         public VideoConverterViewModel VideoConverter => videoConverter;
 
         public PlayerViewModel Player { get; }
+
+        public CameraCalibration.ViewModel.CameraCalibrationViewModel CameraCalibration => cameraCalibration;
 
         /// <summary>
         /// Setting a module that is on the stack unwinds back to it; any other module is entered
