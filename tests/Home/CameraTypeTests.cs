@@ -14,17 +14,6 @@ namespace cymeRo.Tests.Home
     public class CameraTypeTests
     {
         /// <summary>
-        /// Continuations of the view models' awaits run on the dispatcher thread that created them, as in the
-        /// program.
-        /// </summary>
-        sealed class DispatcherContext : SynchronizationContext
-        {
-            readonly DispatcherThread thread;
-            public DispatcherContext(DispatcherThread thread) { this.thread = thread; }
-            public override void Post(SendOrPostCallback d, object state) => thread.BeginInvoke(() => d(state));
-        }
-
-        /// <summary>
         /// The next refresh of the device list that ends.
         /// </summary>
         static Task NextRefresh(DeviceListViewModel devices)

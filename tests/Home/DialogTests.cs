@@ -63,13 +63,6 @@ namespace cymeRo.Tests.Home
             public void Collapse() { }
         }
 
-        sealed class DispatcherContext : SynchronizationContext
-        {
-            readonly DispatcherThread thread;
-            public DispatcherContext(DispatcherThread thread) { this.thread = thread; }
-            public override void Post(SendOrPostCallback d, object state) => thread.BeginInvoke(() => d(state));
-        }
-
         /// <summary>
         /// The installer at the update location is downloaded while the update window shows, then it is offered
         /// only when its version is newer than the program's (this program's own file is not, the test

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using zensaNix;
 using TaskDialogInterop;
 
 namespace cymeRo.Tests.Home
@@ -24,5 +26,16 @@ namespace cymeRo.Tests.Home
         public IDisposable BeginBusy() => null;
         public void AttachProgress(IProgressReporter progress) { }
         public void DetachProgress(IProgressReporter progress) { }
+    }
+
+    /// <summary>
+    /// Continuations of the view models' awaits (and WebClient's events) run on the dispatcher thread that
+    /// created them, as in the program.
+    /// </summary>
+    sealed class DispatcherContext : SynchronizationContext
+    {
+        readonly DispatcherThread thread;
+        public DispatcherContext(DispatcherThread thread) { this.thread = thread; }
+        public override void Post(SendOrPostCallback d, object state) => thread.BeginInvoke(() => d(state));
     }
 }
