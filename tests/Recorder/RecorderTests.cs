@@ -82,9 +82,10 @@ namespace cymeRo.Tests.Recorder
         {
             OnDispatcher(() => WithDeviceList(devices =>
             {
-                Assert.Equal(new[] { "ASUS Xtion 2", "ASUS Xtion" }, devices.AvailableCameras.Select(c => c.ModelName));
+                // (The PS Eye is listed too while its tests, running beside these, have its driver file in place.)
+                Assert.Equal(new[] { "ASUS Xtion 2", "ASUS Xtion" }, devices.AvailableCameras.Select(c => c.ModelName).Where(n => n.StartsWith("ASUS")));
                 Assert.Empty(devices.EnabledCameras);
-                devices.AvailableCameras.First().IsEnabled = true;
+                devices.AvailableCameras.First(c => c.ModelName == "ASUS Xtion 2").IsEnabled = true;
                 Assert.True(devices.AreEnabledCamerasCompatible);
                 return Task.CompletedTask;
             }));
@@ -197,8 +198,12 @@ namespace cymeRo.Tests.Recorder
                 manager.StartManagingCamera(camera);
 
                 // First session: the camera starts, its saved properties (none yet) are applied, then one is set.
+                // The settings take the camera's properties on a worker thread: they are read once that is done.
+                var invalidated = new SemaphoreSlim(0);
                 Assert.True(camera.Source.Init(DepthAndColour(camera.Source)));
+                camera.PropertiesInvalidated += (sender, e) => invalidated.Release();
                 manager.ApplyToCamera(camera, DeviceSettingsApplication.AfterChangeMode);
+                Assert.True(await invalidated.WaitAsync(5000));
                 autoExposure.Value = false;
                 for (int i = 0; i < 100 && !saved.Properties.Any(p => p.Name == "Auto Exposure" && Equals(p.Value, false)); i++)
                     await Task.Delay(50);

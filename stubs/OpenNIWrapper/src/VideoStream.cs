@@ -70,6 +70,11 @@ namespace OpenNIWrapper
             while (!IsFrameAvailable())
                 Thread.Sleep(1);
 
+            // As OpenNI 2 keeps only a stream's newest frame, a reader that fell behind gets the latest one: the
+            // frames it missed are dropped (their indices are skipped), never handed on in a burst.
+            var started = clock;
+            if (started != null)
+                frameIndex = Math.Max(frameIndex, (int)(started.Elapsed.TotalSeconds * mode.Fps));
             var index = frameIndex++;
             int width = mode.Resolution.Width, height = mode.Resolution.Height;
             var bytesPerPixel = mode.DataPixelFormat == VideoMode.PixelFormat.Rgb888 ? 3 : 2;
