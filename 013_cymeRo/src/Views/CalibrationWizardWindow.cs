@@ -46,8 +46,9 @@ namespace Views {
 			}
 			this.contentLoaded = true;
 
-			System.Uri resourceLocator = new System.Uri(EncryptedResourceLoader.GetString(382271919), System.UriKind.Relative);
-			System.Windows.Application.LoadComponent(this, resourceLocator);
+			// The window's XAML (CalibrationWizardWindow.xaml, a window with no content) connects only the two
+			// handlers of its element 1; it is found by a hidden resource path, so they are connected here instead.
+			((System.Windows.Markup.IComponentConnector)this).Connect(1, this);
 		}
 
 		[System.Diagnostics.DebuggerNonUserCode()]

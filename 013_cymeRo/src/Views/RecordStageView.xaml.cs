@@ -75,10 +75,12 @@ namespace Views
 
         /// <summary>
         /// This assumes the hosting window is a MainWindow; any other host makes the cast throw.
+        /// The settings tab is the recorder's second ribbon tab, as the older record stage's view
+        /// selects its second key.
         /// </summary>
         void Hyperlink_Click(object sender, RoutedEventArgs e)
         {
-            ((MainWindow)Window.GetWindow(this)).SelectTabByResourceKey(ResourceKeys.SettingsTab);
+            ((MainWindow)Window.GetWindow(this)).SelectTabByResourceKey(ResourceKeys.ResourceKey2);
         }
     }
 }

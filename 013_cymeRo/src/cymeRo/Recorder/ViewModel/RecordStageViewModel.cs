@@ -31,6 +31,7 @@ namespace cymeRo.Recorder.ViewModel
             this.recorderManager.JpegQuality = settings.JpegQuality;
             if (!string.IsNullOrEmpty(settings.OutputFolder))
                 this.recorderManager.SetDestinationDirectory(settings.OutputFolder);
+            this.recorderManager.AddRecordingProgress((sender, e) => ViewModelHelper.BeginInvokeOnMainThread(() => this.OnPropertyChanged(nameof(this.PerformanceIssues))));
         }
 
         public bool IsRecording
@@ -212,6 +213,26 @@ namespace cymeRo.Recorder.ViewModel
         private void OnRecordingError(object sender, RecordingSession.RecordingErrorEventArgs e)
         {
             ViewModelHelper.BeginInvokeOnMainThread(() => this.StopRecordingAsync(false));
+        }
+
+        /// <summary>
+        /// The screens of the session's cameras whose rate falls behind their mode's or that lose
+        /// frames, as their statistics tell (the record stage's banner lists them, with a link to
+        /// the settings); told again at each progress report of the recording.
+        /// </summary>
+        public string[] PerformanceIssues
+        {
+            get
+            {
+                var bundle = this.recorderManager.GetSourceBundle();
+                if (bundle == null)
+                    return new string[0];
+                return bundle.GetVideoPanelScreens()
+                    .Zip(bundle.GetVideoSourceStatistics(), (screen, statistics) => new { screen.Name, Camera = new VideoStatisticsViewModel(statistics, bundle.GetVideoSource(screen)) })
+                    .Where(c => c.Camera.IsAttentionNeededToFramesPerSecond || c.Camera.IsAttentionNeededToFrameDropsPerSecond || c.Camera.IsAttentionNeededToBadFramesPerSecond)
+                    .Select(c => c.Name)
+                    .ToArray();
+            }
         }
     }
 }
