@@ -56,7 +56,7 @@ internal sealed class BackgroundEvaluator : ViewModelHostBase
         // counts as started.
         if (!evaluateBackgroundAsync.IsFaulted)
         {
-            return ApiResponse.Done;
+            return ApiResponse.Ok;
         }
         return ErrorHelpers.FromException(evaluateBackgroundAsync.Exception.InnerException);
     }

@@ -12,7 +12,7 @@ internal sealed class DeviceListHandler : ViewModelHostBase
 {
     public override ApiResponse CreateProcessor(CallbackArgs args)
     {
-        switch (args.Command)
+        switch (args.Action)
         {
             case "listDevices":
                 // Refreshing the device list must run on the UI dispatcher. Wait blocks the
@@ -25,7 +25,7 @@ internal sealed class DeviceListHandler : ViewModelHostBase
                 return StartCapture();
             default:
                 // Any command other than these two is rejected.
-                throw new ArgumentOutOfRangeException(nameof(args.Command));
+                throw new ArgumentOutOfRangeException(nameof(args.Action));
         }
     }
 

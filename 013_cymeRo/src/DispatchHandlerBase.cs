@@ -41,7 +41,7 @@ internal abstract class DispatchHandlerBase : IProcessorFactory
   }
 
   /// <summary>
-  /// Runs handlers in order and stops at the first response whose phg flag is false. Only Action
+  /// Runs handlers in order and stops at the first response whose CanContinue flag is false. Only Action
   /// and Func&lt;ApiResponse&gt; are accepted; anything else throws, and a null handler reports its
   /// type as Object.
   /// </summary>
@@ -58,11 +58,11 @@ internal abstract class DispatchHandlerBase : IProcessorFactory
         result = this.InvokeFuncOnDispatcher(func);
       else
         throw new InvalidCastException(string.Format(EncryptedResourceLoader.GetString(382320025), (handler ?? new object()).GetType().Name));
-      if (!result.phg)
+      if (!result.CanContinue)
         return result;
     }
     // Returns the default response when the list is empty.
-    return result ?? ApiResponse.hhm;
+    return result ?? ApiResponse.Ok;
   }
 
   private static ApiResponse InvokeSafely(Func<ApiResponse> func)
@@ -72,7 +72,7 @@ internal abstract class DispatchHandlerBase : IProcessorFactory
       ApiResponse result = func();
       // A null result, including every Action call, becomes the default response.
       if (result == null)
-        result = ApiResponse.hhm;
+        result = ApiResponse.Ok;
       return result;
     }
     catch (ApplicationException ex)
@@ -107,7 +107,7 @@ internal abstract class DispatchHandlerBase : IProcessorFactory
   {
     try
     {
-      return (await func()) ?? ApiResponse.hhm;
+      return (await func()) ?? ApiResponse.Ok;
     }
     catch (ApplicationException ex)
     {

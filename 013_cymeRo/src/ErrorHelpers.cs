@@ -13,15 +13,15 @@ internal static class ErrorHelpers
     {
         if (exn == null)
         {
-            return ApiResponse .hhm;
+            return ApiResponse .Ok;
         }
         // Only ApplicationException carries its message into the response; any other exception
         // type gets the same generic result, so its text is never passed on.
         if (exn is ApplicationException)
         {
-            return ApiResponse .hht (exn .Message);
+            return ApiResponse .BreakAsFailWith (exn .Message);
         }
-        return ApiResponse .hhn;
+        return ApiResponse .BreakAsFail;
     }
     /// <summary>
     /// A null object returns null unless treatMissingAsError is set, in which case it throws naming

@@ -8,7 +8,7 @@ internal sealed class LiveModeToggleHandler : ViewModelHostBase
     /// </summary>
     public override ApiResponse CreateProcessor(CallbackArgs args)
     {
-        string actionName = args.GetActionName();
+        string actionName = args.GetCommandName();
         if (actionName == EncryptedResourceLoader.GetString(382305860))
             return BeginEnterLiveMode();
 

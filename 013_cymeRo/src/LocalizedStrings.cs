@@ -5,6 +5,8 @@ using System.Resources;
 
 [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "15.0.0.0")]
 [DebuggerNonUserCode]
+// The messages live in no resource file here (their text stays hidden), so each one is its hidden key as text, as
+// EncryptedResourceLoader gives it.
 internal sealed class LocalizedStrings
 {
     private static ResourceManager resourceManager;
@@ -29,21 +31,21 @@ internal sealed class LocalizedStrings
 
     internal static string GetResourceText1()
     {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382317065), resourceCulture);
+        return EncryptedResourceLoader.GetString(382317065);
     }
 
     internal static string GetResourceText2()
     {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382317095), resourceCulture);
+        return EncryptedResourceLoader.GetString(382317095);
     }
 
     internal static string GetResourceText3()
     {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382317125), resourceCulture);
+        return EncryptedResourceLoader.GetString(382317125);
     }
 
     internal static string GetResourceText4()
     {
-        return GetResourceManager().GetString(EncryptedResourceLoader.GetString(382317183), resourceCulture);
+        return EncryptedResourceLoader.GetString(382317183);
     }
 }

@@ -311,10 +311,10 @@ internal sealed class PipeServer : IDisposable
 	/// </summary>
 	private string ReadPayload(string resultJson)
 	{
-		Request request = null;
+		CallbackArgs request = null;
 		try
 		{
-			request = JsonConvert.DeserializeObject<Request>(resultJson);
+			request = JsonConvert.DeserializeObject<CallbackArgs>(resultJson);
 		}
 		catch (JsonException ex)
 		{

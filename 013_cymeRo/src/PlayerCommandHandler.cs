@@ -72,7 +72,7 @@ internal sealed partial class PlayerCommandHandler : ViewModelHostBase
 		{
 			GetViewModel().Player.IsPlayTabSelected = true;
 		});
-		string command = a.__ne8659a186a23763feaf75f57();
+		string command = a.GetCommandName();
 		if (command == EncryptedResourceLoader.GetString(382306098))
 		{
 			// This command runs directly, not on the dispatcher.

@@ -15,10 +15,10 @@ internal sealed partial class RecorderSettingsBridge : ViewModelHostBase
 {
     public override ApiResponse CreateProcessor(CallbackArgs a)
     {
-        string operation = a.GetOperation();
+        string operation = a.GetCommandName();
         if (operation == EncryptedResourceLoader.GetString(382305814)) return InvokeFuncOnDispatcher(new Func<ApiResponse>(fetchGET));
         if (operation == EncryptedResourceLoader.GetString(382305853)) return InvokeFuncOnDispatcher(new Func<ApiResponse>(() => fetchPUT(a)));
-        throw new ApplicationException(string.Format(LocalizedStrings3.LocalizedText091(), a.GetOperation()));
+        throw new ApplicationException(string.Format(LocalizedStrings3.LocalizedText091(), a.GetCommandName()));
     }
 
     ApiResponse fetchGET()
@@ -32,7 +32,7 @@ internal sealed partial class RecorderSettingsBridge : ViewModelHostBase
 
         getBackgroundProps(p);
         getRecordProps(p);
-        return ApiResponse.Json(p);
+        return ApiResponse.FromObject(p);
     }
 
     void getVideoProps(Props p)

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Threading;
+using cymeRo.Core.Player.Export;
 using cymeRo.Player.ViewModel;
+using cymeRo.ViewModel;
 using Newtonsoft.Json;
 using SharpAvi.Codecs;
 
@@ -173,6 +176,11 @@ internal sealed partial class VideoExporter : ViewModelHostBase
 		public int TotalFrames;
 	}
 
+	public VideoExporter(Dispatcher dispatcher, MainWindowViewModel mainWindowViewModel)
+		: base(dispatcher, mainWindowViewModel)
+	{
+	}
+
 	public static bool HasKnownExtension(string InputPath)
 	{
 		return InputPath.EndsWith(EncryptedResourceLoader.GetString(382305180), StringComparison.InvariantCultureIgnoreCase);
@@ -186,11 +194,30 @@ internal sealed partial class VideoExporter : ViewModelHostBase
 	public override ApiResponse CreateProcessor(CallbackArgs Args)
 	{
 		// Only this one command is handled. Any other command throws.
-		if (Args.__ne8659a186a23763feaf75f57() == EncryptedResourceLoader.GetString(382306291))
+		if (Args.GetCommandName() == EncryptedResourceLoader.GetString(382306291))
 		{
 			return CreateExportVideo(Args);
 		}
-		throw new NotSupportedException(string.Concat(EncryptedResourceLoader.GetString(382305169), Args.__ne8659a186a23763feaf75f57(), EncryptedResourceLoader.GetString(382305186)));
+		throw new NotSupportedException(string.Concat(EncryptedResourceLoader.GetString(382305169), Args.GetCommandName(), EncryptedResourceLoader.GetString(382305186)));
+	}
+
+	/// <summary>
+	/// Exports the colour cameras of the recording (the player's open one when the request names none) to
+	/// an AVI video in the background; the recording and the arguments are checked here, the export's
+	/// settings are set and the task started on the dispatcher, without the export's dialogs.
+	/// </summary>
+	private ApiResponse CreateExportVideo(CallbackArgs Args)
+	{
+		ExportVideoArguments arguments = Args.GetArguments<ExportVideoArguments>(true);
+		string inputPath = arguments.InputPath ?? GetViewModel().Player.FileName;
+		VideoInfo info = TryOpenKinectStudio(inputPath);
+		OptionalGrid layout = CreateLayout(arguments, info.ColorCameraIndex, info.FrameCount);
+		FrameRange range = GetFrameRange(arguments, info.TotalFrames);
+		return InvokeActionOnDispatcher(delegate
+		{
+			CodecSettingAndCheck(arguments);
+			GetExportViewModel().RunTask(inputPath, layout, null, range, arguments.OutputPath, ExportFormat.Avi, true);
+		});
 	}
 
 	private static VideoInfo TryOpenKinectStudio(string FilePath)

@@ -1,14 +1,11 @@
 using System;
+using System.Linq;
 
 using System.Windows.Threading;
 
-using cymeRo.Base.VideoSource;
 using cymeRo.ViewModel;
-using cymeRo.Base;
-using cymeRo.Base.Audio;
 
 using cytaRia;
-using zalmeRa;
 
 sealed class ViewModelHost : IProcessorFactory
 {
@@ -31,14 +28,29 @@ sealed class ViewModelHost : IProcessorFactory
   }
 
   /// <summary>
-  /// Passes itself and the args on as the call's parameters; the resulting ApiResponse is returned
-  /// as is.
+  /// Hands the request to the handler whose command it names, with the main window's view model, which is
+  /// fetched at the first request. The lost body is rewritten from the handlers: the command names are their
+  /// own (hidden) strings, and an unknown one is refused as the handlers refuse it.
   /// </summary>
   public ApiResponse CreateProcessor(CallbackArgs args)
   {
-    var parameters = new object[] { this, args };
+    MainWindowViewModel vm;
+    lock (syncRoot)
+    {
+      if (viewModel == null)
+        viewModel = getViewModel();
+      vm = viewModel;
+    }
 
-    return (ApiResponse)DynamicInvoker.ffm().bii(DynamicInvoker.ffk(), "4beZDK7\\Y0", parameters);
+    string command = args.GetCommandName();
+    if (IsOneOf(command, 382306291))
+      return new VideoExporter(dispatcher, vm).CreateProcessor(args);
+
+    throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382304753));
   }
 
+  private static bool IsOneOf(string command, params int[] commandIds)
+  {
+    return commandIds.Any(id => command == EncryptedResourceLoader.GetString(id));
+  }
 }
