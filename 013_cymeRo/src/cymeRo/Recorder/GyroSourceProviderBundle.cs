@@ -151,7 +151,9 @@ namespace cymeRo.Recorder
     {
       public IAppHost Service;
       public GyroSourceProviderBundle Bundle;
-      public ExitEventHandler ExitHandler;
+      // Held as a Delegate: a field of the WPF handler type would keep this class from loading where WPF is absent
+      // (Mono), even when no host is there to hook.
+      public Delegate ExitHandler;
 
       /// <summary>
       /// Lazily creates the handler once, but each call still subscribes again, so calling this
@@ -162,7 +164,7 @@ namespace cymeRo.Recorder
         Application application = this.Service.GetApplication();
         if (this.ExitHandler == null)
           this.ExitHandler = new ExitEventHandler(this.HandleExit);
-        application.Exit += this.ExitHandler;
+        application.Exit += (ExitEventHandler)this.ExitHandler;
       }
 
       internal void HandleExit(object sender, ExitEventArgs e)
