@@ -1,11 +1,29 @@
 using System;
+using System.Windows.Threading;
+using cymeRo.Recorder;
 using cymeRo.Recorder.ViewModel;
+using cymeRo.ViewModel;
 
 /// <summary>
 /// Handles the remote command that starts background evaluation on the recorder.
 /// </summary>
 internal sealed class BackgroundEvaluator : ViewModelHostBase
 {
+    public BackgroundEvaluator(Dispatcher dispatcher, MainWindowViewModel mainWindowViewModel)
+        : base(dispatcher, mainWindowViewModel)
+    {
+    }
+
+    /// <summary>
+    /// Goes to the background stage of the active recorder, then starts the evaluation with the
+    /// arguments given.
+    /// </summary>
+    public override ApiResponse CreateProcessor(CallbackArgs args)
+    {
+        var arguments = args.GetArguments<Arguments>(false) ?? new Arguments();
+        return InvokeAll(new Action(PrepareForProcessing), new Func<ApiResponse>(() => DoStartAction(arguments)));
+    }
+
     private class Arguments
     {
         [Newtonsoft.Json.JsonProperty("duration")]

@@ -1,8 +1,16 @@
 using System;
+using System.Windows.Threading;
+using cymeRo.Recorder;
 using cymeRo.Recorder.ViewModel;
+using cymeRo.ViewModel;
 
 internal sealed class LiveModeToggleHandler : ViewModelHostBase
 {
+    public LiveModeToggleHandler(Dispatcher dispatcher, MainWindowViewModel mainWindowViewModel)
+        : base(dispatcher, mainWindowViewModel)
+    {
+    }
+
     /// <summary>
     /// Dispatches on the action name to enter or exit live mode; any other name throws.
     /// </summary>

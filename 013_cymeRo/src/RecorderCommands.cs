@@ -1,13 +1,21 @@
 using System;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 using Newtonsoft.Json;
+using cymeRo.Recorder;
 using cymeRo.Recorder.ViewModel;
+using cymeRo.ViewModel;
 
 /// <summary>
 /// Handles remote commands that control recording.
 /// </summary>
 internal sealed partial class RecorderCommands : ViewModelHostBase
 {
+	public RecorderCommands(Dispatcher dispatcher, MainWindowViewModel mainWindowViewModel)
+		: base(dispatcher, mainWindowViewModel)
+	{
+	}
+
 	public override ApiResponse CreateProcessor(CallbackArgs args)
 	{
 		var type = args.GetCommandName();
@@ -27,6 +35,43 @@ internal sealed partial class RecorderCommands : ViewModelHostBase
 		}
 
 		throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382304753));
+	}
+
+	/// <summary>
+	/// The screen is named as the recorder's stage (in any case); another name is refused with the
+	/// parser's message.
+	/// </summary>
+	private ApiResponse HandleGoToScreen(CallbackArgs args)
+	{
+		var arguments = args.GetArguments<GoToScreenArguments>(true);
+		RecorderStage stage = RecorderStage.Setup;
+		try
+		{
+			stage = (RecorderStage)Enum.Parse(typeof(RecorderStage), arguments.Screen, true);
+		}
+		catch (ArgumentException e)
+		{
+			ErrorHelpers.ThrowWrapped(null, e, false);
+		}
+
+		switch (stage)
+		{
+			case RecorderStage.Background:
+				return InvokeActionOnDispatcher(GoBackground);
+			case RecorderStage.Record:
+				return InvokeActionOnDispatcher(GoRecord);
+			default:
+				return InvokeActionOnDispatcher(GoSetup);
+		}
+	}
+
+	/// <summary>
+	/// Starts recording on the record stage, which an active recorder goes to first.
+	/// </summary>
+	private ApiResponse HandleStartRecording(CallbackArgs args)
+	{
+		var arguments = args.GetArguments<StartRecordingArguments>(false) ?? new StartRecordingArguments();
+		return InvokeAll(new Action(GoRecordIfActive), new Func<ApiResponse>(() => StartRecording(arguments)));
 	}
 
 	private void GoRecordIfActive()

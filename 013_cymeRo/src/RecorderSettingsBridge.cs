@@ -10,9 +10,16 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.ServiceModel;
+using System.Windows.Threading;
+using cymeRo.ViewModel;
 
 internal sealed partial class RecorderSettingsBridge : ViewModelHostBase
 {
+    public RecorderSettingsBridge(Dispatcher dispatcher, MainWindowViewModel mainWindowViewModel)
+        : base(dispatcher, mainWindowViewModel)
+    {
+    }
+
     public override ApiResponse CreateProcessor(CallbackArgs a)
     {
         string operation = a.GetCommandName();
@@ -33,6 +40,22 @@ internal sealed partial class RecorderSettingsBridge : ViewModelHostBase
         getBackgroundProps(p);
         getRecordProps(p);
         return ApiResponse.FromObject(p);
+    }
+
+    /// <summary>
+    /// Sets the settings the request gives (the same members as the answer to the get), in the
+    /// setup, background and record stages' order; the others keep their values.
+    /// </summary>
+    ApiResponse fetchPUT(CallbackArgs a)
+    {
+        if (!GetViewModel().Recorder.IsActive)
+            throw new ApplicationException(string.Format(LocalizedStrings3.LocalizedText036(), EncryptedResourceLoader.GetString(382306158)));
+
+        var p = a.GetArguments<Props>(true);
+        PutProps(p);
+        PutGet(p);
+        PutRecord(p);
+        return ApiResponse.Ok;
     }
 
     void getVideoProps(Props p)

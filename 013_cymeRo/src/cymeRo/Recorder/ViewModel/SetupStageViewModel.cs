@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using cymeRo.Base;
+using cymeRo.Base.SoundSource;
 using cymeRo.Base.VideoSource;
 using cymeRo.Recorder.Bundles;
 using cymeRo.Recorder.Rendering;
 using cymeRo.Recorder.Settings;
 using zalleLixDepthSensorCalibration;
+using zensaNix.ValueConverters;
 using zensaNix.VideoPanel;
 
 namespace cymeRo.Recorder.ViewModel
@@ -144,6 +146,53 @@ namespace cymeRo.Recorder.ViewModel
                 if (videoBundle != null)
                     videoBundle.VideoOrientation = value;
                 this.OnPropertyChanged(nameof(this.VideoOrientation));
+            }
+        }
+
+        /// <summary>
+        /// The microphone the session streams (the first one chosen), or null.
+        /// </summary>
+        public MicrophoneViewModel SelectedMicrophone =>
+            this.devices.AvailableMicrophones.FirstOrDefault(m => m.Source == this.recorderSession.GetSoundBundle()?.GetStreamingSource());
+
+        public bool IsMicrophoneSelected => this.SelectedMicrophone != null;
+
+        public IEnumerable<SoundMode> SoundModeList => this.SelectedMicrophone?.Source.SupportedModes ?? Enumerable.Empty<SoundMode>();
+
+        /// <summary>
+        /// The microphone streams in the mode chosen (one it doesn't support leaves its mode).
+        /// </summary>
+        public SoundMode SelectedSoundMode
+        {
+            get { return this.recorderSession.GetSoundBundle()?.GetMode(); }
+            set
+            {
+                this.recorderSession.GetSoundBundle()?.SetMode(value);
+                this.OnPropertyChanged(nameof(this.SelectedSoundMode));
+            }
+        }
+
+        private IEnumerable<VideoScreenViewModel> CameraScreens => this.devices.EnabledCameras.Select(c => c.Screen).Where(s => s != null);
+
+        /// <summary>
+        /// The layouts every camera's screen can take.
+        /// </summary>
+        public IEnumerable<KeyValuePair<VideoScreenLayout, string>> AvailableVideoLayouts =>
+            this.CameraScreens.Aggregate(Enum.GetValues(typeof(VideoScreenLayout)).Cast<VideoScreenLayout>(), (layouts, screen) => layouts.Intersect(screen.AvailableLayouts)).ConvertValues();
+
+        /// <summary>
+        /// The first camera screen's layout (null without one); setting it sets every camera screen's.
+        /// </summary>
+        public VideoScreenLayout? SelectedVideoLayout
+        {
+            get { return this.CameraScreens.Select(screen => (VideoScreenLayout?)screen.Layout).FirstOrDefault(); }
+            set
+            {
+                if (value == null)
+                    return;
+                foreach (var screen in this.CameraScreens)
+                    screen.Layout = value.Value;
+                this.OnPropertyChanged(nameof(this.SelectedVideoLayout));
             }
         }
 
