@@ -1,15 +1,22 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 using cymeRo.Base;
 using cymeRo.Base.GyroSource;
 using cymeRo.Base.SoundSource;
 using cymeRo.Base.VideoSource;
 using cymeRo.Recorder.ViewModel;
+using cymeRo.ViewModel;
 using Newtonsoft.Json;
 
 internal sealed class DeviceListHandler : ViewModelHostBase
 {
+    public DeviceListHandler(Dispatcher dispatcher, MainWindowViewModel mainWindowViewModel)
+        : base(dispatcher, mainWindowViewModel)
+    {
+    }
+
     public override ApiResponse CreateProcessor(CallbackArgs args)
     {
         switch (args.Action)

@@ -50,6 +50,18 @@ internal sealed class EventLog :
 		Subscribe();
 	}
 
+	public void AddFrameHandler(
+		EventHandler<ContextEventArgs> handler)
+	{
+		Notified += handler;
+	}
+
+	public void RemoveFrameHandler(
+		EventHandler<ContextEventArgs> handler)
+	{
+		Notified -= handler;
+	}
+
 	public void Dispose()
 	{
 		// Repeated Dispose calls are harmless. Handlers are detached only on the first call.
@@ -312,11 +324,11 @@ internal sealed class EventLog :
 					string.IsNullOrEmpty(e.ErrorMessage) &&
 					e.LocalResult != null &&
 					e.LocalResult.GetException() == null &&
-					e.LocalResult.GetVideoFrameNumber() >= 0,
+					e.LocalResult.GetFrameCount() >= 0,
 				Cancelled =
 					string.IsNullOrEmpty(e.ErrorMessage) &&
 					(e.LocalResult == null ||
-					 e.LocalResult.GetException() == null && e.LocalResult.GetVideoFrameNumber() < 0),
+					 e.LocalResult.GetException() == null && e.LocalResult.GetFrameCount() < 0),
 				Error = GetError(e)
 			};
 
@@ -330,7 +342,7 @@ internal sealed class EventLog :
 				// The frame number is taken as the index of the last frame, so the count is one
 				// more. For example, 99 gives 100 frames. Success requires an index of 0 or more,
 				// so a successful result has at least one frame.
-				result.FrameCount = e.LocalResult.GetVideoFrameNumber() + 1;
+				result.FrameCount = e.LocalResult.GetFrameCount() + 1;
 				result.Statistics =
 					VideoRecordStatistics.FromVideoRecordStatistics(
 						e.LocalResult.Statistics);
@@ -425,7 +437,7 @@ internal sealed class EventLog :
 			// statistics are set only in that case.
 			var result = new SlaveResult
 			{
-				HostName = slaveResult.GetSlave().GetHostSettings().HostName,
+				HostName = slaveResult.GetSlave().GetSlaveInfo().HostName,
 				Success = slaveResult.GetError() == null &&
 				          !string.IsNullOrEmpty(slaveResult.GetSourceFileName()),
 				Error = GetError(slaveResult)

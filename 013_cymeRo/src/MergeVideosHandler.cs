@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Windows.Threading;
+using cymeRo.ViewModel;
 using cymeRo.HomePage.ViewModel;
 using Newtonsoft.Json;
 
@@ -8,6 +10,17 @@ using Newtonsoft.Json;
 /// </summary>
 internal sealed class MergeVideosHandler : ViewModelHostBase
 {
+    public MergeVideosHandler(Dispatcher dispatcher, MainWindowViewModel mainWindowViewModel)
+        : base(dispatcher, mainWindowViewModel)
+    {
+    }
+
+    public override ApiResponse CreateProcessor(CallbackArgs args)
+    {
+        var arguments = args.GetArguments<MergeVideosArguments>(true);
+        return InvokeActionOnDispatcher(() => MergeVideos(arguments.InputFilePaths, arguments.OutputFilePath));
+    }
+
     private void MergeVideos(IEnumerable<String> inputFilePaths, string outputFilePath)
     {
         HomePageViewModel homePage = GetViewModel().HomePage;

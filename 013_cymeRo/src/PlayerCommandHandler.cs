@@ -1,11 +1,18 @@
 using System;
 using System.IO;
+using System.Windows.Threading;
 using cymeRo.Core;
 using Newtonsoft.Json;
 using cytaRia;
+using cymeRo.ViewModel;
 
 internal sealed partial class PlayerCommandHandler : ViewModelHostBase
 {
+	public PlayerCommandHandler(Dispatcher dispatcher, MainWindowViewModel mainWindowViewModel)
+		: base(dispatcher, mainWindowViewModel)
+	{
+	}
+
 	/// <summary>
 	/// JSON argument shapes for remote player commands.
 	/// </summary>
@@ -50,6 +57,33 @@ internal sealed partial class PlayerCommandHandler : ViewModelHostBase
 	}
 
 	/// <summary>
+	/// Opens the recording in the player (on the dispatcher).
+	/// </summary>
+	private ApiResponse OpenPlayer(CallbackArgs a)
+	{
+		var arguments = a.GetArguments<OpenPlayerArguments>(true);
+		return InvokeActionOnDispatcher(() => OpenRecording(arguments.FilePath));
+	}
+
+	private ApiResponse SelectFrame(CallbackArgs a)
+	{
+		var arguments = a.GetArguments<FrameSelectArguments>(true);
+		GetViewModel().Player.PlaybackController.GoToFrame(arguments.FrameIndex);
+		return ApiResponse.Ok;
+	}
+
+	/// <summary>
+	/// The player's screens per row, and whether they hide the background.
+	/// </summary>
+	private ApiResponse SetPlayerMode(CallbackArgs a)
+	{
+		var arguments = a.GetArguments<PlayerModeArguments>(true);
+		GetViewModel().Player.ScreenManager.ScreensInRow = arguments.ScreensInRow;
+		GetViewModel().Player.PlaybackController.HideBackground = arguments.HideBackground;
+		return ApiResponse.Ok;
+	}
+
+	/// <summary>
 	/// Throws when the file is missing, then clears the read-only flag on it.
 	/// </summary>
 	private void OpenRecording(string a)
@@ -76,11 +110,11 @@ internal sealed partial class PlayerCommandHandler : ViewModelHostBase
 		if (command == EncryptedResourceLoader.GetString(382306098))
 		{
 			// This command runs directly, not on the dispatcher.
-			return ivr(a);
+			return OpenPlayer(a);
 		}
 		if (command == EncryptedResourceLoader.GetString(382306112))
 		{
-			return InvokeFuncOnDispatcher(() => ivs(a));
+			return InvokeFuncOnDispatcher(() => SelectFrame(a));
 		}
 		if (command == EncryptedResourceLoader.GetString(382306170))
 		{
@@ -98,7 +132,7 @@ internal sealed partial class PlayerCommandHandler : ViewModelHostBase
 		}
 		if (command == EncryptedResourceLoader.GetString(382306089))
 		{
-			return InvokeFuncOnDispatcher(() => ivt(a));
+			return InvokeFuncOnDispatcher(() => SetPlayerMode(a));
 		}
 		if (command == EncryptedResourceLoader.GetString(382306265))
 		{

@@ -1,9 +1,16 @@
 using cytaRia;
 using System;
 using System.Threading.Tasks;
+using System.Windows.Threading;
+using cymeRo.ViewModel;
 
 internal sealed partial class RecordingStarter : ViewModelHostBase
 {
+    public RecordingStarter(Dispatcher dispatcher, MainWindowViewModel mainWindowViewModel)
+        : base(dispatcher, mainWindowViewModel)
+    {
+    }
+
     public override ApiResponse CreateProcessor(CallbackArgs args)
     {
         // This blocks the calling thread until the async work on the dispatcher finishes. Calling
@@ -26,6 +33,17 @@ internal sealed partial class RecordingStarter : ViewModelHostBase
         // start.
         ServiceLocator.GetRequiredService<IFileOperations>().Flush();
         await GetViewModel().Recorder.WaitTillDevicesAreStreamingAsync();
+    }
+
+    /// <summary>
+    /// The devices the request selects (by their ids, in their screens' order) are the ones chosen in
+    /// the home page's device list; without a selection the chosen ones stay.
+    /// </summary>
+    private void ApplyArguments(CallbackArgs args)
+    {
+        var arguments = args.GetArguments<Arguments>(false);
+        if (arguments?.SelectedDevices != null)
+            GetViewModel().HomePage.DevicesViewModel.EnableDevicesByIds(arguments.SelectedDevices);
     }
 
     private class Arguments

@@ -45,6 +45,8 @@ namespace cymeRo.Recorder.ViewModel
         public override IEnumerable<string> ResourceNamesForRibbonTabs =>
             new[] { Views.ResourceKeys.ResourceKey1, Views.ResourceKeys.ResourceKey2, Views.ResourceKeys.ResourceKey3, Views.ResourceKeys.ResourceKey4 };
 
+        public DeviceListViewModel Devices => this.devices;
+
         public SetupStageViewModel Setup => this.setup;
 
         public BackgroundStageViewModel Background => this.background;
