@@ -43,8 +43,15 @@ sealed class ViewModelHost : IProcessorFactory
     }
 
     string command = args.GetCommandName();
+    if (IsOneOf(command, 382306252, 382305899, 382304681))
+      return new RecorderCommands(dispatcher, vm).CreateProcessor(args);
+    if (IsOneOf(command, 382305814, 382305853))
+      return new RecorderSettingsBridge(dispatcher, vm).CreateProcessor(args);
     if (IsOneOf(command, 382306291))
       return new VideoExporter(dispatcher, vm).CreateProcessor(args);
+    // This handler's command was named only in the lost body: it is named by its handler's type.
+    if (command == nameof(BackgroundEvaluator))
+      return new BackgroundEvaluator(dispatcher, vm).CreateProcessor(args);
 
     throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382304753));
   }

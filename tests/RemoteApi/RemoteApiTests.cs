@@ -58,6 +58,17 @@ namespace cymeRo.Tests.RemoteApi
         }
 
         /// <summary>
+        /// Arguments that are missing where required, or that name no recorder screen, are refused with the
+        /// argument errors, before anything is done.
+        /// </summary>
+        [Fact]
+        public void RequestWithoutItsArgumentsOrWithAnUnknownScreenIsRefused()
+        {
+            AssertFailed(Answer("{\"action\": \"" + EncryptedResourceLoader.GetString(382306291) + "\"}"), LocalizedStrings.GetResourceText3());
+            AssertFailed(Answer("{\"action\": \"" + EncryptedResourceLoader.GetString(382306252) + "\", \"arguments\": {\"screen\": \"nowhere\"}}"), LocalizedStrings.GetResourceText2());
+        }
+
+        /// <summary>
         /// The export command checks the recording and its arguments before it goes to the player: a recording
         /// without a colour track, and a camera the recording doesn't have, are refused with the handler's message.
         /// </summary>
