@@ -10,14 +10,16 @@ using Xunit;
 namespace cymeRo.Tests.Player
 {
     /// <summary>
-    /// A recording written as CompositeFrameRecorder has it written: a depth track (LZ4, with a background), raw
-    /// Bayer colour tracks and, when asked, a sound track (16-bit stereo at 48 kHz).
+    /// A recording written as CompositeFrameRecorder has it written: a depth track (LZ4, with a background) unless
+    /// left out, raw Bayer colour tracks and, when asked, a sound track (16-bit stereo at 48 kHz).
     /// </summary>
     static class TestRecording
     {
         public const int Width = 8, Height = 6, SoundBytesPerFrame = 64;
 
         public static ushort Depth(int frame, int pixel) => (ushort)(1000 + 10 * frame + pixel);
+
+        public static byte Colour(int frame, int pixel) => (byte)(40 * frame + pixel);
 
         static byte[] Frame(SensorType track, int frame)
         {
@@ -28,11 +30,14 @@ namespace cymeRo.Tests.Player
                 case SensorType.Sound:
                     return Enumerable.Range(0, SoundBytesPerFrame).Select(i => (byte)(i + frame)).ToArray();
                 default:
-                    return Enumerable.Range(0, Width * Height).Select(i => (byte)(40 * frame + i)).ToArray();
+                    return Enumerable.Range(0, Width * Height).Select(i => Colour(frame, i)).ToArray();
             }
         }
 
-        public static string Write(string path, int frames, bool withSound, int colourTracks = 1)
+        /// <summary>
+        /// One segment per kind of track, as the recorder writes them: a colour segment holds colourCameras sensors.
+        /// </summary>
+        public static string Write(string path, int frames, bool withSound, int colourTracks = 1, int colourCameras = 1, bool withDepth = true)
         {
             var depth = new DepthCalibrationState { Background = new PixelBufferPair(new byte[Width * Height * 2], null) };
             depth.SetWidth(Width);
@@ -45,19 +50,21 @@ namespace cymeRo.Tests.Player
             sound.SetDepth(2);
             sound.SetWidth(2);
             sound.SetHeight(48000);
-            var tracks = new List<ISensorDevice> { new BackgroundFrameEncoder(true, depth) };
+            var segments = new List<ISensorDevice[]>();
+            if (withDepth)
+                segments.Add(new ISensorDevice[] { new BackgroundFrameEncoder(true, depth) });
             for (int c = 0; c < colourTracks; c++)
-                tracks.Add(new VideoSource2(false, bayer));
+                segments.Add(Enumerable.Range(0, colourCameras).Select(camera => (ISensorDevice)new VideoSource2(false, bayer)).ToArray());
             if (withSound)
-                tracks.Add(new UncompressedSoundCodec(sound));
+                segments.Add(new ISensorDevice[] { new UncompressedSoundCodec(sound) });
 
             var header = new CaptureMetadata();
             header.FramesPerSecond = 25;
-            foreach (var track in tracks)
+            foreach (var segment in segments)
             {
                 var block = new ConfigBlock();
-                block.SetKind(track.GetSensorType());
-                block.Entries.Add(track.GetDeviceInfo());
+                block.SetKind(segment[0].GetSensorType());
+                block.Entries.AddRange(segment.Select(track => track.GetDeviceInfo()));
                 header.Segments.Add(block);
             }
             using (var writer = new FrameStreamWriter(File.Create(path)))
@@ -67,26 +74,32 @@ namespace cymeRo.Tests.Player
                 for (int f = 0; f < frames; f++)
                 {
                     writer.BeginFrame();
-                    for (int t = 0; t < tracks.Count; t++)
+                    for (int s = 0; s < segments.Count; s++)
                     {
-                        writer.BeginFrameData(t);
-                        byte[] raw = Frame(tracks[t].GetSensorType(), f);
-                        writer.WriteFrameBytes(0, buffer, 0, tracks[t].ReadFrameData(raw, raw.Length, buffer));
-                        writer.RecordFrameDuration(0, TimeSpan.FromMilliseconds(40 * f));
+                        writer.BeginFrameData(s);
+                        for (int camera = 0; camera < segments[s].Length; camera++)
+                        {
+                            byte[] raw = Frame(segments[s][camera].GetSensorType(), f);
+                            writer.WriteFrameBytes(camera, buffer, 0, segments[s][camera].ReadFrameData(raw, raw.Length, buffer));
+                            writer.RecordFrameDuration(camera, TimeSpan.FromMilliseconds(40 * f));
+                        }
                         writer.EndFrameData();
                     }
                     writer.EndFrame();
                 }
                 var statistics = new ItemSet();
-                foreach (var track in tracks)
+                foreach (var segment in segments)
                 {
-                    if (track is IDeviceSession session)
-                    {
-                        var state = session.GetSessionState();
-                        state.FramesPerSecond = state.BadFramesPerSecond = state.FrameGapsPerSecond = new StatisticalValue(25, 0, 25, 25);
-                    }
                     var item = new BinaryContainer();
-                    item.Items.Add(track.GetSensorFormat());
+                    foreach (var track in segment)
+                    {
+                        if (track is IDeviceSession session)
+                        {
+                            var state = session.GetSessionState();
+                            state.FramesPerSecond = state.BadFramesPerSecond = state.FrameGapsPerSecond = new StatisticalValue(25, 0, 25, 25);
+                        }
+                        item.Items.Add(track.GetSensorFormat());
+                    }
                     statistics.Items.Add(item);
                 }
                 writer.WriteIndex(statistics);
