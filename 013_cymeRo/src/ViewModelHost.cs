@@ -47,11 +47,24 @@ sealed class ViewModelHost : IProcessorFactory
       return new RecorderCommands(dispatcher, vm).CreateProcessor(args);
     if (IsOneOf(command, 382305814, 382305853))
       return new RecorderSettingsBridge(dispatcher, vm).CreateProcessor(args);
+    if (IsOneOf(command, 382306098, 382306112, 382306170, 382305926, 382306089, 382306265, 382304692, 382304738))
+      return new PlayerCommandHandler(dispatcher, vm).CreateProcessor(args);
     if (IsOneOf(command, 382306291))
       return new VideoExporter(dispatcher, vm).CreateProcessor(args);
-    // This handler's command was named only in the lost body: it is named by its handler's type.
+    if (command == "listDevices")
+      return new DeviceListHandler(dispatcher, vm).CreateProcessor(args);
+    // Capture starts as the recorder's start with the devices the request selects (RecordingStarter, which
+    // names no command of its own); the answer lists those devices as the recorder streams them.
+    if (command == "startCapture")
+    {
+      var started = new RecordingStarter(dispatcher, vm).CreateProcessor(args);
+      return started.CanContinue ? new DeviceListHandler(dispatcher, vm).CreateProcessor(args) : started;
+    }
+    // These handlers' commands were named only in the lost body: each is named by its handler's type.
     if (command == nameof(BackgroundEvaluator))
       return new BackgroundEvaluator(dispatcher, vm).CreateProcessor(args);
+    if (command == nameof(MergeVideosHandler))
+      return new MergeVideosHandler(dispatcher, vm).CreateProcessor(args);
 
     throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382304753));
   }
