@@ -1,11 +1,19 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Threading;
+using cymeRo.HomePage.ViewModel;
+using cymeRo.Recorder;
+using cymeRo.Recorder.ViewModel;
 using cymeRo.Tests.Player;
 using cymeRo.ViewModel;
+using cytaRia;
 using Newtonsoft.Json.Linq;
+using zensaNix;
 using Xunit;
 
 namespace cymeRo.Tests.RemoteApi
@@ -14,7 +22,8 @@ namespace cymeRo.Tests.RemoteApi
     /// The remote-control API below the pipe. Mono on Linux has no message-mode named pipes (creating the program's
     /// PipeServer throws PlatformNotSupportedException) and its WindowsBase implements no Dispatcher.Invoke, so a
     /// request is read as PipeServer reads a pipe message, by its own ReadPayload, and handed to the program's
-    /// dispatch (ViewModelHost); the answers come from the handlers' checks, which run before the dispatcher.
+    /// dispatch (ViewModelHost); the answers come from the handlers' checks, which run before the dispatcher, or
+    /// from the work a handler hands the dispatcher, run on the view models' thread.
     /// </summary>
     public class RemoteApiTests
     {
@@ -89,6 +98,57 @@ namespace cymeRo.Tests.RemoteApi
             finally
             {
                 Directory.Delete(folder, true);
+            }
+        }
+
+        sealed class DispatcherContext : SynchronizationContext
+        {
+            readonly DispatcherThread thread;
+            public DispatcherContext(DispatcherThread thread) { this.thread = thread; }
+            public override void Post(SendOrPostCallback d, object state) => thread.BeginInvoke(() => d(state));
+        }
+
+        /// <summary>
+        /// The device list is answered from the active home page's device list, refreshed first: the two simulated
+        /// cameras (the Xtion 2 camera type switched on), depth cameras by their modes, none selected, with no index.
+        /// The home page and main window are built with what the handler reads (the home page's USB listener is a
+        /// WPF window hook, which Mono can't load).
+        /// </summary>
+        [Fact]
+        public void DeviceListIsAnsweredFromTheHomePagesDevices()
+        {
+            ServiceLocator.Register(new EventBus());
+            ServiceLocator.Register(new AssemblyResolver(AppDomain.CurrentDomain));
+            var xtion2 = VideoSourceProviderBundle.GetInstance().GetProviders().Single(p => p.GetSourceType() == typeof(cymeRo.Xtion2.Xtion2VideoSourceProvider));
+            xtion2.Refresh(out _);
+            JArray devices;
+            using (var thread = new DispatcherThread())
+            {
+                DeviceListViewModel list = null;
+                Task<ApiResponse> answer = null;
+                thread.Invoke(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new DispatcherContext(thread));
+                    list = new DeviceListViewModel();
+                    var home = Uninitialized<HomePageViewModel>(("devicesViewModel", list));
+                    typeof(ModuleViewModelBase).GetField("isActive", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(home, true);
+                    var handler = new DeviceListHandler(null, Uninitialized<MainWindowViewModel>(("homePage", home)));
+                    answer = (Task<ApiResponse>)typeof(DeviceListHandler).GetMethod("ListDevicesAsync", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(handler, null);
+                });
+                Assert.True(answer.Wait(TimeSpan.FromMinutes(1)));
+                devices = (JArray)JObject.FromObject(answer.Result)["result"];
+                thread.Invoke(() => list.Dispose());
+            }
+            xtion2.ReleaseEnumerator();
+
+            Assert.Equal(new[] { "ASUS Xtion 2", "ASUS Xtion" }, devices.Select(d => (string)d["model"]));
+            foreach (var device in devices)
+            {
+                Assert.Equal(EncryptedResourceLoader.GetString(382304602), (string)device["kind"]);
+                Assert.False((bool)device["selected"]);
+                Assert.False((bool)device["failed"]);
+                Assert.False(string.IsNullOrEmpty((string)device["id"]));
+                Assert.Equal(JTokenType.Null, device["index"].Type);
             }
         }
     }
