@@ -353,4 +353,14 @@ internal sealed partial class FileTransferHost : IDisposable, IFileTransferServi
       m_PendingRead = m_File.BeginRead(m_ReadBuffer, 0, size, null, null);
       m_PendingReadPosition = position;
    }
+
+   // Waits for the read begun by BeginReadAt and returns the bytes it put into m_ReadBuffer; 0 when none is pending.
+   private int EndPendingRead()
+   {
+      if (m_PendingRead == null)
+         return 0;
+      IAsyncResult pendingRead = m_PendingRead;
+      m_PendingRead = null;
+      return m_File.EndRead(pendingRead);
+   }
 }

@@ -4,9 +4,9 @@ using System.Net;
 internal interface ILiveSource
 {
     cymeRo.Communication.Realtime.MainOperations.LiveSourceStatus Status { get; }
-    float GetLatency();
+    float MinimumCaptureFramesPerSecond { get; }
     IPEndPoint GetEndPoint(string host, Guid id);
-    void Connect();
+    void ForceDisconnect();
     void Disconnect();
     /// <summary>
     /// Reports failure through the return value and the error out parameter rather than by
@@ -16,7 +16,7 @@ internal interface ILiveSource
     void UploadTriangles(Triangle[] triangles, float scale);
     void Restart2();
     void SetCredentials(string user, string password);
-    void Close();
+    void TriggerRecording();
     void Open();
     void SendCommand(string command);
 }

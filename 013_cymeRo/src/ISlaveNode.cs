@@ -11,7 +11,7 @@ internal interface ISlaveNode
     /// Status mirrors the SlaveStatus last reported by the slave.
     /// </summary>
     SlaveStatus Status { get; }
-    float GetFramesPerSecond();
+    float GetFrameRate();
     BackgroundStatus GetBackgroundStatus();
     void Connect(string hostName, Guid advertisingId);
     void Disconnect();
@@ -33,7 +33,7 @@ internal interface ISlaveNode
     void ResetBackground();
     void GetServiceEndPoint(out IPEndPoint serviceEndPoint);
     void SetRecordingId(string recordingId);
-    void ExitLiveMode();
+    void CancelPreparation();
     /// <summary>
     /// Order index places this node among the siblings under the parent.
     /// </summary>

@@ -276,7 +276,7 @@ internal sealed class LiveSourceServiceHost : IDisposable, ILiveSourceService
 
 			try
 			{
-				source.DisconnectClient();
+				source.ForceDisconnect();
 			}
 			catch (Exception ex)
 			{
@@ -299,7 +299,7 @@ internal sealed class LiveSourceServiceHost : IDisposable, ILiveSourceService
 	{
 		pingData = new PingData
 		{
-			LiveSourceStatus = LiveSourceStatus.Unknown,
+			LiveSourceStatus = LiveSourceStatus.NotConnected,
 			FramesPerSecond = 0f,
 		};
 		lock (syncRoot)
@@ -313,7 +313,7 @@ internal sealed class LiveSourceServiceHost : IDisposable, ILiveSourceService
 		// Status and fps are read outside the lock so slow source queries do not hold up other
 		// calls.
 		pingData.LiveSourceStatus = source.Status;
-		pingData.FramesPerSecond = source.GetFps();
+		pingData.FramesPerSecond = source.MinimumCaptureFramesPerSecond;
 		return true;
 	}
 
@@ -362,7 +362,7 @@ internal sealed class LiveSourceServiceHost : IDisposable, ILiveSourceService
 
 			try
 			{
-				source.StartRecording();
+				source.TriggerRecording();
 			}
 			catch (Exception ex)
 			{

@@ -4,6 +4,8 @@ using System.Globalization;
 
 [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
 [DebuggerNonUserCode]
+// The message lives in no resource file here (its text stays hidden), so it is its hidden key as text, as
+// EncryptedResourceLoader gives it.
 internal sealed class LocalizedResources
 {
     private static System.Resources.ResourceManager resourceManager;
@@ -30,6 +32,6 @@ internal sealed class LocalizedResources
 
     internal static string GetText()
     {
-        return ResourceManager().GetString(EncryptedResourceLoader.GetString(382336629), culture);
+        return EncryptedResourceLoader.GetString(382336629);
     }
 }

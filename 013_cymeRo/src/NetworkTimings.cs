@@ -13,9 +13,10 @@ internal static class NetworkTimings
 	public static readonly TimeSpan ReconnectDelay = TimeSpan.FromSeconds(4);
 	public static readonly int MaxRetries = 2;
 
+	// The address format is hidden text; host and client only need the same net.tcp address, so TransportSettings' one is used.
 	public static string FormatEndPoint(IPEndPoint endpoint)
 	{
-		return String.Format(EncryptedResourceLoader.GetString(382321833), endpoint);
+		return TransportSettings.FormatEndpoint(endpoint);
 	}
 
 	public static Binding CreateTcpBinding()

@@ -28,10 +28,10 @@ internal sealed class SlaveConnection : IDisposable
     long m_RequestCount;
     int? m_TimeDifferenceInTicks;
     TimeSpan m_LastPingChrono;
-    TimeSpan m_MinPingPeriod = NetConfig.OperationTimeout;
-    TimeSpan m_PingAvg = NetConfig.OperationTimeout;
+    TimeSpan m_MinPingPeriod = NetworkTimings.ReconnectDelay;
+    TimeSpan m_PingAvg = NetworkTimings.ReconnectDelay;
     PingData m_PingData = sc_UnknownPingData;
-    TimeSpan m_Timeout = NetConfig.DefaultTimeout;
+    TimeSpan m_Timeout = NetworkTimings.HeartbeatTimeout;
     EventHandler StatusChanged;
     EventHandler FpsChanged;
     EventHandler EvaluatedBackgroundStatusChanged;
@@ -78,7 +78,7 @@ internal sealed class SlaveConnection : IDisposable
                 m_MinPingPeriod = TimeSpan.MaxValue;
             }
 
-            m_PingTimer = new Timer(PingCallback, null, NetConfig.PingInterval, NetConfig.PingInterval);
+            m_PingTimer = new Timer(PingCallback, null, NetworkTimings.RetryInterval, NetworkTimings.RetryInterval);
         }
 
         // One ping runs immediately, so Status reflects the slave before Start returns and the
@@ -98,12 +98,12 @@ internal sealed class SlaveConnection : IDisposable
 
         try
         {
-            Binding binding = NetConfig.GetTcpBinding();
+            Binding binding = NetworkTimings.CreateTcpBinding();
 
-            string address = NetConfig.GetAddress(m_SlaveInfo.ServiceEndPoint);
+            string address = NetworkTimings.FormatEndPoint(m_SlaveInfo.ServiceEndPoint);
             var tcpChannelFactory = new ChannelFactory<ISlaveService>(binding);
             m_Service = tcpChannelFactory.CreateChannel(new EndpointAddress(address));
-            ((IClientChannel)m_Service).OperationTimeout = NetConfig.OperationTimeout;
+            ((IClientChannel)m_Service).OperationTimeout = NetworkTimings.ReconnectDelay;
         }
         catch (Exception exc)
         {
@@ -157,7 +157,7 @@ internal sealed class SlaveConnection : IDisposable
         m_TraceWriter.Information("Recreating existing channel");
         TearDownChannel();
         // The pause before reconnecting gives the slave time to drop the old session.
-        Thread.Sleep(NetConfig.ReconnectInterval);
+        Thread.Sleep(NetworkTimings.ReconnectDelay);
         return TryCreateChannel();
     }
 
@@ -686,10 +686,10 @@ internal sealed class SlaveConnection : IDisposable
             if (isFromForeground && m_ForegroundUpdateIsDisabled)
                 return false;
 
-            // After more than NetConfig.MaxFailedPings failed or mismatched pings in a row, the
+            // After more than NetworkTimings.MaxRetries failed or mismatched pings in a row, the
             // status falls back to NotConnected and the counter restarts from zero. Once the
             // status is already NotConnected, this does not fire again.
-            if (m_PingData.SlaveStatus != sc_UnknownPingData.SlaveStatus && m_RequestAttemptsSinceStatusObtained > NetConfig.MaxFailedPings)
+            if (m_PingData.SlaveStatus != sc_UnknownPingData.SlaveStatus && m_RequestAttemptsSinceStatusObtained > NetworkTimings.MaxRetries)
             {
                 m_PingData = sc_UnknownPingData; //update to unknown status
                 m_RequestAttemptsSinceStatusObtained = 0;
@@ -715,7 +715,7 @@ internal sealed class SlaveConnection : IDisposable
 
             // The timer skips the ping if the last successful ping was less than half an interval
             // ago, so a recent foreground update counts as the timer's ping.
-            if ((m_SlaveChrono.Value - m_LastPingChrono).Ticks < NetConfig.PingInterval.Ticks / 2) //we should skip ping if the ping is called to early 
+            if ((m_SlaveChrono.Value - m_LastPingChrono).Ticks < NetworkTimings.RetryInterval.Ticks / 2) //we should skip ping if the ping is called to early 
                 return;
 
             // The minimum round trip grows by its own value times the ping interval in minutes,
@@ -725,7 +725,7 @@ internal sealed class SlaveConnection : IDisposable
             m_MinPingPeriod = m_MinPingPeriod.Add(
                                     TimeSpan.FromTicks((long)Math.Round(
                                         Math.Max(TimeSpan.FromMilliseconds(1).Ticks, m_MinPingPeriod.Ticks)
-                                        * NetConfig.PingInterval.TotalMinutes)));
+                                        * NetworkTimings.RetryInterval.TotalMinutes)));
         }
 
         FullUpdate(true);

@@ -55,7 +55,7 @@ internal sealed class SlaveServiceHost : IDisposable, global::cymeRo.Communicati
 		Log.Information(EncryptedResourceLoader.GetString(382331204));
 		lock (syncRoot)
 		{
-			global::System.ServiceModel.Channels.Binding binding = NetConfig.fdm();
+			global::System.ServiceModel.Channels.Binding binding = NetworkTimings.CreateTcpBinding();
 			bool opened = false;
 			int attemptsLeft = 3;
 			IPEndPoint ipEndPoint;
@@ -71,7 +71,7 @@ internal sealed class SlaveServiceHost : IDisposable, global::cymeRo.Communicati
 					return false;
 				}
 				ipEndPoint = new IPEndPoint(adapter.IPAddress, port);
-				string baseAddress = NetConfig.fdl(ipEndPoint);
+				string baseAddress = NetworkTimings.FormatEndPoint(ipEndPoint);
 				// The host wraps this single instance, matching InstanceContextMode.Single.
 				host = new global::System.ServiceModel.ServiceHost(this, new Uri[0]);
 				host.AddServiceEndpoint(typeof(global::cymeRo.Communication.Distributed.MainOperations.ISlaveService), binding, new Uri(baseAddress));
@@ -168,7 +168,7 @@ internal sealed class SlaveServiceHost : IDisposable, global::cymeRo.Communicati
 		bool flag = false;
 		lock (syncRoot)
 		{
-			if (chronometer != null && chronometer.Value > lastPingTime + NetConfig.fdh)
+			if (chronometer != null && chronometer.Value > lastPingTime + NetworkTimings.HeartbeatTimeout)
 			{
 				Log.Warning(EncryptedResourceLoader.GetString(382333511));
 				flag = true;
@@ -218,7 +218,7 @@ internal sealed class SlaveServiceHost : IDisposable, global::cymeRo.Communicati
 			// The watchdog measures from connect time, so the first ping has one full interval to
 			// arrive.
 			lastPingTime = chronometer.Value;
-			watchdogTimer = new Timer(OnWatchdogTimer, null, NetConfig.fdg, NetConfig.fdg);
+			watchdogTimer = new Timer(OnWatchdogTimer, null, NetworkTimings.RetryInterval, NetworkTimings.RetryInterval);
 			// The session id is created only after everything else succeeded; every later call
 			// must present it.
 			activeSession = (newSessionId = Guid.NewGuid());
@@ -246,7 +246,7 @@ internal sealed class SlaveServiceHost : IDisposable, global::cymeRo.Communicati
 			}
 			try
 			{
-				node.__n5a78cacf76d4ddead7886079();
+				node.Disconnect();
 			}
 			catch (Exception ex)
 			{
@@ -309,7 +309,7 @@ internal sealed class SlaveServiceHost : IDisposable, global::cymeRo.Communicati
 			lastPingTime = timeSpan;
 		}
 		result.SlaveStatus = node.Status;
-		result.FramesPerSecond = node.__n77902b72ae91508efeba6338();
+		result.FramesPerSecond = node.GetFrameRate();
 		result.BackgroundStatus = node.GetBackgroundStatus();
 		return true;
 	}
@@ -370,12 +370,12 @@ internal sealed class SlaveServiceHost : IDisposable, global::cymeRo.Communicati
 					Log.Warning(message);
 					recordingChronometer = Chronometers.Shift(recordingChronometer, -elapsed);
 				}
-				else if (elapsed >= NetConfig.fdg)
+				else if (elapsed >= NetworkTimings.RetryInterval)
 				{
 					string message2 = string.Format(EncryptedResourceLoader.GetString(382336045), elapsed.TotalSeconds);
 					throw new InvalidOperationException(message2);
 				}
-				node.__n3e6d8f52a0dec5aaffc44938(recordingChronometer);
+				node.StartRecording(recordingChronometer);
 			}
 			catch (Exception ex)
 			{
@@ -566,7 +566,7 @@ internal sealed class SlaveServiceHost : IDisposable, global::cymeRo.Communicati
 			}
 			try
 			{
-				node.__ndaf55d87be30273a00346fe7();
+				node.CancelPreparation();
 			}
 			catch (Exception ex)
 			{

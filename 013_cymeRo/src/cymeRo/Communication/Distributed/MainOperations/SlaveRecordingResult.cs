@@ -1,13 +1,10 @@
 using System;
 using System.Linq;
-using DocExceptions;
 using cymeRo.Base;
 using cymeRo.Base.Statistics;
 using cymeRo.Rendering;
-using cymeRo.RuntimeStatistics;
 using cytaRia;
 using System.Runtime.Serialization;
-using Exceptions;
 using System.ServiceModel;
 using zalleLixMath;
 

@@ -1,0 +1,154 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Threading;
+using cymeRo.Base.VideoSource;
+using cymeRo.Communication;
+using cymeRo.Communication.Distributed;
+using cymeRo.Communication.Distributed.FileTransfer;
+using cytaRia;
+using Xunit;
+
+namespace cymeRo.Tests.Network
+{
+    /// <summary>
+    /// The network layers on 127.0.0.1. Mono's WCF builds neither of the program's net.tcp bindings (setting the
+    /// binary encoder's compression throws NotImplementedException) nor the UDP hello binding (no UdpBinding), so
+    /// the services are called through their contracts in one process, and the hello goes through the data-contract
+    /// serializer the UDP binding would use.
+    /// </summary>
+    public class NetworkTests
+    {
+        internal static NetworkAdapterInfo Loopback()
+        {
+            // The program lists only adapters that are up and not loopback; the tests make the loopback one.
+            return (NetworkAdapterInfo)Activator.CreateInstance(typeof(NetworkAdapterInfo), BindingFlags.Instance | BindingFlags.NonPublic, null,
+                new object[] { "lo", IPAddress.Parse("127.0.0.1"), "Loopback" }, null);
+        }
+
+        static readonly VideoMode Mode = new VideoMode(30, new ChannelDescriptor(VideoFormat.Depth, new VideoResolution(640, 480)));
+
+        [Fact]
+        public void SlaveHelloCrossesTheWireAsSlaveInfoAndAnotherVersionIsIncompatible()
+        {
+            var version = new Version(2, 4, 1);
+            using (var advertiser = SlaveFactory.CreateSlaveInfo(Loopback(), 31415, version, Mode, true))
+            {
+                var serializer = new DataContractSerializer(typeof(SlaveInfo));
+                var wire = new MemoryStream();
+                serializer.WriteObject(wire, advertiser.GetHelloMessage());
+                wire.Position = 0;
+                var hello = (SlaveInfo)serializer.ReadObject(wire);
+
+                Assert.Equal(advertiser.GetHelloMessage(), hello);
+                Assert.Equal(advertiser.GetAdvertisingId(), hello.AdvertisingId);
+                Assert.Equal(new IPEndPoint(IPAddress.Parse("127.0.0.1"), 31415), hello.ServiceEndPoint);
+                Assert.Equal(Environment.MachineName, hello.HostName);
+                Assert.True(SlaveCompatibility.Check(version, Mode, true, hello).IsCompatible);
+                var otherVersion = SlaveCompatibility.Check(new Version(2, 4, 2), Mode, true, hello);
+                Assert.False(otherVersion.HasCompatibleVersion);
+                Assert.False(otherVersion.IsCompatible);
+                Assert.False(SlaveCompatibility.Check(version, Mode, false, hello).IsCompatible);
+            }
+        }
+
+        [Fact]
+        public void ConnectingToAnAddressWithoutASlaveFailsWithTheProgramsMessage()
+        {
+            var nobody = new SlaveInfo(Guid.NewGuid(), "node-7", new IPEndPoint(IPAddress.Parse("127.0.0.1"), PortFinder.FindFreePort(IPAddress.Parse("127.0.0.1"), 20000, 30000, -1)), new Version(1, 0), Mode, false);
+            var manager = new SlaveConnectionManager();
+            var changes = 0;
+            manager.AddSlavesChangedHandler((s, e) => changes++);
+
+            var error = Assert.Throws<ApplicationException>(() => manager.Connect(new[] { nobody }));
+
+            Assert.Equal(EncryptedResourceLoader.GetString(382287382) + "node-7", error.Message);
+            Assert.Empty(manager.ConnectedSlaves);
+            Assert.Equal(0, changes);
+        }
+
+        [Fact]
+        public void FileTransferServiceHandsOutTheFileInPortionsAndOneSessionAtATime()
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".rec");
+            var content = new byte[TransportSettings.BufferSize * 2 + 1000];
+            new Random(7).NextBytes(content);
+            File.WriteAllBytes(path, content);
+            try
+            {
+                using (var host = new FileTransferHost(new FileType("Recording", "rec")))
+                {
+                    IFileTransferService service = host;
+                    Guid session, other;
+                    long size, otherSize;
+                    Assert.False(service.Open(Path.ChangeExtension(path, ".txt"), out session, out size));
+                    Assert.True(service.Open(path, out session, out size));
+                    Assert.Equal(content.Length, size);
+                    Assert.True(host.IsOpened);
+                    Assert.False(service.Open(path, out other, out otherSize));
+                    Assert.True(service.Reopen(session));
+
+                    var received = new MemoryStream();
+                    byte[] data;
+                    while (received.Length < size)
+                    {
+                        Assert.True(service.GetDataPortion(session, received.Length, out data));
+                        received.Write(data, 0, data.Length);
+                    }
+                    Assert.False(service.GetDataPortion(session, size, out data));
+                    Assert.False(service.GetDataPortion(Guid.NewGuid(), 0, out data));
+                    Assert.Equal(content, received.ToArray());
+
+                    // Portions may be asked for again, out of order.
+                    Assert.True(service.GetDataPortion(session, 1000, out data));
+                    Assert.Equal(TransportSettings.BufferSize, data.Length);
+                    Assert.Equal(content[1000], data[0]);
+
+                    Assert.True(service.Close(session));
+                    Assert.False(host.IsOpened);
+                    Assert.False(service.Reopen(session));
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void LiveStreamingConnectionTakesTheFirstClientOnAFreePort()
+        {
+            using (var server = new TcpConnection())
+            using (var connected = new ManualResetEventSlim())
+            {
+                server.AddConnectedHandler((s, e) => connected.Set());
+                Assert.True(server.StartListening(Loopback(), 31416, 3));
+                var endPoint = server.GetLocalEndPoint();
+                Assert.Equal(IPAddress.Parse("127.0.0.1"), endPoint.Address);
+                Assert.False(server.IsOpened);
+
+                using (var client = new TcpClient())
+                {
+                    client.Connect(endPoint);
+                    Assert.True(connected.Wait(TimeSpan.FromSeconds(10)));
+                    Assert.True(server.IsConnected);
+
+                    var frame = new byte[] { 1, 2, 3, 4, 5 };
+                    server.GetStream().Write(frame, 0, frame.Length);
+                    var read = new byte[5];
+                    var count = 0;
+                    while (count < read.Length)
+                        count += client.GetStream().Read(read, count, read.Length - count);
+                    Assert.Equal(frame, read);
+                }
+
+                server.Dispose();
+                Assert.Null(server.GetStream());
+                Assert.Equal(TimeSpan.Zero, server.GetElapsed());
+            }
+        }
+    }
+}
