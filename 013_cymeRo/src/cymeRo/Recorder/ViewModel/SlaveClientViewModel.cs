@@ -27,7 +27,7 @@ namespace cymeRo.Recorder.ViewModel
             model.AddBackgroundStatusChanged(model_BackgroundStatusChanged);
 
             // Sets the initial state because the status handler only fires on a later change.
-            IsConnected = model.Status != SlaveStatus.Disconnected;
+            IsConnected = model.Status != SlaveStatus.NotConnected;
         }
 
         public void Dispose()
@@ -78,7 +78,7 @@ namespace cymeRo.Recorder.ViewModel
             // main thread.
             ViewModelHelper.BeginInvokeOnMainThread(() =>
             {
-                IsConnected = model.Status != SlaveStatus.Disconnected;
+                IsConnected = model.Status != SlaveStatus.NotConnected;
                 // Statistics stay hidden while background is being evaluated.
                 IsEvaluatingBackground = model.Status == SlaveStatus.EvaluatingBackground;
             });
