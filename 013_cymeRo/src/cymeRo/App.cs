@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using cytaRia;
+using cymeRo.BusEvents;
 using cymeRo.ViewModel;
 
 namespace cymeRo
@@ -23,6 +24,8 @@ namespace cymeRo
             ServiceLocator.Register<IAppInfo>(new BuildInfo());
             ServiceLocator.Register(new AssemblyResolver(AppDomain.CurrentDomain));
             ServiceLocator.Register(new EventBus());
+            // The player's sound output.
+            ServiceLocator.Register<IStreamFactory>(new AudioOutputSource());
 
             // The window manager's callback leaves the active module; the view model is created
             // after the services that its modules look up.
@@ -41,6 +44,10 @@ namespace cymeRo
 
             viewModel = new MainWindowViewModel();
             ServiceLocator.Register<IFileOperations>(viewModel);
+            var w = new Views.MainWindow { DataContext = viewModel };
+            app.MainWindow = w;
+            w.Show();
+            ServiceLocator.GetRequiredService<EventBus>().Publish(new AppStartedEvent());
             app.Run();
             viewModel.Dispose();
         }

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Windows;
 using cytaRia;
 using cymeRo.BusEvents;
+using cymeRo.Recorder.ViewModel;
+using cymeRo.Player.ViewModel;
 using cymeRo.VideoConversion.ViewModel;
 using zensaNix;
 using zensaNix.PowerManagement;
@@ -20,21 +22,29 @@ namespace cymeRo.ViewModel
     internal sealed class MainWindowViewModel : ViewModelBase, IDisposable, IFileOperations
     {
         private readonly ModuleStack moduleStack;
+        private readonly DeviceListViewModel devices = new DeviceListViewModel();
+        private readonly RecorderViewModel recorder;
         private readonly VideoConverterViewModel videoConverter;
 
         public MainWindowViewModel()
         {
             // Each module is created here and listed in the stack; the first one listed is entered
-            // first.
+            // first. The modules share the device list.
+            recorder = new RecorderViewModel(devices);
             videoConverter = new VideoConverterViewModel();
-            moduleStack = new ModuleStack(videoConverter);
+            Player = new PlayerViewModel();
+            moduleStack = new ModuleStack(recorder, Player, videoConverter);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
 
         public ReadOnlyCollection<IActivationState> Modules => moduleStack.Modules;
 
+        public RecorderViewModel Recorder => recorder;
+
         public VideoConverterViewModel VideoConverter => videoConverter;
+
+        public PlayerViewModel Player { get; }
 
         /// <summary>
         /// Setting a module that is on the stack unwinds back to it; any other module is entered
@@ -95,6 +105,7 @@ namespace cymeRo.ViewModel
         public void Dispose()
         {
             DisposableHelper.SafeDispose(Modules.ToArray());
+            devices.Dispose();
         }
 
         #region IFileOperations
@@ -118,6 +129,15 @@ namespace cymeRo.ViewModel
         }
 
         /// <summary>
+        /// Opens the recording in the player, which becomes the active module.
+        /// </summary>
+        public void SetReadOnly(string path, bool isReadOnly)
+        {
+            Player.OpenFile(path);
+            ActiveModule = Player;
+        }
+
+        /// <summary>
         /// Shows the file in its folder.
         /// </summary>
         public void OpenFolder(string path)
@@ -127,7 +147,6 @@ namespace cymeRo.ViewModel
 
         // The operations below hand on to modules that are not built yet.
 
-        public void SetReadOnly(string path, bool isReadOnly) => throw new NotImplementedException(); // plays the file: [player]
 
         public void Flush() => throw new NotImplementedException(); // enters the recorder: [recorder]
 
