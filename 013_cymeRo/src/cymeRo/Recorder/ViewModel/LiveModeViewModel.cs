@@ -242,7 +242,7 @@ namespace cymeRo.Recorder.ViewModel
             var videoRotation = recorderManager.GetSourceBundle().VideoOrientation;
 
             this.liveSourceAdvertiser = LiveSourceFactory.CreateLiveSource(advertisingId,
-                this.SelectedNetworkAdapter, this.liveSourceServer.GetEndPoint().Port, recorderManager.GetSourceBundle().GetCameras().Count(),
+                this.SelectedNetworkAdapter, this.liveSourceServer.GetEndPoint().Port, recorderManager.GetSourceBundle().GetVideoSources().Count(),
                 videoResolution.Width, videoResolution.Height, videoRotation.IsPortrait(),
                 distributedRecording.ConnectedSlaves.Count, parentLiveAdvertisingId, orderIndexAmongSiblings);
             this.liveSourceAdvertiser.AddFaultedHandler(liveSourceAdvertiser_Halted);
@@ -393,12 +393,12 @@ namespace cymeRo.Recorder.ViewModel
         {
             get
             {
-                var inactiveSource = recorderManager.GetSourceBundle().GetCameras()
-                    .Any(cam => cam.Status == VideoSourceStatus.Inactive);
+                var inactiveSource = recorderManager.GetSourceBundle().GetVideoSources()
+                    .Any(cam => cam.Status == VideoSourceStatus.Initialized);
                 if (inactiveSource)
                     return 0f;
 
-                return recorderManager.GetSourceBundle().GetCameraStatistics().Min(vs => vs.CurrentFramesPerSecond);
+                return recorderManager.GetSourceBundle().GetVideoSourceStatistics().Min(vs => vs.CurrentFramesPerSecond);
             }
         }
 
@@ -573,12 +573,12 @@ namespace cymeRo.Recorder.ViewModel
             if (IsLiveOnChild)
             {
                 kind = CaptureOptions.DistributedRelativeOnChild;
-                videoFileName = FileNameHelper.GetFileNameForDistributed(videoFileName, orderIndexAmongSiblings.Value);
+                videoFileName = FileNameHelper.GetPostfixedFileName(videoFileName, orderIndexAmongSiblings.Value);
             }
             else if (IsLiveOnParent)
             {
                 kind = CaptureOptions.DistributedMasterReference;
-                videoFileName = FileNameHelper.GetFileNameForReference(videoFileName);
+                videoFileName = FileNameHelper.GetPrefixedPath(videoFileName);
             }
 
             ViewModelHelper.BeginInvokeOnMainThread(

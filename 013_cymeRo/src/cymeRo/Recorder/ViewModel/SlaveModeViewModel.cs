@@ -327,13 +327,13 @@ namespace cymeRo.Recorder.ViewModel
 
         float ISlaveNode.GetFrameRate()
         {
-            var sources = recorderManager.GetSourceBundle().GetChildSources();
+            var sources = recorderManager.GetSourceBundle().GetVideoSources();
 
             // no frame rate if a video source is stopped
-            if (sources.Any(vs => vs.Status == VideoSourceStatus.Stopped))
+            if (sources.Any(vs => vs.Status == VideoSourceStatus.Initialized))
                 return 0;
 
-            return recorderManager.GetSourceBundle().GetSourceStatistics().Min(vs => vs.CurrentFramesPerSecond);
+            return recorderManager.GetSourceBundle().GetVideoSourceStatistics().Min(vs => vs.CurrentFramesPerSecond);
         }
 
         BackgroundStatus ISlaveNode.GetBackgroundStatus()
@@ -403,7 +403,7 @@ namespace cymeRo.Recorder.ViewModel
 
                 try
                 {
-                    recorderManager.StartRecording(path, realFps, CaptureOptions.High, recordingId);
+                    recorderManager.StartRecording(path, realFps, CaptureOptions.DistributedRelativeOnChild, recordingId);
                 }
                 catch (Exception ex)
                 {
