@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -9,7 +10,12 @@ using cymeRo.Base.VideoSource;
 using cymeRo.Communication;
 using cymeRo.Communication.Distributed;
 using cymeRo.Communication.Distributed.FileTransfer;
+using cymeRo.Communication.Distributed.MainOperations;
+using cymeRo.Recorder;
+using cymeRo.Recorder.Bundles;
+using cymeRo.Recorder.ViewModel;
 using cytaRia;
+using zalleLixDepthSensorCalibration;
 using Xunit;
 
 namespace cymeRo.Tests.Network
@@ -18,7 +24,9 @@ namespace cymeRo.Tests.Network
     /// The network layers on 127.0.0.1. Mono's WCF builds neither of the program's net.tcp bindings (setting the
     /// binary encoder's compression throws NotImplementedException) nor the UDP hello binding (no UdpBinding), so
     /// the services are called through their contracts in one process, and the hello goes through the data-contract
-    /// serializer the UDP binding would use.
+    /// serializer the UDP binding would use. Mono's WindowsBase dispatcher runs none of the program's main-thread
+    /// calls (ViewModelHelper), so the slave's steps that go through the main thread (preparing and stopping a
+    /// recording) don't run here; nor does a camera in a video mode (its preview needs WPF).
     /// </summary>
     public class NetworkTests
     {
@@ -68,6 +76,92 @@ namespace cymeRo.Tests.Network
             Assert.Equal(EncryptedResourceLoader.GetString(382287382) + "node-7", error.Message);
             Assert.Empty(manager.ConnectedSlaves);
             Assert.Equal(0, changes);
+        }
+
+        sealed class NoLiveMode : ILiveModeManager
+        {
+            public void EnterLiveMode(Guid parentLiveAdvertisingId, int orderIndexAmongSiblings, IChronometer syncedWithMasterChronometer) { }
+            public void ExitLiveMode() { }
+            public bool IsInLiveMode => false;
+            public event EventHandler IsInLiveModeChanged { add { } remove { } }
+        }
+
+        /// <summary>
+        /// The slave service on the program's slave node (the recorder's slave mode), with the simulated Xtion in
+        /// the recorder's session.
+        /// </summary>
+        [Fact]
+        public void SlaveServesTheOneMasterThatKnowsItsAdvertisingIdAndRefusesCallsOutOfTurn()
+        {
+            ServiceLocator.Register(new AssemblyResolver(AppDomain.CurrentDomain));
+            ServiceLocator.Register<IEncoderProvider>(new DefaultPolicyFactory());
+            var xtion = VideoSourceProviderBundle.GetInstance().GetProviders().Single(p => p.GetSourceType() == typeof(cymeRo.Xtion.XtionVideoSourceProvider));
+            xtion.Refresh(out _);
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            var video = new VideoSourceBundle(xtion.EnumerateSources(), ChannelConfiguration.GetPipelineFactory(), VideoRotation.None);
+            var bundle = new SourceBundleInfo(video, new GyroSourceManager(new cymeRo.Base.GyroSource.IGyroSource[0]), new SoundSourceSwitcher(new cymeRo.Base.SoundSource.ISoundSource[0]));
+            var recorder = new RecordingSession3();
+            var background = new BundleSourceController();
+            try
+            {
+                recorder.SetSourceBundle(bundle);
+                recorder.SetDestinationDirectory(folder);
+                background.SetBundleInfo(bundle);
+                var node = new SlaveModeViewModel(recorder, background, new NoLiveMode());
+                ISlaveService service = new SlaveServiceHost(node);
+
+                // StartAdvertising opens the service and the UDP hello, whose bindings Mono can't build: the slave
+                // is left as it leaves it, advertising and not connected.
+                var advertiser = SlaveFactory.CreateSlaveInfo(Loopback(), 31415, new Version(1, 0), Mode, false);
+                typeof(SlaveModeViewModel).GetField("slaveAdvertiser", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(node, advertiser);
+                typeof(SlaveModeViewModel).GetProperty("Status").SetValue(node, (SlaveStatus?)SlaveStatus.NotConnected);
+
+                Guid session, other;
+                Assert.False(service.Connect("master", Guid.NewGuid(), TimeSpan.FromSeconds(100), out session));
+                Assert.True(service.Connect("master", advertiser.GetAdvertisingId(), TimeSpan.FromSeconds(100), out session));
+                Assert.Equal(SlaveStatus.Ready, node.Status);
+                Assert.Equal("master", node.RemoteHostName);
+                Assert.False(service.Connect("second master", advertiser.GetAdvertisingId(), TimeSpan.Zero, out other));
+
+                // The slave's clock starts at the master's and takes the master's correction.
+                PingData ping;
+                Assert.False(service.Ping(Guid.NewGuid(), 5, null, out ping));
+                Assert.True(service.Ping(session, 5, -2000, out ping));
+                Assert.Equal(5, ping.SequentialNumber);
+                Assert.Equal(SlaveStatus.Ready, ping.SlaveStatus);
+                Assert.InRange(ping.TimeStamp.TotalSeconds, 97.9, 99);
+
+                SlaveRecordingResult result;
+                Assert.False(service.StartRecording(session, ping.TimeStamp));
+                Assert.False(service.ConcludeRecording(session, out result));
+
+                // The master may delete the slave's recordings only, in its recording folder.
+                var recording = Path.Combine(folder, "take" + ImageFileTypes.Default.Extension);
+                var elsewhere = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ImageFileTypes.Default.Extension);
+                var notARecording = Path.Combine(folder, "take.txt");
+                foreach (var file in new[] { recording, elsewhere, notARecording })
+                    File.WriteAllText(file, "frames");
+                Assert.False(service.DeleteVideoFile(session, elsewhere));
+                Assert.False(service.DeleteVideoFile(session, notARecording));
+                Assert.True(File.Exists(elsewhere));
+                File.Delete(elsewhere);
+                Assert.True(service.DeleteVideoFile(session, recording));
+                Assert.False(File.Exists(recording));
+
+                Assert.True(service.Reset(session));
+                Assert.Equal(SlaveStatus.Ready, node.Status);
+                Assert.False(service.Disconnect(Guid.NewGuid()));
+                Assert.True(service.Disconnect(session));
+                Assert.False(service.Ping(session, 6, null, out ping));
+            }
+            finally
+            {
+                recorder.Dispose();
+                video.Dispose();
+                xtion.ReleaseEnumerator();
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]

@@ -11,21 +11,25 @@ namespace cymeRo.Recorder.ViewModel
 {
     /// <summary>
     /// The recorder's last stage: records the session's devices, with the evaluated backgrounds,
-    /// into the destination file, and shows the results when recording stops.
+    /// into the destination file, and shows the results when recording stops. The connected slaves
+    /// record with it; it holds the live mode.
     /// </summary>
-    internal sealed class RecordStageViewModel : StageViewModelBase
+    internal sealed class RecordStageViewModel : StageViewModelBase, ILiveModeManager
     {
         private static readonly TraceWriter trace = new TraceWriter(typeof(RecordStageViewModel));
 
         private readonly RecorderSettings settings;
         private readonly RecordingSession3 recorderManager;
+        private readonly DistributedRecordingViewModel distributedRecording;
         private RecordingSession session;
         private bool isRecording;
+        private LiveModeViewModel liveMode;
 
-        public RecordStageViewModel(RecorderSettings settings, RecordingSession3 recorderManager)
+        public RecordStageViewModel(RecorderSettings settings, RecordingSession3 recorderManager, BundleSourceController backgroundManager)
         {
             this.settings = settings;
             this.recorderManager = recorderManager;
+            this.distributedRecording = new DistributedRecordingViewModel(recorderManager, backgroundManager, new SlaveConnectionManager(), this) { CanChangeStatus = true };
             this.recorderManager.ColorCompressionMethod = settings.ColorCompressionMethod;
             this.recorderManager.DepthCompressionMethod = settings.DepthCompressionMethod;
             this.recorderManager.JpegQuality = settings.JpegQuality;
@@ -36,7 +40,57 @@ namespace cymeRo.Recorder.ViewModel
         public bool IsRecording
         {
             get { return this.isRecording; }
-            private set { this.SetPropertyValue(value, ref this.isRecording); }
+            private set
+            {
+                if (this.SetPropertyValue(value, ref this.isRecording))
+                    this.distributedRecording.CanChangeStatus = !value;
+            }
+        }
+
+        public DistributedRecordingViewModel DistributedRecording => this.distributedRecording;
+
+        /// <summary>
+        /// The live broadcast while this machine is in live mode, else null.
+        /// </summary>
+        public LiveModeViewModel LiveMode
+        {
+            get { return this.liveMode; }
+            private set
+            {
+                if (this.SetPropertyValue(value, ref this.liveMode))
+                    this.IsInLiveModeChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        public bool IsInLiveMode => this.liveMode != null;
+
+        public event EventHandler IsInLiveModeChanged;
+
+        /// <summary>
+        /// Enters live mode of its own (not as a master's slave); false when it can't advertise.
+        /// </summary>
+        public bool EnterLiveMode() => this.EnterLiveMode(null, null, null);
+
+        void ILiveModeManager.EnterLiveMode(Guid parentLiveAdvertisingId, int orderIndexAmongSiblings, IChronometer syncedWithMasterChronometer)
+        {
+            this.EnterLiveMode(parentLiveAdvertisingId, orderIndexAmongSiblings, syncedWithMasterChronometer);
+        }
+
+        public void ExitLiveMode() => this.liveMode?.ExitMode(true);
+
+        private bool EnterLiveMode(Guid? parentLiveAdvertisingId, int? orderIndexAmongSiblings, IChronometer masterChronometer)
+        {
+            this.ExitLiveMode();
+            var live = new LiveModeViewModel(this.recorderManager, this.distributedRecording, parentLiveAdvertisingId, orderIndexAmongSiblings, masterChronometer);
+            // As with the slave mode, only an explicit false is a failure.
+            if (live.StartAdvertising() == false)
+            {
+                live.ExitMode(true);
+                return false;
+            }
+            live.Exited += (sender, e) => this.LiveMode = null;
+            this.LiveMode = live;
+            return true;
         }
 
         /// <summary>
@@ -145,7 +199,7 @@ namespace cymeRo.Recorder.ViewModel
                 ViewModelHelper.SafeShowError(null, EncryptedResourceLoader.GetString(382286258));
                 return;
             }
-            var newSession = new RecordingSession(this.recorderManager, new SlaveConnection[0], Chronometers.FromNow(), false);
+            var newSession = new RecordingSession(this.recorderManager, this.distributedRecording.OrderedSlaveClients, this.distributedRecording.MasterChronometer, false);
             try
             {
                 if (!newSession.TryValidateRecording(silentUI, forceStart))

@@ -33,7 +33,7 @@ namespace cymeRo.Recorder.ViewModel
             this.devices = devices;
             this.setup = new SetupStageViewModel(devices, this.settings, this.recorderSession);
             this.background = new BackgroundStageViewModel(this.settings, this.backgroundManager, this.recorderManager, this.recorderSession);
-            this.record = new RecordStageViewModel(this.settings, this.recorderManager);
+            this.record = new RecordStageViewModel(this.settings, this.recorderManager, this.backgroundManager);
         }
 
         public void Dispose()
