@@ -95,8 +95,8 @@ namespace cymeRo.Tests.Network
         {
             ServiceLocator.Register(new AssemblyResolver(AppDomain.CurrentDomain));
             ServiceLocator.Register<IEncoderProvider>(new DefaultPolicyFactory());
+            // The Xtion's camera type is on by default.
             var xtion = VideoSourceProviderBundle.GetInstance().GetProviders().Single(p => p.GetSourceType() == typeof(cymeRo.Xtion.XtionVideoSourceProvider));
-            xtion.Refresh(out _);
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
             var video = new VideoSourceBundle(xtion.EnumerateSources(), ChannelConfiguration.GetPipelineFactory(), VideoRotation.None);
@@ -159,7 +159,6 @@ namespace cymeRo.Tests.Network
             {
                 recorder.Dispose();
                 video.Dispose();
-                xtion.ReleaseEnumerator();
                 Directory.Delete(folder, true);
             }
         }
