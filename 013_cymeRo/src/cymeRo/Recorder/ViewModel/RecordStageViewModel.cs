@@ -80,7 +80,6 @@ namespace cymeRo.Recorder.ViewModel
 
         private bool EnterLiveMode(Guid? parentLiveAdvertisingId, int? orderIndexAmongSiblings, IChronometer masterChronometer)
         {
-            this.ExitLiveMode();
             var live = new LiveModeViewModel(this.recorderManager, this.distributedRecording, parentLiveAdvertisingId, orderIndexAmongSiblings, masterChronometer);
             // As with the slave mode, only an explicit false is a failure.
             if (live.StartAdvertising() == false)
