@@ -1,10 +1,15 @@
 using System;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
 using cytaRia;
 using cymeRo.BusEvents;
+using cymeRo.HomePage.ViewModel;
 using cymeRo.Recorder.ViewModel;
 using cymeRo.Player.ViewModel;
 using cymeRo.VideoConversion.ViewModel;
@@ -23,6 +28,7 @@ namespace cymeRo.ViewModel
     {
         private readonly ModuleStack moduleStack;
         private readonly DeviceListViewModel devices = new DeviceListViewModel();
+        private readonly HomePageViewModel homePage;
         private readonly RecorderViewModel recorder;
         private readonly VideoConverterViewModel videoConverter;
         private readonly CameraCalibration.ViewModel.CameraCalibrationViewModel cameraCalibration;
@@ -31,18 +37,21 @@ namespace cymeRo.ViewModel
         {
             // Each module is created here and listed in the stack; the first one listed is entered
             // first. The modules share the device list.
+            homePage = new HomePageViewModel { DevicesViewModel = devices };
             recorder = new RecorderViewModel(devices);
             videoConverter = new VideoConverterViewModel();
             Player = new PlayerViewModel();
             // Named by namespace: the global CameraCalibrationViewModel (the video sync's camera parameters) would
             // take the plain name.
             cameraCalibration = new CameraCalibration.ViewModel.CameraCalibrationViewModel();
-            moduleStack = new ModuleStack(recorder, Player, videoConverter, cameraCalibration);
+            moduleStack = new ModuleStack(homePage, recorder, Player, videoConverter, cameraCalibration);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
 
         public ReadOnlyCollection<IActivationState> Modules => moduleStack.Modules;
+
+        public HomePageViewModel HomePage => homePage;
 
         public RecorderViewModel Recorder => recorder;
 
@@ -151,32 +160,124 @@ namespace cymeRo.ViewModel
             Process.Start("explorer.exe", "/select,\"" + path + "\"");
         }
 
-        // The operations below hand on to modules that are not built yet.
+        /// <summary>
+        /// Shows a help document (the topic names it).
+        /// </summary>
+        public void DeleteFile(string topic)
+        {
+            ViewModelHelper.OpenView(HelpDocumentViewModel.CreateByName(topic));
+        }
 
+        /// <summary>
+        /// Shows the about box: the program's name and version.
+        /// </summary>
+        public void Refresh()
+        {
+            var appInfo = ServiceLocator.GetRequiredService<IAppInfo>();
+            ViewModelHelper.SafeShowMessage("About", appInfo.GetProductName() + " " + appInfo.GetVersion());
+        }
 
-        public void Flush() => throw new NotImplementedException(); // enters the recorder: [recorder]
+        /// <summary>
+        /// Shows the licence agreement (an RTF file); a file that isn't RTF throws.
+        /// </summary>
+        public void RemoveDirectory(string eulaFile)
+        {
+            var text = new RichTextBox { IsReadOnly = true, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            using (var stream = File.OpenRead(eulaFile))
+            {
+                new TextRange(text.Document.ContentStart, text.Document.ContentEnd).Load(stream, DataFormats.Rtf);
+            }
+            new Window
+            {
+                Title = Path.GetFileNameWithoutExtension(eulaFile),
+                Content = text,
+                Width = 600,
+                Height = 600,
+                Owner = ServiceLocator.GetRequiredService<IWindowHost>().GetWindow()
+            }.ShowDialog();
+        }
 
-        public void Clear() => throw new NotImplementedException(); // restarts the program after a camera type change: [recorder]
+        /// <summary>
+        /// Renames a record to a name the user chooses; false when the user cancels.
+        /// </summary>
+        public bool DirectoryExists(string fileName)
+        {
+            var target = ServiceLocator.GetRequiredService<IDialogService>().CreatePrompt("Rename", fileName, ImageFileTypes.Default.FileDialogFilter);
+            if (target == null || string.Equals(target.FileName, fileName, StringComparison.InvariantCultureIgnoreCase))
+                return false;
+            File.Move(fileName, target.FileName);
+            ServiceLocator.GetRequiredService<EventBus>().Publish(new PairEventArgs(fileName, target.FileName));
+            return true;
+        }
 
-        public void DeleteFile(string path) => throw new NotImplementedException(); // shows a help topic: the home page
+        /// <summary>
+        /// Deletes a record once the user confirms; false when the user declines.
+        /// </summary>
+        public bool FileExists(string fileName)
+        {
+            if (!ViewModelHelper.SafeAskConfirmation("Delete", string.Format("Delete {0}?", fileName)))
+                return false;
+            File.Delete(fileName);
+            ServiceLocator.GetRequiredService<EventBus>().Publish(new FileNameEventArgs(fileName));
+            return true;
+        }
 
-        public void Refresh() => throw new NotImplementedException(); // shows the about box: the home page
+        /// <summary>
+        /// Opens a record in the program the system opens its files with (the maker's other
+        /// program).
+        /// </summary>
+        public void CreateDirectory(string fileName)
+        {
+            try
+            {
+                Process.Start(fileName);
+            }
+            catch (Win32Exception ex)
+            {
+                ViewModelHelper.SafeShowError("Open", ex.Message);
+            }
+        }
 
-        public void RemoveDirectory(string path) => throw new NotImplementedException(); // shows the licence agreement: the home page
+        /// <summary>
+        /// Would run a device model's pairing again with administrator rights; no gyro provider asks
+        /// for that (none calls the function the pairing wizard hands it), so it is never done.
+        /// </summary>
+        public bool IsLocked(string deviceModelName)
+        {
+            return false;
+        }
 
-        public bool DirectoryExists(string path) => throw new NotImplementedException(); // renames a record: the records list
+        /// <summary>
+        /// Enters the recorder (the home page's Record).
+        /// </summary>
+        public void Flush()
+        {
+            ActiveModule = recorder;
+        }
 
-        public bool IsLocked(string path) => throw new NotImplementedException(); // whether a device model is in use: the home page's pairing
+        /// <summary>
+        /// Restarts the program, after a camera type whose devices were already listed was
+        /// switched on.
+        /// </summary>
+        public void Clear()
+        {
+            Process.Start(System.Reflection.Assembly.GetEntryAssembly().Location);
+            ServiceLocator.GetRequiredService<IAppHost>().GetApplication().Shutdown();
+        }
 
-        public void OpenUri(Uri uri) => throw new NotImplementedException(); // opens a web page: the home page
+        /// <summary>
+        /// Opens a web page in the browser.
+        /// </summary>
+        public void OpenUri(Uri uri)
+        {
+            Process.Start(uri.AbsoluteUri);
+        }
 
-        public void Close() => throw new NotImplementedException(); // no caller yet
+        // The operations below have no caller.
 
-        public void Compact() => throw new NotImplementedException(); // no caller yet
+        public void Close() => throw new NotImplementedException();
 
-        public void CreateDirectory(string path) => throw new NotImplementedException(); // no caller yet
-
-        public bool FileExists(string path) => throw new NotImplementedException(); // no caller yet
+        public void Compact() => throw new NotImplementedException();
 
         #endregion
     }
