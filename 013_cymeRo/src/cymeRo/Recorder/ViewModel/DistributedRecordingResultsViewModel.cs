@@ -9,7 +9,6 @@ using System.Windows.Input;
 using cytaRia;
 using zalleLixMath;
 using cymeRo.Base.Statistics;
-using cymeRo.Nodes;
 using cymeRo.Records.ViewModel;
 using cymeRo.Recorder.Bundles;
 using cymeRo.ViewModel;
@@ -141,7 +140,7 @@ namespace cymeRo.Recorder.ViewModel
 				cameraIndex += sourceNames.Length;
 				statistics = VideoRecordStatisticsViewModel.FromStatistics(session.GetLastRecordingArgs().Statistics, sourceNames, session.VideoMode);
 			}
-			NodeViewModel localNode = NodeViewModel.CreateLocal(statistics, session.GetLastRecordingArgs().FileName, session.GetLastRecordingArgs().GetError());
+			NodeViewModel localNode = NodeViewModel.CreateLocal(statistics, session.GetLastRecordingArgs().FileName, session.GetLastRecordingArgs().GetException());
 			localNode.IsSelected = true;
 			// The local node is always yielded first and selected, and merge order and camera
 			// numbering depend on this.

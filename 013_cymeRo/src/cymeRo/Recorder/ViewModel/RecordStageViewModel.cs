@@ -253,6 +253,15 @@ namespace cymeRo.Recorder.ViewModel
             }
             this.RecordingStopped?.Invoke(this, new RecordingStoppedEventArgs(stopped.GetLastRecordingArgs(), errorMessage, stopped.GetResults()));
             // The results window; a recording without errors joins the home page's recent records.
+            // With slaves, the results download their recordings and merge them with this one.
+            if (stopped.HasSlaves())
+            {
+                var distributedResults = new DistributedRecordingResultsViewModel(stopped, errorMessage);
+                distributedResults.Init();
+                if (!silentUI)
+                    distributedResults.OpenView();
+                return;
+            }
             var results = new RecordingResultsViewModel(stopped, errorMessage);
             results.Init();
             if (!silentUI)
