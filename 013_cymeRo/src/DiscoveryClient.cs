@@ -57,7 +57,7 @@ internal sealed class DiscoveryClient<THello> : IDisposable where THello : INetw
                 // deadlock.
                 Dispose();
             }
-            global::System.ServiceModel.ChannelFactory<cymeRo.Communication.AdvertisingAndDiscovery.IHelloService<THello>> channelFactory = new global::System.ServiceModel.ChannelFactory<cymeRo.Communication.AdvertisingAndDiscovery.IHelloService<THello>>(UdpSettings.CreateUdpBinding(adapter), new global::System.ServiceModel.EndpointAddress(address));
+            global::System.ServiceModel.ChannelFactory<cymeRo.Communication.AdvertisingAndDiscovery.IHelloService<THello>> channelFactory = new global::System.ServiceModel.ChannelFactory<cymeRo.Communication.AdvertisingAndDiscovery.IHelloService<THello>>(UdpSettings.CreateUdpBinding(adapter), new global::System.ServiceModel.EndpointAddress(UdpSettings.GetAddress(address)));
             try
             {
                 helloService = channelFactory.CreateChannel();

@@ -225,7 +225,7 @@ sealed class DiscoveryMonitor<T> : IDisposable where T : INetworkIdentity, IEqua
             }
             _host = new ServiceHost(this);
             Binding binding = UdpSettings.CreateUdpBinding(_serverAdapter);
-            string uri = _serverAddress;
+            Uri uri = UdpSettings.GetAddress(_serverAddress);
             _host.AddServiceEndpoint(typeof(IHelloService<T>), binding, uri);
 
             try
