@@ -64,6 +64,33 @@ namespace cymeRo.Tests.Network
         }
 
         [Fact]
+        public void SlavesRecordingResultCrossesTheWireWithItsStatisticsAndError()
+        {
+            var item = new cymeRo.Base.Statistics.VideoSourceStatistics(expectedFps: 30);
+            for (long frame = 0; frame < 40; frame++)
+                item.RegisterGoodFrame(frame * 1000 / 30, frame);
+            item.RegisterBadFrame();
+            var statistics = new cymeRo.Base.Statistics.VideoRecordStatistics
+            {
+                GlobalStatistics = item,
+                ModelNames = new[] { "ASUS Xtion" },
+                PrimaryStatistics = new[] { item },
+            };
+            var serializer = new DataContractSerializer(typeof(SlaveRecordingResult));
+            var wire = new MemoryStream();
+            serializer.WriteObject(wire, new SlaveRecordingResult(@"C:\take_1.rec", statistics, new ApplicationException("disk full")));
+            wire.Position = 0;
+            var result = (SlaveRecordingResult)serializer.ReadObject(wire);
+
+            Assert.Equal(@"C:\take_1.rec", result.VideoFullPathName);
+            Assert.Equal("disk full", Assert.IsType<ApplicationException>(result.Error).Message);
+            Assert.Equal(new[] { "ASUS Xtion" }, result.Statistics.ModelNames);
+            Assert.Equal(1, result.Statistics.GlobalStatistics.TotalBadFrames);
+            Assert.Equal(item.FramesPerSecond, Assert.Single(result.Statistics.PrimaryStatistics).FramesPerSecond);
+            Assert.Null(result.Statistics.SecondaryStatistics);
+        }
+
+        [Fact]
         public void ConnectingToAnAddressWithoutASlaveFailsWithTheProgramsMessage()
         {
             var nobody = new SlaveInfo(Guid.NewGuid(), "node-7", new IPEndPoint(IPAddress.Parse("127.0.0.1"), PortFinder.FindFreePort(IPAddress.Parse("127.0.0.1"), 20000, 30000, -1)), new Version(1, 0), Mode, false);

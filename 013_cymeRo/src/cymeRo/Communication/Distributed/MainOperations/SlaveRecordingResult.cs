@@ -13,9 +13,11 @@ namespace cymeRo.Communication.Distributed.MainOperations
 {
 	/// <summary>
 	/// Carries a recording result between machines; statistics are copied into serializable arrays
-	/// and items.
+	/// and items. The recorder's errors are ApplicationExceptions, which the serializer must know to
+	/// send in the Exception member.
 	/// </summary>
 	[DataContract]
+	[KnownType(typeof(ApplicationException))]
 	internal sealed class SlaveRecordingResult
 	{
 		/// <summary>
