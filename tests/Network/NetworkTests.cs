@@ -30,7 +30,7 @@ namespace cymeRo.Tests.Network
     /// </summary>
     public class NetworkTests
     {
-        internal static NetworkAdapterInfo Loopback()
+        static NetworkAdapterInfo Loopback()
         {
             // The program lists only adapters that are up and not loopback; the tests make the loopback one.
             return (NetworkAdapterInfo)Activator.CreateInstance(typeof(NetworkAdapterInfo), BindingFlags.Instance | BindingFlags.NonPublic, null,
