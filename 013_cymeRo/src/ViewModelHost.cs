@@ -47,6 +47,8 @@ sealed class ViewModelHost : IProcessorFactory
       return new RecorderCommands(dispatcher, vm).CreateProcessor(args);
     if (IsOneOf(command, 382305814, 382305853))
       return new RecorderSettingsBridge(dispatcher, vm).CreateProcessor(args);
+    if (IsOneOf(command, 382305860, 382305806))
+      return new LiveModeToggleHandler(dispatcher, vm).CreateProcessor(args);
     if (IsOneOf(command, 382306098, 382306112, 382306170, 382305926, 382306089, 382306265, 382304692, 382304738))
       return new PlayerCommandHandler(dispatcher, vm).CreateProcessor(args);
     if (IsOneOf(command, 382306291))

@@ -64,6 +64,13 @@ namespace cymeRo.Recorder.ViewModel
 
         public bool IsInLiveMode => this.liveMode != null;
 
+        /// <summary>
+        /// Why live mode can't be entered, else null: without the session's frame sources (the
+        /// backgrounds evaluated) its validation refuses, with this text.
+        /// </summary>
+        public string EnterLiveModeDisableReason =>
+            this.recorderManager.GetFrameSources() == null ? EncryptedResourceLoader.GetString(382286258) : null;
+
         public event EventHandler IsInLiveModeChanged;
 
         /// <summary>
