@@ -262,13 +262,13 @@ sealed class EvaluationViewModel : ViewModelBase, IDisposable
         var cache = new CameraCalibrationCache();
 
         // A stream absent from the take gives a negative index and gets no calibration entry.
-        int depthIndex = FrameExtensions.FindStreamIndex(Video.Reader.GetFrameSetDescription(), SensorType.Depth);
+        int depthIndex = FrameExtensions.FindStreamIndex(Video.Reader.GetRecordingInfo(), SensorType.Depth);
         if (depthIndex >= 0)
         {
             cache.SetCalibrationData(depthIndex, 0, Video.DepthBackgroundDataReplacement);
         }
 
-        int colorIndex = FrameExtensions.FindStreamIndex(Video.Reader.GetFrameSetDescription(), SensorType.Color);
+        int colorIndex = FrameExtensions.FindStreamIndex(Video.Reader.GetRecordingInfo(), SensorType.Color);
         if (colorIndex >= 0)
         {
             cache.SetCalibrationData(colorIndex, 0, Video.ColorBackgroundDataReplacement);

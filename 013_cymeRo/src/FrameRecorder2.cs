@@ -159,11 +159,11 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
         var metadata = new CaptureMetadata(m_capture.GetRecordingInfo());
         for (int si = 0; si < metadata.Segments.Count; si++)
         {
-            for (int i = 0; i < metadata.Segments[si].DeviceInfos.Count; i++)
+            for (int i = 0; i < metadata.Segments[si].Entries.Count; i++)
             {
                 // This assumes the metadata segments and device lists have the same shape as the
                 // frame entries used to build m_rowFrames.
-                metadata.Segments[si].DeviceInfos[i] = m_rowFrames[si][i].GetData();
+                metadata.Segments[si].Entries[i] = m_rowFrames[si][i].GetData();
             }
         }
 
@@ -179,7 +179,7 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
             // Each sensor segment gets its own mapper, which is applied to every block over the
             // session range.
             IFrameMapper mapper = factory.Create(m_capture.GetRecordingInfo().GetFrameEntries()[si].GetFrameInfo());
-            foreach (ByteBlock block in index.Items[si].Blocks)
+            foreach (ByteBlock block in index.Items[si].Items)
             {
                 mapper.DrawFrame(block, m_sessionDescriptor.GetStart(), m_sessionDescriptor.GetEnd());
             }
@@ -368,7 +368,7 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
             _pipeline = factory.CreateWithoutBackground(channelDescriptor, null);
             _rowFrame = new VideoFrameRenderer<byte[]>(_pipeline, true);
 
-            BitmapFormat bitmapFormat = BitmapFormat.YUV420p;
+            BitmapFormat bitmapFormat = BitmapFormat.Bgr32;
 
             double? backgroundFocalLengthX = backgroundVideoChannel.GetSettings().GetFrameRate();
             double? backgroundFocalLengthY = backgroundVideoChannel.GetSettings().GetDuration();
@@ -427,7 +427,7 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
 
         public void Prepare(ITimedDataReader reader)
         {
-            _backgroundVideoChannel.LoadFrame(reader);
+            _backgroundVideoChannel.SetDataReader(reader);
             _pts = reader.GetTimestamp(_backgroundVideoChannel.GetVendorId(), _backgroundVideoChannel.GetProductId());
         }
 
@@ -498,7 +498,7 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
 
         public void Prepare(ITimedDataReader reader)
         {
-            descriptor.LoadFrame(reader);
+            descriptor.SetDataReader(reader);
             pts = reader.GetTimestamp(descriptor.GetVendorId(), descriptor.GetProductId());
         }
 
@@ -518,7 +518,7 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
             {
                 throw new InvalidOperationException();
             }
-            frame.Subscribe(data => _encodedFrameSize = _encoder.ReadFrameData(data, frame.GetDescriptor().GetFrameCount(), _encodedImage));
+            frame.Subscribe(data => _encodedFrameSize = _encoder.ReadFrameData(data, frame.GetSource().GetFrameCount(), _encodedImage));
         }
     }
 
@@ -594,7 +594,7 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
 
         public void Prepare(ITimedDataReader reader)
         {
-            descriptor.LoadFrame(reader);
+            descriptor.SetDataReader(reader);
             pts = reader.GetTimestamp(descriptor.GetVendorId(), descriptor.GetProductId());
         }
 

@@ -95,9 +95,9 @@ sealed class ScreenLayoutViewModel : zensaNix.ViewModelBase
 	{
 		get
 		{
-			foreach (var layout in Screens.Select(GetContext).OfType<IVideoScreenControlsDataContext>().Select(context => context.AvailableLayouts).Merge())
+			foreach (var layout in Screens.Select(GetContext).OfType<IVideoScreenControlsDataContext>().Select(context => context.AvailableLayouts).Aggregate(Enum.GetValues(typeof(VideoScreenLayout)).Cast<VideoScreenLayout>(), (all, layouts) => all.Intersect(layouts)))
 			{
-				KeyValuePair<VideoScreenLayout, string> item = new KeyValuePair<VideoScreenLayout, string>(layout, layout.Human());
+				KeyValuePair<VideoScreenLayout, string> item = new KeyValuePair<VideoScreenLayout, string>(layout, zensaNix.ValueConverters.EnumToDescriptionConverter.Convert(layout));
 				yield return item;
 			}
 		}
@@ -135,7 +135,7 @@ sealed class ScreenLayoutViewModel : zensaNix.ViewModelBase
 		get
 		{
 			// Gives -1 when no screen is full screen.
-			return Screens.Select((screen, index) => new Pair8<VideoPanelScreen, int>(screen, index)).FirstOrDefault(pair => GetContext(pair.Screen)?.IsFullScreen ?? false)?.GetSecond() ?? -1;
+			return Screens.Select((screen, index) => new Pair8<VideoPanelScreen, int>(screen, index)).FirstOrDefault(pair => GetContext(pair.GetFirst())?.IsFullScreen ?? false)?.GetSecond() ?? -1;
 		}
 	}
 	public void ClearFullScreen()

@@ -5,4 +5,12 @@
 internal static class StringsX
 {
     public static string FileType_CSV => nameof(FileType_CSV);
+
+    public static string FileType_CameraCalibrationParameters => nameof(FileType_CameraCalibrationParameters);
+
+    public static string Camera_Calibration => nameof(Camera_Calibration);
+
+    public static string Camera_CalibrationParameters_Unavailable => nameof(Camera_CalibrationParameters_Unavailable);
+
+    public static string Camera_CalibrationParameters_WrongResolution => nameof(Camera_CalibrationParameters_WrongResolution);
 }

@@ -28,9 +28,9 @@ internal sealed class VideoSourceViewModel : ViewModelBase, IScreenControlsDataC
     private IFrameSource mReader;
     public IFrameSource Reader { get => mReader; set => SetPropertyValue(value, ref mReader, nameof(Reader), nameof(FramesPerSecond)); }
 
-    public double? FramesPerSecond => Reader?.GetStreams().FramesPerSecond;
+    public double? FramesPerSecond => Reader?.GetRecordingInfo().FramesPerSecond;
 
-    public bool IsVideoConverted => Reader?.GetStreams().GetFrameInfo() == CaptureOptions.Converted;
+    public bool IsVideoConverted => Reader?.GetRecordingInfo().GetSettings() == CaptureOptions.Converted;
 
     public void SetChannels(IReadOnlyList<UndistortedFrameSource> aChannels)
     {
@@ -112,7 +112,7 @@ internal sealed class VideoSourceViewModel : ViewModelBase, IScreenControlsDataC
     /// <summary>
     /// Compared with true so that a null reader yields false.
     /// </summary>
-    public bool HasSound => mReader?.GetStreams().GetStreamInfos().Any(r => r.GetFrameInfo() == SensorType.Sound) == true;
+    public bool HasSound => mReader?.GetRecordingInfo().GetFrameEntries().Any(r => r.GetFrameInfo() == SensorType.Sound) == true;
 
     private int mCameraIndex = -1;
     public int CameraIndex { get => mCameraIndex; set => SetPropertyValue(value, ref mCameraIndex, nameof(CameraIndex)); }
@@ -186,7 +186,7 @@ internal sealed class VideoSourceViewModel : ViewModelBase, IScreenControlsDataC
 
         // Frame numbers are zero-based here. For example, frame 149 at 30 fps gives 4.967 s and is
         // shown as frame 150.
-        TimeSpan time = TimeSpan.FromSeconds(aSyncFrameNr.Value / Reader.GetStreams().FramesPerSecond);
+        TimeSpan time = TimeSpan.FromSeconds(aSyncFrameNr.Value / Reader.GetRecordingInfo().FramesPerSecond);
         // The hour-based format is used only when the offset reaches one hour, so shorter
         // recordings show a shorter time string.
         string stime = time.Hours > 0 ? time.ToString(LocalizedStrings3.LocalizedText088()) : time.ToString(LocalizedStrings3.LocalizedText089());
@@ -206,10 +206,10 @@ internal sealed class VideoSourceViewModel : ViewModelBase, IScreenControlsDataC
         // Needs a non-null Reader. With CameraIndex left at its initial -1, the result depends on
         // how GetFirstSample treats that index. A missing or invalid sample clears any earlier
         // detection, so stale flashes never outlive an index change.
-        IFrameStatistics sample = LuminanceHelper.GetFirstSample(Reader.GetStreams(), Reader.GetFrameReader(), CameraIndex);
+        IFrameStatistics sample = LuminanceHelper.GetFirstSample(Reader.GetRecordingInfo(), Reader.GetFrameReader(), CameraIndex);
         if (sample != null && LuminanceHelper.IsValidSample(sample, Reader.FrameCount))
         {
-            DetectedFlashes = LuminanceHelper.ComputeThreshold(sample, Reader.GetStreams().FramesPerSecond);
+            DetectedFlashes = LuminanceHelper.ComputeThreshold(sample, Reader.GetRecordingInfo().FramesPerSecond);
         }
         else
         {
@@ -247,7 +247,7 @@ internal sealed class VideoSourceViewModel : ViewModelBase, IScreenControlsDataC
     public void CancelConversion()
     {
         ConvertCancellationSource.Cancel();
-        ConversionTask?.Task?.CancelSoft();
+        ConversionTask?.Task?.Cancel();
     }
 
     private bool mIsSelected = false;
@@ -286,10 +286,10 @@ internal sealed class VideoSourceViewModel : ViewModelBase, IScreenControlsDataC
 
     private static readonly KeyValuePair<VideoRotation, string>[] VideoRotationsListInstance =
     {
-        new KeyValuePair<VideoRotation, string>(VideoRotation.Rotate0, "device upright"),
-        new KeyValuePair<VideoRotation, string>(VideoRotation.Rotate90, "upside down, cable up"),
-        new KeyValuePair<VideoRotation, string>(VideoRotation.Rotate180, "device upside down"),
-        new KeyValuePair<VideoRotation, string>(VideoRotation.Rotate270, "cable down")
+        new KeyValuePair<VideoRotation, string>(VideoRotation.None, "device upright"),
+        new KeyValuePair<VideoRotation, string>(VideoRotation.Angle90, "upside down, cable up"),
+        new KeyValuePair<VideoRotation, string>(VideoRotation.Angle180, "device upside down"),
+        new KeyValuePair<VideoRotation, string>(VideoRotation.Angle270, "cable down")
     };
 
     public KeyValuePair<VideoRotation, string>[] VideoRotationsList => VideoRotationsListInstance;

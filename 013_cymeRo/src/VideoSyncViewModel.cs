@@ -208,7 +208,7 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 			if (display == null)
 			{
 				Display = new PlaybackViewModel(Video.Reader, Video.CameraIndex, Video.VideoPanelScreen?.Name, null);
-				Display.Player.PlaybackStopped += OnPlaybackStopped;
+				Display.Player.AddStopped(OnPlaybackStopped);
 				Display.TimeTrackSelection.SetModel(this.track);
 				// A newly built player starts at the sync frame when one is set, otherwise at
 				// frame 0.
@@ -261,7 +261,7 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 		{
 			// Moving the track selection sets the sync frame; SetSyncFrame ignores an unchanged
 			// value, which stops the loop back through UpdateTrack.
-			SetSyncFrame(this.track.Interval.Position);
+			SetSyncFrame(this.track.Interval.GetStart());
 		}
 	}
 
@@ -683,7 +683,7 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 		});
 		// Single throws unless exactly one source without AGV settings exists; that source is the
 		// only one scanned.
-		DeviceSource source = Display.Player.GetSources().OfType<DeviceSource>().Single((DeviceSource a) => !a.HasAgvSettings());
+		DeviceSource source = Display.Player.GetTracks().OfType<DeviceSource>().Single((DeviceSource a) => !a.HasAgvSettings());
 		return obj.BuildClips(Display.Player, new DeviceSource[1] { source }, this.detectFlashesCts.Token);
 	}
 }

@@ -356,7 +356,7 @@ namespace Views
 
 		private async Task<bool> PreReadVideoAsync(VideoSourceViewModel item)
 		{
-			var channelCount = FrameExtensions.GetPreferredChannelCount(item.Reader.GetStreamInfo());
+			var channelCount = FrameExtensions.GetPreferredChannelCount(item.Reader.GetRecordingInfo());
 			if (channelCount == 0) {
 				ViewModelHelper.SafeShowError(LocalizedStrings3.LocalizedText059(),
 					EncryptedResourceLoader.GetString(382309691));
@@ -671,14 +671,14 @@ namespace Views
 		{
 			var cache = new CameraCalibrationCache();
 
-			var depthIndex = FrameExtensions.FindStreamIndex(_m_FrameRecorder.GetStreamInfo(), SensorType.Depth);
+			var depthIndex = FrameExtensions.FindStreamIndex(_m_FrameRecorder.GetRecordingInfo(), SensorType.Depth);
 			if (depthIndex >= 0) {
 				foreach (var video in VideoCollection.Items) {
 					cache.SetCalibrationData(depthIndex, video.SourceIndex, video.DepthBackgroundDataReplacement);
 				}
 			}
 
-			var colorIndex = FrameExtensions.FindStreamIndex(_m_FrameRecorder.GetStreamInfo(), SensorType.Color);
+			var colorIndex = FrameExtensions.FindStreamIndex(_m_FrameRecorder.GetRecordingInfo(), SensorType.Color);
 			if (colorIndex >= 0) {
 				foreach (var video in VideoCollection.Items) {
 					cache.SetCalibrationData(colorIndex, video.SourceIndex, video.ColorBackgroundDataReplacement);
@@ -697,7 +697,7 @@ namespace Views
 
 			var name = Path.GetFileNameWithoutExtension(video.FileName);
 			if (video.CameraIndex >= 0) {
-				if (FrameExtensions.GetPreferredChannelCount(video.Reader.GetStreamInfo()) > 1) {
+				if (FrameExtensions.GetPreferredChannelCount(video.Reader.GetRecordingInfo()) > 1) {
 					name += string.Format(EncryptedResourceLoader.GetString(382310213), video.CameraIndex + 1);
 				}
 			}

@@ -42,8 +42,8 @@ namespace cymeRo.ViewModel
             {
                 // Setting Start and End here fires their change callbacks, which write the same
                 // values back into the model.
-                Start = this.model.Interval.GetStartTimeMs();
-                End = this.model.Interval.GetEndTimeMs();
+                Start = this.model.Interval.GetStart();
+                End = this.model.Interval.GetEnd();
 
                 this.model.AddIntervalChanged(model_Change);
             }
@@ -60,15 +60,15 @@ namespace cymeRo.ViewModel
         {
             // Start is written before End, so the model briefly receives the new start alongside
             // the old end.
-            Start = model.Interval.GetStartTimeMs();
-            End = model.Interval.GetEndTimeMs();
+            Start = model.Interval.GetStart();
+            End = model.Interval.GetEnd();
         }
 
         private static void OnStartPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var vm = (TimeTrackSelectionViewModel)d;
 
-            // The fraction is truncated toward zero before reaching the model, so 1234.9 ms
+            // The fraction is truncated toward zero before reaching the model, so frame 1234.9
             // becomes 1234.
             vm.model?.SetStart((int)(vm.Start));
         }

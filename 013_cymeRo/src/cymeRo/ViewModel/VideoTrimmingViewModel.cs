@@ -92,7 +92,7 @@ namespace cymeRo.ViewModel
         {
             if(model != null)
             {
-                GotoFrame(model.Interval.GetInPoint());
+                GotoFrame(model.Interval.GetStart());
             }
         }
 
@@ -117,7 +117,7 @@ namespace cymeRo.ViewModel
         {
             if(model != null)
             {
-                GotoFrame(model.Interval.GetOutPoint());
+                GotoFrame(model.Interval.GetEnd());
             }
         }
 
@@ -198,8 +198,8 @@ namespace cymeRo.ViewModel
         /// </summary>
         private void RefreshPointProperties()
         {
-            InPoint = GetPointToView(model.Interval.GetInPoint());
-            OutPoint = GetPointToView(model.Interval.GetOutPoint());
+            InPoint = GetPointToView(model.Interval.GetStart());
+            OutPoint = GetPointToView(model.Interval.GetEnd());
         }
 
         /// <summary>
