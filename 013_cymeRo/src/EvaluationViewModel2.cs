@@ -29,7 +29,7 @@ internal sealed class EvaluationViewModel2 : zensaNix.ViewModelBase, IDisposable
         // Captured on the constructing thread so that progress updates from worker threads are
         // posted back to it. It is null when there is no synchronization context.
         synchronizationContext = SynchronizationContext.Current;
-        cancelCommand = new DelegateCommand(delegate
+        cancelCommand = new DelegateCommand(delegate()
         {
             cancellation.Cancel();
         });
