@@ -32,6 +32,7 @@ namespace cymeRo.ViewModel
         private readonly RecorderViewModel recorder;
         private readonly VideoConverterViewModel videoConverter;
         private readonly CameraCalibration.ViewModel.CameraCalibrationViewModel cameraCalibration;
+        private readonly Views.VideoSyncViewModel videoSync;
 
         public MainWindowViewModel()
         {
@@ -44,7 +45,8 @@ namespace cymeRo.ViewModel
             // Named by namespace: the global CameraCalibrationViewModel (the video sync's camera parameters) would
             // take the plain name.
             cameraCalibration = new CameraCalibration.ViewModel.CameraCalibrationViewModel();
-            moduleStack = new ModuleStack(homePage, recorder, Player, videoConverter, cameraCalibration);
+            videoSync = new Views.VideoSyncViewModel();
+            moduleStack = new ModuleStack(homePage, recorder, Player, videoConverter, cameraCalibration, videoSync);
             moduleStack.AddActiveModuleChangedHandler((sender, e) => OnPropertyChanged(nameof(ActiveModule)));
             ActiveModule = (ModuleViewModelBase)moduleStack.Modules.FirstOrDefault();
         }
@@ -60,6 +62,8 @@ namespace cymeRo.ViewModel
         public PlayerViewModel Player { get; }
 
         public CameraCalibration.ViewModel.CameraCalibrationViewModel CameraCalibration => cameraCalibration;
+
+        public Views.VideoSyncViewModel VideoSync => videoSync;
 
         /// <summary>
         /// Setting a module that is on the stack unwinds back to it; any other module is entered
