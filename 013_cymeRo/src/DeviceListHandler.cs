@@ -1,18 +1,25 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 using cymeRo.Base;
 using cymeRo.Base.GyroSource;
 using cymeRo.Base.SoundSource;
 using cymeRo.Base.VideoSource;
 using cymeRo.Recorder.ViewModel;
+using cymeRo.ViewModel;
 using Newtonsoft.Json;
 
 internal sealed class DeviceListHandler : ViewModelHostBase
 {
+    public DeviceListHandler(Dispatcher dispatcher, MainWindowViewModel mainWindowViewModel)
+        : base(dispatcher, mainWindowViewModel)
+    {
+    }
+
     public override ApiResponse CreateProcessor(CallbackArgs args)
     {
-        switch (args.Command)
+        switch (args.Action)
         {
             case "listDevices":
                 // Refreshing the device list must run on the UI dispatcher. Wait blocks the
@@ -25,7 +32,7 @@ internal sealed class DeviceListHandler : ViewModelHostBase
                 return StartCapture();
             default:
                 // Any command other than these two is rejected.
-                throw new ArgumentOutOfRangeException(nameof(args.Command));
+                throw new ArgumentOutOfRangeException(nameof(args.Action));
         }
     }
 

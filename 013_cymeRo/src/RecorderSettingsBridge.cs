@@ -10,15 +10,22 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.ServiceModel;
+using System.Windows.Threading;
+using cymeRo.ViewModel;
 
 internal sealed partial class RecorderSettingsBridge : ViewModelHostBase
 {
+    public RecorderSettingsBridge(Dispatcher dispatcher, MainWindowViewModel mainWindowViewModel)
+        : base(dispatcher, mainWindowViewModel)
+    {
+    }
+
     public override ApiResponse CreateProcessor(CallbackArgs a)
     {
-        string operation = a.GetOperation();
+        string operation = a.GetCommandName();
         if (operation == EncryptedResourceLoader.GetString(382305814)) return InvokeFuncOnDispatcher(new Func<ApiResponse>(fetchGET));
         if (operation == EncryptedResourceLoader.GetString(382305853)) return InvokeFuncOnDispatcher(new Func<ApiResponse>(() => fetchPUT(a)));
-        throw new ApplicationException(string.Format(LocalizedStrings3.LocalizedText091(), a.GetOperation()));
+        throw new ApplicationException(string.Format(LocalizedStrings3.LocalizedText091(), a.GetCommandName()));
     }
 
     ApiResponse fetchGET()
@@ -32,7 +39,23 @@ internal sealed partial class RecorderSettingsBridge : ViewModelHostBase
 
         getBackgroundProps(p);
         getRecordProps(p);
-        return ApiResponse.Json(p);
+        return ApiResponse.FromObject(p);
+    }
+
+    /// <summary>
+    /// Sets the settings the request gives (the same members as the answer to the get), in the
+    /// setup, background and record stages' order; the others keep their values.
+    /// </summary>
+    ApiResponse fetchPUT(CallbackArgs a)
+    {
+        if (!GetViewModel().Recorder.IsActive)
+            throw new ApplicationException(string.Format(LocalizedStrings3.LocalizedText036(), EncryptedResourceLoader.GetString(382306158)));
+
+        var p = a.GetArguments<Props>(true);
+        PutProps(p);
+        PutGet(p);
+        PutRecord(p);
+        return ApiResponse.Ok;
     }
 
     void getVideoProps(Props p)

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Threading;
@@ -52,7 +53,17 @@ namespace cymeRo
             app.MainWindow = w;
             w.Show();
             ServiceLocator.GetRequiredService<EventBus>().Publish(new AppStartedEvent());
+
+            // The remote control: requests on the pipe named as the product run against the main window's view
+            // model, whose events are told to the connected clients. A second copy of the program (a client can't
+            // tell which copy it reaches) refuses every request with the conflict message.
+            var eventLog = new EventLog();
+            eventLog.SetViewModel(viewModel);
+            var anotherCopyRuns = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName).Length > 1;
+            var remoteControl = new ConnectionPool(ServiceLocator.GetRequiredService<IAppInfo>().GetProductName(), () => new ViewModelHost(() => viewModel), anotherCopyRuns, null, eventLog);
             app.Run();
+            remoteControl.Dispose();
+            eventLog.Dispose();
             viewModel.Dispose();
         }
 
