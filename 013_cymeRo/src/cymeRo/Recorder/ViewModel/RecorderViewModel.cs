@@ -33,7 +33,7 @@ namespace cymeRo.Recorder.ViewModel
             this.devices = devices;
             this.setup = new SetupStageViewModel(devices, this.settings, this.recorderSession);
             this.background = new BackgroundStageViewModel(this.settings, this.backgroundManager, this.recorderManager, this.recorderSession);
-            this.record = new RecordStageViewModel(this.settings, this.recorderManager);
+            this.record = new RecordStageViewModel(this.settings, this.recorderManager, this.backgroundManager);
         }
 
         public void Dispose()
@@ -44,6 +44,8 @@ namespace cymeRo.Recorder.ViewModel
 
         public override IEnumerable<string> ResourceNamesForRibbonTabs =>
             new[] { Views.ResourceKeys.ResourceKey1, Views.ResourceKeys.ResourceKey2, Views.ResourceKeys.ResourceKey3, Views.ResourceKeys.ResourceKey4 };
+
+        public DeviceListViewModel Devices => this.devices;
 
         public SetupStageViewModel Setup => this.setup;
 
