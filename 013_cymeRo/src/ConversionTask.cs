@@ -136,8 +136,12 @@ internal sealed class ConversionTask : ProgressTaskBase, IDisposable
 		{
 			while (!stopRequested)
 			{
-				// The converter's call writes the next frame, and returns false once all are written.
-				if (!converter.IsEndOfStream())
+				// The converter's call writes the next frame, and returns false once all are written (its
+				// count then says all, even when the source dropped frames that its length counts).
+				bool more = converter.IsEndOfStream();
+				if (converter.TotalFrameCount > 0)
+					Progress = Math.Min(1d, (double)converter.GetBufferedFrames() / converter.TotalFrameCount);
+				if (!more)
 				{
 					TryInvokeSynchronized(() =>
 					{
@@ -146,8 +150,6 @@ internal sealed class ConversionTask : ProgressTaskBase, IDisposable
 					});
 					return;
 				}
-				if (converter.TotalFrameCount > 0)
-					Progress = Math.Min(1d, (double)converter.GetBufferedFrames() / converter.TotalFrameCount);
 			}
 		}
 		catch (Exception exception)
