@@ -14,10 +14,23 @@ namespace cymeRo.Tests.Astra
     /// The part through its provider, on the OpenNIWrapper stand-in's simulated device. The DirectShow stand-in
     /// has no webcam to pair, so the device's own colour stream is used.
     /// </summary>
-    public class AstraTests
+    public class AstraTests : IDisposable
     {
         // Mono's system folder is empty: the driver file is looked for relative to the working folder.
         static readonly string driverFile = Path.Combine(Environment.SystemDirectory, "drivers", "obdrv4.sys");
+
+        /// <summary>
+        /// No enumerator (which keeps the webcam enumerator it was made with) and no driver are left for the tests
+        /// that follow.
+        /// </summary>
+        public void Dispose()
+        {
+            AstraVideoSourceProvider.Instance.TryGetEnumerator(WebCamVideoSourceProvider.Instance.TryGetEnumerator())?.Dispose();
+            File.Delete(driverFile);
+            var folder = new DirectoryInfo(Path.GetDirectoryName(driverFile));
+            if (folder.Exists && !folder.EnumerateFileSystemInfos().Any())
+                folder.Delete();
+        }
 
         static void InstallDriver(string fileWithVersion)
         {
