@@ -36,6 +36,8 @@ namespace cymeRo.Tests.Recorder
             public override void Post(SendOrPostCallback d, object state) => thread.BeginInvoke(() => d(state));
         }
 
+        internal static void OnDispatcherT(Func<Task> body) => OnDispatcher(body);
+        internal static Task WithDeviceListT(Func<DeviceListViewModel, Task> body) => WithDeviceList(body);
         static void OnDispatcher(Func<Task> body)
         {
             ServiceLocator.Register(new EventBus());
@@ -200,9 +202,11 @@ namespace cymeRo.Tests.Recorder
                 Assert.True(camera.Source.Init(DepthAndColour(camera.Source)));
                 manager.ApplyToCamera(camera, DeviceSettingsApplication.AfterChangeMode);
                 autoExposure.Value = false;
-                for (int i = 0; i < 100 && !saved.Properties.Any(p => p.Name == "Auto Exposure" && Equals(p.Value, false)); i++)
+                // The manager stores the values on thread-pool threads, under the settings' lock.
+                bool Saved() { lock (saved) return saved.Properties.Any(p => p.Name == "Auto Exposure" && Equals(p.Value, false)); }
+                for (int i = 0; i < 100 && !Saved(); i++)
                     await Task.Delay(50);
-                Assert.Contains(saved.Properties, p => p.Name == "Auto Exposure" && Equals(p.Value, false));
+                Assert.True(Saved());
 
                 // Next session: the camera starts again (with its default, as a camera plugged in anew), and gets
                 // the saved value back.

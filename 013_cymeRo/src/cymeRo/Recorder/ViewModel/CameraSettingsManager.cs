@@ -154,6 +154,9 @@ namespace cymeRo.Recorder.ViewModel
             // Trial properties are never persisted. This filter must match the one in
             // CreateForCamera and the removal in ApplyToCamera.
             var activeProperties = properties.Where(p => (p.Usage & PropertyUsage.NotPersistent) != PropertyUsage.NotPersistent);
+            // The notices come on thread-pool threads, two at once when a property is set just after a mode
+            // change: one at a time, or both append the same entries (and break the list).
+            lock (cameraSettings)
             foreach (var prop in activeProperties)
             {
                 var value = camera.Source.GetProperty(prop);
