@@ -8,6 +8,7 @@ using cymeRo.Base.VideoSource;
 using cymeRo.Core;
 using cymeRo.Core.Recording;
 using cymeRo.Recorder;
+using cymeRo.Recorder.Bundles;
 using cymeRo.Recorder.Settings;
 using cymeRo.Recorder.ViewModel;
 using cytaRia;
@@ -243,6 +244,44 @@ namespace cymeRo.Tests.Recorder
                 await recorder.WaitTillDevicesAreStreamingAsync();
                 recorder.Dispose();
             }));
+        }
+
+        /// <summary>
+        /// The record stage starts recording the camera (started, with its background) into a folder under a
+        /// regular file. The bundle's mode is stored as selecting it would, without the WPF preview channels
+        /// selecting builds.
+        /// </summary>
+        [Fact]
+        public void RecordingIntoAFolderThatCantBeWrittenGivesTheRecordersMessage()
+        {
+            string file = Path.GetTempFileName();
+            OnDispatcher(() => WithDeviceList(async devices =>
+            {
+                var source = devices.AvailableCameras.Single(c => c.ModelName == "ASUS Xtion 2").Source;
+                var video = new VideoSourceBundle(new[] { source }, ChannelConfiguration.GetPipelineFactory(), VideoRotation.None);
+                typeof(VideoSourceBundle).GetField("_memorizedCompoundVideoMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .SetValue(video, new CompoundVideoMode(new[] { DepthAndColour(source) }));
+                Assert.True(source.Init(DepthAndColour(source)));
+                var recorder = new RecordingSession3();
+                recorder.SetSourceBundle(new SourceBundleInfo(video, new GyroSourceManager(new cymeRo.Base.GyroSource.IGyroSource[0]), new SoundSourceSwitcher(new cymeRo.Base.SoundSource.ISoundSource[0])));
+                recorder.SetFrameSources(new[] { TrackingState.Initial });
+                var record = new RecordStageViewModel(new RecorderSettings(), recorder, new BundleSourceController());
+                record.DestinationFileName = Path.Combine(file, "sub", "x.rec");
+                try
+                {
+                    var error = await Assert.ThrowsAsync<ApplicationException>(() => record.StartRecordingAsync(true, true));
+                    Assert.IsAssignableFrom<IOException>(error.InnerException);
+                    Assert.Equal(string.Format(EncryptedResourceLoader.GetString(382287617), error.InnerException.Message), error.Message);
+                    Assert.False(record.IsRecording);
+                    Assert.False(recorder.IsRecording);
+                }
+                finally
+                {
+                    recorder.Dispose();
+                    video.Dispose();
+                }
+            }));
+            File.Delete(file);
         }
     }
 }
