@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using cymeRo.Base;
+using VideoSource = cymeRo.Base.VideoSource;
 
 /// <summary>
 /// Two video modes are equal when frame rate and both channel descriptors match; a missing

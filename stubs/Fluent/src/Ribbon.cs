@@ -4,6 +4,9 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Markup;
+
+[assembly: XmlnsDefinition("urn:fluent-ribbon", "Fluent")]
 
 namespace Fluent
 {

@@ -1,5 +1,5 @@
 using System.Windows;
-using cymeRo.ViewModel;
+using zensaNix.VideoPanel;
 
 namespace cymeRo.View;
 

@@ -1,8 +1,6 @@
 using cymeRo.Properties;
 using zensaNix;
 using Microsoft.Win32;
-using cymeRo.Devices;
-using cymeRo.Devices.Gyroscopes;
 using System.ServiceModel;
 
 namespace cymeRo.Recorder.ViewModel
