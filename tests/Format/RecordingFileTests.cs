@@ -268,7 +268,7 @@ namespace cymeRo.Tests.Format
         public void TruncatedFileOrOtherVersionIsRefused()
         {
             byte[] file = Write(CreateTracks(PixelBufferPair.Empty));
-            Assert.ThrowsAny<IOException>(() => new FrameReader(new MemoryStream(file, 0, file.Length - 10), true));
+            Assert.Throws<InvalidFrameException>(() => new FrameReader(new MemoryStream(file, 0, file.Length - 10), true));
             // The version follows the 4-byte marker.
             file[4] = 3;
             Assert.Throws<InvalidFrameException>(() => new FrameReader(new MemoryStream(file), true));
