@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using cymeRo.Base.Statistics;
 using cymeRo.Base.VideoSource;
 using cymeRo.Core;
 using cymeRo.Core.Recording;
@@ -21,8 +22,8 @@ namespace cymeRo.Tests.Recorder
     /// <summary>
     /// The recorder under Mono, on the simulated devices that stream there: the depth-only Xtion (010) and the
     /// OpenNI2 device the Xtion 2 provider (003) lists, with depth and colour. A camera streaming in a video mode
-    /// needs a preview channel (WPF), which Mono can't load: recording is tested below the preview, through the
-    /// engine the record stage drives.
+    /// needs a preview channel (WPF), which Mono can't load: the record stage is tested on a session given its
+    /// mode without the preview.
     /// </summary>
     public class RecorderTests
     {
@@ -95,56 +96,47 @@ namespace cymeRo.Tests.Recorder
         }
 
         /// <summary>
-        /// The background of the camera is captured (as the background stage's evaluation samples it), then both
-        /// of its channels are recorded for two seconds with it, by the engine and recorder the record stage
-        /// starts; the file reads back with a depth and a colour track, a frame in each for every recorded frame,
-        /// and the statistics.
+        /// The background of the streaming camera is captured (sampled as the background stage's controller samples
+        /// it: the controller itself hands it on to the preview channels, WPF) and handed to the session; the
+        /// recording session the record stage makes records both of its channels for two seconds with it and stops.
+        /// The file reads back with a depth and a colour track, a frame in each for every recorded frame, and the
+        /// statistics.
         /// </summary>
         [Fact]
         public void CameraRecordedWithItsBackgroundReadsBackWithBothTracksAndStatistics()
         {
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".rec");
-            OnDispatcher(() => WithDeviceList(async devices =>
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ImageFileTypes.Default.Extension);
+            OnDispatcher(() => WithDeviceList(devices => WithRecordStage(devices, async (source, recorder, record) =>
             {
-                var source = devices.AvailableCameras.Single(c => c.ModelName == "ASUS Xtion 2").Source;
-                var mode = DepthAndColour(source);
-                Assert.True(source.Init(mode));
                 Assert.True(source.StartStreaming());
-                try
-                {
-                    var sources = new[] { source };
-                    var rotations = new[] { VideoRotation.None };
-                    var tracker = new VideoSourceTracker(sources);
-                    tracker.Start();
-                    await Task.Delay(1000);
-                    tracker.Stop();
-                    var backgrounds = tracker.GetChannelStates(sources, rotations);
-                    Assert.False(backgrounds.Single().GetPrimaryValue().IsEmpty());
+                var tracker = new VideoSourceTracker(new[] { source });
+                tracker.Start();
+                await Task.Delay(1000);
+                tracker.Stop();
+                recorder.SetFrameSources(tracker.GetChannelStates(recorder.GetSourceBundle().GetVideoSources(), recorder.GetSourceBundle().GetVideoRotations()));
+                Assert.False(recorder.GetFrameSources().Single().GetPrimaryValue().IsEmpty());
 
-                    var compoundMode = new CompoundVideoMode(new[] { mode });
-                    var depthOptions = new CompressionOptions { CompressionMethod = CompressionMethod.BackgroundSubtraction };
-                    CompositeFrameRecorder recorder;
-                    using (var stream = File.Create(file))
-                    {
-                        recorder = new CompositeFrameRecorder(stream, compoundMode, mode.FramesPerSecond, new SourceFactory(new DefaultPolicyFactory()), sources, rotations,
-                            new cymeRo.Base.GyroSource.IGyroSource[0], null, backgrounds, CompressionOptions.None, depthOptions, CaptureOptions.LocalFullMaster, null);
-                        var engine = new MainEngine(recorder, compoundMode, mode.FramesPerSecond, sources, new cymeRo.Base.GyroSource.IGyroSource[0], null, backgrounds);
-                        engine.Start(null);
-                        await Task.Delay(2000);
-                        engine.Stop();
-                    }
-                    // The statistics the recorder wrote at the end: both channels of the camera, at its rate.
-                    var statistics = recorder.GetStatistics();
-                    Assert.Equal(new[] { "ASUS Xtion 2" }, statistics.ModelNames);
-                    Assert.InRange(statistics.PrimaryStatistics.Single().FramesPerSecond.Average, 20, 35);
-                    Assert.InRange(statistics.SecondaryStatistics.Single().FramesPerSecond.Average, 20, 35);
-                }
-                finally
+                record.DepthCompressionMethod = CompressionMethod.BackgroundSubtraction;
+                record.DestinationFileName = file;
+                VideoRecordStatistics statistics;
+                // The recording session as the record stage starts and stops it (the stage's stop then makes the
+                // results, whose record holds a WPF thumbnail).
+                using (var session = new RecordingSession(recorder, record.DistributedRecording.OrderedSlaveClients, record.DistributedRecording.MasterChronometer, false))
                 {
-                    source.StopStreaming();
-                    source.Deinit();
+                    Assert.True(session.TryValidateRecording(true, true));
+                    await Task.Run(() => session.DownloadAll());
+                    await Task.Run(() => session.RunRecording());
+                    Assert.True(recorder.IsRecording);
+                    await Task.Delay(2000);
+                    await Task.Run(() => session.CollectResults());
+                    Assert.False(recorder.IsRecording);
+                    statistics = session.GetLastRecordingArgs().Statistics;
                 }
-            }));
+                // The statistics the recorder wrote at the end: both channels of the camera, at its rate.
+                Assert.Equal(new[] { "ASUS Xtion 2" }, statistics.ModelNames);
+                Assert.InRange(statistics.PrimaryStatistics.Single().FramesPerSecond.Average, 20, 35);
+                Assert.InRange(statistics.SecondaryStatistics.Single().FramesPerSecond.Average, 20, 35);
+            })));
 
             using (var reader = new FrameReader(File.OpenRead(file), true))
             {
@@ -247,40 +239,47 @@ namespace cymeRo.Tests.Recorder
         }
 
         /// <summary>
+        /// The record stage over the recorder's session of the Xtion 2, initialised in its depth and colour mode.
+        /// The bundle's mode is stored as selecting it would, without the WPF preview channels selecting builds.
+        /// </summary>
+        static async Task WithRecordStage(DeviceListViewModel devices, Func<IVideoSource, RecordingSession3, RecordStageViewModel, Task> body)
+        {
+            var source = devices.AvailableCameras.Single(c => c.ModelName == "ASUS Xtion 2").Source;
+            var video = new VideoSourceBundle(new[] { source }, ChannelConfiguration.GetPipelineFactory(), VideoRotation.None);
+            typeof(VideoSourceBundle).GetField("_memorizedCompoundVideoMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(video, new CompoundVideoMode(new[] { DepthAndColour(source) }));
+            Assert.True(source.Init(DepthAndColour(source)));
+            var recorder = new RecordingSession3();
+            recorder.SetSourceBundle(new SourceBundleInfo(video, new GyroSourceManager(new cymeRo.Base.GyroSource.IGyroSource[0]), new SoundSourceSwitcher(new cymeRo.Base.SoundSource.ISoundSource[0])));
+            try
+            {
+                await body(source, recorder, new RecordStageViewModel(new RecorderSettings(), recorder, new BundleSourceController()));
+            }
+            finally
+            {
+                recorder.Dispose();
+                video.Dispose();
+            }
+        }
+
+        /// <summary>
         /// The record stage starts recording the camera (started, with its background) into a folder under a
-        /// regular file. The bundle's mode is stored as selecting it would, without the WPF preview channels
-        /// selecting builds.
+        /// regular file.
         /// </summary>
         [Fact]
         public void RecordingIntoAFolderThatCantBeWrittenGivesTheRecordersMessage()
         {
             string file = Path.GetTempFileName();
-            OnDispatcher(() => WithDeviceList(async devices =>
+            OnDispatcher(() => WithDeviceList(devices => WithRecordStage(devices, async (source, recorder, record) =>
             {
-                var source = devices.AvailableCameras.Single(c => c.ModelName == "ASUS Xtion 2").Source;
-                var video = new VideoSourceBundle(new[] { source }, ChannelConfiguration.GetPipelineFactory(), VideoRotation.None);
-                typeof(VideoSourceBundle).GetField("_memorizedCompoundVideoMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                    .SetValue(video, new CompoundVideoMode(new[] { DepthAndColour(source) }));
-                Assert.True(source.Init(DepthAndColour(source)));
-                var recorder = new RecordingSession3();
-                recorder.SetSourceBundle(new SourceBundleInfo(video, new GyroSourceManager(new cymeRo.Base.GyroSource.IGyroSource[0]), new SoundSourceSwitcher(new cymeRo.Base.SoundSource.ISoundSource[0])));
                 recorder.SetFrameSources(new[] { TrackingState.Initial });
-                var record = new RecordStageViewModel(new RecorderSettings(), recorder, new BundleSourceController());
                 record.DestinationFileName = Path.Combine(file, "sub", "x.rec");
-                try
-                {
-                    var error = await Assert.ThrowsAsync<ApplicationException>(() => record.StartRecordingAsync(true, true));
-                    Assert.IsAssignableFrom<IOException>(error.InnerException);
-                    Assert.Equal(string.Format(EncryptedResourceLoader.GetString(382287617), error.InnerException.Message), error.Message);
-                    Assert.False(record.IsRecording);
-                    Assert.False(recorder.IsRecording);
-                }
-                finally
-                {
-                    recorder.Dispose();
-                    video.Dispose();
-                }
-            }));
+                var error = await Assert.ThrowsAsync<ApplicationException>(() => record.StartRecordingAsync(true, true));
+                Assert.IsAssignableFrom<IOException>(error.InnerException);
+                Assert.Equal(string.Format(EncryptedResourceLoader.GetString(382287617), error.InnerException.Message), error.Message);
+                Assert.False(record.IsRecording);
+                Assert.False(recorder.IsRecording);
+            })));
             File.Delete(file);
         }
     }
