@@ -66,28 +66,7 @@ namespace cymeRo.Tests.Kinect
                 Assert.True(source.Init(source.DefaultMode));
                 Assert.Equal(VideoSourceStatus.Initialized, source.Status);
 
-                var depth = new List<FrameReadyArgs>();
-                var colour = new List<FrameReadyArgs>();
-                var firstPixels = new List<int>();
-                var enough = new ManualResetEventSlim();
-                source.PrimaryFrameReady += (s, e) =>
-                {
-                    lock (depth)
-                    {
-                        depth.Add(e);
-                        firstPixels.Add(BitConverter.ToUInt16(e.DataOrNull, 0));
-                        if (depth.Count >= 3 && colour.Count > 0) enough.Set();
-                    }
-                };
-                source.SecondaryFrameReady += (s, e) => { lock (depth) colour.Add(e); };
-
-                Assert.True(source.StartStreaming());
-                Assert.Equal(VideoSourceStatus.Streaming, source.Status);
-                Assert.True(enough.Wait(5000));
-                source.StopStreaming();
-                Assert.Equal(VideoSourceStatus.Initialized, source.Status);
-                source.Deinit();
-                Assert.Equal(VideoSourceStatus.Ready, source.Status);
+                var (depth, colour, firstPixels) = KinectSdkTests.StreamTillThreeDepthFramesAndAColourOne(source);
 
                 lock (depth)
                 {
