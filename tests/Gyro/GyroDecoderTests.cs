@@ -150,10 +150,13 @@ namespace cymeRo.Tests.Gyro
             for (var o = 0; o < 6; o++)
                 for (var axis = 0; axis < 3; axis++)
                     Put16(blob, 0x04 + 6 * o + 2 * axis, 0x8000 + orientations[o, axis]);
-            // Gyroscope readings at 80 rpm about x (0x46), y (0x50) and z (0x58).
-            Put16(blob, 0x46, 0x8000 + 5000);
-            Put16(blob, 0x50 + 2, 0x8000 + 4000);
-            Put16(blob, 0x58 + 4, 0x8000 - 3000);
+            // Gyroscope bias (x, y, z at 0x2A), then readings at 80 rpm about x (0x46), y (0x50) and z (0x5A).
+            Put16(blob, 0x2A, 0x8000 + 10);
+            Put16(blob, 0x2C, 0x8000 - 20);
+            Put16(blob, 0x2E, 0x8000 + 30);
+            Put16(blob, 0x46, 0x8000 + 5010);
+            Put16(blob, 0x50, 0x8000 + 3980);
+            Put16(blob, 0x5A, 0x8000 - 2970);
 
             var calibration = new PsMoveCalibration();
             new Zcm1ProtocolImpl().DecodeCalibrationTo(blob, ref calibration);

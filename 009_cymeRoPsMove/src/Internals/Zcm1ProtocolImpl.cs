@@ -26,16 +26,19 @@ namespace cymeRo.PsMove.Internals
     private const int CalibrationBlobSize = ReportLength + 2 * (ReportLength - 2);
 
     /// <summary>
-    /// The gyroscope readings at 80 rpm are the X component at 0x46, Y at 0x50 and Z at 0x58.
+    /// The gyroscope readings at 80 rpm about each axis: X at 0x46, Y at 0x50 and Z at 0x5A,
+    /// each less its component of the bias vector at 0x2A (x, y, z at 0x2A, 0x2C, 0x2E).
     /// </summary>
-    private static readonly int[] Gyro80RpmOffsets = { 0x46, 0x50, 0x58 };
+    private static readonly int[] Gyro80RpmOffsets = { 0x46, 0x50, 0x5A };
+
+    private const int GyroBiasOffset = 0x2A;
 
     private const double Radians80Rpm = 2.0 * Math.PI * 80.0 / 60.0;
 
     /// <summary>
     /// The blob holds accelerometer readings at rest in six orientations (x, y, z from 0x04, six
-    /// bytes each), so every axis once reads +1 g and once -1 g; and gyroscope readings while
-    /// turning at 80 rpm about each axis.
+    /// bytes each), so every axis once reads +1 g and once -1 g; the gyroscope's bias; and
+    /// gyroscope readings while turning at 80 rpm about each axis.
     /// </summary>
     public void DecodeCalibrationTo( byte[] buffer, ref PsMoveCalibration calibration )
     {
@@ -57,7 +60,7 @@ namespace cymeRo.PsMove.Internals
       var gyroScale = new Vector3d();
       for( var i = 0; i < 3; i++ )
       {
-        gyroScale[i] = Radians80Rpm / Read3( buffer, Gyro80RpmOffsets[i] )[i];
+        gyroScale[i] = Radians80Rpm / ( Read16( buffer, Gyro80RpmOffsets[i] ) - Read16( buffer, GyroBiasOffset + 2 * i ) );
       }
       calibration.GyroScale = gyroScale;
     }
