@@ -12,7 +12,7 @@ namespace cymeRo.Tests.Gyro
     public class GyroProgramTests
     {
         [Fact]
-        public void PairingWizardShowsTheProcedureAndStopsItOnCancel()
+        public void PairingWizardShowsTheProcedureAndStopsItAndClosesOnCancel()
         {
             var wizard = new PairingWizardViewModel(JoyConGyroSourceProvider.Instance, () => false);
             var prompts = 0;
@@ -25,9 +25,10 @@ namespace cymeRo.Tests.Gyro
                     prompted.Set();
                 }
             };
-            var ended = false;
-            wizard.Completed += (s, e) => ended = true;
-            wizard.Cancel += (s, e) => ended = true;
+            var completed = false;
+            var closes = 0;
+            wizard.Completed += (s, e) => completed = true;
+            wizard.Cancel += (s, e) => closes++;
 
             wizard.Run();
             // Without a radio the procedure keeps asking to turn one on.
@@ -39,7 +40,11 @@ namespace cymeRo.Tests.Gyro
             var promptsAfterCancel = prompts;
             Thread.Sleep(600);
             Assert.Equal(promptsAfterCancel, prompts);
-            Assert.False(ended);
+            Assert.False(completed);
+            // The window closes on Cancel, and runs the command again as it closes.
+            Assert.Equal(1, closes);
+            wizard.CancelCommand.Execute(null);
+            Assert.Equal(1, closes);
         }
     }
 }

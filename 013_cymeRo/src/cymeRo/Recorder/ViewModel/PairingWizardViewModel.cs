@@ -12,8 +12,8 @@ namespace cymeRo.Recorder.ViewModel
 	/// <summary>
 	/// Runs a gyro provider's pairing procedure on a worker thread, as its progress view: the
 	/// procedure sets Stage and Prompt. CancelCommand (run too when the window closes) tells the
-	/// procedure to stop. After a successful pairing Completed is raised, then Cancel, which closes
-	/// the window.
+	/// procedure to stop and raises Cancel, which closes the window. After a successful pairing
+	/// Completed is raised, then Cancel.
 	/// </summary>
 	internal sealed class PairingWizardViewModel : ViewModelBase, IProgressView
 	{
@@ -115,6 +115,7 @@ namespace cymeRo.Recorder.ViewModel
 				return;
 			this.canceled = true;
 			this.procedureCancel?.Invoke(this, EventArgs.Empty);
+			this.Cancel?.Invoke(this, EventArgs.Empty);
 		}
 	}
 }
