@@ -12,8 +12,8 @@ using Xunit;
 namespace cymeRo.Tests.Kinect
 {
     /// <summary>
-    /// 007 (Kinect v1) through its provider, on the stand-in SDK's simulated sensor. Its resource strings are their
-    /// own names (the designer file gives no values).
+    /// 007 (Kinect v1) through its provider, on the stand-in SDK's simulated sensor. Apart from the provider's and
+    /// the models' names, its resource strings are their own names.
     /// </summary>
     [Collection("Kinect")]
     public class KinectSdkTests
@@ -60,7 +60,7 @@ namespace cymeRo.Tests.Kinect
                 SimulatedKinect.Connected = true;
                 IVideoSource source = Assert.Single(enumerator.Enumerate());
                 Assert.Same(source, enumerator.Enumerate().Single());
-                Assert.Equal("ModelNameForWindows", source.ModelName);
+                Assert.Equal("Kinect for Windows", source.ModelName);
                 Assert.Equal(VideoSourceStatus.Ready, source.Status);
             }
         }
