@@ -72,7 +72,7 @@ namespace cymeRo.Kinect4Azure
                 trace.Warning("Cannot open device for deviceIndex = " + deviceIndex.ToString(CultureInfo.InvariantCulture));
                 // A device that fails to open does not make the constructor throw. The instance
                 // starts in Error state, and properties stays null.
-                statusAndErrorMessagePair.SetError(Resources.CannotOpenDevice);
+                statusAndErrorMessagePair.SetError(string.Format(CultureInfo.CurrentCulture, Resources.CannotOpenDevice, deviceIndex));
             }
         }
 

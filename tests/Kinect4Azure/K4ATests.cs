@@ -152,7 +152,7 @@ namespace cymeRo.Tests.Kinect4Azure
                 {
                     var failed = (IDepthSensor)enumerator.Enumerate().Single();
                     Assert.Equal(VideoSourceStatus.Error, failed.Status);
-                    Assert.StartsWith("Cannot open device", failed.ErrorMessage);
+                    Assert.Equal("Cannot open device: 0", failed.ErrorMessage);
                     Assert.False(failed.Init(failed.DefaultMode));
                     Assert.False(failed.StartStreaming());
                 }
