@@ -52,6 +52,7 @@ namespace cymeRo.HomePage.ViewModel
         private readonly DelegateCommand showHelpCommand;
         private readonly DelegateCommand showEulaCommand;
         private readonly DelegateCommand showAboutBoxCommand;
+        private readonly DelegateCommand showTraceWindowCommand;
         private readonly DelegateCommand openUrlCommand;
         private bool showRecentRecords = true;
 
@@ -75,6 +76,7 @@ namespace cymeRo.HomePage.ViewModel
             showEulaCommand = new DelegateCommand(ShowEula);
             showAboutBoxCommand = new DelegateCommand(() => ServiceLocator.GetRequiredService<IFileOperations>().Refresh());
             openUrlCommand = new DelegateCommand(OpenUrl);
+            showTraceWindowCommand = new DelegateCommand(() => ViewModelHelper.OpenView(new TraceWindowViewModel()));
 
             InitEventHandlers();
             recentRecords = RecordStorage.LoadRecords();
@@ -457,6 +459,14 @@ namespace cymeRo.HomePage.ViewModel
         public ICommand ShowAboutBoxCommand
         {
             get { return showAboutBoxCommand; }
+        }
+
+        /// <summary>
+        /// Opens the log window.
+        /// </summary>
+        public ICommand ShowTraceWindowCommand
+        {
+            get { return showTraceWindowCommand; }
         }
 
         public ICommand OpenUrlCommand
