@@ -85,6 +85,9 @@ internal sealed class AutoUpdateHandler : DependencyObject
 
     private void CheckForUpdate()
     {
+        // The installer of an earlier check is no longer offered.
+        installerFile = null;
+        confirmUpdateInstallationCommand.InvalidateCanExecute();
         location = Settings.GetInstance().UpdateLocation;
         if (string.IsNullOrEmpty(location))
         {

@@ -56,7 +56,9 @@ namespace cymeRo.Tests.Home
             public void SetSelected(object item, bool isSelected)
             {
                 var handler = (AutoUpdateHandler)item;
-                handler.HideUI += (sender, e) => HideCount++;
+                EventHandler hide = null;
+                hide = (sender, e) => { HideCount++; handler.HideUI -= hide; };
+                handler.HideUI += hide;
                 handler.OnUIReady();
             }
             public void SetExpanded(object item, bool isExpanded) { }
@@ -66,19 +68,19 @@ namespace cymeRo.Tests.Home
         /// <summary>
         /// The installer at the update location is downloaded while the update window shows, then it is offered
         /// only when its version is newer than the program's (this program's own file is not, the test
-        /// framework's 2.x is).
+        /// framework's 2.x is); a later check that finds no newer version no longer offers an earlier one.
         /// </summary>
         [Theory]
-        [InlineData("cymeRo.exe", "No update is available.", false)]
-        [InlineData("xunit.core.dll", "Version 2.9.3.0 is ready to be installed.", true)]
-        public void TheUpdateAtTheLocationIsOfferedOnlyWhenItIsNewer(string installer, string message, bool offered)
+        [InlineData(new[] { "cymeRo.exe" }, new[] { "No update is available." }, false)]
+        [InlineData(new[] { "xunit.core.dll" }, new[] { "Version 2.9.3.0 is ready to be installed." }, true)]
+        [InlineData(new[] { "xunit.core.dll", "cymeRo.exe" }, new[] { "Version 2.9.3.0 is ready to be installed.", "No update is available." }, false)]
+        public void TheUpdateAtTheLocationIsOfferedOnlyWhenItIsNewer(string[] installers, string[] messages, bool offered)
         {
             var dialogs = new Dialogs();
             ServiceLocator.Register<IDialogService>(dialogs);
             ServiceLocator.Register<IAppInfo>(new BuildInfo());
             var window = new UpdateWindow();
             ServiceLocator.Register<IToggleHandler>(window);
-            Settings.GetInstance().UpdateLocation = Path.Combine(Path.GetDirectoryName(typeof(DialogTests).Assembly.Location), installer);
             try
             {
                 using (var thread = new DispatcherThread())
@@ -88,11 +90,15 @@ namespace cymeRo.Tests.Home
                     {
                         SynchronizationContext.SetSynchronizationContext(new DispatcherContext(thread));
                         handler = new AutoUpdateHandler();
-                        handler.CheckForUpdateCommand.Execute(null);
                     });
-                    Assert.True(SpinWait.SpinUntil(() => dialogs.Messages.Any(), 10000));
-                    Assert.Equal(new[] { message }, dialogs.Messages);
-                    Assert.Equal(1, window.HideCount);
+                    for (int i = 0; i < installers.Length; i++)
+                    {
+                        Settings.GetInstance().UpdateLocation = Path.Combine(Path.GetDirectoryName(typeof(DialogTests).Assembly.Location), installers[i]);
+                        thread.Invoke(() => handler.CheckForUpdateCommand.Execute(null));
+                        Assert.True(SpinWait.SpinUntil(() => dialogs.Messages.Count > i, 10000));
+                    }
+                    Assert.Equal(messages, dialogs.Messages);
+                    Assert.Equal(installers.Length, window.HideCount);
                     bool canInstall = false;
                     thread.Invoke(() => canInstall = handler.ConfirmUpdateInstallationCommand.CanExecute(null) && !handler.IsInProgress);
                     Assert.Equal(offered, canInstall);
