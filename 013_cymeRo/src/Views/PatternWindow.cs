@@ -87,8 +87,27 @@ namespace Views {
 			}
 			this.contentLoaded = true;
 
-			System.Uri resourceLocator = new System.Uri(EncryptedResourceLoader.GetString(382328979), System.UriKind.Relative);
-			System.Windows.Application.LoadComponent(this, resourceLocator);
+			// The window's XAML (loaded by a hidden resource path) is not in the first commit, so its content is built
+			// here: a full-screen white window with the marker grid EllipseDetector detects and, over it, the hint
+			// text block (element 1), which OnLoaded enables after a delay.
+			this.WindowStyle = System.Windows.WindowStyle.None;
+			this.ResizeMode = System.Windows.ResizeMode.NoResize;
+			this.WindowState = System.Windows.WindowState.Maximized;
+			this.Background = System.Windows.Media.Brushes.White;
+			var hint = new System.Windows.Controls.TextBlock {
+				Text = "Click or press a key to close",
+				FontSize = 24,
+				Padding = new System.Windows.Thickness(8),
+				Background = System.Windows.Media.Brushes.White,
+				HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+				VerticalAlignment = System.Windows.VerticalAlignment.Bottom,
+				IsEnabled = false,
+			};
+			var content = new System.Windows.Controls.Grid();
+			content.Children.Add(new DotGridElement());
+			content.Children.Add(hint);
+			this.Content = content;
+			((System.Windows.Markup.IComponentConnector)this).Connect(1, hint);
 		}
 
 		[System.Diagnostics.DebuggerNonUserCode()]

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 
-namespace App.Views
+namespace Views
 {
     internal sealed class DotGridElement : UIElement
     {
@@ -23,9 +23,9 @@ namespace App.Views
 
         private void UpdateGeometry()
         {
-            // The cell is the largest square that fits 12 columns and 7 rows; for 1200 by 600 that
-            // is min(100, 85.7) = 85.7.
-            double size = Math.Min(this.RenderSize.Width / 12.0, this.RenderSize.Height / 7.0);
+            // The cell is the largest square that fits the grid EllipseDetector detects (12 columns
+            // and 7 rows); for 1200 by 600 that is min(100, 85.7) = 85.7.
+            double size = Math.Min(this.RenderSize.Width / EllipseDetector.CellSizeMax(), this.RenderSize.Height / EllipseDetector.CellSizeMin());
             this.cellSize = size;
             // For a cell of 80: line width 5, cross arm 20, ring radius 20 + 7.5 = 27.5.
             double lineWidth = cellSize / 16.0;
@@ -81,13 +81,15 @@ namespace App.Views
             // Nothing is drawn before the first size change or when the size gives a zero cell.
             if (this.markerGeometry == null || this.cellSize == 0.0)
                 return;
-            int columns = (int) Math.Floor(this.RenderSize.Width / this.cellSize);
+            // Exactly the markers the calibration's quality check counts, whatever the screen's
+            // aspect ratio.
+            int columns = EllipseDetector.CellSizeMax();
             Size renderSize = this.RenderSize;
             // Centres the grid: the span between the first and last dot centres is (columns - 1)
             // cells, and the remainder is split evenly on both sides.
             double offsetX = (renderSize.Width - (double) (columns - 1) * this.cellSize) / 2.0;
             renderSize = this.RenderSize;
-            double rows = (double) (int) Math.Floor(renderSize.Height / this.cellSize);
+            double rows = EllipseDetector.CellSizeMin();
             renderSize = this.RenderSize;
             double offsetY = (renderSize.Height - (rows - 1.0) * this.cellSize) / 2.0;
             for (int column = 0; (double) column < (double) columns; ++column)
