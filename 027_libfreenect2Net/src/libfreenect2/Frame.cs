@@ -4,12 +4,23 @@ using System.Runtime.InteropServices;
 namespace libfreenect2
 {
 	/// <summary>
-	/// The native libfreenect2::Frame, used only through pointers.
+	/// The native libfreenect2::Frame, used only through pointers: its public fields (timestamp in
+	/// units of 0.1 ms).
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential), NativeCppClass]
-	public struct Frame
+	public unsafe struct Frame
 	{
-		private long _data;
+		public nuint width;
+		public nuint height;
+		public nuint bytes_per_pixel;
+		public byte* data;
+		public uint timestamp;
+		public uint sequence;
+		public float exposure;
+		public float gain;
+		public float gamma;
+		public uint status;
+		public Format format;
 
 		/// <summary>
 		/// libfreenect2::Frame::Format, with the native library's values.

@@ -60,6 +60,60 @@ namespace libfreenect2Net
 			return instanceWrapper;
 		}
 
+		/// <summary>
+		/// Starts the streams: the listeners set get the frames on the library's threads.
+		/// </summary>
+		public unsafe bool Start()
+		{
+			return Module1.Start(Instance);
+		}
+
+		/// <summary>
+		/// Stops the streams; once it returns, no listener is called any more.
+		/// </summary>
+		public unsafe bool Stop()
+		{
+			return Module1.Stop(Instance);
+		}
+
+		public unsafe bool Close()
+		{
+			return Module1.Close(Instance);
+		}
+
+		public unsafe IrCameraParams GetIrCameraParams()
+		{
+			return Module1.GetIrCameraParams(Instance);
+		}
+
+		public unsafe ColorCameraParams GetColorCameraParams()
+		{
+			return Module1.GetColorCameraParams(Instance);
+		}
+
+		/// <summary>
+		/// The listener gets each colour frame and owns it (disposes it); null sets none. Set while
+		/// the device is stopped.
+		/// </summary>
+		public unsafe void SetColorFrameListener(Action<FrameType, Frame> listener)
+		{
+			FrameListenerAdapter* adapter = listener == null ? null : Module1.NewFrameListenerAdapter(listener);
+			Module1.SetColorFrameListener(Instance, adapter);
+			Module1.DeleteFrameListenerAdapter(_colorListener);
+			_colorListener = adapter;
+		}
+
+		/// <summary>
+		/// As SetColorFrameListener, for the IR and the depth frames.
+		/// </summary>
+		public unsafe void SetIrAndDepthFrameListener(Action<FrameType, Frame> listener)
+		{
+			FrameListenerAdapter* adapter = listener == null ? null : Module1.NewFrameListenerAdapter(listener);
+			Module1.SetIrAndDepthFrameListener(Instance, adapter);
+			Module1.DeleteFrameListenerAdapter(_depthListener);
+			_depthListener = adapter;
+		}
+
 		#region Implementation of Dispose
 
 		/// <summary>
@@ -79,6 +133,16 @@ namespace libfreenect2Net
 			}
 		}
 
+		/// <summary>
+		/// Once the native device is gone no listener is called any more.
+		/// </summary>
+		private unsafe void DeleteListeners()
+		{
+			Module1.DeleteFrameListenerAdapter(_colorListener);
+			Module1.DeleteFrameListenerAdapter(_depthListener);
+			_colorListener = _depthListener = null;
+		}
+
 		[HandleProcessCorruptedStateExceptionsAttribute]
 		protected override void Dispose(bool disposing)
 		{
@@ -96,6 +160,8 @@ namespace libfreenect2Net
 				{
 					// Delegate to base class
 					base.Dispose(true);
+
+					DeleteListeners();
 				}
 			}
 			else

@@ -59,9 +59,38 @@ namespace libfreenect2Net
 		private unsafe Frame(libfreenect2.Frame* instance)
 			: base(instance)
 		{
+			// The native timestamp counts 0.1 ms, which is 1000 ticks.
+			_timeStamp = TimeSpan.FromTicks(instance->timestamp * 1000L);
+		}
+
+		/// <summary>
+		/// A new frame of its own pixel memory, as libfreenect2::Frame(width, height, bytes_per_pixel).
+		/// </summary>
+		public unsafe Frame(int width, int height, FrameDataFormat dataFormat)
+			: base(Module1.NewFrame(Checks.IsPositive(width, nameof(width)), Checks.IsPositive(height, nameof(height)), GetBytesPerPixelForDataFormat(dataFormat)))
+		{
+			Instance->format = ConvertDataFormat(dataFormat);
 		}
 
 		public TimeSpan TimeStamp => _timeStamp;
+
+		public unsafe int Width => (int)Instance->width;
+
+		public unsafe int Height => (int)Instance->height;
+
+		public unsafe IntPtr Data => (IntPtr)Instance->data;
+
+		public unsafe long Sequence => Instance->sequence;
+
+		public unsafe FrameDataFormat DataFormat => Instance->format switch
+		{
+			libfreenect2.Frame.Format.Raw => FrameDataFormat.Raw,
+			libfreenect2.Frame.Format.Float => FrameDataFormat.Float,
+			libfreenect2.Frame.Format.BGRX => FrameDataFormat.Bgrx,
+			libfreenect2.Frame.Format.RGBX => FrameDataFormat.Rgbx,
+			libfreenect2.Frame.Format.Gray => FrameDataFormat.Gray,
+			_ => FrameDataFormat.Invalid
+		};
 
 
 		public static unsafe explicit operator Frame(libfreenect2.Frame* instance)
