@@ -24,7 +24,7 @@ internal sealed class DepthFrameExporter : RecordingProcessingTask
     #endregion
 
     private int[] m_aCamerasIndices;
-    private static readonly char[] s_aCameraLetters;
+    private static readonly char[] s_aCameraLetters = "ABCDEFGHIJKLMNOPQRSTUVWXYZ".ToCharArray();
 
     //************************************************************************
 

@@ -253,6 +253,8 @@ internal static class FFmpegLogger
                 string.Format(EncryptedResourceLoader.GetString(382301214), libraryPath, error));
             return false;
         }
+        // FFmpeg.AutoGen loads each library by its full path under RootPath, not through the search path.
+        ffmpeg.RootPath = libraryPath;
 
         return true;
     }

@@ -50,7 +50,8 @@ internal static class FileNameHelper
     /// <summary>
     /// The file of the whole distributed recording that a master's or slave's file belongs to:
     /// "_take.ext" and "take_1.ext" give "take.ext". Another file gives null when onlyParts, else
-    /// itself.
+    /// a new name beside it that no file has yet: "hall.ext" gives "hall (1).ext", or "hall (2).ext"
+    /// when that one exists.
     /// </summary>
     public static string ChangeFileName(string path, bool onlyParts)
     {
@@ -61,6 +62,13 @@ internal static class FileNameHelper
             name = name.Substring(0, name.LastIndexOf('_'));
         else if (onlyParts)
             return null;
+        else
+        {
+            int number = 1;
+            while (File.Exists(Path.Combine(Path.GetDirectoryName(path), name + " (" + number + ")" + Path.GetExtension(path))))
+                number++;
+            name += " (" + number + ")";
+        }
         return Path.Combine(Path.GetDirectoryName(path), name + Path.GetExtension(path));
     }
 }

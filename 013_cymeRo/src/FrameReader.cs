@@ -77,7 +77,15 @@ internal sealed class FrameReader : IFrameSource, IDisposable
     /// </summary>
     private void ReadHeader()
     {
-        this.header.LoadState(this.reader);
+        // A file too short for the header (an empty one) is no recording either.
+        try
+        {
+            this.header.LoadState(this.reader);
+        }
+        catch (EndOfStreamException)
+        {
+            throw new InvalidFrameException();
+        }
         if (this.header.GetChannel() != 1 && this.header.GetChannel() != 2)
         {
             throw new InvalidFrameException();

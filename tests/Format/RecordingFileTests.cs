@@ -265,8 +265,9 @@ namespace cymeRo.Tests.Format
         }
 
         [Fact]
-        public void TruncatedFileOrOtherVersionIsRefused()
+        public void EmptyOrTruncatedFileOrOtherVersionIsRefused()
         {
+            Assert.Throws<InvalidFrameException>(() => new FrameReader(new MemoryStream(), true));
             byte[] file = Write(CreateTracks(PixelBufferPair.Empty));
             Assert.Throws<InvalidFrameException>(() => new FrameReader(new MemoryStream(file, 0, file.Length - 10), true));
             // The version follows the 4-byte marker.

@@ -103,6 +103,42 @@ namespace cymeRo.Tests.Player
             }
         }
 
+        /// <summary>
+        /// With two depth cameras selected, each picture's name carries its camera's letter. The pictures are WPF's
+        /// PNGs (PresentationCore), which Mono lacks: there the export ends at the first picture, its name made, as
+        /// the frame loop asks for that library.
+        /// </summary>
+        [Fact]
+        public void DepthOfTwoCamerasExportsToPicturesNamedByCamera()
+        {
+            string input = TestRecording.Write(Path.Combine(folder, "in.rec"), 2, false, 0, depthCameras: 2);
+            bool loopAskedForWpf = false;
+            ResolveEventHandler resolve = (sender, e) =>
+            {
+                loopAskedForWpf |= e.Name.StartsWith("PresentationCore,") && new System.Diagnostics.StackTrace().ToString().Contains("DepthFrameExporter.HasNextFrame");
+                return null;
+            };
+            AppDomain.CurrentDomain.AssemblyResolve += resolve;
+            IBackgroundTask task;
+            try
+            {
+                task = TestRecording.Run(CurrentModeServices.CreateExportTask(input, OptionalGrid.FromSequence(new FrameSize[0]), new[] { 0, 1 },
+                    new FrameRange(0, 1), Path.Combine(folder, "depth.png"), ExportFormat.DepthPng, CodecIds.Uncompressed, 70));
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.AssemblyResolve -= resolve;
+            }
+            if (loopAskedForWpf)
+                return;
+
+            Assert.Equal(TaskStatus.Completed, task.Status);
+            // Per camera: its two frames and its background.
+            string[] names = Directory.GetFiles(folder, "depth*").Select(Path.GetFileName).ToArray();
+            Assert.Equal(3, names.Count(name => name.Contains("A") && !name.Contains("B")));
+            Assert.Equal(3, names.Count(name => name.Contains("B") && !name.Contains("A")));
+        }
+
         [Fact]
         public void CancelledExportStopsAndRemovesItsFile()
         {

@@ -35,9 +35,10 @@ namespace cymeRo.Tests.Player
         }
 
         /// <summary>
-        /// One segment per kind of track, as the recorder writes them: a colour segment holds colourCameras sensors.
+        /// One segment per kind of track, as the recorder writes them: a colour segment holds colourCameras sensors, the
+        /// depth segment depthCameras.
         /// </summary>
-        public static string Write(string path, int frames, bool withSound, int colourTracks = 1, int colourCameras = 1, bool withDepth = true)
+        public static string Write(string path, int frames, bool withSound, int colourTracks = 1, int colourCameras = 1, bool withDepth = true, int depthCameras = 1)
         {
             var depth = new DepthCalibrationState { Background = new PixelBufferPair(new byte[Width * Height * 2], null) };
             depth.SetWidth(Width);
@@ -52,7 +53,7 @@ namespace cymeRo.Tests.Player
             sound.SetHeight(48000);
             var segments = new List<ISensorDevice[]>();
             if (withDepth)
-                segments.Add(new ISensorDevice[] { new BackgroundFrameEncoder(true, depth) });
+                segments.Add(Enumerable.Range(0, depthCameras).Select(camera => (ISensorDevice)new BackgroundFrameEncoder(true, depth)).ToArray());
             for (int c = 0; c < colourTracks; c++)
                 segments.Add(Enumerable.Range(0, colourCameras).Select(camera => (ISensorDevice)new VideoSource2(false, bayer)).ToArray());
             if (withSound)

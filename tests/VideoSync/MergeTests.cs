@@ -36,5 +36,25 @@ namespace cymeRo.Tests.VideoSync
                 }
             }
         }
+
+        /// <summary>
+        /// Recordings that are no parts of one distributed take: the suggested output is a new file beside the first.
+        /// </summary>
+        [Fact]
+        public void MergingTwoPlainRecordingsSuggestsANewFile()
+        {
+            using (var recordings = new Recordings())
+            {
+                string hall = recordings.Write("hall.rec", 2, f => 10, null);
+                string stage = recordings.Write("stage.rec", 2, f => 20, null);
+                var merge = new MergeVideosViewModel();
+
+                merge.AddInputFiles(new[] { stage, hall });
+
+                Assert.Equal(Path.GetDirectoryName(hall), Path.GetDirectoryName(merge.OutputFile));
+                Assert.DoesNotContain(merge.OutputFile, new[] { hall, stage });
+                Assert.False(File.Exists(merge.OutputFile));
+            }
+        }
     }
 }
