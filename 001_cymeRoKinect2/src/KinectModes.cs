@@ -15,12 +15,12 @@ namespace cymeRo.Kinect2
         public static readonly VideoMode DepthAndColor1080 = new VideoMode(
             FramesPerSecond,
             new ChannelDescriptor(VideoFormat.Depth, InfraredResolution),
-            new ChannelDescriptor(VideoFormat.BitmapRgb24, VideoResolution.HD1080));
+            new ChannelDescriptor(VideoFormat.Yuyv, VideoResolution.HD1080));
 
         public static readonly VideoMode DepthAndColor540 = new VideoMode(
             FramesPerSecond,
             new ChannelDescriptor(VideoFormat.Depth, InfraredResolution),
-            new ChannelDescriptor(VideoFormat.BitmapRgb24, new VideoResolution(960, 540)));
+            new ChannelDescriptor(VideoFormat.Yuyv, new VideoResolution(960, 540)));
 
         public static readonly VideoMode DepthOnly = new VideoMode(
             FramesPerSecond,

@@ -5,7 +5,8 @@ namespace cymeRo.KinectSdk
 {
   /// <summary>
   /// Every mode captures depth as Depth at the given resolution; modes with RGB add a colour
-  /// channel that is always VGA BitmapRgb24, whatever the depth resolution.
+  /// channel that is always VGA BayerRggb (the raw Bayer frames the colour stream is opened
+  /// for), whatever the depth resolution.
   /// </summary>
   internal static class KinectModes
   {
@@ -18,6 +19,6 @@ namespace cymeRo.KinectSdk
 
     private static VideoMode KinectMode(VideoResolution resolution, int framesPerSecond, bool withRgb)
       => new VideoMode(framesPerSecond, new ChannelDescriptor(VideoFormat.Depth, resolution),
-                       withRgb ? new ChannelDescriptor(VideoFormat.BitmapRgb24, VideoResolution.VGA) : null);
+                       withRgb ? new ChannelDescriptor(VideoFormat.BayerRggb, VideoResolution.VGA) : null);
   }
 }

@@ -78,6 +78,8 @@ namespace cymeRo.Tests.Kinect
                     // 500 + (x * 4000 / width + 40 * frame) % 4000 mm, whatever the frame (40 divides 4000).
                     Assert.All(firstPixels, p => Assert.Equal((500 + 511 * 4000 / 512) % 40, p % 40));
                     Assert.All(colour, f => Assert.Equal((new VideoResolution(960, 540), VideoFormat.Yuyv, 960 * 540 * 2), (f.Resolution, f.Format, f.DataLength)));
+                    // As its mode declares them.
+                    Assert.Equal(new ChannelDescriptor(VideoFormat.Yuyv, new VideoResolution(960, 540)), source.DefaultMode.SecondaryChannelDescriptor);
                 }
             });
         }

@@ -13,6 +13,7 @@ using cymeRo.Recorder.Bundles;
 using cymeRo.Recorder.Settings;
 using cymeRo.Recorder.ViewModel;
 using cytaRia;
+using Microsoft.Kinect;
 using zalleLixDepthSensorCalibration;
 using zensaNix;
 using Xunit;
@@ -23,8 +24,9 @@ namespace cymeRo.Tests.Recorder
     /// The recorder under Mono, on the simulated devices that stream there: the depth-only Xtion (010) and the
     /// OpenNI2 device the Xtion 2 provider (003) lists, with depth and colour. A camera streaming in a video mode
     /// needs a preview channel (WPF), which Mono can't load: the record stage is tested on a session given its
-    /// mode without the preview.
+    /// mode without the preview. (With the Kinect tests: one of its recordings is on the simulated Kinect v1.)
     /// </summary>
+    [Collection("Kinect")]
     public class RecorderTests
     {
         /// <summary>
@@ -38,11 +40,10 @@ namespace cymeRo.Tests.Recorder
             public override void Post(SendOrPostCallback d, object state) => thread.BeginInvoke(() => d(state));
         }
 
-        internal static void OnDispatcherT(Func<Task> body) => OnDispatcher(body);
-        internal static Task WithDeviceListT(Func<DeviceListViewModel, Task> body) => WithDeviceList(body);
         static void OnDispatcher(Func<Task> body)
         {
             ServiceLocator.Register(new EventBus());
+            ServiceLocator.Register<IAppInfo>(new BuildInfo());
             ServiceLocator.Register(new AssemblyResolver(AppDomain.CurrentDomain));
             ServiceLocator.Register<IEncoderProvider>(new DefaultPolicyFactory());
             using (var thread = new DispatcherThread())
@@ -96,48 +97,52 @@ namespace cymeRo.Tests.Recorder
         }
 
         /// <summary>
-        /// The background of the streaming camera is captured (sampled as the background stage's controller samples
-        /// it: the controller itself hands it on to the preview channels, WPF) and handed to the session; the
-        /// recording session the record stage makes records both of its channels for two seconds with it and stops.
-        /// The file reads back with a depth and a colour track, a frame in each for every recorded frame, and the
-        /// statistics.
+        /// The background of the streaming camera is captured (its coordinate mapping updated and sampled as the
+        /// background stage's controller does: the controller itself hands it on to the preview channels, WPF) and
+        /// handed to the session; the recording session the record stage makes records both of its channels for two
+        /// seconds with it and stops. The statistics the recorder wrote at the end: both channels of the camera, at
+        /// its rate.
         /// </summary>
-        [Fact]
-        public void CameraRecordedWithItsBackgroundReadsBackWithBothTracksAndStatistics()
+        static async Task RecordWithBackground(IVideoSource source, RecordingSession3 recorder, string file, string modelName)
         {
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ImageFileTypes.Default.Extension);
-            OnDispatcher(() => WithDeviceList(devices => WithRecordStage(devices, async (source, recorder, record) =>
+            Assert.True(source.StartStreaming());
+            ((IDepthSensor)source).UpdateCoordinateMapping();
+            var tracker = new VideoSourceTracker(new[] { source });
+            tracker.Start();
+            await Task.Delay(1000);
+            tracker.Stop();
+            recorder.SetFrameSources(tracker.GetChannelStates(recorder.GetSourceBundle().GetVideoSources(), recorder.GetSourceBundle().GetVideoRotations()));
+            Assert.False(recorder.GetFrameSources().Single().GetPrimaryValue().IsEmpty());
+            Assert.False(recorder.GetFrameSources().Single().GetSecondaryValue().IsEmpty());
+
+            var record = new RecordStageViewModel(new RecorderSettings(), recorder, new BundleSourceController());
+            record.DepthCompressionMethod = CompressionMethod.BackgroundSubtraction;
+            record.DestinationFileName = file;
+            VideoRecordStatistics statistics;
+            // The recording session as the record stage starts and stops it (the stage's stop then makes the
+            // results, whose record holds a WPF thumbnail).
+            using (var session = new RecordingSession(recorder, record.DistributedRecording.OrderedSlaveClients, record.DistributedRecording.MasterChronometer, false))
             {
-                Assert.True(source.StartStreaming());
-                var tracker = new VideoSourceTracker(new[] { source });
-                tracker.Start();
-                await Task.Delay(1000);
-                tracker.Stop();
-                recorder.SetFrameSources(tracker.GetChannelStates(recorder.GetSourceBundle().GetVideoSources(), recorder.GetSourceBundle().GetVideoRotations()));
-                Assert.False(recorder.GetFrameSources().Single().GetPrimaryValue().IsEmpty());
+                Assert.True(session.TryValidateRecording(true, true));
+                await Task.Run(() => session.DownloadAll());
+                await Task.Run(() => session.RunRecording());
+                Assert.True(recorder.IsRecording);
+                await Task.Delay(2000);
+                await Task.Run(() => session.CollectResults());
+                Assert.False(recorder.IsRecording);
+                statistics = session.GetLastRecordingArgs().Statistics;
+            }
+            Assert.Equal(new[] { modelName }, statistics.ModelNames);
+            Assert.InRange(statistics.PrimaryStatistics.Single().FramesPerSecond.Average, 20, 35);
+            Assert.InRange(statistics.SecondaryStatistics.Single().FramesPerSecond.Average, 20, 35);
+        }
 
-                record.DepthCompressionMethod = CompressionMethod.BackgroundSubtraction;
-                record.DestinationFileName = file;
-                VideoRecordStatistics statistics;
-                // The recording session as the record stage starts and stops it (the stage's stop then makes the
-                // results, whose record holds a WPF thumbnail).
-                using (var session = new RecordingSession(recorder, record.DistributedRecording.OrderedSlaveClients, record.DistributedRecording.MasterChronometer, false))
-                {
-                    Assert.True(session.TryValidateRecording(true, true));
-                    await Task.Run(() => session.DownloadAll());
-                    await Task.Run(() => session.RunRecording());
-                    Assert.True(recorder.IsRecording);
-                    await Task.Delay(2000);
-                    await Task.Run(() => session.CollectResults());
-                    Assert.False(recorder.IsRecording);
-                    statistics = session.GetLastRecordingArgs().Statistics;
-                }
-                // The statistics the recorder wrote at the end: both channels of the camera, at its rate.
-                Assert.Equal(new[] { "ASUS Xtion 2" }, statistics.ModelNames);
-                Assert.InRange(statistics.PrimaryStatistics.Single().FramesPerSecond.Average, 20, 35);
-                Assert.InRange(statistics.SecondaryStatistics.Single().FramesPerSecond.Average, 20, 35);
-            })));
-
+        /// <summary>
+        /// The file reads back with a depth and a colour track, a frame in each for every recorded frame (two
+        /// seconds at the camera's rate): the sizes of the colour frames stored.
+        /// </summary>
+        static List<int> ReadBack(string file)
+        {
             using (var reader = new FrameReader(File.OpenRead(file), true))
             {
                 Assert.InRange(reader.FrameCount, 40, 70);
@@ -154,12 +159,75 @@ namespace cymeRo.Tests.Recorder
                 }
                 tracks[0].SetFrameSink(depth);
                 tracks[1].SetFrameSink(colour);
+                var colourSizes = new List<int>();
                 for (int f = 0; reader.IsFrameAvailable(f); f++)
+                {
                     foreach (var track in tracks)
                         track.SetDataReader(reader.GetFrameData());
+                    reader.GetFrameData().GetRange(1, 0, out int size, out _);
+                    colourSizes.Add(size);
+                }
                 Assert.Equal(reader.FrameCount, depth.Count);
                 Assert.Equal(reader.FrameCount, colour.Count);
+                return colourSizes;
             }
+        }
+
+        [Fact]
+        public void CameraRecordedWithItsBackgroundReadsBackWithBothTracksAndStatistics()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ImageFileTypes.Default.Extension);
+            OnDispatcher(() => WithDeviceList(devices => WithSession(devices, "ASUS Xtion 2", (source, recorder) => RecordWithBackground(source, recorder, file, "ASUS Xtion 2"))));
+            ReadBack(file);
+            File.Delete(file);
+        }
+
+        /// <summary>
+        /// The Kinect v1 (its SDK installed, the simulated sensor plugged in) streams VGA Bayer colour: its background
+        /// is captured and it records as the Xtion 2 does, and its colour track holds the Bayer frames, one byte a
+        /// pixel.
+        /// </summary>
+        [Fact]
+        public void KinectV1RecordedWithItsBackgroundKeepsItsBayerColourFrames()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ImageFileTypes.Default.Extension);
+            SimulatedKinect.Connected = true;
+            using (cymeRo.Tests.Kinect.KinectSdkTests.SdkInstalled("v1.8"))
+                OnDispatcher(() => WithDeviceList(devices => WithSession(devices, "ModelNameForWindows", (source, recorder) => RecordWithBackground(source, recorder, file, "ModelNameForWindows"))));
+            Assert.Equal(new[] { 640 * 480 }, ReadBack(file).Distinct());
+            File.Delete(file);
+        }
+
+        /// <summary>
+        /// The recorder reports its progress every second while it records, and no more once it stopped. (The
+        /// session is driven as the record stage drives it, without the stage, whose own progress handler tells the
+        /// window, WPF.)
+        /// </summary>
+        [Fact]
+        public void ProgressIsReportedWhileRecordingAndStopsWithIt()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ImageFileTypes.Default.Extension);
+            OnDispatcher(() => WithDeviceList(devices => WithSession(devices, "ASUS Xtion 2", async (source, recorder) =>
+            {
+                Assert.True(source.StartStreaming());
+                recorder.SetFrameSources(new[] { TrackingState.Initial });
+                recorder.DestinationFileName = file;
+                int reports = 0;
+                recorder.AddRecordingProgress((sender, e) => Interlocked.Increment(ref reports));
+                using (var session = new RecordingSession(recorder, new SlaveConnection[0], Chronometers.FromNow(), false))
+                {
+                    Assert.True(session.TryValidateRecording(true, true));
+                    await Task.Run(() => session.DownloadAll());
+                    await Task.Run(() => session.RunRecording());
+                    // Once a second: not once (the progress ended), nor for every frame written.
+                    await Task.Delay(3000);
+                    Assert.InRange(reports, 2, 4);
+                    await Task.Run(() => session.CollectResults());
+                }
+                int reportsAtStop = reports;
+                await Task.Delay(1500);
+                Assert.Equal(reportsAtStop, reports);
+            })));
             File.Delete(file);
         }
 
@@ -220,7 +288,7 @@ namespace cymeRo.Tests.Recorder
         }
 
         [Fact]
-        public void RecordingWithNoDeviceSelectedGivesTheRecordersMessage()
+        public void RecordingOrCapturingTheBackgroundWithNoDeviceSelectedGivesTheRecordersMessage()
         {
             OnDispatcher(() => WithDeviceList(async devices =>
             {
@@ -228,6 +296,10 @@ namespace cymeRo.Tests.Recorder
                 ((IActivationState)recorder).Activate();
                 await recorder.WaitTillDevicesAreStreamingAsync();
                 Assert.Equal(RecorderStage.Setup, recorder.CurrentStage);
+                recorder.CurrentStage = RecorderStage.Background;
+                var refused = await Assert.ThrowsAsync<ApplicationException>(() => recorder.Background.EvaluateBackgroundAsync(true));
+                Assert.Equal(EncryptedResourceLoader.GetString(382286258), refused.Message);
+                Assert.False(recorder.Background.IsEvaluating);
                 recorder.CurrentStage = RecorderStage.Record;
                 var error = await Assert.ThrowsAsync<ApplicationException>(() => recorder.Record.StartRecordingAsync(true, false));
                 Assert.Equal(EncryptedResourceLoader.GetString(382286258), error.Message);
@@ -239,12 +311,90 @@ namespace cymeRo.Tests.Recorder
         }
 
         /// <summary>
-        /// The record stage over the recorder's session of the Xtion 2, initialised in its depth and colour mode.
-        /// The bundle's mode is stored as selecting it would, without the WPF preview channels selecting builds.
+        /// The recorder keeps its settings across runs: a camera property and the output folder set in one recorder
+        /// are saved as it is left and read by the next recorder. Settings that can't be read give the defaults.
         /// </summary>
-        static async Task WithRecordStage(DeviceListViewModel devices, Func<IVideoSource, RecordingSession3, RecordStageViewModel, Task> body)
+        [Fact]
+        public void SettingsSavedAsTheRecorderIsLeftAreReadByTheNextRecorder()
         {
-            var source = devices.AvailableCameras.Single(c => c.ModelName == "ASUS Xtion 2").Source;
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            OnDispatcher(() => WithDeviceList(async devices =>
+            {
+                var recorder = new RecorderViewModel(devices);
+                await devices.RefreshAvailableDevicesAsync();
+                var camera = devices.AvailableCameras.Single(c => c.ModelName == "ASUS Xtion 2");
+                CameraSettings Saved(RecorderViewModel r)
+                {
+                    CameraSettings result = null;
+                    r.Setup.AccessSettings(all => result = all.Single(s => s.DevicePath == camera.Source.DevicePath && s.ModelName == camera.Source.ModelName));
+                    return result;
+                }
+                bool AutoExposureOff(RecorderViewModel r) { lock (Saved(r)) return Saved(r).Properties.Any(p => p.Name == "Auto Exposure" && Equals(p.Value, false)); }
+
+                // The setup stage manages the listed camera: its property set while it runs is taken into the settings
+                // (on thread-pool threads).
+                Assert.True(camera.Source.Init(DepthAndColour(camera.Source)));
+                camera.Properties.Single(p => p.Label == "Auto Exposure").Value = false;
+                for (int i = 0; i < 100 && !AutoExposureOff(recorder); i++)
+                    await Task.Delay(50);
+                Assert.True(AutoExposureOff(recorder));
+                camera.Source.Deinit();
+                recorder.Record.DestinationFileName = Path.Combine(folder, "take.rec");
+
+                // Entered and left: saved.
+                ((IActivationState)recorder).Activate();
+                await recorder.WaitTillDevicesAreStreamingAsync();
+                Assert.True(((IActivationState)recorder).CanSuspend());
+                await recorder.WaitTillDevicesAreStreamingAsync();
+
+                var next = new RecorderViewModel(devices);
+                Assert.Equal(folder, Path.GetDirectoryName(next.Record.DestinationFileName));
+                Assert.True(AutoExposureOff(next));
+
+                File.WriteAllText(RecorderViewModel.SettingsFileName, "<RecorderSettings");
+                Assert.Equal(RecordingSession3.DefaultFilePath, new RecorderViewModel(devices).Record.DestinationFileName);
+                recorder.Dispose();
+            }));
+        }
+
+        /// <summary>
+        /// The microphone chosen is kept in the recorder's settings and chosen again when the device list lists it
+        /// anew; one no longer chosen isn't. (This machine has no capture device: the microphone is listed as the
+        /// device list lists the sound provider's microphones.)
+        /// </summary>
+        [Fact]
+        public void MicrophoneChosenIsChosenAgainWhenListedAnew()
+        {
+            OnDispatcher(() => WithDeviceList(devices =>
+            {
+                var recorder = new RecorderViewModel(devices);
+                var list = typeof(DeviceListViewModel).GetMethod("SetNewDeviceViewModels", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                MicrophoneViewModel Listed()
+                {
+                    var microphone = new MicrophoneViewModel(new cymeRo.Microphone.MicrophoneSoundSource(0, "Microphone", 2));
+                    list.Invoke(devices, new object[] { devices.AvailableDevices.Where(d => !(d is MicrophoneViewModel)).Concat(new[] { microphone }).ToArray() });
+                    return microphone;
+                }
+
+                var microphone1 = Listed();
+                Assert.False(microphone1.IsEnabled);
+                microphone1.IsEnabled = true;
+                var microphone2 = Listed();
+                Assert.True(microphone2.IsEnabled);
+                microphone2.IsEnabled = false;
+                Assert.False(Listed().IsEnabled);
+                recorder.Dispose();
+                return Task.CompletedTask;
+            }));
+        }
+
+        /// <summary>
+        /// The recorder's session of the camera, initialised in its depth and colour mode. The bundle's mode is
+        /// stored as selecting it would, without the WPF preview channels selecting builds.
+        /// </summary>
+        static async Task WithSession(DeviceListViewModel devices, string modelName, Func<IVideoSource, RecordingSession3, Task> body)
+        {
+            var source = devices.AvailableCameras.Single(c => c.ModelName == modelName).Source;
             var video = new VideoSourceBundle(new[] { source }, ChannelConfiguration.GetPipelineFactory(), VideoRotation.None);
             typeof(VideoSourceBundle).GetField("_memorizedCompoundVideoMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                 .SetValue(video, new CompoundVideoMode(new[] { DepthAndColour(source) }));
@@ -253,7 +403,7 @@ namespace cymeRo.Tests.Recorder
             recorder.SetSourceBundle(new SourceBundleInfo(video, new GyroSourceManager(new cymeRo.Base.GyroSource.IGyroSource[0]), new SoundSourceSwitcher(new cymeRo.Base.SoundSource.ISoundSource[0])));
             try
             {
-                await body(source, recorder, new RecordStageViewModel(new RecorderSettings(), recorder, new BundleSourceController()));
+                await body(source, recorder);
             }
             finally
             {
@@ -270,8 +420,9 @@ namespace cymeRo.Tests.Recorder
         public void RecordingIntoAFolderThatCantBeWrittenGivesTheRecordersMessage()
         {
             string file = Path.GetTempFileName();
-            OnDispatcher(() => WithDeviceList(devices => WithRecordStage(devices, async (source, recorder, record) =>
+            OnDispatcher(() => WithDeviceList(devices => WithSession(devices, "ASUS Xtion 2", async (source, recorder) =>
             {
+                var record = new RecordStageViewModel(new RecorderSettings(), recorder, new BundleSourceController());
                 recorder.SetFrameSources(new[] { TrackingState.Initial });
                 record.DestinationFileName = Path.Combine(file, "sub", "x.rec");
                 var error = await Assert.ThrowsAsync<ApplicationException>(() => record.StartRecordingAsync(true, true));

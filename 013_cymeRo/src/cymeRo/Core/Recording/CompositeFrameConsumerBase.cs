@@ -115,6 +115,7 @@ namespace cymeRo.Core.Recording
 		private Action<Exception> _onConsumingException;
 		private bool _consumingExceptionRaised;
 		private event EventHandler _frameConsumed;
+		private event EventHandler _consumingEnded;
 
 		public void AddProcessedHandler(EventHandler handler)
 		{
@@ -124,6 +125,14 @@ namespace cymeRo.Core.Recording
 		public void RemoveProcessedHandler(EventHandler handler)
 		{
 			_frameConsumed -= handler;
+		}
+
+		/// <summary>
+		/// Raised once the working loop ends: stopped after the last queued frame, or failed.
+		/// </summary>
+		public void AddEndedHandler(EventHandler handler)
+		{
+			_consumingEnded += handler;
 		}
 
 		protected CompositeFrameConsumerBase(CompoundVideoMode storageVideoMode, IFrameConsumerHost compositeFrameConsumer, int maxNumberOfBufferedFrames)
@@ -206,6 +215,7 @@ namespace cymeRo.Core.Recording
 			finally
 			{
 				log.Information(EncryptedResourceLoader.GetString(382324432));
+				DelegateHelper.RaiseEventAsync(this, _consumingEnded);
 			}
 		}
 

@@ -32,7 +32,7 @@ namespace cymeRo.Core.Recording
 		{
 		}
 
-		public void AddStatusHandler(EventHandler handler) => AddProcessedHandler(handler);
+		public void AddStatusHandler(EventHandler handler) => AddEndedHandler(handler);
 
 		public TimeSpan Elapsed { get { return ((RecordingSession)host).Elapsed; } }
 

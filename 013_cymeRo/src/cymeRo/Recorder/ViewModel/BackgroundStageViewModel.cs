@@ -119,6 +119,10 @@ namespace cymeRo.Recorder.ViewModel
 
         private async Task EvaluateAsync()
         {
+            // Without chosen devices (no video mode) there is no background: refused with the
+            // message the record stage gives.
+            if (this.backgroundManager.GetBundleInfo()?.VideoMode == null)
+                throw new ApplicationException(EncryptedResourceLoader.GetString(382286258));
             await Task.Delay(TimeSpan.FromSeconds(this.EvaluationDelay));
             try
             {

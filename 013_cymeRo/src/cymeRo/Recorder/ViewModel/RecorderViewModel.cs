@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Serialization;
 using cymeRo.Recorder.Settings;
 using cymeRo.ViewModel;
+using cytaRia;
 using zalleLixDepthSensorCalibration;
 
 namespace cymeRo.Recorder.ViewModel
@@ -12,12 +15,14 @@ namespace cymeRo.Recorder.ViewModel
     /// <summary>
     /// The recorder module. Entering it starts a session with the devices chosen in the device
     /// list; it then goes through its stages: setup, background, record. Leaving it (not while
-    /// recording) stops the session.
+    /// recording) stops the session. Its settings are kept across runs: saved, when changed, as it
+    /// is left and as the program exits.
     /// </summary>
     internal sealed class RecorderViewModel : ModuleViewModelBase, IDisposable
     {
+        private static readonly TraceWriter trace = new TraceWriter(typeof(RecorderViewModel));
         private readonly DeviceListViewModel devices;
-        private readonly RecorderSettings settings = new RecorderSettings();
+        private readonly RecorderSettings settings = LoadSettings();
         private readonly RecorderSession recorderSession = new RecorderSession();
         private readonly RecordingSession3 recorderManager = new RecordingSession3();
         private readonly BundleSourceController backgroundManager = new BundleSourceController();
@@ -40,6 +45,61 @@ namespace cymeRo.Recorder.ViewModel
         {
             this.recorderSession.Dispose();
             this.recorderManager.Dispose();
+            this.SaveSettings();
+        }
+
+        /// <summary>
+        /// The settings' file, in the user's local application data, in the program's folder.
+        /// </summary>
+        internal static string SettingsFileName => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            ServiceLocator.GetRequiredService<IAppInfo>().GetProductName(), "RecorderSettings.xml");
+
+        /// <summary>
+        /// The settings saved last; the defaults when there are none or they can't be read.
+        /// </summary>
+        private static RecorderSettings LoadSettings()
+        {
+            try
+            {
+                using (var stream = File.OpenRead(SettingsFileName))
+                {
+                    var settings = (RecorderSettings)new XmlSerializer(typeof(RecorderSettings)).Deserialize(stream);
+                    settings.MarkAsNonModified();
+                    return settings;
+                }
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidOperationException)
+            {
+                trace.Information(ex, "No recorder settings read: the defaults are taken.");
+                return new RecorderSettings();
+            }
+        }
+
+        /// <summary>
+        /// Saves the settings if they changed. A device property whose value is an enumeration
+        /// member is kept as its number (the serializer knows no device's enumerations), which
+        /// applying the settings matches to the member again.
+        /// </summary>
+        private void SaveSettings()
+        {
+            if (!this.settings.IsModified)
+                return;
+            foreach (var property in this.settings.Cameras.SelectMany(c => c.Properties).Concat(this.settings.GyroDevices.SelectMany(g => g.Properties)))
+            {
+                if (property.Value is Enum)
+                    property.Value = Convert.ChangeType(property.Value, Enum.GetUnderlyingType(property.Value.GetType()));
+            }
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(SettingsFileName));
+                using (var stream = File.Create(SettingsFileName))
+                    new XmlSerializer(typeof(RecorderSettings)).Serialize(stream, this.settings);
+                this.settings.MarkAsNonModified();
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                trace.Warning(ex);
+            }
         }
 
         public override IEnumerable<string> ResourceNamesForRibbonTabs =>
@@ -177,6 +237,7 @@ namespace cymeRo.Recorder.ViewModel
             this.recorderManager.SetSourceBundle(null);
             this.backgroundManager.SetBundleInfo(null);
             await this.recorderSession.StopAsync();
+            this.SaveSettings();
         }
     }
 }

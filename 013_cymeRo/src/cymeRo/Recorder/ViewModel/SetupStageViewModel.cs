@@ -18,13 +18,16 @@ namespace cymeRo.Recorder.ViewModel
     /// orientation, their screens can be reordered, and their settings are kept in the recorder's
     /// settings (restored for a known device, saved when changed).
     /// </summary>
-    internal sealed class SetupStageViewModel : StageViewModelBase, ISettingsManagementHost<CameraViewModel, CameraSettings>
+    internal sealed class SetupStageViewModel : StageViewModelBase, ISettingsManagementHost<CameraViewModel, CameraSettings>,
+        ISettingsManagementHost<MicrophoneViewModel, SoundSettings>, ISettingsManagementHost<GyroDeviceViewModel, GyroDeviceSettings>
     {
         private readonly DeviceListViewModel devices;
         private readonly RecorderSettings settings;
         private readonly RecorderSession recorderSession;
         private readonly CameraSettingsManager cameraSettingsManager;
-        private readonly HashSet<CameraViewModel> knownCameras = new HashSet<CameraViewModel>();
+        private readonly MicrophoneSettingsManager microphoneSettingsManager;
+        private readonly GyroDeviceSettingsManager gyroDeviceSettingsManager;
+        private readonly HashSet<IDeviceViewModel> knownDevices = new HashSet<IDeviceViewModel>();
         private IEnumerable<GlobalPropertyViewModel> globalDeviceProperties = Array.Empty<GlobalPropertyViewModel>();
 
         public SetupStageViewModel(DeviceListViewModel devices, RecorderSettings settings, RecorderSession recorderSession)
@@ -33,31 +36,54 @@ namespace cymeRo.Recorder.ViewModel
             this.settings = settings;
             this.recorderSession = recorderSession;
             this.cameraSettingsManager = new CameraSettingsManager(this);
+            this.microphoneSettingsManager = new MicrophoneSettingsManager(this);
+            this.gyroDeviceSettingsManager = new GyroDeviceSettingsManager(this);
             this.devices.PropertyChanged += (sender, e) =>
             {
                 if (e.PropertyName == nameof(DeviceListViewModel.AvailableDevices))
-                    this.ManageNewCameras();
+                    this.ManageNewDevices();
             };
         }
 
         public DeviceListViewModel Devices => this.devices;
 
         /// <summary>
-        /// Cameras seen for the first time get the settings saved for them (all but their
-        /// properties); a camera not seen before gets its settings created.
+        /// Devices seen for the first time get the settings saved for them (all but their
+        /// properties); a device not seen before gets its settings created. The saved microphone
+        /// is chosen again. Devices no longer listed are no longer managed.
         /// </summary>
-        private void ManageNewCameras()
+        private void ManageNewDevices()
         {
-            foreach (var camera in this.devices.AvailableCameras.Where(c => this.knownCameras.Add(c)))
+            foreach (var device in this.knownDevices.Except(this.devices.AvailableDevices).ToArray())
+            {
+                this.knownDevices.Remove(device);
+                if (device is CameraViewModel camera)
+                    this.cameraSettingsManager.StopManagingCamera(camera);
+                else if (device is GyroDeviceViewModel gyro)
+                    this.gyroDeviceSettingsManager.StopManagingGyroDevice(gyro);
+                else if (device is MicrophoneViewModel microphone)
+                    this.microphoneSettingsManager.StopManagingMicrophone(microphone);
+            }
+            foreach (var camera in this.devices.AvailableCameras.Where(c => this.knownDevices.Add(c)))
             {
                 this.cameraSettingsManager.ApplyToCamera(camera, DeviceSettingsApplication.ExceptProperties);
                 this.cameraSettingsManager.StartManagingCamera(camera);
             }
+            foreach (var gyro in this.devices.AvailableGyroDevices.Where(g => this.knownDevices.Add(g)))
+            {
+                this.gyroDeviceSettingsManager.ApplyToGyroDevice(gyro, DeviceSettingsApplication.BeforeChangeMode);
+                this.gyroDeviceSettingsManager.StartManagingGyroDevice(gyro);
+            }
+            var microphones = this.devices.AvailableMicrophones.Where(m => this.knownDevices.Add(m)).ToArray();
+            this.microphoneSettingsManager.ApplyToMicrophones(microphones);
+            foreach (var microphone in microphones)
+                this.microphoneSettingsManager.StartManagingMicrophone(microphone);
         }
 
         /// <summary>
         /// The session streams: every chosen camera gets its screen and statistics, the video mode
-        /// is chosen (so the cameras start) and the cameras' saved properties are applied.
+        /// is chosen (so the cameras start) and the cameras' saved properties are applied, as are
+        /// the controllers' and the microphone's saved mode.
         /// </summary>
         public void OnSessionStarted()
         {
@@ -74,12 +100,16 @@ namespace cymeRo.Recorder.ViewModel
             var gyroBundle = this.recorderSession.GetGyroBundle();
             foreach (var gyro in this.devices.EnabledGyroDevices)
             {
+                this.gyroDeviceSettingsManager.ApplyToGyroDevice(gyro, DeviceSettingsApplication.AfterChangeMode);
                 var screen = gyroBundle.GetScreens().SingleOrDefault(s => gyroBundle.FindSourceForScreen(s) == gyro.Source);
                 if (screen == null)
                     continue;
                 screen.Tag = gyro;
                 gyro.Screen = new GyroScreenViewModel(screen);
             }
+            var soundMode = this.settings.Sound?.GetSoundMode();
+            if (soundMode != null)
+                this.recorderSession.GetSoundBundle().SetMode(soundMode);
             this.VideoScreens = videoBundle.GetScreens().Concat(gyroBundle.GetScreens()).ToArray();
             this.SelectedVideoMode = videoBundle.GetModes().FirstOrDefault(m => m.Equals(this.SavedVideoMode())) ?? videoBundle.GetCombinedMode();
             if (this.SelectedVideoMode != null)
@@ -90,7 +120,7 @@ namespace cymeRo.Recorder.ViewModel
                 .Distinct()
                 .Select(p => new GlobalPropertyViewModel(this.devices.EnabledCameras, p))
                 .ToArray();
-            this.OnPropertiesChanged(nameof(this.SupportedVideoModes), nameof(this.GlobalDeviceProperties), nameof(this.HasAnyGlobalDeviceProperties), nameof(this.CanDragVideoScreens));
+            this.OnPropertiesChanged(nameof(this.SupportedVideoModes), nameof(this.SelectedSoundMode), nameof(this.GlobalDeviceProperties), nameof(this.HasAnyGlobalDeviceProperties), nameof(this.CanDragVideoScreens));
         }
 
         public void OnSessionStopping()
@@ -160,7 +190,8 @@ namespace cymeRo.Recorder.ViewModel
         public IEnumerable<SoundMode> SoundModeList => this.SelectedMicrophone?.Source.SupportedModes ?? Enumerable.Empty<SoundMode>();
 
         /// <summary>
-        /// The microphone streams in the mode chosen (one it doesn't support leaves its mode).
+        /// The microphone streams in the mode chosen (one it doesn't support leaves its mode),
+        /// which is kept in the settings.
         /// </summary>
         public SoundMode SelectedSoundMode
         {
@@ -168,6 +199,7 @@ namespace cymeRo.Recorder.ViewModel
             set
             {
                 this.recorderSession.GetSoundBundle()?.SetMode(value);
+                this.MicrophoneSettings.SetSoundMode(this.SelectedSoundMode);
                 this.OnPropertyChanged(nameof(this.SelectedSoundMode));
             }
         }
@@ -226,5 +258,22 @@ namespace cymeRo.Recorder.ViewModel
         public void AccessManagedDevices(Action<IEnumerable<CameraViewModel>> action) => action(this.devices.AvailableCameras);
 
         public void AccessSettings(Action<ICollection<CameraSettings>> action) => action(this.settings.Cameras);
+
+        /// <summary>
+        /// The microphone's settings, made when first needed.
+        /// </summary>
+        private SoundSettings MicrophoneSettings => this.settings.Sound ?? (this.settings.Sound = new SoundSettings());
+
+        bool ISettingsManagementHost<MicrophoneViewModel, SoundSettings>.IsManagingDevice(MicrophoneViewModel device) => this.devices.AvailableMicrophones.Contains(device);
+
+        void ISettingsManagementHost<MicrophoneViewModel, SoundSettings>.AccessManagedDevices(Action<IEnumerable<MicrophoneViewModel>> action) => action(this.devices.AvailableMicrophones);
+
+        void ISettingsManagementHost<MicrophoneViewModel, SoundSettings>.AccessSettings(Action<ICollection<SoundSettings>> action) => action(new[] { this.MicrophoneSettings });
+
+        bool ISettingsManagementHost<GyroDeviceViewModel, GyroDeviceSettings>.IsManagingDevice(GyroDeviceViewModel device) => this.devices.AvailableGyroDevices.Contains(device);
+
+        void ISettingsManagementHost<GyroDeviceViewModel, GyroDeviceSettings>.AccessManagedDevices(Action<IEnumerable<GyroDeviceViewModel>> action) => action(this.devices.AvailableGyroDevices);
+
+        void ISettingsManagementHost<GyroDeviceViewModel, GyroDeviceSettings>.AccessSettings(Action<ICollection<GyroDeviceSettings>> action) => action(this.settings.GyroDevices);
     }
 }
