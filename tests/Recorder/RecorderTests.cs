@@ -193,7 +193,7 @@ namespace cymeRo.Tests.Recorder
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ImageFileTypes.Default.Extension);
             SimulatedKinect.Connected = true;
             using (cymeRo.Tests.Kinect.KinectSdkTests.SdkInstalled("v1.8"))
-                OnDispatcher(() => WithDeviceList(devices => WithSession(devices, "ModelNameForWindows", (source, recorder) => RecordWithBackground(source, recorder, file, "ModelNameForWindows"))));
+                OnDispatcher(() => WithDeviceList(devices => WithSession(devices, "Kinect for Windows", (source, recorder) => RecordWithBackground(source, recorder, file, "Kinect for Windows"))));
             Assert.Equal(new[] { 640 * 480 }, ReadBack(file).Distinct());
             File.Delete(file);
         }
