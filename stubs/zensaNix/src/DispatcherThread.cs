@@ -16,6 +16,13 @@ namespace zensaNix
     {
         private const string ObjName = "Dispatcher thread";
 
+        /// <summary>
+        /// Everything is queued at one priority: Mono's dispatcher marks its queues in one bit mask that its loop
+        /// clears without the lock of the queue posted to, so a post from another thread at a second priority can
+        /// be lost (an Invoke then waits forever).
+        /// </summary>
+        private const DispatcherPriority Priority = DispatcherPriority.Normal;
+
         private readonly Thread thread;
         private readonly object syncRoot = new object();
         private readonly ManualResetEvent dispatcherCreatedSignal = new ManualResetEvent(false);
@@ -48,9 +55,9 @@ namespace zensaNix
             lock (syncRoot)
             {
                 if (disposed) return;
-                // Dispose runs once under the lock. Ending the loop is queued at Send priority (Mono's
-                // WindowsBase has no BeginInvokeShutdown), after which the background thread exits.
-                dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() => frame.Continue = false));
+                // Dispose runs once under the lock. Ending the loop is queued (Mono's WindowsBase has no
+                // BeginInvokeShutdown), after which the background thread exits.
+                dispatcher.BeginInvoke(Priority, new Action(() => frame.Continue = false));
                 disposed = true;
             }
         }
@@ -71,7 +78,7 @@ namespace zensaNix
             Exception error = null;
             using (var done = new ManualResetEventSlim())
             {
-                dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
+                dispatcher.BeginInvoke(Priority, new Action(() =>
                 {
                     try { action(); }
                     catch (Exception ex) { error = ex; }
@@ -85,15 +92,16 @@ namespace zensaNix
 
         public void BeginInvoke(Action action)
         {
-            dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
+            dispatcher.BeginInvoke(Priority, action);
         }
 
         /// <summary>
-        /// The timer ticks on this thread. It starts enabled.
+        /// The timer ticks on this thread, at the one priority of its queue (see Priority) whatever the caller asks.
+        /// It starts enabled.
         /// </summary>
         public DispatcherTimer CreateTimer(TimeSpan interval, DispatcherPriority priority, EventHandler callback)
         {
-            return new DispatcherTimer(interval, priority, callback, dispatcher);
+            return new DispatcherTimer(interval, Priority, callback, dispatcher);
         }
 
         private void ThreadLoop()
