@@ -54,7 +54,7 @@ namespace cymeRo.Tests.Recorder
                     SynchronizationContext.SetSynchronizationContext(new DispatcherContext(thread));
                     task = body();
                 });
-                task.Wait(TimeSpan.FromMinutes(1));
+                Assert.True(task.Wait(TimeSpan.FromMinutes(1)));
                 task.GetAwaiter().GetResult();
             }
         }

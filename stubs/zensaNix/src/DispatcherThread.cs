@@ -16,6 +16,13 @@ namespace zensaNix
     {
         private const string ObjName = "Dispatcher thread";
 
+        /// <summary>
+        /// Every operation is queued at one priority: Mono's dispatcher marks a priority's queue as pending in bits
+        /// it updates under that queue's lock only, so an operation queued at one priority just as one of another
+        /// priority ends can be lost, never run.
+        /// </summary>
+        private const DispatcherPriority Priority = DispatcherPriority.Normal;
+
         private readonly Thread thread;
         private readonly object syncRoot = new object();
         private readonly ManualResetEvent dispatcherCreatedSignal = new ManualResetEvent(false);
@@ -48,9 +55,9 @@ namespace zensaNix
             lock (syncRoot)
             {
                 if (disposed) return;
-                // Dispose runs once under the lock. Ending the loop is queued at Send priority (Mono's
-                // WindowsBase has no BeginInvokeShutdown), after which the background thread exits.
-                dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() => frame.Continue = false));
+                // Dispose runs once under the lock. Ending the loop is queued as the thread's other work is
+                // (Mono's WindowsBase has no BeginInvokeShutdown), after which the background thread exits.
+                dispatcher.BeginInvoke(Priority, new Action(() => frame.Continue = false));
                 disposed = true;
             }
         }
@@ -71,7 +78,7 @@ namespace zensaNix
             Exception error = null;
             using (var done = new ManualResetEventSlim())
             {
-                dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
+                dispatcher.BeginInvoke(Priority, new Action(() =>
                 {
                     try { action(); }
                     catch (Exception ex) { error = ex; }
@@ -85,7 +92,7 @@ namespace zensaNix
 
         public void BeginInvoke(Action action)
         {
-            dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
+            dispatcher.BeginInvoke(Priority, action);
         }
 
         /// <summary>
