@@ -202,7 +202,9 @@ namespace cymeRo.Tests.Kinect
             source.StopStreaming();
             Assert.Equal(VideoSourceStatus.Initialized, source.Status);
             source.Deinit();
-            Assert.Equal(VideoSourceStatus.Ready, source.Status);
+            // Kinect v2's Deinit closes and reopens the sensor, whose availability changes are told later on the
+            // SDK's thread: one told while it was closed may turn the source to Error till the next one comes.
+            WaitFor(() => source.Status == VideoSourceStatus.Ready);
             return (depth, colour, firstPixels);
         }
 

@@ -4,6 +4,8 @@
 namespace zensaNix
 {
     using System;
+    using System.Collections.Generic;
+    using System.Linq;
     using System.Runtime.ExceptionServices;
     using System.Threading;
     using System.Windows.Threading;
@@ -19,6 +21,7 @@ namespace zensaNix
         private readonly Thread thread;
         private readonly object syncRoot = new object();
         private readonly ManualResetEvent dispatcherCreatedSignal = new ManualResetEvent(false);
+        private readonly SortedDictionary<DispatcherPriority, Queue<Action>> waiting = new SortedDictionary<DispatcherPriority, Queue<Action>>();
 
         private Dispatcher dispatcher;
         private DispatcherFrame frame;
@@ -50,7 +53,7 @@ namespace zensaNix
                 if (disposed) return;
                 // Dispose runs once under the lock. Ending the loop is queued at Send priority (Mono's
                 // WindowsBase has no BeginInvokeShutdown), after which the background thread exits.
-                dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() => frame.Continue = false));
+                Queue(DispatcherPriority.Send, () => frame.Continue = false);
                 disposed = true;
             }
         }
@@ -71,12 +74,12 @@ namespace zensaNix
             Exception error = null;
             using (var done = new ManualResetEventSlim())
             {
-                dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
+                Queue(DispatcherPriority.Send, () =>
                 {
                     try { action(); }
                     catch (Exception ex) { error = ex; }
                     finally { done.Set(); }
-                }));
+                });
                 done.Wait();
             }
             if (error != null)
@@ -85,7 +88,7 @@ namespace zensaNix
 
         public void BeginInvoke(Action action)
         {
-            dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
+            Queue(DispatcherPriority.Normal, action);
         }
 
         /// <summary>
@@ -93,7 +96,31 @@ namespace zensaNix
         /// </summary>
         public DispatcherTimer CreateTimer(TimeSpan interval, DispatcherPriority priority, EventHandler callback)
         {
-            return new DispatcherTimer(interval, priority, callback, dispatcher);
+            return new DispatcherTimer(interval, DispatcherPriority.Send, (s, e) => Queue(priority, () => callback(s, e)), dispatcher);
+        }
+
+        /// <summary>
+        /// Mono's dispatcher marks the priorities that have work in one field, set and cleared under each priority's
+        /// own lock, so work queued at one priority while its loop empties another can be left unrun for good. So all
+        /// goes to it at one priority, and each turn runs the first of the highest priority waiting here.
+        /// </summary>
+        private void Queue(DispatcherPriority priority, Action action)
+        {
+            lock (waiting)
+            {
+                if (!waiting.TryGetValue(priority, out Queue<Action> queue))
+                    waiting.Add(priority, queue = new Queue<Action>());
+                queue.Enqueue(action);
+            }
+            dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(RunNext));
+        }
+
+        private void RunNext()
+        {
+            Action action;
+            lock (waiting)
+                action = waiting.Values.Last(queue => queue.Count > 0).Dequeue();
+            action();
         }
 
         private void ThreadLoop()
