@@ -4,6 +4,8 @@
 namespace zensaNix
 {
     using System;
+    using System.Collections.Generic;
+    using System.Linq;
     using System.Runtime.ExceptionServices;
     using System.Threading;
     using System.Windows.Threading;
@@ -16,16 +18,10 @@ namespace zensaNix
     {
         private const string ObjName = "Dispatcher thread";
 
-        /// <summary>
-        /// Everything is queued at one priority: Mono's dispatcher marks its queues in one bit mask that its loop
-        /// clears without the lock of the queue posted to, so a post from another thread at a second priority can
-        /// be lost (an Invoke then waits forever).
-        /// </summary>
-        private const DispatcherPriority Priority = DispatcherPriority.Normal;
-
         private readonly Thread thread;
         private readonly object syncRoot = new object();
         private readonly ManualResetEvent dispatcherCreatedSignal = new ManualResetEvent(false);
+        private readonly SortedDictionary<DispatcherPriority, Queue<Action>> waiting = new SortedDictionary<DispatcherPriority, Queue<Action>>();
 
         private Dispatcher dispatcher;
         private DispatcherFrame frame;
@@ -55,9 +51,9 @@ namespace zensaNix
             lock (syncRoot)
             {
                 if (disposed) return;
-                // Dispose runs once under the lock. Ending the loop is queued (Mono's WindowsBase has no
-                // BeginInvokeShutdown), after which the background thread exits.
-                dispatcher.BeginInvoke(Priority, new Action(() => frame.Continue = false));
+                // Dispose runs once under the lock. Ending the loop is queued at Send priority (Mono's
+                // WindowsBase has no BeginInvokeShutdown), after which the background thread exits.
+                Queue(DispatcherPriority.Send, () => frame.Continue = false);
                 disposed = true;
             }
         }
@@ -78,12 +74,12 @@ namespace zensaNix
             Exception error = null;
             using (var done = new ManualResetEventSlim())
             {
-                dispatcher.BeginInvoke(Priority, new Action(() =>
+                Queue(DispatcherPriority.Send, () =>
                 {
                     try { action(); }
                     catch (Exception ex) { error = ex; }
                     finally { done.Set(); }
-                }));
+                });
                 done.Wait();
             }
             if (error != null)
@@ -92,16 +88,39 @@ namespace zensaNix
 
         public void BeginInvoke(Action action)
         {
-            dispatcher.BeginInvoke(Priority, action);
+            Queue(DispatcherPriority.Normal, action);
         }
 
         /// <summary>
-        /// The timer ticks on this thread, at the one priority of its queue (see Priority) whatever the caller asks.
-        /// It starts enabled.
+        /// The timer ticks on this thread. It starts enabled.
         /// </summary>
         public DispatcherTimer CreateTimer(TimeSpan interval, DispatcherPriority priority, EventHandler callback)
         {
-            return new DispatcherTimer(interval, Priority, callback, dispatcher);
+            return new DispatcherTimer(interval, DispatcherPriority.Send, (s, e) => Queue(priority, () => callback(s, e)), dispatcher);
+        }
+
+        /// <summary>
+        /// Mono's dispatcher marks the priorities that have work in one field, set and cleared under each priority's
+        /// own lock, so work queued at one priority while its loop empties another can be left unrun for good. So all
+        /// goes to it at one priority, and each turn runs the first of the highest priority waiting here.
+        /// </summary>
+        private void Queue(DispatcherPriority priority, Action action)
+        {
+            lock (waiting)
+            {
+                if (!waiting.TryGetValue(priority, out Queue<Action> queue))
+                    waiting.Add(priority, queue = new Queue<Action>());
+                queue.Enqueue(action);
+            }
+            dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(RunNext));
+        }
+
+        private void RunNext()
+        {
+            Action action;
+            lock (waiting)
+                action = waiting.Values.Last(queue => queue.Count > 0).Dequeue();
+            action();
         }
 
         private void ThreadLoop()
