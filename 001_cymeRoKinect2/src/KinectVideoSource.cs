@@ -474,6 +474,7 @@ namespace cymeRo.Kinect2
             long timeMilliseconds = 0;
             long? frameNumber = null;
             K2SkeletonFrame skeletonFrame = null;
+            byte[] frameData = null;
 
             lock (depthSyncObj)
             {
@@ -517,16 +518,7 @@ namespace cymeRo.Kinect2
                     resolution.Height = depthFrame.FrameDescription.Height;
                     format = VideoFormat.Depth;
                     depthFrame.CopyFrameDataToIntPtr(sensorDepthBuffer, (uint) depthBuffer.Length);
-                }
-            }
 
-            // Flipping and raising run off the SDK callback thread. The same lock is held, so the
-            // next frame cannot overwrite sensorDepthBuffer while it is still being mirrored or
-            // read by subscribers.
-            Task.Run(() =>
-            {
-                lock (depthSyncObj)
-                {
                     unsafe
                     {
                         ImageTransformations.FlipHorizontalRgbOrBgr(
@@ -537,9 +529,19 @@ namespace cymeRo.Kinect2
                             bytesPerPixel: 2);
                     }
 
-                    // depthBuffer is reused for every frame. Subscribers must copy its contents
+                    frameData = (byte[])depthBuffer.Clone();
+                }
+            }
+
+            // Raising runs off the SDK callback thread. The frame is mirrored under the lock into
+            // its own array, so the next frame cannot overwrite it while subscribers read it.
+            Task.Run(() =>
+            {
+                lock (depthSyncObj)
+                {
+                    // Each frame gets its own array. Subscribers must copy its contents
                     // during the call if they want to keep them.
-                    RaiseFrameReadyEvent(handler, depthBuffer, resolution, format, timeMilliseconds, frameNumber);
+                    RaiseFrameReadyEvent(handler, frameData, resolution, format, timeMilliseconds, frameNumber);
                     // The skeleton frame is raised together with its depth frame, so the two
                     // events arrive in order.
                     RaiseSkeletonDataReadyEvent(skeletonFrame);
@@ -630,48 +632,50 @@ namespace cymeRo.Kinect2
                     colorFrame.CopyRawFrameDataToIntPtr(sensorColorBuffer, (uint)sensorColorBufferSize);
                 }
                 
-                // As with depth, work leaves the SDK thread while colorSyncObj is held, which
-                // keeps the unmanaged colour buffer stable until the event returns.
+                // The half-size path first shrinks the frame into colorBuffer2 and then
+                // mirrors it into colorBuffer. The resolution is halved in between, so the
+                // flip and the event use the output size.
+                if (needDownsample)
+                {
+                    unsafe
+                    {
+                        ImageConverters.DownsampleYuyv(
+                            sensorColorBuffer,
+                            resolution.Width, // do not separate this argument out
+                            resolution.Height, // do not separate this argument out
+                            colorBuffer2);
+
+                        resolution.Width /= 2;
+                        resolution.Height /= 2;
+
+                        ImageTransformations.FlipHorizontalYuyv(
+                            colorBuffer2,
+                            colorBuffer,
+                            resolution.Width, // do not put it into parameter list directly
+                            resolution.Height); // do not put it into parameter list directly
+                    }
+                }
+                else
+                {
+                    unsafe
+                    {
+                        ImageTransformations.FlipHorizontalYuyv(
+                            sensorColorBuffer,
+                            colorBuffer,
+                            resolution.Width,
+                            resolution.Height);
+                    }
+                }
+
+                byte[] frameData = (byte[])colorBuffer.Clone();
+
+                // As with depth, raising leaves the SDK thread with a copy made while
+                // colorSyncObj is held, so later frames do not change it.
                 Task.Run(() =>
                 {
                     lock (colorSyncObj)
                     {
-                        // The half-size path first shrinks the frame into colorBuffer2 and then
-                        // mirrors it into colorBuffer. The resolution is halved in between, so the
-                        // flip and the event use the output size.
-                        if (needDownsample)
-                        {
-                            unsafe
-                            {
-                                ImageConverters.DownsampleYuyv(
-                                    sensorColorBuffer,
-                                    resolution.Width, // do not separate this argument out
-                                    resolution.Height, // do not separate this argument out
-                                    colorBuffer2);
-
-                                resolution.Width /= 2;
-                                resolution.Height /= 2;
-
-                                ImageTransformations.FlipHorizontalYuyv(
-                                    colorBuffer2,
-                                    colorBuffer,
-                                    resolution.Width, // do not put it into parameter list directly
-                                    resolution.Height); // do not put it into parameter list directly
-                            }
-                        }
-                        else
-                        {
-                            unsafe
-                            {
-                                ImageTransformations.FlipHorizontalYuyv(
-                                    sensorColorBuffer,
-                                    colorBuffer,
-                                    resolution.Width,
-                                    resolution.Height);
-                            }
-                        }
-
-                        RaiseFrameReadyEvent(handler, colorBuffer, resolution, format, timeMilliseconds, frameNumber);
+                        RaiseFrameReadyEvent(handler, frameData, resolution, format, timeMilliseconds, frameNumber);
                     }
                 });
             }
