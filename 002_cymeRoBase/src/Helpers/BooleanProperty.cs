@@ -43,9 +43,10 @@ namespace cymeRo.Base.Helpers
 		public override string FormatValue(object value)
 		{
 			bool typedValue;
-			TryCastValue(value, out typedValue);
-			// Returns the value's own text, not the converted bool.
-			return value.ToString();
+			// Returns the text of the converted bool; a value that cannot be converted keeps its own text.
+			if (!TryCastValue(value, out typedValue))
+				return value.ToString();
+			return typedValue.ToString();
 		}
 	}
 }
