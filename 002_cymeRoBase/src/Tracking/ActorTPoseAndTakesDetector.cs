@@ -221,6 +221,8 @@ namespace cymeRo.Base.Tracking
                     minIndexForMaxTPoses = minIndex;
                 }
 
+                minIndex = -1;
+                minValue = Double.MaxValue;
                 tPoseCandidateCount = 0;
                 notTPoseCandidate++;
 
