@@ -101,6 +101,9 @@ namespace cymeRo.Base.VideoSource.Helpers
 				return;
 			}
 
+			if (toAccumulate <= 0)
+				return;
+
 			// The array is pinned so that AppendFrame can read it through a pointer. The frame
 			// must hold at least pixelCount shorts.
 			var handle = GCHandle.Alloc(args.DataOrNull, GCHandleType.Pinned);
@@ -108,7 +111,7 @@ namespace cymeRo.Base.VideoSource.Helpers
 			handle.Free();
 
 			// Frames arriving after the count is reached, before the handlers are removed, are
-			// still summed but no longer counted.
+			// neither summed nor counted.
 			if (toAccumulate > 0)
 			{
 				--toAccumulate;
