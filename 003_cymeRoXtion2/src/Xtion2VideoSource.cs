@@ -127,8 +127,8 @@ namespace cymeRo.Xtion2
             try
             {
                 // This runs every time it is called, including when the device already exists, so
-                // colorStream is replaced with a new stream each call.
-                colorStream = device.CreateVideoStream(Device.SensorType.Color);
+                // an existing colorStream is kept and a new one is created only when none is held.
+                colorStream = colorStream ?? device.CreateVideoStream(Device.SensorType.Color);
                 if (colorStream.IsValid == false)
                 {
                     colorStream = null;
