@@ -74,11 +74,11 @@ namespace ellaZa.Migration
             {
                 case BayerPattern.BGGR:
                     // Offsets of the four cells in a 2x2 block of the destination. For RGGB the
-                    // columns are swapped, so the same component lands one column over. With width
-                    // 640, BGGR gives {0, 1, 640, 641}.
+                    // rows and columns are swapped, so the same component lands one row and one
+                    // column over. With width 640, BGGR gives {0, 1, 640, 641}.
                     return new[] { 0, 1, destWidth, destWidth + 1 };
                 case BayerPattern.RGGB:
-                    return new[] { 1, 0, destWidth + 1, destWidth };
+                    return new[] { destWidth + 1, destWidth, 1, 0 };
                 default:
                     throw new System.ArgumentOutOfRangeException("pattern");
             }
