@@ -55,7 +55,7 @@ namespace ellaZa.Migration
                 for (int x = 0; x < width; x++)
                 {
                     ushort rawDistance = BitConverter.ToUInt16(frameData, (y * Stride) + x * sizeof(ushort));
-                    ushort distance = distanceValues[rawDistance];
+                    ushort distance = rawDistance < MAX_RAW_DEPTH ? distanceValues[rawDistance] : (ushort)0;
                     byte[] temp = BitConverter.GetBytes(distance);
                     // Destination rows are packed with no padding: width * 2 bytes each, whatever
                     // the source Stride is.
