@@ -98,7 +98,7 @@ namespace ellaZa.Migration
             Encoder = CreateEncoder(background);
             // The output buffer is as large as the extracted item, so an encoded item is assumed
             // never to be larger than its raw input.
-            encoded = new byte[extracted.Length];
+            encoded = encoded ?? new byte[extracted.Length];
         }
 
         protected abstract IImageLikeItemEncoder CreateEncoder(BackgroundData background);
