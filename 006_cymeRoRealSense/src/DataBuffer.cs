@@ -38,16 +38,16 @@ namespace cymeRo.RealSense {
       }
     }
     public void FillFrom(PXCMImage.ImageData imageData) {
-      // The pitch is given in bytes; dividing by the pixel size turns it into pixels per row. For
-      // example, 1280 bytes at 2 bytes per pixel is 640.
-      var pitch = imageData.pitches[0]/BytesPerPixel;
+      // The pitch is given in bytes and is kept in bytes, since a padded row need not hold a whole
+      // number of pixels.
+      var pitch = imageData.pitches[0];
       // When rows carry no padding, the source bytes are already packed and can be copied straight
       // across.
-      if(pitch==Resolution.Width) {
+      if(pitch==Resolution.Width*BytesPerPixel) {
         imageData.ToByteArray(0, data);
         return;
       }
-      var intermediateLength = pitch*Resolution.Height*BytesPerPixel;
+      var intermediateLength = pitch*Resolution.Height;
       // The scratch buffer is reused across frames and is only reallocated when the padded size
       // changes.
       if(intermediateBuffer==null||intermediateBuffer.Length!=intermediateLength) {
@@ -55,7 +55,7 @@ namespace cymeRo.RealSense {
       }
       imageData.ToByteArray(0, intermediateBuffer);
       int sourceIndex = 0, targetIndex = 0;
-      var sourceLineLength = pitch*BytesPerPixel;
+      var sourceLineLength = pitch;
       var targetLineLength = Resolution.Width*BytesPerPixel;
       for(int lineNumber = 0; lineNumber<Resolution.Height; ++lineNumber) {
         // Copies only the visible width of each row and drops the padding at its end.
