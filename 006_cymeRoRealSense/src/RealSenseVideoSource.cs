@@ -510,6 +510,9 @@ namespace cymeRo.RealSense
                             // StopStreamingThread aborts the thread after 2000 ms.
                             status = senseManager.AcquireFrame(false, 1000);
 
+                            if (status == pxcmStatus.PXCM_STATUS_EXEC_TIMEOUT)
+                                continue;
+
                             if (status.IsError())
                             {
                                 trace.Error("AcquireFrame returns " + status);
