@@ -31,26 +31,30 @@ namespace cymeRo.KinectSdk {
       trace.Information("Wait for dispatcher creation - DONE");
     }
     public void Dispose() {
+      Dispatcher dispatcher;
+      Thread thread;
       lock (syncRoot) {
         trace.Information("Disposing");
-        if(dispatcher != null) {
-          trace.Information("dispatcher.InvokeShutdown()...");
-          // InvokeShutdown makes Dispatcher.Run return, letting the thread end, so it must come
-          // before the Join below or Join would never return.
-          dispatcher.InvokeShutdown();
-          dispatcher = null;
-          trace.Information("dispatcher.InvokeShutdown() - DONE");
-        }
-        if(thread != null) {
-          if(thread.ThreadState != ThreadState.Unstarted) {
-            trace.Information("thread.Join()...");
-            thread.Join();
-            trace.Information("thread.Join() - DONE");
-          }
-          thread = null;
-        }
-        trace.Information("Disposed");
+        dispatcher = this.dispatcher;
+        this.dispatcher = null;
+        thread = this.thread;
+        this.thread = null;
       }
+      if(dispatcher != null) {
+        trace.Information("dispatcher.InvokeShutdown()...");
+        // InvokeShutdown makes Dispatcher.Run return, letting the thread end, so it must come
+        // before the Join below or Join would never return.
+        dispatcher.InvokeShutdown();
+        trace.Information("dispatcher.InvokeShutdown() - DONE");
+      }
+      if(thread != null) {
+        if(thread.ThreadState != ThreadState.Unstarted) {
+          trace.Information("thread.Join()...");
+          thread.Join();
+          trace.Information("thread.Join() - DONE");
+        }
+      }
+      trace.Information("Disposed");
     }
     public bool IsDisposed {
       get {
