@@ -75,9 +75,8 @@ namespace cymeRo.KinectSdk
         foreach (var videoSource in sensorToSourceMap.Values) videoSource.Dispose();
         sensorToSourceMap.Clear();
 
-        // The handler is removed a second time; removing a handler that is not attached has no
-        // effect.
-        KinectSensor.KinectSensors.StatusChanged -= OnStatusChanged;
+        // The owned dispatcher thread is released once no source uses it.
+        dispatcherThread.Dispose();
 
         trace.Information("Disposed");
 
