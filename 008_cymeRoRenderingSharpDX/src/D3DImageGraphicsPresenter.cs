@@ -166,7 +166,15 @@ namespace cymeRo.Rendering.SharpDX
         /// </summary>
         private void RecreateRenderChain()
         {
-            this.prevRenderChain = this.renderChain;
+            if (this.prevRenderChain != null)
+            {
+                // The pending chain was never attached to the image, so it can be released at once.
+                this.RemoveAndDispose(ref this.renderChain);
+            }
+            else
+            {
+                this.prevRenderChain = this.renderChain;
+            }
 
             this.renderChain = this.ToDispose(new RenderChain(this.GraphicsDevice, this.Description));
             // On first creation there is nothing on screen, so the surface is attached at once.
