@@ -309,13 +309,13 @@ namespace cymeRo.Rendering.SharpDX
             }
             else
             {
-                // Subscription posted to the dispatcher happens later; the lambda reads the image
-                // field at run time, not the one current now.
-                this.image.Dispatcher.BeginInvoke((Action)(() =>
+                // Subscription posted to the dispatcher happens later, on the image current now.
+                var newImage = this.image;
+                newImage.Dispatcher.BeginInvoke((Action)(() =>
                     {
                         lock (this.sync)
                         {
-                            this.image.IsFrontBufferAvailableChanged += this.image_IsFrontBufferAvailableChanged;
+                            newImage.IsFrontBufferAvailableChanged += this.image_IsFrontBufferAvailableChanged;
                         }
                     }));
             }
@@ -334,11 +334,12 @@ namespace cymeRo.Rendering.SharpDX
             }
             else
             {
-                this.image.Dispatcher.BeginInvoke((Action)(() =>
+                var oldImage = this.image;
+                oldImage.Dispatcher.BeginInvoke((Action)(() =>
                     {
                         lock (this.sync)
                         {
-                            this.image.IsFrontBufferAvailableChanged -= this.image_IsFrontBufferAvailableChanged;
+                            oldImage.IsFrontBufferAvailableChanged -= this.image_IsFrontBufferAvailableChanged;
                         }
                     }));
             }
