@@ -595,6 +595,7 @@ namespace cymeRo.Xtion
             catch (Exception ex)
             {
                 this.trace.Warning(ex, "Exception in capture thread.");
+                this.statusAndError.SetError(ex);
             }
 
             this.trace.Information("Stopped capture thread.");
