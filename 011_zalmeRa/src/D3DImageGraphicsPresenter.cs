@@ -184,7 +184,10 @@ namespace zalmeRa
 		{
 			// Only the first chain is bound here; later chains are bound in Present after a
 			// finished frame, and the previous chain stays alive until then.
-			prevRenderChain = renderChain;
+			if (prevRenderChain == null)
+				prevRenderChain = renderChain;
+			else
+				RemoveAndDispose(ref renderChain);
 			renderChain = ToDispose(new RenderChain(GraphicsDevice, Description));
 
 			if (prevRenderChain == null)
