@@ -356,7 +356,7 @@ namespace zalmeRa
 					{
 						i.Unlock();
 					}
-				});
+				}, true);
 		}
 
 		/// <summary>
