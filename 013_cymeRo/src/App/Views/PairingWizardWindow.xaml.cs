@@ -44,6 +44,7 @@ namespace App.Views
          // Closing the window, including by the wizard's own Cancel event, also runs the cancel
          // command.
          ViewModel?.CancelCommand.Execute(null);
+         base.OnClosed(e);
       }
    }
 }
