@@ -40,7 +40,7 @@ namespace App.Views
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
-            rotationTimer.Dispose();
+            rotationTimer.eal();
         }
 
         private void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
