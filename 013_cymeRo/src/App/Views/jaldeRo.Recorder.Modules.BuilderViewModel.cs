@@ -269,11 +269,11 @@ namespace App.Views
                     _videoReader.iks(sourceItems.Select(x => x.SourceIndex).ToArray());
                     sourceItems.ForEach(AssignSourceIndex);
                     OnVideosChanged();
-                }
 
-                void AssignSourceIndex(VideoItem video)
-                {
-                    video.SourceIndex = sourceItems.IndexOf(video);
+                    void AssignSourceIndex(VideoItem video)
+                    {
+                        video.SourceIndex = sourceItems.IndexOf(video);
+                    }
                 }
             }
         }
@@ -721,8 +721,8 @@ namespace App.Views
                 options.MainIcon = VistaTaskDialogIcon.Warning;
             var result = dialogService.__n2c65b2894f8bb2495035ac18(options).CustomButtonResult;
             // Only a custom-button result of 1, the button carrying discardButtonText, returns
-            // false. Every other outcome returns true.
-            return result != 1;
+            // true. Every other outcome returns false.
+            return result == 1;
         }
 
         private void UpdateInterval()
