@@ -255,6 +255,7 @@ sealed class EvaluationViewModel : ViewModelBase, IDisposable
         }
 
         _saveToFileCommand.InvalidateCanExecute();
+        _evaluateVideoCommand.InvalidateCanExecute();
     }
 
     private CodecFactory PrepareBackgroundCache()
@@ -557,6 +558,6 @@ sealed class EvaluationViewModel : ViewModelBase, IDisposable
 
     private bool CanEvaluateVideoExecute()
     {
-        return Video != null;
+        return Video != null && Display != null;
     }
 }
