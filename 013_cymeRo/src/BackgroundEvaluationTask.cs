@@ -408,6 +408,7 @@ internal sealed class BackgroundEvaluationTask : ProgressTaskBase, IDisposable
 			_inputFile = null;
 		}
 		_outputStream = null;
+		bool outputCreated = _outputFile != null;
 		if (_outputFile != null)
 		{
 			_outputFile.Dispose();
@@ -415,7 +416,7 @@ internal sealed class BackgroundEvaluationTask : ProgressTaskBase, IDisposable
 		}
 		// Only a failed run deletes its output; on success the file is kept or was already
 		// renamed.
-		if ( Status == TaskStatus.Error )
+		if ( Status == TaskStatus.Error && outputCreated )
 		{
 			try
 			{
