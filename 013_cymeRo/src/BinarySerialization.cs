@@ -88,13 +88,20 @@ internal static class BinarySerialization
         EnsureAvailable(reader, message.GetImageWidth());
         message.SetSubchannels(new CaptureConfiguration[message.GetImageWidth()]);
         reader.Read(message.GetSubchannels());
-        // Overlays are read only when HasColor is set; otherwise the written overlay count is left
-        // unread.
+        // Overlays are kept only when HasColor is set; otherwise the written overlays are read and
+        // discarded.
         if (message.HasColor)
         {
             EnsureAvailable(reader, message.GetImageWidth());
             message.SetOverlays(new CalibrationState[message.GetImageWidth()]);
             reader.Read(message.GetOverlays());
+        }
+        else
+        {
+            for (int i = reader.ReadInt32(); i > default(int); --i)
+            {
+                reader.Read(new CalibrationState());
+            }
         }
         // An address that fails to parse, or a port of 0 or less, gives a null endpoint rather
         // than an exception.
