@@ -30,9 +30,9 @@ internal static class VideoSourceExtensions
     /// </summary>
     public static void DetachFromSource(this IVideoSource _)
     {
-        // Only depth-sensor wrappers are detached here; a plain forwarding wrapper passes the
-        // check and returns without unsubscribing, so it keeps its handlers on the wrapped source.
-        if (_ is not ForwardingDepthSensor @this)
+        // Any forwarding wrapper, depth-aware or plain, is detached here; other sources are left
+        // untouched.
+        if (_ is not ForwardingVideoSource @this)
             return;
 
         @this.DetachEvents();
