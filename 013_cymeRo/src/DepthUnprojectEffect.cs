@@ -66,7 +66,7 @@ sealed class DepthUnprojectEffect : DisposableComponent
             calibrationBuffers[i] = SharpDXFactory.CreateImmutableBuffer(disposeCollector, effect.GraphicsDevice, rotatedData, 4);
         }
 
-        outputTexture = SharpDXFactory.AllocTexture2D(disposeCollector, device, resolution.Width, resolution.Height, TextureFormat, TextureFlags.ShaderResource | TextureFlags.UnorderedAccess, 1, SharpDX.Direct3D11.ResourceUsage.Dynamic);
+        outputTexture = SharpDXFactory.AllocTexture2D(disposeCollector, device, resolution.Width, resolution.Height, TextureFormat, TextureFlags.ShaderResource | TextureFlags.UnorderedAccess, 1, SharpDX.Direct3D11.ResourceUsage.Default);
         ToDispose(outputTexture);
         effect.Parameters[EncryptedResourceLoader.GetString(382285689)].SetResource(outputTexture);
 
@@ -123,8 +123,8 @@ sealed class DepthUnprojectEffect : DisposableComponent
     {
         IDepthToCameraSpaceTable table = calibrations[index].GetCameraSpaceTable();
 
-        // A table of another size is ignored and the previously bound map stays in use.
-        if (table != null && (table.Width != resolution.Width || table.Height != resolution.Height))
+        // A missing table or one of another size is ignored and the previously bound map stays in use.
+        if (table == null || (table.Width != resolution.Width || table.Height != resolution.Height))
             return;
 
         // Rebuilds only when the table object changes or no texture exists yet, so repeated calls
