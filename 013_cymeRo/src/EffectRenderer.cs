@@ -106,13 +106,15 @@ abstract class EffectRenderer : DisposableComponent
 
   protected void RenderTo(Texture2DBase src, RenderTarget2D dstRT, Rectangle dstRect, Rectangle srcRectPix)
   {
-    // Replaces the stored renderTargetViews with dstRT, so later Render or Clear calls act on
-    // dstRT and no longer on renderTarget.
+    // Binds dstRT for this draw only; the stored renderTargetViews are restored afterwards, so
+    // later Render or Clear calls still act on renderTarget.
+    var savedViews = this.renderTargetViews;
     this.BindRenderTargets(new RenderTargetView[] { dstRT });
 
     fullScreenQuad.Draw(this.effect, src.Width, src.Height, dstRect, srcRectPix);
 
     this.OnRendered();
+    this.renderTargetViews = savedViews;
   }
   //
   // clear all render targets
@@ -132,7 +134,7 @@ abstract class EffectRenderer : DisposableComponent
   protected virtual void BindRenderTargets() => this.BindRenderTargets(renderTargetViews);
   /// <summary>
   /// Stores the array it is given, so the views that Clear later acts on are whatever was bound
-  /// most recently.
+  /// most recently outside RenderTo.
   /// </summary>
   protected virtual void BindRenderTargets(RenderTargetView[] rts)
   {
