@@ -370,7 +370,7 @@ sealed partial class EllipseDetector
 
         byte[] norm = new byte[count.Length];
         for (int i = 0; i < norm.Length; i++)
-            norm[i] = (byte)Math.Min(255, (count[i] * 255) / filt.Length);
+            norm[i] = (byte)Math.Min(255L, ((long)count[i] * 255) / filt.Length);
 
         for (int i = 0; i < filt.Length; i++)
             filt[i] = norm[filt[i]];
@@ -864,7 +864,7 @@ sealed partial class EllipseDetector
                 // The second minimum must be more than a quarter of the histogram (45 degrees)
                 // from the first, measured both ways round the circle, so the two line directions
                 // are clearly different.
-                if (Math.Abs(first - i) > quarter && Math.Abs(first - histogram.Length + i) > quarter && histogram[i] < secondValue) {
+                if (Math.Abs(first - i) > quarter && histogram.Length - Math.Abs(first - i) > quarter && histogram[i] < secondValue) {
                     secondValue = histogram[i];
                     second = i;
                 }
