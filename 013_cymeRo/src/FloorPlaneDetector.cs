@@ -15,11 +15,11 @@ sealed class FloorPlaneDetector
 
 	public FloorPointResult ProcessDepthFrame(PixelBufferPair matData, out Plane chessboardPlane)
 	{
-		// An empty or missing frame yields an empty plane yet still reports Ok.
+		// An empty or missing frame yields an empty plane and reports too few floor points.
 		if (matData.primary == null || matData.primary.Length == 0)
 		{
 			chessboardPlane = new Plane();
-			return FloorPointResult.Ok;
+			return FloorPointResult.NotEnoughFloorPoints;
 		}
 
 		// Sized from the unrotated dimensions; BlockCopy counts bytes, so the source must not
