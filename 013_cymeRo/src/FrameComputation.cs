@@ -161,7 +161,7 @@ internal sealed class FrameComputation : ViewModelBase, IDisposable, IProgressRe
             // A group whose samples are all valid gets thresholds computed for its missing
             // detectors; any other group with a missing detector is queued for loading from its
             // file.
-            if (LuminanceHelper.AreAllValid(channelSamples[group], sampleFrameCounts[group])) {
+            if (LuminanceHelper.AreAllValid(channelSamples[group], sampleFrameCounts[detectorIndex])) {
                 List<FlashDetector> groupDetectors = new List<FlashDetector>();
                 for (int i = 0; i < channelSamples[group].Count; i++) {
                     // detectorIndex runs across all groups, so detectors must list one entry per
