@@ -818,15 +818,18 @@ internal sealed class FramePlayer : IDisposable
         {
             for (var attempt = 0; attempt < 100; attempt++)
             {
-                doneEvent.Wait();
+                if (!doneEvent.Wait(10))
+                {
+                    continue;
+                }
                 lock (syncRoot)
                 {
                     if (completedFrame == frame)
                     {
                         return true;
                     }
-                    Thread.Sleep(10);
                 }
+                Thread.Sleep(10);
             }
             return false;
         }
