@@ -104,7 +104,7 @@ internal sealed class FrameStreamReader : IStreamSession, IDisposable
 		{
 			if (offset == buffer.Length)
 				Array.Resize(ref buffer, (int)Math.Min((long)count, (long)buffer.Length * 2));
-			int read = await stream.ReadAsync(buffer, offset, Math.Min(count, buffer.Length) - offset).ConfigureAwait(false);
+			int read = await stream.ReadAsync(buffer, offset, Math.Min(count, buffer.Length) - offset, cancel).ConfigureAwait(false);
 			if (read == 0)
 				throw new EndOfStreamException();
 			offset += read;
