@@ -69,8 +69,10 @@ internal sealed class GyroSynchronizer
             best = buffer;
         }
 
-        // Assumes at least one slot has data. If StoreRotations was not called since the last
-        // dispatch, best is null here.
+        // Nothing is dispatched when no slot has data, as when StoreRotations was not called
+        // since the last dispatch.
+        if (best == null)
+            return;
         for (int i = 0; i < sources.Count; i++)
         {
             var sample = best.samples[i];
