@@ -142,7 +142,7 @@ internal sealed class LinearPredictionProvider : NAudio.Wave.ISampleProvider
             // history.
             for (int j = i + 1; j <= this.order; j++)
             {
-                prediction += this.coefficients[j]*this.history[this.order + i - j];
+                prediction += this.coefficients[j]*this.history[this.order + 1 + i - j];
             }
 
             for (int k = 1; k <= available; k++)
@@ -154,7 +154,7 @@ internal sealed class LinearPredictionProvider : NAudio.Wave.ISampleProvider
         }
 
         // Keeps the last order + 1 inputs for the next block; coefficient j for sample i uses
-        // history[order + i - j].
+        // history[order + 1 + i - j].
         for (int l = 0; l <= this.order; l++)
         {
             this.history[l] = this.inputBuffer[count - 1 - this.order + l];
