@@ -188,17 +188,20 @@ internal sealed class LiveSourceServiceHost : IDisposable, ILiveSourceService
 		bool timedOut = false;
 		lock (syncRoot)
 		{
-			if (latestClientPing.Value > NetworkTimings.HeartbeatTimeout)
+			if (timer != null && latestClientPing.Value > NetworkTimings.HeartbeatTimeout)
 			{
 				log.Warning("Client has timed out");
 				timedOut = true;
+				timer.Dispose();
+				timer = null;
+				clientId = Guid.Empty;
 			}
 		}
 
 		if (timedOut)
 		{
-			// clientId is left as it was here, so a timed-out session still blocks new Connect
-			// calls until Disconnect or Dispose clears it.
+			// clientId and the timer were cleared under the lock, so a new Connect can start a
+			// fresh session.
 			source.Disconnect();
 		}
 	}
