@@ -300,10 +300,20 @@ sealed unsafe partial class MediaDecoder : IDisposable
       if (avPacketPointer_->data != null)
         ffmpeg.av_packet_unref(avPacketPointer_);
 
-      // A negative result is treated as end of input; later calls only drain frames already queued
+      // A negative result is treated as end of input; each decoder is then given an empty packet so
+      // it releases the frames it still holds, and later calls only drain frames already queued
       // and then return false.
       if (ffmpeg.av_read_frame(*avFormatContextPointer_, avPacketPointer_) < 0)
+      {
         hadReadEnd_ = true; // no frame, we are at EOF
+        avPacketPointer_->data = null;
+        avPacketPointer_->size = 0;
+        for (int i = 0; i < (*avFormatContextPointer_)->nb_streams; i++)
+        {
+          avPacketPointer_->stream_index = i;
+          synchronizer_.ProcessPacket(avPacketPointer_);
+        }
+      }
       else
         synchronizer_.ProcessPacket(avPacketPointer_);
 
@@ -398,10 +408,11 @@ sealed unsafe partial class MediaDecoder : IDisposable
 
     public unsafe AVFrame* DecodePacket(AVPacket* packet)
     {
-      if (packet->stream_index != videoAvStream_->index) // Not our stream
+      if (packet != null && packet->stream_index != videoAvStream_->index) // Not our stream
         return null;
 
-      var result = ffmpeg.avcodec_send_packet(videoCodecCtx_, packet);
+      // A null packet only asks for the next frame the decoder already holds.
+      var result = packet != null ? ffmpeg.avcodec_send_packet(videoCodecCtx_, packet) : 0;
       // A decoder at end of stream is not an error here; the packet is ignored.
       if (result == FFmpegLogger.EofMarker)
         return null; // it's okay, but we don't expect it really
@@ -548,11 +559,14 @@ sealed unsafe partial class MediaDecoder : IDisposable
       AVFrame* frame = GetVideoStream().DecodePacket(packet);
       if (frame != null)
       {
-        BufferedFrame buffered = RentFrame();
-        buffered.PresentationTime = GetVideoStream().GetFramePresentationTime(frame);
-        buffered.FrameDuration = GetVideoStream().GetFrameDuration(frame);
-        VideoConverter.Convert(frame, buffered.Data);
-        frameQueue_.Enqueue(buffered);
+        do
+        {
+          BufferedFrame buffered = RentFrame();
+          buffered.PresentationTime = GetVideoStream().GetFramePresentationTime(frame);
+          buffered.FrameDuration = GetVideoStream().GetFrameDuration(frame);
+          VideoConverter.Convert(frame, buffered.Data);
+          frameQueue_.Enqueue(buffered);
+        } while ((frame = GetVideoStream().DecodePacket(null)) != null);
         return;
       }
 
@@ -561,31 +575,34 @@ sealed unsafe partial class MediaDecoder : IDisposable
       frame = GetAudioStream() != null ? GetAudioStream().DecodePacket(packet) : null;
       if (frame != null)
       {
-        SampleSegment segment = new SampleSegment
+        do
         {
-          StartTime = GetAudioStream().GetFramePresentationTime(frame),
-          Duration2 = GetAudioStream().GetFrameDuration(frame)
-        };
-        // Audio is appended right after the previous segment's bytes; on an empty list the default
-        // segment gives offset zero.
-        segment.SampleOffset = segments_.LastOrDefault().GetEndOffset();
-        // audioBuffer_ is sized for AudioBufferDuration (10 s) of output, so segments that are
-        // never consumed by video frames can reach that limit.
-        segment.ByteCount = GetAudioResampler().Resample(frame, audioBuffer_, segment.SampleOffset);
-        if (segment.HasDuration())
-        {
-          // A gap or overlap larger than half an output sample between consecutive segments is
-          // only logged; samples are still placed back to back.
-          if (segments_.Count != 0 && Abs(segments_.Last().GetEndTime() - segment.StartTime) > tolerance_)
-            trace.Information(string.Format(EncryptedResourceLoader.GetString(382300567), segments_.Last().GetEndTime(), segment.StartTime));
+          SampleSegment segment = new SampleSegment
+          {
+            StartTime = GetAudioStream().GetFramePresentationTime(frame),
+            Duration2 = GetAudioStream().GetFrameDuration(frame)
+          };
+          // Audio is appended right after the previous segment's bytes; on an empty list the default
+          // segment gives offset zero.
+          segment.SampleOffset = segments_.LastOrDefault().GetEndOffset();
+          // audioBuffer_ is sized for AudioBufferDuration (10 s) of output, so segments that are
+          // never consumed by video frames can reach that limit.
+          segment.ByteCount = GetAudioResampler().Resample(frame, audioBuffer_, segment.SampleOffset);
+          if (segment.HasDuration())
+          {
+            // A gap or overlap larger than half an output sample between consecutive segments is
+            // only logged; samples are still placed back to back.
+            if (segments_.Count != 0 && Abs(segments_.Last().GetEndTime() - segment.StartTime) > tolerance_)
+              trace.Information(string.Format(EncryptedResourceLoader.GetString(382300567), segments_.Last().GetEndTime(), segment.StartTime));
 
-          if (segment.ByteCount % GetAudioResampler().GetBytesPerSample() != 0)
-            trace.Information(string.Format(EncryptedResourceLoader.GetString(382300641), GetAudioResampler().GetBytesPerSample(), segment.ByteCount));
+            if (segment.ByteCount % GetAudioResampler().GetBytesPerSample() != 0)
+              trace.Information(string.Format(EncryptedResourceLoader.GetString(382300641), GetAudioResampler().GetBytesPerSample(), segment.ByteCount));
 
-          segments_.Add(segment);
-          return;
-        }
-        trace.Warning(string.Format(EncryptedResourceLoader.GetString(382300474), GetAudioStream().GetDecodedFrameCount()));
+            segments_.Add(segment);
+            continue;
+          }
+          trace.Warning(string.Format(EncryptedResourceLoader.GetString(382300474), GetAudioStream().GetDecodedFrameCount()));
+        } while ((frame = GetAudioStream().DecodePacket(null)) != null);
       }
     }
 
