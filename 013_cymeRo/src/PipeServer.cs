@@ -252,8 +252,14 @@ internal sealed class PipeServer : IDisposable
 					_tw.Warning(ex, Resources.UnableToEstablishTheCommunicationToTheClient);
 				}
 
-				if (!_disposed)
-					waitingForConnection.Set();
+				try
+				{
+					if (!_disposed)
+						waitingForConnection.Set();
+				}
+				catch (ObjectDisposedException)
+				{
+				}
 			}, null);
 
 			// Returns when the connection callback fires or cancellation is requested; on
