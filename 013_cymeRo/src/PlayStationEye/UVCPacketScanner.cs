@@ -62,6 +62,8 @@ namespace PlayStationEye
         private System.Threading.Overlapped overlapped1;
         private IntPtr nativeOverlapped1;
         private bool isRunning;
+        private int pendingReads;
+        private readonly object pendingLock = new object();
 
         private readonly int frameSize;
 
@@ -154,6 +156,8 @@ namespace PlayStationEye
         {
             int expectedLen = BULK_TRANSFER_SIZE;
             UInt32 readLength = 0;
+            lock (pendingLock)
+                pendingReads++;
             bool success = gspca_dev.ReadViaBulkTransfer(gspca_dev.myDevInfo.bulkInPipe, (uint)expectedLen, buffer, ref readLength, overlapped);
 
             // In MSDN ReadFile, returned -false- with -ERROR_IO_PENDING- as expected
@@ -171,6 +175,7 @@ namespace PlayStationEye
                 // to the caller, or caught in OnDataReceived and turned into LastError plus Stop.
                 if (lastError != 997) // This is an expected -Read is pending- code, not an error
                 {
+                    ReadFinished();
                     Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
                 }
             }
@@ -211,6 +216,19 @@ namespace PlayStationEye
                 this.LastError = ex;
                 // Scan exception occurred, ask to stop!
                 Stop();
+            }
+            finally
+            {
+                ReadFinished();
+            }
+        }
+
+        private void ReadFinished()
+        {
+            lock (pendingLock)
+            {
+                pendingReads--;
+                Monitor.PulseAll(pendingLock);
             }
         }
 
@@ -391,6 +409,13 @@ namespace PlayStationEye
 
         protected override unsafe void ReleaseUnmanagedResources()
         {
+            Stop();
+            lock (pendingLock)
+            {
+                while (pendingReads > 0)
+                    Monitor.Wait(pendingLock);
+            }
+
             this.frameDataHandle0.Free();
             this.frameDataHandle1.Free();
 
