@@ -57,9 +57,12 @@ static class PortFinder
 
     static bool IsPortFree(IPEndPoint endPoint, IPEndPoint[] listeners, TcpConnectionInformation[] connections)
     {
-        // Matches address and port exactly, so a listener bound to another address on the same
-        // port is not seen as a conflict.
-        return !listeners.Contains(endPoint)
+        // Matches address and port exactly, or a listener on the any-address with the same port, so
+        // a listener bound to another specific address on the same port is not seen as a conflict.
+        return !listeners.Any(listener => listener.Port == endPoint.Port
+                && (listener.Address.Equals(endPoint.Address)
+                    || listener.Address.Equals(IPAddress.Any)
+                    || listener.Address.Equals(IPAddress.IPv6Any)))
             && !connections.Any(connection => Equals(connection.LocalEndPoint, endPoint));
     }
 }
