@@ -117,7 +117,17 @@ internal sealed class RecorderSession : IDisposable
             var gsrc  = Task.Run( () => new GyroSourceManager( gyroSources ) );
             var ssrc  = Task.Run( () => new SoundSourceSwitcher( soundSources ) );
 
-            await Task.WhenAll( video, gsrc, ssrc );
+            try
+            {
+                await Task.WhenAll( video, gsrc, ssrc );
+            }
+            catch
+            {
+                if (video.Status == TaskStatus.RanToCompletion) video.Result.Dispose();
+                if (gsrc.Status == TaskStatus.RanToCompletion) gsrc.Result.Dispose();
+                if (ssrc.Status == TaskStatus.RanToCompletion) ssrc.Result.Dispose();
+                throw;
+            }
 
             videoBundle = video.Result;
             gyroBundle  = gsrc.Result;
@@ -166,7 +176,7 @@ internal sealed class RecorderSession : IDisposable
 
         videoBundle = null;
         gyroBundle = null;
-
+        soundBundle = null;
         bundleInfo = null;
 
         // The three bundles are disposed in parallel, and Stopped is raised only after all of them
