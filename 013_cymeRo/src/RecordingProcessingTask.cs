@@ -114,7 +114,10 @@ abstract class RecordingProcessingTask : ProgressTaskBase, IDisposable
 
         OnBeforeWork();
         if (sender.CancellationPending)
+        {
+            arg2.Cancel = true;
             return;//stopped before recording did start
+        }
 
         while (HasNextFrame())
         {
@@ -122,7 +125,10 @@ abstract class RecordingProcessingTask : ProgressTaskBase, IDisposable
             // gives 0.25.
             Progress = ((double)(GetCurrentFrameIndex() - GetFrameSource().GetStart() + 1)) / GetFrameSource().FrameCount;
             if (sender.CancellationPending)
+            {
+                arg2.Cancel = true;
                 break;
+            }
         }
         OnAfterWork();
     }
