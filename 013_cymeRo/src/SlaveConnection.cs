@@ -530,6 +530,7 @@ internal sealed class SlaveConnection : IDisposable
     {
         bool fpsValueChanged = false;
         bool evaluatedBackgroundChanged = false;
+        bool slaveStatusChanged = false;
 
         // This counter lets only one ping run at a time. A timer ping and a foreground update that
         // overlap do not both call the service, and the later one returns without pinging. The
@@ -606,6 +607,7 @@ internal sealed class SlaveConnection : IDisposable
 
                         // A frame-rate change smaller than 0.01 fps raises no event.
                         fpsValueChanged = Math.Abs(pingData.FramesPerSecond - m_PingData.FramesPerSecond) >= 0.01f;
+                        slaveStatusChanged = pingData.SlaveStatus != m_PingData.SlaveStatus;
                         evaluatedBackgroundChanged = !Object.Equals(pingData.BackgroundStatus, m_PingData.BackgroundStatus);
 
                         m_PingData = pingData;
@@ -662,7 +664,7 @@ internal sealed class SlaveConnection : IDisposable
 
         // Events are raised after every lock is released and the counter is decremented, so
         // handlers may read properties or start another update without deadlocking.
-        if (SlaveStatusChanged(disableForegroundUpdates))
+        if (SlaveStatusChanged(disableForegroundUpdates) || slaveStatusChanged)
         {
             m_TraceWriter.Information("Status has changed to " + Status.ToString());
             DelegateHelper.RaiseEvent(this, StatusChanged);
