@@ -120,9 +120,13 @@ sealed class StreamIndex : IBinaryState
         if (FrameIndex != other.FrameIndex || GetByteOffset() != other.GetByteOffset() || cells.Length != other.cells.Length)
             return false;
         for (var channelIndex = 0; channelIndex < cells.Length; ++channelIndex)
+        {
+            if (cells[channelIndex].Length != other.cells[channelIndex].Length)
+                return false;
             for (int subIndex = 0; subIndex < cells[channelIndex].Length; ++subIndex)
                 if (cells[channelIndex][subIndex] != other.cells[channelIndex][subIndex])
                     return false;
+        }
         return true;
     }
 
