@@ -85,6 +85,9 @@ internal sealed class TimeSpanTable : IBinaryState
 
         for (int topLevelIndex = 0; topLevelIndex < values.Length; topLevelIndex++)
         {
+            if (values[topLevelIndex].Length != other.values[topLevelIndex].Length)
+                return false;
+
             for (int bottomLevelindex = 0; bottomLevelindex < values[topLevelIndex].Length; bottomLevelindex++)
             {
                 TimeSpan? thisValue = values[topLevelIndex][bottomLevelindex];
