@@ -135,6 +135,13 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 			}
 			if (SetPropertyValue(value, ref video, EncryptedResourceLoader.GetString(382306962)))
 			{
+				// The player is bound to the previous video's reader, so it is rebuilt for the new one.
+				if (display != null)
+				{
+					PlaybackViewModel oldDisplay = Display;
+					Display = null;
+					oldDisplay.Dispose();
+				}
 				UpdateDisplay();
 				if (value != null)
 				{
@@ -554,6 +561,10 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 			catch (OperationCanceledException)
 			{
 			}
+			catch (Exception)
+			{
+				// Any other scan failure ends the run without a result.
+			}
 			// A cancelled run leaves the earlier DetectedFlashes untouched and shows no message;
 			// only a finished run may replace the result or report that nothing was found.
 			if (!this.detectFlashesCts.IsCancellationRequested)
@@ -643,7 +654,7 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 
 	private bool CanSetCurrentFrameAsSync()
 	{
-		return IsActive;
+		return IsActive && Video != null && display != null;
 	}
 
 	private bool CanResetSyncFrame()
