@@ -78,10 +78,10 @@ namespace Views
 
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
-            // Switches context before asking for confirmation, so the prompt is not shown inside
+            // Switches context before creating power management, so it is not created inside
             // the Loaded handler.
             await SynchronizationContextUtility.Switch();
-            if (ViewModel != null) { bool ignored = ViewModel.ConfirmClose(); }
+            CreatePowerManagement();
         }
 
         protected override void OnClosing(CancelEventArgs e)
