@@ -45,6 +45,7 @@ namespace Views {
     /// </summary>
     protected override void OnClosed(EventArgs e) {
       GetVM()?.CancelCommand.Execute(null);
+      base.OnClosed(e);
     }
   }
 }
