@@ -26,7 +26,7 @@ namespace Views {
             tabControl.SelectionChanged += OnTabSelectionChanged;
         }
 
-        void OnUnloaded(object sender, RoutedEventArgs e) => _order.Dispose();
+        void OnUnloaded(object sender, RoutedEventArgs e) => _order.gri();
 
         void OnVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e) {
             if (IsVisible) _order.grh(); else _order.gri();
