@@ -763,7 +763,7 @@ namespace Views
 
 			// Only the second custom button (index 1) discards changes; closing the dialog gives
 			// no result and is treated as keep.
-			return dialogService.ShowTaskDialog(options).CustomButtonResult.GetValueOrDefault() != 1;
+			return dialogService.ShowTaskDialog(options).CustomButtonResult == 1;
 		}
 
 		private void UpdateInterval()
