@@ -805,9 +805,9 @@ namespace b
 			};
 			if (dc)
 				rr.MainIcon = VistaTaskDialogIcon.Warning;
-			// Custom button 1 is the discard choice shown as vb, so any other result, including
-			// closing the dialog, counts as confirmation.
-			return kk.__n1a4afdb758eb854dac4c858c(rr).CustomButtonResult != 1;
+			// Custom button 1 is the discard choice shown as vb, so only that result counts as
+			// confirmation; any other result, including closing the dialog, declines.
+			return kk.__n1a4afdb758eb854dac4c858c(rr).CustomButtonResult == 1;
 		}
 
 		/// <summary>
@@ -904,7 +904,7 @@ namespace b
 		/// </summary>
 		private Boolean CanEvaluateCombinedBackground()
 		{
-			if (IsEvaluatingBackground)
+			if (IsEvaluatingBackground || timeRange == null)
 				return false;
 			// A single video needs no sync frame; two or more need one on every video.
 			if (VideoCollection.Items.Count == 1)
