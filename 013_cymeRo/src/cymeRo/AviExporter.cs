@@ -223,7 +223,7 @@ namespace cymeRo
             {
                 int offset = (height - 1 - y) * stride;
                 System.Runtime.InteropServices.Marshal.Copy(fromData, offset, ptr, stride);
-                ptr = new IntPtr(ptr.ToInt32() + stride);
+                ptr = new IntPtr(ptr.ToInt64() + stride);
             }
         }
 
