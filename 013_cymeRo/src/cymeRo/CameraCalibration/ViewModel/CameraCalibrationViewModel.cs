@@ -164,6 +164,8 @@ namespace cymeRo.CameraCalibration.ViewModel
         {
             // A null result clears HasResult and keeps the current tab. Scale and statistics are
             // still copied.
+            if (CalibrationRunner == null)
+                return;
             HasResult = CalibrationRunner.Result != null;
             Results.CalibrationResult = CalibrationRunner.Result;
             Results.Scale = CalibrationRunner.OptimalScale;
