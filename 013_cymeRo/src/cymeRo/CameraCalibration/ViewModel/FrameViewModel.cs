@@ -94,6 +94,7 @@ internal class FrameViewModel : ViewModelBase
 
                 // Published only after detection and overlay drawing have finished on the locked
                 // buffer.
+                bitmapRgb24.AddDirtyRect(new System.Windows.Int32Rect(0, 0, width, height));
                 MarkersOverlayImage = bitmapRgb24;
             }
             finally
