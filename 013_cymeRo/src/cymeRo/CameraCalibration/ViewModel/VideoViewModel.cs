@@ -77,6 +77,7 @@ namespace cymeRo.CameraCalibration.ViewModel
 			if(OpenVideoWorkflow.CreatePlayer(reader,null,false) is FramePlayer player) {
 			if(OpenVideoWorkflow.GetSingleColorChannel(player) is DeviceSource channel) {
 			if(OpenVideoWorkflow.CreateVideoScreen(new DeviceSource[] { channel },null) is VideoPanelScreen screen) {
+				CloseVideo();
 				this.reader=reader;
 				this.Playback.Player=player;
 				this.channel=channel;
