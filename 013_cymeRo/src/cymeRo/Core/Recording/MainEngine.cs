@@ -73,7 +73,7 @@ namespace cymeRo.Core.Recording
         {
             mSession = session;
             session.SetErrorHandler(MainEngine_InternalExceptionRaised);
-            session.AddStatusHandler(mStatusChangedEvent);
+            session.AddStatusHandler((sender, args) => mStatusChangedEvent?.Invoke(sender, args));
             // Video sources may already be capturing, but Start later requires every one to be
             // Capturing.
             if (!videoSources.All(s => s.Status == VideoSourceStatus.Initialized || s.Status == VideoSourceStatus.Streaming) 
@@ -456,9 +456,8 @@ namespace cymeRo.Core.Recording
                 mTraceWriter.Information($"Video reference frame ready at {mCurrentCaptureFrame.GetPrimaryDuration().TotalMilliseconds:F1}");
             }
 
-            // Missing secondary channels are taken from the current frame into the previous one,
-            // since secondaries that arrive late belong to the earlier frame. With no previous
-            // frame this cannot be done, and the method returns.
+            // Missing secondary channels of the current frame are filled from the previous one.
+            // With no previous frame this cannot be done, and the method returns.
             if (mCompoundVideoMode.HasSecondaryChannel && !mCurrentCaptureFrame.IsVideoReady)
             {
                 if (ReferenceEquals(mPreviousCaptureFrame, null))
