@@ -1011,7 +1011,15 @@ namespace cymeRo.Core.Recording
 						if (WaitHandle.WaitAny(waitHandles, timeout) == WaitHandle.WaitTimeout)
 						{
 							bool frameIncomplete;
-							lock (syncRoot)
+							bool lockTaken = false;
+							while (isRecording && !(lockTaken = Monitor.TryEnter(syncRoot, 100)))
+							{
+							}
+							if (!lockTaken)
+							{
+								continue;
+							}
+							try
 							{
 								frameIncomplete = pendingFrame == null && currentFrame != null && !currentFrame.amg();
 								StringBuilder stringBuilder = new StringBuilder(StringTable.cki(-705132786));
@@ -1034,6 +1042,10 @@ namespace cymeRo.Core.Recording
 									}
 								}
 								trace.Warning(stringBuilder.ToString());
+							}
+							finally
+							{
+								Monitor.Exit(syncRoot);
 							}
 							if (frameIncomplete)
 							{
