@@ -377,8 +377,8 @@ namespace cymeRo
         {
             List<Guid> subTypes = GetAvailableMediaSubTypes(videoStreamConfig);
 
-            // Order of preference: MJPG when PrefereMJPG is set, then I420, YUY2, MJPG, and RGB32
-            // mapped to RGB24 capture.
+            // Order of preference: MJPG when PrefereMJPG is set, then I420, YUY2, MJPG, and RGB24
+            // or RGB32 mapped to RGB24 capture.
             if (subTypes.Contains(MediaSubType.MJPG) && PrefereMJPG)
                 return ellaZaFormat.MJPG;
 
@@ -391,7 +391,7 @@ namespace cymeRo
             if (subTypes.Contains(MediaSubType.MJPG))
                 return ellaZaFormat.MJPG;
 
-            if (subTypes.Contains(MediaSubType.RGB32))
+            if (subTypes.Contains(MediaSubType.RGB24) || subTypes.Contains(MediaSubType.RGB32))
                 return ellaZaFormat.RGB24;
 
             throw new Exception("Incompatible camera");
