@@ -111,7 +111,7 @@ namespace cymeRo.HomePage.ViewModel
             var options = new TaskDialogOptions
             {
                 Title = EncryptedResourceLoader.GetString(382324917) + this.DeviceModel.Name,
-                MainInstruction = provider.GetAvailability().Value.GetDescription(),
+                MainInstruction = provider.GetAvailability()?.GetDescription(),
                 Content = this.provider.GetAvailabilityDetail(),
                 CommonButtons = TaskDialogCommonButtons.Close,
                 MainIcon = VistaTaskDialogIcon.Warning,
