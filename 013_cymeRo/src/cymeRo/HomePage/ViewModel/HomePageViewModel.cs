@@ -373,6 +373,9 @@ namespace cymeRo.HomePage.ViewModel
                 case "IsUpdatingAvailableDevices":
                 case "SelectedCameras":
                 case "EnabledDevices":
+                case "EnabledCameras":
+                case "AreEnabledCamerasCompatible":
+                case "IsSomeOfEnabledDevicesInErrorState":
                     recordCommand.InvalidateCanExecute();
                     break;
             }
