@@ -237,8 +237,11 @@ namespace cymeRo
                 int defaultValue;
                 VideoProcAmpFlags capsFlags;
                 
-                videoProcAmp.GetRange(VideoProcAmpProperty.Gain, out min, out max, out steppingDelta, out defaultValue, out capsFlags);
-                videoProcAmp.Set(VideoProcAmpProperty.Gain, max, VideoProcAmpFlags.Manual);
+                if (videoProcAmp != null)
+                {
+                    videoProcAmp.GetRange(VideoProcAmpProperty.Gain, out min, out max, out steppingDelta, out defaultValue, out capsFlags);
+                    videoProcAmp.Set(VideoProcAmpProperty.Gain, max, VideoProcAmpFlags.Manual);
+                }
             }
             finally
             {
