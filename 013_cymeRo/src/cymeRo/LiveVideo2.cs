@@ -280,10 +280,13 @@ namespace cymeRo
                 IAMVideoProcAmp procAmp = capFilter as IAMVideoProcAmp;
                 int min, max, step, defaultValue;
                 VideoProcAmpFlags flags = 0;
-                procAmp.GetRange(
-                    VideoProcAmpProperty.Gain, out min, out max,
-                     out step, out defaultValue, out flags);
-                procAmp.Set(VideoProcAmpProperty.Gain, max, VideoProcAmpFlags.Manual);
+                if (procAmp != null)
+                {
+                    procAmp.GetRange(
+                        VideoProcAmpProperty.Gain, out min, out max,
+                         out step, out defaultValue, out flags);
+                    procAmp.Set(VideoProcAmpProperty.Gain, max, VideoProcAmpFlags.Manual);
+                }
             }
             finally
             {
