@@ -440,7 +440,7 @@ namespace cymeRo.Player.ViewModel
 					case BitmapFormat.Bgra32:
 						return System.Windows.Media.PixelFormats.Bgr32;
 					case BitmapFormat.Gray16:
-						return System.Windows.Media.PixelFormats.Gray8;
+						return System.Windows.Media.PixelFormats.Gray16;
 					case BitmapFormat.Rgb24:
 						return System.Windows.Media.PixelFormats.Rgb24;
 					default:
