@@ -36,6 +36,7 @@ namespace cymeRo.Realtime
 		private Vector3[] _upVectorOfKinectCache;
 		private Texture2DBase _xyFieldOfViewFactorsTable;
 		private IDepthToCameraSpaceTable[] _xyFieldOfViewFactorsTableCache;
+		private int _xyFieldOfViewFactorsTableIndex = -1;
 		private IReadOnlyList<IDepthSensor> _allKinects;
 		private VideoResolution _res;
 		private GraphicsDevice _device;
@@ -65,7 +66,7 @@ namespace cymeRo.Realtime
 				_multiShotFilterParts[i] = SharpDXFactory.CreateImmutableBuffer(this.disposeCollector, _effect.GraphicsDevice, rawInfraredPreFilter[i], 4);
 			}
 
-			_resultTexture = SharpDXFactory.AllocTexture2D(this.disposeCollector, _device, resolution.Width, resolution.Height, _depthFormat, TextureFlags.ShaderResource | TextureFlags.UnorderedAccess, usage: ResourceUsage.Dynamic);
+			_resultTexture = SharpDXFactory.AllocTexture2D(this.disposeCollector, _device, resolution.Width, resolution.Height, _depthFormat, TextureFlags.ShaderResource | TextureFlags.UnorderedAccess, usage: ResourceUsage.Default);
 			_effect.Parameters["zs"].SetResource(_resultTexture);
 			if (sensorType == SpecDepthSensorModel.Kinect4Azure || sensorType == SpecDepthSensorModel.Kinect4AzureWfov)
 			{
@@ -92,7 +93,7 @@ namespace cymeRo.Realtime
 
 		public Texture2D Process(Buffer rawIfd, int num)
 		{
-			// Reloads the field-of-view table only when this sensor's table differs from the
+			// Reloads the field-of-view table only when the sensor or its table differs from the
 			// cached one.
 			UpdateCacheAndEffectForKinectChange(num);
 			_effect.Parameters["IFD"].SetResource(_multiShotFilterParts[num]);
@@ -124,9 +125,9 @@ namespace cymeRo.Realtime
 				return; // Do not use since resolution differs.
 			}
 
-			// The single GPU table is shared by all sensors, so switching sensors forces a
-			// re-upload whenever the cached reference differs.
-			if (!ReferenceEquals(expected, _xyFieldOfViewFactorsTableCache[index]) || _xyFieldOfViewFactorsTable == null)
+			// The single GPU table is shared by all sensors, so switching sensors or a changed
+			// cached reference forces a re-upload.
+			if (!ReferenceEquals(expected, _xyFieldOfViewFactorsTableCache[index]) || _xyFieldOfViewFactorsTable == null || _xyFieldOfViewFactorsTableIndex != index)
 			{
 				if (_xyFieldOfViewFactorsTable == null)
 				{
@@ -135,6 +136,7 @@ namespace cymeRo.Realtime
 
 				var asArray = new float[_res.Width * _res.Height * 4];
 				_xyFieldOfViewFactorsTableCache[index] = expected;
+				_xyFieldOfViewFactorsTableIndex = index;
 				if (expected == null)
 				{
 					// Without a calibrated table, one is built from the sensor's reported field of
