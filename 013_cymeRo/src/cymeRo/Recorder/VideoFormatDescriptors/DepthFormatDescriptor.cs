@@ -24,8 +24,7 @@ namespace cymeRo.Recorder.VideoFormatDescriptors
 		public override CompressionMethod[] GetSupportedCompressions()
 		{
 			return new CompressionMethod[] {
-				CompressionMethod.None,
-				CompressionMethod.Jpeg
+				CompressionMethod.None
 			};
 		}
 		
