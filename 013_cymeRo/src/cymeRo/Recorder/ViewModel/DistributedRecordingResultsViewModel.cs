@@ -234,9 +234,9 @@ namespace cymeRo.Recorder.ViewModel
 		{
 			IDialogService dialogService = ServiceLocator.GetService<IDialogService>();
 			CanRunManually = false;
-			// IsError is cleared without touching ErrorMessage, so a retry that fails with the
-			// same message will not raise ErrorMessage again or set IsError back to true.
-			IsError = false;
+			// ErrorMessage is cleared, which also clears IsError, so a retry that fails with the
+			// same message raises ErrorMessage again and sets IsError back to true.
+			ErrorMessage = null;
 			using (cancellation = new CancellationTokenSource())
 			{
 				// Reset here, inside the new token's scope, so a Dispose that sees a non-null
