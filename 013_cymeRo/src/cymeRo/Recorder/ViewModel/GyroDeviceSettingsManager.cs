@@ -177,6 +177,10 @@ namespace cymeRo.Recorder.ViewModel
                 return;
             }
             var settings = FindForGyroDevice(gyroDevice);
+            if (settings == null)
+            {
+                return;
+            }
             switch (args.PropertyName)
             {
                 case nameof(screen.View):
