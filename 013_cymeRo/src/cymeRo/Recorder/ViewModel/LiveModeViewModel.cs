@@ -472,6 +472,8 @@ namespace cymeRo.Recorder.ViewModel
             }
 
             this.session = session;
+            this.session.AddBroadcastErrorHandler(session_ErrorBroadcasting);
+            this.session.AddRecordingErrorHandler(session_ErrorRecording);
 
             Status = LiveSourceStatus.BroadcastingPreparing;
 
@@ -532,12 +534,8 @@ namespace cymeRo.Recorder.ViewModel
 
         void ILiveSource.Restart2()
         {
-            ViewModelHelper.BeginInvokeOnMainThread(
-                () =>
-                {
-                    if (Status != LiveSourceStatus.Broadcasting && Status != LiveSourceStatus.NotConnected)
-                        throw new InvalidOperationException("Source is in status " + Status.ToString());
-                });
+            if (Status != LiveSourceStatus.Broadcasting && Status != LiveSourceStatus.NotConnected)
+                throw new InvalidOperationException("Source is in status " + Status.ToString());
 
             ViewModelHelper.BeginInvokeOnMainThread(
                 () =>
@@ -608,14 +606,10 @@ namespace cymeRo.Recorder.ViewModel
 
         void ILiveSource.Open()
         {
-            ViewModelHelper.BeginInvokeOnMainThread(
-                () =>
-                {
-                    if (this.Status != LiveSourceStatus.RecordingPrepared && this.Status != LiveSourceStatus.Recording)
-                        throw new InvalidOperationException("Source is in status " + this.Status);
+            if (this.Status != LiveSourceStatus.RecordingPrepared && this.Status != LiveSourceStatus.Recording)
+                throw new InvalidOperationException("Source is in status " + this.Status);
 
-                    this.Status = LiveSourceStatus.RecordingStopping;
-                });
+            this.Status = LiveSourceStatus.RecordingStopping;
 
             ViewModelHelper.BeginInvokeOnMainThread(
                 () =>
