@@ -54,13 +54,19 @@ internal class RecordEventsListener : IDisposable
     private void OnBusEvent(RecordEventArgs args) =>
             DelegateHelper.RaiseEvent(this, CreatedOrOpened);
 
-    private void OnBusEvent(FileNameEventArgs args) =>
-            DelegateHelper.RaiseEvent(this, Deleted);
+    private void OnBusEvent(FileNameEventArgs args)
+    {
+        if (!string.Equals(args.FileName, recordFileName, StringComparison.InvariantCultureIgnoreCase))
+            return;
+        DelegateHelper.RaiseEvent(this, Deleted);
+    }
 
     private void OnBusEvent(PairEventArgs args)
     {
         // The stored name changes before Renamed is raised, so handlers reading RecordFileName
         // already see the new name.
+        if (!string.Equals(args.FirstText(), recordFileName, StringComparison.InvariantCultureIgnoreCase))
+            return;
         recordFileName = args.SecondText();
         DelegateHelper.RaiseEvent(this, Renamed);
     }
