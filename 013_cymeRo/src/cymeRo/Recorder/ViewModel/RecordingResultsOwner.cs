@@ -58,7 +58,7 @@ namespace cymeRo.Recorder.ViewModel
 		{
 			if (navigationService != null)
 			{
-				navigationService.SetExpanded(recordingResults, true);
+				navigationService.SetExpanded(recordingResults, false);
 			}
 		}
 
