@@ -20,7 +20,7 @@ namespace cymeRo.Recorder.ViewModel
 
 		protected virtual void OnIsActiveChanged()
 		{
-			OnPropertyChanged(nameof(IsActive));
+			OnPropertyChanged(nameof(FullScreenDeviceIndexToDisplay));
 		}
 
 		public virtual void OnEnter(RecorderStage? fromStage)
@@ -73,7 +73,7 @@ namespace cymeRo.Recorder.ViewModel
 		public int FullScreenDeviceIndex
 		{
 			get => fullScreenIndex;
-			set => SetPropertyValue(value, ref fullScreenIndex, nameof(FullScreenDeviceIndex), nameof(IsActive));
+			set => SetPropertyValue(value, ref fullScreenIndex, nameof(FullScreenDeviceIndex), nameof(FullScreenDeviceIndexToDisplay));
 		}
 
 		/// <summary>
