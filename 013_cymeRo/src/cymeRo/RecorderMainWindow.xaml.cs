@@ -39,6 +39,7 @@ namespace cymeRo
 
 		VideoSourceArray vs;
 		AsyncAviRecorder recorder;
+		private readonly object recorderLock = new object();
 		long frameIndex;
 
 		CameraSelectorDialog cameraSelectorDialog;
@@ -177,6 +178,7 @@ namespace cymeRo
 			frameIndex++;
 
 			// add frame to video recorder
+			lock (recorderLock)
 			if (recorder != null)
 			{
 				// Hands over the shared I420 buffer of the current frame; the length comes from
@@ -332,6 +334,7 @@ namespace cymeRo
 		{
 			// Stop recording
 			string suddenStopCause = null;
+			lock (recorderLock)
 			if (recorder != null)
 			{
 				recorder.Dispose();
