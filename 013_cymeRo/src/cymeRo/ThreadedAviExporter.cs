@@ -230,6 +230,13 @@ namespace cymeRo
                         // Held during the write so StopExport cannot close the exporter mid-frame.
                         lock (synchRoot)
                         {
+                            if (exporter == null)
+                            {
+                                // The recording finished while this frame was out of both queues,
+                                // so its buffer is no longer part of the pool.
+                                Marshal.FreeHGlobal(bufferPtr);
+                                continue;
+                            }
                             try
                             {
                                 exporter.AddFrame(bufferPtr);
