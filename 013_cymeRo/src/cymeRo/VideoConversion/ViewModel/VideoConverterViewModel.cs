@@ -224,10 +224,11 @@ namespace cymeRo.VideoConversion.ViewModel
 			previewBitmap = null;
 			OnPropertiesChanged(new[] { "PreviewBitmap", "AreRibbonTabsModal" });
 
-			// After an exit request the queue is not started; resetting file operations lets the
+			// After an exit request the queue is dropped, not started; resetting file operations lets the
 			// deferred exit continue.
 			if (needToExitFromApplication)
 			{
+				ClearQueue();
 				ServiceLocator.GetRequiredService<IFileOperations>().Reset();
 				needToExitFromApplication = false;
 				return;
@@ -306,7 +307,11 @@ namespace cymeRo.VideoConversion.ViewModel
 				// Only the first button, stop and exit, cancels the job; closing the dialog or
 				// choosing wait keeps it running.
 				if (result.CommandButtonResult != 0)
+				{
+					if (result.CommandButtonResult == 1)
+						needToExitFromApplication = true;
 					return;
+				}
 			}
 
 			// With no dialog service the current job is cancelled without asking.
