@@ -361,6 +361,9 @@ namespace cymeRo
                 videoSources[i].Dispose();
             }
 
+            if (i420DataHandle.IsAllocated)
+                i420DataHandle.Free();
+
             base.ReleaseUnmanagedResources();
         }
 
