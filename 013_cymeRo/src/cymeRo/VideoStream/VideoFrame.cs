@@ -77,9 +77,8 @@ namespace cymeRo.VideoStream
             get { return actualSizeInBytes; }
             set
             {
-                // The check tests the current size, not the new value, so an out-of-range value is
-                // not rejected here.
-                if ((actualSizeInBytes < 0) || (actualSizeInBytes > MaxSizeInBytes))
+                // The check tests the new value, so an out-of-range value is rejected here.
+                if ((value < 0) || (value > MaxSizeInBytes))
                     throw new ArgumentOutOfRangeException("value");
                 actualSizeInBytes = value;
             }
