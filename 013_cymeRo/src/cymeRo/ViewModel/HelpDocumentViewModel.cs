@@ -45,10 +45,10 @@ namespace cymeRo.ViewModel
         public static HelpDocumentViewModel CreateByName(string documentName)
         {
             FixedDocumentSequence document;
-            using XpsDocument xd = new (App.GetStaticContentUri(documentName + ".xps"),
+            XpsDocument xd = new (App.GetStaticContentUri(documentName + ".xps"),
                                         System.IO.FileAccess.Read
                                         );
-            // The sequence is taken before the XpsDocument is disposed at the end of this method.
+            // The XpsDocument stays open so the sequence can load its pages later.
             document = xd.GetFixedDocumentSequence();
             return new HelpDocumentViewModel(documentName, document);
         }
