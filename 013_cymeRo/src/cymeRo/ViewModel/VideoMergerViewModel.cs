@@ -208,7 +208,7 @@ namespace cymeRo.ViewModel
                 // File.Delete.
                 ApplicationHelpers.DisposeAll(inputStreams);
                 ApplicationHelpers.DisposeAll(new IDisposable[] { outputStream });
-                if(!success || ctoken.IsCancellationRequested)
+                if(outputStream != null && (!success || ctoken.IsCancellationRequested))
                 {
                     // remove incomplete output file
                     try
