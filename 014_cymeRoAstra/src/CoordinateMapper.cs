@@ -157,11 +157,15 @@ namespace cymeRo.Astra
                     if (depth <= 0)
                         continue;
 
-                    ReprojectDepth(depthX, depthY, depth, out var x, out var y, out var z);
+                    int unmirroredX = cameraParams.IsMirror != 0 ? depthWidth - depthX : depthX;
+                    ReprojectDepth(unmirroredX, depthY, depth, out var x, out var y, out var z);
                     
                     TransformFromDepthToColorSpace(ref x, ref y, ref z);
 
                     ProjectColor(x, y, z, out var projectedColorX, out var projectedColorY);
+
+                    if (cameraParams.IsMirror != 0)
+                        projectedColorX = colorWidth - projectedColorX;
 
                     // Color coordinates are scaled to depth resolution; for example color x 960
                     // with a color width of 1280 and a depth width of 640 gives 480.
