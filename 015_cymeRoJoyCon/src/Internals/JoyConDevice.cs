@@ -409,8 +409,8 @@ namespace cymeRo.JoyCon.Internals
             report.AccGyroData2.TimeStamp = report.AccGyroData3.TimeStamp - ACC_GYRO_TIMESPAN_DIFF;
             report.AccGyroData1.TimeStamp = report.AccGyroData2.TimeStamp - ACC_GYRO_TIMESPAN_DIFF;
 
-            // RawData is the polling buffer itself, which the next read overwrites.
-            var args = new ReportEventArgs(report, buffer);
+            // RawData is a copy of the polling buffer, so the next read does not overwrite it.
+            var args = new ReportEventArgs(report, (byte[]) buffer.Clone());
             DelegateHelper.RaiseEventAsync(this, ReportArrived, args);
         }
 
