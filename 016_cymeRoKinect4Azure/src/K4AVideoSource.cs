@@ -340,11 +340,17 @@ namespace cymeRo.Kinect4Azure
         public void StopStreaming()
         {
             trace.Information("Streaming stopping...");
+            IDisposable loop;
             lock (syncRoot)
             {
-                // The thread is joined before the cameras are stopped, so no capture is read from
-                // a stopped device.
-                StopStreamingThread();
+                loop = backgroundLoop;
+                backgroundLoop = null;
+            }
+            // The thread is joined before the cameras are stopped, so no capture is read from
+            // a stopped device. The join runs outside the lock, since the loop may need it to end.
+            loop?.Dispose();
+            lock (syncRoot)
+            {
                 try
                 {
                     if (device != null && !device.IsDisposed)
