@@ -96,6 +96,10 @@ namespace cymeRo.KinectPsdrv3.Internals
 
                 colorStreamManager = new StreamManager(StreamKind.ColorVga, usbColorEndPoint, StartColorStream, StopColorStream, OnFrameReady);
             }
+            else
+            {
+                depthConverter = new DepthConverter(CameraCommand.FetchConstShift(usbDevice, resolution, FPS), CameraCommand.FetchZeroPlaneInfo(usbDevice));
+            }
 #           endif
             
             SetCameraRegister(19, (int)resolution);
