@@ -624,7 +624,8 @@ namespace cymeRo.KinectPsdrv3
                     else
                     {
                         elevationAngle = angle;
-                        startCountingAngleTransition = Status == VideoSourceStatus.Streaming || Status == VideoSourceStatus.Initialized;
+                        startCountingAngleTransition = Status == VideoSourceStatus.Streaming || Status == VideoSourceStatus.Initialized
+                            || Status == VideoSourceStatus.Ready || Status == VideoSourceStatus.Stopped;
                     }
                 }
 
