@@ -87,9 +87,10 @@ namespace cymeRo.RealSense2
 
 		public void Dispose()
 		{
+			Stop();
 			Close();
-			// Close runs first so the pipeline profile is released before the pipeline itself is
-			// disposed.
+			// Stop and Close run first so the working thread ends and the pipeline profile is
+			// released before the pipeline itself is disposed.
 			pipeline.Dispose();
 		}
 
