@@ -30,6 +30,7 @@ internal sealed partial class FrameSource : IDisposable
 				if (this.primaryStream != null)
 				{
 					this.primaryCount = this.primaryStream.GetChunks().Count<Chunk>();
+					this.secondaryCount = this.secondaryStream != null ? this.secondaryStream.GetChunks().Count<Chunk>() : 0;
 					this.primaryIndex = 0;
 					return this.MovePrimary();
 				}
@@ -44,10 +45,10 @@ internal sealed partial class FrameSource : IDisposable
 			// frame at the same index comes next.
 			case 1:
 				this.state = -1;
-				if (this.secondaryStream != null)
+				if (this.secondaryStream != null && this.primaryIndex < this.secondaryCount)
 				{
 					// Uses primaryIndex, so the secondary stream is read only as far as the
-					// primary count; its count is never checked here.
+					// primary count; past its own count its frames are skipped.
 					this.current = this.source.GetFrame(this.source.GetSecondaryStreamId(), this.primaryIndex);
 					this.state = 2;
 					return true;
