@@ -43,8 +43,11 @@ internal static class ImageExtensions
         // dispose is true, so callers must not dispose the input separately in that case.
         if ((width == bitmap.Width) && (height == bitmap.Height))
             return bitmap;
-        // The copy keeps the source pixel format; Graphics.FromImage throws for indexed formats.
-        var scaled = new Bitmap(width, height, bitmap.PixelFormat);
+        // The copy keeps the source pixel format, except that indexed formats become 32bpp ARGB.
+        var scaled = new Bitmap(width, height,
+            (bitmap.PixelFormat & System.Drawing.Imaging.PixelFormat.Indexed) != 0
+                ? System.Drawing.Imaging.PixelFormat.Format32bppArgb
+                : bitmap.PixelFormat);
         using (var graphics = Graphics.FromImage(scaled))
         {
             graphics.InterpolationMode
