@@ -499,6 +499,10 @@ sealed class MultiStreamSynchronizer : IDisposable
 			return default(TimeSpan?);
 		}
 		int track = skeletonIndexes[index];
+		if (track < 0)
+		{
+			return default(TimeSpan?);
+		}
 		int count = reader.GetVideoFrame().GetSegments().ElementAt(track).GetItems().Count();
 		TimeSpan? latest = default(TimeSpan?);
 		for (int i = 0; i < count; i++)
