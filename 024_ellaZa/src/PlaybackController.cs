@@ -966,6 +966,7 @@ internal sealed class PlaybackController : IDisposable {
     /// holding the lock. False tells the caller to load the frame itself.
     /// </summary>
     public bool WaitFor(int position) {
+      Complete();
       for (int attempt = 0; attempt < 100; attempt++) {
         _doneEvent.Wait();
         lock (_lock) {
