@@ -509,7 +509,7 @@ internal sealed class Sequencer : IFrameSession, IDisposable
 		public TimeSpan? GetTime(int entry, int item)
 		{
 			if (entry < 0 || entry >= m_spans.Length) { throw new ArgumentOutOfRangeException(StringLookup.Get(-1322484981)); }
-			if (item < 0 || item > m_owner.GetTrackCount()) { throw new ArgumentOutOfRangeException(StringLookup.Get(-1322484962)); }
+			if (item < 0 || item >= m_spans[entry].Length) { throw new ArgumentOutOfRangeException(StringLookup.Get(-1322484962)); }
 			int lane = Array.IndexOf(m_owner.m_laneIndices, entry);
 			if (lane < 0)
 			{
