@@ -117,14 +117,14 @@ internal static class BinaryGuard
 	public static void WriteTimeSpan(this BinaryWriter writer, TimeSpan? value)
 	{
 		// Null is written as long.MinValue; ReadTimeSpan treats that as null and any other
-		// negative tick count as corrupt.
+		// tick count as a value.
 		writer.Write(value?.Ticks ?? long.MinValue);
 	}
 
 	public static TimeSpan? ReadTimeSpan(this BinaryReader reader)
 	{
 		long num = reader.ReadInt64();
-		if (num >= 0)
+		if (num != long.MinValue)
 		{
 			return new TimeSpan(num);
 		}
