@@ -47,8 +47,9 @@ internal sealed class WpfJpegCodec : IBitmapEncoder
 
     private IntPtr LockBackBufferCore(BitmapInfo info)
     {
-        // _bitmap is created only by EnsureBitmap, so Encode must have run once with matching info
-        // before locking; info itself is not used here.
+        // _bitmap is created only by EnsureBitmap, which is called here so the bitmap matches info
+        // before locking.
+        EnsureBitmap(info);
         _bitmap.Lock();
         return _bitmap.BackBuffer;
     }
