@@ -585,8 +585,8 @@ internal sealed class SkeletonIndexTable : IBinaryPersistable
         SkeletonIndexTable o = other as SkeletonIndexTable;
         if (o == null) return false;
 
-        // Equal byte offsets are compared as well as row counts, but row lengths are not checked
-        // directly. A longer row in this table than in the other throws an index error.
+        // Equal byte offsets are compared as well as row counts, and row lengths are checked
+        // row by row below. Rows of different lengths make the tables unequal.
         if (this.GetTag() != o.GetTag() || this.GetByteOffset() != o.GetByteOffset() ||
             this.rows.Length != o.rows.Length)
         {
@@ -594,6 +594,7 @@ internal sealed class SkeletonIndexTable : IBinaryPersistable
         }
         for (var fistLine = 0; fistLine < this.rows.Length; fistLine++)
         {
+            if (this.rows[fistLine].Length != o.rows[fistLine].Length) return false;
             for (Int32 secondLine = 0; secondLine < this.rows[fistLine].Length; secondLine++)
             {
                 if (this.rows[fistLine][secondLine] != o.rows[fistLine][secondLine])
