@@ -24,14 +24,15 @@ namespace ellaZa.WpfTools
         private WriteableBitmap bitmap;
 
         /// <summary>
-        /// Locks the bitmap left by the last Compress call and returns its back buffer for the
-        /// caller to fill. The lock is held until CompressBuffer.
+        /// Locks a bitmap matching info, reused when it still fits, and returns its back buffer for
+        /// the caller to fill. The lock is held until CompressBuffer.
         /// </summary>
         public IntPtr GetBufferForCompression(BitmapInfo info)
         {
             var res = IntPtr.Zero;
             Action action = () =>
             {
+                RecreateBitmap(info);
                 bitmap.Lock();
                 res = bitmap.BackBuffer;
             };
