@@ -136,7 +136,7 @@ namespace ellaZa.WpfTools
                 positionsLock.ExitWriteLock();
                 if ((count - bytesForRead) > 0)
                 {
-                    Array.Clear(buffer, offset, count - bytesForRead);
+                    Array.Clear(buffer, offset + bytesForRead, count - bytesForRead);
                 }
             }
             return count;
@@ -169,12 +169,12 @@ namespace ellaZa.WpfTools
                     switch (bytesPerSample)
                     {
                         case 1:
-                            // sbyte is always signed
-                            var pSrc8 = (sbyte*)pSrc;
-                            var pDst8 = (sbyte*)pDst;
+                            // 8-bit PCM is unsigned and centred on 128
+                            var pSrc8 = (byte*)pSrc;
+                            var pDst8 = (byte*)pDst;
                             while (pSrc8 < pSrcEnd)
                             {
-                                *pDst8++ = (sbyte)((*pSrc8++) * vol);
+                                *pDst8++ = (byte)(((*pSrc8++) - 128) * vol + 128);
                             }
                             break;
                         case 2:
