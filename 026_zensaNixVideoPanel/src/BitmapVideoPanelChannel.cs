@@ -145,6 +145,7 @@ namespace zensaNix.VideoPanel
                 return;
 
             // If the bitmap hasn't been created yet, store a local copy of the image data for later use.
+            WriteableBitmap target;
             lock (bitmapSyncObj)
             {
                 // With no bitmap there is no dispatcher to post to. The frame is copied because
@@ -154,10 +155,11 @@ namespace zensaNix.VideoPanel
                     CopyImageData(image);
                     return;
                 }
+                target = bitmap;
             }
 
             // Get the UI thread of the bitmap and write the incoming image data to it.
-            bitmap.Dispatcher.BeginInvoke(
+            target.Dispatcher.BeginInvoke(
                 new Action(() => { WriteImage(image); }),
                 DispatcherPriority.Render);
         }
@@ -184,9 +186,16 @@ namespace zensaNix.VideoPanel
 
         void WriteImageDataToBitmap()
         {
-            bitmap.WritePixels(
-                new Int32Rect(0, 0, bitmap.PixelWidth, bitmap.PixelHeight),
-                imageData, (bitmap.Format.BitsPerPixel / 8) * bitmap.PixelWidth,
+            WriteableBitmap target = bitmap;
+            if (target == null)
+            {
+                imageData = null;
+                return;
+            }
+
+            target.WritePixels(
+                new Int32Rect(0, 0, target.PixelWidth, target.PixelHeight),
+                imageData, (target.Format.BitsPerPixel / 8) * target.PixelWidth,
                 0);
 
             // Dropping the buffer means a frame is written only once. In WriteImage this also
