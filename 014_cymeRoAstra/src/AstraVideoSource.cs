@@ -139,7 +139,7 @@ namespace cymeRo.Astra
             {
                 try
                 {
-                    colorStream = device.CreateVideoStream(Device.SensorType.Color);
+                    colorStream = colorStream ?? device.CreateVideoStream(Device.SensorType.Color);
                     if (!colorStream.IsValid)
                     {
                         colorStream = null;
