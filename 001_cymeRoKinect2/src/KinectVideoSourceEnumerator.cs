@@ -108,6 +108,7 @@ namespace cymeRo.Kinect2
                     source.Dispose();
 
                 sensorToSourceMap.Clear();
+                dispatcherThread.Dispose();
                 trace.Information("Disposed");
                 // Set only after every source is disposed, so a later Enumerate call throws
                 // instead of returning disposed sources.
