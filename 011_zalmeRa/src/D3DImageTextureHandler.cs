@@ -333,7 +333,7 @@ namespace zalmeRa
 				PerformImageOperation(image, i =>
 				{
 					// hook the front buffer available event
-					image.IsFrontBufferAvailableChanged += image_IsFrontBufferAvailableChanged;
+					i.IsFrontBufferAvailableChanged += image_IsFrontBufferAvailableChanged;
 				});
 		}
 
