@@ -24,6 +24,7 @@ namespace cymeRo.Tests.Base
             { Boolean, true, true, "True" },
             { Boolean, "False", true, "False" },
             { Boolean, "maybe", false, "maybe" },
+            { Boolean, null, true, "False" },
         };
 
         [Theory]
