@@ -85,6 +85,20 @@ namespace cymeRo.Tests.Base
         }
 
         [Fact]
+        public void AccumulatorLeavesOutAFrameThatComesAfterTheCount()
+        {
+            var sensor = new DepthSensor();
+            sensor.OnSubscribed = s =>
+            {
+                s.Frame(100, 200);
+                s.Frame(300, 400);
+                s.Frame(1000, 1000);
+            };
+
+            Assert.Equal(new short[] { 200, 300 }, DepthFrameAccumulator.Accumulate(sensor, 2, 0, 5000));
+        }
+
+        [Fact]
         public void AccumulatorFailsWhenStreamingStopsOrFramesDoNotCome()
         {
             var stopping = new DepthSensor { OnSubscribed = s => ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(20); s.Stop(); }) };
