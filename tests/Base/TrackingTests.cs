@@ -48,5 +48,20 @@ namespace cymeRo.Tests.Base
             Assert.Equal(7ul, Assert.Single(take.TPoses).TrackingId);
             Assert.Empty(detector.GetTakesData(1));
         }
+
+        [Fact]
+        public void ALongerTPoseRunAfterAShortPauseGivesItsOwnFrame()
+        {
+            var detector = new ActorTPoseAndTakesDetector();
+            for (var frame = 0; frame < 120; frame++)
+            {
+                // A 30-frame T-pose closest at frame 25, a 10-frame pause, then a 40-frame one that matches worse.
+                var candidate = frame >= 10 && frame < 40 || frame >= 50 && frame < 90;
+                var mismatch = !candidate ? 1.0 : frame < 40 ? Math.Abs(frame - 25) * 0.01 : 0.5 + Math.Abs(frame - 70) * 0.01;
+                detector.RegisterTPoseValues(0, new[] { new ActorTPoseData(7, candidate, mismatch, -1) }, frame);
+            }
+
+            Assert.InRange(Assert.Single(detector.GetTPoseData(0)).Key, 50, 89);
+        }
     }
 }
