@@ -46,6 +46,7 @@ namespace RecorderViews
 			{
 				pairingWizardViewModel.CancelCommand.Execute(null);
 			}
+			base.OnClosed(A_0);
 		}
 
 		[DebuggerNonUserCode]
