@@ -15,6 +15,7 @@ abstract class RecordingProcessingTask : ProgressTaskBase, IDisposable
     private static TraceWriter traceSource = new TraceWriter(typeof(RecordingProcessingTask));
     private BackgroundWorker backgroundWorker;
     private double meanFPS;
+    private bool inputOpened;
     
     FrameRange video;
     public FrameRange GetFrameSource()
@@ -33,6 +34,7 @@ abstract class RecordingProcessingTask : ProgressTaskBase, IDisposable
         var vd = OpenVideoToPrepare();
         
         if (vd == null) return;
+        inputOpened = true;
         
         meanFPS = vd.GetRecordingInfo().FramesPerSecond;
 
@@ -178,7 +180,7 @@ abstract class RecordingProcessingTask : ProgressTaskBase, IDisposable
             traceSource.Warning(exc, "Task finalization exception");
         }
 
-        if (Status == TaskStatus.Error)//cleanup file
+        if (Status == TaskStatus.Error && inputOpened)//cleanup file
         {
             try
             {
