@@ -104,6 +104,25 @@ namespace cymeRo.Tests.Player
         }
 
         /// <summary>
+        /// An edit saved over its own recording that asks for a sensor the recording lacks fails before writing,
+        /// and leaves the recording as it was.
+        /// </summary>
+        [Fact]
+        public void FailedEditInPlaceKeepsTheRecording()
+        {
+            string input = TestRecording.Write(Path.Combine(folder, "in.rec"), 5, true);
+            long length = new FileInfo(input).Length;
+            var task = new BackgroundEvaluationTask();
+            task.SetDisplayName(input);
+            task.SetDescription(input);
+            task.SetFrames(new[] { new BackgroundEvaluationTask.StageFrame(1, 5) });
+            task.SetFrameRange(new FrameRange(1, 3));
+            Assert.Equal(TaskStatus.Error, TestRecording.Run(task).Status);
+            Assert.True(File.Exists(input));
+            Assert.Equal(length, new FileInfo(input).Length);
+        }
+
+        /// <summary>
         /// With two depth cameras selected, each picture's name carries its camera's letter. The pictures are WPF's
         /// PNGs (PresentationCore), which Mono lacks: there the export ends at the first picture, its name made, as
         /// the frame loop asks for that library.
