@@ -315,6 +315,7 @@ internal sealed class BackgroundEvaluationTask : ProgressTaskBase, IDisposable
 	{
 		var backgroundWorker = (BackgroundWorker)sender;
 		DoWork( backgroundWorker );
+		e.Cancel = backgroundWorker.CancellationPending;
 	}
 
 	private void ProcessFrameLengthsProvider()
