@@ -123,6 +123,24 @@ namespace cymeRo.Tests.Player
         }
 
         /// <summary>
+        /// An edit into the recording itself, cancelled as it starts, leaves that recording whole.
+        /// </summary>
+        [Fact]
+        public void CancelledEditInPlaceKeepsTheRecording()
+        {
+            string input = TestRecording.Write(Path.Combine(folder, "in.rec"), 400, true);
+            var task = new BackgroundEvaluationTask();
+            task.SetDisplayName(input);
+            task.SetDescription(input);
+            task.SetFrames(new[] { new BackgroundEvaluationTask.StageFrame(1, 0) });
+            task.SetFrameRange(new FrameRange(0, 399));
+            Assert.Equal(TaskStatus.Error, TestRecording.Run(task, running => running.Cancel()).Status);
+
+            using (var reader = new FrameReader(File.OpenRead(input), true))
+                Assert.Equal(400, reader.FrameCount);
+        }
+
+        /// <summary>
         /// With two depth cameras selected, each picture's name carries its camera's letter. The pictures are WPF's
         /// PNGs (PresentationCore), which Mono lacks: there the export ends at the first picture, its name made, as
         /// the frame loop asks for that library.
