@@ -171,6 +171,7 @@ namespace App.Views
 
 		private void OnWindowLoaded(object sender, RoutedEventArgs e)
 		{
+			EnsureExecutionBlocker();
 		}
 
 		protected override void OnClosed(EventArgs e)
