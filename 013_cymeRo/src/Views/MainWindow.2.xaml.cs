@@ -75,6 +75,7 @@ namespace Views {
 			#if MEASURE_GUI_PERFORMANCE
 			Log.Debug("GUI fully loaded ({0:f3} seconds after process creation).", (DateTime.Now - System.Diagnostics.Process.GetCurrentProcess().StartTime).TotalSeconds);
 			#endif
+			this.SetPowerManagement();
 		}
 
 
