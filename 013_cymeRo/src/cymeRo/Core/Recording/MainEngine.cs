@@ -589,7 +589,15 @@ namespace cymeRo.Core.Recording
 
         private void HandleFailedToPickCaptureFrame()
         {
-            lock (mLockObject)
+            // Stop holds the lock while it joins this thread, so once capture has stopped the
+            // stall is not reported and the thread goes on to drain its queue.
+            bool lockTaken = false;
+            while (mIsCapturing && !(lockTaken = Monitor.TryEnter(mLockObject, 100)))
+            {
+            }
+            if (!lockTaken)
+                return;
+            try
             {
                 // The diagnostic case is a stall before any reference frame exists, while some
                 // camera's primary frame is still missing.
@@ -616,6 +624,10 @@ namespace cymeRo.Core.Recording
                 mTraceWriter.Warning(builder.ToString());
                 if (isDiagnosticStall)
                     throw new RecordingHangException();
+            }
+            finally
+            {
+                Monitor.Exit(mLockObject);
             }
             // Both paths throw, so each timeout ends the writer thread through its catch block.
             throw new RecordingHangException();
