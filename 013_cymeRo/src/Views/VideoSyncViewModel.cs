@@ -836,7 +836,7 @@ namespace Views
 
 		private bool CanEvaluateBackground()
 		{
-			if (IsEvaluatingBackground)
+			if (IsEvaluatingBackground || _m_FrameRange == null)
 				return false;
 
 			if (!VideoCollection.Items.Any())
