@@ -804,7 +804,7 @@ namespace cymeRo.Recorder.ViewModel
 							{
 								return;
 							}
-							IsError = false;
+							ErrorMessage = null;
 							transferCompletedEvent.Reset();
 							StartTransfer();
 							await Task.Run(() =>
