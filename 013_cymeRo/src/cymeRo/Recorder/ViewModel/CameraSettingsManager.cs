@@ -193,9 +193,11 @@ namespace cymeRo.Recorder.ViewModel
                 return;
             }
 
-            // There is no null check here, so a managed camera with no stored settings would fail
-            // when its screen's Layout or Mirror changes.
             var cameraSettings = FindForCamera(camera);
+            if (cameraSettings == null)
+            {
+                return;
+            }
 
             switch (args.PropertyName)
             {
