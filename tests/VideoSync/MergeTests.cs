@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -34,6 +35,28 @@ namespace cymeRo.Tests.VideoSync
                     Assert.Equal(new[] { SensorType.Color, SensorType.Sound }, entries.Select(e => e.GetFrameInfo()).Distinct().OrderBy(t => t).ToArray());
                     Assert.Equal(2, entries.Where(e => e.GetFrameInfo() == SensorType.Color).Sum(e => e.GetFrameList().Count));
                 }
+            }
+        }
+
+        /// <summary>
+        /// An input that can't be opened fails the merge before the output is made: a file already at the output path
+        /// stays as it was.
+        /// </summary>
+        [Fact]
+        public async Task AMergeWhoseInputIsMissingLeavesTheFileAtTheOutputPath()
+        {
+            using (var recordings = new Recordings())
+            {
+                string hall = recordings.Write("hall.rec", 2, f => 10, null);
+                string folder = Path.GetDirectoryName(hall);
+                string merged = Path.Combine(folder, "merged.rec");
+                File.WriteAllText(merged, "an earlier merge");
+
+                var merger = new VideoMergerViewModel();
+                await Assert.ThrowsAsync<ApplicationException>(
+                    () => merger.RunAsync(new[] { hall, Path.Combine(folder, "stage.rec") }, merged, CancellationToken.None));
+
+                Assert.Equal("an earlier merge", File.ReadAllText(merged));
             }
         }
 
