@@ -243,6 +243,8 @@ internal sealed class MultiStreamWriter : IDisposable
         if (!frameData.IsReady())
             return null;
         int trackIndex = m_videoTrackIndices[sourceIndex];
+        if (trackIndex < 0)
+            return null;
         int frameCount = source.GetRecordingInfo().GetFrameEntries().ElementAt(trackIndex).GetFrameList().Count();
         TimeSpan? latest = null;
         for (int i = 0; i < frameCount; i++)
