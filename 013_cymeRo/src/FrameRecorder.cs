@@ -902,7 +902,7 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 				throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382291128));
 			}
 			// For video slots, index picks the source, so it should stay below SourceCount.
-			if (index < 0 || index > this.owner.SourceCount())
+			if (index < 0 || index >= this.ranges[slot].Length)
 			{
 				throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382291149));
 			}
