@@ -28,8 +28,8 @@ internal sealed class JpegFrameEncoder : IFrameEncoder
     }
 
     /// <summary>
-    /// Locks the bitmap and returns its back buffer; it stays locked until ReadChunk unlocks it. A
-    /// bitmap must already exist from an earlier EncodeFrame.
+    /// Locks a bitmap matching info and returns its back buffer; it stays locked until ReadChunk
+    /// unlocks it.
     /// </summary>
     public IntPtr GetBufferSize(BitmapInfo info)
     {
@@ -42,6 +42,7 @@ internal sealed class JpegFrameEncoder : IFrameEncoder
 
     private IntPtr LockBackBuffer(BitmapInfo info)
     {
+        EnsureBitmap(info);
         bitmap.Lock();
         return bitmap.BackBuffer;
     }
