@@ -190,10 +190,11 @@ internal sealed partial class RingBufferWaveProvider : IWaveProvider
             switch (this.waveFormat.BitsPerSample / 8)
             {
                 case 1:
-                    var pSrc8 = (sbyte*)pSrc;
-                    var pDst8 = (sbyte*)pDst;
+                    // 8-bit PCM is unsigned and centred on 128.
+                    var pSrc8 = (byte*)pSrc;
+                    var pDst8 = (byte*)pDst;
                     while (pSrc8 < pSrcEnd)
-                        *pDst8++ = (sbyte)((*pSrc8++) * vol);
+                        *pDst8++ = (byte)(((*pSrc8++) - 128) * vol + 128);
                     break;
                 case 2:
                     var pSrc16 = (short*)pSrc;
