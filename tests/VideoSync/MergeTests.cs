@@ -61,6 +61,26 @@ namespace cymeRo.Tests.VideoSync
         }
 
         /// <summary>
+        /// A slave machine that recorded sound only has no video track to take its times from.
+        /// </summary>
+        [Fact]
+        public void ASoundOnlySlaveMergesWithItsMaster()
+        {
+            using (var recordings = new Recordings())
+            {
+                string master = recordings.Write("master.rec", 6, f => (byte)(10 * f), Recordings.Sound(1), CaptureOptions.DistributedMasterReference, "take");
+                string slave = recordings.Write("slave.rec", 6, null, Recordings.Sound(1), CaptureOptions.DistributedRelativeOnChild, "take");
+                var output = new MemoryStream();
+
+                using (var merger = new MultiStreamWriter(new[] { master, slave }.Select(File.OpenRead), output))
+                    while (merger.TryWriteNextFrame()) { }
+
+                using (var reader = new FrameReader(new MemoryStream(output.ToArray()), true))
+                    Assert.Equal(6, reader.FrameCount);
+            }
+        }
+
+        /// <summary>
         /// Recordings that are no parts of one distributed take: the suggested output is a new file beside the first.
         /// </summary>
         [Fact]
