@@ -265,6 +265,15 @@ namespace cymeRo.Tests.Format
         }
 
         [Fact]
+        public void ANegativeFrameTimeReadsBack()
+        {
+            var stream = new MemoryStream();
+            new BinaryWriter(stream).WriteTimeSpan(TimeSpan.FromMilliseconds(-40));
+            stream.Position = 0;
+            Assert.Equal(TimeSpan.FromMilliseconds(-40), new BinaryReader(stream).ReadTimeSpan());
+        }
+
+        [Fact]
         public void EmptyOrTruncatedFileOrOtherVersionIsRefused()
         {
             Assert.Throws<InvalidFrameException>(() => new FrameReader(new MemoryStream(), true));
