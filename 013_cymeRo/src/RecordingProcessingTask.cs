@@ -15,6 +15,7 @@ abstract class RecordingProcessingTask : ProgressTaskBase, IDisposable
     private static TraceWriter traceSource = new TraceWriter(typeof(RecordingProcessingTask));
     private BackgroundWorker backgroundWorker;
     private double meanFPS;
+    private bool inputOpened;
     
     FrameRange video;
     public FrameRange GetFrameSource()
@@ -33,6 +34,7 @@ abstract class RecordingProcessingTask : ProgressTaskBase, IDisposable
         var vd = OpenVideoToPrepare();
         
         if (vd == null) return;
+        inputOpened = true;
         
         meanFPS = vd.GetRecordingInfo().FramesPerSecond;
 
@@ -114,7 +116,10 @@ abstract class RecordingProcessingTask : ProgressTaskBase, IDisposable
 
         OnBeforeWork();
         if (sender.CancellationPending)
+        {
+            arg2.Cancel = true;
             return;//stopped before recording did start
+        }
 
         while (HasNextFrame())
         {
@@ -122,7 +127,10 @@ abstract class RecordingProcessingTask : ProgressTaskBase, IDisposable
             // gives 0.25.
             Progress = ((double)(GetCurrentFrameIndex() - GetFrameSource().GetStart() + 1)) / GetFrameSource().FrameCount;
             if (sender.CancellationPending)
+            {
+                arg2.Cancel = true;
                 break;
+            }
         }
         OnAfterWork();
     }
@@ -172,7 +180,7 @@ abstract class RecordingProcessingTask : ProgressTaskBase, IDisposable
             traceSource.Warning(exc, "Task finalization exception");
         }
 
-        if (Status == TaskStatus.Error)//cleanup file
+        if (Status == TaskStatus.Error && inputOpened)//cleanup file
         {
             try
             {

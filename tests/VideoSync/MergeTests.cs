@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -34,6 +35,48 @@ namespace cymeRo.Tests.VideoSync
                     Assert.Equal(new[] { SensorType.Color, SensorType.Sound }, entries.Select(e => e.GetFrameInfo()).Distinct().OrderBy(t => t).ToArray());
                     Assert.Equal(2, entries.Where(e => e.GetFrameInfo() == SensorType.Color).Sum(e => e.GetFrameList().Count));
                 }
+            }
+        }
+
+        /// <summary>
+        /// An input that can't be opened fails the merge before the output is made: a file already at the output path
+        /// stays as it was.
+        /// </summary>
+        [Fact]
+        public async Task AMergeWhoseInputIsMissingLeavesTheFileAtTheOutputPath()
+        {
+            using (var recordings = new Recordings())
+            {
+                string hall = recordings.Write("hall.rec", 2, f => 10, null);
+                string folder = Path.GetDirectoryName(hall);
+                string merged = Path.Combine(folder, "merged.rec");
+                File.WriteAllText(merged, "an earlier merge");
+
+                var merger = new VideoMergerViewModel();
+                await Assert.ThrowsAsync<ApplicationException>(
+                    () => merger.RunAsync(new[] { hall, Path.Combine(folder, "stage.rec") }, merged, CancellationToken.None));
+
+                Assert.Equal("an earlier merge", File.ReadAllText(merged));
+            }
+        }
+
+        /// <summary>
+        /// A slave machine that recorded sound only has no video track to take its times from.
+        /// </summary>
+        [Fact]
+        public void ASoundOnlySlaveMergesWithItsMaster()
+        {
+            using (var recordings = new Recordings())
+            {
+                string master = recordings.Write("master.rec", 6, f => (byte)(10 * f), Recordings.Sound(1), CaptureOptions.DistributedMasterReference, "take");
+                string slave = recordings.Write("slave.rec", 6, null, Recordings.Sound(1), CaptureOptions.DistributedRelativeOnChild, "take");
+                var output = new MemoryStream();
+
+                using (var merger = new MultiStreamWriter(new[] { master, slave }.Select(File.OpenRead), output))
+                    while (merger.TryWriteNextFrame()) { }
+
+                using (var reader = new FrameReader(new MemoryStream(output.ToArray()), true))
+                    Assert.Equal(6, reader.FrameCount);
             }
         }
 

@@ -763,7 +763,7 @@ namespace Views
 
 			// Only the second custom button (index 1) discards changes; closing the dialog gives
 			// no result and is treated as keep.
-			return dialogService.ShowTaskDialog(options).CustomButtonResult.GetValueOrDefault() != 1;
+			return dialogService.ShowTaskDialog(options).CustomButtonResult == 1;
 		}
 
 		private void UpdateInterval()
@@ -836,7 +836,7 @@ namespace Views
 
 		private bool CanEvaluateBackground()
 		{
-			if (IsEvaluatingBackground)
+			if (IsEvaluatingBackground || _m_FrameRange == null)
 				return false;
 
 			if (!VideoCollection.Items.Any())
