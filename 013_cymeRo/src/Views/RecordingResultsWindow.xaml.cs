@@ -7,7 +7,7 @@ namespace Views
   using cymeRo.Recorder.ViewModel;
 
   /// <summary>
-  /// Interaction logic for RecordingLoaderView.xaml
+  /// Interaction logic for RecordingResultsWindow.xaml
   /// </summary>
   [Serializer(typeof(RecordingResultsViewModel))]
   public sealed partial class RecordingResultsWindow : Window
