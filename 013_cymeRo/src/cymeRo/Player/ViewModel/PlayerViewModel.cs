@@ -139,7 +139,7 @@ namespace cymeRo.Player.ViewModel
         }
 
         /// <summary>
-        /// The screens and the export and edit commands (PlayerViewModel.Parts.cs) are created here.
+        /// The screens and the export and edit commands (PlayerViewModel.ExportAndEdit.cs) are created here.
         /// </summary>
         partial void CreateParts();
 
