@@ -6,8 +6,8 @@ using cymeRo.Base.VideoSource;
 
 /// <summary>
 /// The live broadcast's buffer sink: turns the depth sensors' frames into depth points on the GPU,
-/// inside the background markers' triangles. Waits for [network] (live broadcast): it is not
-/// written yet, so it can't be built and starting a broadcast fails with the recorder's message.
+/// inside the background markers' triangles. It is not written yet, so it can't be built and
+/// starting a live broadcast fails with the recorder's message.
 /// </summary>
 internal sealed class FrameProcessor : IBufferSink, IDisposable
 {
