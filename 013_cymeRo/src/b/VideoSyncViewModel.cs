@@ -18,7 +18,7 @@ namespace b
 	/// <summary>
 	/// Implements the view model of the video editor module
 	/// </summary>
-	internal sealed class dje_zPKMD8WSMA47YKF2X8FY85K9S5W5TRCUHYQ_ejd : ModuleViewModelBase
+	internal sealed class VideoSyncViewModel : ModuleViewModelBase
 	{
 		public static readonly String dje_zFJJHELHFGPE88WHSTBC6N9BHEN2GD7XJ8Z_ejd = br.cae(-1046653151);
 		public static readonly String dje_z6S73QAPFCN382YVJTY4JAAPB8SX5ZYEQW3_ejd = br.cae(-1046653129);
@@ -67,7 +67,7 @@ namespace b
 		/// </summary>
 		private Boolean isPlayerUpdatePending;
 
-		public dje_zPKMD8WSMA47YKF2X8FY85K9S5W5TRCUHYQ_ejd()
+		public VideoSyncViewModel()
 		{
 			Save = new to(VideoCollection);
 			addVideoCommand = new DelegateCommand(AddVideo, null);
