@@ -507,8 +507,8 @@ namespace cymeRo.Kinect2
                     // A frame whose size differs from the buffer allocated in Init is reported as
                     // a null frame rather than copied. This avoids overrunning the unmanaged
                     // buffer.
-                    if ((long)(depthFrame.FrameDescription.LengthInPixels *
-                               depthFrame.FrameDescription.BytesPerPixel) != depthBuffer.Length)
+                    if (depthFrame.FrameDescription.LengthInPixels *
+                               depthFrame.FrameDescription.BytesPerPixel != depthBuffer.Length)
                     {
                         RaiseFrameReadyEvent(handler, null, resolution, format, timeMilliseconds, frameNumber);
                         return;
@@ -620,7 +620,7 @@ namespace cymeRo.Kinect2
                         return;
                     }
 
-                    if ((long)(colorFrame.FrameDescription.LengthInPixels * colorFrame.FrameDescription.BytesPerPixel) != sensorColorBufferSize)
+                    if (colorFrame.FrameDescription.LengthInPixels * colorFrame.FrameDescription.BytesPerPixel != sensorColorBufferSize)
                     {
                         RaiseFrameReadyEvent(handler, null, resolution, format, timeMilliseconds, frameNumber);
                         return;
