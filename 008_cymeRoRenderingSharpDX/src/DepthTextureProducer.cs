@@ -50,7 +50,7 @@ namespace cymeRo.Rendering.SharpDX
         {
             // Depth values between these bounds are mapped onto the colour table; the bounds are
             // cast to int for the shader.
-            effect.Parameters["DepthToColorBounds"].SetValue(new Size2((int)colorTable.LowerBound, (int)colorTable.UpperBound));
+            effect.Parameters["DepthToColorBounds"].SetValue(new Size2(colorTable.LowerBound, colorTable.UpperBound));
 
             int[] colorArray = colorTable.Colors.Select(c => c.ToBgra()).ToArray();
             // The table is immutable, so changing colours means creating a new producer.

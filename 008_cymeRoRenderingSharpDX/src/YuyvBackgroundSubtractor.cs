@@ -30,7 +30,7 @@ namespace cymeRo.Rendering.SharpDX
             effect.Parameters["ImageHeight"].SetValue(resolution.Height);
             // The marker is passed in packed order Y1, U, Y2, V to match one YUYV group of two
             // pixels.
-            effect.Parameters["BackgroundMarker"].SetValue(new global::SharpDX.Int4((int)backgroundMarker.Y1, (int)backgroundMarker.U, (int)backgroundMarker.Y2, (int)backgroundMarker.V));
+            effect.Parameters["BackgroundMarker"].SetValue(new global::SharpDX.Int4(backgroundMarker.Y1, backgroundMarker.U, backgroundMarker.Y2, backgroundMarker.V));
             // The 2 and the 2x1 size describe one packed group covering two pixels across and one
             // down.
             core = BackgroundSubtractorCore.New(disposeCollector, effect, resolution, 2, new global::SharpDX.Size2(2, 1), background);
