@@ -162,7 +162,7 @@ namespace cymeRo.PsMove
                 var custom = customCalibration;
                 return custom.HasValue ? calibrationSerializer.Serialize(custom.Value) : new byte[0];
             }
-            set { customCalibration = value != null && value.Length > 0 ? calibrationSerializer.Deserialize(value) : (Calibration?)null; }
+            set { customCalibration = value != null && value.Length > 0 ? calibrationSerializer.Deserialize(value) : null; }
         }
 
         public string CalibrationInformation
