@@ -708,7 +708,7 @@ namespace cymeRo.Xtion
             var depthToColorApproximator = new DepthToColorApproximator(cameraInfo, cameraInfo, mapper);
 
             this.depthToColorApproximation = depthToColorApproximator.Approximate(1800, 500, 1800, 20, 5, 5);
-            this.trace.Information("Depth-to-color approximation:\n{0}", this.depthToColorApproximation.FormatAsString((IFormatProvider)null));
+            this.trace.Information("Depth-to-color approximation:\n{0}", this.depthToColorApproximation.FormatAsString(null));
         }
 
         private DepthToColorMapperAdapter CorrelateWithHardwareRegistration()
