@@ -351,7 +351,7 @@ internal sealed class BackgroundEvaluationTask : ProgressTaskBase, IDisposable
 		int frame = new int();
 		// Resumes after a pause: the writer's next frame index counts frames already written, so
 		// output continues where it stopped.
-		for (frame = _boundaries.GetStart() + ((int)_outputStream.GetNextFrameIndex()); frame <= _boundaries.GetEnd(); frame++)
+		for (frame = _boundaries.GetStart() + _outputStream.GetNextFrameIndex(); frame <= _boundaries.GetEnd(); frame++)
 		{
 			if (instance.CancellationPending)
 				return;
@@ -360,7 +360,7 @@ internal sealed class BackgroundEvaluationTask : ProgressTaskBase, IDisposable
 			ProcessCurrentFrame();
 
 			// Fraction of the range written, 0 to 1.
-			Progress = (double)_outputStream.GetNextFrameIndex() / (double)_boundaries.FrameCount;
+			Progress = _outputStream.GetNextFrameIndex() / (double)_boundaries.FrameCount;
 		}
 	}
 

@@ -52,10 +52,10 @@ internal sealed class BinaryContainer : IBinaryState, IChildrenProvider, IRawDat
 
 	void IBinaryState.LoadState(BinaryReader stream)
 	{
-		BinaryGuard.ExpectUInt16(stream, (ushort)29756);
+		BinaryGuard.ExpectUInt16(stream, 29756);
 		SetPayloadBytes(BinaryGuard.ReadByteArray(stream));
 		SerializableListExtensions.ReadAll<ByteBlock>(Items, stream);
-		BinaryGuard.ExpectUInt16(stream, (ushort)15988);
+		BinaryGuard.ExpectUInt16(stream, 15988);
 	}
 
 	public override bool Equals(object obj)

@@ -84,7 +84,7 @@ static class CaptureBuilder
         // type.
         DeviceSource source = sourcesFlattened.SingleOrDefault( filter.Matches );
         if (source == null)
-            throw new System.InvalidOperationException( string.Format( EncryptedResourceLoader.GetString( 382322353 ), (object) filter.Position.Width(), (object) filter.Position.Height() ) );
+            throw new System.InvalidOperationException( string.Format( EncryptedResourceLoader.GetString( 382322353 ), filter.Position.Width(), filter.Position.Height() ) );
         return source;
     }
 
@@ -102,7 +102,7 @@ static class CaptureBuilder
         {
             // Rewraps the lookup failure with the one-based cell coordinates, so cell (0,0) is
             // reported as 1,1.
-            throw new System.InvalidOperationException( string.Format( EncryptedResourceLoader.GetString( 382322180 ), (object) ( x + 1 ), (object) ( y + 1 ), (object) ex.Message ) );
+            throw new System.InvalidOperationException( string.Format( EncryptedResourceLoader.GetString( 382322180 ), x + 1, y + 1, ex.Message ) );
         }
     }
 

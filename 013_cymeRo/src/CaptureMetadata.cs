@@ -145,7 +145,7 @@ internal sealed class CaptureMetadata
         writer.Write((short)this.GetSettings());
         writer.Write(this.FramesPerSecond);
         BinaryGuard.WriteByteArray(writer, this.GetRawData());
-        BinaryGuard.WriteNullableDoubles((IList<double?>)this.Samples, writer);
+        BinaryGuard.WriteNullableDoubles(this.Samples, writer);
         SerializableListExtensions.WriteAll<ConfigBlock>(this.Segments, writer);
         // The identifier is written after the lists; reading must follow exactly the same field
         // order.
@@ -162,16 +162,16 @@ internal sealed class CaptureMetadata
     {
         // Fields are read in the same order SaveState writes them, bracketed by the same two
         // marker values.
-        BinaryGuard.ExpectUInt16(reader, (ushort)18492);
+        BinaryGuard.ExpectUInt16(reader, 18492);
         this.SetFormat((CaptureOptions)reader.ReadInt16());
         this.FramesPerSecond = reader.ReadDouble();
         this.SetPayload(BinaryGuard.ReadByteArray(reader));
         // Frame times and segments are read into the existing lists, so any entries already
         // present are not cleared here.
-        BinaryGuard.ReadNullableDoubles((IList<double?>)this.Samples, reader);
+        BinaryGuard.ReadNullableDoubles(this.Samples, reader);
         SerializableListExtensions.ReadAll<ConfigBlock>(this.Segments, reader);
         this.SetUserId(reader.ReadString());
-        BinaryGuard.ExpectUInt16(reader, (ushort)15944);
+        BinaryGuard.ExpectUInt16(reader, 15944);
     }
 
     /// <summary>
@@ -193,7 +193,7 @@ internal sealed class CaptureMetadata
             this.GetSettings() == other.GetSettings() &&
             this.FramesPerSecond == other.FramesPerSecond &&
             BinaryGuard.BytesEqual(this.GetRawData(), other.GetRawData()) &&
-            BinaryGuard.NullableDoublesEqual((IList<double?>)this.Samples, (IList<double?>)other.Samples) &&
+            BinaryGuard.NullableDoublesEqual(this.Samples, other.Samples) &&
             SerializableListExtensions.ContentEquals<ConfigBlock>(this.Segments, other.Segments));
     }
 
@@ -210,7 +210,7 @@ internal sealed class CaptureMetadata
         return ((short)rotator) ^
             framesPerSecond.GetHashCode() ^
             BinaryGuard.BytesHash(this.GetRawData()) ^
-            BinaryGuard.NullableDoublesHash((IList<double?>)this.Samples) ^
+            BinaryGuard.NullableDoublesHash(this.Samples) ^
             SerializableListExtensions.XorHashCode<ConfigBlock>(this.Segments);
     }
 

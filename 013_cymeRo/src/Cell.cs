@@ -23,7 +23,7 @@ internal sealed class Cell<T0, T1>
     {
         Cell<T0, T1> item = obj as Cell<T0, T1>;
         // The reference check also makes an object equal to itself before any field comparison.
-        if ((object)this == (object)item) return true;
+        if (this == item) return true;
         return
             item != null &&
             EqualityComparer<T0>.Default.Equals(mRow, item.mRow) &&

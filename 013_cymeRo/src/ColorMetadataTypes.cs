@@ -42,11 +42,11 @@ internal sealed class ByteBlock : IBinaryState, IRawDataProvider
 
     void IBinaryState.LoadState(BinaryReader br)
     {
-        BinaryGuard.ExpectUInt16(br, (UInt16)0x693C);
+        BinaryGuard.ExpectUInt16(br, 0x693C);
 
         this.SetData(BinaryGuard.ReadByteArray(br));
 
-        BinaryGuard.ExpectUInt16(br, (UInt16)0x3E69);
+        BinaryGuard.ExpectUInt16(br, 0x3E69);
     }
 
     public override bool Equals(Object obj)

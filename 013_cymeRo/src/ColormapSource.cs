@@ -36,7 +36,7 @@ internal sealed partial class ColormapSource : IImageSource
 			double scaledHue = hue / 60.0;
 			int wholeHue = (int)Math.Floor(scaledHue);
 			int sector = wholeHue % 6;
-			double fraction = scaledHue - (double)wholeHue;
+			double fraction = scaledHue - wholeHue;
 			double low = value * (1.0 - saturation);
 			double rising = value * (1.0 - (1.0 - fraction) * saturation);
 			double falling = value * (1.0 - fraction * saturation);
@@ -116,7 +116,7 @@ internal sealed partial class ColormapSource : IImageSource
 		array[0] = PixelColor.Start.ToUInt();
 		for (int i = 1; i < 1000; i++)
 		{
-			double position = (double)i * 8.0 / 1000.0;
+			double position = i * 8.0 / 1000.0;
 			double shift = position - 2.9;
 			if (shift > 0.0)
 			{

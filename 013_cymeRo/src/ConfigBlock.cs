@@ -88,7 +88,7 @@ internal sealed class ConfigBlock : IBinaryState, IFrameSourceInfo, IRawDataProv
 	{
 		// The closing marker uses the same two bytes as the opening one in reverse order, so a
 		// misaligned stream fails one of the two checks.
-		BinaryGuard.ExpectUInt16(r, unchecked((ushort)0x543C));
+		BinaryGuard.ExpectUInt16(r, unchecked(0x543C));
 
 		SetKind(unchecked((SensorType)r.ReadInt16()));
 		SetPayload(BinaryGuard.ReadByteArray(r));
@@ -96,7 +96,7 @@ internal sealed class ConfigBlock : IBinaryState, IFrameSourceInfo, IRawDataProv
 		// ReadAll.
 		SerializableListExtensions.ReadAll<DeviceInfo4>(Entries, r);
 
-		BinaryGuard.ExpectUInt16(r, unchecked((ushort)0x3E54));
+		BinaryGuard.ExpectUInt16(r, unchecked(0x3E54));
 
 		// The check runs after the whole block is read, so a failed block has already changed this
 		// instance's fields.

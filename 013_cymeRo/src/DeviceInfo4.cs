@@ -90,7 +90,7 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
     {
         // Throws-on-mismatch checks for the markers guard against reading a stream from another
         // layout.
-        BinaryGuard.ExpectUInt16(reader, (ushort)18748);
+        BinaryGuard.ExpectUInt16(reader, 18748);
         SetVersion(reader.ReadInt16());
         DeviceModel = reader.ReadString();
         SetLabel(reader.ReadString());
@@ -98,7 +98,7 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
         // alongside the loaded ones.
         BinaryGuard.ReadKeyValuePairs(this.Properties, reader);
         SetPayload(BinaryGuard.ReadByteArray(reader));
-        BinaryGuard.ExpectUInt16(reader, (ushort)15945);
+        BinaryGuard.ExpectUInt16(reader, 15945);
     }
 
     public override bool Equals(object obj)

@@ -36,7 +36,7 @@ internal abstract class DispatchHandlerBase : IProcessorFactory
     Func<Func<ApiResponse>, ApiResponse> invoker = new Func<Func<ApiResponse>, ApiResponse>(DispatchHandlerBase.InvokeSafely);
     return (ApiResponse) this.GetDispatcher().Invoke(invoker, DispatcherPriority.DataBind, new object[1]
     {
-      (object) func
+      func
     });
   }
 
@@ -99,7 +99,7 @@ internal abstract class DispatchHandlerBase : IProcessorFactory
     Func<Func<Task<ApiResponse>>, Task<ApiResponse>> invoker = new Func<Func<Task<ApiResponse>>, Task<ApiResponse>>(DispatchHandlerBase.InvokeTaskSafely);
     return (Task<ApiResponse>) this.GetDispatcher().Invoke(invoker, DispatcherPriority.DataBind, new object[1]
     {
-      (object) func
+      func
     });
   }
 

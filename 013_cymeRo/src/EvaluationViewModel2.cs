@@ -153,7 +153,7 @@ internal sealed class EvaluationViewModel2 : zensaNix.ViewModelBase, IDisposable
             // The counter is incremented on the captured context rather than on the render thread.
             // Without a context it runs on whichever thread raised the event.
             processedFrames++;
-            Progress = (double)processedFrames / (double)totalFrames;
+            Progress = processedFrames / (double)totalFrames;
         });
     }
 }

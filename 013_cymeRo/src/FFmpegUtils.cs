@@ -8,7 +8,7 @@ internal static class FFmpegUtils
     {
         // A zero denominator gives 1e-6 in place of dividing by zero, so bad time bases still
         // produce a tiny nonzero scale.
-        return rational.den != 0 ? ((double)rational.num) / ((double)rational.den) : 1e-6;
+        return rational.den != 0 ? rational.num / ((double)rational.den) : 1e-6;
     }
 
     public static TimeSpan ToTimeSpan(long framePts, AVRational ratio, TimeSpan lastFrameTime)

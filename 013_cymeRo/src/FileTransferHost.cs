@@ -78,7 +78,7 @@ internal sealed partial class FileTransferHost : IDisposable, IFileTransferServi
             }
             catch (Exception ex)
             {
-               s_Log.Error(ex, (string) null);
+               s_Log.Error(ex, null);
                return false;
             }
             if (opened)
@@ -116,7 +116,7 @@ internal sealed partial class FileTransferHost : IDisposable, IFileTransferServi
             }
             catch (Exception ex)
             {
-               s_Log.Warning(ex, (string) null);
+               s_Log.Warning(ex, null);
             }
             m_Host = null;
             SetLocalEndPoint(null);
@@ -218,7 +218,7 @@ internal sealed partial class FileTransferHost : IDisposable, IFileTransferServi
          }
          catch (Exception ex)
          {
-            s_Log.Error(ex, (string) null);
+            s_Log.Error(ex, null);
             return false;
          }
          try
@@ -227,7 +227,7 @@ internal sealed partial class FileTransferHost : IDisposable, IFileTransferServi
          }
          catch (Exception ex)
          {
-            s_Log.Error(ex, (string) null);
+            s_Log.Error(ex, null);
             m_File.Dispose();
             m_File = null;
             fileLength = 0L;
@@ -280,7 +280,7 @@ internal sealed partial class FileTransferHost : IDisposable, IFileTransferServi
          }
          catch (Exception ex)
          {
-            s_Log.Warning(ex, (string) null);
+            s_Log.Warning(ex, null);
             return false;
          }
       }
@@ -301,7 +301,7 @@ internal sealed partial class FileTransferHost : IDisposable, IFileTransferServi
          }
          catch (Exception ex)
          {
-            s_Log.Warning(ex, (string) null);
+            s_Log.Warning(ex, null);
          }
          try
          {
@@ -309,7 +309,7 @@ internal sealed partial class FileTransferHost : IDisposable, IFileTransferServi
          }
          catch (Exception ex)
          {
-            s_Log.Warning(ex, (string) null);
+            s_Log.Warning(ex, null);
          }
          m_File = null;
          m_Portion = null;

@@ -43,7 +43,7 @@ internal sealed class FrameComputation : ViewModelBase, IDisposable, IProgressRe
                 sampleFrameCounts.Add(sources[sourceIndex].FrameCount);
             }
         }
-        cancelCommand = new DelegateCommand(() => cancellation.Cancel(), (Func<bool>)null);
+        cancelCommand = new DelegateCommand(() => cancellation.Cancel(), null);
     }
     
     public void Dispose() {

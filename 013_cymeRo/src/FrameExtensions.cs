@@ -73,7 +73,7 @@ internal static class FrameExtensions
             return true;
         }
         byte reference = pair.secondary.First();
-        return pair.secondary.All((byte value) => (uint)Math.Abs((int)value - reference) <= 2u) && pair.primary.All((byte value) => (uint)Math.Abs((int)value - reference) <= 2u);
+        return pair.secondary.All((byte value) => (uint)Math.Abs(value - reference) <= 2u) && pair.primary.All((byte value) => (uint)Math.Abs(value - reference) <= 2u);
     }
 
     /// <summary>
@@ -142,7 +142,7 @@ internal static class FrameExtensions
                                         // Each leading frame steps back one frame period per frame
                                         // from the first known time. With firstKnown 3 at 30 fps,
                                         // frame 0 gets the first time minus 0.1 s.
-                                        times[l, k] = new TimeSpan?(firstTime - cytaRia.TimeSpanHelper.FromSecondsPrecise((double)(firstKnown - l) / fPS));
+                                        times[l, k] = new TimeSpan?(firstTime - cytaRia.TimeSpanHelper.FromSecondsPrecise((firstKnown - l) / fPS));
                                     }
                                 }
                             }

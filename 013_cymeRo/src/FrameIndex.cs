@@ -122,13 +122,13 @@ internal sealed class FrameIndex : IBinaryState
 
 	public void LoadState(BinaryReader a)
 	{
-		BinaryGuard.ExpectUInt16(a, (ushort)30268);
+		BinaryGuard.ExpectUInt16(a, 30268);
 		FrameCount = a.ReadInt32();
 		SetEndTime(a.ReadInt64());
 		SetMaxFrameSize(a.ReadInt32());
 		// Tables are read into the existing list, so load into a fresh index.
 		SerializableListExtensions.ReadAll(frameTables, a);
-		BinaryGuard.ExpectUInt16(a, (ushort)15990);
+		BinaryGuard.ExpectUInt16(a, 15990);
 	}
 
 	public override bool Equals(object a)

@@ -340,7 +340,7 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		{
 			FrameRecorder.SourceEntry entry = this.sources[sourceIndex];
 			entries.Add(entry.GetFrames()[typeIndex]);
-			ByteBlock item = new ByteBlock((IRawDataProvider)entry.GetFrameHandles()[typeIndex]);
+			ByteBlock item = new ByteBlock(entry.GetFrameHandles()[typeIndex]);
 			mapper.Apply(item, indexMapper, this.FrameCount);
 			items.Add(item);
 			sourceIndex++;
@@ -792,7 +792,7 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 				else
 				{
 					num++;
-					array[j] = timeSpan + TimeSpanHelper.FromSecondsPrecise((double)num / framesPerSecond);
+					array[j] = timeSpan + TimeSpanHelper.FromSecondsPrecise(num / framesPerSecond);
 				}
 				j++;
 			}
@@ -819,10 +819,10 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 				{
 					if (i - num > 1)
 					{
-						double num2 = (timeSpan2 - timeSpan).TotalMilliseconds / (double)(i - num);
+						double num2 = (timeSpan2 - timeSpan).TotalMilliseconds / (i - num);
 						for (int j = num + 1; j < i; j++)
 						{
-							array[j] = timeSpan.Add(TimeSpanHelper.FromMillisecondsPrecise(num2 * (double)(j - num)));
+							array[j] = timeSpan.Add(TimeSpanHelper.FromMillisecondsPrecise(num2 * (j - num)));
 						}
 					}
 					timeSpan = timeSpan2;
@@ -835,7 +835,7 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 				double num3 = 1000.0 / framesPerSecond;
 				for (int k = num + 1; k < array.Length; k++)
 				{
-					array[k] = timeSpan.Add(TimeSpanHelper.FromMillisecondsPrecise(num3 * (double)(k - num)));
+					array[k] = timeSpan.Add(TimeSpanHelper.FromMillisecondsPrecise(num3 * (k - num)));
 				}
 			}
 		}

@@ -391,7 +391,7 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
             settings.VideoRotation = backgroundVideoChannel.GetRotation2();
 
             var services = ServiceLocator.GetRequiredService<IEncoderProvider>().GetEncoder();
-            _encoder = new JpegFrameEncoder2(settings, bitmapFormat, services, (IDeviceInfo)code);
+            _encoder = new JpegFrameEncoder2(settings, bitmapFormat, services, code);
 
             // The output buffer is sized from the settings frame count. Each encoded frame
             // overwrites the one before it, and _encodedFrameSize marks how much of it is valid.
@@ -557,7 +557,7 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
             settings.VideoRotation = descriptor.GetRotation2();
 
             var services = ServiceLocator.GetRequiredService<IEncoderProvider>().GetEncoder();
-            _encoder = new JpegFrameEncoder2(settings, bitmapFormat, services, (IDeviceInfo)code);
+            _encoder = new JpegFrameEncoder2(settings, bitmapFormat, services, code);
 
             _encodedColorImage = new byte[settings.GetFrameCount()];
 

@@ -418,7 +418,7 @@ internal sealed class VideoSourceHandle : IDisposable
 		bool lockTaken = false;
 		try
 		{
-			Monitor.Enter((object)cache, ref lockTaken);
+			Monitor.Enter(cache, ref lockTaken);
 			IVideoSource wrapped;
 			foreach (KeyValuePair<IVideoSource, IVideoSource> cacheEntry in _wrappedSources.ToList())
 			{

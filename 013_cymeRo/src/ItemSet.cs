@@ -50,10 +50,10 @@ internal sealed class ItemSet : IBinaryState, IFrameListProvider, IRawDataProvid
 
 	public void LoadState(BinaryReader reader)
 	{
-		BinaryGuard.ExpectUInt16(reader, (ushort)26684);
+		BinaryGuard.ExpectUInt16(reader, 26684);
 		SetData(BinaryGuard.ReadByteArray(reader));
 		SerializableListExtensions.ReadAll<BinaryContainer>(Items, reader);
-		BinaryGuard.ExpectUInt16(reader, (ushort)15976);
+		BinaryGuard.ExpectUInt16(reader, 15976);
 	}
 
 	public override bool Equals(object obj)

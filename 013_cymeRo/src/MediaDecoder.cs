@@ -450,14 +450,14 @@ sealed unsafe partial class MediaDecoder : IDisposable
       // Fallback when the frame has no timestamp: the time is estimated from the samples or frames
       // counted so far. The stream start time is then subtracted so the first frame lands near
       // zero.
-      var initial = (IsAudio() ? TimeSpanHelper.FromSecondsPrecise((double)audioSamplesRead_ / (double)videoCodecCtx_->sample_rate) : TimeSpanHelper.FromSecondsPrecise(GetDecodedFrameCount() / FrameRate));
+      var initial = (IsAudio() ? TimeSpanHelper.FromSecondsPrecise(audioSamplesRead_ / (double)videoCodecCtx_->sample_rate) : TimeSpanHelper.FromSecondsPrecise(GetDecodedFrameCount() / FrameRate));
       return FFmpegUtils.ToTimeSpan(frame->best_effort_timestamp, videoAvStream_->time_base, initial) - FFmpegUtils.ToTimeSpan(videoAvStream_->start_time, videoAvStream_->time_base, TimeSpan.Zero);
     }
     public unsafe TimeSpan GetFrameDuration(AVFrame* frame)
     {
       // Fallback duration when the packet gives none: one frame interval for video, or nb_samples
       // divided by sample_rate for audio, e.g. 1024 at 48000 Hz is about 21.3 ms.
-      var initial = (IsAudio() ? TimeSpanHelper.FromSecondsPrecise((double)frame->nb_samples / (double)frame->sample_rate) : TimeSpanHelper.FromSecondsPrecise(1d / FrameRate));
+      var initial = (IsAudio() ? TimeSpanHelper.FromSecondsPrecise(frame->nb_samples / (double)frame->sample_rate) : TimeSpanHelper.FromSecondsPrecise(1d / FrameRate));
       return FFmpegUtils.ToTimeSpan(frame->duration, videoAvStream_->time_base, initial);
     }
 
@@ -781,7 +781,7 @@ sealed unsafe partial class MediaDecoder : IDisposable
       // Converts the cut bytes back to time. For example, 960 bytes at 4 bytes per frame and 48000
       // Hz is 240 frames, or 5 ms. The start moves later and the duration shrinks by the same
       // amount, so the end time is kept.
-      TimeSpan cut = TimeSpanHelper.FromSecondsPrecise((double)(offset - segment.SampleOffset) / (double)GetAudioResampler().GetFrameSize() / GetAudioResampler().GetOutputSampleRate());
+      TimeSpan cut = TimeSpanHelper.FromSecondsPrecise((offset - segment.SampleOffset) / (double)GetAudioResampler().GetFrameSize() / GetAudioResampler().GetOutputSampleRate());
       return new SampleSegment
       {
         StartTime = segment.StartTime + cut,

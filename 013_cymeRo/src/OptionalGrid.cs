@@ -61,7 +61,7 @@ internal sealed class OptionalGrid : IEnumerable<FrameSize>, IEnumerable
     public static int CeilingDivide(int dividend, int divisor)
     {
         // Decimal division keeps the ceiling exact, e.g. 7 / 3 gives 3.
-        return (int)Math.Ceiling((decimal)dividend / (decimal)divisor);
+        return (int)Math.Ceiling(dividend / (decimal)divisor);
     }
 
     public IEnumerator<FrameSize> GetEnumerator()

@@ -27,7 +27,7 @@ internal sealed class Pair4<T0, T1>
     public override bool Equals(object obj)
     {
         Pair4<T0, T1> other = obj as Pair4<T0, T1>;
-        return (object)this == (object)other || (other != null && EqualityComparer<T0>.Default.Equals(this.first, other.first) && EqualityComparer<T1>.Default.Equals(this.second, other.second));
+        return this == other || (other != null && EqualityComparer<T0>.Default.Equals(this.first, other.first) && EqualityComparer<T1>.Default.Equals(this.second, other.second));
     }
 
     [DebuggerHidden]

@@ -210,7 +210,7 @@ internal sealed class ProgressNotifier : IDialogService
 	{
 		// A timed-out Invoke returns null, which a freshly created object never is, so null can
 		// only mean the timeout was reached.
-		if (dispatcher.Invoke((Func<object>)(() => new object()), TimeSpan.FromSeconds(1.0)) == null)
+		if (dispatcher.Invoke(() => new object(), TimeSpan.FromSeconds(1.0)) == null)
 		{
 			throw new InvalidOperationException("Unbelievable! The recording AppCore must be fucked-up! Run!");
 		}

@@ -78,6 +78,6 @@ internal sealed class RecordingFactory : VideoFormatHandler
         // The pipeline format is built with no source, device, or buffers, and with the default
         // rotation, so only the channel descriptor shapes it.
         RawVideoFormat format = this.CreateFormat(primaryChannelDescriptor, null, default(VideoRotation), null, PixelBufferPair.Empty, false);
-        return new YuvToBgrConverter((IVideoSource2)format, this.Host());
+        return new YuvToBgrConverter(format, this.Host());
     }
 }

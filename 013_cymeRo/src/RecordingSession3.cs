@@ -1683,7 +1683,7 @@ internal sealed class RecordingSession3 : IDisposable
 					traceWriter.Information(EncryptedResourceLoader.GetString(382287172));
 
 					SpecDepthSensorModel sensorModel = DepthSensorsSpecifity.GetSpecModel(
-						((ISourceBase)owner.GetSourceBundle().GetVideoSources().ToList()[0]).ModelName);
+						owner.GetSourceBundle().GetVideoSources().ToList()[0].ModelName);
 					List<IDepthSensor> depthSensors = owner.GetSourceBundle().GetVideoSources().OfType<IDepthSensor>().ToList();
 					List<VideoRotation> rotations = owner.GetSourceBundle().GetVideoRotations().ToList();
 					owner.frameProcessor = new FrameProcessor(depthSensors, rotations, sensorModel,

@@ -115,7 +115,7 @@ internal static class RepeatedRangeFinder
 
                     // A total of 0 here gives NaN. Comparisons with NaN are false, so no break and
                     // no match happen on that step.
-                    double similarity = (double)common / (double)total;
+                    double similarity = common / (double)total;
                     // Gives up once the span reaches the dropped-count limit, or when similarity
                     // falls below the peak threshold for this length.
                     if (length >= timing.GetDroppedCount() || similarity < timing.GetPeakRate(length))
@@ -140,7 +140,7 @@ internal static class RepeatedRangeFinder
                         timing.GetTimestamp(first.frameIndex),
                         second.sequenceIndex,
                         timing.GetTimestamp(second.frameIndex),
-                        (float)common / (float)total,
+                        common / (float)total,
                         1));
                 }
             }

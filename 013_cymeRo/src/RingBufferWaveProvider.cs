@@ -191,8 +191,8 @@ internal sealed partial class RingBufferWaveProvider : IWaveProvider
             {
                 case 1:
                     // 8-bit PCM is unsigned and centred on 128.
-                    var pSrc8 = (byte*)pSrc;
-                    var pDst8 = (byte*)pDst;
+                    var pSrc8 = pSrc;
+                    var pDst8 = pDst;
                     while (pSrc8 < pSrcEnd)
                         *pDst8++ = (byte)(((*pSrc8++) - 128) * vol + 128);
                     break;

@@ -280,7 +280,7 @@ internal sealed class SlaveServiceHost : IDisposable, global::cymeRo.Communicati
 		{
 			// The timestamp reported back already includes the correction being applied; for
 			// example, a value of 10.000 s with correction −20 reports 9.980 s.
-			timeSpan = timeSpan.Add(TimeSpan.FromMilliseconds((double)clockCorrection.Value));
+			timeSpan = timeSpan.Add(TimeSpan.FromMilliseconds(clockCorrection.Value));
 		}
 		result = default(PingData);
 		result.SequentialNumber = sequentialNumber;
@@ -668,7 +668,7 @@ internal sealed class SlaveServiceHost : IDisposable, global::cymeRo.Communicati
 		{
 			get
 			{
-				return baseChronometer.Value.Add(TimeSpan.FromMilliseconds((double)offsetMilliseconds));
+				return baseChronometer.Value.Add(TimeSpan.FromMilliseconds(offsetMilliseconds));
 			}
 		}
 

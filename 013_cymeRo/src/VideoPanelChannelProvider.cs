@@ -44,18 +44,18 @@ internal sealed class VideoPanelChannelProvider : IVideoPanelChannelFactory
          }
          if (d != null && m_Factory.SupportsChannel(d))
          {
-            ICameraRenderingPipeline<IVideoPanelChannel> pipeline = m_Factory.CreateWithoutBackground(d, (IVideoPanelChannel) null);
+            ICameraRenderingPipeline<IVideoPanelChannel> pipeline = m_Factory.CreateWithoutBackground(d, null);
             this.SetPreRenderFilter(source, pipeline);
             VideoFrameRenderer<IVideoPanelChannel> renderer = new VideoFrameRenderer<IVideoPanelChannel>(pipeline, true);
             source.SetActiveSink(renderer);
-            VideoPanelChannelProvider.s_Log.Information(string.Format(EncryptedResourceLoader.GetString(382299074), (object) source));
+            VideoPanelChannelProvider.s_Log.Information(string.Format(EncryptedResourceLoader.GetString(382299074), source));
             return pipeline.Destination;
          }
       }
       BitmapVideoPanelChannel channel = ChannelFactory2.CreateBitmapChannel(source);
       this.SetBitmapVideoPanelChannelPixelFormatAndPreRenderFilter(source, channel);
-      VideoPanelChannelProvider.s_Log.Information(string.Format(EncryptedResourceLoader.GetString(382298885), (object) source));
-      return (IVideoPanelChannel) channel;
+      VideoPanelChannelProvider.s_Log.Information(string.Format(EncryptedResourceLoader.GetString(382298885), source));
+      return channel;
    }
 
    private void SetPreRenderFilter(DeviceSource source, ICameraRenderingPipeline<IVideoPanelChannel> pipeline)
@@ -72,7 +72,7 @@ internal sealed class VideoPanelChannelProvider : IVideoPanelChannelFactory
       IBitmapProcessor processor = (source as IRenderTargetFactory)?.GetBitmapProcessor();
       if (processor == null)
          return;
-      DisposableHelper.SafeDispose((object) source.GetActiveSink());
+      DisposableHelper.SafeDispose(source.GetActiveSink());
       channel.PixelFormat = PixelFormatMapper.ToPixelFormat(processor.GetBitmapFormat());
       BitmapPanelChannelAdapter adapter = new BitmapPanelChannelAdapter(channel);
       source.SetActiveSink(new FilteredForwarder(adapter, processor));

@@ -189,7 +189,7 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 			if (Video?.Reader != null)
 			{
 				VideoSourceViewModel video = Video;
-				if ((object)video == null)
+				if (video == null)
 				{
 					f = false;
 				}
@@ -402,7 +402,7 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 		int? num = GetSyncFrame();
 		if (num.HasValue && num > 0)
 		{
-			SetSyncFrame((!num.HasValue) ? ((int?)null) : new int?(num.Value - 1));
+			SetSyncFrame((!num.HasValue) ? null : new int?(num.Value - 1));
 		}
 	}
 
@@ -686,7 +686,7 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 			int num = ++completedFrames;
 			// Fraction of frames done, from 0 to 1. Example: 250 of 1000 frames gives 0.25. The
 			// counter is only touched by the scan's frame callback.
-			double num2 = (double)num / (double)frameCount;
+			double num2 = num / (double)frameCount;
 			cymeRo.ViewModel.ViewModelHelper.BeginInvokeOnMainThread(delegate
 			{
 				Progress = num2;

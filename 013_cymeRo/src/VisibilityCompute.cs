@@ -75,8 +75,8 @@ public sealed class VisibilityCompute
 
         // Thread-group counts round up so partial tiles at the right and bottom edges are still
         // dispatched, e.g. 512/8 = 64, 424/8 = 53.
-        this.zShift = (int)Math.Ceiling((double)((float)resolution.Width / (float)this.pixelDensityNumerator));
-        this.pixelDensityNumeratorSlices = (int)Math.Ceiling((double)((float)resolution.Height / (float)this.pixelDensityNumerator));
+        this.zShift = (int)Math.Ceiling((double)(resolution.Width / (float)this.pixelDensityNumerator));
+        this.pixelDensityNumeratorSlices = (int)Math.Ceiling((double)(resolution.Height / (float)this.pixelDensityNumerator));
 
         this.InitProjectionBuffer(
             SharpDXFactory.AllocBufferStructuredAppend<Vector4>(this.disposeCollector, this.device, this.GetElementCount()));
@@ -150,7 +150,7 @@ public sealed class VisibilityCompute
     {
         // The buffer contents and its append counter are both reset so counts from a previous pass
         // do not accumulate.
-        this.device.Clear((SharpDX.Direct3D11.UnorderedAccessView)(SharpDX.Toolkit.Graphics.Buffer)this.GetOutputBuffer(), Int4.Zero);
+        this.device.Clear((SharpDX.Direct3D11.UnorderedAccessView)this.GetOutputBuffer(), Int4.Zero);
         this.GetOutputBuffer().ResetCounter(this.device);
 
         this.lastViewCount[0] = 0;

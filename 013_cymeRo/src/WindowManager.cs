@@ -80,7 +80,7 @@ internal sealed class WindowManager : DispatcherObject, IToggleHandler, IWindowH
 
         // The window is shown later on the dispatcher, so this call returns before the modal loop
         // starts.
-        Dispatcher.BeginInvoke((Action)(() => ShowModal(view)));
+        Dispatcher.BeginInvoke(() => ShowModal(view));
     }
 
     private void ShowModal(Window a)

@@ -11,7 +11,7 @@ namespace Views
 
         public DotGridElement()
         {
-            this.SetValue(RenderOptions.EdgeModeProperty, (object) EdgeMode.Unspecified);
+            this.SetValue(RenderOptions.EdgeModeProperty, EdgeMode.Unspecified);
         }
 
         protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
@@ -32,25 +32,25 @@ namespace Views
             double radius = cellSize / 4.0 + lineWidth * 1.5;
             // Marker is a filled disc with a plus shape cut out of it, centred on the origin so a
             // translate places its centre.
-            this.markerGeometry = (Geometry)new CombinedGeometry()
+            this.markerGeometry = new CombinedGeometry()
             {
                 GeometryCombineMode = GeometryCombineMode.Exclude,
-                Geometry1 = (Geometry)new EllipseGeometry()
+                Geometry1 = new EllipseGeometry()
                 {
                     RadiusX = radius,
                     RadiusY = radius
                 },
-                Geometry2 = (Geometry)new PathGeometry()
+                Geometry2 = new PathGeometry()
                 {
                     Figures =
                     {
-                        (PathFigure)new PathFigure()
+                        new PathFigure()
                         {
                             StartPoint = new Point(lineWidth / 2.0, lineWidth / 2.0),
                             IsClosed = true,
                             Segments =
                             {
-                                (PathSegment)new PolyLineSegment()
+                                new PolyLineSegment()
                                 {
                                     Points =
                                     {
@@ -87,24 +87,24 @@ namespace Views
             Size renderSize = this.RenderSize;
             // Centres the grid: the span between the first and last dot centres is (columns - 1)
             // cells, and the remainder is split evenly on both sides.
-            double offsetX = (renderSize.Width - (double) (columns - 1) * this.cellSize) / 2.0;
+            double offsetX = (renderSize.Width - (columns - 1) * this.cellSize) / 2.0;
             renderSize = this.RenderSize;
             double rows = EllipseDetector.CellSizeMin();
             renderSize = this.RenderSize;
             double offsetY = (renderSize.Height - (rows - 1.0) * this.cellSize) / 2.0;
-            for (int column = 0; (double) column < (double) columns; ++column)
+            for (int column = 0; column < (double) columns; ++column)
             {
-                for (int row = 0; (double) row < rows; ++row)
+                for (int row = 0; row < rows; ++row)
                 {
                     TranslateTransform translateTransform = new TranslateTransform();
-                    translateTransform.X = offsetX + (double) column * this.cellSize;
-                    translateTransform.Y = offsetY + (double) row * this.cellSize;
+                    translateTransform.X = offsetX + column * this.cellSize;
+                    translateTransform.Y = offsetY + row * this.cellSize;
                     TranslateTransform frozenTransform = translateTransform;
                     // Freezing each transform avoids change tracking for the many short-lived
                     // transforms pushed per render.
                     frozenTransform.Freeze();
-                    drawingContext.PushTransform((Transform) frozenTransform);
-                    drawingContext.DrawGeometry((Brush) Brushes.Black, (Pen) null, this.markerGeometry);
+                    drawingContext.PushTransform(frozenTransform);
+                    drawingContext.DrawGeometry(Brushes.Black, null, this.markerGeometry);
                     drawingContext.Pop();
                 }
             }

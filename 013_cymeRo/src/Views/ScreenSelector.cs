@@ -192,7 +192,7 @@ namespace Views
                 previous = current;
                 EventHandler<ScreenChangedEventArgs> combined = previous + handler;
                 current = System.Threading.Interlocked.CompareExchange(ref selectionCompleted, combined, previous);
-            } while ((object)current != (object)previous);
+            } while (current != (object)previous);
         }
 
         public void RemoveSelectionCompleted(EventHandler<ScreenChangedEventArgs> handler)
@@ -203,7 +203,7 @@ namespace Views
                 previous = current;
                 EventHandler<ScreenChangedEventArgs> remaining = previous - handler;
                 current = System.Threading.Interlocked.CompareExchange(ref selectionCompleted, remaining, previous);
-            } while ((object)current != (object)previous);
+            } while (current != (object)previous);
         }
 
         #endregion
@@ -235,7 +235,7 @@ namespace Views
                 previous = current;
                 EventHandler combined = previous + handler;
                 current = System.Threading.Interlocked.CompareExchange(ref selectingStateChanged, combined, previous);
-            } while ((object)current != (object)previous);
+            } while (current != (object)previous);
         }
 
         public void RemoveSelectingStateChanged(EventHandler handler)
@@ -246,7 +246,7 @@ namespace Views
                 previous = current;
                 EventHandler remaining = previous - handler;
                 current = System.Threading.Interlocked.CompareExchange(ref selectingStateChanged, remaining, previous);
-            } while ((object)current != (object)previous);
+            } while (current != (object)previous);
         }
         #endregion
 

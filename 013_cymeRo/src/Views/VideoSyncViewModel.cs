@@ -109,10 +109,10 @@ namespace Views
 		{
 			Save = new VideoExportViewModel(VideoCollection);
 
-			_m_AddVideoCommand = new DelegateCommand(AddVideos, (Func<bool>)null);
-			ms_ClearAllCommand = new DelegateCommand(ClearAllVideos, (Func<bool>)null);
-			ms_EditBackgroundCommand = new DelegateCommand(EditBackground, (Func<bool>)null);
-			_m_EditSyncFrameCommand = new DelegateCommand(EditSyncFrame, (Func<bool>)null);
+			_m_AddVideoCommand = new DelegateCommand(AddVideos, null);
+			ms_ClearAllCommand = new DelegateCommand(ClearAllVideos, null);
+			ms_EditBackgroundCommand = new DelegateCommand(EditBackground, null);
+			_m_EditSyncFrameCommand = new DelegateCommand(EditSyncFrame, null);
 			_m_EvaluateCombinedBackgroundCommand = new DelegateCommand(EvaluateCombinedBackground, CanEvaluateBackground);
 			_m_SyncByFlashCommand = new DelegateCommand(SynchronizeByFlash, CanSyncByFlash);
 			_m_SyncBySoundCommand = new DelegateCommand(SynchronizeBySound, CanSyncBySound);

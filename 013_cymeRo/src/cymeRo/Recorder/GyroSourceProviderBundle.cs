@@ -104,10 +104,10 @@ namespace cymeRo.Recorder
         }
         catch (Exception ex)
         {
-          GyroSourceProviderBundle.trace.Warning(ex, EncryptedResourceLoader.GetString(382284159), (object) gyroSourceProvider.GetType().Name);
+          GyroSourceProviderBundle.trace.Warning(ex, EncryptedResourceLoader.GetString(382284159), gyroSourceProvider.GetType().Name);
         }
       }
-      return (IEnumerable<IGyroSource>) gyroSourceList.AsReadOnly();
+      return gyroSourceList.AsReadOnly();
     }
 
     /// <summary>
@@ -140,7 +140,7 @@ namespace cymeRo.Recorder
       }
       catch (Exception ex)
       {
-        GyroSourceProviderBundle.trace.Warning(ex, EncryptedResourceLoader.GetString(382283949), (object) providerEntry.DisplayName);
+        GyroSourceProviderBundle.trace.Warning(ex, EncryptedResourceLoader.GetString(382283949), providerEntry.DisplayName);
         return;
       }
       if (gyroSourceProvider != null)
@@ -186,12 +186,12 @@ namespace cymeRo.Recorder
 
       internal IGyroSourceProvider CreatePsMoveProvider()
       {
-        return (IGyroSourceProvider) PsGyroSourceProvider.Instance;
+        return PsGyroSourceProvider.Instance;
       }
 
-      internal IGyroSourceProvider CreateWiiProvider() => (IGyroSourceProvider) WiiGyroSourceProvider.Instance;
+      internal IGyroSourceProvider CreateWiiProvider() => WiiGyroSourceProvider.Instance;
 
-      internal IGyroSourceProvider CreateJoyConProvider() => (IGyroSourceProvider) JoyConGyroSourceProvider.Instance;
+      internal IGyroSourceProvider CreateJoyConProvider() => JoyConGyroSourceProvider.Instance;
     }
 
     private sealed class ProviderEntry

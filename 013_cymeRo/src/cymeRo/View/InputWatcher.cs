@@ -112,7 +112,7 @@ namespace cymeRo.View
 		{
 			// The timer fires on a thread-pool thread, so the dependency property is set through
 			// the element's dispatcher.
-			element.Dispatcher.BeginInvoke((Action)(() => element.SetValue(WasMouseOverRecentlyPropertyKey, false)));
+			element.Dispatcher.BeginInvoke(() => element.SetValue(WasMouseOverRecentlyPropertyKey, false));
 		}
 	}
 }

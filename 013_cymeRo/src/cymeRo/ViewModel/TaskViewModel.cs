@@ -97,7 +97,7 @@ namespace cymeRo.ViewModel
         /// Before the task leaves Idle, progress is reported as null so a listener can tell "not
         /// started" apart from zero.
         /// </summary>
-        double? IProgressReporter.Progress => HasBeenStarted ? ProgressValue : (double?)null;
+        double? IProgressReporter.Progress => HasBeenStarted ? ProgressValue : null;
 
         event EventHandler IProgressReporter.ProgressChanged
         {

@@ -70,7 +70,7 @@ namespace cymeRo.ViewModel
         /// <summary>
         /// Null outside a run tells the dialog there is nothing to show.
         /// </summary>
-        double? IProgressReporter.Progress => IsRunning ? Progress : (double?)null;
+        double? IProgressReporter.Progress => IsRunning ? Progress : null;
 
         event EventHandler IProgressReporter.ProgressChanged
         {
@@ -228,7 +228,7 @@ namespace cymeRo.ViewModel
         private void UpdateMergeProgress(long currentFrame, long totalFrames, double timeStamp)
         {
             // For example 250 of 1000 frames gives 0.25.
-            double progress = (double)currentFrame / (double)totalFrames;
+            double progress = currentFrame / (double)totalFrames;
 
             frameRate.RegisterValue(currentFrame, timeStamp);
             // Null while the rate is not yet known; then the localized placeholder text is shown

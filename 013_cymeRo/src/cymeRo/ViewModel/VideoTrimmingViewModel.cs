@@ -130,7 +130,7 @@ namespace cymeRo.ViewModel
                 // Digit count of the maximum, for example 300 gives floor(2.477) + 1 = 3. The
                 // lower bound of 1 keeps Log10 away from zero and negative values, so 0 still
                 // gives 1 digit.
-                MaximumDigits = (int)Math.Floor(Math.Log10((double) Math.Max(value, 1))) + 1;
+                MaximumDigits = (int)Math.Floor(Math.Log10(Math.Max(value, 1))) + 1;
             }
         }
 

@@ -49,7 +49,7 @@ namespace cymeRo.CameraCalibration.ViewModel
                 100;
             // The lower score wins, so a mean of 1.0 (200) with a rate of 0.05 (300) grades 200.
             // QualityGrade must define the values 100, 200 and 300.
-            return (QualityGrade)Math.Min(scoreByMean, (int)scoreByFailureRate);
+            return (QualityGrade)Math.Min(scoreByMean, scoreByFailureRate);
         }
     }
 }

@@ -155,7 +155,7 @@ internal class FrameViewModel : ViewModelBase
     {
         // Floating-point division, so a zero total area does not throw. 0/0 gives NaN, which fails
         // both comparisons and grades as Failed. For example, 0.55 is Good.
-        var filledArea = (double)coveredArea / (double)totalArea;
+        var filledArea = coveredArea / (double)totalArea;
 
         if (filledArea >= 0.70)
             return QualityGrade.Perfect;

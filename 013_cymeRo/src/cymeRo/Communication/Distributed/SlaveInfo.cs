@@ -107,7 +107,7 @@ namespace cymeRo.Communication.Distributed
 		/// Null host name hashes like an empty one; the other fields must be non-null. 123 is just
 		/// a hash bit for portrait.
 		/// </summary>
-		public override int GetHashCode() { return advertisingId.GetHashCode() ^ (hostName??string.Empty).GetHashCode() ^ serviceEndPoint.GetHashCode() ^ recorderVersion.GetHashCode() ^ ((object)videoMode).GetHashCode() ^ (isPortrait?123:0); }
+		public override int GetHashCode() { return advertisingId.GetHashCode() ^ (hostName??string.Empty).GetHashCode() ^ serviceEndPoint.GetHashCode() ^ recorderVersion.GetHashCode() ^ videoMode.GetHashCode() ^ (isPortrait?123:0); }
 		/// <summary>
 		/// Two nulls are equal; a null and a non-null are not.
 		/// </summary>

@@ -75,7 +75,7 @@ namespace cymeRo.HomePage.ViewModel
             get
             {
                 return VideoSourceProviderBundle.GetInstance().GetProviders().SelectMany(
-                    p => ((IEnumerable<VideoDeviceModelInfo>)p.GetSupportedDevices()).Select(d => new AddVideoDeviceItemViewModel(d, p)));
+                    p => p.GetSupportedDevices().Select(d => new AddVideoDeviceItemViewModel(d, p)));
             }
         }
 

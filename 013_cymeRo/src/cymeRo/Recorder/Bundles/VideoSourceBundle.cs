@@ -591,7 +591,7 @@ namespace cymeRo.Recorder.Bundles
 
                 _screen = new VideoPanelScreen
                 {
-                    Name = FormatScreenName(((ISourceBase)videoSource).ModelName, _index),
+                    Name = FormatScreenName(videoSource.ModelName, _index),
                     Layout = VideoPanelScreenLayout.SideBySide
                 };
             }
@@ -633,7 +633,7 @@ namespace cymeRo.Recorder.Bundles
                     if (_index != index)
                     {
                         _index = index;
-                        _screen.Name = FormatScreenName(((ISourceBase)_videoSource).ModelName, _index);
+                        _screen.Name = FormatScreenName(_videoSource.ModelName, _index);
                     }
                 }
             }

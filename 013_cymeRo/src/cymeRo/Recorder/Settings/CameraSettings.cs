@@ -21,7 +21,7 @@ namespace cymeRo.Recorder.Settings
         /// </summary>
         public CameraSettings()
         {
-            this.properties.CollectionChanged += (NotifyCollectionChangedEventHandler)((sender, e) => this.OnModified());
+            this.properties.CollectionChanged += (sender, e) => this.OnModified();
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace cymeRo.Recorder.Settings
                 foreach (SettingsBase property in this.Properties)
                     yield return property;
                 if (this.Screen != null)
-                    yield return (SettingsBase)this.Screen;
+                    yield return this.Screen;
             }
         }
 

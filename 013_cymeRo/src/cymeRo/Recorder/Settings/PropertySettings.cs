@@ -58,7 +58,7 @@ namespace cymeRo.Recorder.Settings
             if (Value == null)
                 return null;
             var valueType = Value.GetType();
-            foreach (object possibleValue in (IEnumerable<object>)enumProp.AllValues)
+            foreach (object possibleValue in enumProp.AllValues)
             {
                 if (Equals(possibleValue, Value))
                     return Value;

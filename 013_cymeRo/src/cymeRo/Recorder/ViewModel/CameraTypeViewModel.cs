@@ -149,7 +149,7 @@ namespace cymeRo.Recorder.ViewModel
                 ? availability.Value.In(
                     ProviderAvailability.Error,
                     ProviderAvailability.NotInstalled)
-                : (bool?)null;
+                : null;
             // A lifted comparison, so an unknown (null) availability counts as supportable. Only
             // an unsupported OS turns this off.
             CanBeSupported = availability != ProviderAvailability.NotSupportedForThisOsVersion;

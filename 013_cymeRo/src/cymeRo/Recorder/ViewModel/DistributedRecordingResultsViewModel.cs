@@ -904,7 +904,7 @@ namespace cymeRo.Recorder.ViewModel
 				}
 				catch (Exception ex)
 				{
-					trace.Warning(ex, (string)null);
+					trace.Warning(ex, null);
 				}
 			}
 
@@ -921,7 +921,7 @@ namespace cymeRo.Recorder.ViewModel
 					// Guards against dividing by zero while the total size is still unknown.
 					if (e.StartTicks > 0)
 					{
-						TransferProgress = (double)e.EndTicks / (double)e.StartTicks;
+						TransferProgress = e.EndTicks / (double)e.StartTicks;
 					}
 					transferRate.RegisterValue(e.EndTicks, (DateTime.Now - transferStart).TotalSeconds);
 					OnPropertiesChanged(new string[2]

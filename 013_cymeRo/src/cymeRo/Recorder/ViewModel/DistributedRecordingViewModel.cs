@@ -258,7 +258,7 @@ namespace cymeRo.Recorder.ViewModel
 		{
 			// The old slave view models are disposed before the new set replaces them; the setter
 			// then detaches its handlers from them.
-			ApplicationHelpers.DisposeAll((IEnumerable<IDisposable>)ConnectedSlaves);
+			ApplicationHelpers.DisposeAll(ConnectedSlaves);
 
 			// The frame rate is read from the current source bundle at each change, so each
 			// rebuilt view model uses the mode active at that moment.

@@ -86,7 +86,7 @@ namespace cymeRo.Recorder.ViewModel
         {
             // Null while no session is open, so reporters can show no progress rather than zero;
             // 45 percent gives 0.45.
-            get { return IsOpened ? Percent / 100d : (double?)null; }
+            get { return IsOpened ? Percent / 100d : null; }
         }
 
         event EventHandler IProgressReporter.ProgressChanged

@@ -50,7 +50,7 @@ namespace cymeRo.Recorder.ViewModel
             var gyroSettings = FindForGyroDevice(gyroDevice);
             if (gyroSettings != null)
             {
-                trace.Information($"apply under [{gyroDevice.ModelName}] [{((ISourceBase)gyroDevice.Source).DevicePath}:{application}]");
+                trace.Information($"apply under [{gyroDevice.ModelName}] [{gyroDevice.Source.DevicePath}:{application}]");
                 try
                 {
                     ApplyToGyroDevice(gyroDevice, gyroSettings, application);
@@ -134,10 +134,10 @@ namespace cymeRo.Recorder.ViewModel
                 return;
             }
             // Inner properties are never persisted.
-            var allowedProperties = ((ISourceBase)gyroDevice.Source).AllProperties.Where(p => (p.Usage & PropertyUsage.NotPersistent) != PropertyUsage.NotPersistent);
+            var allowedProperties = gyroDevice.Source.AllProperties.Where(p => (p.Usage & PropertyUsage.NotPersistent) != PropertyUsage.NotPersistent);
             foreach (var prop in allowedProperties)
             {
-                var value = ((ISourceBase)gyroDevice.Source).GetProperty(prop);
+                var value = gyroDevice.Source.GetProperty(prop);
                 var existing = settings.Properties.FirstOrDefault(ps => ps.Name == prop.Name);
                 if (existing == null)
                 {
@@ -212,7 +212,7 @@ namespace cymeRo.Recorder.ViewModel
                 for (var i = 0; i < settings.Properties.Count; i++)
                 {
                     var ps = settings.Properties[i];
-                    var prop = ((ISourceBase)gyroDevice.Source).AllProperties.FirstOrDefault(p => p.Name == ps.Name);
+                    var prop = gyroDevice.Source.AllProperties.FirstOrDefault(p => p.Name == ps.Name);
                     if (prop == null)
                     {
                         continue;
@@ -228,7 +228,7 @@ namespace cymeRo.Recorder.ViewModel
                     // Values the device rejects are left out without removing them from settings.
                     if (prop.IsValueCorrect(v))
                     {
-                        ((ISourceBase)gyroDevice.Source).SetProperty(prop, v);
+                        gyroDevice.Source.SetProperty(prop, v);
                     }
                 }
                 // Cleared only after the properties are applied, which lets the invalidation
@@ -255,7 +255,7 @@ namespace cymeRo.Recorder.ViewModel
             GyroDeviceSettings result = null;
             // AccessSettings runs the lambda to fill result before returning; null means no stored
             // entry for this model and path.
-            host.AccessSettings(settings => result = settings.FirstOrDefault(s => s.ModelName == gyroDevice.ModelName && s.DevicePath == ((ISourceBase)gyroDevice.Source).DevicePath));
+            host.AccessSettings(settings => result = settings.FirstOrDefault(s => s.ModelName == gyroDevice.ModelName && s.DevicePath == gyroDevice.Source.DevicePath));
             return result;
         }
 
@@ -264,19 +264,19 @@ namespace cymeRo.Recorder.ViewModel
             var settings = new GyroDeviceSettings
             {
                 ModelName = gyroDevice.ModelName,
-                DevicePath = ((ISourceBase)gyroDevice.Source).DevicePath,
+                DevicePath = gyroDevice.Source.DevicePath,
                 IsEnabled = gyroDevice.IsEnabled,
             };
             // Property values are captured except for BeforeChangeMode, where they are left empty.
             if (application != DeviceSettingsApplication.BeforeChangeMode)
             {
-                var allowedProperties = ((ISourceBase)gyroDevice.Source).AllProperties.Where(p => (p.Usage & PropertyUsage.NotPersistent) != PropertyUsage.NotPersistent);
+                var allowedProperties = gyroDevice.Source.AllProperties.Where(p => (p.Usage & PropertyUsage.NotPersistent) != PropertyUsage.NotPersistent);
                 foreach (var prop in allowedProperties)
                 {
                     var ps = new PropertySettings
                     {
                         Name = prop.Name,
-                        Value = ((ISourceBase)gyroDevice.Source).GetProperty(prop),
+                        Value = gyroDevice.Source.GetProperty(prop),
                     };
                     settings.Properties.Add(ps);
                 }

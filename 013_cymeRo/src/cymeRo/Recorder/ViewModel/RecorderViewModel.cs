@@ -116,7 +116,7 @@ namespace cymeRo.Recorder.ViewModel
         public StageViewModelBase CurrentStageViewModel => this.GetStage(this.currentStage);
 
         private StageViewModelBase GetStage(RecorderStage stage) =>
-            stage == RecorderStage.Setup ? (StageViewModelBase)this.setup : stage == RecorderStage.Background ? this.background : this.record;
+            stage == RecorderStage.Setup ? this.setup : stage == RecorderStage.Background ? this.background : this.record;
 
         /// <summary>
         /// Only the current stage is active; the stage left is told where the recorder goes, the

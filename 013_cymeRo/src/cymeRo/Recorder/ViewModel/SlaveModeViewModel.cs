@@ -168,7 +168,7 @@ namespace cymeRo.Recorder.ViewModel
                     String.Format(EncryptedResourceLoader.GetString(382299329),
                         SelectedNetworkAdapter.Description));
 
-                return AvailableNetworkAdapters.Count() == 1 ? (bool?)false : null;
+                return AvailableNetworkAdapters.Count() == 1 ? false : null;
             }
 
             // start advertising
@@ -186,7 +186,7 @@ namespace cymeRo.Recorder.ViewModel
                     String.Format(EncryptedResourceLoader.GetString(382299384),
                     SelectedNetworkAdapter.Description));
 
-                return AvailableNetworkAdapters.Count() == 1 ? (bool?)false : null;
+                return AvailableNetworkAdapters.Count() == 1 ? false : null;
             }
 
             LocalHostName = slaveAdvertiser.GetHelloMessage().HostName;
