@@ -807,7 +807,7 @@ namespace cymeRo.Astra
                                                   new VideoResolution(depthFrame.VideoMode.Resolution.Width, depthFrame.VideoMode.Resolution.Height),
                                                   VideoFormat.Depth,
                                                   timestamp,
-                                                  frameNumber: (long) depthFrame.FrameIndex);
+                                                  frameNumber: depthFrame.FrameIndex);
                     PrimaryFrameReady?.Invoke(this, time);
                     return true;
                 }
@@ -838,7 +838,7 @@ namespace cymeRo.Astra
                                                   new VideoResolution(colorFrame.VideoMode.Resolution.Width, colorFrame.VideoMode.Resolution.Height),
                                                   VideoFormat.Yuyv,
                                                   timestamp,
-                                                  frameNumber: (long)colorFrame.FrameIndex);
+                                                  frameNumber: colorFrame.FrameIndex);
                     SecondaryFrameReady?.Invoke(this, time);
                     return true;
                 }
