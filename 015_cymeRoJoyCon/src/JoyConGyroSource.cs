@@ -200,7 +200,7 @@ namespace cymeRo.JoyCon
             {
                 lock (syncRoot)
                 {
-                    customGyroOrigin = value != null && value.Length > 0 ? calibrationSerializer.Deserialize(value).GyroOrigin : (Point3d?) null;
+                    customGyroOrigin = value != null && value.Length > 0 ? calibrationSerializer.Deserialize(value).GyroOrigin : null;
                     if (customGyroOrigin.HasValue)
                         device?.ApplyManualCalibration(customGyroOrigin.Value);
                     else
