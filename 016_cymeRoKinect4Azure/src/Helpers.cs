@@ -77,9 +77,9 @@ internal static class Helpers
         var depthToCameraSpace = new Vector2d[colorResolution.TotalPixels];
         var srcIndex = 0;
         var dstIndex = 0;
-        for (int y = 0; y < (int)colorResolution.Height; ++y)
+        for (int y = 0; y < colorResolution.Height; ++y)
         {
-            for (int x = 0; x < (int)colorResolution.Width; ++x)
+            for (int x = 0; x < colorResolution.Width; ++x)
             {
                 var vX = pointCloud[srcIndex++];
                 var vY = pointCloud[srcIndex++];

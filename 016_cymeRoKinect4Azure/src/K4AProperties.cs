@@ -245,7 +245,7 @@ namespace cymeRo.Kinect4Azure
 
                         // A boolean property reports the control's mode (true for Auto), while the
                         // other kinds report the numeric value.
-                        object val = property is BooleanProperty ? mode == ColorControlMode.Auto : (object)value;
+                        object val = property is BooleanProperty ? mode == ColorControlMode.Auto : value;
                         propDescr.LastValue = val;
                         return val;
                     }
