@@ -1024,14 +1024,14 @@ namespace cymeRo.PsEye
       private byte ReadByte(LowLevelRegister register)
       {
         singleByteBuffer[0] = 0;
-        device.ControlIn((byte)(USB_DIR_IN | USB_TYPE_VENDOR), 1, 0, (int)register, singleByteBuffer);
+        device.ControlIn(USB_DIR_IN | USB_TYPE_VENDOR, 1, 0, (int)register, singleByteBuffer);
         return singleByteBuffer[0];
       }
 
       private void WriteByte(LowLevelRegister register, byte value)
       {
         singleByteBuffer[0] = value;
-        device.ControlOut((byte)(USB_DIR_OUT | USB_TYPE_VENDOR), 1, 0, (int)register, singleByteBuffer);
+        device.ControlOut(USB_DIR_OUT | USB_TYPE_VENDOR, 1, 0, (int)register, singleByteBuffer);
       }
 
 
