@@ -128,7 +128,7 @@ namespace cymeRo.RealSense2
             this.trace = new TraceWriter(
                 (deviceModel?.Name ?? deviceModelName) + " [Device=" + DevicePath + "]");
 
-            this.statusAndErrorMessagePair = new StatusAndErrorMessagePair<VideoSourceStatus>((object)this, VideoSourceStatus.Error);
+            this.statusAndErrorMessagePair = new StatusAndErrorMessagePair<VideoSourceStatus>(this, VideoSourceStatus.Error);
 
             this.sensorHandler = new SensorHandler(context, device, trace);
             SupportedModes = sensorHandler.EnumerateVideoModes().ToList().AsReadOnly();
@@ -236,13 +236,13 @@ namespace cymeRo.RealSense2
         public double? GetHorizontalFieldOfViewInDegrees(ChannelDescriptor channel)
         {
             var fov = sensorHandler.GetFovInDegrees(channel);
-            return fov.HasValue ? fov.Value.X : (double?)null;
+            return fov.HasValue ? fov.Value.X : null;
         }
 
         public double? GetVerticalFieldOfViewInDegrees(ChannelDescriptor channel)
         {
             var fov = sensorHandler.GetFovInDegrees(channel);
-            return fov.HasValue ? fov.Value.Y : (double?)null;
+            return fov.HasValue ? fov.Value.Y : null;
         }
 
         public event EventHandler<FrameReadyArgs> PrimaryFrameReady;
@@ -373,8 +373,8 @@ namespace cymeRo.RealSense2
         private static unsafe void ConvertDepthUnitsIfNeeded(byte[] depthBuffer, float units)
         {
             const float expectedUnits = 0.001f; // meters
-            const short invalidDepth = (short)0;
-            const short maxDepth = (short)(ushort.MaxValue / 2);
+            const short invalidDepth = 0;
+            const short maxDepth = ushort.MaxValue / 2;
             // Buffers already in millimetres, or with zero or negative units, are left unchanged.
             if (units == expectedUnits || units <= float.Epsilon) { return; }
             
@@ -414,10 +414,10 @@ namespace cymeRo.RealSense2
         {
             int sizeInBytes = Math.Min(buffer.Length, channelDesc.DataSizeInBytes);
             // The frame timestamp is rounded to a whole number before being passed on.
-            long timestamp = (long)Math.Round((originalFrame as Frame).Timestamp);
-            long frameNumber = (long)(originalFrame as Frame).Number;
+            long timestamp = (long)Math.Round(originalFrame.Timestamp);
+            long frameNumber = (long)originalFrame.Number;
 
-            Marshal.Copy((originalFrame as Frame).Data, buffer, 0, sizeInBytes);
+            Marshal.Copy(originalFrame.Data, buffer, 0, sizeInBytes);
 
             return new FrameReadyArgs(
                 buffer,
