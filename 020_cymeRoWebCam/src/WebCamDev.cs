@@ -467,7 +467,7 @@ namespace cymeRo.WebCam
                     videoInfo.SrcRect = new DsRect { right = modeInfo.Width, bottom = modeInfo.Height };
                     videoInfo.TargetRect = new DsRect { right = modeInfo.Width, bottom = modeInfo.Height };
 
-                    videoInfo.BmiHeader.BitCount = (short)modeInfo.BitCount;
+                    videoInfo.BmiHeader.BitCount = modeInfo.BitCount;
                     videoInfo.BmiHeader.Height = modeInfo.Height;
                     videoInfo.BmiHeader.ImageSize = modeInfo.FrameSizeInBytes;
                     videoInfo.BmiHeader.Width = modeInfo.Width;

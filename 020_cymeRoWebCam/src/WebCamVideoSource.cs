@@ -482,7 +482,7 @@ namespace cymeRo.WebCam
 
         // Boolean properties map to the auto flag of the same control, not to a separate control
         // value.
-        return property is BooleanProperty ? (object)pv.IsAuto : pv.Value;
+        return property is BooleanProperty ? pv.IsAuto : pv.Value;
       }
     }
 
