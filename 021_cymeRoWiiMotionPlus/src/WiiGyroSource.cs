@@ -175,7 +175,7 @@ namespace cymeRo.WiiMotionPlus
 				var zero = customGyroZero;
 				return zero.HasValue ? calibrationSerializer.Serialize(new Calibration { GyroZero = zero.Value }) : new byte[0];
 			}
-			set { customGyroZero = value != null && value.Length > 0 ? calibrationSerializer.Deserialize(value).GyroZero : (Vector3d?)null; }
+			set { customGyroZero = value != null && value.Length > 0 ? calibrationSerializer.Deserialize(value).GyroZero : null; }
 		}
 
 		public string CalibrationInformation => $"Gyroscope zero: {GyroZero}";
