@@ -60,7 +60,7 @@ namespace libfreenect2Net.Internals
 						// these two steps must not be reordered or skipped.
 						Module1.aea(instance);
 
-						Module1.delete((void*)instance, 8ul);
+						Module1.delete(instance, 8ul);
 					}
 
 					// Marking the wrapper detached makes any later use of Instance throw instead
