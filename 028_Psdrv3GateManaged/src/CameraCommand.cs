@@ -51,7 +51,7 @@ namespace Psdrv3GateManaged
         /// as libfreenect asks it.</param>
         public static DepthToColorProjectionInfo FetchDepthToColorProjectionInfo(UsbDevice device, Resolution resolution, ushort fps, bool isKinect)
         {
-            return Read<DepthToColorProjectionInfo>(FetchAlgorithmParams(device, AlgorithmRegistration, isKinect ? (Resolution)0 : resolution, fps), 2);
+            return Read<DepthToColorProjectionInfo>(FetchAlgorithmParams(device, AlgorithmRegistration, isKinect ? 0 : resolution, fps), 2);
         }
 
         public static PaddingInfo FetchPaddingInfo(UsbDevice device, Resolution resolution, ushort fps)
