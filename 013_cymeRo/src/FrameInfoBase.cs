@@ -183,7 +183,6 @@ internal abstract class FrameInfoBase : IVideoSource2
     {
         // A null rate or duration hashes like -1. This is fine because equal objects still hash
         // equally.
-        var r = (int)VideoRotation ^ GetWidth() ^ GetHeight() ^ (GetFrameRate() ?? -1).GetHashCode() ^ (GetDuration() ?? -1).GetHashCode() ^ Background.GetHashCode();
-        return r;
+        return (int)VideoRotation ^ GetWidth() ^ GetHeight() ^ (GetFrameRate() ?? -1).GetHashCode() ^ (GetDuration() ?? -1).GetHashCode() ^ Background.GetHashCode();
     }
 }

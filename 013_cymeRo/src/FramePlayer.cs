@@ -97,8 +97,7 @@ internal sealed class FramePlayer : IDisposable
             return codecFactory.Create(channel, index, sensor, clips.GetChildren().ElementAt(index), includeAll);
         }).Where(delegate(IDeviceInfo2 track)
         {
-            var result = track != null;
-            return result;
+            return track != null;
         });
     }
 
@@ -128,8 +127,7 @@ internal sealed class FramePlayer : IDisposable
     {
         get
         {
-            var result = hideBackground;
-            return result;
+            return hideBackground;
         }
         set
         {
@@ -155,8 +153,7 @@ internal sealed class FramePlayer : IDisposable
     {
         get
         {
-            var result = canDropFrames;
-            return result;
+            return canDropFrames;
         }
         set
         {
@@ -184,8 +181,7 @@ internal sealed class FramePlayer : IDisposable
     {
         get
         {
-            var result = soundVolume;
-            return result;
+            return soundVolume;
         }
         set
         {
@@ -198,8 +194,7 @@ internal sealed class FramePlayer : IDisposable
     {
         get
         {
-            var result = muteSound;
-            return result;
+            return muteSound;
         }
         set
         {
@@ -212,8 +207,7 @@ internal sealed class FramePlayer : IDisposable
     {
         get
         {
-            var result = frameIndex;
-            return result;
+            return frameIndex;
         }
         set
         {
@@ -397,8 +391,7 @@ internal sealed class FramePlayer : IDisposable
 
     public PlayState GetState()
     {
-        var result = state;
-        return result;
+        return state;
     }
 
     /// <summary>
@@ -493,8 +486,7 @@ internal sealed class FramePlayer : IDisposable
 
     public IOException GetLoadError()
     {
-        var result = loadError;
-        return result;
+        return loadError;
     }
 
     private void SetLoadError(IOException error)
@@ -697,8 +689,7 @@ internal sealed class FramePlayer : IDisposable
                 .Select((IFrameSourceInfo info, int index) => new Pair12<IFrameSourceInfo, int>(info, index))
                 .FirstOrDefault(delegate(Pair12<IFrameSourceInfo, int> candidate)
             {
-                var result = candidate.GetFirst().GetFrameInfo() == SensorType.Sound;
-                return result;
+                return candidate.GetFirst().GetFrameInfo() == SensorType.Sound;
             });
             if (pair != null)
             {
@@ -844,8 +835,7 @@ internal sealed class FramePlayer : IDisposable
 
         public bool IsSeekPending()
         {
-            var result = seekPending;
-            return result;
+            return seekPending;
         }
 
         private void SetSeekPending(bool value)
@@ -887,18 +877,15 @@ internal sealed class FramePlayer : IDisposable
         {
             lengths = layerCounts.Select(delegate(int count)
             {
-                var result = new int[count];
-                return result;
+                return new int[count];
             }).ToArray<int[]>();
             offsets = (layerCounts.Select(delegate(int count)
             {
-                var result = new int[count];
-                return result;
+                return new int[count];
             }).ToArray<int[]>());
             timestamps = layerCounts.Select(delegate(int count)
             {
-                var result = new TimeSpan?[count];
-                return result;
+                return new TimeSpan?[count];
             }).ToArray<TimeSpan?[]>();
             SetRawData(new byte[0]);
         }
@@ -934,8 +921,7 @@ internal sealed class FramePlayer : IDisposable
 
         public bool IsReady()
         {
-            var result = ready;
-            return result;
+            return ready;
         }
 
         private void SetReady(bool value)
@@ -945,8 +931,7 @@ internal sealed class FramePlayer : IDisposable
 
         public int GetSampleCount()
         {
-            var result = sampleCount;
-            return result;
+            return sampleCount;
         }
 
         private void SetSampleCount(int value)
@@ -956,8 +941,7 @@ internal sealed class FramePlayer : IDisposable
 
         public byte[] GetRawData()
         {
-            var result = rawData;
-            return result;
+            return rawData;
         }
 
         private void SetRawData(byte[] value)
@@ -967,8 +951,7 @@ internal sealed class FramePlayer : IDisposable
 
         public IOException GetError()
         {
-            var result = error;
-            return result;
+            return error;
         }
 
         private void SetError(IOException value)
@@ -984,8 +967,7 @@ internal sealed class FramePlayer : IDisposable
 
         public TimeSpan? GetTimestamp(int layer, int channel)
         {
-            var result = timestamps[layer][channel];
-            return result;
+            return timestamps[layer][channel];
         }
     }
 
@@ -1124,8 +1106,7 @@ internal sealed class FramePlayer : IDisposable
             source = frameSource;
             layerCounts = frameSource.GetRecordingInfo().GetFrameEntries().Select(delegate(IFrameSourceInfo info)
             {
-                var result = info.GetFrameList().Count();
-                return result;
+                return info.GetFrameList().Count();
             })
                 .ToArray();
             buffers = new Dictionary<int, FrameBuffer>(size);
@@ -1344,8 +1325,7 @@ internal sealed class FramePlayer : IDisposable
                 try
                 {
                     buffers.Add(frame, buffer);
-                    var result = true;
-                    return result;
+                    return true;
                 }
                 finally
                 {
@@ -1457,8 +1437,7 @@ internal sealed class FramePlayer : IDisposable
 
         public int GetFrame()
         {
-            var result = frame;
-            return result;
+            return frame;
         }
 
         public double SoundVolume
@@ -1469,8 +1448,7 @@ internal sealed class FramePlayer : IDisposable
                 {
                     return 0.0;
                 }
-                var result = audio.GetPosition();
-                return result;
+                return audio.GetPosition();
             }
             set
             {

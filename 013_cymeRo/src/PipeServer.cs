@@ -394,7 +394,6 @@ internal sealed class PipeServer : IDisposable
 
 	private static string Serialize(object obj)
 	{
-		var result = JsonConvert.SerializeObject(obj, serializerSettings);
-		return result;
+		return JsonConvert.SerializeObject(obj, serializerSettings);
 	}
 }

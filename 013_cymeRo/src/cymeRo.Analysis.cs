@@ -24,25 +24,21 @@ internal sealed class StreamDecoderAdapter
 	/// </summary>
 	public int GetSourceCount()
 	{
-		int tRet = this.GetSource().GetMaxHeight();
-		return tRet;
+		return this.GetSource().GetMaxHeight();
 	}
 
 	public DeviceInfo4 GetResult()
 	{
-		DeviceInfo4 tRet = this._codec.GetDeviceInfo();
-		return tRet;
+		return this._codec.GetDeviceInfo();
 	}
 
 	public ByteBlock GetCurrentItem()
 	{
-		ByteBlock tRet = this._codec.GetSensorFormat();
-		return tRet;
+		return this._codec.GetSensorFormat();
 	}
 
 	public int ReadBlock(byte[] source, int offset, byte[] destination)
 	{
-		int tRet = this._codec.ReadFrameData(source, offset, destination);
-		return tRet;
+		return this._codec.ReadFrameData(source, offset, destination);
 	}
 }

@@ -64,8 +64,7 @@ namespace cymeRo.ViewModel
         private bool CanMakeScreenshot()
         {
             IVideoPanelChannel channel = GetChannelForScreenshot();
-            bool value = channel != null && channel.CanMakeScreenshots;
-            return value;
+            return channel != null && channel.CanMakeScreenshots;
         }
 
         public bool Mirror

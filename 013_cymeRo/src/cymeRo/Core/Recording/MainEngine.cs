@@ -528,8 +528,7 @@ namespace cymeRo.Core.Recording
             var chronometerMinimumValue3 = dragNum.Ticks;
 
             dragNum = mMaxChronometerTimestamp;
-            var chronometerMinimumValueTensed = new TimeSpan((long) Math.Round(Math.Max(chronometerMinimumValue3, Math.Min(dragNum.Ticks, chronometerMinimumValue2))));
-            return chronometerMinimumValueTensed;
+            return new TimeSpan((long) Math.Round(Math.Max(chronometerMinimumValue3, Math.Min(dragNum.Ticks, chronometerMinimumValue2))));
         }
 
         private void SoundSource_SoundDataReady(object sender, SoundDataReadyArgs e)
