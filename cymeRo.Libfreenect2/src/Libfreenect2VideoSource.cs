@@ -340,7 +340,7 @@ namespace cymeRo.Libfreenect2
 
         /// <summary>
         /// The table by the depth camera's pinhole, as libfreenect2's getPointXYZ takes an undistorted
-        /// depth frame (y turned up); the approximation fitted to the registration's mapping, as 001 fits
+        /// depth frame (y turned up); the approximation fitted to the registration's mapping, as cymeRo.KinectSdkLegacy fits
         /// it to the Kinect SDK's.
         /// </summary>
         public void UpdateCoordinateMapping()

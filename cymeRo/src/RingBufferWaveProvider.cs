@@ -161,7 +161,7 @@ internal sealed partial class RingBufferWaveProvider : IWaveProvider
         System.Buffer.BlockCopy(soundBuffer, inOff, this.buffer, index, count);
     }
 
-    // The two members below are taken from the older twin, 025's ellaZa.WpfTools.WaveProvider
+    // The two members below are taken from the older twin, ellaZa.WpfTools.WaveProvider
     // (CopyToReadBuffer, FillCyclicBufferBackward).
 
     /// <summary>

@@ -1,4 +1,4 @@
-// Written from the callers in 013 (DeviceListViewModel, PipeServer): no file of the first commit declares it.
+// Written from the callers in cymeRo (DeviceListViewModel, PipeServer): no file of the first commit declares it.
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -15,7 +15,7 @@ using zensaNix;
 namespace cymeRo.Tests.Kinect
 {
     /// <summary>
-    /// 001 (Kinect v2), loaded as the program loads it, on the stand-in SDK's simulated sensor.
+    /// cymeRo.KinectSdkLegacy (Kinect v2), loaded as the program loads it, on the stand-in SDK's simulated sensor.
     /// </summary>
     [Collection("Kinect")]
     public class Kinect2Tests

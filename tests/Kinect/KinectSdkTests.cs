@@ -12,7 +12,7 @@ using Xunit;
 namespace cymeRo.Tests.Kinect
 {
     /// <summary>
-    /// 007 (Kinect v1) through its provider, on the stand-in SDK's simulated sensor. Apart from the provider's and
+    /// cymeRo.KinectSdk (Kinect v1) through its provider, on the stand-in SDK's simulated sensor. Apart from the provider's and
     /// the models' names, its resource strings are their own names.
     /// </summary>
     [Collection("Kinect")]

@@ -21,8 +21,8 @@ using Xunit;
 namespace cymeRo.Tests.Recorder
 {
     /// <summary>
-    /// The recorder under Mono, on the simulated devices that stream there: the depth-only Xtion (010) and the
-    /// OpenNI2 device the Xtion 2 provider (003) lists, with depth and colour. A camera streaming in a video mode
+    /// The recorder under Mono, on the simulated devices that stream there: the depth-only Xtion (cymeRo.Xtion) and the
+    /// OpenNI2 device the Xtion 2 provider (cymeRo.Xtion2) lists, with depth and colour. A camera streaming in a video mode
     /// needs a preview channel (WPF), which Mono can't load: the record stage is tested on a session given its
     /// mode without the preview. (With the Kinect tests: one of its recordings is on the simulated Kinect v1.)
     /// </summary>

@@ -1,4 +1,4 @@
-// Written from the callers in 013 and 008: no file of the first commit declares it.
+// Written from the callers in cymeRo and cymeRo.Rendering.SharpDX: no file of the first commit declares it.
 using System.Windows;
 using System.Windows.Media.Imaging;
 

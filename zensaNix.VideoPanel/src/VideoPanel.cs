@@ -1,4 +1,4 @@
-// Written from the callers in 013 (views, ScreenSelector): no file of the first commit declares it.
+// Written from the callers in cymeRo (views, ScreenSelector): no file of the first commit declares it.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

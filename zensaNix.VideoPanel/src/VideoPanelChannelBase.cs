@@ -1,4 +1,4 @@
-// Written from the callers in 013 and 008: no file of the first commit declares it. Name and
+// Written from the callers in cymeRo and cymeRo.Rendering.SharpDX: no file of the first commit declares it. Name and
 // RaisePropertyChanged come from the part's older VideoPanelChannel (now BitmapVideoPanelChannel).
 using System.ComponentModel;
 using System.Windows;

@@ -1,4 +1,4 @@
-// Written from the callers in 013: no file of the first commit declares it.
+// Written from the callers in cymeRo: no file of the first commit declares it.
 namespace zensaNix.VideoPanel
 {
     /// <summary>

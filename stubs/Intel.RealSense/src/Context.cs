@@ -1,5 +1,5 @@
 // Stand-in for the Intel RealSense SDK 2 .NET wrapper (Context, DeviceList, Device, Sensor, options): only the
-// members 019 calls. No realsense2.dll is loaded; the context reports one simulated D435 whose depth and colour
+// members cymeRo.RealSense2 calls. No realsense2.dll is loaded; the context reports one simulated D435 whose depth and colour
 // frames the stand-in generates (see Pipeline.cs), so the part's enumerate/open/stream path runs without a camera.
 using System;
 using System.Collections;
@@ -131,7 +131,7 @@ namespace Intel.RealSense
         public bool Is(Extension extension) => this.extension == extension;
 
         /// <summary>
-        /// 019 names this type in a trace helper it never calls; the stand-in has no per-sensor info.
+        /// cymeRo.RealSense2 names this type in a trace helper it never calls; the stand-in has no per-sensor info.
         /// </summary>
         public class CameraInfos
         {

@@ -1,4 +1,4 @@
-// Stand-in for the Intel RealSense SDK 2 .NET wrapper's enumerations: only the members 019 names
+// Stand-in for the Intel RealSense SDK 2 .NET wrapper's enumerations: only the members cymeRo.RealSense2 names
 // (and the filter options the simulated processing blocks offer).
 namespace Intel.RealSense
 {

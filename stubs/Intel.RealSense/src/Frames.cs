@@ -1,4 +1,4 @@
-// Stand-in for the Intel RealSense SDK 2 .NET wrapper's frames and processing blocks: only the members 019 calls.
+// Stand-in for the Intel RealSense SDK 2 .NET wrapper's frames and processing blocks: only the members cymeRo.RealSense2 calls.
 // Frames hold the data the simulated pipeline generated; the processing blocks are plain stand-ins: they offer
 // the filter options but pass the frame through unchanged (as a new frame).
 using System;
@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 namespace Intel.RealSense
 {
     /// <summary>
-    /// The native frame callback 019's NativeApi declares; the stand-in never calls it.
+    /// The native frame callback cymeRo.RealSense2's NativeApi declares; the stand-in never calls it.
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void frame_callback(IntPtr frame, IntPtr user);

@@ -1,5 +1,5 @@
 // Stand-in for the Intel RealSense SDK 2 .NET wrapper's pipeline (Config, Pipeline, PipelineProfile): only the
-// members 019 calls. The started pipeline generates the frames of the simulated device at the stream's frame rate:
+// members cymeRo.RealSense2 calls. The started pipeline generates the frames of the simulated device at the stream's frame rate:
 // a depth gradient from 0.5 m to 3 m that moves across the image, and colour bars (YUYV) that move along with it.
 using System;
 using System.Collections.Generic;

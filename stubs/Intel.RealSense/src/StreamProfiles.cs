@@ -1,5 +1,5 @@
 // Stand-in for the Intel RealSense SDK 2 .NET wrapper's stream profiles and calibration structs: only the members
-// 019 calls. The simulated sensors have distortion-free pinhole intrinsics and an unrotated 15 mm depth-to-colour
+// cymeRo.RealSense2 calls. The simulated sensors have distortion-free pinhole intrinsics and an unrotated 15 mm depth-to-colour
 // baseline.
 namespace Intel.RealSense
 {

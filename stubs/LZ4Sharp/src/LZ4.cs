@@ -1,5 +1,5 @@
 // Stand-in for the LZ4Sharp library (not served by any registry): the factories, compressor and decompressor that
-// 013 calls, handing raw LZ4 blocks on to K4os.Compression.LZ4.
+// cymeRo calls, handing raw LZ4 blocks on to K4os.Compression.LZ4.
 namespace LZ4Sharp
 {
     using System;

@@ -1,5 +1,5 @@
 // Stand-in for CoordinateMapper of the Kinect for Windows SDK (Microsoft.Kinect, the v1.x and v2.0 members in one
-// class): only the members 001 and 007 call. It maps by the pinhole geometry of the simulated sensor: nominal Kinect
+// class): only the members cymeRo.KinectSdkLegacy and cymeRo.KinectSdk call. It maps by the pinhole geometry of the simulated sensor: nominal Kinect
 // focal lengths, image centres, and the colour camera beside the depth camera; camera space in metres, y up.
 using System;
 

@@ -1,5 +1,5 @@
 // Stand-in for the frame sources, readers, frames and bodies of the Kinect for Windows SDK v2.0 (Microsoft.Kinect):
-// only the members 001 calls. The frames come from the simulated sensor (see KinectSensor.cs); it tracks one body.
+// only the members cymeRo.KinectSdkLegacy calls. The frames come from the simulated sensor (see KinectSensor.cs); it tracks one body.
 using System;
 using System.Collections.Generic;
 
@@ -20,7 +20,7 @@ namespace Microsoft.Kinect
     }
 
     /// <summary>
-    /// 001 passes hand states and confidences on without naming a value; the simulated body leaves them at 0.
+    /// cymeRo.KinectSdkLegacy passes hand states and confidences on without naming a value; the simulated body leaves them at 0.
     /// </summary>
     public enum HandState
     {
@@ -31,7 +31,7 @@ namespace Microsoft.Kinect
     }
 
     /// <summary>
-    /// 001 names only the root and takes the other 24 joints by number (0 to 24).
+    /// cymeRo.KinectSdkLegacy names only the root and takes the other 24 joints by number (0 to 24).
     /// </summary>
     public enum JointType
     {

@@ -1,5 +1,5 @@
 // Stand-in for the image streams, frames and camera settings of the Kinect for Windows SDK v1.x (Microsoft.Kinect):
-// only the members 007 calls. The frames come from the simulated sensor (see KinectSensor.cs).
+// only the members cymeRo.KinectSdk calls. The frames come from the simulated sensor (see KinectSensor.cs).
 using System;
 
 namespace Microsoft.Kinect
@@ -12,7 +12,7 @@ namespace Microsoft.Kinect
     }
 
     /// <summary>
-    /// The v1 colour formats 007 names, and Yuy2, the raw format of the v2 colour camera.
+    /// The v1 colour formats cymeRo.KinectSdk names, and Yuy2, the raw format of the v2 colour camera.
     /// </summary>
     public enum ColorImageFormat
     {
@@ -89,7 +89,7 @@ namespace Microsoft.Kinect
     }
 
     /// <summary>
-    /// The simulated camera starts at the values 007 gives as its properties' defaults.
+    /// The simulated camera starts at the values cymeRo.KinectSdk gives as its properties' defaults.
     /// </summary>
     public sealed class ColorCameraSettings
     {

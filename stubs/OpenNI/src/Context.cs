@@ -1,4 +1,4 @@
-// Stand-in for the OpenNI 1.x .NET wrapper (Context, node enumeration, queries, errors): only the members 010
+// Stand-in for the OpenNI 1.x .NET wrapper (Context, node enumeration, queries, errors): only the members cymeRo.Xtion
 // calls. No native OpenNI is loaded. The context reports one simulated ASUS Xtion (the depth-only model: a device
 // node and a depth node, no image node) whose depth frames the stand-in generates (see Generators.cs), so the
 // part's enumerate/open/stream path runs without a camera.

@@ -1,4 +1,4 @@
-// Stand-in for the OpenNI 1.x .NET wrapper's generators, map modes and capabilities: only the members 010 calls.
+// Stand-in for the OpenNI 1.x .NET wrapper's generators, map modes and capabilities: only the members cymeRo.Xtion calls.
 // The depth generator of the simulated Xtion generates its frames: a depth gradient from 0.5 m to 3 m that moves
 // across the image, one frame per frame period of the output mode. The simulated device has no image node, so an
 // image generator is never created; its members are here for the part's code to compile.

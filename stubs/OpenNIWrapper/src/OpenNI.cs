@@ -1,5 +1,5 @@
 // Stand-in for OpenNIWrapper's OpenNI, DeviceInfo, Device and SensorInfo (the OpenNI 2 .NET wrapper), which no
-// registry serves: only the members 003 and 014 call. No native OpenNI is loaded; the device list holds one
+// registry serves: only the members cymeRo.Xtion2 and cymeRo.Astra call. No native OpenNI is loaded; the device list holds one
 // simulated device (Orbbec's USB vendor ID) with a depth sensor and a colour sensor whose frames the streams generate.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for OpenNIWrapper's VideoStream, VideoFrameRef, CameraSettings and CoordinateConverter (the OpenNI 2 .NET
-// wrapper), which no registry serves: only the members 003 and 014 call. A started stream of the simulated device
+// wrapper), which no registry serves: only the members cymeRo.Xtion2 and cymeRo.Astra call. A started stream of the simulated device
 // generates one frame per frame period of its mode: depth is a gradient from 0.5 m to 3 m moving across the image,
 // colour is eight colour bars moving the other way (RGB888, or YUYV at two bytes a pixel).
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for SharpAvi (not served by any registry): the four-character code and the codec codes 013 names.
+// Stand-in for SharpAvi (not served by any registry): the four-character code and the codec codes cymeRo names.
 namespace SharpAvi
 {
     using System;

@@ -1,4 +1,4 @@
-// Stand-in: replaces FloorDetector of the maker's zalleLixDepthSensorCalibration library, which no part holds. Written from its caller (013 FloorPlaneDetector).
+// Stand-in: replaces FloorDetector of the maker's zalleLixDepthSensorCalibration library, which no part holds. Written from its caller (cymeRo FloorPlaneDetector).
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,7 +7,7 @@ namespace zalleLixMath
     {
         /// <summary>
         /// Smooth cubic step, 3v^2 - 2v^3, from 0 (at or below 0) to 1 (at or above 1): the weight ramp its only
-        /// caller, 013's EllipseDetector, takes it for (about 1 inside a disc or outside a band, 0 beyond, the
+        /// caller, cymeRo's EllipseDetector, takes it for (about 1 inside a disc or outside a band, 0 beyond, the
         /// argument crossing the edge from 1 to 0).
         /// </summary>
         public static double CubicRoot(double value) => value <= 0 ? 0 : value >= 1 ? 1 : value * value * (3 - 2 * value);

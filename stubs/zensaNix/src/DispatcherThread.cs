@@ -1,6 +1,6 @@
 // Stand-in file of the zensaNix toolkit: moved from ellaZa.WpfTools (ellaZa.WpfTools.DispatcherThread);
-// Dispose joined from its twin in 024_ellaZa/src/SkeletonTakeTrimmer.cs, IsDisposed and CreateTimer added for 020;
-// Invoke, BeginInvoke, Dispose and the loop are written so that they run under Mono too (for 001, 007 and 013's bundle).
+// Dispose joined from its twin in 024_ellaZa/src/SkeletonTakeTrimmer.cs, IsDisposed and CreateTimer added for cymeRo.WebCam;
+// Invoke, BeginInvoke, Dispose and the loop are written so that they run under Mono too (for cymeRo.KinectSdkLegacy, cymeRo.KinectSdk and cymeRo's bundle).
 namespace zensaNix
 {
     using System;

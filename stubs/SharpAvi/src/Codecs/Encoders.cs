@@ -1,4 +1,4 @@
-// Stand-in for SharpAvi (not served by any registry): the encoder contract and the encoders 013's export offers.
+// Stand-in for SharpAvi (not served by any registry): the encoder contract and the encoders cymeRo's export offers.
 // Uncompressed and Motion JPEG (WPF's JPEG encoder) encode for real; the MPEG-4 encoders are Windows VCM codecs, a
 // host this stand-in has none of: it lists none and opens none, as on a machine without them.
 namespace SharpAvi.Codecs

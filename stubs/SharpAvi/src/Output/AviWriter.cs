@@ -1,4 +1,4 @@
-// Stand-in for SharpAvi (not served by any registry): the AVI writer and the streams 013 writes into. It writes a
+// Stand-in for SharpAvi (not served by any registry): the AVI writer and the streams cymeRo writes into. It writes a
 // RIFF AVI 1.0 file (header list, 'movi' list, 'idx1' index), so a file stays within the 2 GB of AVI 1.0.
 namespace SharpAvi.Output
 {

@@ -65,7 +65,7 @@ namespace zalleLixSkeletonModels.Kinect2
         public ulong TrackingId { get; set; }
 
         /// <summary>
-        /// The hands as the Kinect v2 SDK reports them (001 passes them on).
+        /// The hands as the Kinect v2 SDK reports them (cymeRo.KinectSdkLegacy passes them on).
         /// </summary>
         public Microsoft.Kinect.HandState LeftHandState { get; set; }
 
