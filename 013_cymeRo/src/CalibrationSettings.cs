@@ -141,9 +141,9 @@ internal sealed class CalibrationSettings : FrameInfoBase, IRotationSource, IVid
         parent.SetWidth(width);
         parent.SetHeight(height);
 
-        (double? start, double? end) = this.VideoRotation.SwapHorizontalAndVerticalIfNeeded<double?>(parent.GetFrameRate(), parent.GetDuration());
-        parent.SetStartTime(start);
-        parent.SetEndTime(end);
+        (double? horizontalFieldOfView, double? verticalFieldOfView) = this.VideoRotation.SwapHorizontalAndVerticalIfNeeded<double?>(parent.GetHorizontalFieldOfView(), parent.GetVerticalFieldOfView());
+        parent.SetHorizontalFieldOfView(horizontalFieldOfView);
+        parent.SetVerticalFieldOfView(verticalFieldOfView);
 
         return parent;
     }

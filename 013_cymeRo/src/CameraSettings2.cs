@@ -95,9 +95,9 @@ internal sealed class CameraSettings2 : FrameInfoBase, IOptionalCountSource, IVi
         result.SetWidth(width);
         result.SetHeight(height);
 
-        var (start, end) = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded(VideoRotation, result.GetFrameRate(), result.GetDuration());
-        result.SetStartTime(start);
-        result.SetEndTime(end);
+        var (horizontalFieldOfView, verticalFieldOfView) = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded(VideoRotation, result.GetHorizontalFieldOfView(), result.GetVerticalFieldOfView());
+        result.SetHorizontalFieldOfView(horizontalFieldOfView);
+        result.SetVerticalFieldOfView(verticalFieldOfView);
 
         return result;
     }

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 
 /// <summary>
-/// Wraps an image source with a JPEG encoder built from the video source's size, rate, duration and
+/// Wraps an image source with a JPEG encoder built from the video source's size, field of view and
 /// background.
 /// </summary>
 internal sealed class CompositeModuleSource : IDeviceSession, ISensorDevice
@@ -17,8 +17,8 @@ internal sealed class CompositeModuleSource : IDeviceSession, ISensorDevice
         cameraSettings.SetQuality(quality);
         cameraSettings.SetWidth(videoSource.GetWidth());
         cameraSettings.SetHeight(videoSource.GetHeight());
-        cameraSettings.SetStartTime(videoSource.GetFrameRate());
-        cameraSettings.SetEndTime(videoSource.GetDuration());
+        cameraSettings.SetHorizontalFieldOfView(videoSource.GetHorizontalFieldOfView());
+        cameraSettings.SetVerticalFieldOfView(videoSource.GetVerticalFieldOfView());
         cameraSettings.Background = videoSource.Background;
         this.settings = cameraSettings;
         this.imageSource = imageSource;

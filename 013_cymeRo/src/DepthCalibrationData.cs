@@ -98,9 +98,9 @@ internal sealed class DepthCalibrationData : FrameInfoBase, IRotatedVideoSource,
 		(int width, int height) = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded(VideoRotation, parent.GetWidth(), parent.GetHeight());
 		parent.SetWidth(width);
 		parent.SetHeight(height);
-		(double? first, double? second) = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded(VideoRotation, parent.GetFrameRate(), parent.GetDuration());
-		parent.SetStartTime(first);
-		parent.SetEndTime(second);
+		(double? horizontalFieldOfView, double? verticalFieldOfView) = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded(VideoRotation, parent.GetHorizontalFieldOfView(), parent.GetVerticalFieldOfView());
+		parent.SetHorizontalFieldOfView(horizontalFieldOfView);
+		parent.SetVerticalFieldOfView(verticalFieldOfView);
 		return parent;
 	}
 }

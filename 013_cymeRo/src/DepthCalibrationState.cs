@@ -284,9 +284,9 @@ internal sealed class DepthCalibrationState : FrameInfoBase, ICalibrationSource,
         parent.SetWidth(size.Item1);
         parent.SetHeight(size.Item2);
 
-        var timing = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded<double?>(VideoRotation, parent.GetFrameRate(), parent.GetDuration());
-        parent.SetStartTime(timing.Item1);
-        parent.SetEndTime(timing.Item2);
+        var fieldOfView = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded<double?>(VideoRotation, parent.GetHorizontalFieldOfView(), parent.GetVerticalFieldOfView());
+        parent.SetHorizontalFieldOfView(fieldOfView.Item1);
+        parent.SetVerticalFieldOfView(fieldOfView.Item2);
 
         // The rotator is built from this instance's rotated dimensions, not the parent's swapped
         // ones.

@@ -127,10 +127,10 @@ internal sealed class DepthFrameInfo : FrameInfoBase, IBitmapFormatProvider, IVi
         rotated.SetWidth(width);
         rotated.SetHeight(height);
 
-        (double? startTime, double? endTime) = zalleLixDepthSensorCalibration.VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded(
-            VideoRotation, rotated.GetFrameRate(), rotated.GetDuration());
-        rotated.SetStartTime(startTime);
-        rotated.SetEndTime(endTime);
+        (double? horizontalFieldOfView, double? verticalFieldOfView) = zalleLixDepthSensorCalibration.VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded(
+            VideoRotation, rotated.GetHorizontalFieldOfView(), rotated.GetVerticalFieldOfView());
+        rotated.SetHorizontalFieldOfView(horizontalFieldOfView);
+        rotated.SetVerticalFieldOfView(verticalFieldOfView);
 
         return rotated;
     }

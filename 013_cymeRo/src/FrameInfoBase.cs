@@ -7,8 +7,8 @@ internal abstract class FrameInfoBase : IVideoSource2
     int height;
     VideoRotation rotation;
     PixelBufferPair background;
-    double? frameRate;
-    double? duration;
+    double? horizontalFieldOfView;
+    double? verticalFieldOfView;
 
     public abstract int GetFrameCount();
     public abstract byte[] GetData();
@@ -20,8 +20,8 @@ internal abstract class FrameInfoBase : IVideoSource2
         VideoRotation = v.VideoRotation;
         SetWidth(v.GetWidth());
         SetHeight(v.GetHeight());
-        SetStartTime(v.GetFrameRate());
-        SetEndTime(v.GetDuration());
+        SetHorizontalFieldOfView(v.GetHorizontalFieldOfView());
+        SetVerticalFieldOfView(v.GetVerticalFieldOfView());
         Background = v.Background;
     }
 
@@ -69,24 +69,24 @@ internal abstract class FrameInfoBase : IVideoSource2
         }
     }
 
-    public double? GetFrameRate()
+    public double? GetHorizontalFieldOfView()
     {
-        return frameRate;
+        return horizontalFieldOfView;
     }
 
-    public void SetStartTime(double? value)
+    public void SetHorizontalFieldOfView(double? value)
     {
-        frameRate = value;
+        horizontalFieldOfView = value;
     }
 
-    public double? GetDuration()
+    public double? GetVerticalFieldOfView()
     {
-        return duration;
+        return verticalFieldOfView;
     }
 
-    public void SetEndTime(double? value)
+    public void SetVerticalFieldOfView(double? value)
     {
-        duration = value;
+        verticalFieldOfView = value;
     }
 
     /// <summary>
@@ -119,8 +119,8 @@ internal abstract class FrameInfoBase : IVideoSource2
                 throw new System.NotSupportedException();
         }
         // A null value is written as -1.
-        writer.Write(GetFrameRate() ?? -1);
-        writer.Write(GetDuration() ?? -1);
+        writer.Write(GetHorizontalFieldOfView() ?? -1);
+        writer.Write(GetVerticalFieldOfView() ?? -1);
         BinaryGuard.WriteTilePair(writer, Background);
     }
 
@@ -148,13 +148,13 @@ internal abstract class FrameInfoBase : IVideoSource2
         }
         else
             VideoRotation = VideoRotation.None;
-        SetStartTime(reader.ReadDouble());
+        SetHorizontalFieldOfView(reader.ReadDouble());
         // Any stored value of 0 or below, not only -1, is read back as null.
-        if (GetFrameRate() <= 0)
-            SetStartTime(null);
-        SetEndTime(reader.ReadDouble());
-        if (GetDuration() <= 0)
-            SetEndTime(null);
+        if (GetHorizontalFieldOfView() <= 0)
+            SetHorizontalFieldOfView(null);
+        SetVerticalFieldOfView(reader.ReadDouble());
+        if (GetVerticalFieldOfView() <= 0)
+            SetVerticalFieldOfView(null);
         // The background is read last, matching the write order in Serialize.
         Background = BinaryGuard.ReadTilePair(reader);
     }
@@ -169,8 +169,8 @@ internal abstract class FrameInfoBase : IVideoSource2
         if (VideoRotation != p.VideoRotation ||
             GetWidth() != p.GetWidth() ||
             GetHeight() != p.GetHeight() ||
-            GetFrameRate() != p.GetFrameRate() ||
-            GetDuration() != p.GetDuration() ||
+            GetHorizontalFieldOfView() != p.GetHorizontalFieldOfView() ||
+            GetVerticalFieldOfView() != p.GetVerticalFieldOfView() ||
             !Background.Equals(p.Background))
         {
             return false;
@@ -181,9 +181,9 @@ internal abstract class FrameInfoBase : IVideoSource2
 
     public override int GetHashCode()
     {
-        // A null rate or duration hashes like -1. This is fine because equal objects still hash
+        // A null field of view hashes like -1. This is fine because equal objects still hash
         // equally.
-        var r = (int)VideoRotation ^ GetWidth() ^ GetHeight() ^ (GetFrameRate() ?? -1).GetHashCode() ^ (GetDuration() ?? -1).GetHashCode() ^ Background.GetHashCode();
+        var r = (int)VideoRotation ^ GetWidth() ^ GetHeight() ^ (GetHorizontalFieldOfView() ?? -1).GetHashCode() ^ (GetVerticalFieldOfView() ?? -1).GetHashCode() ^ Background.GetHashCode();
         return r;
     }
 }

@@ -370,13 +370,13 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
 
             BitmapFormat bitmapFormat = BitmapFormat.Bgr32;
 
-            double? backgroundFocalLengthX = backgroundVideoChannel.GetSettings().GetFrameRate();
-            double? backgroundFocalLengthY = backgroundVideoChannel.GetSettings().GetDuration();
+            double? backgroundHorizontalFieldOfView = backgroundVideoChannel.GetSettings().GetHorizontalFieldOfView();
+            double? backgroundVerticalFieldOfView = backgroundVideoChannel.GetSettings().GetVerticalFieldOfView();
             if (backgroundVideoChannel.CameraParameters != null)
             {
                 var calibrationResult = backgroundVideoChannel.CameraParameters.ToCalibrationResult();
-                backgroundFocalLengthX = calibrationResult.HorizontalFov(backgroundVideoChannel.CameraParameters.Scale);
-                backgroundFocalLengthY = calibrationResult.VerticalFov(backgroundVideoChannel.CameraParameters.Scale);
+                backgroundHorizontalFieldOfView = calibrationResult.HorizontalFov(backgroundVideoChannel.CameraParameters.Scale);
+                backgroundVerticalFieldOfView = calibrationResult.VerticalFov(backgroundVideoChannel.CameraParameters.Scale);
             }
 
             backgroundVideoChannel.SetRenderFormat((IPreRenderFilterable)_pipeline, SharpDX.Toolkit.Graphics.PixelFormat.B8G8R8X8.UNorm);
@@ -384,8 +384,8 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
             var settings = new CameraSettings2();
             settings.SetWidth(backgroundVideoChannel.GetSettingsWidth());
             settings.SetHeight(backgroundVideoChannel.GetSettingsHeight());
-            settings.SetStartTime(backgroundFocalLengthX);
-            settings.SetEndTime(backgroundFocalLengthY);
+            settings.SetHorizontalFieldOfView(backgroundHorizontalFieldOfView);
+            settings.SetVerticalFieldOfView(backgroundVerticalFieldOfView);
             settings.SetQuality(videoCompressionQuality);
             settings.Background = CreateBackground();
             settings.VideoRotation = backgroundVideoChannel.GetRotation2();
@@ -470,8 +470,8 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
             var state = new DepthCalibrationState();
             state.SetWidth(descriptor.GetSettingsWidth());
             state.SetHeight(descriptor.GetSettingsHeight());
-            state.SetStartTime(descriptor.GetSettings().GetFrameRate());
-            state.SetEndTime(descriptor.GetSettings().GetDuration());
+            state.SetHorizontalFieldOfView(descriptor.GetSettings().GetHorizontalFieldOfView());
+            state.SetVerticalFieldOfView(descriptor.GetSettings().GetVerticalFieldOfView());
             state.Background = descriptor.GetSettings().Background;
             state.SetCameraSpaceTable(calibration.GetCameraSpaceTable());
             state.SetApproximation(calibration.GetColorApproximation());
@@ -535,14 +535,14 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
         {
             this.descriptor = descriptor;
 
-            double? focalLengthX = descriptor.GetSettings().GetFrameRate();
-            double? focalLengthY = descriptor.GetSettings().GetDuration();
+            double? horizontalFieldOfView = descriptor.GetSettings().GetHorizontalFieldOfView();
+            double? verticalFieldOfView = descriptor.GetSettings().GetVerticalFieldOfView();
             BitmapFormat bitmapFormat = descriptor.GetBitmapFormat();
             if (descriptor.CameraParameters != null)
             {
                 var calibrationResult = descriptor.CameraParameters.ToCalibrationResult();
-                focalLengthX = calibrationResult.HorizontalFov(descriptor.CameraParameters.Scale);
-                focalLengthY = calibrationResult.VerticalFov(descriptor.CameraParameters.Scale);
+                horizontalFieldOfView = calibrationResult.HorizontalFov(descriptor.CameraParameters.Scale);
+                verticalFieldOfView = calibrationResult.VerticalFov(descriptor.CameraParameters.Scale);
                 m_processor = descriptor.GetBitmapProcessor();
                 bitmapFormat = m_processor.GetBitmapFormat();
             }
@@ -550,8 +550,8 @@ internal sealed class FrameRecorder2 : ProgressTaskBase, IDisposable
             var settings = new CameraSettings2();
             settings.SetWidth(descriptor.GetSettingsWidth());
             settings.SetHeight(descriptor.GetSettingsHeight());
-            settings.SetStartTime(focalLengthX);
-            settings.SetEndTime(focalLengthY);
+            settings.SetHorizontalFieldOfView(horizontalFieldOfView);
+            settings.SetVerticalFieldOfView(verticalFieldOfView);
             settings.SetQuality(videoCompressionQuality);
             settings.Background = CreateBackground();
             settings.VideoRotation = descriptor.GetRotation2();

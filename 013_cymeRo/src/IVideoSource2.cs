@@ -6,10 +6,10 @@ internal interface IVideoSource2
     int GetWidth();
     int GetHeight();
     /// <summary>
-    /// Null rate or duration means unknown.
+    /// A null field of view means unknown.
     /// </summary>
-    double? GetFrameRate();
-    double? GetDuration();
+    double? GetHorizontalFieldOfView();
+    double? GetVerticalFieldOfView();
     PixelBufferPair Background { get; }
     int GetFrameCount();
     /// <summary>

@@ -177,8 +177,8 @@ public sealed class KinectRecorder : IRecordingBuffer, IDisposable
         depthState.Background = CreateDepthBackground(primary.Resolution.Width, primary.Resolution.Height);
         depthState.SetWidth(primary.Resolution.Width);
         depthState.SetHeight(primary.Resolution.Height);
-        depthState.SetStartTime(reader.GetHorizontalFieldOfViewInDegrees(primary));
-        depthState.SetEndTime(reader.GetVerticalFieldOfViewInDegrees(primary));
+        depthState.SetHorizontalFieldOfView(reader.GetHorizontalFieldOfViewInDegrees(primary));
+        depthState.SetVerticalFieldOfView(reader.GetVerticalFieldOfViewInDegrees(primary));
         depthState.SetCameraSpaceTable(reader.DepthToCameraSpaceTable);
         depthState.SetApproximation(reader.DepthToColorApproximation);
         depthStreams = new RecordingStreams(depthState, reader.ModelName, reader.UniqueDeviceName);
@@ -191,8 +191,8 @@ public sealed class KinectRecorder : IRecordingBuffer, IDisposable
             colorSettings.SetQuality(new int?(quality));
             colorSettings.SetWidth(secondary.Resolution.Width);
             colorSettings.SetHeight(secondary.Resolution.Height);
-            colorSettings.SetStartTime(reader.GetHorizontalFieldOfViewInDegrees(secondary));
-            colorSettings.SetEndTime(reader.GetVerticalFieldOfViewInDegrees(secondary));
+            colorSettings.SetHorizontalFieldOfView(reader.GetHorizontalFieldOfViewInDegrees(secondary));
+            colorSettings.SetVerticalFieldOfView(reader.GetVerticalFieldOfViewInDegrees(secondary));
             session = new ProcessingSession(colorSettings, true);
         }
         else

@@ -88,9 +88,9 @@ internal sealed class RawVideoFormat : FrameInfoBase, IYuvSource, IVideoSource2
       var size = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded<int>(VideoRotation, parent.GetWidth(), parent.GetHeight());
       parent.SetWidth(size.Item1);
       parent.SetHeight(size.Item2);
-      var timing = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded<double?>(VideoRotation, parent.GetFrameRate(), parent.GetDuration());
-      parent.SetStartTime(timing.Item1);
-      parent.SetEndTime(timing.Item2);
+      var fieldOfView = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded<double?>(VideoRotation, parent.GetHorizontalFieldOfView(), parent.GetVerticalFieldOfView());
+      parent.SetHorizontalFieldOfView(fieldOfView.Item1);
+      parent.SetVerticalFieldOfView(fieldOfView.Item2);
       return parent;
    }
 }

@@ -51,10 +51,10 @@ internal abstract class VideoFormatHandler
         frameInfo.VideoRotation = rotation;
         if (source != null)
         {
-            // The start and end times are filled from the source's horizontal and vertical field
-            // of view; with a null source they are left as they were.
-            frameInfo.SetStartTime(source.GetHorizontalFieldOfViewInDegrees(channel));
-            frameInfo.SetEndTime(source.GetVerticalFieldOfViewInDegrees(channel));
+            // The horizontal and vertical field of view are filled from the source; with a null
+            // source they are left as they were.
+            frameInfo.SetHorizontalFieldOfView(source.GetHorizontalFieldOfViewInDegrees(channel));
+            frameInfo.SetVerticalFieldOfView(source.GetVerticalFieldOfViewInDegrees(channel));
         }
         frameInfo.Background = background;
     }
