@@ -202,7 +202,7 @@ internal static class BinarySerialization
     }
 
     /// <summary>
-    /// Focal lengths use the same -1 sentinel, and ModelName is written as an empty string when
+    /// Fields of view use the same -1 sentinel, and ModelName is written as an empty string when
     /// null, so it reads back as empty, not null.
     /// </summary>
     private static void Write(this BinaryWriter writer, CaptureConfiguration message)
@@ -210,8 +210,8 @@ internal static class BinarySerialization
         writer.Write((int) message.GetRotation());
         writer.Write(message.GetWidth());
         writer.Write(message.GetHeight());
-        writer.Write(message.GetFocalX() ?? -1);
-        writer.Write(message.GetFocalY() ?? -1);
+        writer.Write(message.GetHorizontalFieldOfView() ?? -1);
+        writer.Write(message.GetVerticalFieldOfView() ?? -1);
         writer.Write(message.ModelName ?? string.Empty);
         writer.Write(message.GetGroundPlane());
         writer.Write(message.GetSkeletonModel());
@@ -231,10 +231,10 @@ internal static class BinarySerialization
         {
             throw new IncompatibleMessageException();
         }
-        message.SetFocalX(reader.ReadDouble());
-        if (message.GetFocalX() < default(double)) message.SetFocalX(null);
-        message.SetFocalY(reader.ReadDouble());
-        if (message.GetFocalY() < default(double)) message.SetFocalY(null);
+        message.SetHorizontalFieldOfView(reader.ReadDouble());
+        if (message.GetHorizontalFieldOfView() < default(double)) message.SetHorizontalFieldOfView(null);
+        message.SetVerticalFieldOfView(reader.ReadDouble());
+        if (message.GetVerticalFieldOfView() < default(double)) message.SetVerticalFieldOfView(null);
         message.ModelName = reader.ReadString();
         message.SetGroundPlane(reader.ReadPlane());
         message.SetSkeletonModel(reader.ReadSkeletonModel());

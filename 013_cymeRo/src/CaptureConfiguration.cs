@@ -5,8 +5,8 @@ sealed class CaptureConfiguration
     int width;
     int height;
     VideoRotation rotation;
-    double? focalX;
-    double? focalY;
+    double? horizontalFieldOfView;
+    double? verticalFieldOfView;
     string modelName;
     zalleLixMath.Plane groundPlane;
     zalleLixSkeletonModels.SkeletonModel? skeletonModel;
@@ -42,24 +42,24 @@ sealed class CaptureConfiguration
         rotation = value;
     }
 
-    public double? GetFocalX()
+    public double? GetHorizontalFieldOfView()
     {
-        return focalX;
+        return horizontalFieldOfView;
     }
 
-    public void SetFocalX(double? value)
+    public void SetHorizontalFieldOfView(double? value)
     {
-        focalX = value;
+        horizontalFieldOfView = value;
     }
 
-    public double? GetFocalY()
+    public double? GetVerticalFieldOfView()
     {
-        return focalY;
+        return verticalFieldOfView;
     }
 
-    public void SetFocalY(double? value)
+    public void SetVerticalFieldOfView(double? value)
     {
-        focalY = value;
+        verticalFieldOfView = value;
     }
 
     public string ModelName
@@ -99,7 +99,7 @@ sealed class CaptureConfiguration
     }
 
     /// <summary>
-    /// Produces an upright copy: size, focal lengths and calibration are turned by the current
+    /// Produces an upright copy: size, field of view and calibration are turned by the current
     /// rotation so the result has no rotation left.
     /// </summary>
     public CaptureConfiguration CloneAndRotate()
@@ -116,9 +116,9 @@ sealed class CaptureConfiguration
         result.SetWidth(size.Item1);
         result.SetHeight(size.Item2);
 
-        var focal = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded(GetRotation(), GetFocalX(), GetFocalY());
-        result.SetFocalX(focal.Item1);
-        result.SetFocalY(focal.Item2);
+        var fieldOfView = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded(GetRotation(), GetHorizontalFieldOfView(), GetVerticalFieldOfView());
+        result.SetHorizontalFieldOfView(fieldOfView.Item1);
+        result.SetVerticalFieldOfView(fieldOfView.Item2);
 
         // The rotator uses the unrotated width and height, since those describe the source table.
         result.SetCalibration(new Rotator(GetRotation(), GetWidth(), GetHeight()).Rotate(GetCalibration()));

@@ -115,8 +115,8 @@ namespace cymeRo.Core.Recording
                 layout.SetHeight(desc.Resolution.Height);
                 layout.SetRotation(rot);
 
-                layout.SetFocalX(ds.GetHorizontalFieldOfViewInDegrees(desc));
-                layout.SetFocalY(ds.GetVerticalFieldOfViewInDegrees(desc));
+                layout.SetHorizontalFieldOfView(ds.GetHorizontalFieldOfViewInDegrees(desc));
+                layout.SetVerticalFieldOfView(ds.GetVerticalFieldOfViewInDegrees(desc));
                 layout.ModelName = ds.ModelName;
                 // A missing reference plane falls back to the default plane value instead of
                 // failing.
