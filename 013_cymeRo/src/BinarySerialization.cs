@@ -153,9 +153,9 @@ internal static class BinarySerialization
         writer.Write((int) message.GetRotation());
         writer.Write(message.GetWidth());
         writer.Write(message.GetHeight());
-        // A missing scale is written as -1; on read, any negative value becomes null again.
-        writer.Write(message.GetScaleX() ?? -1);
-        writer.Write(message.GetScaleY() ?? -1);
+        // A missing field of view is written as -1; on read, any negative value becomes null again.
+        writer.Write(message.GetHorizontalFieldOfView() ?? -1);
+        writer.Write(message.GetVerticalFieldOfView() ?? -1);
         writer.Write(message.GetApproximation());
     }
 
@@ -172,10 +172,10 @@ internal static class BinarySerialization
         {
             throw new IncompatibleMessageException();
         }
-        message.SetScaleX(reader.ReadDouble());
-        if (message.GetScaleX() < default(double)) message.SetScaleX(null);
-        message.SetScaleY(reader.ReadDouble());
-        if (message.GetScaleY() < default(double)) message.SetScaleY(null);
+        message.SetHorizontalFieldOfView(reader.ReadDouble());
+        if (message.GetHorizontalFieldOfView() < default(double)) message.SetHorizontalFieldOfView(null);
+        message.SetVerticalFieldOfView(reader.ReadDouble());
+        if (message.GetVerticalFieldOfView() < default(double)) message.SetVerticalFieldOfView(null);
         message.SetApproximation(reader.ReadDepthToColorApproximation());
     }
 

@@ -6,8 +6,8 @@ sealed class CalibrationState
     private int _depthImageWidth;
     private int _depthImageHeight;
     private VideoRotation _depthImageRotation;
-    private double? _compensationPatchesSize;
-    private double? _compensationInterpolationDistance;
+    private double? _horizontalFieldOfView;
+    private double? _verticalFieldOfView;
     private IDepthToColorApproximation _depthToColorCompensationApproximation;
 
     public int GetWidth()
@@ -40,24 +40,24 @@ sealed class CalibrationState
         _depthImageRotation = value;
     }
 
-    public double? GetScaleX()
+    public double? GetHorizontalFieldOfView()
     {
-        return _compensationPatchesSize;
+        return _horizontalFieldOfView;
     }
 
-    public void SetScaleX(double? value)
+    public void SetHorizontalFieldOfView(double? value)
     {
-        _compensationPatchesSize = value;
+        _horizontalFieldOfView = value;
     }
 
-    public double? GetScaleY()
+    public double? GetVerticalFieldOfView()
     {
-        return _compensationInterpolationDistance;
+        return _verticalFieldOfView;
     }
 
-    public void SetScaleY(double? value)
+    public void SetVerticalFieldOfView(double? value)
     {
-        _compensationInterpolationDistance = value;
+        _verticalFieldOfView = value;
     }
 
     public IDepthToColorApproximation GetApproximation()
@@ -79,14 +79,14 @@ sealed class CalibrationState
         var clone = new CalibrationState();
         clone.SetRotation(VideoRotation.None);
 
-        // Width and height, and the two scale values below, are swapped together so that a 90 or
+        // Width and height, and the field of view below, are swapped together so that a 90 or
         // 270 degree rotation yields an unrotated state; the clone's rotation is therefore None.
         var size = GetRotation().SwapHorizontalAndVerticalIfNeeded(GetWidth(), GetHeight());
         clone.SetWidth(size.Item1);
         clone.SetHeight(size.Item2);
-        var scale = GetRotation().SwapHorizontalAndVerticalIfNeeded(GetScaleX(), GetScaleY());
-        clone.SetScaleX(scale.Item1);
-        clone.SetScaleY(scale.Item2);
+        var fieldOfView = GetRotation().SwapHorizontalAndVerticalIfNeeded(GetHorizontalFieldOfView(), GetVerticalFieldOfView());
+        clone.SetHorizontalFieldOfView(fieldOfView.Item1);
+        clone.SetVerticalFieldOfView(fieldOfView.Item2);
 
         if (GetApproximation() != null)
         {

@@ -139,8 +139,8 @@ namespace cymeRo.Core.Recording
                 layout.SetHeight(desc.Resolution.Height);
                 layout.SetRotation(rot);
 
-                layout.SetScaleX(ds.GetHorizontalFieldOfViewInDegrees(desc));
-                layout.SetScaleY(ds.GetVerticalFieldOfViewInDegrees(desc));
+                layout.SetHorizontalFieldOfView(ds.GetHorizontalFieldOfViewInDegrees(desc));
+                layout.SetVerticalFieldOfView(ds.GetVerticalFieldOfViewInDegrees(desc));
 
                 layout.SetApproximation(ds.DepthToColorApproximation);
 
