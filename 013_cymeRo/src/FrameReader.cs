@@ -100,10 +100,10 @@ internal sealed class FrameReader : IFrameSource, IDisposable
     {
         this.stream.Seek(-TimingHeader.GetByteSize(), SeekOrigin.End);
         this.offsets.LoadState(this.reader);
-        if (verify && !(0 <= this.offsets.GetDuration()
-                        && this.offsets.GetDuration() <= this.offsets.GetStartTime()
-                        && this.offsets.GetStartTime() <= this.offsets.GetEndTime()
-                        && this.offsets.GetEndTime() <= this.stream.Length - TimingHeader.GetByteSize()))
+        if (verify && !(0 <= this.offsets.GetDescriptionOffset()
+                        && this.offsets.GetDescriptionOffset() <= this.offsets.GetSampleIndexOffset()
+                        && this.offsets.GetSampleIndexOffset() <= this.offsets.GetStatisticsOffset()
+                        && this.offsets.GetStatisticsOffset() <= this.stream.Length - TimingHeader.GetByteSize()))
         {
             throw new InvalidFrameException();
         }
@@ -111,7 +111,7 @@ internal sealed class FrameReader : IFrameSource, IDisposable
 
     private void ReadSampleIndex()
     {
-        this.stream.Position = this.offsets.GetStartTime();
+        this.stream.Position = this.offsets.GetSampleIndexOffset();
         this.sampleIndex.LoadState(this.reader);
     }
 
@@ -120,7 +120,7 @@ internal sealed class FrameReader : IFrameSource, IDisposable
     /// </summary>
     private void ReadRecord(bool isVersion2, bool verify)
     {
-        this.stream.Position = this.offsets.GetDuration();
+        this.stream.Position = this.offsets.GetDescriptionOffset();
         this.record.LoadState(this.reader);
         if (verify && this.stream.Position != this.sampleIndex.GetStartTime())
         {
@@ -137,7 +137,7 @@ internal sealed class FrameReader : IFrameSource, IDisposable
         {
             return;
         }
-        this.stream.Position = this.offsets.GetEndTime();
+        this.stream.Position = this.offsets.GetStatisticsOffset();
         this.entries.LoadState(this.reader);
         if (verify && this.stream.Position != this.stream.Length - TimingHeader.GetByteSize())
         {

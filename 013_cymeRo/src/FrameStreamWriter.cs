@@ -53,7 +53,7 @@ sealed class FrameStreamWriter : IDisposable
     header.SetSessionId(Guid.NewGuid());
     header.SetStartTime(DateTime.Now);
     header.SaveState(this.writer);
-    this.offsets.SetDuration(this.stream.Position);
+    this.offsets.SetDescriptionOffset(this.stream.Position);
     record.SaveState(this.writer);
 
     this.indexTable = new StreamIndex(record);
@@ -66,7 +66,7 @@ sealed class FrameStreamWriter : IDisposable
 
   /// <summary>
   /// Closes the file: the frame index, the statistics, then the fixed-size table of where the description
-  /// (Duration), the index (StartTime) and the statistics (EndTime) start, which the reader finds at the end.
+  /// (DescriptionOffset), the index (SampleIndexOffset) and the statistics (StatisticsOffset) start, which the reader finds at the end.
   /// </summary>
   public void WriteIndex(ItemSet entries)
   {
@@ -75,9 +75,9 @@ sealed class FrameStreamWriter : IDisposable
       throw new InvalidOperationException(EncryptedResourceLoader.GetString(-1322491552));
     }
 
-    this.offsets.SetStartTime(this.stream.Position);
+    this.offsets.SetSampleIndexOffset(this.stream.Position);
     this.sampleIndex.SaveState(this.writer);
-    this.offsets.SetEndTime(this.stream.Position);
+    this.offsets.SetStatisticsOffset(this.stream.Position);
     entries.SaveState(this.writer);
     this.offsets.SaveState(this.writer);
     this.writer.Flush();

@@ -1,44 +1,45 @@
 using System.IO;
 
 /// <summary>
-/// Start, end and duration of a recording span, saved as a fixed-size binary record.
+/// The file's offset table: where the description, the sample index and the statistics start,
+/// saved as a fixed-size binary record at the end of the file.
 /// </summary>
 internal sealed class TimingHeader : IBinaryState
 {
-	private long startTime;
+	private long sampleIndexOffset;
 
-	private long endTime;
+	private long statisticsOffset;
 
-	private long duration;
+	private long descriptionOffset;
 
-	public long GetStartTime()
+	public long GetSampleIndexOffset()
 	{
-		return startTime;
+		return sampleIndexOffset;
 	}
 
-	public void SetStartTime(long a)
+	public void SetSampleIndexOffset(long value)
 	{
-		startTime = a;
+		sampleIndexOffset = value;
 	}
 
-	public long GetEndTime()
+	public long GetStatisticsOffset()
 	{
-		return endTime;
+		return statisticsOffset;
 	}
 
-	public void SetEndTime(long a)
+	public void SetStatisticsOffset(long value)
 	{
-		endTime = a;
+		statisticsOffset = value;
 	}
 
-	public long GetDuration()
+	public long GetDescriptionOffset()
 	{
-		return duration;
+		return descriptionOffset;
 	}
 
-	public void SetDuration(long a)
+	public void SetDescriptionOffset(long value)
 	{
-		duration = a;
+		descriptionOffset = value;
 	}
 
 	public static int GetByteSize()
@@ -47,42 +48,42 @@ internal sealed class TimingHeader : IBinaryState
 		return 28;
 	}
 
-	public void SaveState(BinaryWriter a)
+	public void SaveState(BinaryWriter writer)
 	{
-		a.Write(GetStartTime());
-		a.Write(GetEndTime());
-		a.Write(GetDuration());
+		writer.Write(GetSampleIndexOffset());
+		writer.Write(GetStatisticsOffset());
+		writer.Write(GetDescriptionOffset());
 		// Trailing marker lets LoadState check the record was read in the same layout.
-		a.Write(1868915817u);
+		writer.Write(1868915817u);
 	}
 
-	public void LoadState(BinaryReader a)
+	public void LoadState(BinaryReader reader)
 	{
-		SetStartTime(a.ReadInt64());
-		SetEndTime(a.ReadInt64());
-		SetDuration(a.ReadInt64());
-		BinaryGuard.ExpectUInt32(a, 1868915817u);
+		SetSampleIndexOffset(reader.ReadInt64());
+		SetStatisticsOffset(reader.ReadInt64());
+		SetDescriptionOffset(reader.ReadInt64());
+		BinaryGuard.ExpectUInt32(reader, 1868915817u);
 	}
 
 	/// <summary>
-	/// Equality covers the three times only; the marker is not state.
+	/// Equality covers the three offsets only; the marker is not state.
 	/// </summary>
-	public override bool Equals(object a)
+	public override bool Equals(object obj)
 	{
-		if (!(a is TimingHeader otherSpan))
+		if (!(obj is TimingHeader other))
 		{
 			return false;
 		}
-		return GetStartTime() == otherSpan.GetStartTime() && GetEndTime() == otherSpan.GetEndTime() && GetDuration() == otherSpan.GetDuration();
+		return GetSampleIndexOffset() == other.GetSampleIndexOffset() && GetStatisticsOffset() == other.GetStatisticsOffset() && GetDescriptionOffset() == other.GetDescriptionOffset();
 	}
 
 	public override int GetHashCode()
 	{
-		long num = GetStartTime();
+		long num = GetSampleIndexOffset();
 		int hashCode = num.GetHashCode();
-		num = GetEndTime();
+		num = GetStatisticsOffset();
 		int num2 = (hashCode ^ num.GetHashCode());
-		num = GetDuration();
+		num = GetDescriptionOffset();
 		return num2 ^ num.GetHashCode();
 	}
 }
