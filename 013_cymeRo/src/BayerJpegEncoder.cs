@@ -97,6 +97,6 @@ internal sealed class BayerJpegEncoder : IDeviceSession, ISensorDevice
     public int ReadFrameData(byte[] input, int inputLength, byte[] output)
     {
         ImageConverters.BayerToTile(input, settings.GetWidth(), settings.GetHeight(), tileBuffer);
-        return encoder.EncodeFrame(tileBuffer, tileBuffer.Length, bitmapInfo, settings.GetRotationAngle(), output);
+        return encoder.EncodeFrame(tileBuffer, tileBuffer.Length, bitmapInfo, settings.GetQuality(), output);
     }
 }

@@ -11,9 +11,9 @@ internal sealed class CalibrationSettings : FrameInfoBase, IRotationSource, IVid
 
     private BayerPattern bayerPattern;
     /// <summary>
-    /// The angle stays at 100 until a copied source or loaded data sets it.
+    /// The quality stays at 100 until a copied source or loaded data sets it.
     /// </summary>
-    private Int32 rotationAngle = 100;
+    private Int32 quality = 100;
 
     public CalibrationSettings()
     {
@@ -23,13 +23,13 @@ internal sealed class CalibrationSettings : FrameInfoBase, IRotationSource, IVid
     {
         base.CopyFrom(source);
 
-        // A rotation source supplies both the pattern and the angle. A rotated source supplies
-        // only the pattern, and a count source supplies only the angle. The checks run in that
+        // A rotation source supplies both the pattern and the quality. A rotated source supplies
+        // only the pattern, and a count source supplies only the quality. The checks run in that
         // order and only the first match applies.
         if (source is IRotationSource rotationSource)
         {
             this.SetEnd(rotationSource.GetBayerPattern());
-            this.SetLimit(rotationSource.GetRotationAngle());
+            this.SetQuality(rotationSource.GetQuality());
             return;
         }
 
@@ -39,9 +39,9 @@ internal sealed class CalibrationSettings : FrameInfoBase, IRotationSource, IVid
             return;
         }
 
-        if (source is IOptionalCountSource countSource && countSource.GetOptionalCount().HasValue)
+        if (source is IOptionalCountSource countSource && countSource.GetQuality().HasValue)
         {
-            this.SetLimit(countSource.GetOptionalCount().Value);
+            this.SetQuality(countSource.GetQuality().Value);
         }
     }
 
@@ -55,14 +55,14 @@ internal sealed class CalibrationSettings : FrameInfoBase, IRotationSource, IVid
         this.bayerPattern = bayerPattern;
     }
 
-    public Int32 GetRotationAngle()
+    public Int32 GetQuality()
     {
-        return this.rotationAngle;
+        return this.quality;
     }
 
-    public void SetLimit(Int32 rotationAngle)
+    public void SetQuality(Int32 quality)
     {
-        this.rotationAngle = rotationAngle;
+        this.quality = quality;
     }
 
     public override Int32 GetFrameCount()
@@ -73,12 +73,12 @@ internal sealed class CalibrationSettings : FrameInfoBase, IRotationSource, IVid
 
     public override byte[] GetData()
     {
-        // The write order here is the base fields, then the pattern, then the angle, then the
+        // The write order here is the base fields, then the pattern, then the quality, then the
         // payload. SetData reads them back in the same order, so the two must stay in step.
         BinaryWriter bw = MemoryStreamBag.AquireWriter();
         this.Serialize(bw);
         bw.Write((Int32)this.GetBayerPattern());
-        bw.Write(this.GetRotationAngle());
+        bw.Write(this.GetQuality());
         serializer.Write(this, bw);
         return MemoryStreamBag.Release(bw);
     }
@@ -97,7 +97,7 @@ internal sealed class CalibrationSettings : FrameInfoBase, IRotationSource, IVid
         {
             this.Deserialize(br);
             this.SetEnd((BayerPattern)br.ReadInt32());
-            this.SetLimit(br.ReadInt32());
+            this.SetQuality(br.ReadInt32());
             serializer.Read(this, br);
         }
     }
@@ -115,14 +115,14 @@ internal sealed class CalibrationSettings : FrameInfoBase, IRotationSource, IVid
         }
 
         return this.GetBayerPattern() == other.GetBayerPattern()
-            && this.GetRotationAngle() == other.GetRotationAngle()
+            && this.GetQuality() == other.GetQuality()
             && serializer.ContentEquals(this, other);
     }
 
     public override Int32 GetHashCode()
     {
         // The hash uses the same parts as Equals, so equal objects hash the same.
-        return base.GetHashCode() ^ (Int32)this.GetBayerPattern() ^ this.GetRotationAngle() ^ serializer.ComputeHash(this);
+        return base.GetHashCode() ^ (Int32)this.GetBayerPattern() ^ this.GetQuality() ^ serializer.ComputeHash(this);
     }
 
     public override IVideoSource2 GetParentSource()

@@ -12,10 +12,10 @@ internal sealed class CameraSettings2 : FrameInfoBase, IOptionalCountSource, IVi
         base.CopyFrom(source);
         var other = source as IOptionalCountSource;
         if (other != null)
-            SetQuality(other.GetOptionalCount());
+            SetQuality(other.GetQuality());
     }
 
-    public int? GetOptionalCount()
+    public int? GetQuality()
     {
         return quality;
     }
@@ -41,7 +41,7 @@ internal sealed class CameraSettings2 : FrameInfoBase, IOptionalCountSource, IVi
         Serialize(writer);
         // The field order here must match SetData: base fields, then quality as an Int32 with -1
         // for none, then the payload.
-        writer.Write(GetOptionalCount().GetValueOrDefault(-1));
+        writer.Write(GetQuality().GetValueOrDefault(-1));
         serializer.Write(this, writer);
         return MemoryStreamBag.Release(writer);
     }
@@ -70,13 +70,13 @@ internal sealed class CameraSettings2 : FrameInfoBase, IOptionalCountSource, IVi
         if (other == null)
             return false;
 
-        return GetOptionalCount() == other.GetOptionalCount() && serializer.ContentEquals(this, other);
+        return GetQuality() == other.GetQuality() && serializer.ContentEquals(this, other);
     }
 
     public override int GetHashCode()
     {
         // A null quality hashes as -1, the same value it is written as.
-        return base.GetHashCode() ^ GetOptionalCount().GetValueOrDefault(-1) ^ serializer.ComputeHash(this);
+        return base.GetHashCode() ^ GetQuality().GetValueOrDefault(-1) ^ serializer.ComputeHash(this);
     }
 
     public override IVideoSource2 GetParentSource()

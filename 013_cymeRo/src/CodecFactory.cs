@@ -144,7 +144,7 @@ internal class CodecFactory
         var imageSource    = new ConvertingBitmapSource(codec.GetSource(), codec.GetFormat(), (BitmapFormat) 34);
         // The bitmap stream label needs the frame info to also implement IOptionalCountSource; if
         // it does not, the cast throws.
-        String deviceStream = String.Format(ResourceStrings3.hgt(), ((IOptionalCountSource) codec.GetSource()).GetOptionalCount());
+        String deviceStream = String.Format(ResourceStrings3.hgt(), ((IOptionalCountSource) codec.GetSource()).GetQuality());
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
                                background => new BackgroundSource(background, codec.GetFormat()),
@@ -161,7 +161,7 @@ internal class CodecFactory
         var rotationSource   = (IRotationSource) codec.GetSource();
         BayerPattern pattern = rotationSource.GetBayerPattern();
         var imageSource      = new BayerFrameConverter(codec.GetSource(), pattern);
-        String deviceStream   = String.Format(ResourceStrings3.hgn(), rotationSource.GetRotationAngle(), pattern);
+        String deviceStream   = String.Format(ResourceStrings3.hgn(), rotationSource.GetQuality(), pattern);
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
                                background => new BackgroundFrame(background, codec.GetFrameWidth(), codec.GetFrameHeight(), pattern),

@@ -4,5 +4,5 @@ internal interface IRotationSource : IVideoSource2
     /// Gives the Bayer layout of the raw image.
     /// </summary>
     BayerPattern GetBayerPattern();
-    int GetRotationAngle();
+    int GetQuality();
 }

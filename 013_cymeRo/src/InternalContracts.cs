@@ -60,9 +60,9 @@ internal struct IntVector2
 internal interface IOptionalCountSource : IVideoSource2
 {
     /// <summary>
-    /// Null means the count is not known, which is different from a count of zero.
+    /// Gives the JPEG quality, 1 to 100; null means none is set.
     /// </summary>
-    int? GetOptionalCount();
+    int? GetQuality();
 }
 
 internal interface IChildrenProvider : IRawDataProvider

@@ -28,11 +28,11 @@ internal sealed class JpegFrameEncoder2 : IDeviceSession, ISensorDevice
 		};
 		SetIsBlock(value: false);
 		IFrameEncoder converter = imageConverter;
-		// GetOptionalCount must have a value here; a null value throws.
-		int bytesPerPixel = source.GetOptionalCount().Value;
-		// The bitmap info and bytes per pixel are captured once, so every frame is encoded as if
+		// GetQuality must have a value here; a null value throws.
+		int quality = source.GetQuality().Value;
+		// The bitmap info and quality are captured once, so every frame is encoded as if
 		// it had the source's size and format at construction time.
-		_compressionMethod = (byte[] sourceBuffer, int bufferSize, byte[] targetBuffer) => converter.EncodeFrame(sourceBuffer, bufferSize, expectedBitmapInfo, bytesPerPixel, targetBuffer);
+		_compressionMethod = (byte[] sourceBuffer, int bufferSize, byte[] targetBuffer) => converter.EncodeFrame(sourceBuffer, bufferSize, expectedBitmapInfo, quality, targetBuffer);
 	}
 
 	public JpegFrameEncoder2(CameraSettings2 source, IDeviceInfo cutoffRectangleProvider = null)

@@ -55,10 +55,10 @@ internal sealed class PipelineFactory : VideoFormatHandler
     }
 
     public override IDeviceSession CreateRendererForPlane(ChannelDescriptor cd, IVideoSource source,
-        VideoRotation rotation, IDeviceInfo device, PixelBufferPair background, int planes, IEncoderProvider encoderProvider)
+        VideoRotation rotation, IDeviceInfo device, PixelBufferPair background, int jpegQuality, IEncoderProvider encoderProvider)
     {
         var settings = new CalibrationSettings();
-        settings.SetLimit(planes);
+        settings.SetQuality(jpegQuality);
         settings.SetEnd(GetOptions());
 
         VideoFormatHandler.ApplyChannelSettings(settings, cd, source, rotation, background);

@@ -58,13 +58,13 @@ internal sealed class RecordingFactory : VideoFormatHandler
         return new CodecEncoder(useMetadataVideoSizeOnly, format, deviceInfo);
     }
 
-    public override IDeviceSession CreateRendererForPlane(ChannelDescriptor primaryChannelDescriptor, IVideoSource primaryVideoSource, VideoRotation colorVideoRotation, IDeviceInfo deviceInfo, PixelBufferPair buffers, int planeIndex, IEncoderProvider encoderProvider)
+    public override IDeviceSession CreateRendererForPlane(ChannelDescriptor primaryChannelDescriptor, IVideoSource primaryVideoSource, VideoRotation colorVideoRotation, IDeviceInfo deviceInfo, PixelBufferPair buffers, int jpegQuality, IEncoderProvider encoderProvider)
     {
         // The plane renderer always builds its surface with useMetadataVideoSizeOnly set to false,
         // whatever value the caller's other paths use.
         FrameInfoBase surface = this.CreateSurface(primaryChannelDescriptor, primaryVideoSource, colorVideoRotation, deviceInfo, buffers, false);
         IImageSource pipeline = this.CreatePipeline(primaryChannelDescriptor, default(BitmapFormat));
-        return new CompositeModuleSource(surface, planeIndex, pipeline, encoderProvider.GetEncoder(), deviceInfo);
+        return new CompositeModuleSource(surface, jpegQuality, pipeline, encoderProvider.GetEncoder(), deviceInfo);
     }
 
     public override IBackgroundHolder CreateEncoding(ChannelDescriptor primaryChannelDescriptor, PixelBufferPair buffers, string name)
