@@ -28,14 +28,14 @@ internal sealed class CalibrationSettings : FrameInfoBase, IRotationSource, IVid
         // order and only the first match applies.
         if (source is IRotationSource rotationSource)
         {
-            this.SetEnd(rotationSource.GetBayerPattern());
+            this.SetBayerPattern(rotationSource.GetBayerPattern());
             this.SetQuality(rotationSource.GetQuality());
             return;
         }
 
         if (source is IRotatedVideoSource rotatedSource)
         {
-            this.SetEnd(rotatedSource.GetBayerPattern());
+            this.SetBayerPattern(rotatedSource.GetBayerPattern());
             return;
         }
 
@@ -50,7 +50,7 @@ internal sealed class CalibrationSettings : FrameInfoBase, IRotationSource, IVid
         return this.bayerPattern;
     }
 
-    public void SetEnd(BayerPattern bayerPattern)
+    public void SetBayerPattern(BayerPattern bayerPattern)
     {
         this.bayerPattern = bayerPattern;
     }
@@ -96,7 +96,7 @@ internal sealed class CalibrationSettings : FrameInfoBase, IRotationSource, IVid
         using (BinaryReader br = new BinaryReader(stream, MemoryStreamBag.DefaultEncoding, true))
         {
             this.Deserialize(br);
-            this.SetEnd((BayerPattern)br.ReadInt32());
+            this.SetBayerPattern((BayerPattern)br.ReadInt32());
             this.SetQuality(br.ReadInt32());
             serializer.Read(this, br);
         }

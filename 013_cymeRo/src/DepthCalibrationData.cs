@@ -21,7 +21,7 @@ internal sealed class DepthCalibrationData : FrameInfoBase, IRotatedVideoSource,
 		// pattern is kept.
 		IRotatedVideoSource rotatedSource = source as IRotatedVideoSource;
 		if (rotatedSource != null)
-			SetCalibration(rotatedSource.GetBayerPattern());
+			SetBayerPattern(rotatedSource.GetBayerPattern());
 	}
 
 	public BayerPattern GetBayerPattern()
@@ -29,7 +29,7 @@ internal sealed class DepthCalibrationData : FrameInfoBase, IRotatedVideoSource,
 		return _bayerPattern;
 	}
 
-	public void SetCalibration(BayerPattern bayerPattern)
+	public void SetBayerPattern(BayerPattern bayerPattern)
 	{
 		_bayerPattern = bayerPattern;
 	}
@@ -59,7 +59,7 @@ internal sealed class DepthCalibrationData : FrameInfoBase, IRotatedVideoSource,
 		using (BinaryReader reader = new BinaryReader(stream, MemoryStreamBag.DefaultEncoding, true))
 		{
 			Deserialize(reader);
-			SetCalibration((BayerPattern)reader.ReadInt32());
+			SetBayerPattern((BayerPattern)reader.ReadInt32());
 			Serializer.Read(this, reader);
 		}
 	}

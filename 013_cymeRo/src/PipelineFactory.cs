@@ -5,21 +5,21 @@ using cymeRo.Core;
 
 internal sealed class PipelineFactory : VideoFormatHandler
 {
-    private BayerPattern options;
+    private BayerPattern bayerPattern;
 
-    public PipelineFactory(BayerPattern options)
+    public PipelineFactory(BayerPattern bayerPattern)
     {
-        SetOptions(options);
+        SetBayerPattern(bayerPattern);
     }
 
-    public BayerPattern GetOptions()
+    public BayerPattern GetBayerPattern()
     {
-        return options;
+        return bayerPattern;
     }
 
-    private void SetOptions(BayerPattern value)
+    private void SetBayerPattern(BayerPattern value)
     {
-        options = value;
+        bayerPattern = value;
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ internal sealed class PipelineFactory : VideoFormatHandler
         IDeviceInfo device, PixelBufferPair background, bool havePost)
     {
         var vs = new DepthCalibrationData();
-        vs.SetCalibration(GetOptions());
+        vs.SetBayerPattern(GetBayerPattern());
         VideoFormatHandler.ApplyChannelSettings(vs, cd, source, rotation, background);
         return vs;
     }
@@ -59,7 +59,7 @@ internal sealed class PipelineFactory : VideoFormatHandler
     {
         var settings = new CalibrationSettings();
         settings.SetQuality(jpegQuality);
-        settings.SetEnd(GetOptions());
+        settings.SetBayerPattern(GetBayerPattern());
 
         VideoFormatHandler.ApplyChannelSettings(settings, cd, source, rotation, background);
         return new BayerJpegEncoder(settings, encoderProvider.GetEncoder(), device);
@@ -68,16 +68,16 @@ internal sealed class PipelineFactory : VideoFormatHandler
     public override IBackgroundHolder CreateEncoding(ChannelDescriptor cd, PixelBufferPair background,
         string fileName)
     {
-        return new BackgroundFrameSource(background, cd.Resolution.Width, cd.Resolution.Height, GetOptions());
+        return new BackgroundFrameSource(background, cd.Resolution.Width, cd.Resolution.Height, GetBayerPattern());
     }
 
     /// <summary>
     /// This pipeline has no live source, rotation, device or background, so it uses only the
-    /// channel descriptor and the Bayer options.
+    /// channel descriptor and the Bayer pattern.
     /// </summary>
     public override IImageSource CreatePipeline(ChannelDescriptor cd, BitmapFormat format = default(BitmapFormat))
     {
         var source = MakeStatSource(cd, null, default(VideoRotation), null, PixelBufferPair.Empty, false);
-        return new BayerFrameConverter(source, GetOptions());
+        return new BayerFrameConverter(source, GetBayerPattern());
     }
 }

@@ -85,7 +85,7 @@ namespace cymeRo.Tests.Format
             var bayer = new DepthCalibrationData();
             bayer.SetWidth(Width);
             bayer.SetHeight(Height);
-            bayer.SetCalibration(BayerPattern.Rggb);
+            bayer.SetBayerPattern(BayerPattern.Rggb);
             var sound = new VolumeDimensions();
             sound.SetDepth(2);
             sound.SetWidth(2);

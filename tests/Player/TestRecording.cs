@@ -46,7 +46,7 @@ namespace cymeRo.Tests.Player
             var bayer = new DepthCalibrationData();
             bayer.SetWidth(Width);
             bayer.SetHeight(Height);
-            bayer.SetCalibration(BayerPattern.Rggb);
+            bayer.SetBayerPattern(BayerPattern.Rggb);
             var sound = new VolumeDimensions();
             sound.SetDepth(2);
             sound.SetWidth(2);

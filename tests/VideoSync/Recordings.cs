@@ -52,7 +52,7 @@ namespace cymeRo.Tests.VideoSync
                 var bayer = new DepthCalibrationData();
                 bayer.SetWidth(Width);
                 bayer.SetHeight(Height);
-                bayer.SetCalibration(BayerPattern.Rggb);
+                bayer.SetBayerPattern(BayerPattern.Rggb);
                 tracks.Add(new VideoSource2(false, bayer));
             }
             if (sound != null)
