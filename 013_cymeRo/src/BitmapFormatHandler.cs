@@ -41,7 +41,7 @@ internal sealed class BitmapFormatHandler : VideoFormatHandler
     /// Bitmaps recorded as JPEG use the plain JPEG description; the source pixel format goes to the
     /// encoder instead.
     /// </summary>
-    public override IDeviceSession CreateRendererForPlane(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, int quality, IEncoderProvider encoderProvider)
+    public override IDeviceSession CreateJpegRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, int quality, IEncoderProvider encoderProvider)
     {
         var settings = new CameraSettings2();
         settings.SetQuality(quality);

@@ -39,7 +39,7 @@ internal sealed class GrayscaleFormatHandler : VideoFormatHandler
         return new BackgroundFrameEncoder(isFastRender, CreateState(channel, source, rotation, background), deviceInfo);
     }
 
-    public override IDeviceSession CreateRendererForPlane(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, int quality, IEncoderProvider encoderProvider)
+    public override IDeviceSession CreateJpegRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, int quality, IEncoderProvider encoderProvider)
     {
         throw new NotSupportedException();
     }

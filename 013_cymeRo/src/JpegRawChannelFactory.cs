@@ -30,7 +30,7 @@ internal sealed class JpegRawChannelFactory : VideoFormatHandler
 	}
 
 	/// <summary>
-	/// Plain renderers are not supported for this format; use CreateRendererForPlane instead.
+	/// Plain renderers are not supported for this format; use CreateJpegRenderer instead.
 	/// </summary>
 	public override IDeviceSession CreateRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation sourceRotation, IDeviceInfo depthDataProvider, PixelBufferPair providerType, bool useAlpha = false)
 	{
@@ -40,7 +40,7 @@ internal sealed class JpegRawChannelFactory : VideoFormatHandler
 	/// <summary>
 	/// compressionQuality and compressionMethodId are ignored, since the frames are already JPEG.
 	/// </summary>
-	public override IDeviceSession CreateRendererForPlane(ChannelDescriptor channel, IVideoSource source, VideoRotation sourceRotation, IDeviceInfo depthDataProvider, PixelBufferPair providerType, int compressionQuality, IEncoderProvider compressionMethodId)
+	public override IDeviceSession CreateJpegRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation sourceRotation, IDeviceInfo depthDataProvider, PixelBufferPair providerType, int compressionQuality, IEncoderProvider compressionMethodId)
 	{
 		return new JpegFrameEncoder2(this.CreateCameraSettings(channel, source, sourceRotation, depthDataProvider, providerType, false), depthDataProvider);
 	}

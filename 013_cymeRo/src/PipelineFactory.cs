@@ -54,7 +54,7 @@ internal sealed class PipelineFactory : VideoFormatHandler
         return new VideoSource2(havePost, vs, device);
     }
 
-    public override IDeviceSession CreateRendererForPlane(ChannelDescriptor cd, IVideoSource source,
+    public override IDeviceSession CreateJpegRenderer(ChannelDescriptor cd, IVideoSource source,
         VideoRotation rotation, IDeviceInfo device, PixelBufferPair background, int jpegQuality, IEncoderProvider encoderProvider)
     {
         var settings = new CalibrationSettings();

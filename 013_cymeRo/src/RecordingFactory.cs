@@ -58,9 +58,9 @@ internal sealed class RecordingFactory : VideoFormatHandler
         return new CodecEncoder(useMetadataVideoSizeOnly, format, deviceInfo);
     }
 
-    public override IDeviceSession CreateRendererForPlane(ChannelDescriptor primaryChannelDescriptor, IVideoSource primaryVideoSource, VideoRotation colorVideoRotation, IDeviceInfo deviceInfo, PixelBufferPair buffers, int jpegQuality, IEncoderProvider encoderProvider)
+    public override IDeviceSession CreateJpegRenderer(ChannelDescriptor primaryChannelDescriptor, IVideoSource primaryVideoSource, VideoRotation colorVideoRotation, IDeviceInfo deviceInfo, PixelBufferPair buffers, int jpegQuality, IEncoderProvider encoderProvider)
     {
-        // The plane renderer always builds its surface with useMetadataVideoSizeOnly set to false,
+        // The JPEG renderer always builds its surface with useMetadataVideoSizeOnly set to false,
         // whatever value the caller's other paths use.
         FrameInfoBase surface = this.CreateSurface(primaryChannelDescriptor, primaryVideoSource, colorVideoRotation, deviceInfo, buffers, false);
         IImageSource pipeline = this.CreatePipeline(primaryChannelDescriptor, default(BitmapFormat));

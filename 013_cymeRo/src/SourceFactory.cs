@@ -30,7 +30,7 @@ internal sealed class SourceFactory
 			// NotSupportedException is thrown, as for any method not listed.
 			if (_jpegEncoderSignatureProvider != null)
 			{
-				return actualFormat.CreateRendererForPlane(channel, source, rotation, deviceModelProvider, background, compressionOptions.JpegQuality, _jpegEncoderSignatureProvider);
+				return actualFormat.CreateJpegRenderer(channel, source, rotation, deviceModelProvider, background, compressionOptions.JpegQuality, _jpegEncoderSignatureProvider);
 			}
 			break;
 		case cymeRo.Core.CompressionMethod.BackgroundSubtraction:

@@ -9,7 +9,7 @@ internal abstract class VideoFormatHandler
     public abstract cymeRo.Core.CompressionMethod[] GetCompressionMethods();
     public abstract FrameInfoBase CreateSurface(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, bool isFastRender);
     public abstract IDeviceSession CreateRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, bool isFastRender);
-    public abstract IDeviceSession CreateRendererForPlane(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, int jpegQuality, IEncoderProvider encoderProvider);
+    public abstract IDeviceSession CreateJpegRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, int jpegQuality, IEncoderProvider encoderProvider);
     public abstract IBackgroundHolder CreateEncoding(ChannelDescriptor channel, PixelBufferPair background, string encoderSettingsString);
     public abstract IImageSource CreatePipeline(ChannelDescriptor channel, BitmapFormat bitmapFormat);
 
