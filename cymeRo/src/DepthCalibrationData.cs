@@ -21,7 +21,7 @@ internal sealed class DepthCalibrationData : FrameInfoBase, IRotatedVideoSource,
 		// pattern is kept.
 		IRotatedVideoSource rotatedSource = source as IRotatedVideoSource;
 		if (rotatedSource != null)
-			SetCalibration(rotatedSource.GetBayerPattern());
+			SetBayerPattern(rotatedSource.GetBayerPattern());
 	}
 
 	public BayerPattern GetBayerPattern()
@@ -29,7 +29,7 @@ internal sealed class DepthCalibrationData : FrameInfoBase, IRotatedVideoSource,
 		return _bayerPattern;
 	}
 
-	public void SetCalibration(BayerPattern bayerPattern)
+	public void SetBayerPattern(BayerPattern bayerPattern)
 	{
 		_bayerPattern = bayerPattern;
 	}
@@ -59,7 +59,7 @@ internal sealed class DepthCalibrationData : FrameInfoBase, IRotatedVideoSource,
 		using (BinaryReader reader = new BinaryReader(stream, MemoryStreamBag.DefaultEncoding, true))
 		{
 			Deserialize(reader);
-			SetCalibration((BayerPattern)reader.ReadInt32());
+			SetBayerPattern((BayerPattern)reader.ReadInt32());
 			Serializer.Read(this, reader);
 		}
 	}
@@ -98,9 +98,9 @@ internal sealed class DepthCalibrationData : FrameInfoBase, IRotatedVideoSource,
 		(int width, int height) = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded(VideoRotation, parent.GetWidth(), parent.GetHeight());
 		parent.SetWidth(width);
 		parent.SetHeight(height);
-		(double? first, double? second) = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded(VideoRotation, parent.GetFrameRate(), parent.GetDuration());
-		parent.SetStartTime(first);
-		parent.SetEndTime(second);
+		(double? horizontalFieldOfView, double? verticalFieldOfView) = VideoRotationExtensions.SwapHorizontalAndVerticalIfNeeded(VideoRotation, parent.GetHorizontalFieldOfView(), parent.GetVerticalFieldOfView());
+		parent.SetHorizontalFieldOfView(horizontalFieldOfView);
+		parent.SetVerticalFieldOfView(verticalFieldOfView);
 		return parent;
 	}
 }

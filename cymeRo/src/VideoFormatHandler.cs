@@ -9,7 +9,7 @@ internal abstract class VideoFormatHandler
     public abstract cymeRo.Core.CompressionMethod[] GetCompressionMethods();
     public abstract FrameInfoBase CreateSurface(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, bool isFastRender);
     public abstract IDeviceSession CreateRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, bool isFastRender);
-    public abstract IDeviceSession CreateRendererForPlane(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, int buffersCount, IEncoderProvider encoderProvider);
+    public abstract IDeviceSession CreateJpegRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation rotation, IDeviceInfo deviceInfo, PixelBufferPair background, int jpegQuality, IEncoderProvider encoderProvider);
     public abstract IBackgroundHolder CreateEncoding(ChannelDescriptor channel, PixelBufferPair background, string encoderSettingsString);
     public abstract IImageSource CreatePipeline(ChannelDescriptor channel, BitmapFormat bitmapFormat);
 
@@ -51,10 +51,10 @@ internal abstract class VideoFormatHandler
         frameInfo.VideoRotation = rotation;
         if (source != null)
         {
-            // The start and end times are filled from the source's horizontal and vertical field
-            // of view; with a null source they are left as they were.
-            frameInfo.SetStartTime(source.GetHorizontalFieldOfViewInDegrees(channel));
-            frameInfo.SetEndTime(source.GetVerticalFieldOfViewInDegrees(channel));
+            // The horizontal and vertical field of view are filled from the source; with a null
+            // source they are left as they were.
+            frameInfo.SetHorizontalFieldOfView(source.GetHorizontalFieldOfViewInDegrees(channel));
+            frameInfo.SetVerticalFieldOfView(source.GetVerticalFieldOfViewInDegrees(channel));
         }
         frameInfo.Background = background;
     }
