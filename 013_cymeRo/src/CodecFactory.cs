@@ -68,7 +68,7 @@ internal class CodecFactory
     {
         if (!this.creators.TryGetValue((CodecTypeId) model.GetSensorCode(), out var create))
         {
-            throw new NotSupportedException(String.Format(ResourceStrings3.hgs(), model.GetSensorCode()));
+            throw new NotSupportedException(String.Format(ResourceStrings3.UnsupportedSensorCodeMessage(), model.GetSensorCode()));
         }
 
         return create(size, offset, model, codecConfig, readPlayers);
@@ -116,7 +116,7 @@ internal class CodecFactory
         // throws InvalidCastException here.
         var codec          = (IFrameStream) resolver.Create(model, codecConfig);
         var imageSource    = new ColormapSource(codec.GetSource());
-        String deviceStream = String.Format(ResourceStrings3.hgp(), model.DeviceModel);
+        String deviceStream = String.Format(ResourceStrings3.DepthStreamDescription(), model.DeviceModel);
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
                                background => new BackgroundSettings(background),
@@ -130,7 +130,7 @@ internal class CodecFactory
         // Image and bitmap streams are converted from the codec's own format to BitmapFormat 34
         // for display.
         var imageSource    = new ConvertingBitmapSource(codec.GetSource(), codec.GetFormat(), (BitmapFormat) 34);
-        String deviceStream = String.Format(ResourceStrings3.hgo(), codec.GetFormat());
+        String deviceStream = String.Format(ResourceStrings3.ImageStreamDescription(), codec.GetFormat());
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
                                background => new BackgroundSource(background, codec.GetFormat()),
@@ -144,7 +144,7 @@ internal class CodecFactory
         var imageSource    = new ConvertingBitmapSource(codec.GetSource(), codec.GetFormat(), (BitmapFormat) 34);
         // The bitmap stream label needs the frame info to also implement IOptionalCountSource; if
         // it does not, the cast throws.
-        String deviceStream = String.Format(ResourceStrings3.hgt(), ((IOptionalCountSource) codec.GetSource()).GetOptionalCount());
+        String deviceStream = String.Format(ResourceStrings3.BitmapStreamDescription(), ((IOptionalCountSource) codec.GetSource()).GetOptionalCount());
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
                                background => new BackgroundSource(background, codec.GetFormat()),
@@ -161,7 +161,7 @@ internal class CodecFactory
         var rotationSource   = (IRotationSource) codec.GetSource();
         BayerPattern pattern = rotationSource.GetBayerPattern();
         var imageSource      = new BayerFrameConverter(codec.GetSource(), pattern);
-        String deviceStream   = String.Format(ResourceStrings3.hgn(), rotationSource.GetRotationAngle(), pattern);
+        String deviceStream   = String.Format(ResourceStrings3.RotatedBayerStreamDescription(), rotationSource.GetRotationAngle(), pattern);
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
                                background => new BackgroundFrame(background, codec.GetFrameWidth(), codec.GetFrameHeight(), pattern),
@@ -177,7 +177,7 @@ internal class CodecFactory
         var rotatedSource    = (IRotatedVideoSource) codec.GetSource();
         BayerPattern pattern = rotatedSource.GetBayerPattern();
         var imageSource      = new BayerFrameConverter(rotatedSource, pattern);
-        String deviceStream   = String.Format(ResourceStrings3.hgm(), pattern);
+        String deviceStream   = String.Format(ResourceStrings3.BayerStreamDescription(), pattern);
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
                                background => new BackgroundFrame(background, codec.GetFrameWidth(), codec.GetFrameHeight(), pattern),
@@ -193,7 +193,7 @@ internal class CodecFactory
         var yuvSource       = (IYuvSource) codec.GetSource();
         YuvFormat yuvFormat = yuvSource.GetYuvFormat();
         var imageSource     = new YuvToBgrConverter(yuvSource, yuvFormat);
-        String deviceStream  = String.Format(ResourceStrings3.hgw(), yuvFormat);
+        String deviceStream  = String.Format(ResourceStrings3.YuvStreamDescription(), yuvFormat);
 
         return CreateCodecInfo(size, offset, model, deviceStream, codec,
                                background => new PixelBackgroundFilter(background, codec.GetFrameWidth(), codec.GetFrameHeight(), yuvFormat),
@@ -208,7 +208,7 @@ internal class CodecFactory
     {
         var codecSource = (CodecSource) resolver.Create(model, codecConfig);
 
-        return new DeviceInfo3(size, offset, model.DeviceModel, model.GetDeviceName(), model.DeviceProperties, ResourceStrings3.hgq(), codecSource);
+        return new DeviceInfo3(size, offset, model.DeviceModel, model.GetDeviceName(), model.DeviceProperties, ResourceStrings3.DeviceStreamDescription(), codecSource);
     }
 
     /// <summary>
@@ -218,7 +218,7 @@ internal class CodecFactory
     private IDeviceInfo2 CreateSkeletonCodec(Int32 size, Int32 offset, ISensorCodeProvider model, IRawDataProvider codecConfig, Boolean readPlayers)
     {
         var imageCodec     = (ImageCodec) resolver.Create(model, codecConfig);
-        String deviceStream = String.Format(ResourceStrings3.hgu(), model.DeviceModel);
+        String deviceStream = String.Format(ResourceStrings3.SkeletonStreamDescription(), model.DeviceModel);
 
         return new KinectSkeletonSource(size, offset, model.DeviceModel, model.GetDeviceName(), model.DeviceProperties, deviceStream, imageCodec);
     }

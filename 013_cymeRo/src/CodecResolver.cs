@@ -61,7 +61,7 @@ internal sealed class CodecResolver
         // returning null.
         if (!m_Codecs.TryGetValue((CodecTypeId)item.GetSensorCode(), out func))
         {
-            throw new NotSupportedException(string.Format(ResourceStrings3.hgs(), item.GetSensorCode()));
+            throw new NotSupportedException(string.Format(ResourceStrings3.UnsupportedSensorCodeMessage(), item.GetSensorCode()));
         }
         return func(item, source);
     }
