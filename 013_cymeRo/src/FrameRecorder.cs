@@ -112,10 +112,10 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		{
 			throw new ArgumentException(string.Format(EncryptedResourceLoader.GetString(382291913), EncryptedResourceLoader.GetString(382291954), this.SourceCount() - 1), EncryptedResourceLoader.GetString(382291715));
 		}
-		List<FrameRecorder.SourceEntry> list = new List<FrameRecorder.SourceEntry>(this.sources);
+		List<FrameRecorder.SourceEntry> previousOrder = new List<FrameRecorder.SourceEntry>(this.sources);
 		for (int i = 0; i < order.Length; i++)
 		{
-			this.sources[i] = list[order[i]];
+			this.sources[i] = previousOrder[order[i]];
 		}
 		this.Rebuild();
 	}
@@ -153,18 +153,18 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		}
 		for (int i = 0; i < frameIndices.Length; i++)
 		{
-			int item = frameIndices[i].Item1;
-			if (item < 0 || item >= this.SourceCount())
+			int sourceIndex = frameIndices[i].Item1;
+			if (sourceIndex < 0 || sourceIndex >= this.SourceCount())
 			{
 				throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382291757));
 			}
-			FrameRecorder.SourceEntry entry = this.sources[item];
-			System.Nullable<int> item2 = frameIndices[i].Item2;
-			if (item2 != null && (item2.GetValueOrDefault() < 0 || item2.GetValueOrDefault() >= entry.GetSource().FrameCount))
+			FrameRecorder.SourceEntry entry = this.sources[sourceIndex];
+			System.Nullable<int> frameIndex = frameIndices[i].Item2;
+			if (frameIndex != null && (frameIndex.GetValueOrDefault() < 0 || frameIndex.GetValueOrDefault() >= entry.GetSource().FrameCount))
 			{
 				throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382291746));
 			}
-			entry.SetFrameIndex(item2);
+			entry.SetFrameIndex(frameIndex);
 		}
 		this.Rebuild();
 	}
@@ -228,20 +228,20 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		{
 			// The old position is clamped only if it was inside the old range; positions before
 			// the start or after the end keep their meaning.
-			bool flag = this.buffer.GetSampleCount() >= 0 && this.buffer.GetSampleCount() < this.FrameCount;
+			bool wasInRange = this.buffer.GetSampleCount() >= 0 && this.buffer.GetSampleCount() < this.FrameCount;
 			this.SelectMasterSource();
 			this.BuildFrameMap();
 			this.UpdateHeader();
 			this.BuildStreams();
-			int num = this.buffer.GetSampleCount();
-			if (flag)
+			int position = this.buffer.GetSampleCount();
+			if (wasInRange)
 			{
-				if (num >= this.FrameCount)
+				if (position >= this.FrameCount)
 				{
-					num = this.FrameCount - 1;
+					position = this.FrameCount - 1;
 				}
 			}
-			this.IsFrameAvailable(num);
+			this.IsFrameAvailable(position);
 		}
 		this.changed?.Invoke(this, EventArgs.Empty);
 	}
@@ -372,8 +372,8 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		{
 			if (entry.HasGyro())
 			{
-				int num = entry.GetGyroStream().Entries.Count;
-				for (int i = 0; i < num; i++)
+				int gyroEntryCount = entry.GetGyroStream().Entries.Count;
+				for (int i = 0; i < gyroEntryCount; i++)
 				{
 					entries.Add(entry.GetGyroStream().Entries[i]);
 					items.Add(entry.GetGyroMap().Items[i]);
@@ -398,10 +398,10 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		this.InitOffsets();
 		TimeSpan endTime = this.AlignOffsets();
 		ValueTuple<int, int> valueTuple = this.CountFrames(endTime);
-		int item = valueTuple.Item1;
-		int item2 = valueTuple.Item2;
-		this.frameMap = new int[item, this.sources.Count];
-		this.FillFrameMap(item2);
+		int frameCount = valueTuple.Item1;
+		int firstFrame = valueTuple.Item2;
+		this.frameMap = new int[frameCount, this.sources.Count];
+		this.FillFrameMap(firstFrame);
 	}
 	private void InitOffsets()
 	{
@@ -437,31 +437,31 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 	private ValueTuple<int, int> CountFrames(TimeSpan endTime)
 	{
 		FrameRecorder.SourceEntry entry = this.sources[this.masterIndex];
-		int num = entry.GetFrameTimes().Length;
+		int masterFrameCount = entry.GetFrameTimes().Length;
 		// Half a master frame of slack lets a master frame that falls just past the end still
 		// count. Example: at 30 fps the end moves by about 16.7 ms.
 		endTime += TimeSpanHelper.FromSecondsPrecise(0.5 / entry.GetSource().GetRecordingInfo().FramesPerSecond);
-		int item = -1;
-		int item2 = 0;
-		int num2 = 0;
+		int firstFrame = -1;
+		int countedFrames = 0;
+		int frame = 0;
 		// Master frame times are assumed to rise, so the scan stops at the first frame past the
 		// end; only frames at or after zero are counted, and the first one counted becomes the
 		// map's starting frame.
-		while (num2 < num && !(entry.GetTime(num2) > endTime))
+		while (frame < masterFrameCount && !(entry.GetTime(frame) > endTime))
 		{
-			if (entry.GetTime(num2) >= TimeSpan.Zero)
+			if (entry.GetTime(frame) >= TimeSpan.Zero)
 			{
-				if (item2 == 0)
+				if (countedFrames == 0)
 				{
-					item = num2;
+					firstFrame = frame;
 				}
-				item2++;
+				countedFrames++;
 			}
-			num2++;
+			frame++;
 		}
 		// With no master frame in range the count is 0 and the first frame stays -1, giving an
 		// empty frame map.
-		return new ValueTuple<int, int>(item2, item);
+		return new ValueTuple<int, int>(countedFrames, firstFrame);
 	}
 	private void FillFrameMap(int firstFrame)
 	{
@@ -469,14 +469,14 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		int i = 0;
 		while (i < length)
 		{
-			int num = firstFrame + i;
-			TimeSpan timeSpan = this.sources[this.masterIndex].GetTime(num);
+			int masterFrame = firstFrame + i;
+			TimeSpan timeSpan = this.sources[this.masterIndex].GetTime(masterFrame);
 			int j = 0;
 			while (j < this.sources.Count)
 			{
 				// The master maps to its own frames, while the others take whichever of their
 				// frames lies nearest the master's time.
-				this.frameMap[i, j] = ((j == this.masterIndex) ? num : this.FindNearestFrame(j, timeSpan));
+				this.frameMap[i, j] = ((j == this.masterIndex) ? masterFrame : this.FindNearestFrame(j, timeSpan));
 				j++;
 			}
 			i++;
@@ -486,31 +486,31 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 	{
 		FrameRecorder.SourceEntry entry = this.sources[sourceIndex];
 		double framesPerSecond = entry.GetSource().GetRecordingInfo().FramesPerSecond;
-		int num = entry.GetSource().FrameCount;
+		int frameCount = entry.GetSource().FrameCount;
 		// The first guess comes from the nominal rate and is clamped to a valid frame. Example:
 		// 1.0 s after a start of 0.0 s at 30 fps gives frame 30; the loop below then walks toward
 		// the true nearest timestamp.
-		int num2 = Math.Min(num - 1, Math.Max(0, (int)Math.Round((time - entry.GetStartTime()).TotalSeconds * framesPerSecond)));
-		double totalMilliseconds = (entry.GetTime(num2) - time).TotalMilliseconds;
+		int nearest = Math.Min(frameCount - 1, Math.Max(0, (int)Math.Round((time - entry.GetStartTime()).TotalSeconds * framesPerSecond)));
+		double offset = (entry.GetTime(nearest) - time).TotalMilliseconds;
 		// The walk goes back when the guess is later than the target and forward otherwise, and
 		// stops when the next step would be farther away or would leave the valid range.
-		int num3 = (totalMilliseconds > 0.0) ? -1 : 1;
+		int step = (offset > 0.0) ? -1 : 1;
 		for (;;)
 		{
-			int num4 = num2 + num3;
-			if (num4 < 0 || num4 >= num)
+			int next = nearest + step;
+			if (next < 0 || next >= frameCount)
 			{
 				break;
 			}
-			double totalMilliseconds2 = (entry.GetTime(num4) - time).TotalMilliseconds;
-			if (Math.Abs(totalMilliseconds2) > Math.Abs(totalMilliseconds))
+			double nextOffset = (entry.GetTime(next) - time).TotalMilliseconds;
+			if (Math.Abs(nextOffset) > Math.Abs(offset))
 			{
 				break;
 			}
-			num2 = num4;
-			totalMilliseconds = totalMilliseconds2;
+			nearest = next;
+			offset = nextOffset;
 		}
-		return num2;
+		return nearest;
 	}
 	public int GetFrameIndex(int frameIndex, int sourceIndex)
 	{
@@ -755,14 +755,14 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		}
 		private ValueTuple<int, ConfigBlock, BinaryContainer> FindStream(SensorType sensorType)
 		{
-			List<IFrameSourceInfo> list = Enumerable.ToList<IFrameSourceInfo>(this.GetSource().GetRecordingInfo().GetFrameEntries());
-			List<IChildrenProvider> list2 = Enumerable.ToList<IChildrenProvider>(this.GetSource().GetFrameReader().GetFrameList());
-			for (int i = 0; i < list.Count; i++)
+			List<IFrameSourceInfo> entries = Enumerable.ToList<IFrameSourceInfo>(this.GetSource().GetRecordingInfo().GetFrameEntries());
+			List<IChildrenProvider> frameLists = Enumerable.ToList<IChildrenProvider>(this.GetSource().GetFrameReader().GetFrameList());
+			for (int i = 0; i < entries.Count; i++)
 			{
-				IFrameSourceInfo info = list[i];
+				IFrameSourceInfo info = entries[i];
 				if (info.GetFrameInfo() == sensorType)
 				{
-					return new ValueTuple<int, ConfigBlock, BinaryContainer>(i, new ConfigBlock(info), new BinaryContainer(list2[i]));
+					return new ValueTuple<int, ConfigBlock, BinaryContainer>(i, new ConfigBlock(info), new BinaryContainer(frameLists[i]));
 				}
 			}
 			return new ValueTuple<int, ConfigBlock, BinaryContainer>(-1, null, null);
@@ -774,29 +774,29 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		/// </summary>
 		private TimeSpan[] BuildFrameTimes(System.Nullable<System.TimeSpan>[] times)
 		{
-			TimeSpan[] array = new TimeSpan[this.GetSource().FrameCount];
+			TimeSpan[] frameTimes = new TimeSpan[this.GetSource().FrameCount];
 			double framesPerSecond = this.GetSource().GetRecordingInfo().FramesPerSecond;
 			TimeSpan timeSpan = TimeSpanHelper.FromSecondsPrecise(-1.0 / framesPerSecond);
 			int j = 0;
-			int num = 0;
-			while (j < array.Length)
+			int framesSinceKnown = 0;
+			while (j < frameTimes.Length)
 			{
 				System.Nullable<System.TimeSpan> nullable = (times != null) ? times[j] : null;
 				System.Nullable<System.TimeSpan> nullable2 = nullable;
 				if (nullable2 != null)
 				{
 					TimeSpan value = nullable2.Value;
-					array[j] = (timeSpan = value);
-					num = 0;
+					frameTimes[j] = (timeSpan = value);
+					framesSinceKnown = 0;
 				}
 				else
 				{
-					num++;
-					array[j] = timeSpan + TimeSpanHelper.FromSecondsPrecise((double)num / framesPerSecond);
+					framesSinceKnown++;
+					frameTimes[j] = timeSpan + TimeSpanHelper.FromSecondsPrecise((double)framesSinceKnown / framesPerSecond);
 				}
 				j++;
 			}
-			return array;
+			return frameTimes;
 		}
 		/// <summary>
 		/// Runs of frames that do not advance in time are spread evenly up to the next later
@@ -805,37 +805,37 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		/// </summary>
 		private void InterpolateFrameTimes()
 		{
-			TimeSpan[] array = this.GetFrameTimes();
-			if (array.Length == 0)
+			TimeSpan[] frameTimes = this.GetFrameTimes();
+			if (frameTimes.Length == 0)
 			{
 				return;
 			}
-			TimeSpan timeSpan = array[0];
-			int num = 0;
-			for (int i = 1; i < array.Length; i++)
+			TimeSpan timeSpan = frameTimes[0];
+			int lastRise = 0;
+			for (int i = 1; i < frameTimes.Length; i++)
 			{
-				TimeSpan timeSpan2 = array[i];
+				TimeSpan timeSpan2 = frameTimes[i];
 				if (timeSpan2 > timeSpan)
 				{
-					if (i - num > 1)
+					if (i - lastRise > 1)
 					{
-						double num2 = (timeSpan2 - timeSpan).TotalMilliseconds / (double)(i - num);
-						for (int j = num + 1; j < i; j++)
+						double stepMilliseconds = (timeSpan2 - timeSpan).TotalMilliseconds / (double)(i - lastRise);
+						for (int j = lastRise + 1; j < i; j++)
 						{
-							array[j] = timeSpan.Add(TimeSpanHelper.FromMillisecondsPrecise(num2 * (double)(j - num)));
+							frameTimes[j] = timeSpan.Add(TimeSpanHelper.FromMillisecondsPrecise(stepMilliseconds * (double)(j - lastRise)));
 						}
 					}
 					timeSpan = timeSpan2;
-					num = i;
+					lastRise = i;
 				}
 			}
-			if (num < array.Length - 1)
+			if (lastRise < frameTimes.Length - 1)
 			{
 				double framesPerSecond = this.GetSource().GetRecordingInfo().FramesPerSecond;
-				double num3 = 1000.0 / framesPerSecond;
-				for (int k = num + 1; k < array.Length; k++)
+				double frameMilliseconds = 1000.0 / framesPerSecond;
+				for (int k = lastRise + 1; k < frameTimes.Length; k++)
 				{
-					array[k] = timeSpan.Add(TimeSpanHelper.FromMillisecondsPrecise(num3 * (double)(k - num)));
+					frameTimes[k] = timeSpan.Add(TimeSpanHelper.FromMillisecondsPrecise(frameMilliseconds * (double)(k - lastRise)));
 				}
 			}
 		}
@@ -886,12 +886,12 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 			{
 				throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382291118));
 			}
-			FrameRecorder.FrameBuffer.BufferSegment[] array = this.ranges[slot];
-			if (index < 0 || index >= array.Length)
+			FrameRecorder.FrameBuffer.BufferSegment[] segments = this.ranges[slot];
+			if (index < 0 || index >= segments.Length)
 			{
 				throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382291107));
 			}
-			FrameRecorder.FrameBuffer.BufferSegment segment = array[index];
+			FrameRecorder.FrameBuffer.BufferSegment segment = segments[index];
 			offset = segment.Offset;
 			length = segment.Length;
 		}
@@ -917,15 +917,15 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 			System.Nullable<System.TimeSpan> result;
 			if (slot == this.owner.gyroSlot)
 			{
-				int num2 = 0;
+				int firstIndex = 0;
 				foreach (FrameRecorder.SourceEntry gyroEntry in this.owner.sources.Where((FrameRecorder.SourceEntry item) => item.HasGyro()))
 				{
 					int count = gyroEntry.GetGyroStream().Entries.Count;
-					if (index >= num2 && index < num2 + count)
+					if (index >= firstIndex && index < firstIndex + count)
 					{
-						return gyroEntry.GetFrameTimeFor(gyroEntry.GetGyroSlot(), index - num2);
+						return gyroEntry.GetFrameTimeFor(gyroEntry.GetGyroSlot(), index - firstIndex);
 					}
-					num2 += count;
+					firstIndex += count;
 				}
 				result = null;
 			}
@@ -967,8 +967,8 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 			for (int i = 0; i < count; i++)
 			{
 				int entryCount = segments[i].Entries.Count;
-				FrameRecorder.FrameBuffer.BufferSegment[] array = this.ranges[i];
-				if (array == null || array.Length != entryCount)
+				FrameRecorder.FrameBuffer.BufferSegment[] slotRanges = this.ranges[i];
+				if (slotRanges == null || slotRanges.Length != entryCount)
 				{
 					this.ranges[i] = new FrameRecorder.FrameBuffer.BufferSegment[entryCount];
 				}
@@ -977,8 +977,8 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 			for (int j = 0; j < this.owner.sources.Count; j++)
 			{
 				FrameRecorder.SourceEntry entry = this.owner.sources[j];
-				int num = this.owner.GetFrameIndex(this.GetSampleCount(), j);
-				if (!entry.GetSource().IsFrameAvailable(num))
+				int sourceFrame = this.owner.GetFrameIndex(this.GetSampleCount(), j);
+				if (!entry.GetSource().IsFrameAvailable(sourceFrame))
 				{
 					loaded = false;
 				}
@@ -988,10 +988,10 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 				for (int k = 0; k < count; k++)
 				{
 					int entryCount = segments[k].Entries.Count;
-					FrameRecorder.FrameBuffer.BufferSegment[] array2 = this.ranges[k];
+					FrameRecorder.FrameBuffer.BufferSegment[] slotRanges = this.ranges[k];
 					for (int l = 0; l < entryCount; l++)
 					{
-						array2[l] = default(FrameRecorder.FrameBuffer.BufferSegment);
+						slotRanges[l] = default(FrameRecorder.FrameBuffer.BufferSegment);
 					}
 				}
 				return false;
@@ -1001,7 +1001,7 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 			int position = 0;
 			for (int m = 0; m < count; m++)
 			{
-				FrameRecorder.FrameBuffer.BufferSegment[] array3 = this.ranges[m];
+				FrameRecorder.FrameBuffer.BufferSegment[] slotRanges = this.ranges[m];
 				SensorType sensorType = segments[m].GetFrameInfo();
 				if (FrameRecorder.StreamTypes.IsVideo(sensorType))
 				{
@@ -1015,13 +1015,13 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 						reader.GetRange(entry.GetSlotIndices()[typeIndex], entry.GetSourceIndex(), out length, out offset);
 						this.EnsureCapacity(position + length);
 						Buffer.BlockCopy(reader.GetRawData(), offset, this.data, position, length);
-						array3[i2] = new FrameRecorder.FrameBuffer.BufferSegment(position, length);
+						slotRanges[i2] = new FrameRecorder.FrameBuffer.BufferSegment(position, length);
 						position += length;
 					}
 				}
 				else if (sensorType == SensorType.Gyro)
 				{
-					int num6 = 0;
+					int gyroIndex = 0;
 					foreach (FrameRecorder.SourceEntry entry in this.owner.sources.Where((FrameRecorder.SourceEntry item) => item.HasGyro()))
 					{
 						ITimedDataReader reader = entry.GetSource().GetFrameData();
@@ -1033,7 +1033,7 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 							reader.GetRange(entry.GetGyroSlot(), j2, out length, out offset);
 							this.EnsureCapacity(position + length);
 							Buffer.BlockCopy(reader.GetRawData(), offset, this.data, position, length);
-							array3[num6++] = new FrameRecorder.FrameBuffer.BufferSegment(position, length);
+							slotRanges[gyroIndex++] = new FrameRecorder.FrameBuffer.BufferSegment(position, length);
 							position += length;
 						}
 					}
@@ -1054,7 +1054,7 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 						reader.GetRange(master.GetSoundSlot(), k2, out length, out offset);
 						this.EnsureCapacity(position + length);
 						Buffer.BlockCopy(reader.GetRawData(), offset, this.data, position, length);
-						array3[k2] = new FrameRecorder.FrameBuffer.BufferSegment(position, length);
+						slotRanges[k2] = new FrameRecorder.FrameBuffer.BufferSegment(position, length);
 						position += length;
 					}
 				}
