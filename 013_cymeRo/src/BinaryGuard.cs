@@ -7,16 +7,16 @@ internal static class BinaryGuard
 {
 	public static void WriteByteArray(this BinaryWriter writer, byte[] data)
 	{
-		int num = ((data == null) ? 0 : data.Length);
+		int length = ((data == null) ? 0 : data.Length);
 		// Lengths above 256 MiB (268435456 bytes) are rejected here so the same limit in
 		// ReadByteArray always accepts what was written.
-		if (num > 268435456)
+		if (length > 268435456)
 		{
 			throw new ArgumentException("Too long buffer");
 		}
 		// A null array is written as length 0 and reads back as an empty array, not null.
-		writer.Write(num);
-		if (num != 0)
+		writer.Write(length);
+		if (length != 0)
 		{
 			writer.Write(data);
 		}
@@ -24,24 +24,24 @@ internal static class BinaryGuard
 
 	public static byte[] ReadByteArray(this BinaryReader reader)
 	{
-		int num = reader.ReadInt32();
-		if (num < 0 || num > 268435456)
+		int length = reader.ReadInt32();
+		if (length < 0 || length > 268435456)
 		{
 			throw new InvalidFrameException();
 		}
 		// ReadBytes may return fewer bytes than requested if the stream ends early; no length
 		// check follows.
-		return reader.ReadBytes(num);
+		return reader.ReadBytes(length);
 	}
 
 	public static void WriteKeyValuePairs(this IList<KeyValuePair<string, string>> pairs, BinaryWriter writer)
 	{
 		KeyValuePair<string, string> keyValuePair = default(KeyValuePair<string, string>);
 		writer.Write(pairs.Count);
-		foreach (KeyValuePair<string, string> item in pairs)
+		foreach (KeyValuePair<string, string> pair in pairs)
 		{
 			BinaryWriter output = writer;
-			keyValuePair = item;
+			keyValuePair = pair;
 			// Null keys and values are stored as empty strings, so they do not survive a round
 			// trip as null.
 			string s = keyValuePair.Key ?? string.Empty;
@@ -54,8 +54,8 @@ internal static class BinaryGuard
 	{
 		// Clears the list first, so its contents are replaced, not appended to.
 		pairs.Clear();
-		int num = reader.ReadInt32();
-		for (int i = 0; i < num; i++)
+		int count = reader.ReadInt32();
+		for (int i = 0; i < count; i++)
 		{
 			pairs.Add(new KeyValuePair<string, string>(reader.ReadString(), reader.ReadString()));
 		}
@@ -64,35 +64,35 @@ internal static class BinaryGuard
 	public static void WriteNullableDoubles(this IList<double?> values, BinaryWriter writer)
 	{
 		writer.Write(values.Count);
-		foreach (double? item in values)
+		foreach (double? value in values)
 		{
 			BinaryWriter output = writer;
-			double? num2 = item;
+			double? current = value;
 			// Null is stored as NaN, so a real NaN value also reads back as null.
-			double num3 = ((!num2.HasValue) ? double.NaN : num2.GetValueOrDefault());
-			output.Write(num3);
+			double stored = ((!current.HasValue) ? double.NaN : current.GetValueOrDefault());
+			output.Write(stored);
 		}
 	}
 
 	public static void ReadNullableDoubles(this IList<double?> values, BinaryReader reader)
 	{
 		values.Clear();
-		int num = reader.ReadInt32();
-		for (int i = 0; i < num; i++)
+		int count = reader.ReadInt32();
+		for (int i = 0; i < count; i++)
 		{
-			double num2 = reader.ReadDouble();
-			IList<double?> list = values;
-			double? item;
-			if (!double.IsNaN(num2))
+			double stored = reader.ReadDouble();
+			IList<double?> destination = values;
+			double? entry;
+			if (!double.IsNaN(stored))
 			{
-				double? num3 = num2;
-				item = num3;
+				double? value = stored;
+				entry = value;
 			}
 			else
 			{
-				item = null;
+				entry = null;
 			}
-			list.Add(item);
+			destination.Add(entry);
 		}
 	}
 
@@ -108,10 +108,10 @@ internal static class BinaryGuard
 	{
 		// Read order is Average, Deviation, Max, Min to match WriteStatistics; the constructor
 		// takes Min before Max.
-		double num = reader.ReadDouble();
-		double num2 = reader.ReadDouble();
-		double num3 = reader.ReadDouble();
-		return new StatisticalValue(num, num2, reader.ReadDouble(), num3);
+		double average = reader.ReadDouble();
+		double deviation = reader.ReadDouble();
+		double max = reader.ReadDouble();
+		return new StatisticalValue(average, deviation, reader.ReadDouble(), max);
 	}
 
 	public static void WriteTimeSpan(this BinaryWriter writer, TimeSpan? value)
@@ -123,12 +123,12 @@ internal static class BinaryGuard
 
 	public static TimeSpan? ReadTimeSpan(this BinaryReader reader)
 	{
-		long num = reader.ReadInt64();
-		if (num != long.MinValue)
+		long ticks = reader.ReadInt64();
+		if (ticks != long.MinValue)
 		{
-			return new TimeSpan(num);
+			return new TimeSpan(ticks);
 		}
-		if (num == long.MinValue)
+		if (ticks == long.MinValue)
 		{
 			return null;
 		}
@@ -185,14 +185,14 @@ internal static class BinaryGuard
 		for (int i = 0; i < left.Count; i++)
 		{
 			KeyValuePair<string, string> keyValuePair = left[i];
-			string text = keyValuePair.Key ?? string.Empty;
+			string leftKey = keyValuePair.Key ?? string.Empty;
 			KeyValuePair<string, string> keyValuePair2 = right[i];
-			if (text == (keyValuePair2.Key ?? string.Empty))
+			if (leftKey == (keyValuePair2.Key ?? string.Empty))
 			{
 				keyValuePair = left[i];
-				string text2 = keyValuePair.Value ?? string.Empty;
+				string leftValue = keyValuePair.Value ?? string.Empty;
 				keyValuePair2 = right[i];
-				if (text2 == (keyValuePair2.Value ?? string.Empty))
+				if (leftValue == (keyValuePair2.Value ?? string.Empty))
 				{
 					continue;
 				}
@@ -214,10 +214,10 @@ internal static class BinaryGuard
 		}
 		for (int i = 0; i < left.Count; i++)
 		{
-			double? num = left[i];
-			double? num2 = right[i];
+			double? leftValue = left[i];
+			double? rightValue = right[i];
 			// Two nulls match, and a null never matches a value, even 0.
-			if (!((num.GetValueOrDefault() == num2.GetValueOrDefault()) & (num.HasValue == num2.HasValue)))
+			if (!((leftValue.GetValueOrDefault() == rightValue.GetValueOrDefault()) & (leftValue.HasValue == rightValue.HasValue)))
 			{
 				return false;
 			}
@@ -231,14 +231,14 @@ internal static class BinaryGuard
 		{
 			return 0;
 		}
-		int num = 0;
+		int hash = 0;
 		for (int i = 0; i < data.Length; i++)
 		{
 			// Each byte is XORed into one of the four byte positions of the hash, so byte i lands
 			// at bit 8*(i%4); for example bytes 1,0,0,0,1 give 1^1 = 0.
-			num ^= data[i] << i % 4 * 8;
+			hash ^= data[i] << i % 4 * 8;
 		}
-		return num;
+		return hash;
 	}
 
 	public static int KeyValuePairsHash(this IList<KeyValuePair<string, string>> pairs)
@@ -249,20 +249,20 @@ internal static class BinaryGuard
 		{
 			return 0;
 		}
-		int num = 0;
-		foreach (KeyValuePair<string, string> item in pairs)
+		int hash = 0;
+		foreach (KeyValuePair<string, string> pair in pairs)
 		{
-			int previous = num;
-			keyValuePair = item;
-			string text = keyValuePair.Key ?? string.Empty;
-			int keyHash = text.GetHashCode();
-			keyValuePair = item;
-			string text2 = keyValuePair.Value ?? string.Empty;
+			int previous = hash;
+			keyValuePair = pair;
+			string key = keyValuePair.Key ?? string.Empty;
+			int keyHash = key.GetHashCode();
+			keyValuePair = pair;
+			string value = keyValuePair.Value ?? string.Empty;
 			// XOR makes the hash independent of pair order, and pairs that appear twice cancel
 			// each other out.
-			num = previous ^ keyHash ^ text2.GetHashCode();
+			hash = previous ^ keyHash ^ value.GetHashCode();
 		}
-		return num;
+		return hash;
 	}
 
 	public static int NullableDoublesHash(this IList<double?> values)
@@ -271,16 +271,16 @@ internal static class BinaryGuard
 		{
 			return 0;
 		}
-		int num2 = 0;
-		foreach (double? item in values)
+		int hash = 0;
+		foreach (double? value in values)
 		{
-			int previous = num2;
-			double? num3 = item;
+			int previous = hash;
+			double? current = value;
 			// Null is hashed as double.MinValue, so null and double.MinValue collide.
-			double num4 = ((!num3.HasValue) ? double.MinValue : num3.GetValueOrDefault());
-			num2 = previous ^ num4.GetHashCode();
+			double hashed = ((!current.HasValue) ? double.MinValue : current.GetValueOrDefault());
+			hash = previous ^ hashed.GetHashCode();
 		}
-		return num2;
+		return hash;
 	}
 
 	/// <summary>
