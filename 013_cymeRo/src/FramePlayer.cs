@@ -77,13 +77,13 @@ internal sealed class FramePlayer : IDisposable
     /// </summary>
     private ReadOnlyCollection<IDeviceInfo2> CreateTracks(IFrameSource source, CodecFactory codecFactory, bool includeAll)
     {
-        var list = source.GetRecordingInfo().GetFrameEntries().SelectMany((IFrameSourceInfo info, int index) =>
+        var createdTracks = source.GetRecordingInfo().GetFrameEntries().SelectMany((IFrameSourceInfo info, int index) =>
             CreateTrackGroup(codecFactory, index, info, source.GetFrameReader().GetFrameList().ElementAt(index), includeAll)).ToList();
-        list.ForEach(delegate(IDeviceInfo2 track)
+        createdTracks.ForEach(delegate(IDeviceInfo2 track)
         {
             track.AddConnectionHandler(OnDeviceConnectionChanged);
         });
-        return list.AsReadOnly();
+        return createdTracks.AsReadOnly();
     }
 
     private static IEnumerable<IDeviceInfo2> CreateTrackGroup(CodecFactory codecFactory, int channel, IFrameSourceInfo info, IChildrenProvider clips, bool includeAll)
@@ -139,9 +139,9 @@ internal sealed class FramePlayer : IDisposable
                 // the current frame see the new value together.
                 frameCache.Get(FrameIndex, delegate(ITimedDataReader reader)
                 {
-                    foreach (DeviceSource item in GetTracks().OfType<DeviceSource>())
+                    foreach (DeviceSource track in GetTracks().OfType<DeviceSource>())
                     {
-                        item.HideBackground = value;
+                        track.HideBackground = value;
                     }
 
                     hideBackground = value;
@@ -316,10 +316,10 @@ internal sealed class FramePlayer : IDisposable
                 {
                     // For example, at frame 100 with offset 30, frame 130 is requested. Targets
                     // outside 0..FrameCount-1 are not requested.
-                    int num = frameIndex + seekOffset;
-                    if (num >= 0 && num < FrameCount)
+                    int target = frameIndex + seekOffset;
+                    if (target >= 0 && target < FrameCount)
                     {
-                        seekWorker.Request(num);
+                        seekWorker.Request(target);
                     }
                 }
             }
@@ -384,8 +384,8 @@ internal sealed class FramePlayer : IDisposable
             }
             timeSpan = clock.GetPosition();
         }
-        var num = FrameIndex;
-        return TimeSpanHelper.FromSecondsPrecise(Math.Min(Math.Min(Duration.TotalSeconds, (num + 1) / FramesPerSecond), Math.Max(num / FramesPerSecond, timeSpan.TotalSeconds)));
+        var currentFrame = FrameIndex;
+        return TimeSpanHelper.FromSecondsPrecise(Math.Min(Math.Min(Duration.TotalSeconds, (currentFrame + 1) / FramesPerSecond), Math.Max(currentFrame / FramesPerSecond, timeSpan.TotalSeconds)));
     }
 
     public void SetPosition(TimeSpan position)
@@ -1028,8 +1028,8 @@ internal sealed class FramePlayer : IDisposable
             int length;
             reader.GetRange(layerIndex, channelIndex, out offset, out length);
             TimeSpan? timestamp = reader.GetTimestamp(layerIndex, channelIndex);
-            int num = buffer.Decode(reader.GetRawData(), length, offset, decoded);
-            Write(num, timestamp);
+            int decodedCount = buffer.Decode(reader.GetRawData(), length, offset, decoded);
+            Write(decodedCount, timestamp);
             // Runs after Write, so the first chunk is never skipped and its timestamp and latency
             // become the reference.
             InitStart(timestamp);
@@ -1038,16 +1038,16 @@ internal sealed class FramePlayer : IDisposable
 
         private void Write(int count, TimeSpan? timestamp)
         {
-            int num = GetSkipBytes(timestamp);
-            if (num < count)
+            int skipped = GetSkipBytes(timestamp);
+            if (skipped < count)
             {
-                audio.WriteSamples(decoded, num, count - num);
+                audio.WriteSamples(decoded, skipped, count - skipped);
             }
             else
             {
-                num = count;
+                skipped = count;
             }
-            writtenSeconds += num / (double)audio.GetChannels();
+            writtenSeconds += skipped / (double)audio.GetChannels();
         }
 
         /// <summary>
@@ -1062,12 +1062,12 @@ internal sealed class FramePlayer : IDisposable
             {
                 var timeSpan = timestamp.Value - startTime.Value;
                 var totalSeconds = timeSpan.TotalSeconds;
-                var num = audio.GetLatency() - startLatency;
-                var num2 = totalSeconds - num - writtenSeconds;
-                if (num2 > 0.3)
+                var latencyChange = audio.GetLatency() - startLatency;
+                var lag = totalSeconds - latencyChange - writtenSeconds;
+                if (lag > 0.3)
                 {
-                    var num3 = (int)(0.5 * num2 * audio.GetChannels());
-                    return num3 - num3 % (buffer.GetBuffer().GetMaxWidth() * buffer.GetBuffer().GetMinWidth());
+                    var skip = (int)(0.5 * lag * audio.GetChannels());
+                    return skip - skip % (buffer.GetBuffer().GetMaxWidth() * buffer.GetBuffer().GetMinWidth());
                 }
             }
             return 0;
@@ -1245,7 +1245,7 @@ internal sealed class FramePlayer : IDisposable
         /// </summary>
         private void PrefetchLoop()
         {
-            var flag = false;
+            var stop = false;
             int frame;
             do
             {
@@ -1253,32 +1253,32 @@ internal sealed class FramePlayer : IDisposable
                 {
                     prefetchEvent, stopEvent
                 };
-                flag = (WaitHandle.WaitAny(waitHandle) == 1);
+                stop = (WaitHandle.WaitAny(waitHandle) == 1);
                 // Start and step are read together under the lock so they come from one request.
                 // If RequestPrefetch holds the lock, this round is skipped. That request then sets
                 // the event again, so the next wait picks it up.
-                if (!flag && Monitor.TryEnter(prefetchLock))
+                if (!stop && Monitor.TryEnter(prefetchLock))
                 {
-                    var num = prefetchStart;
-                    var num2 = prefetchStep;
+                    var start = prefetchStart;
+                    var step = prefetchStep;
                     Monitor.Exit(prefetchLock);
-                    frame = num;
+                    frame = start;
                     while (0 <= frame && frame < FrameCount)
                     {
-                        if (!TryCache(frame, num))
+                        if (!TryCache(frame, start))
                         {
                             break;
                         }
                         if (stopEvent.WaitOne(0))
                         {
-                            flag = true;
+                            stop = true;
                             break;
                         }
-                        frame += num2;
+                        frame += step;
                     }
                 }
             }
-            while (!flag);
+            while (!stop);
         }
 
         /// <summary>
@@ -1300,18 +1300,18 @@ internal sealed class FramePlayer : IDisposable
                 // run being filled, so they are kept.
                 if (buffers.Count == capacity)
                 {
-                    var num = FindEvictable(Math.Min(frame, start), Math.Max(frame, start));
-                    if (num >= 0)
+                    var evictable = FindEvictable(Math.Min(frame, start), Math.Max(frame, start));
+                    if (evictable >= 0)
                     {
                         cacheLock.EnterWriteLock();
                         try
                         {
-                            buffer = buffers[num];
+                            buffer = buffers[evictable];
                             // A buffer whose monitor is held is being read by Get, so it is left
                             // in place.
                             if (Monitor.TryEnter(buffer))
                             {
-                                buffers.Remove(num);
+                                buffers.Remove(evictable);
                                 Monitor.Exit(buffer);
                             }
                             else
@@ -1599,23 +1599,23 @@ internal sealed class FramePlayer : IDisposable
         /// </summary>
         private int WaitNextFrame(ref int step)
         {
-            var num = frame + direction;
+            var next = frame + direction;
             var timeSpan = startTime + TimeSpanHelper.FromSecondsPrecise(step / framesPerSecond) - DateTime.Now;
             if (timeSpan > TimeSpan.Zero)
             {
-                frameCache.RequestPrefetch(num, direction);
+                frameCache.RequestPrefetch(next, direction);
                 Thread.Sleep(timeSpan);
             }
             else if (canDropFrames)
             {
-                var num2 = (int)Math.Round(Math.Abs(timeSpan.TotalSeconds) * framesPerSecond);
-                var num3 = ClampFrame(num + num2 * direction);
-                num2 = Math.Abs(num3 - num);
-                step += num2;
-                num = num3;
-                frameCache.RequestPrefetch(num, direction);
+                var behind = (int)Math.Round(Math.Abs(timeSpan.TotalSeconds) * framesPerSecond);
+                var target = ClampFrame(next + behind * direction);
+                behind = Math.Abs(target - next);
+                step += behind;
+                next = target;
+                frameCache.RequestPrefetch(next, direction);
             }
-            return num;
+            return next;
         }
 
         private void AdvanceTo(int index)
