@@ -183,7 +183,7 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 
 	private void UpdateDisplay()
 	{
-		bool f;
+		bool canPlay;
 		if (IsActive)
 		{
 			if (Video?.Reader != null)
@@ -191,26 +191,26 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 				VideoSourceViewModel video = Video;
 				if ((object)video == null)
 				{
-					f = false;
+					canPlay = false;
 				}
 				else
 				{
-					f = video.CameraIndex >= 0;
+					canPlay = video.CameraIndex >= 0;
 				}
 			}
 			else
 			{
-				f = false;
+				canPlay = false;
 			}
 		}
 		else
 		{
-			f = false;
+			canPlay = false;
 		}
 		// A player exists only while the panel is active and the video has a reader and a
 		// non-negative camera index; otherwise any existing player is disposed.
-		bool flag = f;
-		if (flag)
+		bool needsPlayer = canPlay;
+		if (needsPlayer)
 		{
 			if (display == null)
 			{
@@ -222,7 +222,7 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 				SetCurrentFrame();
 			}
 		}
-		else if (!flag && display != null)
+		else if (!needsPlayer && display != null)
 		{
 			// Display is cleared before disposal so bindings drop the player before it is torn
 			// down.
@@ -250,15 +250,15 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 
 	private void UpdateTrack()
 	{
-		int? num = GetSyncFrame();
-		if (num.HasValue)
+		int? syncFrame = GetSyncFrame();
+		if (syncFrame.HasValue)
 		{
 			// Without a sync frame the track keeps its last start but is hidden below.
-			this.track?.SetStart(num.Value);
+			this.track?.SetStart(syncFrame.Value);
 		}
 		if (display != null)
 		{
-			Display.TimeTrackSelection.IsVisible = num.HasValue;
+			Display.TimeTrackSelection.IsVisible = syncFrame.HasValue;
 		}
 	}
 
@@ -324,10 +324,10 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 
 	private void GoToSyncFrame()
 	{
-		int? num = model.GetOffset(Video.SourceIndex);
-		if (num.HasValue)
+		int? syncFrame = model.GetOffset(Video.SourceIndex);
+		if (syncFrame.HasValue)
 		{
-			Display.Player.FrameIndex = num.Value;
+			Display.Player.FrameIndex = syncFrame.Value;
 		}
 	}
 
@@ -369,8 +369,8 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 			int sourceIndex = Video.SourceIndex;
 			// Maps the combined-timeline frame to this video's own frame index before storing it
 			// as the sync frame.
-			int num = model.GetFrameIndex(result, sourceIndex);
-			int frame = num;
+			int sourceFrame = model.GetFrameIndex(result, sourceIndex);
+			int frame = sourceFrame;
 			this.SetSyncFrame(frame);
 		}
 	}
@@ -384,25 +384,25 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 
 	private void IncreaseSyncFrameIndex()
 	{
-		int? num = GetSyncFrame();
-		if (num.HasValue && num < Video.Reader.FrameCount - 1)
+		int? syncFrame = GetSyncFrame();
+		if (syncFrame.HasValue && syncFrame < Video.Reader.FrameCount - 1)
 		{
-			SetSyncFrame(num + 1);
+			SetSyncFrame(syncFrame + 1);
 		}
 	}
 
 	private bool CanDecreaseSyncFrame()
 	{
-		int? num = GetSyncFrame();
-		return num > 0;
+		int? syncFrame = GetSyncFrame();
+		return syncFrame > 0;
 	}
 
 	private void DecreaseSyncFrameIndex()
 	{
-		int? num = GetSyncFrame();
-		if (num.HasValue && num > 0)
+		int? syncFrame = GetSyncFrame();
+		if (syncFrame.HasValue && syncFrame > 0)
 		{
-			SetSyncFrame((!num.HasValue) ? ((int?)null) : new int?(num.Value - 1));
+			SetSyncFrame((!syncFrame.HasValue) ? ((int?)null) : new int?(syncFrame.Value - 1));
 		}
 	}
 
@@ -423,11 +423,11 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 	private void SetSyncFrame(int? frame)
 	{
 		int? syncFrame = GetSyncFrame();
-		int? num = syncFrame;
-		int? num2 = frame;
+		int? current = syncFrame;
+		int? requested = frame;
 		// Equal when both are null or both hold the same value; an unchanged value raises no
 		// notifications.
-		if (!(num.GetValueOrDefault() == num2.GetValueOrDefault() & num.HasValue == num2.HasValue))
+		if (!(current.GetValueOrDefault() == requested.GetValueOrDefault() & current.HasValue == requested.HasValue))
 		{
 			// Null clears the offset for this source; the value stored by the model is read back
 			// for the video info and track.
@@ -627,7 +627,7 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 		{
 			return;
 		}
-		int num = this.Display.Player.FrameIndex;
+		int currentFrame = this.Display.Player.FrameIndex;
 		// Sorting by value * frame puts the nearest candidate first in either direction: forward
 		// sorts ascending, backward sorts by descending frame, so the first match past the current
 		// frame is the closest one.
@@ -637,10 +637,10 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 			select a;
 		// Unlike CanGoToFlash, this compares rounded integers, so both methods agree on which
 		// flashes lie ahead or behind.
-		int? num2 = source.FirstOrDefault((int? a) => value * (a - num) > 0);
-		if (num2.HasValue)
+		int? nextFlash = source.FirstOrDefault((int? a) => value * (a - currentFrame) > 0);
+		if (nextFlash.HasValue)
 		{
-			this.Display.Playback.GoToFrame(num2.Value);
+			this.Display.Playback.GoToFrame(nextFlash.Value);
 		}
 	}
 
@@ -678,23 +678,23 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 
 	private IReadOnlyList<FlashDetector> DetectFlashesAsync()
 	{
-		ClipBuilder obj = new ClipBuilder();
+		ClipBuilder clipBuilder = new ClipBuilder();
 		int frameCount = Display.Player.FrameCount;
 		int completedFrames = 0;
-		obj.AddFrameHandler(delegate
+		clipBuilder.AddFrameHandler(delegate
 		{
-			int num = ++completedFrames;
+			int completed = ++completedFrames;
 			// Fraction of frames done, from 0 to 1. Example: 250 of 1000 frames gives 0.25. The
 			// counter is only touched by the scan's frame callback.
-			double num2 = (double)num / (double)frameCount;
+			double fraction = (double)completed / (double)frameCount;
 			cymeRo.ViewModel.ViewModelHelper.BeginInvokeOnMainThread(delegate
 			{
-				Progress = num2;
+				Progress = fraction;
 			});
 		});
 		// Single throws unless exactly one source without AGV settings exists; that source is the
 		// only one scanned.
 		DeviceSource source = Display.Player.GetTracks().OfType<DeviceSource>().Single((DeviceSource a) => !a.HasAgvSettings());
-		return obj.BuildClips(Display.Player, new DeviceSource[1] { source }, this.detectFlashesCts.Token);
+		return clipBuilder.BuildClips(Display.Player, new DeviceSource[1] { source }, this.detectFlashesCts.Token);
 	}
 }
