@@ -49,12 +49,12 @@ internal sealed class ImageGrid
     private (int depthIndexX, int depthIndexY) FindCenter()
     {
         // For a width of 640 the target X is 320.0.
-        double num = GetWidth() * 0.5;
-        double num2 = GetHeight() * 0.5;
-        int item = -1;
-        int item2 = -1;
-        double num3 = double.MaxValue;
-        double num4 = double.MaxValue;
+        double centerX = GetWidth() * 0.5;
+        double centerY = GetHeight() * 0.5;
+        int centerRow = -1;
+        int centerColumn = -1;
+        double bestDistanceX = double.MaxValue;
+        double bestDistanceY = double.MaxValue;
         for (int i = 0; i < GetRowCount(); i++)
         {
             for (int j = 0; j < GetColumnCount(); j++)
@@ -62,28 +62,28 @@ internal sealed class ImageGrid
                 Vector2d vector2d = GetPoints()[i, j];
                 if (!double.IsNaN(vector2d.X))
                 {
-                    double num5 = Math.Abs(vector2d.X - num);
+                    double distanceX = Math.Abs(vector2d.X - centerX);
                     // Uses a strict less-than, so on a tie the first cell in row-major order wins.
-                    if (num5 < num3)
+                    if (distanceX < bestDistanceX)
                     {
-                        num3 = num5;
-                        item2 = j;
+                        bestDistanceX = distanceX;
+                        centerColumn = j;
                     }
                 }
                 if (!double.IsNaN(vector2d.Y))
                 {
-                    double num6 = Math.Abs(vector2d.Y - num2);
-                    if (num6 < num4)
+                    double distanceY = Math.Abs(vector2d.Y - centerY);
+                    if (distanceY < bestDistanceY)
                     {
-                        num4 = num6;
-                        item = i;
+                        bestDistanceY = distanceY;
+                        centerRow = i;
                     }
                 }
             }
         }
         // The first element of the tuple holds the row and the second holds the column, matching
         // the deconstruction in the constructor despite the element names.
-        return (depthIndexX: item, depthIndexY: item2);
+        return (depthIndexX: centerRow, depthIndexY: centerColumn);
     }
 
     public string GetName()
@@ -214,7 +214,7 @@ internal sealed class ImageGrid
     /// </summary>
     public int CountValid()
     {
-        int num = 0;
+        int count = 0;
         for (int i = 0; i < GetRowCount(); i++)
         {
             for (int j = 0; j < GetColumnCount(); j++)
@@ -224,16 +224,16 @@ internal sealed class ImageGrid
                 bool outsideColor;
                 if (TryGetPoint(i, j, out x, out y, out outsideColor))
                 {
-                    num++;
+                    count++;
                 }
             }
         }
-        return num;
+        return count;
     }
 
     public int CountMasked()
     {
-        int num = 0;
+        int count = 0;
         for (int i = 0; i < GetRowCount(); i++)
         {
             for (int j = 0; j < GetColumnCount(); j++)
@@ -243,11 +243,11 @@ internal sealed class ImageGrid
                 double y;
                 if (TryGetPoint(i, j, out x, out y, out outsideColor) && outsideColor)
                 {
-                    num++;
+                    count++;
                 }
             }
         }
-        return num;
+        return count;
     }
 }
 #nullable restore
