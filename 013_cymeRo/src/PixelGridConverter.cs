@@ -53,8 +53,8 @@ internal sealed partial class PixelGridConverter : IStreamSession2, IReleasable,
    /// </summary>
    private static T[] GetNonNullItems<T>( DeviceSource[,] sensors, Func<DeviceSource, T> selector )
    {
-      DeviceSource[,] array = sensors;
-      return array.OfType<DeviceSource>().Select( selector ).Distinct().ToArray();
+      DeviceSource[,] grid = sensors;
+      return grid.OfType<DeviceSource>().Select( selector ).Distinct().ToArray();
    }
 
    private void RegisterFrameGrabberEvents( DeviceSource[,] grabbers )
@@ -101,9 +101,9 @@ internal sealed partial class PixelGridConverter : IStreamSession2, IReleasable,
    {
       lock( syncRoot )
       {
-         foreach( FrameSlot item in GetSinkMultiplexers() )
+         foreach( FrameSlot slot in GetSinkMultiplexers() )
          {
-            item.Reset();
+            slot.Reset();
          }
          // Only the active buffer is cleared; the inactive one keeps whatever was last written to
          // it.
@@ -171,25 +171,25 @@ internal sealed partial class PixelGridConverter : IStreamSession2, IReleasable,
       GridCell cell = sinkMultiplexers[row, col];
       lock( syncRoot )
       {
-         int num = 0;
-         int num2 = cell.GetOffset();
+         int inputOffset = 0;
+         int outputOffset = cell.GetOffset();
          PixelConverter converter = cell.GetConverter();
-         byte[] array2 = frame.GetBytes();
+         byte[] input = frame.GetBytes();
          try
          {
             // GetBytes enters the buffer's monitor, and the finally's Reset exits it, so the two
             // calls must stay paired on the same thread.
             ImageBuffer output = outputBuffer.GetActive();
-            byte[] array = output.GetBytes();
+            byte[] outputBytes = output.GetBytes();
             try
             {
                // The loop runs once per output row; each pass advances the input by the
                // converter's size and the output by one full output stride.
                for( int i = 0; i < this.rows; i++ )
                {
-                  converter.Convert( array2, num, array, num2 );
-                  num += converter.GetBytesPerPixel();
-                  num2 += this.outputStride;
+                  converter.Convert( input, inputOffset, outputBytes, outputOffset );
+                  inputOffset += converter.GetBytesPerPixel();
+                  outputOffset += this.outputStride;
                }
             }
             finally
@@ -238,28 +238,28 @@ internal sealed partial class PixelGridConverter : IStreamSession2, IReleasable,
       {
          int i;
          int j;
-         int num;
-         int num2;
-         GridCell[,] array = new GridCell[gridWidth, gridHeight];
-         // Example: a stride of 4000 with height 480 gives num3 = 1,920,000 bytes between grid
+         int rowStart;
+         int cellOffset;
+         GridCell[,] cells = new GridCell[gridWidth, gridHeight];
+         // Example: a stride of 4000 with height 480 gives tileRowBytes = 1,920,000 bytes between grid
          // rows of tiles.
-         int num3 = this.outputStride * outputHeight;
+         int tileRowBytes = this.outputStride * outputHeight;
          int bytesPerRow = GetBytesPerRow( outputWidth, outputFormat );
-         num2 = ( num = 0 );
+         cellOffset = ( rowStart = 0 );
          for( i = 0; i < gridWidth; i++ )
          {
             for( j = 0; j < gridHeight; j++ )
             {
-               array[i, j] = CreateSinkMultiplexer( i, j, num2 );
+               cells[i, j] = CreateSinkMultiplexer( i, j, cellOffset );
                // Tiles along the second index sit side by side, one tile-row width apart within
                // the same output rows.
-               num2 += bytesPerRow;
+               cellOffset += bytesPerRow;
             }
-            num += num3;
+            rowStart += tileRowBytes;
             // Each new first-index step starts a full tile-height further into the output.
-            num2 = num;
+            cellOffset = rowStart;
          }
-         return array;
+         return cells;
       }
 
       private GridCell CreateSinkMultiplexer( int row, int col, int outputOffset )
