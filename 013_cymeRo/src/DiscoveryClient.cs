@@ -45,12 +45,12 @@ internal sealed class DiscoveryClient<THello> : IDisposable where THello : INetw
     public bool TryConnect()
     {
         trace.Information("Start");
-        object obj = syncRoot;
+        object lockObject = syncRoot;
         bool lockTaken = false;
         bool result;
         try
         {
-            Monitor.Enter(obj, ref lockTaken);
+            Monitor.Enter(lockObject, ref lockTaken);
             if (helloService != null)
             {
                 // Dispose takes syncRoot again. Monitor is reentrant, so the nested lock does not
@@ -82,7 +82,7 @@ internal sealed class DiscoveryClient<THello> : IDisposable where THello : INetw
         {
             if (lockTaken)
             {
-                Monitor.Exit(obj);
+                Monitor.Exit(lockObject);
             }
         }
         trace.Information("Success");
@@ -97,11 +97,11 @@ internal sealed class DiscoveryClient<THello> : IDisposable where THello : INetw
     public void Dispose()
     {
         trace.Information("Stop");
-        object obj = syncRoot;
+        object lockObject = syncRoot;
         bool lockTaken = false;
         try
         {
-            Monitor.Enter(obj, ref lockTaken);
+            Monitor.Enter(lockObject, ref lockTaken);
             if (helloTimer != null)
             {
                 helloTimer.Dispose();
@@ -117,7 +117,7 @@ internal sealed class DiscoveryClient<THello> : IDisposable where THello : INetw
         {
             if (lockTaken)
             {
-                Monitor.Exit(obj);
+                Monitor.Exit(lockObject);
             }
         }
         trace.Information("Stopped");
@@ -140,19 +140,19 @@ internal sealed class DiscoveryClient<THello> : IDisposable where THello : INetw
     {
         get
         {
-            object obj = syncRoot;
+            object lockObject = syncRoot;
             bool lockTaken = false;
             bool result;
             try
             {
-                Monitor.Enter(obj, ref lockTaken);
+                Monitor.Enter(lockObject, ref lockTaken);
                 result = (helloService != null && helloTimer != null);
             }
             finally
             {
                 if (lockTaken)
                 {
-                    Monitor.Exit(obj);
+                    Monitor.Exit(lockObject);
                 }
             }
             return result;
@@ -200,18 +200,18 @@ internal sealed class DiscoveryClient<THello> : IDisposable where THello : INetw
     {
         try
         {
-            object obj = syncRoot;
+            object lockObject = syncRoot;
             bool lockTaken = false;
             try
             {
-                Monitor.Enter(obj, ref lockTaken);
+                Monitor.Enter(lockObject, ref lockTaken);
                 helloService.Hello(helloMessage);
             }
             finally
             {
                 if (lockTaken)
                 {
-                    Monitor.Exit(obj);
+                    Monitor.Exit(lockObject);
                 }
             }
         }
