@@ -241,15 +241,15 @@ internal sealed partial class VideoExporter : ViewModelHostBase
 			using (kinectStudioClip)
 			{
 				// A negative index means the clip has no color stream, and the export needs one.
-				int num = FrameExtensions.FindStreamIndex(kinectStudioClip.GetRecordingInfo(), SensorType.Color);
-				if (num < 0)
+				int colorIndex = FrameExtensions.FindStreamIndex(kinectStudioClip.GetRecordingInfo(), SensorType.Color);
+				if (colorIndex < 0)
 				{
 					throw new ApplicationException(EncryptedResourceLoader.GetString(382305139));
 				}
-				int num2 = kinectStudioClip.GetRecordingInfo().GetFrameEntries()[num].GetFrameList().Count;
+				int colorFrameCount = kinectStudioClip.GetRecordingInfo().GetFrameEntries()[colorIndex].GetFrameList().Count;
 				VideoInfo info = default(VideoInfo);
-				info.ColorCameraIndex = num;
-				info.FrameCount = num2;
+				info.ColorCameraIndex = colorIndex;
+				info.FrameCount = colorFrameCount;
 				info.TotalFrames = kinectStudioClip.FrameCount;
 				return info;
 			}
@@ -306,18 +306,18 @@ internal sealed partial class VideoExporter : ViewModelHostBase
 			}
 			// FirstOrDefault yields 0 when no index is out of range, so 0 is read as "all indices
 			// fit below Height".
-			int num = CameraOrder.Where((int x) => x >= Height).FirstOrDefault();
-			if (num != 0)
+			int outOfRange = CameraOrder.Where((int x) => x >= Height).FirstOrDefault();
+			if (outOfRange != 0)
 			{
-				ErrorHelpers.ThrowFormatted(path, string.Format(EncryptedResourceLoader.GetString(382304842), num, Height));
+				ErrorHelpers.ThrowFormatted(path, string.Format(EncryptedResourceLoader.GetString(382304842), outOfRange, Height));
 			}
 			// Casting to int? makes FirstOrDefault return null rather than 0 when nothing repeats,
 			// so a repeated camera 0 is still caught. Each value is checked against the entries
 			// after it. For {2, 0, 2} the reported duplicate is 2.
-			int? num2 = CameraOrder.Cast<int?>().Where((int? v, int i) => CameraOrder.Skip(i + 1).Contains(v.Value)).FirstOrDefault();
-			if (num2.HasValue)
+			int? duplicate = CameraOrder.Cast<int?>().Where((int? v, int i) => CameraOrder.Skip(i + 1).Contains(v.Value)).FirstOrDefault();
+			if (duplicate.HasValue)
 			{
-				ErrorHelpers.ThrowFormatted(path, string.Format(EncryptedResourceLoader.GetString(382307762), num2));
+				ErrorHelpers.ThrowFormatted(path, string.Format(EncryptedResourceLoader.GetString(382307762), duplicate));
 			}
 			return CameraOrder.Select((int i) => new FrameSize(Width, i)).ToArray();
 		}
