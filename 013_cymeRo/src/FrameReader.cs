@@ -25,11 +25,11 @@ internal sealed class FrameReader : IFrameSource, IDisposable
         // The header is read first because its version decides how the offsets, record and entries
         // are read.
         this.ReadHeader();
-        bool flag = this.header.GetChannel() == 2;
-        this.ReadOffsets(flag, verify);
+        bool isVersion2 = this.header.GetChannel() == 2;
+        this.ReadOffsets(isVersion2, verify);
         this.ReadSampleIndex();
-        this.ReadRecord(flag, verify);
-        this.ReadEntries(flag, verify);
+        this.ReadRecord(isVersion2, verify);
+        this.ReadEntries(isVersion2, verify);
         // The buffer is sized from the largest sample, so every frame fits the same array. This
         // needs the sample index and record read beforehand.
         this.buffer = new FrameReader.BlockBuffer(this.GetRecordingInfo(), this.sampleIndex.GetMaxFrameSize());
@@ -158,8 +158,8 @@ internal sealed class FrameReader : IFrameSource, IDisposable
     public bool IsFrameAvailable(int index)
     {
         bool result;
-        bool flag = index < 0;
-        if (flag)
+        bool beforeStart = index < 0;
+        if (beforeStart)
         {
             this.buffer.Invalidate(-1);
             result = false;
@@ -195,8 +195,8 @@ internal sealed class FrameReader : IFrameSource, IDisposable
 
     public void Dispose()
     {
-        bool flag = this.reader != null;
-        if (flag)
+        bool isOpen = this.reader != null;
+        if (isOpen)
         {
             this.reader.Dispose();
             this.reader = null;
@@ -277,34 +277,34 @@ internal sealed class FrameReader : IFrameSource, IDisposable
 
         public void LoadBlock(Stream stream, BinaryReader reader, int index, int size, long position)
         {
-            int num;
-            int num2;
+            int indexTableSize;
+            int timeSpanTableSize;
             // The frame index is recorded before reading, so it holds even when loading fails.
             this.SetFrameIndex(index);
             try
             {
                 stream.Position = position;
-                num = this.indexTable.GetByteOffset();
-                num2 = this.timeSpanTable.GetTotalSize();
+                indexTableSize = this.indexTable.GetByteOffset();
+                timeSpanTableSize = this.timeSpanTable.GetTotalSize();
                 // Payload length is the block size minus both table sizes. For example, size 1000
                 // with tables of 40 and 16 leaves 944 bytes.
-                int num3 = size - num - num2;
-                bool flag = num3 > this.GetRawData().Length || num3 < 0;
-                if (flag)
+                int payloadLength = size - indexTableSize - timeSpanTableSize;
+                bool lengthOutOfRange = payloadLength > this.GetRawData().Length || payloadLength < 0;
+                if (lengthOutOfRange)
                 {
                     throw new InvalidFrameException();
                 }
                 // A single Read call must return the full length. A short read counts as corrupt.
-                bool flag2 = stream.Read(this.GetRawData(), 0, num3) != num3;
-                if (flag2)
+                bool shortRead = stream.Read(this.GetRawData(), 0, payloadLength) != payloadLength;
+                if (shortRead)
                 {
                     throw new InvalidFrameException();
                 }
                 // The tables follow the payload and are read through the reader sharing the stream
                 // position. The index table's last index must equal the payload length.
                 this.indexTable.LoadState(reader);
-                bool flag3 = this.indexTable.ComputeTotalSize() != num3;
-                if (flag3)
+                bool sizeMismatch = this.indexTable.ComputeTotalSize() != payloadLength;
+                if (sizeMismatch)
                 {
                     throw new InvalidFrameException();
                 }
