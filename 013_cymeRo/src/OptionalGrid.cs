@@ -36,26 +36,26 @@ internal sealed class OptionalGrid : IEnumerable<FrameSize>, IEnumerable
 
     public static OptionalGrid FillGrid(IReadOnlyList<FrameSize> sizes, int rows, int columns)
     {
-        FrameSize?[,] array = new FrameSize?[rows, columns];
-        int num = 0;
+        FrameSize?[,] cells = new FrameSize?[rows, columns];
+        int nextSize = 0;
         for (int i = 0; i < rows; i++)
         {
             for (int j = 0; j < columns; j++)
             {
                 // Cells fill row by row; once sizes run out, the remaining cells stay null and
                 // enumeration skips them.
-                array[i, j] = sizes[num++];
-                if (num >= sizes.Count)
+                cells[i, j] = sizes[nextSize++];
+                if (nextSize >= sizes.Count)
                 {
                     break;
                 }
             }
-            if (num >= sizes.Count)
+            if (nextSize >= sizes.Count)
             {
                 break;
             }
         }
-        return new OptionalGrid(array);
+        return new OptionalGrid(cells);
     }
 
     public static int CeilingDivide(int dividend, int divisor)
@@ -85,15 +85,15 @@ internal sealed class OptionalGrid : IEnumerable<FrameSize>, IEnumerable
         }
         // Start from a floor(sqrt) square and grow columns and rows alternately until it holds
         // count, e.g. 5 gives 2x2, then 3 columns by 2 rows; 7 gives 3x3.
-        int num = (int)Math.Floor(Math.Sqrt(count));
-        int[] array = new int[2] { num, num };
-        int num2 = 0;
-        while (array[0] * array[1] < count)
+        int side = (int)Math.Floor(Math.Sqrt(count));
+        int[] shape = new int[2] { side, side };
+        int growAxis = 0;
+        while (shape[0] * shape[1] < count)
         {
-            array[num2]++;
-            num2 = (num2 + 1) % 2;
+            shape[growAxis]++;
+            growAxis = (growAxis + 1) % 2;
         }
-        columns = array[0];
-        rows = array[1];
+        columns = shape[0];
+        rows = shape[1];
     }
 }
