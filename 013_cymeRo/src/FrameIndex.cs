@@ -17,9 +17,9 @@ internal sealed class FrameIndex : IBinaryState
 
 	private readonly IList<FrameOffsetTable> frameTables = new System.Collections.Generic.List<FrameOffsetTable>();
 
-	private void SetEndTime(long a)
+	private void SetEndTime(long value)
 	{
-		endTime = a;
+		endTime = value;
 	}
 
 	public long GetStartTime()
@@ -28,7 +28,7 @@ internal sealed class FrameIndex : IBinaryState
 		return System.Linq.Enumerable.FirstOrDefault(frameTables)?.GetStartTicks() ?? GetEndTime();
 	}
 
-	public void SetStartTime(long a)
+	public void SetStartTime(long value)
 	{
 		// The start can only be set before any frame is added, since the tables and end time build
 		// on it.
@@ -36,7 +36,7 @@ internal sealed class FrameIndex : IBinaryState
 		{
 			throw new System.InvalidOperationException(EncryptedResourceLoader.GetString(382291558));
 		}
-		SetEndTime(a);
+		SetEndTime(value);
 	}
 
 	public long GetEndTime()
@@ -56,9 +56,9 @@ internal sealed class FrameIndex : IBinaryState
 		}
 	}
 
-	private void SetMaxFrameSize(int a)
+	private void SetMaxFrameSize(int value)
 	{
-		maxFrameSize = a;
+		maxFrameSize = value;
 	}
 
 	public int GetMaxFrameSize()
@@ -76,7 +76,7 @@ internal sealed class FrameIndex : IBinaryState
 		return (int)((GetEndTime() - GetStartTime()) / FrameCount);
 	}
 
-	public void AddFrame(int a)
+	public void AddFrame(int frameDelay)
 	{
 		FrameOffsetTable table = System.Linq.Enumerable.LastOrDefault(frameTables);
 		// A new table starts at the current end time, so each table's start is the sum of all
@@ -87,53 +87,53 @@ internal sealed class FrameIndex : IBinaryState
 			table.SetStartTicks(GetEndTime());
 			frameTables.Add(table);
 		}
-		table.AddFrameDelay(a);
+		table.AddFrameDelay(frameDelay);
 		FrameCount++;
 		// The end time advances by each delay, so after frames of 10 and 20 from 0 it is 30.
-		SetEndTime(GetEndTime() + a);
-		if (a > GetMaxFrameSize())
+		SetEndTime(GetEndTime() + frameDelay);
+		if (frameDelay > GetMaxFrameSize())
 		{
-			SetMaxFrameSize(a);
+			SetMaxFrameSize(frameDelay);
 		}
 	}
 
-	public void GetFrame(int a, out int c, out long d)
+	public void GetFrame(int frameIndex, out int delay, out long elapsedTicks)
 	{
 		// Frame 600 lies in table 2 at position 88; this assumes each table holds 256 before it is
 		// full.
-		int tableIndex = a / 256;
-		int num = a - tableIndex * 256;
-		FrameOffsetTable item = frameTables[tableIndex];
-		c = item.GetFrameDelay(num);
-		d = item.GetElapsedTicks(num);
+		int tableIndex = frameIndex / 256;
+		int position = frameIndex - tableIndex * 256;
+		FrameOffsetTable table = frameTables[tableIndex];
+		delay = table.GetFrameDelay(position);
+		elapsedTicks = table.GetElapsedTicks(position);
 	}
 
-	public void SaveState(BinaryWriter a)
+	public void SaveState(BinaryWriter writer)
 	{
 		// Leading and trailing markers bracket the record; LoadState checks both in the same order
 		// fields are written.
-		a.Write((ushort)30268);
-		a.Write(FrameCount);
-		a.Write(GetEndTime());
-		a.Write(GetMaxFrameSize());
-		SerializableListExtensions.WriteAll(frameTables, a);
-		a.Write((ushort)15990);
+		writer.Write((ushort)30268);
+		writer.Write(FrameCount);
+		writer.Write(GetEndTime());
+		writer.Write(GetMaxFrameSize());
+		SerializableListExtensions.WriteAll(frameTables, writer);
+		writer.Write((ushort)15990);
 	}
 
-	public void LoadState(BinaryReader a)
+	public void LoadState(BinaryReader reader)
 	{
-		BinaryGuard.ExpectUInt16(a, (ushort)30268);
-		FrameCount = a.ReadInt32();
-		SetEndTime(a.ReadInt64());
-		SetMaxFrameSize(a.ReadInt32());
+		BinaryGuard.ExpectUInt16(reader, (ushort)30268);
+		FrameCount = reader.ReadInt32();
+		SetEndTime(reader.ReadInt64());
+		SetMaxFrameSize(reader.ReadInt32());
 		// Tables are read into the existing list, so load into a fresh index.
-		SerializableListExtensions.ReadAll(frameTables, a);
-		BinaryGuard.ExpectUInt16(a, (ushort)15990);
+		SerializableListExtensions.ReadAll(frameTables, reader);
+		BinaryGuard.ExpectUInt16(reader, (ushort)15990);
 	}
 
-	public override bool Equals(object a)
+	public override bool Equals(object obj)
 	{
-		if (!(a is FrameIndex otherIndex))
+		if (!(obj is FrameIndex otherIndex))
 		{
 			return false;
 		}
@@ -142,8 +142,8 @@ internal sealed class FrameIndex : IBinaryState
 
 	public override int GetHashCode()
 	{
-		int num = FrameCount;
-		long val = GetEndTime();
-		return num ^ val.GetHashCode() ^ GetMaxFrameSize() ^ SerializableListExtensions.XorHashCode(frameTables);
+		int count = FrameCount;
+		long end = GetEndTime();
+		return count ^ end.GetHashCode() ^ GetMaxFrameSize() ^ SerializableListExtensions.XorHashCode(frameTables);
 	}
 }
