@@ -13,10 +13,10 @@ internal sealed class Pair3<T0, T1>
 	private readonly T1 second;
 
 	[DebuggerHidden]
-	public Pair3(T0 a, T1 c)
+	public Pair3(T0 firstValue, T1 secondValue)
 	{
-		first = a;
-		second = c;
+		first = firstValue;
+		second = secondValue;
 	}
 
 	public T0 GetFirst()
@@ -30,9 +30,9 @@ internal sealed class Pair3<T0, T1>
 	}
 
 	[DebuggerHidden]
-	public override bool Equals(object a)
+	public override bool Equals(object obj)
 	{
-		Pair3<T0, T1> other = a as Pair3<T0, T1>;
+		Pair3<T0, T1> other = obj as Pair3<T0, T1>;
 		// Reference equality short-circuits, including comparing an instance with itself.
 		if (this == other)
 		{
