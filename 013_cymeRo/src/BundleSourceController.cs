@@ -109,10 +109,10 @@ internal sealed class BundleSourceController
   }
 
   private VideoSourceTracker? GetSession() => this.state.GetSession();
-  private void SetSession(VideoSourceTracker? a) => this.state.SetSession(a);
+  private void SetSession(VideoSourceTracker? session) => this.state.SetSession(session);
 
   public bool IsActive() => this.isActive;
-  private void SetActive(bool a) => this.isActive = a;
+  private void SetActive(bool isActive) => this.isActive = isActive;
 
   public bool IsSessionRunning()
   {
@@ -202,13 +202,13 @@ internal sealed class BundleSourceController
 
   private Task UpdateCoordinateMappingsAsync() => Task.WhenAll(this.GetBundleInfo()!.GetVideoSources().OfType<cymeRo.Base.VideoSource.IDepthSensor>().Select(a => Task.Run(() => a.UpdateCoordinateMapping())));
 
-  private async Task ProcessGroupAsync(cymeRo.Base.VideoSource.IVideoSource[] a, bool c, CancellationToken ct)
+  private async Task ProcessGroupAsync(cymeRo.Base.VideoSource.IVideoSource[] sources, bool detectBackground, CancellationToken ct)
   {
     // Starts only this group's sources, so solo sensors record without the others running.
-    await this.GetBundleInfo()!.StartAsync(a).ConfigureAwait(false);
+    await this.GetBundleInfo()!.StartAsync(sources).ConfigureAwait(false);
     this.GetBundleInfo()!.Dispose();
 
-    if (c)
+    if (detectBackground)
       await Task.Delay(TimeSpan.FromSeconds(1), ct).ConfigureAwait(false);
 
     ct.ThrowIfCancellationRequested();
@@ -219,25 +219,25 @@ internal sealed class BundleSourceController
     this.GetSession()!.Stop();
   }
 
-  public void AddChangedHandler(EventHandler a)
+  public void AddChangedHandler(EventHandler handler)
   {
     // Lock-free add: if another thread swapped the delegate between the read and the exchange, the
     // combine is retried on the new value.
     while (true)
     {
       var prev = this.changed;
-      var next = (EventHandler?)Delegate.Combine(prev, a);
+      var next = (EventHandler?)Delegate.Combine(prev, handler);
       if (ReferenceEquals(Interlocked.CompareExchange(ref this.changed, next, prev), prev))
         break;
     }
   }
 
-  public void RemoveChangedHandler(EventHandler a)
+  public void RemoveChangedHandler(EventHandler handler)
   {
     while (true)
     {
       var prev = this.changed;
-      var next = (EventHandler?)Delegate.Remove(prev, a);
+      var next = (EventHandler?)Delegate.Remove(prev, handler);
       if (ReferenceEquals(Interlocked.CompareExchange(ref this.changed, next, prev), prev))
         break;
     }
@@ -312,10 +312,10 @@ internal sealed class BundleSourceController
     private readonly cymeRo.Base.IProperty property;
     private readonly object? initialValue;
 
-    public PropertyBinding(cymeRo.Base.ISourceBase a, cymeRo.Base.IProperty c)
+    public PropertyBinding(cymeRo.Base.ISourceBase source, cymeRo.Base.IProperty property)
     {
-      this.source = a;
-      this.property = c;
+      this.source = source;
+      this.property = property;
       // Captured once at construction; properties the source does not list read as null.
       this.initialValue = this.ReadInitialValue();
     }
@@ -352,20 +352,20 @@ internal sealed class BundleSourceController
 
     public cymeRo.Recorder.Bundles.SourceBundleInfo? GetBundleInfo() => this.bundleInfo;
 
-    public void SetBundleInfo(cymeRo.Recorder.Bundles.SourceBundleInfo? a)
+    public void SetBundleInfo(cymeRo.Recorder.Bundles.SourceBundleInfo? bundleInfo)
     {
-      this.bundleInfo = a;
+      this.bundleInfo = bundleInfo;
     }
 
     public VideoSourceTracker? GetSession() => this.session;
 
-    public void SetSession(VideoSourceTracker? a)
+    public void SetSession(VideoSourceTracker? session)
     {
-      this.session = a;
+      this.session = session;
 
       // A new session snapshots the video mode and every property value so later edits can be
       // detected; clearing the session drops the snapshot.
-      if (a is not null)
+      if (session is not null)
       {
         this.videoMode = this.GetBundleInfo()!.VideoMode;
         this.bindings = this.GetBundleInfo()!.GetVideoSources()
@@ -401,9 +401,9 @@ internal sealed class BundleSourceController
       return false;
     }
 
-    private bool IsTrackedSource(cymeRo.Base.VideoSource.IVideoSource a)
+    private bool IsTrackedSource(cymeRo.Base.VideoSource.IVideoSource source)
     {
-      return this.GetSession()!.GetSources().Contains(a);
+      return this.GetSession()!.GetSources().Contains(source);
     }
   }
 }
