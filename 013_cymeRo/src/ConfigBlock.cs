@@ -43,7 +43,7 @@ internal sealed class ConfigBlock : IBinaryState, IFrameSourceInfo, IRawDataProv
 	/// Возвращает или задает тип устройства.
 	/// </summary>
 	public SensorType GetFrameInfo() => format;
-	public void SetKind(SensorType a) => format = a;
+	public void SetKind(SensorType kind) => format = kind;
 
 	IReadOnlyList<ISensorCodeProvider> IFrameSourceInfo.GetFrameList() => Entries;
 
@@ -51,7 +51,7 @@ internal sealed class ConfigBlock : IBinaryState, IFrameSourceInfo, IRawDataProv
 	/// Возвращает или задает двоичные данные блока.
 	/// </summary>
 	public byte[] GetRawData() => crc;
-	public void SetPayload(byte[] a) => crc = a;
+	public void SetPayload(byte[] payload) => crc = payload;
 
 	/// <summary>
 	/// Определяет, принадлежат ли записи устройствам указанного типа.
