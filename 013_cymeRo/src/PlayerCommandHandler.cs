@@ -59,15 +59,15 @@ internal sealed partial class PlayerCommandHandler : ViewModelHostBase
 	/// <summary>
 	/// Opens the recording in the player (on the dispatcher).
 	/// </summary>
-	private ApiResponse OpenPlayer(CallbackArgs a)
+	private ApiResponse OpenPlayer(CallbackArgs args)
 	{
-		var arguments = a.GetArguments<OpenPlayerArguments>(true);
+		var arguments = args.GetArguments<OpenPlayerArguments>(true);
 		return InvokeActionOnDispatcher(() => OpenRecording(arguments.FilePath));
 	}
 
-	private ApiResponse SelectFrame(CallbackArgs a)
+	private ApiResponse SelectFrame(CallbackArgs args)
 	{
-		var arguments = a.GetArguments<FrameSelectArguments>(true);
+		var arguments = args.GetArguments<FrameSelectArguments>(true);
 		GetViewModel().Player.PlaybackController.GoToFrame(arguments.FrameIndex);
 		return ApiResponse.Ok;
 	}
@@ -75,9 +75,9 @@ internal sealed partial class PlayerCommandHandler : ViewModelHostBase
 	/// <summary>
 	/// The player's screens per row, and whether they hide the background.
 	/// </summary>
-	private ApiResponse SetPlayerMode(CallbackArgs a)
+	private ApiResponse SetPlayerMode(CallbackArgs args)
 	{
-		var arguments = a.GetArguments<PlayerModeArguments>(true);
+		var arguments = args.GetArguments<PlayerModeArguments>(true);
 		GetViewModel().Player.ScreenManager.ScreensInRow = arguments.ScreensInRow;
 		GetViewModel().Player.PlaybackController.HideBackground = arguments.HideBackground;
 		return ApiResponse.Ok;
@@ -86,35 +86,35 @@ internal sealed partial class PlayerCommandHandler : ViewModelHostBase
 	/// <summary>
 	/// Throws when the file is missing, then clears the read-only flag on it.
 	/// </summary>
-	private void OpenRecording(string a)
+	private void OpenRecording(string filePath)
 	{
-		if (!System.IO.File.Exists(a))
+		if (!System.IO.File.Exists(filePath))
 		{
-			throw new System.ApplicationException(string.Format(EncryptedResourceLoader.GetString(382307581), a));
+			throw new System.ApplicationException(string.Format(EncryptedResourceLoader.GetString(382307581), filePath));
 		}
-		ServiceLocator.GetRequiredService<IFileOperations>().SetReadOnly(a, false);
+		ServiceLocator.GetRequiredService<IFileOperations>().SetReadOnly(filePath, false);
 	}
 
 	/// <summary>
 	/// Every command first switches the UI to the play tab, then dispatches by command name; an
 	/// unknown name throws.
 	/// </summary>
-	public override ApiResponse CreateProcessor(CallbackArgs a)
+	public override ApiResponse CreateProcessor(CallbackArgs args)
 	{
 		// View model state is touched only on the UI dispatcher.
 		InvokeActionOnDispatcher(delegate
 		{
 			GetViewModel().Player.IsPlayTabSelected = true;
 		});
-		string command = a.GetCommandName();
+		string command = args.GetCommandName();
 		if (command == EncryptedResourceLoader.GetString(382306098))
 		{
 			// This command runs directly, not on the dispatcher.
-			return OpenPlayer(a);
+			return OpenPlayer(args);
 		}
 		if (command == EncryptedResourceLoader.GetString(382306112))
 		{
-			return InvokeFuncOnDispatcher(() => SelectFrame(a));
+			return InvokeFuncOnDispatcher(() => SelectFrame(args));
 		}
 		if (command == EncryptedResourceLoader.GetString(382306170))
 		{
@@ -132,7 +132,7 @@ internal sealed partial class PlayerCommandHandler : ViewModelHostBase
 		}
 		if (command == EncryptedResourceLoader.GetString(382306089))
 		{
-			return InvokeFuncOnDispatcher(() => SetPlayerMode(a));
+			return InvokeFuncOnDispatcher(() => SetPlayerMode(args));
 		}
 		if (command == EncryptedResourceLoader.GetString(382306265))
 		{
