@@ -20,12 +20,12 @@ internal sealed partial class RecorderSettingsBridge : ViewModelHostBase
     {
     }
 
-    public override ApiResponse CreateProcessor(CallbackArgs a)
+    public override ApiResponse CreateProcessor(CallbackArgs args)
     {
-        string operation = a.GetCommandName();
+        string operation = args.GetCommandName();
         if (operation == EncryptedResourceLoader.GetString(382305814)) return InvokeFuncOnDispatcher(new Func<ApiResponse>(fetchGET));
-        if (operation == EncryptedResourceLoader.GetString(382305853)) return InvokeFuncOnDispatcher(new Func<ApiResponse>(() => fetchPUT(a)));
-        throw new ApplicationException(string.Format(LocalizedStrings3.LocalizedText091(), a.GetCommandName()));
+        if (operation == EncryptedResourceLoader.GetString(382305853)) return InvokeFuncOnDispatcher(new Func<ApiResponse>(() => fetchPUT(args)));
+        throw new ApplicationException(string.Format(LocalizedStrings3.LocalizedText091(), args.GetCommandName()));
     }
 
     ApiResponse fetchGET()
@@ -46,12 +46,12 @@ internal sealed partial class RecorderSettingsBridge : ViewModelHostBase
     /// Sets the settings the request gives (the same members as the answer to the get), in the
     /// setup, background and record stages' order; the others keep their values.
     /// </summary>
-    ApiResponse fetchPUT(CallbackArgs a)
+    ApiResponse fetchPUT(CallbackArgs args)
     {
         if (!GetViewModel().Recorder.IsActive)
             throw new ApplicationException(string.Format(LocalizedStrings3.LocalizedText036(), EncryptedResourceLoader.GetString(382306158)));
 
-        var p = a.GetArguments<Props>(true);
+        var p = args.GetArguments<Props>(true);
         PutProps(p);
         PutGet(p);
         PutRecord(p);
