@@ -9,26 +9,26 @@ using NAudio.Wave;
 /// </summary>
 internal static class WaveStreamFactory
 {
-	public static Stream OpenWaveStream(string a, IResolutionInfo c, SoundFormat d)
+	public static Stream OpenWaveStream(string path, IResolutionInfo audioInfo, SoundFormat soundFormat)
 	{
-		switch (d)
+		switch (soundFormat)
 		{
 			case SoundFormat.Wave:
-				return CreateWaveFileWriter(a, c);
+				return CreateWaveFileWriter(path, audioInfo);
 			default:
-				throw new System.NotSupportedException(string.Format(EncryptedResourceLoader.GetString(382324678), d));
+				throw new System.NotSupportedException(string.Format(EncryptedResourceLoader.GetString(382324678), soundFormat));
 		}
 	}
 
-	public static WaveFormat CreateWaveFormat(IResolutionInfo a)
+	public static WaveFormat CreateWaveFormat(IResolutionInfo audioInfo)
 	{
 		// NAudio takes sample rate, bits per sample and channels, so GetMaxWidth is read as bytes
 		// per sample; 2 gives 16-bit.
-		return new WaveFormat(a.GetMinHeight(), a.GetMaxWidth() * 8, a.GetMinWidth());
+		return new WaveFormat(audioInfo.GetMinHeight(), audioInfo.GetMaxWidth() * 8, audioInfo.GetMinWidth());
 	}
 
-	private static Stream CreateWaveFileWriter(string a, IResolutionInfo c)
+	private static Stream CreateWaveFileWriter(string path, IResolutionInfo audioInfo)
 	{
-		return new WaveFileWriter(a, CreateWaveFormat(c));
+		return new WaveFileWriter(path, CreateWaveFormat(audioInfo));
 	}
 }
