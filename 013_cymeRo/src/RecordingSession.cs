@@ -293,18 +293,18 @@ sealed class RecordingSession : IDisposable
         return true;
     }
 
-    bool CheckSpace(long a, bool isForced)
+    bool CheckSpace(long freeSpace, bool isForced)
     {
         // 512 * 1024 * 1000 = 524,288,000 bytes. This fits in int, so the product does not
         // overflow before being widened to long.
-        long d = 512 * 1024 * 1000; // 500 mb
+        long minFreeSpace = 512 * 1024 * 1000; // 500 mb
 
         // A negative value skips the check, so unknown free space never blocks the start.
-        if (a >= 0 && a < d)
+        if (freeSpace >= 0 && freeSpace < minFreeSpace)
         {
             if (isForced)
-                throw new ApplicationException(string.Format(EncryptedResourceLoader.GetString(382286429), Formatter.RoundByteLength(a, false)));
-            if (!ViewModelHelper.SafeAskConfirmation(EncryptedResourceLoader.GetString(382286119), string.Format(LocalizedStrings3.LocalizedText046(), Formatter.RoundByteLength(a, true)), true))
+                throw new ApplicationException(string.Format(EncryptedResourceLoader.GetString(382286429), Formatter.RoundByteLength(freeSpace, false)));
+            if (!ViewModelHelper.SafeAskConfirmation(EncryptedResourceLoader.GetString(382286119), string.Format(LocalizedStrings3.LocalizedText046(), Formatter.RoundByteLength(freeSpace, true)), true))
             {
                 tw.Information(EncryptedResourceLoader.GetString(382286460));
                 return false;
@@ -321,7 +321,7 @@ sealed class RecordingSession : IDisposable
         this.m_mainSource.OpenBroadcastStream(sm, framerate, videoOnly, endpoint);
     }
 
-    public void SaveToFile(string audioName, CaptureOptions a, string c)
+    public void SaveToFile(string audioName, CaptureOptions options, string metadata)
     {
         double framerate;
         string file;
@@ -330,7 +330,7 @@ sealed class RecordingSession : IDisposable
             framerate = m_recordingFileFPS;
             file = Path.Combine(Path.GetDirectoryName(m_recordingFile), audioName);
         }
-        this.m_mainSource.StartRecording(file, framerate, a, c);
+        this.m_mainSource.StartRecording(file, framerate, options, metadata);
     }
 
     public void DownloadAll()
@@ -383,7 +383,7 @@ sealed class RecordingSession : IDisposable
             return m_scheduledSavingFinished;
     }
 
-    public void RunTimedRecording(Triangle[] markers, float c)
+    public void RunTimedRecording(Triangle[] markers, float tolerance)
     {
         // The chronometer is read once, and both the slaves and the master use the same offset, so
         // they start against one shared time base.
@@ -391,7 +391,7 @@ sealed class RecordingSession : IDisposable
         using (CreateSlaveScope())
         {
             m_mainSource.AddBroadcastingFailed(OnBroadcastingFailed);
-            m_mainSource.ApplyBackgroundMarkers(Chronometers.Shift(m_chronometer, -offset), markers, c);
+            m_mainSource.ApplyBackgroundMarkers(Chronometers.Shift(m_chronometer, -offset), markers, tolerance);
         }
         lock (m_stateLock)
             m_scheduledSavingFinished = true;
@@ -541,26 +541,26 @@ sealed class RecordingSession : IDisposable
         } while (!ReferenceEquals(lcl_del, prev_del));
     }
 
-    public void AddBroadcastErrorHandler(EventHandler<RecordingErrorEventArgs> a)
+    public void AddBroadcastErrorHandler(EventHandler<RecordingErrorEventArgs> handler)
     {
         EventHandler<RecordingErrorEventArgs> lcl_del = EH_OnBroadcastError;
         EventHandler<RecordingErrorEventArgs> prev_del;
         do
         {
             prev_del = lcl_del;
-            var cmb_del = (EventHandler<RecordingErrorEventArgs>)Delegate.Combine(prev_del, a);
+            var cmb_del = (EventHandler<RecordingErrorEventArgs>)Delegate.Combine(prev_del, handler);
             lcl_del = System.Threading.Interlocked.CompareExchange(ref EH_OnBroadcastError, cmb_del, prev_del);
         } while (!ReferenceEquals(lcl_del, prev_del));
     }
 
-    public void RemoveBroadcastErrorHandler(EventHandler<RecordingErrorEventArgs> a)
+    public void RemoveBroadcastErrorHandler(EventHandler<RecordingErrorEventArgs> handler)
     {
         EventHandler<RecordingErrorEventArgs> lcl_del = EH_OnBroadcastError;
         EventHandler<RecordingErrorEventArgs> prev_del;
         do
         {
             prev_del = lcl_del;
-            var rmv_del = (EventHandler<RecordingErrorEventArgs>)Delegate.Remove(prev_del, a);
+            var rmv_del = (EventHandler<RecordingErrorEventArgs>)Delegate.Remove(prev_del, handler);
             lcl_del = System.Threading.Interlocked.CompareExchange(ref EH_OnBroadcastError, rmv_del, prev_del);
         } while (!ReferenceEquals(lcl_del, prev_del));
     }
