@@ -48,10 +48,10 @@ internal sealed class PayloadSerializer<T> where T : class
 	/// <param name="writer">Binary stream.</param>
 	public void Write(T value, BinaryWriter writer)
 	{
-		foreach (var a in this.input)
+		foreach (var entry in this.input)
 		{
-			var bytes = a.serialize(value);
-			writer.Write(a.key);
+			var bytes = entry.serialize(value);
+			writer.Write(entry.key);
 			writer.Write(bytes.Length);
 			writer.Write(bytes);
 		}
