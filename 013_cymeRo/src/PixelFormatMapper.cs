@@ -46,22 +46,22 @@ internal static class PixelFormatMapper
 	/// Throws NotSupportedException rather than returning a default, so an unmapped format never
 	/// reaches WPF silently.
 	/// </summary>
-	public static PixelFormat ToPixelFormat(this BitmapFormat a)
+	public static PixelFormat ToPixelFormat(this BitmapFormat format)
 	{
-		System.Collections.Generic.Dictionary<cytaRia.Imaging.BitmapFormat, System.Windows.Media.PixelFormat> obj = pixelFormatsByBitmapFormat;
-		BitmapFormat key = a;
-		if (!obj.TryGetValue(key, out var value))
+		System.Collections.Generic.Dictionary<cytaRia.Imaging.BitmapFormat, System.Windows.Media.PixelFormat> pixelFormats = pixelFormatsByBitmapFormat;
+		BitmapFormat key = format;
+		if (!pixelFormats.TryGetValue(key, out var value))
 		{
-			throw new System.NotSupportedException(EncryptedResourceLoader.GetString(382292110) + a.ToString());
+			throw new System.NotSupportedException(EncryptedResourceLoader.GetString(382292110) + format.ToString());
 		}
 		return value;
 	}
 
-	public static BitmapFormat ToBitmapFormat(this PixelFormat a)
+	public static BitmapFormat ToBitmapFormat(this PixelFormat format)
 	{
-		if (!bitmapFormatsByPixelFormat.TryGetValue(a, out var value))
+		if (!bitmapFormatsByPixelFormat.TryGetValue(format, out var value))
 		{
-			throw new System.NotSupportedException(EncryptedResourceLoader.GetString(382292130) + a.ToString());
+			throw new System.NotSupportedException(EncryptedResourceLoader.GetString(382292130) + format.ToString());
 		}
 		return value;
 	}
