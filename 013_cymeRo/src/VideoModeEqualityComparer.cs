@@ -29,18 +29,18 @@ internal sealed class VideoModeEqualityComparer : IEqualityComparer<VideoSource.
     /// <summary>
     /// Uses the same fields as Equals, so equal modes always hash alike; null hashes to 0.
     /// </summary>
-    public int GetHashCode(VideoSource.VideoMode a)
+    public int GetHashCode(VideoSource.VideoMode mode)
     {
-        if (a == null)
+        if (mode == null)
             return 0;
 
-        int hashCode = a.FramesPerSecond.GetHashCode();
-        hashCode = hashCode ^ a.PrimaryChannelDescriptor.Format.GetHashCode();
-        hashCode = hashCode ^ a.PrimaryChannelDescriptor.Resolution.GetHashCode();
-        if (a.HasSecondaryChannel)
+        int hashCode = mode.FramesPerSecond.GetHashCode();
+        hashCode = hashCode ^ mode.PrimaryChannelDescriptor.Format.GetHashCode();
+        hashCode = hashCode ^ mode.PrimaryChannelDescriptor.Resolution.GetHashCode();
+        if (mode.HasSecondaryChannel)
         {
-            hashCode = hashCode ^ a.SecondaryChannelDescriptor.Format.GetHashCode();
-            hashCode = hashCode ^ a.SecondaryChannelDescriptor.Resolution.GetHashCode();
+            hashCode = hashCode ^ mode.SecondaryChannelDescriptor.Format.GetHashCode();
+            hashCode = hashCode ^ mode.SecondaryChannelDescriptor.Resolution.GetHashCode();
         }
 
         return hashCode;
