@@ -91,16 +91,16 @@ namespace cymeRo.Realtime
 			SetFieldOfViewFactors(1.7f);
 		}
 
-		public Texture2D Process(Buffer rawIfd, int num)
+		public Texture2D Process(Buffer rawIfd, int kinectIndex)
 		{
 			// Reloads the field-of-view table only when the sensor or its table differs from the
 			// cached one.
-			UpdateCacheAndEffectForKinectChange(num);
-			_effect.Parameters["IFD"].SetResource(_multiShotFilterParts[num]);
+			UpdateCacheAndEffectForKinectChange(kinectIndex);
+			_effect.Parameters["IFD"].SetResource(_multiShotFilterParts[kinectIndex]);
 			_effect.Parameters["RawIfd"].SetResource(rawIfd);
-			_kinectPosParam.SetValue(_posOfKinectCache[num]);
-			Vector3 x = _rightVectorOfKinectCache[num];
-			Vector3 y = _upVectorOfKinectCache[num];
+			_kinectPosParam.SetValue(_posOfKinectCache[kinectIndex]);
+			Vector3 x = _rightVectorOfKinectCache[kinectIndex];
+			Vector3 y = _upVectorOfKinectCache[kinectIndex];
 			// Forward axis from right x up, so the basis keeps its handedness; x and y are assumed
 			// perpendicular unit vectors.
 			Vector3 z = Vector3.Cross(x, y);
