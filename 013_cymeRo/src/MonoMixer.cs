@@ -16,22 +16,22 @@ internal sealed class MonoMixer : ISampleProvider
 
 	public WaveFormat WaveFormat => waveFormat;
 
-	public MonoMixer(ISampleProvider a, float[] c = null)
+	public MonoMixer(ISampleProvider sourceProvider, float[] weights = null)
 	{
-		source = a;
+		source = sourceProvider;
 		// Without weights every channel counts equally; a supplied array needs at least one entry
 		// per source channel.
-		channelWeights = c ?? System.Linq.Enumerable.ToArray<float>(System.Linq.Enumerable.Repeat<float>(1f, a.WaveFormat.Channels));
-		waveFormat = WaveFormat.CreateIeeeFloatWaveFormat(a.WaveFormat.SampleRate, 1);
+		channelWeights = weights ?? System.Linq.Enumerable.ToArray<float>(System.Linq.Enumerable.Repeat<float>(1f, sourceProvider.WaveFormat.Channels));
+		waveFormat = WaveFormat.CreateIeeeFloatWaveFormat(sourceProvider.WaveFormat.SampleRate, 1);
 	}
 
-	public int Read(float[] a, int c, int d)
+	public int Read(float[] buffer, int offset, int count)
 	{
 		int i = 0;
 		int channels = source.WaveFormat.Channels;
 		// The count asked for is in output frames, so the source is asked for that many frames
 		// times the channel count.
-		int sourceCount = d * channels;
+		int sourceCount = count * channels;
 		if (sourceBuffer == null || sourceBuffer.Length < sourceCount)
 		{
 			sourceBuffer = new float[sourceCount];
@@ -40,17 +40,17 @@ internal sealed class MonoMixer : ISampleProvider
 		int framesRead = source.Read(sourceBuffer, 0, sourceCount) / channels;
 		while (i < framesRead)
 		{
-			float num = 0f;
-			float num2 = 0f;
+			float weightedSum = 0f;
+			float weightSum = 0f;
 			for (int j = 0; j < channels; j++)
 			{
-				float num3 = channelWeights[j];
-				num += sourceBuffer[i * channels + j] * num3;
-				num2 += num3;
+				float weight = channelWeights[j];
+				weightedSum += sourceBuffer[i * channels + j] * weight;
+				weightSum += weight;
 			}
 			// Dividing by the weight sum keeps full scale; weights of 2 and 2 give the same result
 			// as 1 and 1. Weights summing to zero yield NaN or infinity.
-			a[c + i] = num / num2;
+			buffer[offset + i] = weightedSum / weightSum;
 			i++;
 		}
 		return framesRead;
