@@ -134,7 +134,7 @@ internal sealed class ProgressNotifier : IDialogService
 	{
 		// The progress is read under the lock on the calling thread, and only the captured value
 		// is passed to the dispatcher, so the UI thread never takes the lock.
-		double? num = WithLockedTaskProgresses();
+		double? progress = WithLockedTaskProgresses();
 		IAppHost requiredService = ServiceLocator.GetRequiredService<IAppHost>();
 		Window window = requiredService.GetMainWindow();
 		// Without a main window there is no taskbar item, so the update is skipped.
@@ -146,9 +146,9 @@ internal sealed class ProgressNotifier : IDialogService
 				{
 					window.TaskbarItemInfo = new TaskbarItemInfo();
 				}
-				if (num.HasValue)
+				if (progress.HasValue)
 				{
-					window.TaskbarItemInfo.ProgressValue = num.Value;
+					window.TaskbarItemInfo.ProgressValue = progress.Value;
 					window.TaskbarItemInfo.ProgressState = TaskbarItemProgressState.Normal;
 				}
 				else
@@ -162,18 +162,18 @@ internal sealed class ProgressNotifier : IDialogService
 	private double? WithLockedTaskProgresses()
 	{
 		object taskProgressesLock = _taskProgressesLock;
-		bool flag = false;
+		bool lockTaken = false;
 		double? result;
 		try
 		{
-			Monitor.Enter(taskProgressesLock, ref flag);
+			Monitor.Enter(taskProgressesLock, ref lockTaken);
 			// The most recently attached reporter that has a value wins. When none has a value the
 			// result is null, and the taskbar progress is then cleared.
 			result = _taskProgresses.FindLast((IProgressReporter tp) => tp.Progress.HasValue)?.Progress;
 		}
 		finally
 		{
-			if (flag)
+			if (lockTaken)
 			{
 				Monitor.Exit(taskProgressesLock);
 			}
