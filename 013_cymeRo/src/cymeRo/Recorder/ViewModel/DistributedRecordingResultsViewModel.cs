@@ -290,20 +290,20 @@ namespace cymeRo.Recorder.ViewModel
 		/// </summary>
 		public bool TryCancel()
 		{
-			bool flag = true;
+			bool mayClose = true;
 			if (IsDownloading)
 			{
-				flag = ViewModelHelper.SafeAskConfirmation(LocalizedStrings3.LocalizedText073(), LocalizedStrings3.LocalizedText016(), true);
+				mayClose = ViewModelHelper.SafeAskConfirmation(LocalizedStrings3.LocalizedText073(), LocalizedStrings3.LocalizedText016(), true);
 			}
 			else if (Merger.IsRunning)
 			{
-				flag = ViewModelHelper.SafeAskConfirmation(LocalizedStrings3.LocalizedText073(), LocalizedStrings3.LocalizedText017(), true);
+				mayClose = ViewModelHelper.SafeAskConfirmation(LocalizedStrings3.LocalizedText073(), LocalizedStrings3.LocalizedText017(), true);
 			}
-			if (flag && cancellation != null)
+			if (mayClose && cancellation != null)
 			{
 				cancellation.Cancel();
 			}
-			return flag;
+			return mayClose;
 		}
 
 		public bool IsDownloading
@@ -382,14 +382,14 @@ namespace cymeRo.Recorder.ViewModel
 			DownloadProgress = 0.0;
 			try
 			{
-				List<Task> list = new List<Task>();
+				List<Task> tasks = new List<Task>();
 				foreach (NodeViewModel node in Nodes)
 				{
-					list.Add(node.TransferAsync(cancellation.Token));
+					tasks.Add(node.TransferAsync(cancellation.Token));
 				}
 				try
 				{
-					await Task.WhenAll(list);
+					await Task.WhenAll(tasks);
 				}
 				catch (AggregateException ex)
 				{
@@ -414,16 +414,16 @@ namespace cymeRo.Recorder.ViewModel
 				// Forced to 1.0 because the computed ratio may stop short of it if the last
 				// progress callback is dropped or rounded.
 				DownloadProgress = 1.0;
-				list.Clear();
+				tasks.Clear();
 				// Remote copies are deleted only after every node's file is confirmed local.
 				// Failures are logged in DeleteRemoteFileAsync and never thrown, so they cannot
 				// fail the run.
-				foreach (NodeViewModel item in Nodes.Where((NodeViewModel n) => n.IsRemote))
+				foreach (NodeViewModel remoteNode in Nodes.Where((NodeViewModel n) => n.IsRemote))
 				{
-					list.Add(item.DeleteRemoteFileAsync());
+					tasks.Add(remoteNode.DeleteRemoteFileAsync());
 				}
-				await Task.WhenAll(list);
-				list = null;
+				await Task.WhenAll(tasks);
+				tasks = null;
 			}
 			finally
 			{
@@ -505,8 +505,8 @@ namespace cymeRo.Recorder.ViewModel
 			{
 				return;
 			}
-			NodeViewModel[] array = nodes;
-			foreach (NodeViewModel nodeViewModel in array)
+			NodeViewModel[] allNodes = nodes;
+			foreach (NodeViewModel nodeViewModel in allNodes)
 			{
 				nodeViewModel.DeleteLocalFile();
 			}
