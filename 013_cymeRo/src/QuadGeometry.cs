@@ -77,15 +77,15 @@ sealed class QuadGeometry
     /// </summary>
     public static QuadBatch Create(DisposeCollector disposer, GraphicsDevice device, int w, int h, int maxColumnCount, Action<QuadBatch> init)
     {
-      var obj = new QuadBatch(device, w, h, maxColumnCount);
+      var batch = new QuadBatch(device, w, h, maxColumnCount);
 
-      obj.InitializeQuads();
+      batch.InitializeQuads();
 
-      init?.Invoke(obj);
+      init?.Invoke(batch);
 
-      obj.CreateBuffers();
+      batch.CreateBuffers();
 
-      return disposer.Collect(obj);
+      return disposer.Collect(batch);
     }
     private void InitializeQuads()
     {
