@@ -30,27 +30,27 @@ internal sealed class Pair2<T0, T1>
     [DebuggerHidden]
     public override bool Equals(object? obj)
     {
-        Pair2<T0, T1>? @object = obj as Pair2<T0, T1>;
+        Pair2<T0, T1>? other = obj as Pair2<T0, T1>;
         // Reference equality is a shortcut. A null argument or one of a different type falls
         // through to false.
-        if (this == @object)
+        if (this == other)
         {
             return true;
         }
-        if (@object != null && EqualityComparer<T0>.Default.Equals(first, @object.first))
+        if (other != null && EqualityComparer<T0>.Default.Equals(first, other.first))
         {
-            return EqualityComparer<T1>.Default.Equals(second, @object.second);
+            return EqualityComparer<T1>.Default.Equals(second, other.second);
         }
         return false;
     }
     [DebuggerHidden]
     public override int GetHashCode()
     {
-        int num = 1483784242;
+        int hash = 1483784242;
         // Combines the two hashes with a fixed seed and multiplier, so swapping the two values
         // normally changes the hash.
-        num = (num + EqualityComparer<T0>.Default.GetHashCode(first)) * -1521134295;
-        return num + EqualityComparer<T1>.Default.GetHashCode(second);
+        hash = (hash + EqualityComparer<T0>.Default.GetHashCode(first)) * -1521134295;
+        return hash + EqualityComparer<T1>.Default.GetHashCode(second);
     }
     [DebuggerHidden]
     public override string ToString()
