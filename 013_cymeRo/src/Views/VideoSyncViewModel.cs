@@ -231,9 +231,9 @@ namespace Views
 		{
 			// Only asks when no other handler has already cancelled the exit.
 			if (!e.Cancel) {
-				var flag = ConfirmDiscardChanges(LocalizedStrings3.LocalizedText013(),
+				var discard = ConfirmDiscardChanges(LocalizedStrings3.LocalizedText013(),
 					EncryptedResourceLoader.GetString(382310313), true);
-				e.Cancel = !flag;
+				e.Cancel = !discard;
 			}
 		}
 
