@@ -92,14 +92,14 @@ internal sealed class RecordingFrameConsumer : CompositeFrameConsumerBase<Record
 				// the next frame carry it again.
 				writeHeader = (bytesWritten == 0L);
 			}
-			int num = 0;
+			int frameBytes = 0;
 			try
 			{
 				if (writeHeader)
 				{
-					num += headerWriter.Write(stream);
+					frameBytes += headerWriter.Write(stream);
 				}
-				num += frame.WriteTo(stream);
+				frameBytes += frame.WriteTo(stream);
 			}
 			catch (IOException)
 			{
@@ -114,7 +114,7 @@ internal sealed class RecordingFrameConsumer : CompositeFrameConsumerBase<Record
 			{
 				// Only bytes from successful writes are counted; with an 8-byte header and a
 				// 100-byte frame the first call adds 108.
-				bytesWritten += num;
+				bytesWritten += frameBytes;
 				return frameIndex++;
 			}
 		}
