@@ -120,7 +120,7 @@ internal sealed class FrameStatistics
 	public override int GetHashCode()
 	{
 		int hashCode = frameIntervals.GetHashCode();
-		int num = hashCode ^ framesPerSecond.GetHashCode();
-		return num ^ frameGapsPerSecond.GetHashCode() ^ longestFrameGap ^ totalFrameGaps ^ Serializer.ComputeHash(this);
+		int hash = hashCode ^ framesPerSecond.GetHashCode();
+		return hash ^ frameGapsPerSecond.GetHashCode() ^ longestFrameGap ^ totalFrameGaps ^ Serializer.ComputeHash(this);
 	}
 }
