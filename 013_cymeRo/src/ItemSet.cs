@@ -68,7 +68,7 @@ internal sealed class ItemSet : IBinaryState, IFrameListProvider, IRawDataProvid
 
 	public override int GetHashCode()
 	{
-		int num = BinaryGuard.BytesHash(GetRawData());
-		return num ^ SerializableListExtensions.XorHashCode<BinaryContainer>(Items);
+		int hash = BinaryGuard.BytesHash(GetRawData());
+		return hash ^ SerializableListExtensions.XorHashCode<BinaryContainer>(Items);
 	}
 }
