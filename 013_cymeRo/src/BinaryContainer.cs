@@ -74,8 +74,8 @@ internal sealed class BinaryContainer : IBinaryState, IChildrenProvider, IRawDat
 
 	public override int GetHashCode()
 	{
-		int num = BinaryGuard.BytesHash(GetRawData());
-		return num ^ SerializableListExtensions.XorHashCode<ByteBlock>(Items);
+		int hash = BinaryGuard.BytesHash(GetRawData());
+		return hash ^ SerializableListExtensions.XorHashCode<ByteBlock>(Items);
 	}
 
 	IReadOnlyList<IRawDataProvider> IChildrenProvider.GetChildren()
