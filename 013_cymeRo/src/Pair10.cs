@@ -45,8 +45,8 @@ internal sealed class Pair10<T0, T1>
 	[DebuggerHidden]
 	public override int GetHashCode()
 	{
-		int num = (802415201 + EqualityComparer<T0>.Default.GetHashCode(first)) * -1521134295;
-		return num + EqualityComparer<T1>.Default.GetHashCode(second);
+		int hash = (802415201 + EqualityComparer<T0>.Default.GetHashCode(first)) * -1521134295;
+		return hash + EqualityComparer<T1>.Default.GetHashCode(second);
 	}
 
 	[DebuggerHidden]
