@@ -78,19 +78,19 @@ internal sealed class EvaluationViewModel2 : zensaNix.ViewModelBase, IDisposable
         IDialogService service = ServiceLocator.GetService<IDialogService>();
         if (service != null)
         {
-            bool flag = true;
+            bool proceed = true;
             // Asks for confirmation when the range lasts longer than five seconds or covers every
             // frame. For example, 200 frames at 30 fps is about 6.7 s, so the user is asked.
             if (range.FrameCount / player.FramesPerSecond > ConfirmationDuration.TotalSeconds || range.FrameCount == player.FrameCount)
             {
-                flag = service.FileEquals(LocalizedStrings3.LocalizedText003(), LocalizedStrings3.LocalizedText004());
+                proceed = service.FileEquals(LocalizedStrings3.LocalizedText003(), LocalizedStrings3.LocalizedText004());
             }
             else if (range.FrameCount < 30)
             {
                 string message = string.Format(LocalizedStrings3.LocalizedText005(), 30);
-                flag = service.FileEquals(LocalizedStrings3.LocalizedText003(), message);
+                proceed = service.FileEquals(LocalizedStrings3.LocalizedText003(), message);
             }
-            if (!flag)
+            if (!proceed)
             {
                 return null;
             }
