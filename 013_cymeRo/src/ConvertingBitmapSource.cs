@@ -171,12 +171,12 @@ internal sealed class ConvertingBitmapSource : IImageSource
                     // The pixel count is read from the output info on each call.
                     this.converter = (src, dst) =>
                               {
-                                  int num = this.output.GetBitmapInfo()
+                                  int pixelCount = this.output.GetBitmapInfo()
                                                 .Width *
                                             this.output.GetBitmapInfo()
                                                 .Height;
 
-                                  cytaRia.Imaging.ImageConverters.RgbToBgr(src, cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(cytaRia.Imaging.BitmapFormat.Rgb24), num, dst,
+                                  cytaRia.Imaging.ImageConverters.RgbToBgr(src, cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(cytaRia.Imaging.BitmapFormat.Rgb24), pixelCount, dst,
                                                                               cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(this.output.GetBitmapInfo()
                                                                                                                                           .Format));
                               };
@@ -230,12 +230,12 @@ internal sealed class ConvertingBitmapSource : IImageSource
 
         private void CopyBgr(byte[] src, byte[] dst)
         {
-            int num = this.output.GetBitmapInfo()
+            int pixelCount = this.output.GetBitmapInfo()
                          .Width *
                       this.output.GetBitmapInfo()
                           .Height;
 
-            cytaRia.Imaging.ImageConverters.BgrToBgr(src, cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(cytaRia.Imaging.BitmapFormat.Bgr24), num, dst,
+            cytaRia.Imaging.ImageConverters.BgrToBgr(src, cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(cytaRia.Imaging.BitmapFormat.Bgr24), pixelCount, dst,
                                                         cytaRia.Imaging.BitmapFormatExtensions.BytesPerPixel(this.output.GetBitmapInfo()
                                                                                                                     .Format));
         }
