@@ -165,16 +165,16 @@ internal sealed class SlaveServiceHost : IDisposable, global::cymeRo.Communicati
 	/// </summary>
 	private void OnWatchdogTimer(object state)
 	{
-		bool flag = false;
+		bool timedOut = false;
 		lock (syncRoot)
 		{
 			if (chronometer != null && chronometer.Value > lastPingTime + NetworkTimings.HeartbeatTimeout)
 			{
 				Log.Warning(EncryptedResourceLoader.GetString(382333511));
-				flag = true;
+				timedOut = true;
 			}
 		}
-		if (flag)
+		if (timedOut)
 		{
 			node.StopRecording();
 		}
@@ -428,11 +428,11 @@ internal sealed class SlaveServiceHost : IDisposable, global::cymeRo.Communicati
 			}
 			try
 			{
-				string text;
+				string videoFileName;
 				cymeRo.Base.Statistics.VideoRecordStatistics videoRecordStatistics;
 				Exception error;
-				node.GetRecordingResult(out text, out videoRecordStatistics, out error);
-				recordingResult = new SlaveRecordingResult(text, videoRecordStatistics, error);
+				node.GetRecordingResult(out videoFileName, out videoRecordStatistics, out error);
+				recordingResult = new SlaveRecordingResult(videoFileName, videoRecordStatistics, error);
 			}
 			catch (Exception ex)
 			{
