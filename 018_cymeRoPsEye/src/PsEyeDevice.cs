@@ -1110,7 +1110,7 @@ namespace cymeRo.PsEye
         Read2 = 0xf9
       }
 
-      private void SetLed(bool flag)
+      private void SetLed(bool on)
       {
         // Led1 bit 7 is set before Led2 is changed and cleared only after turning the LED off.
         byte data;
@@ -1120,13 +1120,13 @@ namespace cymeRo.PsEye
         WriteByte(LowLevelRegister.Led1, data);
 
         data = ReadByte(LowLevelRegister.Led2);
-        if (flag)
+        if (on)
           data |= 0x80;
         else
           data &= 0x7f;
         WriteByte(LowLevelRegister.Led2, data);
 
-        if (!flag)
+        if (!on)
         {
           data = ReadByte(LowLevelRegister.Led1);
           data &= 0x7f;
