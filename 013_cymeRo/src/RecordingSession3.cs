@@ -827,7 +827,7 @@ internal sealed class RecordingSession3 : IDisposable
 
 	public void SetDestinationDirectory(string directory)
 	{
-		string text = DefaultFileName;
+		string fileName = DefaultFileName;
 		if (HasValidDestinationPath())
 		{
 			char[] trimChars = new char[2]
@@ -839,7 +839,7 @@ internal sealed class RecordingSession3 : IDisposable
 			// The extra 1 skips the separator; an empty directory name means the name starts at
 			// index 0.
 			int startIndex = ((directoryName.Length <= 0) ? 0 : (directoryName.Length + 1));
-			text = DestinationFileName.Substring(startIndex);
+			fileName = DestinationFileName.Substring(startIndex);
 		}
 		char[] trimChars2 = new char[2]
 		{
@@ -848,7 +848,7 @@ internal sealed class RecordingSession3 : IDisposable
 		};
 		// Trailing separators are trimmed so exactly one separator joins the directory and the
 		// file name.
-		DestinationFileName = directory.TrimEnd(trimChars2) + Path.DirectorySeparatorChar + text;
+		DestinationFileName = directory.TrimEnd(trimChars2) + Path.DirectorySeparatorChar + fileName;
 	}
 
 	public bool HasValidDestinationPath()
@@ -857,14 +857,14 @@ internal sealed class RecordingSession3 : IDisposable
 		{
 			return false;
 		}
-		string text = GetResolvedFileName();
+		string resolvedFileName = GetResolvedFileName();
 		// FileInfo is constructed only to reject malformed paths; any exception it throws marks
 		// the path invalid.
-		if (text.IndexOfAny(Path.GetInvalidPathChars()) < 0)
+		if (resolvedFileName.IndexOfAny(Path.GetInvalidPathChars()) < 0)
 		{
 			try
 			{
-				new FileInfo(text);
+				new FileInfo(resolvedFileName);
 				return true;
 			}
 			catch (Exception)
@@ -876,22 +876,22 @@ internal sealed class RecordingSession3 : IDisposable
 
 	public string GetResolvedFileName()
 	{
-		string text = DestinationFileName;
-		if (text == null)
+		string destination = DestinationFileName;
+		if (destination == null)
 		{
 			return null;
 		}
-		int num = text.LastIndexOfAny(new char[2]
+		int nameStart = destination.LastIndexOfAny(new char[2]
 		{
 			Path.DirectorySeparatorChar,
 			Path.AltDirectorySeparatorChar
 		});
 		// Index just past the last separator; 0 when there is none, so the whole string is treated
 		// as the file name.
-		num = ((num >= 0) ? (num + 1) : 0);
+		nameStart = ((nameStart >= 0) ? (nameStart + 1) : 0);
 		// Replaces the base-name token with the current time, but only inside the last path
 		// segment, so a folder holding the same text stays unchanged.
-		return BaseNamePattern.Replace(text, DateTime.Now.ToString(EncryptedResourceLoader.GetString(382287600)), int.MaxValue, num);
+		return BaseNamePattern.Replace(destination, DateTime.Now.ToString(EncryptedResourceLoader.GetString(382287600)), int.MaxValue, nameStart);
 	}
 
 	private void ResetDestinationFileName()
