@@ -112,8 +112,8 @@ internal sealed partial class ColormapSource : IImageSource
 
 	static ColormapSource()
 	{
-		uint[] array = new uint[8192];
-		array[0] = PixelColor.Start.ToUInt();
+		uint[] table = new uint[8192];
+		table[0] = PixelColor.Start.ToUInt();
 		for (int i = 1; i < 1000; i++)
 		{
 			double position = (double)i * 8.0 / 1000.0;
@@ -133,13 +133,13 @@ internal sealed partial class ColormapSource : IImageSource
 			}
 			double saturation = Math.Min(1.0, 0.6 + (position - 0.8) * 0.4 / 2.0);
 			double value = Math.Min(1.0, 0.93 + 0.07 * Math.Sin(shift * 4.0 * Math.PI));
-			array[i] = PixelColor.FromHsv(hue, saturation, value).ToUInt();
+			table[i] = PixelColor.FromHsv(hue, saturation, value).ToUInt();
 		}
-		for (int j = 1000; j < array.Length; j++)
+		for (int j = 1000; j < table.Length; j++)
 		{
-			array[j] = PixelColor.Fallback.ToUInt();
+			table[j] = PixelColor.Fallback.ToUInt();
 		}
-		ColorTable = array;
+		ColorTable = table;
 	}
 
 	public IFrameBuffer GetBuffer()
@@ -198,8 +198,8 @@ internal sealed partial class ColormapSource : IImageSource
 	{
 		minDepth = 0;
 		maxDepth = 8000;
-		uint[] array = new uint[1001];
-		Array.Copy(ColorTable, array, array.Length);
-		return array;
+		uint[] palette = new uint[1001];
+		Array.Copy(ColorTable, palette, palette.Length);
+		return palette;
 	}
 }
