@@ -85,15 +85,15 @@ internal sealed class TakeTrimmer : IFrameMapper
 	/// </summary>
 	private SkeletonDataSet Trim(SkeletonDataSet serializableTake, Func<int, int> mainToSource, int mainTakeLength)
 	{
-		List<TakeData> list = new List<TakeData>(serializableTake.GetTakes());
-		for (int i = list.Count - 1; i >= 0; i--)
+		List<TakeData> takes = new List<TakeData>(serializableTake.GetTakes());
+		for (int i = takes.Count - 1; i >= 0; i--)
 		{
 			int firstFrame = -1;
 			int lastFrame = -1;
 			for (int j = 0; j < mainTakeLength; j++)
 			{
 				int sourceFrame = mainToSource.Invoke(j);
-				bool isInTake = sourceFrame >= 0 && list[i].IsFrameIn(sourceFrame);
+				bool isInTake = sourceFrame >= 0 && takes[i].IsFrameIn(sourceFrame);
 				if (isInTake)
 				{
 					bool isEarlier = firstFrame < 0 || j < firstFrame;
@@ -113,7 +113,7 @@ internal sealed class TakeTrimmer : IFrameMapper
 			bool isTooShort = firstFrame < 0 || lastFrame < 0 || lastFrame - firstFrame < 10;
 			if (isTooShort)
 			{
-				list.RemoveAt(i);
+				takes.RemoveAt(i);
 			}
 			else
 			{
@@ -126,20 +126,20 @@ internal sealed class TakeTrimmer : IFrameMapper
 					int sourceFrame = mainToSource.Invoke(k);
 					// T-poses are re-indexed from source frame numbers to main frame k; any whose
 					// source frame maps to no main frame inside the range are lost.
-					ActorTPoseData actorTPoseData = (sourceFrame >= 0) ? list[i].TPoses.FirstOrDefault((ActorTPoseData x) => x.FrameIndex == sourceFrame) : null;
+					ActorTPoseData actorTPoseData = (sourceFrame >= 0) ? takes[i].TPoses.FirstOrDefault((ActorTPoseData x) => x.FrameIndex == sourceFrame) : null;
 					bool hasTPose = actorTPoseData != null;
 					if (hasTPose)
 					{
 						takeData.AddTPose(new ActorTPoseData(actorTPoseData.TrackingId, actorTPoseData.IsTPoseCandidate, actorTPoseData.TPoseMismatch, k));
 					}
 				}
-				list[i] = takeData;
+				takes[i] = takeData;
 			}
 		}
 		// Actor heights are copied unchanged; only the takes are rebuilt.
 		SkeletonDataSet serializableTake2 = new SkeletonDataSet();
 		serializableTake2.AddActorHeights(serializableTake.GetActorHeights());
-		serializableTake2.AddTakes(list);
+		serializableTake2.AddTakes(takes);
 		return serializableTake2;
 	}
 }
