@@ -271,12 +271,12 @@ namespace cymeRo.Recorder.ViewModel
             {
                 get
                 {
-                    string text = info.VideoMode.ToString();
+                    string modeText = info.VideoMode.ToString();
                     if (info.IsPortrait)
                     {
-                        text += "p";
+                        modeText += "p";
                     }
-                    return text;
+                    return modeText;
                 }
             }
 
