@@ -49,20 +49,20 @@ namespace Views
         {
             // The banner must hold at least two Span inlines, or ElementAt throws. The second Span
             // is rebuilt on every change.
-            var text = banner.TextInlines.OfType<Span>().ElementAt(1);
+            var issuesSpan = banner.TextInlines.OfType<Span>().ElementAt(1);
             // Clearing first keeps issues from an earlier notification from piling up.
-            text.Inlines.Clear();
+            issuesSpan.Inlines.Clear();
 
             if (DataContext is RecordStageViewModel vm)
             {
                 // A leading break starts the list on its own line, below the banner's earlier
                 // text.
-                text.Inlines.Add(new LineBreak());
+                issuesSpan.Inlines.Add(new LineBreak());
                 foreach (var issue in vm.PerformanceIssues)
                 {
                     // Each issue gets a bullet prefix and its own line.
-                    text.Inlines.Add(new Run("・" + issue));
-                    text.Inlines.Add(new LineBreak());
+                    issuesSpan.Inlines.Add(new Run("・" + issue));
+                    issuesSpan.Inlines.Add(new LineBreak());
                 }
             }
         }
