@@ -1166,9 +1166,9 @@ sealed partial class EllipseDetector
     static double ToDegrees(Tuple<double, double> direction) => Math.Atan2(direction.Item2, direction.Item1) * 180 / Math.PI;
 
     void RefineCenters() {
-        var list = ValidCandidates().ToList();
-        Parallel.For(0, list.Count, index => {
-            var c = list[index];
+        var validCandidates = ValidCandidates().ToList();
+        Parallel.For(0, validCandidates.Count, index => {
+            var c = validCandidates[index];
             // Samples a disc of 0.8 times half the smaller radius (at least 2 pixels before
             // scaling), within the dot interior.
             var radius = Math.Max(2, Math.Min(c.Radius1, c.Radius2) / 2);
@@ -1266,9 +1266,9 @@ sealed partial class EllipseDetector
     }
 
     void RefineCentersByFit() {
-        var list = ValidCandidates().ToList();
-        Parallel.For(0, list.Count, index => {
-            var c = list[index];
+        var validCandidates = ValidCandidates().ToList();
+        Parallel.For(0, validCandidates.Count, index => {
+            var c = validCandidates[index];
             var radius = Math.Max(2, Math.Min(c.Radius1, c.Radius2) / 2);
             var width2 = Math.Max(1, c.Radius2 * 0.2);
             var width1 = Math.Max(1, c.Radius1 * 0.2);
