@@ -41,13 +41,13 @@ internal sealed class Pair4<T0, T1>
     [DebuggerHidden]
     public override string ToString()
     {
-        object[] array = new object[2];
+        object[] values = new object[2];
         T0 firstValue = this.first;
         // Null parts become null strings, which string.Format renders as empty text.
-        array[0] = ((firstValue != null) ? firstValue.ToString() : null);
+        values[0] = ((firstValue != null) ? firstValue.ToString() : null);
         T1 secondValue = this.second;
-        array[1] = ((secondValue != null) ? secondValue.ToString() : null);
-        return string.Format(null, EncryptedResourceLoader.GetString(382310649), array);
+        values[1] = ((secondValue != null) ? secondValue.ToString() : null);
+        return string.Format(null, EncryptedResourceLoader.GetString(382310649), values);
     }
 
     [DebuggerHidden]
