@@ -122,9 +122,9 @@ internal sealed class JpegFrameEncoder2 : IDeviceSession, ISensorDevice
 			// The target is twice the input size, which leaves room for encoder output larger than
 			// the input. For example, 1000 bytes of input get a 2000-byte buffer, and only the
 			// returned count is kept.
-			byte[] array = new byte[data.Length * 2];
-			int count = ReadFrameData(data, data.Length, array);
-			return array.Take(count).ToArray();
+			byte[] encoded = new byte[data.Length * 2];
+			int count = ReadFrameData(data, data.Length, encoded);
+			return encoded.Take(count).ToArray();
 		}
 		return null;
 	}
