@@ -67,12 +67,12 @@ static class CaptureBuilder
         }
         // Rows index the first dimension and columns the second, so x is a row and y a column
         // despite the names.
-        var array = new DeviceSource[ positions.GetRowCount(), positions.GetColumnCount() ];
+        var grid = new DeviceSource[ positions.GetRowCount(), positions.GetColumnCount() ];
         for (int x = 0; x < positions.GetRowCount(); x++)
             for (int y = 0; y < positions.GetColumnCount(); y++)
-                array[ x, y ] = FindSource( sources, positions, x, y );
+                grid[ x, y ] = FindSource( sources, positions, x, y );
 
-        return PixelGridConverter.Create( array, placement );
+        return PixelGridConverter.Create( grid, placement );
     }
 
     static private DeviceSource FindSource( IEnumerable<DeviceSource> sourcesFlattened, FrameSize position )
@@ -135,10 +135,10 @@ static class CaptureBuilder
         /// </summary>
         public bool IsFinished()
         {
-            int num = player.FrameIndex + 1;
-            if (num <= lastFrameIndex)
+            int nextFrame = player.FrameIndex + 1;
+            if (nextFrame <= lastFrameIndex)
             {
-                SeekTo( num );
+                SeekTo( nextFrame );
                 return true;
             }
 
