@@ -180,13 +180,13 @@ internal abstract class ProgressTaskBase : IBackgroundTask
 					// InitializeDepartureCalculator must run before the first change of Progress,
 					// otherwise _velocityCalc is null here.
 					_velocityCalc.RegisterValue(value, _watch.Elapsed.TotalSeconds);
-					double? num = _velocityCalc.EstimateRemainingTime(1.0 - value);
+					double? remainingSeconds = _velocityCalc.EstimateRemainingTime(1.0 - value);
 					// When no estimate is available, the previous remaining time is kept rather
 					// than cleared.
-					if (num.HasValue)
+					if (remainingSeconds.HasValue)
 					{
 						// The estimate is rounded up to whole seconds, so 12.3 s is shown as 13 s.
-						SetRemaining(TimeSpan.FromSeconds(Math.Ceiling(num.Value)));
+						SetRemaining(TimeSpan.FromSeconds(Math.Ceiling(remainingSeconds.Value)));
 					}
 				}
 			}
