@@ -80,9 +80,9 @@ internal sealed class BayerJpegEncoder : IDeviceSession, ISensorDevice
         {
             // The output buffer is twice the input size, leaving room for encoded data larger than
             // the raw frame. The result is trimmed to the byte count actually written.
-            byte[] array = new byte[input.Length * 2];
-            int num = ReadFrameData(input, input.Length, array);
-            return array.Take(num).ToArray();
+            byte[] encoded = new byte[input.Length * 2];
+            int encodedLength = ReadFrameData(input, input.Length, encoded);
+            return encoded.Take(encodedLength).ToArray();
         }
         return null;
     }
