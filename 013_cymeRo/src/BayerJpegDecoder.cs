@@ -61,14 +61,14 @@ internal sealed class BayerJpegDecoder : IFrameStream, ICodec
                 Height = settings.GetHeight(),
                 Format = GetFormat()
             };
-            byte[] array = new byte[bitmapInfo.ImageSizeInBytes];
+            byte[] decoded = new byte[bitmapInfo.ImageSizeInBytes];
             // A decoded background must fill exactly the bitmap size for the current format. Any
             // other length throws InvalidFrameException, and so does the constructor.
-            if (Decode(input, 0, input.Length, array) != array.Length)
+            if (Decode(input, 0, input.Length, decoded) != decoded.Length)
             {
                 throw new InvalidFrameException();
             }
-            return array;
+            return decoded;
         }
         return null;
     }
