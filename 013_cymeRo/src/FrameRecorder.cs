@@ -134,9 +134,9 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 	{
 		this.ApplyFrameIndices(frameIndices.Select(delegate(System.Nullable<int> frameIndex, int i)
 		{
-			int item = i;
-			System.Nullable<int> item2 = frameIndex;
-			return new Tuple<int, System.Nullable<int>>(item, item2);
+			int sourceIndex = i;
+			System.Nullable<int> sourceFrameIndex = frameIndex;
+			return new Tuple<int, System.Nullable<int>>(sourceIndex, sourceFrameIndex);
 		}).ToArray<Tuple<int, System.Nullable<int>>>());
 	}
 	public void ResetOffsets()
