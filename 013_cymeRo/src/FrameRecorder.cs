@@ -470,13 +470,13 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		while (i < length)
 		{
 			int masterFrame = firstFrame + i;
-			TimeSpan timeSpan = this.sources[this.masterIndex].GetTime(masterFrame);
+			TimeSpan masterTime = this.sources[this.masterIndex].GetTime(masterFrame);
 			int j = 0;
 			while (j < this.sources.Count)
 			{
 				// The master maps to its own frames, while the others take whichever of their
 				// frames lies nearest the master's time.
-				this.frameMap[i, j] = ((j == this.masterIndex) ? masterFrame : this.FindNearestFrame(j, timeSpan));
+				this.frameMap[i, j] = ((j == this.masterIndex) ? masterFrame : this.FindNearestFrame(j, masterTime));
 				j++;
 			}
 			i++;
@@ -776,7 +776,7 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		{
 			TimeSpan[] frameTimes = new TimeSpan[this.GetSource().FrameCount];
 			double framesPerSecond = this.GetSource().GetRecordingInfo().FramesPerSecond;
-			TimeSpan timeSpan = TimeSpanHelper.FromSecondsPrecise(-1.0 / framesPerSecond);
+			TimeSpan lastKnownTime = TimeSpanHelper.FromSecondsPrecise(-1.0 / framesPerSecond);
 			int j = 0;
 			int framesSinceKnown = 0;
 			while (j < frameTimes.Length)
@@ -786,13 +786,13 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 				if (nullable2 != null)
 				{
 					TimeSpan value = nullable2.Value;
-					frameTimes[j] = (timeSpan = value);
+					frameTimes[j] = (lastKnownTime = value);
 					framesSinceKnown = 0;
 				}
 				else
 				{
 					framesSinceKnown++;
-					frameTimes[j] = timeSpan + TimeSpanHelper.FromSecondsPrecise((double)framesSinceKnown / framesPerSecond);
+					frameTimes[j] = lastKnownTime + TimeSpanHelper.FromSecondsPrecise((double)framesSinceKnown / framesPerSecond);
 				}
 				j++;
 			}
@@ -810,22 +810,22 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 			{
 				return;
 			}
-			TimeSpan timeSpan = frameTimes[0];
+			TimeSpan lastRiseTime = frameTimes[0];
 			int lastRise = 0;
 			for (int i = 1; i < frameTimes.Length; i++)
 			{
-				TimeSpan timeSpan2 = frameTimes[i];
-				if (timeSpan2 > timeSpan)
+				TimeSpan time = frameTimes[i];
+				if (time > lastRiseTime)
 				{
 					if (i - lastRise > 1)
 					{
-						double stepMilliseconds = (timeSpan2 - timeSpan).TotalMilliseconds / (double)(i - lastRise);
+						double stepMilliseconds = (time - lastRiseTime).TotalMilliseconds / (double)(i - lastRise);
 						for (int j = lastRise + 1; j < i; j++)
 						{
-							frameTimes[j] = timeSpan.Add(TimeSpanHelper.FromMillisecondsPrecise(stepMilliseconds * (double)(j - lastRise)));
+							frameTimes[j] = lastRiseTime.Add(TimeSpanHelper.FromMillisecondsPrecise(stepMilliseconds * (double)(j - lastRise)));
 						}
 					}
-					timeSpan = timeSpan2;
+					lastRiseTime = time;
 					lastRise = i;
 				}
 			}
@@ -835,7 +835,7 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 				double frameMilliseconds = 1000.0 / framesPerSecond;
 				for (int k = lastRise + 1; k < frameTimes.Length; k++)
 				{
-					frameTimes[k] = timeSpan.Add(TimeSpanHelper.FromMillisecondsPrecise(frameMilliseconds * (double)(k - lastRise)));
+					frameTimes[k] = lastRiseTime.Add(TimeSpanHelper.FromMillisecondsPrecise(frameMilliseconds * (double)(k - lastRise)));
 				}
 			}
 		}
