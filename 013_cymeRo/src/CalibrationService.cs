@@ -202,11 +202,11 @@ internal sealed class CalibrationService
             raltaTra.ObservationRejectSummary preparationStats;
             s.Prepare(out preparationStats);
             s.Solve(new SolverCallback(), false);
-            var result2 = s.GetResult();
+            var solved = s.GetResult();
             var residuals = s.GetResiduals();
             // Falls back to the initial focal estimate if the solver returns a non-positive focal
             // length.
-            var intOr = result2.IntOrs.Single();
+            var intOr = solved.IntOrs.Single();
 
             var resultCamera = new CameraIntrinsics2(
                 views0.GetWidth(), views0.GetHeight(),
