@@ -293,28 +293,28 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 
 	public void AddFrameChangedHandler(EventHandler value)
 	{
-		EventHandler eventHandler = this.syncFrameChanged;
-		EventHandler eventHandler2;
+		EventHandler current = this.syncFrameChanged;
+		EventHandler previous;
 		do
 		{
-			eventHandler2 = eventHandler;
-			EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler2, value);
-			eventHandler = Interlocked.CompareExchange(ref this.syncFrameChanged, value2, eventHandler2);
+			previous = current;
+			EventHandler updated = (EventHandler)Delegate.Combine(previous, value);
+			current = Interlocked.CompareExchange(ref this.syncFrameChanged, updated, previous);
 		}
-		while (eventHandler != eventHandler2);
+		while (current != previous);
 	}
 
 	public void RemoveFrameChangedHandler(EventHandler value)
 	{
-		EventHandler eventHandler = this.syncFrameChanged;
-		EventHandler eventHandler2;
+		EventHandler current = this.syncFrameChanged;
+		EventHandler previous;
 		do
 		{
-			eventHandler2 = eventHandler;
-			EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler2, value);
-			eventHandler = Interlocked.CompareExchange(ref this.syncFrameChanged, value2, eventHandler2);
+			previous = current;
+			EventHandler updated = (EventHandler)Delegate.Remove(previous, value);
+			current = Interlocked.CompareExchange(ref this.syncFrameChanged, updated, previous);
 		}
-		while (eventHandler != eventHandler2);
+		while (current != previous);
 	}
 
 	private void SetCurrentFrameAsSync()
@@ -501,27 +501,27 @@ internal sealed class VideoSyncViewModel : ViewModelBase, IDisposable, IProgress
 	{
 		add
 		{
-			EventHandler eventHandler = this.progressChanged;
-			EventHandler eventHandler2;
+			EventHandler current = this.progressChanged;
+			EventHandler previous;
 			do
 			{
-				eventHandler2 = eventHandler;
-				EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler2, value);
-				eventHandler = Interlocked.CompareExchange(ref this.progressChanged, value2, eventHandler2);
+				previous = current;
+				EventHandler updated = (EventHandler)Delegate.Combine(previous, value);
+				current = Interlocked.CompareExchange(ref this.progressChanged, updated, previous);
 			}
-			while (eventHandler != eventHandler2);
+			while (current != previous);
 		}
 		remove
 		{
-			EventHandler eventHandler = this.progressChanged;
-			EventHandler eventHandler2;
+			EventHandler current = this.progressChanged;
+			EventHandler previous;
 			do
 			{
-				eventHandler2 = eventHandler;
-				EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler2, value);
-				eventHandler = Interlocked.CompareExchange(ref this.progressChanged, value2, eventHandler2);
+				previous = current;
+				EventHandler updated = (EventHandler)Delegate.Remove(previous, value);
+				current = Interlocked.CompareExchange(ref this.progressChanged, updated, previous);
 			}
-			while (eventHandler != eventHandler2);
+			while (current != previous);
 		}
 	}
 
