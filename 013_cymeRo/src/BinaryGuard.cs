@@ -184,15 +184,15 @@ internal static class BinaryGuard
 		}
 		for (int i = 0; i < left.Count; i++)
 		{
-			KeyValuePair<string, string> keyValuePair = left[i];
-			string leftKey = keyValuePair.Key ?? string.Empty;
-			KeyValuePair<string, string> keyValuePair2 = right[i];
-			if (leftKey == (keyValuePair2.Key ?? string.Empty))
+			KeyValuePair<string, string> leftPair = left[i];
+			string leftKey = leftPair.Key ?? string.Empty;
+			KeyValuePair<string, string> rightPair = right[i];
+			if (leftKey == (rightPair.Key ?? string.Empty))
 			{
-				keyValuePair = left[i];
-				string leftValue = keyValuePair.Value ?? string.Empty;
-				keyValuePair2 = right[i];
-				if (leftValue == (keyValuePair2.Value ?? string.Empty))
+				leftPair = left[i];
+				string leftValue = leftPair.Value ?? string.Empty;
+				rightPair = right[i];
+				if (leftValue == (rightPair.Value ?? string.Empty))
 				{
 					continue;
 				}
