@@ -143,7 +143,7 @@ sealed class AviRecorder : RecordingProcessingTask
 
     protected override bool HasNextFrame()
     {
-        return sequence.IsFinished();
+        return sequence.MoveNext();
     }
 
     protected override void OnAfterWork()

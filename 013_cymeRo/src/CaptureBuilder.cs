@@ -130,10 +130,10 @@ static class CaptureBuilder
         }
 
         /// <summary>
-        /// Despite its name, this advances to the next frame and returns true while frames remain.
+        /// Advances to the next frame and returns true while frames remain.
         /// With lastFrameIndex 10 and the player at 10, it returns false and does not move.
         /// </summary>
-        public bool IsFinished()
+        public bool MoveNext()
         {
             int num = player.FrameIndex + 1;
             if (num <= lastFrameIndex)

@@ -6,5 +6,5 @@ internal interface IIndexedFrame : IReleasable, IDisposable
     /// <summary>
     /// Dispose it when done, so the frame is released.
     /// </summary>
-    bool IsFinished();
+    bool MoveNext();
 }
