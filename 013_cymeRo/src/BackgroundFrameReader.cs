@@ -202,7 +202,7 @@ internal sealed class BackgroundFrameReader : IRecordingBuffer, IDisposable
     /// is queued. A 100 ms wait with no frame returns true while reading continues, so callers may
     /// get true without a frame written.
     /// </summary>
-    public bool IsEndOfStream()
+    public bool ConvertNextFrame()
     {
         FrameBuffer frame;
 

@@ -138,7 +138,7 @@ internal sealed class ConversionTask : ProgressTaskBase, IDisposable
 			{
 				// The converter's call writes the next frame, and returns false once all are written (its
 				// count then says all, even when the source dropped frames that its length counts).
-				bool more = converter.IsEndOfStream();
+				bool more = converter.ConvertNextFrame();
 				if (converter.TotalFrameCount > 0)
 					Progress = Math.Min(1d, (double)converter.GetBufferedFrames() / converter.TotalFrameCount);
 				if (!more)

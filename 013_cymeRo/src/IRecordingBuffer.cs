@@ -10,7 +10,7 @@ internal interface IRecordingBuffer : IDisposable
     /// <summary>
     /// Converts the next frame; false once every frame is written.
     /// </summary>
-    bool IsEndOfStream();
+    bool ConvertNextFrame();
     /// <summary>
     /// Copies the last converted frame, BGR24, into memory with the given stride.
     /// </summary>

@@ -143,10 +143,10 @@ public sealed class KinectRecorder : IRecordingBuffer, IDisposable
     }
 
     /// <summary>
-    /// Despite its name, this returns true while frames remain and advances one frame per call. At
+    /// Returns true while frames remain and advances one frame per call. At
     /// the end it writes the index and returns false.
     /// </summary>
-    public bool IsEndOfStream()
+    public bool ConvertNextFrame()
     {
         if (!reader.Next())
         {
