@@ -31,9 +31,9 @@ internal partial struct TrackingState
 	public FloorPointResult GetSecondaryResult() { return this.secondaryResult; }
 
 	/// <summary>
-	/// Despite its name, this returns true only when both buffers are empty.
+	/// True only when both buffers are empty.
 	/// </summary>
-	public bool HasBothValues()
+	public bool AreBothEmpty()
 	{
 		if (this.primary.IsEmpty())
 			return this.secondary.IsEmpty();

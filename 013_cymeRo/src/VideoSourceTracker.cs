@@ -209,7 +209,7 @@ internal sealed class VideoSourceTracker
         TrackingState state = this.states[source];
         // Until both values are present the stored state is returned as is, without touching the
         // providers.
-        if (!state.HasBothValues())
+        if (!state.AreBothEmpty())
         {
             return state;
         }

@@ -679,7 +679,7 @@ namespace cymeRo.Recorder.Bundles
                         // A new background is taken only when the new or the current value lacks
                         // one of its two parts. A complete background is never replaced by another
                         // complete one; ClearBackgrounds is needed first.
-                        if (!value.HasBothValues() || !_background.HasBothValues())
+                        if (!value.AreBothEmpty() || !_background.AreBothEmpty())
                         {
                             _background = value;
                             // Passing true reuses the existing panel channels, so the screen keeps
