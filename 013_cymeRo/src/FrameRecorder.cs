@@ -76,9 +76,9 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 		}
 		int count = this.sources.Count;
 		FrameRecorder.SourceEntry entry = new FrameRecorder.SourceEntry(source, channelIndex, frameTimes);
-		// A source whose HasDepth matches any existing entry's is rejected with -1 and not added;
-		// so at most one source with depth and one without can be held at a time.
-		if (this.sources.Any((FrameRecorder.SourceEntry item) => !item.DiffersFromDepth(entry)))
+		// A source whose HasDepth differs from any existing entry's is rejected with -1 and not added;
+		// so all sources held at a time agree on HasDepth.
+		if (this.sources.Any((FrameRecorder.SourceEntry item) => !item.HasSameDepth(entry)))
 		{
 			return -1;
 		}
@@ -747,9 +747,9 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 			return this.AddOffset(this.GetFrameTimes()[frame]);
 		}
 		/// <summary>
-		/// True when both entries agree on HasDepth, despite the name; AddSource depends on this.
+		/// True when both entries agree on HasDepth; AddSource depends on this.
 		/// </summary>
-		public bool DiffersFromDepth(FrameRecorder.SourceEntry other)
+		public bool HasSameDepth(FrameRecorder.SourceEntry other)
 		{
 			return other.HasDepth == this.HasDepth;
 		}
