@@ -121,9 +121,8 @@ internal sealed class MultiStreamWriter : IDisposable
         return m_framesWritten;
     }
 
-    public int GetBytesWritten()
+    public int GetEntriesWritten()
     {
-        // Returns the writer's entry count, not a byte count.
         return m_entryCount;
     }
 
