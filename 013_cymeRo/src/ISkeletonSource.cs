@@ -3,9 +3,9 @@ using zalleLixSkeletonModels;
 internal interface ISkeletonSource
 {
     /// <summary>
-    /// The joint and bone counts belong to this model.
+    /// The data size and actor limits belong to this model.
     /// </summary>
     SkeletonModel GetSkeletonModel();
-    int GetJointCount();
-    int GetBoneCount();
+    int GetMaxDataSize();
+    int GetMaxActors();
 }

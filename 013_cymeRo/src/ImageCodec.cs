@@ -37,9 +37,9 @@ internal sealed class ImageCodec : ICodec
 
 	public int Decode(byte[] buffer, int offset, int length, byte[] targetBuffer)
 	{
-		// Lengths above the model config's frame index are rejected as corrupt. Bytes are always
+		// Lengths above the model config's maximum data size are rejected as corrupt. Bytes are always
 		// copied to the start of targetBuffer.
-		if (length > _modelConfig.GetJointCount()) throw new InvalidFrameException();
+		if (length > _modelConfig.GetMaxDataSize()) throw new InvalidFrameException();
 		Buffer.BlockCopy(buffer, offset, targetBuffer, 0, length);
 		return length;
 	}

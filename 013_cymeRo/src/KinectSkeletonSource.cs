@@ -28,7 +28,7 @@ internal sealed class KinectSkeletonSource : IDeviceInfo2
 		m_name = name;
 		m_reader = reader;
 		m_skeletonBinaryReader = new SkeletonBinaryReader(reader.GetConfig().GetSkeletonModel());
-		m_array = new byte[reader.GetConfig().GetJointCount()];
+		m_array = new byte[reader.GetConfig().GetMaxDataSize()];
 	}
 
 	/// <summary>

@@ -24,26 +24,22 @@ internal sealed class SkeletonConfig : ISkeletonSource
         m_Model = model;
     }
 
-    /// <summary>
-    /// The getters and setters cross fields: SetMaxActors writes what GetJointCount returns, and
-    /// SetMaxDataSize writes what GetBoneCount returns.
-    /// </summary>
-    public int GetJointCount()
+    public int GetMaxDataSize()
     {
         return m_MaxDataSize;
     }
 
-    public void SetMaxActors(int value)
+    public void SetMaxDataSize(int value)
     {
         m_MaxDataSize = value;
     }
 
-    public int GetBoneCount()
+    public int GetMaxActors()
     {
         return m_MaxActors;
     }
 
-    public void SetMaxDataSize(int value)
+    public void SetMaxActors(int value)
     {
         m_MaxActors = value;
     }
@@ -79,8 +75,8 @@ internal sealed class SkeletonConfig : ISkeletonSource
     {
         SetModel(model);
         // Limits are looked up for the default model, not the one passed in.
-        SetMaxDataSize(SkeletonBinaryWriter.GetMaxPossibleActors(default(SkeletonModel)));
-        SetMaxActors(SkeletonBinaryWriter.GetMaxDataSizeInBytes(default(SkeletonModel)));
+        SetMaxActors(SkeletonBinaryWriter.GetMaxPossibleActors(default(SkeletonModel)));
+        SetMaxDataSize(SkeletonBinaryWriter.GetMaxDataSizeInBytes(default(SkeletonModel)));
     }
 
     public override bool Equals(object obj)
