@@ -267,7 +267,7 @@ internal sealed class CalibrationService
         raltaTra.ResidualsStatistics2D allCameras;
         raltaTra.ResidualsStatistics2D eachCamera;
         StringBuilder sb;
-        int totalObservationsCount;
+        int totalRejectedCount;
         string headerFormat;
         CameraIntrinsics result = null;
         sb = new StringBuilder(EncryptedResourceLoader.GetString(382311251));
@@ -280,7 +280,7 @@ internal sealed class CalibrationService
             raltaTra.Residuals.PointQualification qual = raltaTra.Residuals.PointQualification.Good;
             if (residuals.ObservationsStatistics.TryGetValue(qual, out var d))
             {
-                totalObservationsCount = 0;
+                totalRejectedCount = 0;
                 sb.AppendFormat(
                     headerFormat,
                     EncryptedResourceLoader.GetString(382311080),
@@ -319,9 +319,9 @@ internal sealed class CalibrationService
                         eachCamera.XY.Max,
                         eachCamera.XY.Count,
                         rejectedCount);
-                    // Despite its name, this total sums rejected (masked) counts, not
-                    // observations. It feeds the rejected column of the overall row.
-                    totalObservationsCount += rejectedCount;
+                    // This total sums rejected (masked) counts. It feeds the rejected column of
+                    // the overall row.
+                    totalRejectedCount += rejectedCount;
                 }
                 allCameras = d.AllCameras;
                 sb.AppendFormat(
@@ -331,8 +331,8 @@ internal sealed class CalibrationService
                     allCameras.XY.RMS,
                     allCameras.XY.Max,
                     allCameras.XY.Count,
-                    totalObservationsCount);
-                result = new CameraIntrinsics(allCameras.XY.Count, totalObservationsCount, allCameras.XY.Mean, allCameras.XY.Max, allCameras.XY.RMS);
+                    totalRejectedCount);
+                result = new CameraIntrinsics(allCameras.XY.Count, totalRejectedCount, allCameras.XY.Mean, allCameras.XY.Max, allCameras.XY.RMS);
             }
         }
         LogWriter.Information(sb.ToString());
