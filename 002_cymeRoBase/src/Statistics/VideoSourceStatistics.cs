@@ -214,18 +214,17 @@ namespace cymeRo.Base.Statistics
 
                 this.currentBadFramesSegment = 0;
 
-                // Despite the name, this holds frames per second; the expected interval in
-                // milliseconds is derived from it below.
-                var expectedIntervalMilliseconds = this.currentGoodFramesPerSecond;
+                // The expected interval in milliseconds is derived from this rate below.
+                var expectedFramesPerSecond = this.currentGoodFramesPerSecond;
 
                 int? frameGaps = null;
 
                 // With no known rate, the time-based gap estimate is skipped and frameGaps stays
                 // null.
-                if (expectedIntervalMilliseconds > float.Epsilon)
+                if (expectedFramesPerSecond > float.Epsilon)
                 {
                     var actualIntervalMilliseconds = timeMilliseconds - this.lastGoodFrameTimeMilliseconds;
-                    var interval = 1000 / expectedIntervalMilliseconds;
+                    var interval = 1000 / expectedFramesPerSecond;
 
                     // A gap counts only when the interval exceeds 1.6 expected intervals. At 30
                     // fps the interval is about 33.3 ms: 100 ms gives round((100-33.3)/33.3) = 2
