@@ -65,12 +65,11 @@ static class CaptureBuilder
             var background = placement.LoadBitmap( bitmapInfo, s.GetFirmwareVersion() );
             return ImageSource2.Create( s, background );
         }
-        // Rows index the first dimension and columns the second, so x is a row and y a column
-        // despite the names.
+        // Rows index the first dimension and columns the second.
         var array = new DeviceSource[ positions.GetRowCount(), positions.GetColumnCount() ];
-        for (int x = 0; x < positions.GetRowCount(); x++)
-            for (int y = 0; y < positions.GetColumnCount(); y++)
-                array[ x, y ] = FindSource( sources, positions, x, y );
+        for (int row = 0; row < positions.GetRowCount(); row++)
+            for (int column = 0; column < positions.GetColumnCount(); column++)
+                array[ row, column ] = FindSource( sources, positions, row, column );
 
         return PixelGridConverter.Create( array, placement );
     }

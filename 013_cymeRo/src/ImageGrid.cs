@@ -46,7 +46,7 @@ internal sealed class ImageGrid
     /// width, each chosen on its own. Cells with NaN are ignored for that axis. If no value is
     /// valid the result stays -1.
     /// </summary>
-    private (int depthIndexX, int depthIndexY) FindCenter()
+    private (int row, int column) FindCenter()
     {
         // For a width of 640 the target X is 320.0.
         double num = GetWidth() * 0.5;
@@ -82,8 +82,8 @@ internal sealed class ImageGrid
             }
         }
         // The first element of the tuple holds the row and the second holds the column, matching
-        // the deconstruction in the constructor despite the element names.
-        return (depthIndexX: item, depthIndexY: item2);
+        // the deconstruction in the constructor.
+        return (row: item, column: item2);
     }
 
     public string GetName()
