@@ -119,19 +119,19 @@ internal sealed class CalibrationService
         var cornerRadSq = Math.Sqrt(originalCX * originalCX + originalCY * originalCY);
         // The initial focal length comes from a full-angle setting in degrees. PI/360 halves the
         // angle and converts it to radians, so 90 gives 400 / tan(45°) = 400.
-        var focalLength = cornerRadSq / Math.Tan(this.GetSettings().GetTargetFrameRate() * Math.PI / 360);
+        var focalLength = cornerRadSq / Math.Tan(this.GetSettings().GetInitialDiagonalFieldOfView() * Math.PI / 360);
         var data = new SourceData();
         var result = new Approximation();
         data.ObservationRStdev = new Point2D(1, 1);
         data.Options.NThreads = Environment.ProcessorCount;
-        data.Options.CalibrateIntOrF = this.GetSettings().GetIncludeAudio();
-        data.Options.CalibrateIntOrPP = this.GetSettings().GetIncludeDepth();
-        data.Options.CalibrateIntOrDistortionK1 = this.GetSettings().GetIncludeColor();
-        data.Options.CalibrateIntOrDistortionK2 = this.GetSettings().GetIncludeInfrared();
-        data.Options.ExpCalibrateIntOrDistortionK3 = this.GetSettings().GetIncludeSkeleton();
-        data.Options.ExpCalibrateIntOrDistortionK4 = this.GetSettings().GetIncludeBodyIndex();
-        data.Options.CalibrateIntOrAspect = this.GetSettings().GetShowPreview();
-        data.Options.CalibrateIntOrShear = this.GetSettings().GetRecordOnStart();
+        data.Options.CalibrateIntOrF = this.GetSettings().GetCalibrateFocalLength();
+        data.Options.CalibrateIntOrPP = this.GetSettings().GetCalibratePrincipalPoint();
+        data.Options.CalibrateIntOrDistortionK1 = this.GetSettings().GetCalibrateK1();
+        data.Options.CalibrateIntOrDistortionK2 = this.GetSettings().GetCalibrateK2();
+        data.Options.ExpCalibrateIntOrDistortionK3 = this.GetSettings().GetCalibrateK3();
+        data.Options.ExpCalibrateIntOrDistortionK4 = this.GetSettings().GetCalibrateK4();
+        data.Options.CalibrateIntOrAspect = this.GetSettings().GetCalibrateAspect();
+        data.Options.CalibrateIntOrShear = this.GetSettings().GetCalibrateShear();
         // All views share intrinsic id 0. Later code reads the result with Single(), which
         // requires exactly one intrinsic block.
         var cameraIntOrId = 0U;
@@ -347,38 +347,38 @@ internal sealed class CalibrationService
     {
         var sb = new StringBuilder(EncryptedResourceLoader.GetString(382330286));
         sb.AppendLine();
-        if (this.GetSettings().GetIncludeAudio())
+        if (this.GetSettings().GetCalibrateFocalLength())
         {
             // 114.59… is 360/π, so this is the full field angle in degrees across the diagonal,
             // the inverse of the focal estimate.
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330292), result.FocalLengthPixels, 114.59155902616465 * Math.Atan2(max, result.FocalLengthPixels)));
         }
-        if (this.GetSettings().GetIncludeDepth())
+        if (this.GetSettings().GetCalibratePrincipalPoint())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330332), result.PrincipalPointX));
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330349), result.PrincipalPointY));
         }
-        if (this.GetSettings().GetIncludeColor())
+        if (this.GetSettings().GetCalibrateK1())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330366), result.DistortionK1));
         }
-        if (this.GetSettings().GetIncludeInfrared())
+        if (this.GetSettings().GetCalibrateK2())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330127), result.DistortionK2));
         }
-        if (this.GetSettings().GetIncludeSkeleton())
+        if (this.GetSettings().GetCalibrateK3())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330112), result.DistortionK3));
         }
-        if (this.GetSettings().GetIncludeBodyIndex())
+        if (this.GetSettings().GetCalibrateK4())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330129), result.DistortionK4));
         }
-        if (this.GetSettings().GetShowPreview())
+        if (this.GetSettings().GetCalibrateAspect())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330146), result.PixelAspectRatio));
         }
-        if (this.GetSettings().GetRecordOnStart())
+        if (this.GetSettings().GetCalibrateShear())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330191), result.PixelShear));
         }

@@ -1,125 +1,125 @@
 /// <summary>
-/// Plain option holder with no validation. All streams are on by default; preview and recording on
-/// start are off.
+/// Plain option holder for the camera-calibration solver, with no validation. Focal length, principal
+/// point and K1 to K4 are solved by default; aspect and shear are not.
 /// </summary>
 internal sealed class RecorderOptions
 {
-    private bool showPreview;
+    private bool calibrateAspect;
 
-    private bool recordOnStart;
+    private bool calibrateShear;
 
-    private bool includeAudio = true;
+    private bool calibrateFocalLength = true;
 
-    private bool includeDepth = true;
+    private bool calibratePrincipalPoint = true;
 
-    private bool includeColor = true;
+    private bool calibrateK1 = true;
 
-    private bool includeInfrared = true;
+    private bool calibrateK2 = true;
 
-    private bool includeSkeleton = true;
+    private bool calibrateK3 = true;
 
-    private bool includeBodyIndex = true;
+    private bool calibrateK4 = true;
 
     /// <summary>
-    /// Default targets are 75 fps, quality level 7 and a 12 s buffer.
+    /// Default targets are a 75 degree initial diagonal field of view, quality level 7 and a 12 s buffer.
     /// </summary>
-    private double targetFrameRate = 75.0;
+    private double initialDiagonalFieldOfView = 75.0;
 
     private int qualityLevel = 7;
 
     private int bufferSeconds = 12;
 
-    public bool GetIncludeAudio()
+    public bool GetCalibrateFocalLength()
     {
-        return this.includeAudio;
+        return this.calibrateFocalLength;
     }
 
-    public void SetIncludeAudio(bool value)
+    public void SetCalibrateFocalLength(bool value)
     {
-        this.includeAudio = value;
+        this.calibrateFocalLength = value;
     }
 
-    public bool GetIncludeDepth()
+    public bool GetCalibratePrincipalPoint()
     {
-        return this.includeDepth;
+        return this.calibratePrincipalPoint;
     }
 
-    public void SetIncludeDepth(bool value)
+    public void SetCalibratePrincipalPoint(bool value)
     {
-        this.includeDepth = value;
+        this.calibratePrincipalPoint = value;
     }
 
-    public bool GetIncludeColor()
+    public bool GetCalibrateK1()
     {
-        return this.includeColor;
+        return this.calibrateK1;
     }
 
-    public void SetIncludeColor(bool value)
+    public void SetCalibrateK1(bool value)
     {
-        this.includeColor = value;
+        this.calibrateK1 = value;
     }
 
-    public bool GetIncludeInfrared()
+    public bool GetCalibrateK2()
     {
-        return this.includeInfrared;
+        return this.calibrateK2;
     }
 
-    public void SetIncludeInfrared(bool value)
+    public void SetCalibrateK2(bool value)
     {
-        this.includeInfrared = value;
+        this.calibrateK2 = value;
     }
 
-    public bool GetIncludeSkeleton()
+    public bool GetCalibrateK3()
     {
-        return this.includeSkeleton;
+        return this.calibrateK3;
     }
 
-    public void SetIncludeSkeleton(bool value)
+    public void SetCalibrateK3(bool value)
     {
-        this.includeSkeleton = value;
+        this.calibrateK3 = value;
     }
 
-    public bool GetIncludeBodyIndex()
+    public bool GetCalibrateK4()
     {
-        return this.includeBodyIndex;
+        return this.calibrateK4;
     }
 
-    public void SetIncludeBodyIndex(bool value)
+    public void SetCalibrateK4(bool value)
     {
-        this.includeBodyIndex = value;
+        this.calibrateK4 = value;
     }
 
-    public bool GetShowPreview()
+    public bool GetCalibrateAspect()
     {
-        return this.showPreview;
+        return this.calibrateAspect;
     }
 
-    public void SetShowPreview(bool value)
+    public void SetCalibrateAspect(bool value)
     {
-        this.showPreview = value;
+        this.calibrateAspect = value;
     }
 
-    public bool GetRecordOnStart()
+    public bool GetCalibrateShear()
     {
-        return this.recordOnStart;
+        return this.calibrateShear;
     }
 
-    public void SetRecordOnStart(bool value)
+    public void SetCalibrateShear(bool value)
     {
-        this.recordOnStart = value;
+        this.calibrateShear = value;
     }
 
-    public double GetTargetFrameRate()
+    public double GetInitialDiagonalFieldOfView()
     {
-        return this.targetFrameRate;
+        return this.initialDiagonalFieldOfView;
     }
 
     /// <summary>
     /// Any value is stored as given, including zero or negative.
     /// </summary>
-    public void SetTargetFrameRate(double value)
+    public void SetInitialDiagonalFieldOfView(double value)
     {
-        this.targetFrameRate = value;
+        this.initialDiagonalFieldOfView = value;
     }
 
     public int GetQualityLevel()

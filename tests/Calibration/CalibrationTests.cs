@@ -54,13 +54,13 @@ namespace cymeRo.Tests.Calibration
         {
             // As CalibrationRunnerViewModel.RunCalibrationAsync sets them for one coefficient, no aspect, no shear.
             var options = new RecorderOptions();
-            options.SetIncludeColor(true);
-            options.SetIncludeInfrared(false);
-            options.SetIncludeSkeleton(false);
-            options.SetIncludeBodyIndex(false);
-            options.SetTargetFrameRate(75);
-            options.SetShowPreview(false);
-            options.SetRecordOnStart(false);
+            options.SetCalibrateK1(true);
+            options.SetCalibrateK2(false);
+            options.SetCalibrateK3(false);
+            options.SetCalibrateK4(false);
+            options.SetInitialDiagonalFieldOfView(75);
+            options.SetCalibrateAspect(false);
+            options.SetCalibrateShear(false);
             return new CalibrationService(options);
         }
 

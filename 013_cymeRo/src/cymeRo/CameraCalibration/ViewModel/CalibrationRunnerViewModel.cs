@@ -128,13 +128,13 @@ namespace cymeRo.CameraCalibration.ViewModel
             using (ServiceLocator.GetRequiredService<IDialogService>().BeginBusy())
             {
                 var options = new RecorderOptions();
-                options.SetIncludeColor(this.NumberOfCoefficients >= 1);
-                options.SetIncludeInfrared(this.NumberOfCoefficients >= 2);
-                options.SetIncludeSkeleton(this.NumberOfCoefficients >= 3);
-                options.SetIncludeBodyIndex(this.NumberOfCoefficients >= 4);
-                options.SetTargetFrameRate(this.InitialDiagonalFov);
-                options.SetShowPreview(this.DeterminePixelAspectRatio);
-                options.SetRecordOnStart(this.DeterminePixelShear);
+                options.SetCalibrateK1(this.NumberOfCoefficients >= 1);
+                options.SetCalibrateK2(this.NumberOfCoefficients >= 2);
+                options.SetCalibrateK3(this.NumberOfCoefficients >= 3);
+                options.SetCalibrateK4(this.NumberOfCoefficients >= 4);
+                options.SetInitialDiagonalFieldOfView(this.InitialDiagonalFov);
+                options.SetCalibrateAspect(this.DeterminePixelAspectRatio);
+                options.SetCalibrateShear(this.DeterminePixelShear);
                 // Built on the UI thread before Task.Run, so the solver never reads the collection
                 // or the bitmaps from the worker thread.
                 var calibrationFrames = this.frames.Select(f => new ImageGrid(
