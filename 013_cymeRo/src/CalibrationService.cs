@@ -302,7 +302,7 @@ internal sealed class CalibrationService
                         var v = views[perCamera.Key];
                         cameraName = v.GetName();
                         rejectedCount = v.CountMasked();
-                        v.SetObserver(new CameraIntrinsics(eachCamera.XY.Count, rejectedCount,
+                        v.SetErrorStatistics(new CameraIntrinsics(eachCamera.XY.Count, rejectedCount,
                             eachCamera.XY.Mean, eachCamera.XY.Max, eachCamera.XY.RMS));
                     }
                     else

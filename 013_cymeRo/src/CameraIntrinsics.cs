@@ -1,46 +1,46 @@
 internal sealed class CameraIntrinsics
 {
-	private readonly int width;
+	private readonly int observationCount;
 
-	private readonly int height;
+	private readonly int rejectedCount;
 
-	private readonly double focalX;
+	private readonly double meanError;
 
-	private readonly double focalY;
+	private readonly double maxError;
 
-	private readonly double skew;
+	private readonly double rmsError;
 
-	public CameraIntrinsics(int width, int height, double focalX, double focalY, double skew)
+	public CameraIntrinsics(int observationCount, int rejectedCount, double meanError, double maxError, double rmsError)
 	{
-		this.width = width;
-		this.height = height;
-		this.focalX = focalX;
-		this.focalY = focalY;
-		this.skew = skew;
+		this.observationCount = observationCount;
+		this.rejectedCount = rejectedCount;
+		this.meanError = meanError;
+		this.maxError = maxError;
+		this.rmsError = rmsError;
 	}
 
-	public int GetWidth()
+	public int GetObservationCount()
 	{
-		return this.width;
+		return this.observationCount;
 	}
 
-	public int GetHeight()
+	public int GetRejectedCount()
 	{
-		return this.height;
+		return this.rejectedCount;
 	}
 
-	public double GetFocalX()
+	public double GetMeanError()
 	{
-		return this.focalX;
+		return this.meanError;
 	}
 
-	public double GetFocalY()
+	public double GetMaxError()
 	{
-		return this.focalY;
+		return this.maxError;
 	}
 
-	public double GetSkew()
+	public double GetRmsError()
 	{
-		return this.skew;
+		return this.rmsError;
 	}
 }

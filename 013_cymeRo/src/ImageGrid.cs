@@ -14,7 +14,7 @@ internal sealed class ImageGrid
     private readonly Vector2d[,] points;
     private readonly bool[,] validMask;
     private readonly Vector2d[,] transformedPoints;
-    private CameraIntrinsics? observer;
+    private CameraIntrinsics? errorStatistics;
     private readonly int rowCount;
     private readonly int columnCount;
     private readonly int centerRow;
@@ -116,14 +116,14 @@ internal sealed class ImageGrid
         return transformedPoints;
     }
 
-    public CameraIntrinsics? GetObserver()
+    public CameraIntrinsics? GetErrorStatistics()
     {
-        return observer;
+        return errorStatistics;
     }
 
-    public void SetObserver(CameraIntrinsics? value)
+    public void SetErrorStatistics(CameraIntrinsics? value)
     {
-        observer = value;
+        errorStatistics = value;
     }
 
     public int GetRowCount()

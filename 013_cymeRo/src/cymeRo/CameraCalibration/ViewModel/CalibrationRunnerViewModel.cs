@@ -151,7 +151,7 @@ namespace cymeRo.CameraCalibration.ViewModel
                 if (result != null)
                 {
                     this.Statistics = new CalibrationStatisticsViewModel(
-                        statistics, calibrationFrames.ToDictionary(f => f.GetName(), f => f.GetObserver()));
+                        statistics, calibrationFrames.ToDictionary(f => f.GetName(), f => f.GetErrorStatistics()));
                 }
                 else
                 {

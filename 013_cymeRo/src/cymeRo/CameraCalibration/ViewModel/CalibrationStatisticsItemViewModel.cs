@@ -18,8 +18,8 @@ namespace cymeRo.CameraCalibration.ViewModel
         {
             this.name = name;
             // Rounded to two decimals for display only. GetQuality compares the unrounded value.
-            this.mean = stat.GetFocalX().ToString("0.00");
-            this.frames = stat.GetHeight().ToString();
+            this.mean = stat.GetMeanError().ToString("0.00");
+            this.frames = stat.GetRejectedCount().ToString();
             this.quality = GetQuality(stat);
         }
 
@@ -38,11 +38,11 @@ namespace cymeRo.CameraCalibration.ViewModel
 
         private static QualityGrade GetQuality(CameraIntrinsics stat)
         {
-            int scoreByMean = stat.GetFocalX() <= 0.5 ? 300 : stat.GetFocalX() <= 1.5 ? 200 : 100;
+            int scoreByMean = stat.GetMeanError() <= 0.5 ? 300 : stat.GetMeanError() <= 1.5 ? 200 : 100;
             // Cast to double so the share is not truncated to zero. For example, 7 of 100 gives
             // 0.07, which scores 300. A zero denominator yields Infinity or NaN, and both fall
             // through to 100.
-            double failureRate = (double)stat.GetHeight() / stat.GetWidth();
+            double failureRate = (double)stat.GetRejectedCount() / stat.GetObservationCount();
             int scoreByFailureRate =
                 failureRate <= 0.07 ? 300 :
                 failureRate <= 0.14 ? 200 :
