@@ -43,12 +43,12 @@ internal static class BinarySerialization
     /// </summary>
     public static void WriteSensorCalibration(this BinaryWriter writer, ChannelSettings message)
     {
-        writer.Write(message.GetImageWidth());
-        writer.Write(message.GetImageHeight());
+        writer.Write(message.GetSensorCount());
+        writer.Write(message.GetFramesPerPacket());
         writer.Write(message.HasColor);
         writer.Write(message.FramesPerSecond);
-        writer.Write(message.GetPixelFormat());
-        writer.Write(message.GetRotation());
+        writer.Write(message.GetMaxDepthPoints());
+        writer.Write(message.GetMaxSkeletonSize());
         writer.Write(message.GetSubchannels() ?? new CaptureConfiguration[0]);
         writer.Write(message.GetOverlays() ?? new CalibrationState[0]);
         writer.Write(message.GetEndpoint()?.Address?.ToString() ?? string.Empty);
@@ -56,44 +56,44 @@ internal static class BinarySerialization
     }
 
     /// <summary>
-    /// The image width is also the number of subchannels and overlays, so it must be positive
+    /// The sensor count is also the number of subchannels and overlays, so it must be positive
     /// before those arrays are allocated from it.
     /// </summary>
     public static void ReadSensorCalibration(this BinaryReader reader, ChannelSettings message)
     {
-        message.SetImageWidth(reader.ReadInt32());
-        if (message.GetImageWidth() <= default(int))
+        message.SetSensorCount(reader.ReadInt32());
+        if (message.GetSensorCount() <= default(int))
         {
             throw new IncompatibleMessageException();
         }
-        message.SetImageHeight(reader.ReadInt32());
-        if (message.GetImageHeight() < default(int))
+        message.SetFramesPerPacket(reader.ReadInt32());
+        if (message.GetFramesPerPacket() < default(int))
         {
             throw new IncompatibleMessageException();
         }
         message.HasColor = reader.ReadBoolean();
         message.FramesPerSecond = reader.ReadDouble();
-        message.SetPixelFormat(reader.ReadInt32());
-        if (message.GetPixelFormat() < default(int))
+        message.SetMaxDepthPoints(reader.ReadInt32());
+        if (message.GetMaxDepthPoints() < default(int))
         {
             throw new IncompatibleMessageException();
         }
-        message.SetRotation(reader.ReadInt32());
-        if (message.GetRotation() < default(int))
+        message.SetMaxSkeletonSize(reader.ReadInt32());
+        if (message.GetMaxSkeletonSize() < default(int))
         {
             throw new IncompatibleMessageException();
         }
-        // On a seekable stream, a width larger than the remaining byte count fails here before the
+        // On a seekable stream, a count larger than the remaining byte count fails here before the
         // array is allocated; this holds because each element takes at least one byte.
-        EnsureAvailable(reader, message.GetImageWidth());
-        message.SetSubchannels(new CaptureConfiguration[message.GetImageWidth()]);
+        EnsureAvailable(reader, message.GetSensorCount());
+        message.SetSubchannels(new CaptureConfiguration[message.GetSensorCount()]);
         reader.Read(message.GetSubchannels());
         // Overlays are kept only when HasColor is set; otherwise the written overlays are read and
         // discarded.
         if (message.HasColor)
         {
-            EnsureAvailable(reader, message.GetImageWidth());
-            message.SetOverlays(new CalibrationState[message.GetImageWidth()]);
+            EnsureAvailable(reader, message.GetSensorCount());
+            message.SetOverlays(new CalibrationState[message.GetSensorCount()]);
             reader.Read(message.GetOverlays());
         }
         else

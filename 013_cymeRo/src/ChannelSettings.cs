@@ -1,26 +1,26 @@
 internal sealed class ChannelSettings
 {
-	public int GetImageWidth()
+	public int GetSensorCount()
 	{
-		return imageWidth;
+		return sensorCount;
 	}
 
 
-	public void SetImageWidth(int value)
+	public void SetSensorCount(int value)
 	{
-		imageWidth = value;
+		sensorCount = value;
 	}
 
 
-	public int GetImageHeight()
+	public int GetFramesPerPacket()
 	{
-		return imageHeight;
+		return framesPerPacket;
 	}
 
 
-	public void SetImageHeight(int value)
+	public void SetFramesPerPacket(int value)
 	{
-		imageHeight = value;
+		framesPerPacket = value;
 	}
 
 
@@ -50,27 +50,27 @@ internal sealed class ChannelSettings
 	}
 
 
-	public int GetPixelFormat()
+	public int GetMaxDepthPoints()
 	{
-		return pixelFormat;
+		return maxDepthPoints;
 	}
 
 
-	public void SetPixelFormat(int value)
+	public void SetMaxDepthPoints(int value)
 	{
-		pixelFormat = value;
+		maxDepthPoints = value;
 	}
 
 
-	public int GetRotation()
+	public int GetMaxSkeletonSize()
 	{
-		return rotation;
+		return maxSkeletonSize;
 	}
 
 
-	public void SetRotation(int value)
+	public void SetMaxSkeletonSize(int value)
 	{
-		rotation = value;
+		maxSkeletonSize = value;
 	}
 
 
@@ -117,12 +117,12 @@ internal sealed class ChannelSettings
 	public ChannelSettings Clone()
 	{
 		ChannelSettings clone = new ChannelSettings();
-		clone.SetImageWidth(GetImageWidth());
-		clone.SetImageHeight(GetImageHeight());
+		clone.SetSensorCount(GetSensorCount());
+		clone.SetFramesPerPacket(GetFramesPerPacket());
 		clone.HasColor = HasColor;
 		clone.FramesPerSecond = FramesPerSecond;
-		clone.SetPixelFormat(GetPixelFormat());
-		clone.SetRotation(GetRotation());
+		clone.SetMaxDepthPoints(GetMaxDepthPoints());
+		clone.SetMaxSkeletonSize(GetMaxSkeletonSize());
 		clone.SetEndpoint(GetEndpoint());
 		CaptureConfiguration[] array = GetSubchannels();
 		// A null subchannel array stays null in the clone; a non-null array must hold no null
@@ -151,10 +151,10 @@ internal sealed class ChannelSettings
 	}
 
 
-	private int imageWidth;
+	private int sensorCount;
 
 
-	private int imageHeight;
+	private int framesPerPacket;
 
 
 	private bool hasColor;
@@ -163,10 +163,10 @@ internal sealed class ChannelSettings
 	private double framesPerSecond;
 
 
-	private int pixelFormat;
+	private int maxDepthPoints;
 
 
-	private int rotation;
+	private int maxSkeletonSize;
 
 
 	private CaptureConfiguration[] subchannels;

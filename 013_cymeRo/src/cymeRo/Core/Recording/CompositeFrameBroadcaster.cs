@@ -39,7 +39,7 @@ namespace cymeRo.Core.Recording
 
             private static CompositeFrame ConvertFromLayout(ChannelSettings layout)
             {
-                return new CompositeFrame(layout.GetImageWidth(), layout.GetPixelFormat(), layout.GetRotation());
+                return new CompositeFrame(layout.GetSensorCount(), layout.GetMaxDepthPoints(), layout.GetMaxSkeletonSize());
             }
 
             private static ChannelSettings CreateBroadcastLayout(CompoundVideoMode compoundVideoMode, IEnumerable<IVideoSource> srcs,
@@ -80,16 +80,14 @@ namespace cymeRo.Core.Recording
                 }
 
                 var layout = new ChannelSettings();
-                // Image width holds the sensor count and image height holds frames per packet, so
-                // three sensors with four frames per packet give a 3 by 4 layout.
-                layout.SetImageWidth(numOfSensors);
-                layout.SetImageHeight(framesPerBroadcastPacket);
+                layout.SetSensorCount(numOfSensors);
+                layout.SetFramesPerPacket(framesPerBroadcastPacket);
                 layout.HasColor = hasColor;
                 layout.FramesPerSecond = fps;
-                // Pixel format holds the sink height and rotation holds the summed skeleton byte
-                // size; ConvertFromLayout reads those same fields back.
-                layout.SetPixelFormat(bufferSink.GetHeight());
-                layout.SetRotation(skeletonDataSizeInBytes);
+                // The sink height gives the maximum depth points and the summed skeleton byte size
+                // the maximum skeleton size; ConvertFromLayout reads those same fields back.
+                layout.SetMaxDepthPoints(bufferSink.GetHeight());
+                layout.SetMaxSkeletonSize(skeletonDataSizeInBytes);
                 layout.SetSubchannels(bdls);
                 layout.SetOverlays(bcls);
                 layout.SetEndpoint(ipEndPoint);
