@@ -5,31 +5,31 @@ using System.Text;
 using cytaRia;
 
 /// <summary>
-/// Holds two flags written as raw booleans plus a name and a format version written through the
-/// shared tagged serializer.
+/// Holds two flags written as raw booleans plus the calibration information and a buffer size
+/// written through the shared tagged serializer.
 /// </summary>
 internal sealed class CalibrationProfile : ICalibratable {
     private bool isValid;
     private bool isCalibrated;
-    private int formatVersion;
-    private string profileName;
+    private int bufferSize;
+    private string calibrationInformation;
     private static readonly PayloadSerializer<CalibrationProfile> serializer;
 
     public CalibrationProfile() {
-        SetFormatVersion(FrameWriter.HeaderLength);
+        SetBufferSize(FrameWriter.HeaderLength);
     }
 
     /// <summary>
-    /// Tag 1 carries the name as UTF-8 and tag 2 the version as a four-byte int; the tags are the
-    /// on-disk identity, so renumbering breaks older payloads.
+    /// Tag 1 carries the calibration information as UTF-8 and tag 2 the buffer size as a four-byte
+    /// int; the tags are the on-disk identity, so renumbering breaks older payloads.
     /// </summary>
     static CalibrationProfile() {
         serializer = new PayloadSerializer<CalibrationProfile>();
 
-        // A null name is written as an empty string, so after a round trip it reads back as empty
+        // A null text is written as an empty string, so after a round trip it reads back as empty
         // rather than null.
-        serializer.Register(1, (obj) => Encoding.UTF8.GetBytes(obj.GetCalibrationDate() ?? string.Empty), (obj, val) => obj.SetProfileName(Encoding.UTF8.GetString(val)));
-        serializer.Register(2, (obj) => BitConverter.GetBytes(obj.GetCalibrationVersion()), (obj, val) => obj.SetFormatVersion(BitConverter.ToInt32(val, 0)));
+        serializer.Register(1, (obj) => Encoding.UTF8.GetBytes(obj.GetCalibrationInformation() ?? string.Empty), (obj, val) => obj.SetCalibrationInformation(Encoding.UTF8.GetString(val)));
+        serializer.Register(2, (obj) => BitConverter.GetBytes(obj.GetBufferSize()), (obj, val) => obj.SetBufferSize(BitConverter.ToInt32(val, 0)));
     }
 
     [SpecialName]
@@ -56,25 +56,25 @@ internal sealed class CalibrationProfile : ICalibratable {
     }
 
     [SpecialName]
-    public int GetCalibrationVersion()
+    public int GetBufferSize()
     {
-        return this.formatVersion;
+        return this.bufferSize;
     }
 
-    public void SetFormatVersion(int value)
+    public void SetBufferSize(int value)
     {
-        this.formatVersion = value;
+        this.bufferSize = value;
     }
 
     [SpecialName]
-    public string GetCalibrationDate()
+    public string GetCalibrationInformation()
     {
-        return this.profileName;
+        return this.calibrationInformation;
     }
 
-    public void SetProfileName(string value)
+    public void SetCalibrationInformation(string value)
     {
-        this.profileName = value;
+        this.calibrationInformation = value;
     }
 
     internal byte[] Serialize()

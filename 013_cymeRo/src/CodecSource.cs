@@ -18,8 +18,8 @@ sealed class CodecSource : ICodec
 
     public int Decode(byte[] _buf, int _offset, int _len, byte[] _dst)
     {
-        // A block longer than the value from GetCalibrationVersion is treated as corrupt.
-        if (_len > _src.GetCalibrationVersion())
+        // A block longer than the value from GetBufferSize is treated as corrupt.
+        if (_len > _src.GetBufferSize())
             throw new InvalidFrameException();
         Buffer.BlockCopy(_buf, _offset, _dst, 0, _len);
         return _len;

@@ -30,7 +30,7 @@ internal sealed class DeviceInfo3 : IDeviceInfo2
 		m_deviceProperties = deviceProperties;
 		m_name = name;
 		m_reader = reader;
-		m_array = new byte[reader.GetSource().GetCalibrationVersion()];
+		m_array = new byte[reader.GetSource().GetBufferSize()];
 	}
 
 	/// <summary>

@@ -107,8 +107,8 @@ internal interface ICalibratable
 {
     bool IsReady();
     bool IsCalibrated { get; }
-    int GetCalibrationVersion();
-    string GetCalibrationDate();
+    int GetBufferSize();
+    string GetCalibrationInformation();
 }
 
 internal interface IDeviceInfo

@@ -41,7 +41,7 @@ internal sealed class CompoundVideoBuffers2 : IRefreshable2
     /// buffer and the skeleton model's largest frame.
     /// </summary>
     public CompoundVideoBuffers2(CompoundVideoMode mode, GyroQuaternionCodec[] gyroCodecs, UncompressedSoundCodec soundCodec, SkeletonCodec[] skeletonCodecs)
-        : this(mode, gyroCodecs.Select(c => c.GetSource().GetCalibrationVersion()), soundCodec?.GetAudioStream().GetMaxHeight() ?? 0,
+        : this(mode, gyroCodecs.Select(c => c.GetSource().GetBufferSize()), soundCodec?.GetAudioStream().GetMaxHeight() ?? 0,
             skeletonCodecs?.Select(c => zalleLixSkeletonModels.SkeletonBinaryWriter.GetMaxDataSizeInBytes(c.GetSource().GetSkeletonModel())))
     {
     }

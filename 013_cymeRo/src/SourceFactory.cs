@@ -41,7 +41,7 @@ internal sealed class SourceFactory
 		throw new NotSupportedException($"Compression method '{compressionMethod}' not supported!");
 	}
 
-	public GyroQuaternionCodec CreateGyroSource(cymeRo.Base.GyroSource.IGyroSource source, int offsetPeriod)
+	public GyroQuaternionCodec CreateGyroSource(cymeRo.Base.GyroSource.IGyroSource source, int bufferSize)
 	{
 		SourceDeviceAdapter deviceModelProvider = new SourceDeviceAdapter(source);
 		CalibrationProfile info = new CalibrationProfile
@@ -49,9 +49,8 @@ internal sealed class SourceFactory
 			IsCalibrated = source.IsCalibrated
 		};
 		info.SetValid(source.HasMagnetometer);
-		info.SetProfileName(source.CalibrationInformation);
-		// The offset period is stored through the format version setter.
-		info.SetFormatVersion(offsetPeriod);
+		info.SetCalibrationInformation(source.CalibrationInformation);
+		info.SetBufferSize(bufferSize);
 		return new GyroQuaternionCodec(info, deviceModelProvider);
 	}
 

@@ -91,7 +91,7 @@ namespace cymeRo.Tests.Format
             sound.SetWidth(2);
             sound.SetHeight(48000);
             var gyro = new CalibrationProfile();
-            gyro.SetFormatVersion(FrameWriter.ComputeBufferSize(12, 2));
+            gyro.SetBufferSize(FrameWriter.ComputeBufferSize(12, 2));
             return new ISensorDevice[]
             {
                 new BackgroundFrameEncoder(true, depth),
