@@ -12,7 +12,7 @@ internal sealed class CaptureMetadata
 {
     private CaptureOptions rotator;
     private double framesPerSecond;
-    private string userName;
+    private string recordingId;
     private byte[] depthOptions;
     public readonly List<double?> Samples = new List<double?>();
     public readonly List<ConfigBlock> Segments = new List<ConfigBlock>();
@@ -39,7 +39,7 @@ internal sealed class CaptureMetadata
             }
             if (userId != null)
             {
-                this.SetUserId(userId);
+                this.SetRecordingId(userId);
             }
         }
     }
@@ -49,9 +49,8 @@ internal sealed class CaptureMetadata
     /// </summary>
     public CaptureMetadata(IRecordingInfo other)
     {
-        // Copies the identifier through GetFileName, which returns the same field this setter
-        // writes.
-        this.SetUserId(other.GetFileName());
+        // Copies the identifier.
+        this.SetRecordingId(other.GetRecordingId());
         if (other.GetRawData() != null)
         {
             // The raw payload is copied into a new array, so later changes to the source's array
@@ -95,20 +94,20 @@ internal sealed class CaptureMetadata
         set { this.framesPerSecond = value; }
     }
 
-    public string GetFileName()
+    public string GetRecordingId()
     {
-        return this.userName;
+        return this.recordingId;
     }
 
-    public void SetUserId(string value)
+    public void SetRecordingId(string value)
     {
-        this.userName = value;
+        this.recordingId = value;
     }
 
-    public static bool StartsWithPrefix(string metainfoUserName)
+    public static bool StartsWithPrefix(string recordingId)
     {
         // A null name never matches; the comparison ignores case and culture.
-        return metainfoUserName != null && metainfoUserName.StartsWith(MachinePrefix, StringComparison.InvariantCultureIgnoreCase);
+        return recordingId != null && recordingId.StartsWith(MachinePrefix, StringComparison.InvariantCultureIgnoreCase);
     }
 
     /// <summary>
@@ -149,7 +148,7 @@ internal sealed class CaptureMetadata
         SerializableListExtensions.WriteAll<ConfigBlock>(this.Segments, writer);
         // The identifier is written after the lists; reading must follow exactly the same field
         // order.
-        writer.Write(this.GetFileName());
+        writer.Write(this.GetRecordingId());
         // Trailing marker that LoadState checks last to detect a truncated or misaligned record.
         writer.Write((ushort)15944);
     }
@@ -170,7 +169,7 @@ internal sealed class CaptureMetadata
         // present are not cleared here.
         BinaryGuard.ReadNullableDoubles((IList<double?>)this.Samples, reader);
         SerializableListExtensions.ReadAll<ConfigBlock>(this.Segments, reader);
-        this.SetUserId(reader.ReadString());
+        this.SetRecordingId(reader.ReadString());
         BinaryGuard.ExpectUInt16(reader, (ushort)15944);
     }
 

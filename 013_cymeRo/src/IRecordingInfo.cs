@@ -4,7 +4,7 @@ internal interface IRecordingInfo : IRawDataProvider
 {
     CaptureOptions GetSettings();
     double FramesPerSecond { get; }
-    string GetFileName();
+    string GetRecordingId();
     /// <summary>
     /// Frame times may be null for frames with no time.
     /// </summary>

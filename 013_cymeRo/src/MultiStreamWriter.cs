@@ -52,7 +52,7 @@ internal sealed class MultiStreamWriter : IDisposable
     }
 
     /// <summary>
-    /// Prefers the video source when it carries sound or its file name has the metadata prefix,
+    /// Prefers the video source when it carries sound or its recording id has the metadata prefix,
     /// then any source with a sound track, then the video source, and finally source 0.
     /// </summary>
     private static int GetBaseSourceIndex(IReadOnlyList<IFrameSource> sources)
@@ -63,7 +63,7 @@ internal sealed class MultiStreamWriter : IDisposable
         if (videoSource != null)
         {
             if (videoSource.GetSecond().GetFrameEntries().Any(a => a.GetFrameInfo() == SensorType.Sound) ||
-                CaptureMetadata.StartsWithPrefix(videoSource.GetSecond().GetFileName()))
+                CaptureMetadata.StartsWithPrefix(videoSource.GetSecond().GetRecordingId()))
                 return videoSource.GetFirst();
         }
         var soundSource = sources
@@ -141,7 +141,7 @@ internal sealed class MultiStreamWriter : IDisposable
             m_sources.Count(a => a.GetRecordingInfo().GetSettings() == CaptureOptions.DistributedMasterReference) == 1 &&
             m_sources.Count(a => a.GetRecordingInfo().GetSettings() == CaptureOptions.DistributedRelativeOnChild) == m_sources.Length - 1)
         {
-            return m_sources.Select(a => a.GetRecordingInfo().GetFileName()).Distinct().Count() == 1;
+            return m_sources.Select(a => a.GetRecordingInfo().GetRecordingId()).Distinct().Count() == 1;
         }
         return false;
     }

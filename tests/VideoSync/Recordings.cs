@@ -68,7 +68,7 @@ namespace cymeRo.Tests.VideoSync
             header.FramesPerSecond = Fps;
             header.SetFormat(kind);
             if (take != null)
-                header.SetUserId(take);
+                header.SetRecordingId(take);
             foreach (var track in tracks)
             {
                 var block = new ConfigBlock();

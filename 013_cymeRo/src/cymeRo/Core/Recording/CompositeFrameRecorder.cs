@@ -246,7 +246,7 @@ namespace cymeRo.Core.Recording
                 header.FramesPerSecond = fps;
                 header.Segments.Add(CreateHeader(_primaryChannel));
                 if (!string.IsNullOrEmpty(audioFileExtension))
-                    header.SetUserId(audioFileExtension);
+                    header.SetRecordingId(audioFileExtension);
                 if (HasSecondaryChannel)
                     header.Segments.Add(CreateHeader(_secondaryChannel));
                 if (CollectionHelpers.ArrayHasItems(_gyrgocope))
