@@ -64,7 +64,7 @@ internal sealed class BayerJpegEncoder : IDeviceSession, ISensorDevice
         {
             settings.Background = new PixelBufferPair(LimitedImage(settings.Background.primary), LimitedImage(settings.Background.secondary));
             DeviceInfo4 info = new DeviceInfo4(deviceInfo);
-            info.SetVersion((short)codecId);
+            info.SetSensorCode((short)codecId);
             info.SetPayload(settings.GetData());
             return info;
         }

@@ -44,7 +44,7 @@ internal sealed class CodecEncoder : IDeviceSession, ISensorDevice
 		DeviceInfo4 info = new DeviceInfo4(this.deviceInfo);
 		// The codec type id is stored in the version field, so the enum values must fit in a
 		// short.
-		info.SetVersion((short)this.codecType);
+		info.SetSensorCode((short)this.codecType);
 		info.SetPayload(this.source.GetData());
 		return info;
 	}

@@ -9,7 +9,7 @@ using cytaRia;
 /// </summary>
 internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataProvider, IDeviceInfo
 {
-    private short preset;
+    private short sensorCode;
     private string deviceModel;
     private string deviceUniqueId;
     private byte[] firmwareImage;
@@ -41,15 +41,15 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
             deviceIdentification.GetRawData().CopyTo(this.GetRawData(), 0);
         }
         this.DeviceModel = deviceIdentification.DeviceModel;
-        this.SetVersion(deviceIdentification.GetSensorCode());
+        this.SetSensorCode(deviceIdentification.GetSensorCode());
         this.SetLabel(deviceIdentification.GetDeviceName());
         foreach (KeyValuePair<string, string> prop in deviceIdentification.DeviceProperties)
             this.Properties.Add(prop);
     }
 
-    public short GetSensorCode() => this.preset;
+    public short GetSensorCode() => this.sensorCode;
 
-    public void SetVersion(short value) => this.preset = value;
+    public void SetSensorCode(short value) => this.sensorCode = value;
 
     public string DeviceModel
     {
@@ -91,7 +91,7 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
         // Throws-on-mismatch checks for the markers guard against reading a stream from another
         // layout.
         BinaryGuard.ExpectUInt16(reader, (ushort)18748);
-        SetVersion(reader.ReadInt16());
+        SetSensorCode(reader.ReadInt16());
         DeviceModel = reader.ReadString();
         SetLabel(reader.ReadString());
         // Properties are read into the existing list, so any entries already present stay

@@ -30,7 +30,7 @@ internal sealed class GyroQuaternionCodec : ISensorDevice
     public DeviceInfo4 GetDeviceInfo()
     {
         var result = new DeviceInfo4(_deviceInfo);
-        result.SetVersion((short)_sourceCodec);
+        result.SetSensorCode((short)_sourceCodec);
         result.SetPayload(_profile.Serialize());
         return result;
     }

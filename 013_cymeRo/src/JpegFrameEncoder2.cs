@@ -103,7 +103,7 @@ internal sealed class JpegFrameEncoder2 : IDeviceSession, ISensorDevice
 		{
 			_source.Background = new PixelBufferPair(CutoffArray(_source.Background.primary), CutoffArray(_source.Background.secondary));
 			DeviceInfo4 deviceInfo = new DeviceInfo4(currentCutoffRectangleProvider);
-			deviceInfo.SetVersion((short)_codecId);
+			deviceInfo.SetSensorCode((short)_codecId);
 			deviceInfo.SetPayload(_source.GetData());
 			result = deviceInfo;
 		}

@@ -112,7 +112,7 @@ internal sealed class BackgroundFrameEncoder : IDeviceSession, ISensorDevice
 		{
 			this.m_calibration.Background = new PixelBufferPair(DecompressKeepLive(background.primary), DecompressKeepLive(background.secondary));
 			var result = new DeviceInfo4(device);
-			result.SetVersion((short)this.m_cid);
+			result.SetSensorCode((short)this.m_cid);
 			result.SetPayload(this.m_calibration.GetData());
 			return result;
 		}

@@ -43,7 +43,7 @@ internal sealed class SkeletonCodec : ISensorDevice
         // The codec type id is carried in the version field, and the serialized skeleton config is
         // the payload.
         var info = new DeviceInfo4(_deviceInfo);
-        info.SetVersion((short) _codecType);
+        info.SetSensorCode((short) _codecType);
         info.SetPayload(_source.ToBytes());
         return info;
     }

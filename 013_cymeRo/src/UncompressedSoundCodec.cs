@@ -30,7 +30,7 @@ internal sealed class UncompressedSoundCodec : ISensorDevice
     public DeviceInfo4 GetDeviceInfo()
     {
         DeviceInfo4 val = new DeviceInfo4(deviceInfo);
-        val.SetVersion((short)codecType);
+        val.SetSensorCode((short)codecType);
         val.SetPayload(dimensions.Serialize());
         return val;
     }

@@ -52,7 +52,7 @@ internal sealed class VideoEncoder : IDeviceSession, ISensorDevice
   {
     DeviceInfo4 info = new DeviceInfo4( this.deviceInfo );
     // The codec id is stored as the version so a reader can choose the decoder.
-    info.SetVersion( (short) this.codecType );
+    info.SetSensorCode( (short) this.codecType );
     info.SetPayload( this.frameInfo.GetData() );
     return info;
   }

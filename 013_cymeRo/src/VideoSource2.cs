@@ -48,7 +48,7 @@ internal sealed class VideoSource2 : IDeviceSession, ISensorDevice
 	public DeviceInfo4 GetDeviceInfo()
 	{
 		var info = new DeviceInfo4(_deviceInfo);
-		info.SetVersion((short)_codec);
+		info.SetSensorCode((short)_codec);
 		info.SetPayload(_calibration.GetData());
 		return info;
 	}
