@@ -104,10 +104,10 @@ sealed class RecordingSession2 : IRecordingSession, IErrorReporting
         // While recording, byte counts come from the recorder instead of the broadcaster.
         if (isRecording)
         {
-            return m_recorder.GetFrameRate();
+            return m_recorder.GetByteRate();
         }
 
-        return m_broadcaster.GetFrameRate();
+        return m_broadcaster.GetByteRate();
     }
 
     public double GetAverageFrameDuration()

@@ -695,7 +695,7 @@ internal sealed class RecordingSession3 : IDisposable
 		{
 			return null;
 		}
-		long writingByteRate = compositeFrameRecorder.GetFrameRate();
+		long writingByteRate = compositeFrameRecorder.GetByteRate();
 		double writeBufferOccupancy = compositeFrameRecorder.GetReadyFrameRatio();
 		RecordingEventArgs recordingEventArgs = new RecordingEventArgs();
 		// -1 marks free space and time left as unknown until ReportProgress fills them in.

@@ -77,7 +77,7 @@ namespace cymeRo.Core.Recording
 		/// </summary>
 		public double GetReadyFrameRatio() => (_currentWorkingFrameDataQueue.Count) / (double)_maxNumberOfBufferedFrames;
 
-		public long GetFrameRate()
+		public long GetByteRate()
 		{
 			lock (_syncRootStatistics)
 			{
@@ -378,6 +378,6 @@ namespace cymeRo.Core.Recording
 
 		long IErrorReporting.GetBytesSent() => GetFrameIndex();
 
-		long IErrorReporting.GetBytesReceived() => GetFrameRate();
+		long IErrorReporting.GetBytesReceived() => GetByteRate();
 	}
 }
