@@ -77,8 +77,8 @@ namespace cymeRo.Core.Recording
                                     IEnumerable<TrackingState> calibration,
                                     CompressionOptions colorCompressionOptions,
                                     CompressionOptions depthCompressionOptions,
-                                    CaptureOptions pixelFormat, 
-                                    string audioFileExtension)
+                                    CaptureOptions options, 
+                                    string recordingId)
 			{
                 _mode = mode;
 
@@ -124,7 +124,7 @@ namespace cymeRo.Core.Recording
                 // sound and skeleton field must already be set at this point. CreateHeader reads
                 // them all.
                 _writer = new FrameStreamWriter(stream);
-                _writer.WriteHeader(CreateHeader(pixelFormat, fps, audioFileExtension));
+                _writer.WriteHeader(CreateHeader(options, fps, recordingId));
 
                 // Statistics are created last and take the same mode and video sources the
                 // channels were built from.
@@ -239,14 +239,14 @@ namespace cymeRo.Core.Recording
             /// skipped when it is absent, so a reader cannot tell a segment's kind from its
             /// position alone.
             /// </summary>
-            CaptureMetadata CreateHeader(CaptureOptions pixelFormat, double fps, string audioFileExtension)
+            CaptureMetadata CreateHeader(CaptureOptions options, double fps, string recordingId)
             {
                 CaptureMetadata header = new CaptureMetadata();
-                header.SetFormat(pixelFormat);
+                header.SetFormat(options);
                 header.FramesPerSecond = fps;
                 header.Segments.Add(CreateHeader(_primaryChannel));
-                if (!string.IsNullOrEmpty(audioFileExtension))
-                    header.SetRecordingId(audioFileExtension);
+                if (!string.IsNullOrEmpty(recordingId))
+                    header.SetRecordingId(recordingId);
                 if (HasSecondaryChannel)
                     header.Segments.Add(CreateHeader(_secondaryChannel));
                 if (CollectionHelpers.ArrayHasItems(_gyrgocope))
