@@ -150,20 +150,20 @@ internal sealed class ImageGrid
     /// Returns false when an index is out of range or either coordinate is NaN, and the outputs are
     /// then NaN and false. The first index selects the row.
     /// </summary>
-    public bool TryGetPoint(int depthIndexX, int depthIndexY, out double x, out double y, out bool outsideColor)
+    public bool TryGetPoint(int row, int column, out double x, out double y, out bool outsideColor)
     {
         x = double.NaN;
         y = double.NaN;
         outsideColor = false;
-        if (depthIndexX < 0 || depthIndexX >= GetRowCount())
+        if (row < 0 || row >= GetRowCount())
         {
             return false;
         }
-        if (depthIndexY < 0 || depthIndexY >= GetColumnCount())
+        if (column < 0 || column >= GetColumnCount())
         {
             return false;
         }
-        Vector2d vector2d = GetPoints()[depthIndexX, depthIndexY];
+        Vector2d vector2d = GetPoints()[row, column];
         if (double.IsNaN(vector2d.X) || double.IsNaN(vector2d.Y))
         {
             return false;
@@ -172,7 +172,7 @@ internal sealed class ImageGrid
         y = vector2d.Y;
         // Reports the mask entry for the cell. The mask starts all false and is only filled in
         // through GetValidMask.
-        outsideColor = GetValidMask()[depthIndexX, depthIndexY];
+        outsideColor = GetValidMask()[row, column];
         return true;
     }
 
@@ -180,25 +180,25 @@ internal sealed class ImageGrid
     /// Succeeds only when both the original point and the transformed point are free of NaN. The
     /// length is the distance between them.
     /// </summary>
-    public bool TryGetTransformedPoint(int depthIndexX, int depthIndexY, out double x, out double y, out double length)
+    public bool TryGetTransformedPoint(int row, int column, out double x, out double y, out double length)
     {
         x = double.NaN;
         y = double.NaN;
         length = double.NaN;
-        if (depthIndexX < 0 || depthIndexX >= GetRowCount())
+        if (row < 0 || row >= GetRowCount())
         {
             return false;
         }
-        if (depthIndexY < 0 || depthIndexY >= GetColumnCount())
+        if (column < 0 || column >= GetColumnCount())
         {
             return false;
         }
-        Vector2d vector2d = GetPoints()[depthIndexX, depthIndexY];
+        Vector2d vector2d = GetPoints()[row, column];
         if (double.IsNaN(vector2d.X) || double.IsNaN(vector2d.Y))
         {
             return false;
         }
-        Vector2d vector2d2 = GetTransformedPoints()[depthIndexX, depthIndexY];
+        Vector2d vector2d2 = GetTransformedPoints()[row, column];
         if (double.IsNaN(vector2d2.X) || double.IsNaN(vector2d2.Y))
         {
             return false;
