@@ -31,9 +31,9 @@ internal partial struct TrackingState
 	public FloorPointResult GetSecondaryResult() { return this.secondaryResult; }
 
 	/// <summary>
-	/// Despite its name, this returns true only when both buffers are empty.
+	/// True only when both buffers are empty.
 	/// </summary>
-	public bool HasBothValues()
+	public bool AreBothEmpty()
 	{
 		if (this.primary.IsEmpty())
 			return this.secondary.IsEmpty();
@@ -112,7 +112,7 @@ internal sealed class BackgroundFrameEncoder : IDeviceSession, ISensorDevice
 		{
 			this.m_calibration.Background = new PixelBufferPair(DecompressKeepLive(background.primary), DecompressKeepLive(background.secondary));
 			var result = new DeviceInfo4(device);
-			result.SetVersion((short)this.m_cid);
+			result.SetSensorCode((short)this.m_cid);
 			result.SetPayload(this.m_calibration.GetData());
 			return result;
 		}

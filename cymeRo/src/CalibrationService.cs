@@ -119,19 +119,19 @@ internal sealed class CalibrationService
         var cornerRadSq = Math.Sqrt(originalCX * originalCX + originalCY * originalCY);
         // The initial focal length comes from a full-angle setting in degrees. PI/360 halves the
         // angle and converts it to radians, so 90 gives 400 / tan(45°) = 400.
-        var focalLength = cornerRadSq / Math.Tan(this.GetSettings().GetTargetFrameRate() * Math.PI / 360);
+        var focalLength = cornerRadSq / Math.Tan(this.GetSettings().GetInitialDiagonalFieldOfView() * Math.PI / 360);
         var data = new SourceData();
         var result = new Approximation();
         data.ObservationRStdev = new Point2D(1, 1);
         data.Options.NThreads = Environment.ProcessorCount;
-        data.Options.CalibrateIntOrF = this.GetSettings().GetIncludeAudio();
-        data.Options.CalibrateIntOrPP = this.GetSettings().GetIncludeDepth();
-        data.Options.CalibrateIntOrDistortionK1 = this.GetSettings().GetIncludeColor();
-        data.Options.CalibrateIntOrDistortionK2 = this.GetSettings().GetIncludeInfrared();
-        data.Options.ExpCalibrateIntOrDistortionK3 = this.GetSettings().GetIncludeSkeleton();
-        data.Options.ExpCalibrateIntOrDistortionK4 = this.GetSettings().GetIncludeBodyIndex();
-        data.Options.CalibrateIntOrAspect = this.GetSettings().GetShowPreview();
-        data.Options.CalibrateIntOrShear = this.GetSettings().GetRecordOnStart();
+        data.Options.CalibrateIntOrF = this.GetSettings().GetCalibrateFocalLength();
+        data.Options.CalibrateIntOrPP = this.GetSettings().GetCalibratePrincipalPoint();
+        data.Options.CalibrateIntOrDistortionK1 = this.GetSettings().GetCalibrateK1();
+        data.Options.CalibrateIntOrDistortionK2 = this.GetSettings().GetCalibrateK2();
+        data.Options.ExpCalibrateIntOrDistortionK3 = this.GetSettings().GetCalibrateK3();
+        data.Options.ExpCalibrateIntOrDistortionK4 = this.GetSettings().GetCalibrateK4();
+        data.Options.CalibrateIntOrAspect = this.GetSettings().GetCalibrateAspect();
+        data.Options.CalibrateIntOrShear = this.GetSettings().GetCalibrateShear();
         // All views share intrinsic id 0. Later code reads the result with Single(), which
         // requires exactly one intrinsic block.
         var cameraIntOrId = 0U;
@@ -267,7 +267,7 @@ internal sealed class CalibrationService
         raltaTra.ResidualsStatistics2D allCameras;
         raltaTra.ResidualsStatistics2D eachCamera;
         StringBuilder sb;
-        int totalObservationsCount;
+        int totalRejectedCount;
         string headerFormat;
         CameraIntrinsics result = null;
         sb = new StringBuilder(EncryptedResourceLoader.GetString(382311251));
@@ -280,7 +280,7 @@ internal sealed class CalibrationService
             raltaTra.Residuals.PointQualification qual = raltaTra.Residuals.PointQualification.Good;
             if (residuals.ObservationsStatistics.TryGetValue(qual, out var d))
             {
-                totalObservationsCount = 0;
+                totalRejectedCount = 0;
                 sb.AppendFormat(
                     headerFormat,
                     EncryptedResourceLoader.GetString(382311080),
@@ -302,7 +302,7 @@ internal sealed class CalibrationService
                         var v = views[perCamera.Key];
                         cameraName = v.GetName();
                         rejectedCount = v.CountMasked();
-                        v.SetObserver(new CameraIntrinsics(eachCamera.XY.Count, rejectedCount,
+                        v.SetErrorStatistics(new CameraIntrinsics(eachCamera.XY.Count, rejectedCount,
                             eachCamera.XY.Mean, eachCamera.XY.Max, eachCamera.XY.RMS));
                     }
                     else
@@ -319,9 +319,9 @@ internal sealed class CalibrationService
                         eachCamera.XY.Max,
                         eachCamera.XY.Count,
                         rejectedCount);
-                    // Despite its name, this total sums rejected (masked) counts, not
-                    // observations. It feeds the rejected column of the overall row.
-                    totalObservationsCount += rejectedCount;
+                    // This total sums rejected (masked) counts. It feeds the rejected column of
+                    // the overall row.
+                    totalRejectedCount += rejectedCount;
                 }
                 allCameras = d.AllCameras;
                 sb.AppendFormat(
@@ -331,8 +331,8 @@ internal sealed class CalibrationService
                     allCameras.XY.RMS,
                     allCameras.XY.Max,
                     allCameras.XY.Count,
-                    totalObservationsCount);
-                result = new CameraIntrinsics(allCameras.XY.Count, totalObservationsCount, allCameras.XY.Mean, allCameras.XY.Max, allCameras.XY.RMS);
+                    totalRejectedCount);
+                result = new CameraIntrinsics(allCameras.XY.Count, totalRejectedCount, allCameras.XY.Mean, allCameras.XY.Max, allCameras.XY.RMS);
             }
         }
         LogWriter.Information(sb.ToString());
@@ -347,38 +347,38 @@ internal sealed class CalibrationService
     {
         var sb = new StringBuilder(EncryptedResourceLoader.GetString(382330286));
         sb.AppendLine();
-        if (this.GetSettings().GetIncludeAudio())
+        if (this.GetSettings().GetCalibrateFocalLength())
         {
             // 114.59… is 360/π, so this is the full field angle in degrees across the diagonal,
             // the inverse of the focal estimate.
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330292), result.FocalLengthPixels, 114.59155902616465 * Math.Atan2(max, result.FocalLengthPixels)));
         }
-        if (this.GetSettings().GetIncludeDepth())
+        if (this.GetSettings().GetCalibratePrincipalPoint())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330332), result.PrincipalPointX));
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330349), result.PrincipalPointY));
         }
-        if (this.GetSettings().GetIncludeColor())
+        if (this.GetSettings().GetCalibrateK1())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330366), result.DistortionK1));
         }
-        if (this.GetSettings().GetIncludeInfrared())
+        if (this.GetSettings().GetCalibrateK2())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330127), result.DistortionK2));
         }
-        if (this.GetSettings().GetIncludeSkeleton())
+        if (this.GetSettings().GetCalibrateK3())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330112), result.DistortionK3));
         }
-        if (this.GetSettings().GetIncludeBodyIndex())
+        if (this.GetSettings().GetCalibrateK4())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330129), result.DistortionK4));
         }
-        if (this.GetSettings().GetShowPreview())
+        if (this.GetSettings().GetCalibrateAspect())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330146), result.PixelAspectRatio));
         }
-        if (this.GetSettings().GetRecordOnStart())
+        if (this.GetSettings().GetCalibrateShear())
         {
             sb.AppendLine(string.Format(EncryptedResourceLoader.GetString(382330191), result.PixelShear));
         }

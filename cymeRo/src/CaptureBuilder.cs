@@ -65,12 +65,11 @@ static class CaptureBuilder
             var background = placement.LoadBitmap( bitmapInfo, s.GetFirmwareVersion() );
             return ImageSource2.Create( s, background );
         }
-        // Rows index the first dimension and columns the second, so x is a row and y a column
-        // despite the names.
+        // Rows index the first dimension and columns the second.
         var grid = new DeviceSource[ positions.GetRowCount(), positions.GetColumnCount() ];
-        for (int x = 0; x < positions.GetRowCount(); x++)
-            for (int y = 0; y < positions.GetColumnCount(); y++)
-                grid[ x, y ] = FindSource( sources, positions, x, y );
+        for (int row = 0; row < positions.GetRowCount(); row++)
+            for (int column = 0; column < positions.GetColumnCount(); column++)
+                grid[ row, column ] = FindSource( sources, positions, row, column );
 
         return PixelGridConverter.Create( grid, placement );
     }
@@ -130,10 +129,10 @@ static class CaptureBuilder
         }
 
         /// <summary>
-        /// Despite its name, this advances to the next frame and returns true while frames remain.
+        /// Advances to the next frame and returns true while frames remain.
         /// With lastFrameIndex 10 and the player at 10, it returns false and does not move.
         /// </summary>
-        public bool IsFinished()
+        public bool MoveNext()
         {
             int nextFrame = player.FrameIndex + 1;
             if (nextFrame <= lastFrameIndex)

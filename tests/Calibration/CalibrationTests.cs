@@ -54,13 +54,13 @@ namespace cymeRo.Tests.Calibration
         {
             // As CalibrationRunnerViewModel.RunCalibrationAsync sets them for one coefficient, no aspect, no shear.
             var options = new RecorderOptions();
-            options.SetIncludeColor(true);
-            options.SetIncludeInfrared(false);
-            options.SetIncludeSkeleton(false);
-            options.SetIncludeBodyIndex(false);
-            options.SetTargetFrameRate(75);
-            options.SetShowPreview(false);
-            options.SetRecordOnStart(false);
+            options.SetCalibrateK1(true);
+            options.SetCalibrateK2(false);
+            options.SetCalibrateK3(false);
+            options.SetCalibrateK4(false);
+            options.SetInitialDiagonalFieldOfView(75);
+            options.SetCalibrateAspect(false);
+            options.SetCalibrateShear(false);
             return new CalibrationService(options);
         }
 
@@ -78,8 +78,8 @@ namespace cymeRo.Tests.Calibration
             Assert.InRange(result.PrincipalPointY, PrincipalY - 1, PrincipalY + 1);
             Assert.InRange(result.DistortionK1, K1 - 0.01, K1 + 0.01);
             Assert.True(views[2].GetValidMask()[4, 7]);
-            Assert.InRange(statistics.GetHeight(), 1, 3);
-            Assert.True(statistics.GetFocalX() < 0.3);
+            Assert.InRange(statistics.GetRejectedCount(), 1, 3);
+            Assert.True(statistics.GetMeanError() < 0.3);
         }
 
         [Fact]
