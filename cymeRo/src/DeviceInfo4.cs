@@ -11,7 +11,7 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
 {
     private short sensorCode;
     private string deviceModel;
-    private string deviceUniqueId;
+    private string deviceName;
     private byte[] firmwareImage;
 
     public readonly List<KeyValuePair<string, string>> Properties = new List<KeyValuePair<string, string>>();
@@ -24,7 +24,7 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
         if(deviceIdentification != null)
         {
             this.DeviceModel = deviceIdentification.DeviceModel;
-            this.SetLabel(deviceIdentification.GetDeviceName());
+            this.SetDeviceName(deviceIdentification.GetDeviceName());
             this.Properties.AddRange(deviceIdentification.DeviceProperties);
         }
     }
@@ -42,7 +42,7 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
         }
         this.DeviceModel = deviceIdentification.DeviceModel;
         this.SetSensorCode(deviceIdentification.GetSensorCode());
-        this.SetLabel(deviceIdentification.GetDeviceName());
+        this.SetDeviceName(deviceIdentification.GetDeviceName());
         foreach (KeyValuePair<string, string> prop in deviceIdentification.DeviceProperties)
             this.Properties.Add(prop);
     }
@@ -57,9 +57,9 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
         set => this.deviceModel = value;
     }
 
-    public string GetDeviceName() => this.deviceUniqueId;
+    public string GetDeviceName() => this.deviceName;
 
-    public void SetLabel(string value) => this.deviceUniqueId = value;
+    public void SetDeviceName(string value) => this.deviceName = value;
 
     IEnumerable<KeyValuePair<string, string>> IDeviceInfo.DeviceProperties
     {
@@ -93,7 +93,7 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
         BinaryGuard.ExpectUInt16(reader, 18748);
         SetSensorCode(reader.ReadInt16());
         DeviceModel = reader.ReadString();
-        SetLabel(reader.ReadString());
+        SetDeviceName(reader.ReadString());
         // Properties are read into the existing list, so any entries already present stay
         // alongside the loaded ones.
         BinaryGuard.ReadKeyValuePairs(this.Properties, reader);
