@@ -15,40 +15,40 @@ internal sealed class JpegRawChannelFactory : VideoFormatHandler
 		};
 	}
 
-	public override FrameInfoBase CreateSurface(ChannelDescriptor channel, IVideoSource source, VideoRotation sourceRotation, IDeviceInfo depthDataProvider, PixelBufferPair providerType, bool useAlpha = false)
+	public override FrameInfoBase CreateSurface(ChannelDescriptor channel, IVideoSource source, VideoRotation sourceRotation, IDeviceInfo deviceInfo, PixelBufferPair background, bool useAlpha = false)
 	{
-		return this.CreateCameraSettings(channel, source, sourceRotation, depthDataProvider, providerType, useAlpha);
+		return this.CreateCameraSettings(channel, source, sourceRotation, deviceInfo, background, useAlpha);
 	}
 
-	private CameraSettings2 CreateCameraSettings(ChannelDescriptor channel, IVideoSource source, VideoRotation sourceRotation, IDeviceInfo depthDataProvider, PixelBufferPair providerType, bool useAlpha)
+	private CameraSettings2 CreateCameraSettings(ChannelDescriptor channel, IVideoSource source, VideoRotation sourceRotation, IDeviceInfo deviceInfo, PixelBufferPair background, bool useAlpha)
 	{
 		CameraSettings2 settings = new CameraSettings2();
 		// JPEG raw frames are stored as they arrive, so no quality setting applies.
 		settings.SetQuality(null);
-		VideoFormatHandler.ApplyChannelSettings(settings, channel, source, sourceRotation, providerType);
+		VideoFormatHandler.ApplyChannelSettings(settings, channel, source, sourceRotation, background);
 		return settings;
 	}
 
 	/// <summary>
 	/// Plain renderers are not supported for this format; use CreateJpegRenderer instead.
 	/// </summary>
-	public override IDeviceSession CreateRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation sourceRotation, IDeviceInfo depthDataProvider, PixelBufferPair providerType, bool useAlpha = false)
+	public override IDeviceSession CreateRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation sourceRotation, IDeviceInfo deviceInfo, PixelBufferPair background, bool useAlpha = false)
 	{
 		throw new System.NotSupportedException();
 	}
 
 	/// <summary>
-	/// compressionQuality and compressionMethodId are ignored, since the frames are already JPEG.
+	/// compressionQuality and encoderProvider are ignored, since the frames are already JPEG.
 	/// </summary>
-	public override IDeviceSession CreateJpegRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation sourceRotation, IDeviceInfo depthDataProvider, PixelBufferPair providerType, int compressionQuality, IEncoderProvider compressionMethodId)
+	public override IDeviceSession CreateJpegRenderer(ChannelDescriptor channel, IVideoSource source, VideoRotation sourceRotation, IDeviceInfo deviceInfo, PixelBufferPair background, int compressionQuality, IEncoderProvider encoderProvider)
 	{
-		return new JpegFrameEncoder2(this.CreateCameraSettings(channel, source, sourceRotation, depthDataProvider, providerType, false), depthDataProvider);
+		return new JpegFrameEncoder2(this.CreateCameraSettings(channel, source, sourceRotation, deviceInfo, background, false), deviceInfo);
 	}
 
 	/// <summary>
 	/// Always throws and reports the channel's format in the message.
 	/// </summary>
-	public override IBackgroundHolder CreateEncoding(ChannelDescriptor channel, PixelBufferPair providerType, string path)
+	public override IBackgroundHolder CreateEncoding(ChannelDescriptor channel, PixelBufferPair background, string path)
 	{
 		throw new System.NotSupportedException(string.Format(EncryptedResourceLoader.GetString(382325121), channel.Format));
 	}
