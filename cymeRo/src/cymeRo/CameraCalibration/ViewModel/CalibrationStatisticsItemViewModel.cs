@@ -11,7 +11,7 @@ namespace cymeRo.CameraCalibration.ViewModel
     {
         private readonly string name;
         private readonly string mean;
-        private readonly string frames;
+        private readonly string misdetects;
         private readonly QualityGrade quality;
 
         public CalibrationStatisticsItemViewModel(string name, CameraIntrinsics stat)
@@ -19,7 +19,7 @@ namespace cymeRo.CameraCalibration.ViewModel
             this.name = name;
             // Rounded to two decimals for display only. GetQuality compares the unrounded value.
             this.mean = stat.GetMeanError().ToString("0.00");
-            this.frames = stat.GetRejectedCount().ToString();
+            this.misdetects = stat.GetRejectedCount().ToString();
             this.quality = GetQuality(stat);
         }
 
@@ -30,7 +30,7 @@ namespace cymeRo.CameraCalibration.ViewModel
         /// </summary>
         public string ReprojectionError { get { return mean; } }
 
-        public string Misdetects { get { return frames; } }
+        public string Misdetects { get { return misdetects; } }
 
         public QualityGrade Quality { get { return quality; } }
 
