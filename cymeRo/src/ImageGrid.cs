@@ -150,11 +150,11 @@ internal sealed class ImageGrid
     /// Returns false when an index is out of range or either coordinate is NaN, and the outputs are
     /// then NaN and false. The first index selects the row.
     /// </summary>
-    public bool TryGetPoint(int row, int column, out double x, out double y, out bool outsideColor)
+    public bool TryGetPoint(int row, int column, out double x, out double y, out bool isRejected)
     {
         x = double.NaN;
         y = double.NaN;
-        outsideColor = false;
+        isRejected = false;
         if (row < 0 || row >= GetRowCount())
         {
             return false;
@@ -172,7 +172,7 @@ internal sealed class ImageGrid
         y = vector2d.Y;
         // Reports the mask entry for the cell. The mask starts all false and is only filled in
         // through GetValidMask.
-        outsideColor = GetValidMask()[row, column];
+        isRejected = GetValidMask()[row, column];
         return true;
     }
 
@@ -221,8 +221,8 @@ internal sealed class ImageGrid
             {
                 double x;
                 double y;
-                bool outsideColor;
-                if (TryGetPoint(i, j, out x, out y, out outsideColor))
+                bool isRejected;
+                if (TryGetPoint(i, j, out x, out y, out isRejected))
                 {
                     count++;
                 }
@@ -238,10 +238,10 @@ internal sealed class ImageGrid
         {
             for (int j = 0; j < GetColumnCount(); j++)
             {
-                bool outsideColor;
+                bool isRejected;
                 double x;
                 double y;
-                if (TryGetPoint(i, j, out x, out y, out outsideColor) && outsideColor)
+                if (TryGetPoint(i, j, out x, out y, out isRejected) && isRejected)
                 {
                     count++;
                 }
