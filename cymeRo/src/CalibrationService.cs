@@ -61,7 +61,7 @@ internal sealed class CalibrationService
     /// <summary>
     /// Flags points whose squared distance exceeds three times the median squared distance. For
     /// example, with a median of 4 the threshold is 12, so a point at 13 is flagged. Flagged points
-    /// are set in the view's valid mask.
+    /// are set in the view's rejected mask.
     /// </summary>
     private bool DetectImpossibleFrames(ImageGrid v)
     {
@@ -95,7 +95,7 @@ internal sealed class CalibrationService
                 {
                     if ((distSquared > (3 * medDstSqr)))
                     {
-                        v.GetValidMask()[r, c] = true;
+                        v.GetRejectedMask()[r, c] = true;
                         hasBad = true;
                     }
                 }

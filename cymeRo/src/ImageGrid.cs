@@ -12,7 +12,7 @@ internal sealed class ImageGrid
     private readonly int width;
     private readonly int height;
     private readonly Vector2d[,] points;
-    private readonly bool[,] validMask;
+    private readonly bool[,] rejectedMask;
     private readonly Vector2d[,] transformedPoints;
     private CameraIntrinsics? errorStatistics;
     private readonly int rowCount;
@@ -36,7 +36,7 @@ internal sealed class ImageGrid
         points = depthValues;
         rowCount = GetPoints().GetLength(0);
         columnCount = GetPoints().GetLength(1);
-        validMask = new bool[GetRowCount(), GetColumnCount()];
+        rejectedMask = new bool[GetRowCount(), GetColumnCount()];
         transformedPoints = new Vector2d[GetRowCount(), GetColumnCount()];
         (centerRow, centerColumn) = FindCenter();
     }
@@ -106,9 +106,9 @@ internal sealed class ImageGrid
         return points;
     }
 
-    public bool[,] GetValidMask()
+    public bool[,] GetRejectedMask()
     {
-        return validMask;
+        return rejectedMask;
     }
 
     public Vector2d[,] GetTransformedPoints()
@@ -171,8 +171,8 @@ internal sealed class ImageGrid
         x = vector2d.X;
         y = vector2d.Y;
         // Reports the mask entry for the cell. The mask starts all false and is only filled in
-        // through GetValidMask.
-        isRejected = GetValidMask()[row, column];
+        // through GetRejectedMask.
+        isRejected = GetRejectedMask()[row, column];
         return true;
     }
 

@@ -77,7 +77,7 @@ namespace cymeRo.Tests.Calibration
             Assert.InRange(result.PrincipalPointX, PrincipalX - 1, PrincipalX + 1);
             Assert.InRange(result.PrincipalPointY, PrincipalY - 1, PrincipalY + 1);
             Assert.InRange(result.DistortionK1, K1 - 0.01, K1 + 0.01);
-            Assert.True(views[2].GetValidMask()[4, 7]);
+            Assert.True(views[2].GetRejectedMask()[4, 7]);
             Assert.InRange(statistics.GetRejectedCount(), 1, 3);
             Assert.True(statistics.GetMeanError() < 0.3);
         }
