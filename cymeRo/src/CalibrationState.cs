@@ -3,41 +3,41 @@ using zalleLixDepthSensorCalibration;
 
 sealed class CalibrationState
 {
-    private int _depthImageWidth;
-    private int _depthImageHeight;
-    private VideoRotation _depthImageRotation;
+    private int _colorImageWidth;
+    private int _colorImageHeight;
+    private VideoRotation _colorImageRotation;
     private double? _horizontalFieldOfView;
     private double? _verticalFieldOfView;
     private IDepthToColorApproximation _depthToColorCompensationApproximation;
 
     public int GetWidth()
     {
-        return _depthImageWidth;
+        return _colorImageWidth;
     }
 
     public void SetWidth(int value)
     {
-        _depthImageWidth = value;
+        _colorImageWidth = value;
     }
 
     public int GetHeight()
     {
-        return _depthImageHeight;
+        return _colorImageHeight;
     }
 
     public void SetHeight(int value)
     {
-        _depthImageHeight = value;
+        _colorImageHeight = value;
     }
 
     public VideoRotation GetRotation()
     {
-        return _depthImageRotation;
+        return _colorImageRotation;
     }
 
     public void SetRotation(VideoRotation value)
     {
-        _depthImageRotation = value;
+        _colorImageRotation = value;
     }
 
     public double? GetHorizontalFieldOfView()
