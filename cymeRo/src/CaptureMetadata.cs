@@ -10,7 +10,7 @@ using System.Security.Principal;
 internal sealed class CaptureMetadata
     : IBinaryState, IRecordingInfo, IRawDataProvider
 {
-    private CaptureOptions rotator;
+    private CaptureOptions captureOptions;
     private double framesPerSecond;
     private string recordingId;
     private byte[] depthOptions;
@@ -77,12 +77,12 @@ internal sealed class CaptureMetadata
 
     public CaptureOptions GetSettings()
     {
-        return this.rotator;
+        return this.captureOptions;
     }
 
     public void SetFormat(CaptureOptions value)
     {
-        this.rotator = value;
+        this.captureOptions = value;
     }
 
     /// <summary>
@@ -202,11 +202,11 @@ internal sealed class CaptureMetadata
     /// <returns>A 32-bit signed integer value, representing the hash code.</returns>
     public override int GetHashCode()
     {
-        var rotator = this.GetSettings();
+        var captureOptions = this.GetSettings();
         var framesPerSecond = this.FramesPerSecond;
         // XOR of the same fields Equals compares, leaving out the identifier so equal objects
         // still hash alike.
-        return ((short)rotator) ^
+        return ((short)captureOptions) ^
             framesPerSecond.GetHashCode() ^
             BinaryGuard.BytesHash(this.GetRawData()) ^
             BinaryGuard.NullableDoublesHash(this.Samples) ^
