@@ -59,7 +59,7 @@ internal sealed class CaptureMetadata
             other.GetRawData().CopyTo(this.GetRawData(), 0);
         }
         this.FramesPerSecond = other.FramesPerSecond;
-        this.SetFormat(other.GetSettings());
+        this.SetSettings(other.GetSettings());
         // Frame times are copied one by one, keeping null entries and their order.
         foreach (double? option in other.GetFrameTimes())
         {
@@ -80,7 +80,7 @@ internal sealed class CaptureMetadata
         return this.captureOptions;
     }
 
-    public void SetFormat(CaptureOptions value)
+    public void SetSettings(CaptureOptions value)
     {
         this.captureOptions = value;
     }
@@ -162,7 +162,7 @@ internal sealed class CaptureMetadata
         // Fields are read in the same order SaveState writes them, bracketed by the same two
         // marker values.
         BinaryGuard.ExpectUInt16(reader, 18492);
-        this.SetFormat((CaptureOptions)reader.ReadInt16());
+        this.SetSettings((CaptureOptions)reader.ReadInt16());
         this.FramesPerSecond = reader.ReadDouble();
         this.SetPayload(BinaryGuard.ReadByteArray(reader));
         // Frame times and segments are read into the existing lists, so any entries already

@@ -11,7 +11,7 @@ internal sealed class FrameRecorder : IFrameSource, System.IDisposable
 	{
 		this.sources = new List<FrameRecorder.SourceEntry>();
 		CaptureMetadata captureMetadata = new CaptureMetadata();
-		captureMetadata.SetFormat(CaptureOptions.JSON);
+		captureMetadata.SetSettings(CaptureOptions.JSON);
 		this.metadata = captureMetadata;
 		this.itemSet = new ItemSet();
 		this.slotIndices = new int[3];

@@ -222,7 +222,7 @@ public sealed class KinectRecorder : IRecordingBuffer, IDisposable
     private static CaptureMetadata CreateMetadata(RecordingStreams depthStreams, ProcessingSession session, double fps)
     {
         CaptureMetadata metadata = new CaptureMetadata { FramesPerSecond = fps };
-        metadata.SetFormat(CaptureOptions.Kinect4Azure);
+        metadata.SetSettings(CaptureOptions.Kinect4Azure);
         ConfigBlock depthBlock = new ConfigBlock();
         depthBlock.SetKind(SensorType.Depth);
         depthBlock.Entries.Add(depthStreams.GetDepthStreamInfo());

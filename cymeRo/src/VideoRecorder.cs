@@ -79,7 +79,7 @@ internal sealed class VideoRecorder : IDisposable
 	private CaptureMetadata CreateMetadata(double framesPerSecond)
 	{
 		var metadata = new CaptureMetadata { FramesPerSecond = framesPerSecond };
-		metadata.SetFormat(CaptureOptions.Converted);
+		metadata.SetSettings(CaptureOptions.Converted);
 		var colorBlock = new ConfigBlock();
 		colorBlock.SetKind(SensorType.Color);
 		colorBlock.Entries.Add(this.GetVideoTrack().GetFrameBuffer());

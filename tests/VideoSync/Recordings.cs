@@ -66,7 +66,7 @@ namespace cymeRo.Tests.VideoSync
 
             var header = new CaptureMetadata();
             header.FramesPerSecond = Fps;
-            header.SetFormat(kind);
+            header.SetSettings(kind);
             if (take != null)
                 header.SetRecordingId(take);
             foreach (var track in tracks)

@@ -242,7 +242,7 @@ namespace cymeRo.Core.Recording
             CaptureMetadata CreateHeader(CaptureOptions options, double fps, string recordingId)
             {
                 CaptureMetadata header = new CaptureMetadata();
-                header.SetFormat(options);
+                header.SetSettings(options);
                 header.FramesPerSecond = fps;
                 header.Segments.Add(CreateHeader(_primaryChannel));
                 if (!string.IsNullOrEmpty(recordingId))
