@@ -30,7 +30,7 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 		       && slopeOfWeightsByDepth == to.slopeOfWeightsByDepth
 		       && slopeOfWeighsByDistanceChange == to.slopeOfWeighsByDistanceChange
 		       && totalWeight == to.totalWeight
-		       && averageSubtractive == to.averageSubtractive
+		       && longestFrameGap == to.longestFrameGap
 		       && diffuseByWeightsGaussianRadius == to.diffuseByWeightsGaussianRadius
 		       && withinGroupsDiffusionRadius == to.withinGroupsDiffusionRadius
 		       && serializer.ContentEquals(this, to);
@@ -42,7 +42,7 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 			slopeOfDistances.GetHashCode()
 			^ slopeOfWeightsByDepth.GetHashCode()
 			^ slopeOfWeighsByDistanceChange.GetHashCode()
-			^ totalWeight ^ averageSubtractive
+			^ totalWeight ^ longestFrameGap
 			^ diffuseByWeightsGaussianRadius
 			^ withinGroupsDiffusionRadius
 			^ serializer.ComputeHash(this);
@@ -54,7 +54,7 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 	private StatisticalValue slopeOfWeightsByDepth;
 	private StatisticalValue slopeOfWeighsByDistanceChange;
 	private int totalWeight;
-	private int averageSubtractive;
+	private int longestFrameGap;
 	private int diffuseByWeightsGaussianRadius;
 	private int withinGroupsDiffusionRadius;
 	private int[] distances;
@@ -85,14 +85,14 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 		set { totalWeight = value; }
 	}
 
-	public int GetBadFrameSegmentCount()
+	public int GetLongestFrameGap()
 	{
-		return averageSubtractive;
+		return longestFrameGap;
 	}
 
 	public void SetLongestFrameGap(int value)
 	{
-		averageSubtractive = value;
+		longestFrameGap = value;
 	}
 
 	public int TotalBadFrames
@@ -130,7 +130,7 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 		BinaryGuard.WriteStatistics(writer, slopeOfWeightsByDepth);
 		BinaryGuard.WriteStatistics(writer, slopeOfWeighsByDistanceChange);
 		writer.Write(totalWeight);
-		writer.Write(averageSubtractive);
+		writer.Write(longestFrameGap);
 		writer.Write(diffuseByWeightsGaussianRadius);
 		writer.Write(withinGroupsDiffusionRadius);
 		serializer.Write(this, writer);
@@ -146,7 +146,7 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 			slopeOfWeightsByDepth = BinaryGuard.ReadStatistics(reader);
 			slopeOfWeighsByDistanceChange = BinaryGuard.ReadStatistics(reader);
 			totalWeight = reader.ReadInt32();
-			averageSubtractive = reader.ReadInt32();
+			longestFrameGap = reader.ReadInt32();
 			diffuseByWeightsGaussianRadius = reader.ReadInt32();
 			withinGroupsDiffusionRadius = reader.ReadInt32();
 			serializer.Read(this, reader);

@@ -9,7 +9,7 @@ internal interface IFrameStatistics
     StatisticalValue BadFramesPerSecond { get; }
     StatisticalValue FrameGapsPerSecond { get; }
     int LongestBadFramesSegment { get; }
-    int GetBadFrameSegmentCount();
+    int GetLongestFrameGap();
     int TotalBadFrames { get; }
     int TotalFrameGaps { get; }
     /// <summary>
