@@ -57,7 +57,7 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 	private int longestFrameGap;
 	private int diffuseByWeightsGaussianRadius;
 	private int withinGroupsDiffusionRadius;
-	private int[] distances;
+	private int[] luminanceByFrame;
 
 	#region Accessors
 
@@ -107,14 +107,14 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 		set { withinGroupsDiffusionRadius = value; }
 	}
 
-	public int[] GetFrameGapHistogram()
+	public int[] GetLuminanceByFrame()
 	{
-		return distances;
+		return luminanceByFrame;
 	}
 
-	public void SetFrameIndices(int[] value)
+	public void SetLuminanceByFrame(int[] value)
 	{
-		distances = value;
+		luminanceByFrame = value;
 	}
 
 	#endregion
@@ -196,12 +196,12 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 
 		internal byte[] WriteHistogram(FrameBuffer2 statistics)
 		{
-			return getBytes(statistics.GetFrameGapHistogram());
+			return getBytes(statistics.GetLuminanceByFrame());
 		}
 
 		internal void ReadHistogram(FrameBuffer2 statistics, byte[] bytes)
 		{
-			statistics.SetFrameIndices(getIntsFromBytes(bytes));
+			statistics.SetLuminanceByFrame(getIntsFromBytes(bytes));
 		}
 	}
 }

@@ -48,16 +48,16 @@ internal sealed class FrameIndexRemapper : IFrameMapper
     }
 
     /// <summary>
-    /// A buffer without frame indices is passed through unchanged. Otherwise each output slot takes
-    /// the index stored at the mapped source position. A source position past the array yields 0.
+    /// A buffer without per-frame luminance is passed through unchanged. Otherwise each output slot takes
+    /// the value stored at the mapped source position. A source position past the array yields 0.
     /// </summary>
     private FrameBuffer2 Remap(FrameBuffer2 buffer, Func<int, int> map, int count)
     {
-        int[] sourceIndices = buffer.GetFrameGapHistogram();
+        int[] sourceLuminance = buffer.GetLuminanceByFrame();
         FrameBuffer2 result;
-        if (sourceIndices == null)
+        if (sourceLuminance == null)
         {
-            buffer.SetFrameIndices(null);
+            buffer.SetLuminanceByFrame(null);
             result = buffer;
         }
         else
@@ -76,7 +76,7 @@ internal sealed class FrameIndexRemapper : IFrameMapper
                 int sourceIndex = map(index);
                 if (sourceIndex >= 0)
                 {
-                    mapped[index] = ((sourceIndex < sourceIndices.Length) ? sourceIndices[sourceIndex] : 0);
+                    mapped[index] = ((sourceIndex < sourceLuminance.Length) ? sourceLuminance[sourceIndex] : 0);
                 }
                 else
                 {
@@ -102,7 +102,7 @@ internal sealed class FrameIndexRemapper : IFrameMapper
                 }
                 missingIndex++;
             }
-            buffer.SetFrameIndices(mapped);
+            buffer.SetLuminanceByFrame(mapped);
             result = buffer;
         }
         return result;

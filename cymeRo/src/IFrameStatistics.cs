@@ -13,7 +13,7 @@ internal interface IFrameStatistics
     int TotalBadFrames { get; }
     int TotalFrameGaps { get; }
     /// <summary>
-    /// Histogram of frame gaps grouped by gap length.
+    /// Luminance of each frame, in frame order.
     /// </summary>
-    int[] GetFrameGapHistogram();
+    int[] GetLuminanceByFrame();
 }

@@ -59,7 +59,7 @@ static class LuminanceHelper
 
  public static bool IsValidSample(IFrameStatistics series, int min)
  {
-  var luminanceSeries = series.GetFrameGapHistogram();
+  var luminanceSeries = series.GetLuminanceByFrame();
 
   if(luminanceSeries == null)
    return false;
@@ -73,7 +73,7 @@ static class LuminanceHelper
 
  public static FlashDetector ComputeThreshold(IFrameStatistics series, double idleLumThreshold)
  {
-  var luminanceSeries = series.GetFrameGapHistogram();
+  var luminanceSeries = series.GetLuminanceByFrame();
 
   // Built over indices 0..Length-1, one entry per gap value.
   var luminanceData = new LuminanceData(0, luminanceSeries.Length - 1);

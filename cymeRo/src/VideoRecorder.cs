@@ -115,7 +115,7 @@ internal sealed class VideoRecorder : IDisposable
 		{
 			if (this.luminanceCalculator != null)
 			{
-				this.GetVideoTrack().GetSensorParams().SetFrameIndices(Array.ConvertAll(this.luminanceCalculator.GetResult().LuminanceByFrame, luminance => (int)luminance));
+				this.GetVideoTrack().GetSensorParams().SetLuminanceByFrame(Array.ConvertAll(this.luminanceCalculator.GetResult().LuminanceByFrame, luminance => (int)luminance));
 			}
 			this.writer.WriteIndex(this.CreateIndex());
 		}
