@@ -26,63 +26,63 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 		// Equality covers the fixed fields plus whatever the member serializer holds, including
 		// the histogram registered under key 1, so two instances differing only in histogram are
 		// unequal.
-		return slopeOfDistances == to.slopeOfDistances
-		       && slopeOfWeightsByDepth == to.slopeOfWeightsByDepth
-		       && slopeOfWeighsByDistanceChange == to.slopeOfWeighsByDistanceChange
-		       && totalWeight == to.totalWeight
+		return framesPerSecond == to.framesPerSecond
+		       && badFramesPerSecond == to.badFramesPerSecond
+		       && frameGapsPerSecond == to.frameGapsPerSecond
+		       && longestBadFramesSegment == to.longestBadFramesSegment
 		       && longestFrameGap == to.longestFrameGap
-		       && diffuseByWeightsGaussianRadius == to.diffuseByWeightsGaussianRadius
-		       && withinGroupsDiffusionRadius == to.withinGroupsDiffusionRadius
+		       && totalBadFrames == to.totalBadFrames
+		       && totalFrameGaps == to.totalFrameGaps
 		       && serializer.ContentEquals(this, to);
 	}
 
 	public override int GetHashCode()
 	{
 		return
-			slopeOfDistances.GetHashCode()
-			^ slopeOfWeightsByDepth.GetHashCode()
-			^ slopeOfWeighsByDistanceChange.GetHashCode()
-			^ totalWeight ^ longestFrameGap
-			^ diffuseByWeightsGaussianRadius
-			^ withinGroupsDiffusionRadius
+			framesPerSecond.GetHashCode()
+			^ badFramesPerSecond.GetHashCode()
+			^ frameGapsPerSecond.GetHashCode()
+			^ longestBadFramesSegment ^ longestFrameGap
+			^ totalBadFrames
+			^ totalFrameGaps
 			^ serializer.ComputeHash(this);
 	}
 
 	#endregion
 
-	private StatisticalValue slopeOfDistances;
-	private StatisticalValue slopeOfWeightsByDepth;
-	private StatisticalValue slopeOfWeighsByDistanceChange;
-	private int totalWeight;
+	private StatisticalValue framesPerSecond;
+	private StatisticalValue badFramesPerSecond;
+	private StatisticalValue frameGapsPerSecond;
+	private int longestBadFramesSegment;
 	private int longestFrameGap;
-	private int diffuseByWeightsGaussianRadius;
-	private int withinGroupsDiffusionRadius;
+	private int totalBadFrames;
+	private int totalFrameGaps;
 	private int[] luminanceByFrame;
 
 	#region Accessors
 
 	public StatisticalValue FramesPerSecond
 	{
-		get { return slopeOfDistances; }
-		set { slopeOfDistances = value; }
+		get { return framesPerSecond; }
+		set { framesPerSecond = value; }
 	}
 
 	public StatisticalValue BadFramesPerSecond
 	{
-		get { return slopeOfWeightsByDepth; }
-		set { slopeOfWeightsByDepth = value; }
+		get { return badFramesPerSecond; }
+		set { badFramesPerSecond = value; }
 	}
 
 	public StatisticalValue FrameGapsPerSecond
 	{
-		get { return slopeOfWeighsByDistanceChange; }
-		set { slopeOfWeighsByDistanceChange = value; }
+		get { return frameGapsPerSecond; }
+		set { frameGapsPerSecond = value; }
 	}
 
 	public int LongestBadFramesSegment
 	{
-		get { return totalWeight; }
-		set { totalWeight = value; }
+		get { return longestBadFramesSegment; }
+		set { longestBadFramesSegment = value; }
 	}
 
 	public int GetLongestFrameGap()
@@ -97,14 +97,14 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 
 	public int TotalBadFrames
 	{
-		get { return diffuseByWeightsGaussianRadius; }
-		set { diffuseByWeightsGaussianRadius = value; }
+		get { return totalBadFrames; }
+		set { totalBadFrames = value; }
 	}
 
 	public int TotalFrameGaps
 	{
-		get { return withinGroupsDiffusionRadius; }
-		set { withinGroupsDiffusionRadius = value; }
+		get { return totalFrameGaps; }
+		set { totalFrameGaps = value; }
 	}
 
 	public int[] GetLuminanceByFrame()
@@ -126,13 +126,13 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 	internal byte[] Serialize()
 	{
 		BinaryWriter writer = MemoryStreamBag.AquireWriter();
-		BinaryGuard.WriteStatistics(writer, slopeOfDistances);
-		BinaryGuard.WriteStatistics(writer, slopeOfWeightsByDepth);
-		BinaryGuard.WriteStatistics(writer, slopeOfWeighsByDistanceChange);
-		writer.Write(totalWeight);
+		BinaryGuard.WriteStatistics(writer, framesPerSecond);
+		BinaryGuard.WriteStatistics(writer, badFramesPerSecond);
+		BinaryGuard.WriteStatistics(writer, frameGapsPerSecond);
+		writer.Write(longestBadFramesSegment);
 		writer.Write(longestFrameGap);
-		writer.Write(diffuseByWeightsGaussianRadius);
-		writer.Write(withinGroupsDiffusionRadius);
+		writer.Write(totalBadFrames);
+		writer.Write(totalFrameGaps);
 		serializer.Write(this, writer);
 		return MemoryStreamBag.Release(writer);
 	}
@@ -142,13 +142,13 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 		using (MemoryStream stream = new MemoryStream(bytes))
 		using (BinaryReader reader = new BinaryReader(stream, MemoryStreamBag.DefaultEncoding, true))
 		{
-			slopeOfDistances = BinaryGuard.ReadStatistics(reader);
-			slopeOfWeightsByDepth = BinaryGuard.ReadStatistics(reader);
-			slopeOfWeighsByDistanceChange = BinaryGuard.ReadStatistics(reader);
-			totalWeight = reader.ReadInt32();
+			framesPerSecond = BinaryGuard.ReadStatistics(reader);
+			badFramesPerSecond = BinaryGuard.ReadStatistics(reader);
+			frameGapsPerSecond = BinaryGuard.ReadStatistics(reader);
+			longestBadFramesSegment = reader.ReadInt32();
 			longestFrameGap = reader.ReadInt32();
-			diffuseByWeightsGaussianRadius = reader.ReadInt32();
-			withinGroupsDiffusionRadius = reader.ReadInt32();
+			totalBadFrames = reader.ReadInt32();
+			totalFrameGaps = reader.ReadInt32();
 			serializer.Read(this, reader);
 		}
 	}
