@@ -28,7 +28,7 @@ internal sealed class FrameCompressor : IFrameProvider
 
 	private static readonly TraceWriter log = new TraceWriter(EncryptedResourceLoader.GetString(382291788));
 
-	public int GetChannelCount()
+	public int GetFrameSize()
 	{
 		return this.bufferSize;
 	}

@@ -1,9 +1,9 @@
 internal interface IFrameProvider
 {
     /// <summary>
-    /// Gives the number of channels and the background image.
+    /// Gives the frame size in bytes and the background image.
     /// </summary>
-    int GetChannelCount();
+    int GetFrameSize();
     PixelBufferPair GetBackgroundImage();
     /// <summary>
     /// Takes one more frame into the background.

@@ -1,30 +1,30 @@
 using System.Linq;
 
 /// <summary>
-/// Per-channel arrays hold half as many entries as there are channels.
+/// The per-pixel arrays hold half as many entries as the frame has bytes.
 /// </summary>
 sealed class PixelBuffer : IFrameProvider
 {
-    readonly int channelCount;
+    readonly int frameSize;
     readonly ushort[] values;
     readonly int[] sums;
     readonly int[] counts;
 
-    public PixelBuffer(int channelCount)
+    public PixelBuffer(int frameSize)
     {
-        this.channelCount = channelCount;
+        this.frameSize = frameSize;
 
-        // An odd channel count rounds down.
-        int size = channelCount / 2;
+        // An odd frame size rounds down.
+        int size = frameSize / 2;
 
         values = new ushort[size];
         sums = new int[size];
         counts = new int[size];
     }
 
-    public int GetChannelCount()
+    public int GetFrameSize()
     {
-        return channelCount;
+        return frameSize;
     }
 
     /// <summary>

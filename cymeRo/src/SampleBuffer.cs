@@ -1,28 +1,28 @@
 internal class SampleBuffer : IFrameProvider
 {
-    private int total;
+    private int frameSize;
     private readonly int[] offsets;
     private readonly byte[] colorBuf;
     private int position;
 
     public SampleBuffer(int size)
     {
-        SetTotal(size);
+        SetFrameSize(size);
         offsets = new int[size];
         colorBuf = new byte[size];
     }
 
-    public int GetChannelCount()
+    public int GetFrameSize()
     {
-        return total;
+        return frameSize;
     }
 
     /// <summary>
-    /// Adds the frame's bytes to the running sums; the frame must hold GetChannelCount bytes.
+    /// Adds the frame's bytes to the running sums; the frame must hold GetFrameSize bytes.
     /// </summary>
     public void ProcessFrame(byte[] frame)
     {
-        for (int i = 0; i < total; i++)
+        for (int i = 0; i < frameSize; i++)
             offsets[i] += frame[i];
         position++;
     }
@@ -34,13 +34,13 @@ internal class SampleBuffer : IFrameProvider
     {
         if (position == 0)
             return PixelBufferPair.Empty;
-        for (int i = 0; i < total; i++)
+        for (int i = 0; i < frameSize; i++)
             colorBuf[i] = (byte)(offsets[i] / position);
         return new PixelBufferPair((byte[])colorBuf.Clone(), null);
     }
 
-    private void SetTotal(int value)
+    private void SetFrameSize(int value)
     {
-        total = value;
+        frameSize = value;
     }
 }
