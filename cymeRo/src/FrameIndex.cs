@@ -4,12 +4,12 @@ using System.IO;
 using System.Linq;
 
 /// <summary>
-/// Frame timing index: frame delays stored in tables of up to 256, each table knowing the tick at
-/// which it starts.
+/// Frame size index: frame sizes stored in tables of up to 256, each table knowing the stream offset
+/// at which it starts.
 /// </summary>
 internal sealed class FrameIndex : IBinaryState
 {
-	private long endTime;
+	private long endOffset;
 
 	private int frameCount;
 
@@ -17,31 +17,31 @@ internal sealed class FrameIndex : IBinaryState
 
 	private readonly IList<FrameOffsetTable> frameTables = new System.Collections.Generic.List<FrameOffsetTable>();
 
-	private void SetEndTime(long value)
+	private void SetEndOffset(long value)
 	{
-		endTime = value;
+		endOffset = value;
 	}
 
-	public long GetStartTime()
+	public long GetStartOffset()
 	{
-		// With no frames the start equals the end, which holds the start time set earlier.
-		return System.Linq.Enumerable.FirstOrDefault(frameTables)?.GetStartTicks() ?? GetEndTime();
+		// With no frames the start equals the end, which holds the start offset set earlier.
+		return System.Linq.Enumerable.FirstOrDefault(frameTables)?.GetStartOffset() ?? GetEndOffset();
 	}
 
-	public void SetStartTime(long value)
+	public void SetStartOffset(long value)
 	{
-		// The start can only be set before any frame is added, since the tables and end time build
+		// The start can only be set before any frame is added, since the tables and end offset build
 		// on it.
 		if (frameTables.Count > 0)
 		{
 			throw new System.InvalidOperationException(EncryptedResourceLoader.GetString(382291558));
 		}
-		SetEndTime(value);
+		SetEndOffset(value);
 	}
 
-	public long GetEndTime()
+	public long GetEndOffset()
 	{
-		return endTime;
+		return endOffset;
 	}
 
 	public int FrameCount
@@ -66,46 +66,46 @@ internal sealed class FrameIndex : IBinaryState
 		return maxFrameSize;
 	}
 
-	public int GetFrameDuration()
+	public int GetAverageFrameSize()
 	{
 		if (FrameCount <= 0)
 		{
 			return 0;
 		}
-		// Average delay per frame, truncated; 1000 ticks over 3 frames gives 333.
-		return (int)((GetEndTime() - GetStartTime()) / FrameCount);
+		// Average size per frame, truncated; 1000 bytes over 3 frames gives 333.
+		return (int)((GetEndOffset() - GetStartOffset()) / FrameCount);
 	}
 
-	public void AddFrame(int frameDelay)
+	public void AddFrame(int frameSize)
 	{
 		FrameOffsetTable table = System.Linq.Enumerable.LastOrDefault(frameTables);
-		// A new table starts at the current end time, so each table's start is the sum of all
-		// earlier delays.
+		// A new table starts at the current end offset, so each table's start is the sum of all
+		// earlier sizes.
 		if (table == null || table.IsFull())
 		{
 			table = new FrameOffsetTable();
-			table.SetStartTicks(GetEndTime());
+			table.SetStartOffset(GetEndOffset());
 			frameTables.Add(table);
 		}
-		table.AddFrameDelay(frameDelay);
+		table.AddFrameSize(frameSize);
 		FrameCount++;
-		// The end time advances by each delay, so after frames of 10 and 20 from 0 it is 30.
-		SetEndTime(GetEndTime() + frameDelay);
-		if (frameDelay > GetMaxFrameSize())
+		// The end offset advances by each size, so after frames of 10 and 20 from 0 it is 30.
+		SetEndOffset(GetEndOffset() + frameSize);
+		if (frameSize > GetMaxFrameSize())
 		{
-			SetMaxFrameSize(frameDelay);
+			SetMaxFrameSize(frameSize);
 		}
 	}
 
-	public void GetFrame(int frameIndex, out int delay, out long elapsedTicks)
+	public void GetFrame(int frameIndex, out int size, out long offset)
 	{
 		// Frame 600 lies in table 2 at position 88; this assumes each table holds 256 before it is
 		// full.
 		int tableIndex = frameIndex / 256;
 		int position = frameIndex - tableIndex * 256;
 		FrameOffsetTable table = frameTables[tableIndex];
-		delay = table.GetFrameDelay(position);
-		elapsedTicks = table.GetElapsedTicks(position);
+		size = table.GetFrameSize(position);
+		offset = table.GetFrameOffset(position);
 	}
 
 	public void SaveState(BinaryWriter writer)
@@ -114,7 +114,7 @@ internal sealed class FrameIndex : IBinaryState
 		// fields are written.
 		writer.Write((ushort)30268);
 		writer.Write(FrameCount);
-		writer.Write(GetEndTime());
+		writer.Write(GetEndOffset());
 		writer.Write(GetMaxFrameSize());
 		SerializableListExtensions.WriteAll(frameTables, writer);
 		writer.Write((ushort)15990);
@@ -124,7 +124,7 @@ internal sealed class FrameIndex : IBinaryState
 	{
 		BinaryGuard.ExpectUInt16(reader, 30268);
 		FrameCount = reader.ReadInt32();
-		SetEndTime(reader.ReadInt64());
+		SetEndOffset(reader.ReadInt64());
 		SetMaxFrameSize(reader.ReadInt32());
 		// Tables are read into the existing list, so load into a fresh index.
 		SerializableListExtensions.ReadAll(frameTables, reader);
@@ -137,13 +137,13 @@ internal sealed class FrameIndex : IBinaryState
 		{
 			return false;
 		}
-		return FrameCount == otherIndex.FrameCount && GetEndTime() == otherIndex.GetEndTime() && GetMaxFrameSize() == otherIndex.GetMaxFrameSize() && SerializableListExtensions.ContentEquals(frameTables, otherIndex.frameTables);
+		return FrameCount == otherIndex.FrameCount && GetEndOffset() == otherIndex.GetEndOffset() && GetMaxFrameSize() == otherIndex.GetMaxFrameSize() && SerializableListExtensions.ContentEquals(frameTables, otherIndex.frameTables);
 	}
 
 	public override int GetHashCode()
 	{
 		int count = FrameCount;
-		long end = GetEndTime();
+		long end = GetEndOffset();
 		return count ^ end.GetHashCode() ^ GetMaxFrameSize() ^ SerializableListExtensions.XorHashCode(frameTables);
 	}
 }

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 
 /// <summary>
-/// A start tick plus up to 256 per-frame delays; a frame's time is the start plus all delays before
+/// A start offset plus up to 256 frame sizes; a frame's offset is the start plus all sizes before
 /// it.
 /// </summary>
 internal sealed class FrameOffsetTable : IBinaryState
@@ -11,22 +11,22 @@ internal sealed class FrameOffsetTable : IBinaryState
     private const ushort StartMarker = 25148;
     private const ushort EndMarker = 15970;
 
-    private long startTicks;
+    private long startOffset;
     private int frameCount;
-    private readonly int[] frameDelays = new int[Capacity];
+    private readonly int[] frameSizes = new int[Capacity];
 
     public FrameOffsetTable()
     {
     }
 
-    public long GetStartTicks()
+    public long GetStartOffset()
     {
-        return startTicks;
+        return startOffset;
     }
 
-    public void SetStartTicks(long ticks)
+    public void SetStartOffset(long offset)
     {
-        startTicks = ticks;
+        startOffset = offset;
     }
 
     public int FrameCount
@@ -43,46 +43,46 @@ internal sealed class FrameOffsetTable : IBinaryState
     /// <summary>
     /// Throws once all 256 slots are filled.
     /// </summary>
-    public void AddFrameDelay(int delay)
+    public void AddFrameSize(int size)
     {
         if (IsFull())
             throw new InvalidOperationException(EncryptedResourceLoader.GetString(382291546));
         var index = FrameCount;
         FrameCount = index + 1;
-        frameDelays[index] = delay;
+        frameSizes[index] = size;
     }
 
-    public int GetFrameDelay(int index)
+    public int GetFrameSize(int index)
     {
-        return frameDelays[index];
+        return frameSizes[index];
     }
 
     /// <summary>
-    /// Example: start 1000 and delays 10, 20 give frame 0 = 1000 and frame 2 = 1030. An index above
+    /// Example: start 1000 and sizes 10, 20 give frame 0 = 1000 and frame 2 = 1030. An index above
     /// 256 throws.
     /// </summary>
-    public long GetElapsedTicks(int frameIndex)
+    public long GetFrameOffset(int frameIndex)
     {
-        long ticks = GetStartTicks();
+        long offset = GetStartOffset();
         for (int ii = 0; ii < frameIndex; ii++)
         {
-            ticks += frameDelays[ii];
+            offset += frameSizes[ii];
         }
-        return ticks;
+        return offset;
     }
 
     /// <summary>
-    /// Layout: start marker, int64 start ticks, int32 count, count int32 delays, end marker.
+    /// Layout: start marker, int64 start offset, int32 count, count int32 sizes, end marker.
     /// LoadState must read in the same order.
     /// </summary>
     void IBinaryState.SaveState(BinaryWriter writer)
     {
         writer.Write(StartMarker);
-        writer.Write(GetStartTicks());
+        writer.Write(GetStartOffset());
         writer.Write(FrameCount);
         for (int ii = 0; ii < FrameCount; ii++)
         {
-            writer.Write(frameDelays[ii]);
+            writer.Write(frameSizes[ii]);
         }
         writer.Write(EndMarker);
     }
@@ -90,7 +90,7 @@ internal sealed class FrameOffsetTable : IBinaryState
     void IBinaryState.LoadState(BinaryReader reader)
     {
         BinaryGuard.ExpectUInt16(reader, StartMarker);
-        SetStartTicks(reader.ReadInt64());
+        SetStartOffset(reader.ReadInt64());
         FrameCount = reader.ReadInt32();
         // The count is checked before the loop so a corrupt value cannot run past the fixed
         // 256-slot array.
@@ -98,7 +98,7 @@ internal sealed class FrameOffsetTable : IBinaryState
             throw new InvalidFrameException();
         for (int ii = 0; ii < FrameCount; ii++)
         {
-            frameDelays[ii] = reader.ReadInt32();
+            frameSizes[ii] = reader.ReadInt32();
         }
         BinaryGuard.ExpectUInt16(reader, EndMarker);
     }
@@ -108,11 +108,11 @@ internal sealed class FrameOffsetTable : IBinaryState
         var other = obj as FrameOffsetTable;
         if (other == null)
             return false;
-        if (GetStartTicks() != other.GetStartTicks() || FrameCount != other.FrameCount)
+        if (GetStartOffset() != other.GetStartOffset() || FrameCount != other.FrameCount)
             return false;
         for (int ii = 0; ii < Capacity; ii++)
         {
-            if (frameDelays[ii] != other.frameDelays[ii])
+            if (frameSizes[ii] != other.frameSizes[ii])
                 return false;
         }
         return true;
@@ -120,8 +120,8 @@ internal sealed class FrameOffsetTable : IBinaryState
 
     public override int GetHashCode()
     {
-        // Leaves out the delays; tables that are equal still share ticks and count, so equal
+        // Leaves out the sizes; tables that are equal still share start offset and count, so equal
         // tables hash alike.
-        return GetStartTicks().GetHashCode() ^ FrameCount;
+        return GetStartOffset().GetHashCode() ^ FrameCount;
     }
 }

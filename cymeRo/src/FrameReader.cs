@@ -57,7 +57,7 @@ internal sealed class FrameReader : IFrameSource, IDisposable
 
     public int GetIndexSize()
     {
-        return this.sampleIndex.GetFrameDuration();
+        return this.sampleIndex.GetAverageFrameSize();
     }
 
     public Guid GetFileId()
@@ -122,7 +122,7 @@ internal sealed class FrameReader : IFrameSource, IDisposable
     {
         this.stream.Position = this.offsets.GetDescriptionOffset();
         this.record.LoadState(this.reader);
-        if (verify && this.stream.Position != this.sampleIndex.GetStartTime())
+        if (verify && this.stream.Position != this.sampleIndex.GetStartOffset())
         {
             throw new InvalidFrameException();
         }

@@ -61,7 +61,7 @@ sealed class FrameStreamWriter : IDisposable
     this.timeTable = new TimeSpanTable(record);
     this.currentRow = -1;
     this.currentColumn = -1;
-    this.sampleIndex.SetStartTime(this.stream.Position);
+    this.sampleIndex.SetStartOffset(this.stream.Position);
   }
 
   /// <summary>
@@ -241,12 +241,12 @@ sealed class FrameStreamWriter : IDisposable
       return this.stream.Position;
     }
 
-    return this.sampleIndex.GetEndTime();
+    return this.sampleIndex.GetEndOffset();
   }
 
   public int GetEntryCount()
   {
-    return this.sampleIndex.GetFrameDuration();
+    return this.sampleIndex.GetAverageFrameSize();
   }
 
   public int GetNextFrameIndex()
