@@ -8,7 +8,7 @@ using System.IO;
 internal sealed class ConfigBlock : IBinaryState, IFrameSourceInfo, IRawDataProvider
 {
 	private SensorType format;
-	private byte[] crc;
+	private byte[] rawData;
 
 	/// <summary>
 	/// Записи об устройствах, входящих в блок.
@@ -50,8 +50,8 @@ internal sealed class ConfigBlock : IBinaryState, IFrameSourceInfo, IRawDataProv
 	/// <summary>
 	/// Возвращает или задает двоичные данные блока.
 	/// </summary>
-	public byte[] GetRawData() => crc;
-	public void SetPayload(byte[] payload) => crc = payload;
+	public byte[] GetRawData() => rawData;
+	public void SetPayload(byte[] payload) => rawData = payload;
 
 	/// <summary>
 	/// Определяет, принадлежат ли записи устройствам указанного типа.
