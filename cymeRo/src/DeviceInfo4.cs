@@ -12,7 +12,7 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
     private short sensorCode;
     private string deviceModel;
     private string deviceName;
-    private byte[] firmwareImage;
+    private byte[] payload;
 
     public readonly List<KeyValuePair<string, string>> Properties = new List<KeyValuePair<string, string>>();
     public DeviceInfo4()
@@ -66,9 +66,9 @@ internal sealed class DeviceInfo4 : IBinaryState, ISensorCodeProvider, IRawDataP
         get => this.Properties;
     }
 
-    public byte[] GetRawData() => this.firmwareImage;
+    public byte[] GetRawData() => this.payload;
 
-    public void SetPayload(byte[] value) => this.firmwareImage = value;
+    public void SetPayload(byte[] value) => this.payload = value;
 
     /// <summary>
     /// Field order here must match LoadState exactly, between the 18748 header and 15945 trailer
