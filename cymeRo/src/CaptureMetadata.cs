@@ -10,7 +10,7 @@ using System.Security.Principal;
 internal sealed class CaptureMetadata
     : IBinaryState, IRecordingInfo, IRawDataProvider
 {
-    private CaptureOptions rotator;
+    private CaptureOptions captureOptions;
     private double framesPerSecond;
     private string recordingId;
     private byte[] depthOptions;
@@ -59,7 +59,7 @@ internal sealed class CaptureMetadata
             other.GetRawData().CopyTo(this.GetRawData(), 0);
         }
         this.FramesPerSecond = other.FramesPerSecond;
-        this.SetFormat(other.GetSettings());
+        this.SetSettings(other.GetSettings());
         // Frame times are copied one by one, keeping null entries and their order.
         foreach (double? option in other.GetFrameTimes())
         {
@@ -77,12 +77,12 @@ internal sealed class CaptureMetadata
 
     public CaptureOptions GetSettings()
     {
-        return this.rotator;
+        return this.captureOptions;
     }
 
-    public void SetFormat(CaptureOptions value)
+    public void SetSettings(CaptureOptions value)
     {
-        this.rotator = value;
+        this.captureOptions = value;
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ internal sealed class CaptureMetadata
         // Fields are read in the same order SaveState writes them, bracketed by the same two
         // marker values.
         BinaryGuard.ExpectUInt16(reader, 18492);
-        this.SetFormat((CaptureOptions)reader.ReadInt16());
+        this.SetSettings((CaptureOptions)reader.ReadInt16());
         this.FramesPerSecond = reader.ReadDouble();
         this.SetPayload(BinaryGuard.ReadByteArray(reader));
         // Frame times and segments are read into the existing lists, so any entries already
@@ -202,11 +202,11 @@ internal sealed class CaptureMetadata
     /// <returns>A 32-bit signed integer value, representing the hash code.</returns>
     public override int GetHashCode()
     {
-        var rotator = this.GetSettings();
+        var captureOptions = this.GetSettings();
         var framesPerSecond = this.FramesPerSecond;
         // XOR of the same fields Equals compares, leaving out the identifier so equal objects
         // still hash alike.
-        return ((short)rotator) ^
+        return ((short)captureOptions) ^
             framesPerSecond.GetHashCode() ^
             BinaryGuard.BytesHash(this.GetRawData()) ^
             BinaryGuard.NullableDoublesHash(this.Samples) ^

@@ -26,95 +26,95 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 		// Equality covers the fixed fields plus whatever the member serializer holds, including
 		// the histogram registered under key 1, so two instances differing only in histogram are
 		// unequal.
-		return slopeOfDistances == to.slopeOfDistances
-		       && slopeOfWeightsByDepth == to.slopeOfWeightsByDepth
-		       && slopeOfWeighsByDistanceChange == to.slopeOfWeighsByDistanceChange
-		       && totalWeight == to.totalWeight
-		       && averageSubtractive == to.averageSubtractive
-		       && diffuseByWeightsGaussianRadius == to.diffuseByWeightsGaussianRadius
-		       && withinGroupsDiffusionRadius == to.withinGroupsDiffusionRadius
+		return framesPerSecond == to.framesPerSecond
+		       && badFramesPerSecond == to.badFramesPerSecond
+		       && frameGapsPerSecond == to.frameGapsPerSecond
+		       && longestBadFramesSegment == to.longestBadFramesSegment
+		       && longestFrameGap == to.longestFrameGap
+		       && totalBadFrames == to.totalBadFrames
+		       && totalFrameGaps == to.totalFrameGaps
 		       && serializer.ContentEquals(this, to);
 	}
 
 	public override int GetHashCode()
 	{
 		return
-			slopeOfDistances.GetHashCode()
-			^ slopeOfWeightsByDepth.GetHashCode()
-			^ slopeOfWeighsByDistanceChange.GetHashCode()
-			^ totalWeight ^ averageSubtractive
-			^ diffuseByWeightsGaussianRadius
-			^ withinGroupsDiffusionRadius
+			framesPerSecond.GetHashCode()
+			^ badFramesPerSecond.GetHashCode()
+			^ frameGapsPerSecond.GetHashCode()
+			^ longestBadFramesSegment ^ longestFrameGap
+			^ totalBadFrames
+			^ totalFrameGaps
 			^ serializer.ComputeHash(this);
 	}
 
 	#endregion
 
-	private StatisticalValue slopeOfDistances;
-	private StatisticalValue slopeOfWeightsByDepth;
-	private StatisticalValue slopeOfWeighsByDistanceChange;
-	private int totalWeight;
-	private int averageSubtractive;
-	private int diffuseByWeightsGaussianRadius;
-	private int withinGroupsDiffusionRadius;
-	private int[] distances;
+	private StatisticalValue framesPerSecond;
+	private StatisticalValue badFramesPerSecond;
+	private StatisticalValue frameGapsPerSecond;
+	private int longestBadFramesSegment;
+	private int longestFrameGap;
+	private int totalBadFrames;
+	private int totalFrameGaps;
+	private int[] luminanceByFrame;
 
 	#region Accessors
 
 	public StatisticalValue FramesPerSecond
 	{
-		get { return slopeOfDistances; }
-		set { slopeOfDistances = value; }
+		get { return framesPerSecond; }
+		set { framesPerSecond = value; }
 	}
 
 	public StatisticalValue BadFramesPerSecond
 	{
-		get { return slopeOfWeightsByDepth; }
-		set { slopeOfWeightsByDepth = value; }
+		get { return badFramesPerSecond; }
+		set { badFramesPerSecond = value; }
 	}
 
 	public StatisticalValue FrameGapsPerSecond
 	{
-		get { return slopeOfWeighsByDistanceChange; }
-		set { slopeOfWeighsByDistanceChange = value; }
+		get { return frameGapsPerSecond; }
+		set { frameGapsPerSecond = value; }
 	}
 
 	public int LongestBadFramesSegment
 	{
-		get { return totalWeight; }
-		set { totalWeight = value; }
+		get { return longestBadFramesSegment; }
+		set { longestBadFramesSegment = value; }
 	}
 
-	public int GetBadFrameSegmentCount()
+	public int GetLongestFrameGap()
 	{
-		return averageSubtractive;
+		return longestFrameGap;
 	}
 
 	public void SetLongestFrameGap(int value)
 	{
-		averageSubtractive = value;
+		longestFrameGap = value;
 	}
 
 	public int TotalBadFrames
 	{
-		get { return diffuseByWeightsGaussianRadius; }
-		set { diffuseByWeightsGaussianRadius = value; }
+		get { return totalBadFrames; }
+		set { totalBadFrames = value; }
 	}
 
 	public int TotalFrameGaps
 	{
-		get { return withinGroupsDiffusionRadius; }
-		set { withinGroupsDiffusionRadius = value; }
+		get { return totalFrameGaps; }
+		set { totalFrameGaps = value; }
 	}
 
-	public int[] GetFrameGapHistogram()
+	public int[] GetLuminanceByFrame()
 	{
-		return distances;
+		return luminanceByFrame;
 	}
 
-	public void SetFrameIndices(int[] value)
+	public void SetLuminanceByFrame(int[] value)
 	{
-		distances = value;
+		luminanceByFrame = value;
 	}
 
 	#endregion
@@ -126,13 +126,13 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 	internal byte[] Serialize()
 	{
 		BinaryWriter writer = MemoryStreamBag.AquireWriter();
-		BinaryGuard.WriteStatistics(writer, slopeOfDistances);
-		BinaryGuard.WriteStatistics(writer, slopeOfWeightsByDepth);
-		BinaryGuard.WriteStatistics(writer, slopeOfWeighsByDistanceChange);
-		writer.Write(totalWeight);
-		writer.Write(averageSubtractive);
-		writer.Write(diffuseByWeightsGaussianRadius);
-		writer.Write(withinGroupsDiffusionRadius);
+		BinaryGuard.WriteStatistics(writer, framesPerSecond);
+		BinaryGuard.WriteStatistics(writer, badFramesPerSecond);
+		BinaryGuard.WriteStatistics(writer, frameGapsPerSecond);
+		writer.Write(longestBadFramesSegment);
+		writer.Write(longestFrameGap);
+		writer.Write(totalBadFrames);
+		writer.Write(totalFrameGaps);
 		serializer.Write(this, writer);
 		return MemoryStreamBag.Release(writer);
 	}
@@ -142,13 +142,13 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 		using (MemoryStream stream = new MemoryStream(bytes))
 		using (BinaryReader reader = new BinaryReader(stream, MemoryStreamBag.DefaultEncoding, true))
 		{
-			slopeOfDistances = BinaryGuard.ReadStatistics(reader);
-			slopeOfWeightsByDepth = BinaryGuard.ReadStatistics(reader);
-			slopeOfWeighsByDistanceChange = BinaryGuard.ReadStatistics(reader);
-			totalWeight = reader.ReadInt32();
-			averageSubtractive = reader.ReadInt32();
-			diffuseByWeightsGaussianRadius = reader.ReadInt32();
-			withinGroupsDiffusionRadius = reader.ReadInt32();
+			framesPerSecond = BinaryGuard.ReadStatistics(reader);
+			badFramesPerSecond = BinaryGuard.ReadStatistics(reader);
+			frameGapsPerSecond = BinaryGuard.ReadStatistics(reader);
+			longestBadFramesSegment = reader.ReadInt32();
+			longestFrameGap = reader.ReadInt32();
+			totalBadFrames = reader.ReadInt32();
+			totalFrameGaps = reader.ReadInt32();
 			serializer.Read(this, reader);
 		}
 	}
@@ -196,12 +196,12 @@ internal sealed class FrameBuffer2 : IFrameStatistics
 
 		internal byte[] WriteHistogram(FrameBuffer2 statistics)
 		{
-			return getBytes(statistics.GetFrameGapHistogram());
+			return getBytes(statistics.GetLuminanceByFrame());
 		}
 
 		internal void ReadHistogram(FrameBuffer2 statistics, byte[] bytes)
 		{
-			statistics.SetFrameIndices(getIntsFromBytes(bytes));
+			statistics.SetLuminanceByFrame(getIntsFromBytes(bytes));
 		}
 	}
 }

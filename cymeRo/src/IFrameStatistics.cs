@@ -9,11 +9,11 @@ internal interface IFrameStatistics
     StatisticalValue BadFramesPerSecond { get; }
     StatisticalValue FrameGapsPerSecond { get; }
     int LongestBadFramesSegment { get; }
-    int GetBadFrameSegmentCount();
+    int GetLongestFrameGap();
     int TotalBadFrames { get; }
     int TotalFrameGaps { get; }
     /// <summary>
-    /// Histogram of frame gaps grouped by gap length.
+    /// Luminance of each frame, in frame order.
     /// </summary>
-    int[] GetFrameGapHistogram();
+    int[] GetLuminanceByFrame();
 }
