@@ -13,6 +13,7 @@ internal sealed partial class FileTransferHost : IDisposable, IFileTransferServi
    private const int MaxStartAttempts = 3;
 
    private FileType m_FileType;
+   private string m_Directory;
    private ServiceHost m_Host;
    private FileStream m_File;
    private byte[] m_Portion;
@@ -27,9 +28,10 @@ internal sealed partial class FileTransferHost : IDisposable, IFileTransferServi
    private event EventHandler PortionRead;
    private event EventHandler SessionOpened;
 
-   public FileTransferHost(FileType fileType)
+   public FileTransferHost(FileType fileType, string directory)
    {
       m_FileType = fileType;
+      m_Directory = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
       m_ReadBuffer = new byte[TransportSettings.BufferSize];
    }
 
@@ -207,7 +209,7 @@ internal sealed partial class FileTransferHost : IDisposable, IFileTransferServi
             s_Log.Warning(EncryptedResourceLoader.GetString(382334253));
             return false;
          }
-         if (!m_FileType.IsMatchingExtension(fileName))
+         if (!m_FileType.IsMatchingExtension(fileName) || !Path.GetFullPath(fileName).StartsWith(m_Directory, StringComparison.OrdinalIgnoreCase))
          {
             s_Log.Warning(EncryptedResourceLoader.GetString(382334315));
             return false;

@@ -199,7 +199,7 @@ namespace cymeRo.Tests.Network
             File.WriteAllBytes(path, content);
             try
             {
-                using (var host = new FileTransferHost(new FileType("Recording", "rec")))
+                using (var host = new FileTransferHost(new FileType("Recording", "rec"), Path.GetTempPath()))
                 {
                     IFileTransferService service = host;
                     Guid session, other;
@@ -235,6 +235,34 @@ namespace cymeRo.Tests.Network
             finally
             {
                 File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void FileTransferServiceOpensRecordingsInItsFolderOnly()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            var recording = Path.Combine(folder, "take.rec");
+            var elsewhere = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".rec");
+            File.WriteAllText(recording, "frames");
+            File.WriteAllText(elsewhere, "frames");
+            try
+            {
+                using (var host = new FileTransferHost(new FileType("Recording", "rec"), folder))
+                {
+                    IFileTransferService service = host;
+                    Guid session;
+                    long size;
+                    Assert.False(service.Open(elsewhere, out session, out size));
+                    Assert.True(service.Open(recording, out session, out size));
+                    Assert.True(service.Close(session));
+                }
+            }
+            finally
+            {
+                File.Delete(elsewhere);
+                Directory.Delete(folder, true);
             }
         }
 

@@ -528,7 +528,7 @@ namespace cymeRo.Recorder.ViewModel
             if (SelectedNetworkAdapter == null)
                 throw new InvalidOperationException("Unexpected SelectedNetworkAdapter == null.");
 
-            fileTransferServer = new FileTransferHost(ImageFileTypes.Default);
+            fileTransferServer = new FileTransferHost(ImageFileTypes.Default, recorderManager.GetTargetDirectory());
             fileTransferServer.AddSessionOpenedHandler(fileTransferServer_IsOpenedChaned);
 
             // Step 1: set FileTransferServerViewModel
