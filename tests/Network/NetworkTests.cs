@@ -191,6 +191,33 @@ namespace cymeRo.Tests.Network
         }
 
         [Fact]
+        public void LiveSourceDeletesRecordingsInItsRecordingFolderOnly()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            var recording = Path.Combine(folder, "take" + ImageFileTypes.Default.Extension);
+            var elsewhere = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ImageFileTypes.Default.Extension);
+            File.WriteAllText(recording, "frames");
+            File.WriteAllText(elsewhere, "frames");
+            try
+            {
+                ServiceLocator.Register<IEncoderProvider>(new DefaultPolicyFactory());
+                var recorder = new RecordingSession3();
+                recorder.SetDestinationDirectory(folder);
+                ILiveSource source = new LiveModeViewModel(recorder, null, null, null, Chronometers.Zero);
+                Assert.Throws<ArgumentOutOfRangeException>(() => source.SendCommand(elsewhere));
+                Assert.True(File.Exists(elsewhere));
+                source.SendCommand(recording);
+                Assert.False(File.Exists(recording));
+            }
+            finally
+            {
+                File.Delete(elsewhere);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void FileTransferServiceHandsOutTheFileInPortionsAndOneSessionAtATime()
         {
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".rec");

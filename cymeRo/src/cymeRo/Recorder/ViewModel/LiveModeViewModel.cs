@@ -635,6 +635,10 @@ namespace cymeRo.Recorder.ViewModel
             if (!ImageFileTypes.Default.IsMatchingExtension(videoFullPathName))
                 throw new ArgumentOutOfRangeException(EncryptedResourceLoader.GetString(382278013));
 
+            string directory = recorderManager.GetTargetDirectory().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (!Path.GetFullPath(videoFullPathName).StartsWith(directory, StringComparison.OrdinalIgnoreCase))
+                throw new ArgumentOutOfRangeException(nameof(videoFullPathName));
+
             File.Delete(videoFullPathName);
         }
 
