@@ -46,9 +46,9 @@ sealed class FileTransferClient : IDisposable
                             FileReceiveFinished,
                             new CaptureErrorEventArgs(new OperationCanceledException()));
                     }
-
-                    mCurrentReceiveThread = null;
                 }
+
+                mCurrentReceiveThread = null;
             }
 
             if (mProtocolSessionId != Guid.Empty)

@@ -294,6 +294,22 @@ namespace cymeRo.Tests.Network
         }
 
         [Fact]
+        public void FileTransferClientTakesAnotherTransferAfterDispose()
+        {
+            var client = new FileTransferClient(new IPEndPoint(IPAddress.Loopback, 31416));
+            // A transfer that has finished: its receive thread has ended (Mono builds no net.tcp channel to run one).
+            var finished = new Thread(() => { });
+            finished.Start();
+            finished.Join();
+            typeof(FileTransferClient).GetField("mCurrentReceiveThread", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(client, finished);
+            client.Dispose();
+
+            // Refused by the (missing) channel, not as a transfer still running.
+            Assert.False(client.StartTransfer("take.rec", new MemoryStream()));
+            client.Dispose();
+        }
+
+        [Fact]
         public void LiveStreamingConnectionTakesTheFirstClientOnAFreePort()
         {
             using (var server = new TcpConnection())
