@@ -161,6 +161,9 @@ namespace cymeRo.Tests.Network
 
                 SlaveRecordingResult result;
                 Assert.False(service.StartRecording(session, ping.TimeStamp));
+                // Stopping a recording that was never started is refused to the master, before anything is posted.
+                var refused = Assert.Throws<InvalidOperationException>(() => ((ISlaveNode)node).PrepareBroadcast());
+                Assert.Equal("Unexpected Status value: Ready", refused.Message);
                 Assert.False(service.ConcludeRecording(session, out result));
 
                 // The master may delete the slave's recordings only, in its recording folder.

@@ -433,13 +433,10 @@ namespace cymeRo.Recorder.ViewModel
 
         void ISlaveNode.PrepareBroadcast()
         {
-            ViewModelHelper.BeginInvokeOnMainThread(() =>
-            {
-                if (status != SlaveStatus.RecordingPrepared && status != SlaveStatus.Recording)
-                    throw new InvalidOperationException("Unexpected Status value: " + status);
+            if (status != SlaveStatus.RecordingPrepared && status != SlaveStatus.Recording)
+                throw new InvalidOperationException("Unexpected Status value: " + status);
 
-                Status = SlaveStatus.RecordingStopping;
-            });
+            Status = SlaveStatus.RecordingStopping;
 
             ViewModelHelper.BeginInvokeOnMainThread(recorderManager.StopRecording);
         }
