@@ -161,6 +161,9 @@ namespace cymeRo.Tests.Network
 
                 SlaveRecordingResult result;
                 Assert.False(service.StartRecording(session, ping.TimeStamp));
+                // Stopping a recording that was never started is refused to the master, before anything is posted.
+                var refused = Assert.Throws<InvalidOperationException>(() => ((ISlaveNode)node).PrepareBroadcast());
+                Assert.Equal("Unexpected Status value: Ready", refused.Message);
                 Assert.False(service.ConcludeRecording(session, out result));
 
                 // The master may delete the slave's recordings only, in its recording folder.
@@ -191,6 +194,33 @@ namespace cymeRo.Tests.Network
         }
 
         [Fact]
+        public void LiveSourceDeletesRecordingsInItsRecordingFolderOnly()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            var recording = Path.Combine(folder, "take" + ImageFileTypes.Default.Extension);
+            var elsewhere = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ImageFileTypes.Default.Extension);
+            File.WriteAllText(recording, "frames");
+            File.WriteAllText(elsewhere, "frames");
+            try
+            {
+                ServiceLocator.Register<IEncoderProvider>(new DefaultPolicyFactory());
+                var recorder = new RecordingSession3();
+                recorder.SetDestinationDirectory(folder);
+                ILiveSource source = new LiveModeViewModel(recorder, null, null, null, Chronometers.Zero);
+                Assert.Throws<ArgumentOutOfRangeException>(() => source.SendCommand(elsewhere));
+                Assert.True(File.Exists(elsewhere));
+                source.SendCommand(recording);
+                Assert.False(File.Exists(recording));
+            }
+            finally
+            {
+                File.Delete(elsewhere);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void FileTransferServiceHandsOutTheFileInPortionsAndOneSessionAtATime()
         {
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".rec");
@@ -199,7 +229,7 @@ namespace cymeRo.Tests.Network
             File.WriteAllBytes(path, content);
             try
             {
-                using (var host = new FileTransferHost(new FileType("Recording", "rec")))
+                using (var host = new FileTransferHost(new FileType("Recording", "rec"), Path.GetTempPath()))
                 {
                     IFileTransferService service = host;
                     Guid session, other;
@@ -236,6 +266,50 @@ namespace cymeRo.Tests.Network
             {
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void FileTransferServiceOpensRecordingsInItsFolderOnly()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            var recording = Path.Combine(folder, "take.rec");
+            var elsewhere = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".rec");
+            File.WriteAllText(recording, "frames");
+            File.WriteAllText(elsewhere, "frames");
+            try
+            {
+                using (var host = new FileTransferHost(new FileType("Recording", "rec"), folder))
+                {
+                    IFileTransferService service = host;
+                    Guid session;
+                    long size;
+                    Assert.False(service.Open(elsewhere, out session, out size));
+                    Assert.True(service.Open(recording, out session, out size));
+                    Assert.True(service.Close(session));
+                }
+            }
+            finally
+            {
+                File.Delete(elsewhere);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void FileTransferClientTakesAnotherTransferAfterDispose()
+        {
+            var client = new FileTransferClient(new IPEndPoint(IPAddress.Loopback, 31416));
+            // A transfer that has finished: its receive thread has ended (Mono builds no net.tcp channel to run one).
+            var finished = new Thread(() => { });
+            finished.Start();
+            finished.Join();
+            typeof(FileTransferClient).GetField("mCurrentReceiveThread", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(client, finished);
+            client.Dispose();
+
+            // Refused by the (missing) channel, not as a transfer still running.
+            Assert.False(client.StartTransfer("take.rec", new MemoryStream()));
+            client.Dispose();
         }
 
         [Fact]

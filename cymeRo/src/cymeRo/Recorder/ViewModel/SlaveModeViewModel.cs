@@ -433,13 +433,10 @@ namespace cymeRo.Recorder.ViewModel
 
         void ISlaveNode.PrepareBroadcast()
         {
-            ViewModelHelper.BeginInvokeOnMainThread(() =>
-            {
-                if (status != SlaveStatus.RecordingPrepared && status != SlaveStatus.Recording)
-                    throw new InvalidOperationException("Unexpected Status value: " + status);
+            if (status != SlaveStatus.RecordingPrepared && status != SlaveStatus.Recording)
+                throw new InvalidOperationException("Unexpected Status value: " + status);
 
-                Status = SlaveStatus.RecordingStopping;
-            });
+            Status = SlaveStatus.RecordingStopping;
 
             ViewModelHelper.BeginInvokeOnMainThread(recorderManager.StopRecording);
         }
@@ -528,7 +525,7 @@ namespace cymeRo.Recorder.ViewModel
             if (SelectedNetworkAdapter == null)
                 throw new InvalidOperationException("Unexpected SelectedNetworkAdapter == null.");
 
-            fileTransferServer = new FileTransferHost(ImageFileTypes.Default);
+            fileTransferServer = new FileTransferHost(ImageFileTypes.Default, recorderManager.GetTargetDirectory());
             fileTransferServer.AddSessionOpenedHandler(fileTransferServer_IsOpenedChaned);
 
             // Step 1: set FileTransferServerViewModel
