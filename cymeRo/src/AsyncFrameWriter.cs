@@ -131,9 +131,8 @@ internal sealed class AsyncFrameWriter : IDisposable
 
     public void Dispose()
     {
-        // Cancelling first lets a pending write stop early, and the catch below swallows the
-        // resulting cancellation.
-        cancel.Cancel();
+        // The last frame's write is let finish before the stream closes; the catch below
+        // swallows a failure in it.
         try
         {
             WaitPreviousTask();
@@ -142,6 +141,7 @@ internal sealed class AsyncFrameWriter : IDisposable
         {
             // nothing to do
         }
+        cancel.Cancel();
 
         headerBuf.Dispose();
         segmentBuf.Dispose();

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
+using System.Threading.Tasks;
 using cymeRo.Base.VideoSource;
 using cymeRo.Communication;
 using cymeRo.Communication.Distributed;
@@ -269,6 +270,35 @@ namespace cymeRo.Tests.Network
                 Assert.Null(server.GetStream());
                 Assert.Equal(TimeSpan.Zero, server.GetElapsed());
             }
+        }
+
+        /// <summary>
+        /// A stream whose writes end a moment after they are called, as a network stream's do.
+        /// </summary>
+        sealed class SlowStream : MemoryStream
+        {
+            public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            {
+                await Task.Delay(50).ConfigureAwait(false);
+                Write(buffer, offset, count);
+            }
+        }
+
+        [Fact]
+        public void BroadcastWriterClosedRightAfterTheLastFrameStillSendsAllOfIt()
+        {
+            byte[] Broadcast(MemoryStream stream)
+            {
+                var settings = new ChannelSettings();
+                settings.SetSensorCount(1);
+                var frame = new FrameBuffer3(1, 1, 1);
+                frame.SetValid(true);
+                using (var writer = new AsyncFrameWriter(stream, settings))
+                    writer.AppendFrame(frame);
+                return stream.ToArray();
+            }
+
+            Assert.Equal(Broadcast(new MemoryStream()), Broadcast(new SlowStream()));
         }
     }
 }
