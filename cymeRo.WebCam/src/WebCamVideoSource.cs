@@ -51,10 +51,11 @@ namespace cymeRo.WebCam
         if (eventCode == EventCode.DeviceLost)
         {
           trace.Information("DeviceLost event received");
-          // The timer tick already runs on the dispatcher; teardown is queued instead of run
-          // inline, so it takes syncRoot later and does not block the tick. The status is checked
-          // again because Dispose or a renewal may have run in between.
-          dispatcherThread.BeginInvoke(() =>
+          // The timer tick runs on the dispatcher, and a thread holding syncRoot may be waiting
+          // for the dispatcher in Invoke; teardown therefore runs on a pool thread, so waiting for
+          // syncRoot blocks neither. The status is checked again because Dispose or a renewal may
+          // have run in between.
+          System.Threading.ThreadPool.QueueUserWorkItem(_ =>
           {
             lock (syncRoot)
             {

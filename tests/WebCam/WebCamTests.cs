@@ -7,12 +7,15 @@ using System.Reflection;
 using System.Resources;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Threading;
 using cymeRo.Base;
 using cymeRo.Base.Helpers;
 using cymeRo.Base.VideoSource;
 using cymeRo.WebCam;
 using DirectShowLib;
 using Xunit;
+using zensaNix;
 
 namespace cymeRo.Tests.WebCam
 {
@@ -196,6 +199,49 @@ namespace cymeRo.Tests.WebCam
             // A frame larger than the buffer is passed on empty.
             var tooLarge = Register(new ImmediateBuffer(4, new VideoResolution(2, 1), VideoFormat.Yuyv), new byte[8], 0);
             Assert.Equal(0, tooLarge.DataLength);
+        }
+
+        sealed class LostDeviceEvents : IMediaEventEx
+        {
+            public int GetEvent(out EventCode lEventCode, out IntPtr lParam1, out IntPtr lParam2, int msTimeout)
+            {
+                lEventCode = EventCode.DeviceLost;
+                lParam1 = lParam2 = IntPtr.Zero;
+                return 0;
+            }
+        }
+
+        [Fact]
+        public void DeviceLostDoesNotDeadlockACallThatHoldsTheLockAndWaitsForTheDispatcher()
+        {
+            using (var dispatcherThread = new DispatcherThread())
+            {
+                // Without DirectShow the source opens in Error; it is set Ready with a device whose graph reports loss.
+                var source = new WebCamVideoSource(new DsDevice(), dispatcherThread, false);
+                var fields = BindingFlags.NonPublic | BindingFlags.Instance;
+                var device = new WebCamDev(new DsDevice(), false, false);
+                typeof(WebCamDev).GetField("mediaEvent", fields).SetValue(device, new LostDeviceEvents());
+                var timer = (DispatcherTimer)typeof(WebCamVideoSource).GetField("dispatcherTimer", fields).GetValue(source);
+                var tick = typeof(WebCamVideoSource).GetMethod("OnDispatcherTimer", fields);
+                var syncRoot = typeof(WebCamVideoSource).GetField("syncRoot", fields).GetValue(source);
+                ((StatusAndErrorMessagePair<VideoSourceStatus>)typeof(WebCamVideoSource).GetField("statusAndErrorPair", fields).GetValue(source))
+                    .SetNonErrorStatus(VideoSourceStatus.Ready);
+                timer.Tag = device;
+
+                // The loss is seen on the dispatcher while Dispose holds the lock and waits for the dispatcher.
+                var disposed = Task.Run(() =>
+                {
+                    lock (syncRoot)
+                    {
+                        dispatcherThread.Invoke(() => tick.Invoke(source, new object[] { timer, EventArgs.Empty }));
+                        Thread.Sleep(200);
+                        source.Dispose();
+                    }
+                });
+
+                Assert.True(disposed.Wait(TimeSpan.FromSeconds(5)));
+                Assert.Equal(VideoSourceStatus.Unknown, source.Status);
+            }
         }
 
         [Fact]
