@@ -102,14 +102,14 @@ internal sealed class CameraRenderer : ICameraRenderingPipeline<IVideoPanelChann
 
     private double? ProcessFrameBuffer(byte[] buffer, int bufferOffset, int bufferSize, bool alwaysRenderWithBackgroundSubtraction)
     {
-        // This check runs outside the lock, so a Dispose racing with it still waits for the lock
-        // and then skips an already-disposed instance.
-        if (IsDisposed)
-        {
-            throw new ObjectDisposedException(GetType().Name);
-        }
         lock (_syncRoot)
         {
+            // Checked under the lock, so a Render that waited for a racing Dispose does not run on
+            // the disposed adapters.
+            if (IsDisposed)
+            {
+                throw new ObjectDisposedException(GetType().Name);
+            }
             var workingBuffer = RenderToWorkingBuffer(buffer, bufferOffset, bufferSize);
             var renderBuffer = ApplyCorrectionOnRenderBufferIfNeeded(workingBuffer, alwaysRenderWithBackgroundSubtraction, out var backgroundSubtractionPixelCount);
             _renderingAdapter.SetBuffer(renderBuffer);

@@ -1,4 +1,7 @@
+using System;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using cymeRo.Base.VideoSource;
 using cytaRia.Imaging;
 using Xunit;
@@ -42,6 +45,34 @@ namespace cymeRo.Tests.Rendering
             {
                 Assert.Equal(pixel % width < width / 2 ? firstHalf : secondHalf, sink.Pixels.Skip(pixel * 4).Take(4).ToArray());
             }
+        }
+
+        [Fact]
+        public void RenderThatWaitedForDisposeDoesNotRunOnTheDisposedPipeline()
+        {
+            var frame = new byte[] { 81, 90, 81, 240, 235, 128, 235, 128 };
+            var sink = new CapturingSink();
+            var channel = new ChannelDescriptor(VideoFormat.Yuyv, new VideoResolution(4, 1));
+            var renderer = new CameraRenderer(null, VideoFormatHandler.ForFormat(VideoFormat.Yuyv).CreatePipeline(channel, BitmapFormat.Unknown), sink);
+            var syncRoot = typeof(CameraRenderer).GetField("_syncRoot", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(renderer);
+            Exception error = null;
+            var render = new Thread(() =>
+            {
+                try { renderer.Render(frame, 0, frame.Length); }
+                catch (Exception ex) { error = ex; }
+            });
+
+            // The frame arrives while Dispose holds the lock.
+            lock (syncRoot)
+            {
+                render.Start();
+                Thread.Sleep(200);
+                renderer.Dispose();
+            }
+            render.Join();
+
+            Assert.IsType<ObjectDisposedException>(error);
+            Assert.Null(sink.Pixels);
         }
     }
 }
