@@ -101,7 +101,7 @@ namespace cymeRo.RealSense {
       switch(pixelFormat) {
         case PXCMImage.PixelFormat.PIXEL_FORMAT_DEPTH: return VideoFormat.Depth16;
         // RGB24 and RGB32 both map to the same converted BGR8 format.
-        case PXCMImage.PixelFormat.PIXEL_FORMAT_RGB32: case PXCMImage.PixelFormat.PIXEL_FORMAT_RGB24: return VideoFormat.YuyvToBgr8;
+        case PXCMImage.PixelFormat.PIXEL_FORMAT_RGB32: case PXCMImage.PixelFormat.PIXEL_FORMAT_RGB24: return VideoFormat.Bgr8;
         default: throw new System.NotSupportedException(string.Format("Pixel format {0} is not supported", pixelFormat));
       }
     }
