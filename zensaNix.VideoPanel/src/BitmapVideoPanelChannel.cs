@@ -48,8 +48,11 @@ namespace zensaNix.VideoPanel
                     imageWidth = value;
                     // A new size or format invalidates both the bitmap and any buffered frame. The
                     // next CreateImageElement rebuilds the bitmap with current settings.
-                    bitmap = null;
-                    imageData = null;
+                    lock (bitmapSyncObj)
+                    {
+                        bitmap = null;
+                        imageData = null;
+                    }
                     RaisePropertyChanged("ImageWidth");
                 }
             }
@@ -64,8 +67,11 @@ namespace zensaNix.VideoPanel
                 if (value != imageHeight)
                 {
                     imageHeight = value;
-                    bitmap = null;
-                    imageData = null;
+                    lock (bitmapSyncObj)
+                    {
+                        bitmap = null;
+                        imageData = null;
+                    }
                     RaisePropertyChanged("ImageHeight");
                 }
             }
@@ -80,8 +86,11 @@ namespace zensaNix.VideoPanel
                 if (value != pixelFormat)
                 {
                     pixelFormat = value;
-                    bitmap = null;
-                    imageData = null;
+                    lock (bitmapSyncObj)
+                    {
+                        bitmap = null;
+                        imageData = null;
+                    }
                     RaisePropertyChanged("PixelFormat");
                 }
             }
