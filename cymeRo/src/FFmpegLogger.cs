@@ -243,10 +243,9 @@ internal static class FFmpegLogger
             Log(TraceLevel.Error, EncryptedResourceLoader.GetString(382301408) + libraryPath);
             return false;
         }
-        SetDllDirectory(libraryPath);
         // Read right after the P/Invoke declared with SetLastError, before any other call can
-        // overwrite the last error.
-        var error = Marshal.GetLastWin32Error();
+        // overwrite the last error, and only when the call reports failure.
+        var error = SetDllDirectory(libraryPath) ? 0 : Marshal.GetLastWin32Error();
         if (error != 0)
         {
             Log(TraceLevel.Error,
