@@ -360,10 +360,10 @@ internal sealed class RecordingSession3 : IDisposable
 				DelegateHelper.RaiseEvent(this, recordingStopped, recordingEventArgs);
 			}
 		}
-		else
+		else if (IsStateIdle())
 		{
 			// When nothing is recording, a fresh idle state discards any prepared but unstarted
-			// recording.
+			// recording; a running broadcast is left as it is.
 			SetState(new IdleState(this));
 		}
 	}
