@@ -378,8 +378,9 @@ internal sealed class RecordingSession3 : IDisposable
 				DelegateHelper.RaiseEvent(this, broadcastingStopped, broadcastingEventArgs);
 			}
 		}
-		else
+		else if (IsStateIdle())
 		{
+			// A running recording is left as it is.
 			SetState(new IdleState(this));
 		}
 	}
