@@ -360,11 +360,12 @@ internal sealed class RecordingSession3 : IDisposable
 				DelegateHelper.RaiseEvent(this, recordingStopped, recordingEventArgs);
 			}
 		}
-		else if (IsStateIdle())
+		else if (IsStateIdle() && CheckRecordingFlag() && !CheckBroadcastingFlag())
 		{
-			// When nothing is recording, a fresh idle state discards any prepared but unstarted
-			// recording; a running broadcast is left as it is.
-			SetState(new IdleState(this));
+			// When nothing is recording, a prepared but unstarted recording is discarded by the
+			// recording-only stop, which closes and deletes its file, drops its engine and restores
+			// the latency mode; a running or prepared broadcast is left as it is.
+			new RecordingOnlyState(this).GetRecordingArgs();
 		}
 	}
 

@@ -232,6 +232,26 @@ namespace cymeRo.Tests.Recorder
         }
 
         /// <summary>
+        /// A recording prepared (its file open) and stopped before it starts is let go: its file is closed and
+        /// removed, and the recorder is idle with nothing prepared.
+        /// </summary>
+        [Fact]
+        public void RecordingPreparedAndStoppedBeforeItStartsClosesItsFile()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ImageFileTypes.Default.Extension);
+            OnDispatcher(() => WithDeviceList(devices => WithSession(devices, "ASUS Xtion 2", async (source, recorder) =>
+            {
+                recorder.SetFrameSources(new[] { TrackingState.Initial });
+                await Task.Run(() => recorder.StartRecording(file, 30, CaptureOptions.LocalFullMaster, null));
+                Assert.True(recorder.CheckRecordingFlag());
+                recorder.StopRecording();
+                Assert.False(recorder.CheckRecordingFlag());
+                Assert.False(File.Exists(file));
+            })));
+            File.Delete(file);
+        }
+
+        /// <summary>
         /// Counts the frames a track decodes: depth as depth frames, colour as bitmaps.
         /// </summary>
         sealed class DepthFrames : IDepthFrameSink
