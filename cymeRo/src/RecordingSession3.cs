@@ -379,10 +379,12 @@ internal sealed class RecordingSession3 : IDisposable
 				DelegateHelper.RaiseEvent(this, broadcastingStopped, broadcastingEventArgs);
 			}
 		}
-		else if (IsStateIdle())
+		else if (IsStateIdle() && CheckBroadcastingFlag())
 		{
-			// A running recording is left as it is.
-			SetState(new IdleState(this));
+			// A prepared but unstarted broadcast is discarded by the broadcast stop, which disposes
+			// its frame processor, closes its stream and restores the latency mode; a running
+			// recording is left as it is.
+			new BroadcastingOnlyState(this).GetBroadcastingArgs();
 		}
 	}
 
