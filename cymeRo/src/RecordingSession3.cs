@@ -1124,6 +1124,7 @@ internal sealed class RecordingSession3 : IDisposable
 						owner.ResetDestinationFileName();
 					}
 					owner.RaiseRecordingStateChanged(false);
+					owner.RaiseReadyChanged(false);
 				}
 			}
 			return args;

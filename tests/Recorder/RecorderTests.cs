@@ -252,6 +252,40 @@ namespace cymeRo.Tests.Recorder
         }
 
         /// <summary>
+        /// Stopping a broadcast while only recording leaves the recording running; its stop then ends it as usual
+        /// and tells that a broadcast can start again.
+        /// </summary>
+        [Fact]
+        public void StoppingTheBroadcastWhileRecordingKeepsTheRecordingWhoseStopTellsTheReadiness()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ImageFileTypes.Default.Extension);
+            OnDispatcher(() => WithDeviceList(devices => WithSession(devices, "ASUS Xtion 2", async (source, recorder) =>
+            {
+                Assert.True(source.StartStreaming());
+                recorder.SetFrameSources(new[] { TrackingState.Initial });
+                recorder.DestinationFileName = file;
+                int readyChanges = 0;
+                recorder.AddReadyChanged((sender, e) => readyChanges++);
+                using (var session = new RecordingSession(recorder, new SlaveConnection[0], Chronometers.FromNow(), false))
+                {
+                    Assert.True(session.TryValidateRecording(true, true));
+                    await Task.Run(() => session.DownloadAll());
+                    await Task.Run(() => session.RunRecording());
+                    Assert.False(recorder.CanStart());
+                    recorder.StopBroadcasting();
+                    Assert.True(recorder.IsRecording);
+                    await Task.Delay(500);
+                    await Task.Run(() => session.CollectResults());
+                    Assert.NotNull(session.GetLastRecordingArgs());
+                }
+                Assert.False(recorder.IsRecording);
+                Assert.True(recorder.CanStart());
+                Assert.Equal(2, readyChanges);
+            })));
+            File.Delete(file);
+        }
+
+        /// <summary>
         /// Counts the frames a track decodes: depth as depth frames, colour as bitmaps.
         /// </summary>
         sealed class DepthFrames : IDepthFrameSink
