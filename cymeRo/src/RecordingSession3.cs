@@ -360,11 +360,12 @@ internal sealed class RecordingSession3 : IDisposable
 				DelegateHelper.RaiseEvent(this, recordingStopped, recordingEventArgs);
 			}
 		}
-		else
+		else if (IsStateIdle() && CheckRecordingFlag() && !CheckBroadcastingFlag())
 		{
-			// When nothing is recording, a fresh idle state discards any prepared but unstarted
-			// recording.
-			SetState(new IdleState(this));
+			// When nothing is recording, a prepared but unstarted recording is discarded by the
+			// recording-only stop, which closes and deletes its file, drops its engine and restores
+			// the latency mode; a running or prepared broadcast is left as it is.
+			new RecordingOnlyState(this).GetRecordingArgs();
 		}
 	}
 
@@ -378,9 +379,12 @@ internal sealed class RecordingSession3 : IDisposable
 				DelegateHelper.RaiseEvent(this, broadcastingStopped, broadcastingEventArgs);
 			}
 		}
-		else
+		else if (IsStateIdle() && CheckBroadcastingFlag())
 		{
-			SetState(new IdleState(this));
+			// A prepared but unstarted broadcast is discarded by the broadcast stop, which disposes
+			// its frame processor, closes its stream and restores the latency mode; a running
+			// recording is left as it is.
+			new BroadcastingOnlyState(this).GetBroadcastingArgs();
 		}
 	}
 
@@ -1120,6 +1124,7 @@ internal sealed class RecordingSession3 : IDisposable
 						owner.ResetDestinationFileName();
 					}
 					owner.RaiseRecordingStateChanged(false);
+					owner.RaiseReadyChanged(false);
 				}
 			}
 			return args;
