@@ -621,10 +621,15 @@ namespace cymeRo.WebCam
       }
 
       bool res = false;
-      // Focus is forced again afterwards because the dialog lets the user change it.
+      // Focus is forced again afterwards because the dialog lets the user change it; under the lock,
+      // and only if the device was not destroyed while the dialog was open.
       dispatcherThread.Invoke(() => res = dev.ShowPropertiesDialog(hwndOwner, x, y));
 
-      SetFocusForLogitechC922();
+      lock (syncRoot)
+      {
+        if (webCamDev != null)
+          SetFocusForLogitechC922();
+      }
 
       return res;
     }

@@ -244,6 +244,38 @@ namespace cymeRo.Tests.WebCam
             }
         }
 
+        sealed class PagesThatDisposeTheSource : IBaseFilter, ISpecifyPropertyPages
+        {
+            public Action WhileOpen;
+
+            public int GetPages(out DsCAUUID pPages)
+            {
+                pPages = default;
+                WhileOpen();
+                return 1;
+            }
+        }
+
+        [Fact]
+        public void C922PropertyDialogClosedAfterTheSourceWasDisposedReturnsWithoutThrowing()
+        {
+            using (var dispatcherThread = new DispatcherThread())
+            {
+                var fields = BindingFlags.NonPublic | BindingFlags.Instance;
+                var c922 = new DsDevice();
+                typeof(DsDevice).GetProperty("Name").SetValue(c922, "HD Pro Webcam C922");
+                var source = new WebCamVideoSource(c922, dispatcherThread, false);
+
+                // The source is disposed while its dialog is open.
+                var device = new WebCamDev(new DsDevice(), false, false);
+                typeof(WebCamDev).GetField("sourceFilter", fields).SetValue(device, new PagesThatDisposeTheSource { WhileOpen = source.Dispose });
+                typeof(WebCamVideoSource).GetField("webCamDev", fields).SetValue(source, device);
+
+                Assert.False(source.ShowBuiltInPropertyDialog(IntPtr.Zero, 0, 0));
+                Assert.Equal(VideoSourceStatus.Unknown, source.Status);
+            }
+        }
+
         [Fact]
         public void UniformTempoBufferReleasesFramesAtTheirCaptureSpacing()
         {
