@@ -40,7 +40,7 @@ internal sealed partial class BitmapSurface : IImageDataHolder
     /// </summary>
     internal static void GetChannelInfo(BitmapFormat format, out byte first, out byte second, out byte third)
     {
-        if (format == BitmapFormat.RGB24)
+        if (format == BitmapFormat.Rgb24)
         {
             // The two three-channel orders get the same middle value and swapped outer values.
             first = 1;
@@ -48,7 +48,7 @@ internal sealed partial class BitmapSurface : IImageDataHolder
             third = 2;
             return;
         }
-        if (format == BitmapFormat.BGR24 || format == BitmapFormat.BGR32)
+        if (format == BitmapFormat.Bgr24 || format == BitmapFormat.Bgr32)
         {
             first = 2;
             second = 254;
