@@ -15,10 +15,10 @@ internal static class PixelFormatMap
     {
         s_ToPixelFormat = new Dictionary<BitmapFormat, PixelFormat>()
         {
-            {BitmapFormat.GRAY8, PixelFormats.Gray8},
-            {BitmapFormat.BGR24, PixelFormats.Bgr24},
-            {BitmapFormat.BGR32, PixelFormats.Bgr32},
-            {BitmapFormat.RGB24, PixelFormats.Rgb24}
+            {BitmapFormat.Gray8, PixelFormats.Gray8},
+            {BitmapFormat.Bgr24, PixelFormats.Bgr24},
+            {BitmapFormat.Bgr32, PixelFormats.Bgr32},
+            {BitmapFormat.Rgb24, PixelFormats.Rgb24}
         };
         // Reverse map is built from the forward one so the two cannot drift apart; a repeated
         // pixel format would keep the last format listed.
