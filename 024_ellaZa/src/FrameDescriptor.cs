@@ -50,7 +50,7 @@ internal sealed class FrameDescriptor : ImageDescriptor, IPixelFormatMetadata, I
 
     /// <summary>
     /// The write order is base fields, then the format as an Int32, then the member-serialized
-    /// fields. DecodeBytes reads in exactly this order, so the two methods must change together.
+    /// fields. SetPayload reads in exactly this order, so the two methods must change together.
     /// </summary>
     public override byte[] Payload()
     {
@@ -61,7 +61,7 @@ internal sealed class FrameDescriptor : ImageDescriptor, IPixelFormatMetadata, I
         return MemoryStreamBag.Release(binaryWriter);
     }
 
-    public override void DecodeBytes(byte[] bytes)
+    public override void SetPayload(byte[] bytes)
     {
         // A null array is reported as corrupt data, not as an argument error.
         using (BinaryReader binaryReader = new BinaryReader(new MemoryStream(bytes ?? throw new CorruptDataException(), false), MemoryStreamBag.DefaultEncoding))
