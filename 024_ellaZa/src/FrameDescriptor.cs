@@ -29,11 +29,11 @@ internal sealed class FrameDescriptor : ImageDescriptor, IPixelFormatMetadata, I
         pixelFormatMetadata = source as IPixelFormatMetadata;
         if (pixelFormatMetadata != null)
         {
-            SetFormat(pixelFormatMetadata.Format());
+            SetFormat(pixelFormatMetadata.GetFormat());
         }
     }
 
-    public BitmapFormat Format()
+    public BitmapFormat GetFormat()
     {
         return this.format;
     }
@@ -45,7 +45,7 @@ internal sealed class FrameDescriptor : ImageDescriptor, IPixelFormatMetadata, I
 
     public override int GetStride()
     {
-        return base.GetWidth() * base.GetHeight() * this.Format().BytesPerPixel();
+        return base.GetWidth() * base.GetHeight() * this.GetFormat().BytesPerPixel();
     }
 
     /// <summary>
@@ -56,7 +56,7 @@ internal sealed class FrameDescriptor : ImageDescriptor, IPixelFormatMetadata, I
     {
         BinaryWriter binaryWriter = MemoryStreamBag.AquireWriter();
         this.WriteTo(binaryWriter);
-        binaryWriter.Write((int)this.Format());
+        binaryWriter.Write((int)this.GetFormat());
         FrameDescriptor.serializer.Serialize(this, binaryWriter);
         return MemoryStreamBag.Release(binaryWriter);
     }
@@ -91,7 +91,7 @@ internal sealed class FrameDescriptor : ImageDescriptor, IPixelFormatMetadata, I
             else
             {
                 // The cheap format check runs before the member-wise comparison.
-                bool sameFormat = this.Format() == other.Format();
+                bool sameFormat = this.GetFormat() == other.GetFormat();
                 if (sameFormat)
                 {
                     return FrameDescriptor.serializer.AreEqual(this, other);
@@ -106,7 +106,7 @@ internal sealed class FrameDescriptor : ImageDescriptor, IPixelFormatMetadata, I
     {
         int num = base.GetHashCode();
         // The hash mixes the same parts that Equals compares, so equal descriptors hash equally.
-        num ^= (int)this.Format();
+        num ^= (int)this.GetFormat();
         return num ^ FrameDescriptor.serializer.ComputeChecksum(this);
     }
 
@@ -116,7 +116,7 @@ internal sealed class FrameDescriptor : ImageDescriptor, IPixelFormatMetadata, I
     /// </summary>
     public override IFrameMetadata GetOriginal()
     {
-        bool flag = this.GetRotation() == VideoRotation.R0;
+        bool flag = this.GetRotation() == VideoRotation.None;
         IFrameMetadata result;
         if (flag)
         {
@@ -126,7 +126,7 @@ internal sealed class FrameDescriptor : ImageDescriptor, IPixelFormatMetadata, I
         {
             FrameDescriptor copy = new FrameDescriptor();
             copy.CopyFrom(this);
-            copy.SetRotation(VideoRotation.R0);
+            copy.SetRotation(VideoRotation.None);
             // For rotations that swap axes, width and height trade places. For example, 480x640
             // becomes 640x480.
             ValueTuple<int, int> size = this.GetRotation().SwapHorizontalAndVerticalIfNeeded<int>(copy.GetWidth(), copy.GetHeight());
